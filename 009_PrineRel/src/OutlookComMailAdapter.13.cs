@@ -1,0 +1,48 @@
+using System.Net.Mail;
+using System.Runtime.InteropServices;
+
+namespace PrineRel;
+
+public sealed partial class OutlookComMailAdapter : IMailAdapter
+{
+    private static string FirstRecipient(dynamic mail)
+    {
+        dynamic? recipients = null;
+        dynamic? recipient = null;
+        try
+        {
+            recipients = mail.Recipients;
+            // Outlook collections are 1-based, so an empty list returns an empty string instead of
+            // calling Item(1).
+            if (recipients.Count < 1) return "";
+            recipient = recipients.Item(1);
+            return Convert.ToString(recipient.Address) ?? "";
+        }
+        finally
+        {
+            // Released in reverse order of acquisition, and in finally so the COM references are
+            // dropped even when reading the address throws; both start as null so an early failure
+            // releases nothing.
+            Release(recipient);
+            Release(recipients);
+        }
+    }
+
+    private static object CreateOutlook()
+    {
+        // The environment variable overrides the ProgID; unset falls back to Outlook.Application.
+        var progId = Environment.GetEnvironmentVariable("BRILEVIO_OUTLOOK_PROGID") ?? "Outlook.Application";
+        var type = Type.GetTypeFromProgID(progId) ??
+                   throw new InvalidOperationException("このPCでOutlookを起動できません。");
+        return Activator.CreateInstance(type) ?? throw new InvalidOperationException("Outlookを起動できません。");
+    }
+
+    private static InvalidOperationException Unavailable(COMException error)
+        => new("このPCのOutlookへ接続できません。Outlookを起動してから再試行してください。", error);
+
+    private static void Release(object? value)
+    {
+        // Non-COM values and null are ignored.
+        if (value is not null && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
+    }
+}

@@ -1,0 +1,70 @@
+using System; using System.Text.Json; using System.Security.Cryptography; using System.Text; using System.Linq; using System.Collections.Generic; using System.Threading; using System.Threading.Tasks; using ProgressBoard.Core.Session; using ProgressBoard.Domain.Common; using ProgressBoard.Domain.ExternalOrder;
+namespace ProgressBoard.Application.ExternalOrder;
+/// <summary>
+/// Ready is the only result that carries data. Every other result carries just a code of the form
+/// "EXT_OUTBOX_...".
+/// </summary>
+public abstract record ExternalOrderOutboxWorkerResult; public sealed record ExternalOrderOutboxWorkerReady(ExternalOrderOutboxClaimAuthority Claim,ExternalOrderOutboxState State,EntityVersion OutboxVersion):ExternalOrderOutboxWorkerResult; public sealed record ExternalOrderOutboxWorkerBlocked(string Code):ExternalOrderOutboxWorkerResult; public sealed record ExternalOrderOutboxWorkerConflict(string Code):ExternalOrderOutboxWorkerResult; public sealed record ExternalOrderOutboxWorkerUnavailable(string Code):ExternalOrderOutboxWorkerResult; public sealed record ExternalOrderOutboxWorkerCancelled(string Code):ExternalOrderOutboxWorkerResult; public sealed record ExternalOrderOutboxWorkerOutcomeUnknown(string Code):ExternalOrderOutboxWorkerResult;
+public sealed class ExternalOrderOutboxWorkerService
+{
+ /// <summary>
+ /// The lease length is also folded into the claim intent as whole seconds, so changing it changes
+ /// every claim intent fingerprint. ReceiptExact rejects any claim whose lease span exceeds it.
+ /// </summary>
+ static readonly TimeSpan LeaseDuration=TimeSpan.FromMinutes(2); readonly ICapabilityAuthorizer authorizer; readonly IExternalOrderServerClock clock; readonly IExternalOrderOutboxWorkerStore store; readonly IExternalOrderProviderStatusReader status;
+ public ExternalOrderOutboxWorkerService(ICapabilityAuthorizer authorizer,IExternalOrderServerClock clock,IExternalOrderOutboxWorkerStore store,IExternalOrderProviderStatusReader status){this.authorizer=authorizer??throw new ArgumentNullException(nameof(authorizer));this.clock=clock??throw new ArgumentNullException(nameof(clock));this.store=store??throw new ArgumentNullException(nameof(store));this.status=status??throw new ArgumentNullException(nameof(status));}
+ /// <summary>
+ /// A thrown store call, including cancellation, maps to OutcomeUnknown instead of Cancelled,
+ /// because the claim may already have been written. Cancellation is reported as Cancelled only
+ /// before the store is called.
+ /// </summary>
+ public async Task<ExternalOrderOutboxWorkerResult> ClaimAsync(ClaimExternalOrderOutboxRequest request,CancellationToken ct){ if(ct.IsCancellationRequested)return Cancel(); if(!Valid(request.Session,request.Scope,request.OutboxId,request.OperationId,request.ExpectedVersion))return Block("REQUEST"); if(!Allowed(request.Session,request.Scope))return Block("DENIED"); DateTimeOffset now; try{now=clock.UtcNow;}catch{return Unavailable("CLOCK");} var intent=Hash(new{schema="nws/external-order-outbox-claim/v1",Tenant=request.Session.Tenant.Value,Project=request.Scope.Project.Value,User=request.Session.User.Value,request.OutboxId,OperationId=request.OperationId.Value,ExpectedVersion=request.ExpectedVersion.Value,LeaseSeconds=(int)LeaseDuration.TotalSeconds}); ExternalOrderOutboxWorkerStoreReceipt r; try{r=await store.ClaimAsync(new ExternalOrderOutboxWorkerStoreKey(request.Session.Tenant,request.Scope.Project,request.Session.User,request.OutboxId,"ExternalOrder.Outbox.Claim",request.OperationId,intent),request.ExpectedVersion,now,now+LeaseDuration,ct);}catch(OperationCanceledException){return Unknown();}catch{return Unknown();} return Map(r,intent,request.Session,request.Scope,request.OutboxId,request.OperationId,now,true,null,Guid.Empty,0);
+ }
+ /// <summary>
+ /// Here the status read comes before the clock read, so "now" is never earlier than the status
+ /// observation being checked. Cancellation during that read is still Cancelled because nothing has
+ /// been written yet.
+ /// </summary>
+ public async Task<ExternalOrderOutboxWorkerResult> ReconcileAsync(ReconcileExternalOrderOutboxRequest request,CancellationToken ct){ if(ct.IsCancellationRequested)return Cancel(); if(!Valid(request.Session,request.Scope,request.OutboxId,request.OperationId,request.ExpectedVersion)||request.ClaimId==Guid.Empty||request.LeaseEpoch<=0)return Block("REQUEST"); if(!Allowed(request.Session,request.Scope))return Block("DENIED"); ExternalOrderProviderStatusAuthority authority; try{authority=await status.ReadAsync(request.Session.Tenant,request.Scope.Project,request.OutboxId,request.ClaimId,request.LeaseEpoch,ct);ct.ThrowIfCancellationRequested();}catch(OperationCanceledException){return Cancel();}catch{return Unavailable("STATUS");} DateTimeOffset now; try{now=clock.UtcNow;}catch{return Unavailable("CLOCK");} if(!StatusExact(authority,request,now))return Block("STATUS"); var intent=Hash(new{schema="nws/external-order-outbox-reconcile/v1",Tenant=request.Session.Tenant.Value,Project=request.Scope.Project.Value,User=request.Session.User.Value,request.OutboxId,request.ClaimId,request.LeaseEpoch,OperationId=request.OperationId.Value,ExpectedVersion=request.ExpectedVersion.Value,State=authority.State.ToString(),AuthorityVersion=authority.AuthorityVersion.Value,authority.AuthorityFingerprint}); ExternalOrderOutboxWorkerStoreReceipt r; try{r=await store.ReconcileAsync(new ExternalOrderOutboxWorkerStoreKey(request.Session.Tenant,request.Scope.Project,request.Session.User,request.OutboxId,"ExternalOrder.Outbox.Reconcile",request.OperationId,intent),request.ClaimId,request.LeaseEpoch,request.ExpectedVersion,authority,now,ct);}catch(OperationCanceledException){return Unknown();}catch{return Unknown();} return Map(r,intent,request.Session,request.Scope,request.OutboxId,request.OperationId,now,false,authority,request.ClaimId,request.LeaseEpoch);
+ }
+ /// <summary>
+ /// Any exception from the authorizer counts as a denial. Valid also requires the session tenant to
+ /// equal the scope tenant, so a request cannot target another tenant's project.
+ /// </summary>
+ bool Allowed(ActiveSession session,Core.Identity.ResourceKey scope){try{var d=authorizer.Authorize(session,scope,"ExternalOrder.Outbox.Worker");return d.Allowed;}catch{return false;}} static bool Valid(ActiveSession? session,Core.Identity.ResourceKey scope,Guid outbox,OperationId operation,EntityVersion version)=>session is not null&&session.IsUsable&&scope.IsComplete&&session.Tenant==scope.Tenant&&outbox!=Guid.Empty&&operation.IsValid&&version.IsValid;
+ /// <summary>
+ /// Provider status counts only if it names the same tenant, project, outbox, claim and lease epoch
+ /// as the request and is still inside its validity window at the server time read after the
+ /// status. Its fingerprint must also recompute exactly. NotSentConfirmed is accepted only when the
+ /// authority also sets NotSentConfirmedAuthorized.
+ /// </summary>
+ static bool StatusExact(ExternalOrderProviderStatusAuthority x,ReconcileExternalOrderOutboxRequest q,DateTimeOffset now)=>x is not null&&x.TenantId==q.Session.Tenant&&x.ProjectId==q.Scope.Project&&x.OutboxId==q.OutboxId&&x.ClaimId==q.ClaimId&&x.LeaseEpoch==q.LeaseEpoch&&x.ProviderOperationId.IsValid&&Enum.IsDefined(x.State)&&Hash64(x.ProviderReferenceHash)&&x.ObservedAtUtc<=now&&x.ValidUntilUtc>now&&x.AuthorityVersion.IsValid&&Hash64(x.AuthorityFingerprint)&&Fixed(x.AuthorityFingerprint,StatusFingerprint(x))&&(x.State!=ExternalOrderProviderDeliveryState.NotSentConfirmed||x.NotSentConfirmedAuthorized);
+ /// <summary>
+ /// Committed and Replayed are treated alike, but either one becomes Ready only after ReceiptExact
+ /// passes. A receipt that fails the check maps to OutcomeUnknown rather than Blocked, since the
+ /// store may already have applied the change.
+ /// </summary>
+ static ExternalOrderOutboxWorkerResult Map(ExternalOrderOutboxWorkerStoreReceipt r,string intent,ActiveSession s,Core.Identity.ResourceKey scope,Guid outbox,OperationId op,DateTimeOffset now,bool claim,ExternalOrderProviderStatusAuthority? status,Guid claimId,long epoch)=>r.Outcome is ExternalOrderOutboxWorkerStoreOutcome.Committed or ExternalOrderOutboxWorkerStoreOutcome.Replayed?(ReceiptExact(r,intent,s,scope,outbox,op,now,claim,status,claimId,epoch)?new ExternalOrderOutboxWorkerReady(r.Claim!,r.State,r.OutboxVersion):Unknown()):r.Outcome==ExternalOrderOutboxWorkerStoreOutcome.Conflict?new ExternalOrderOutboxWorkerConflict("EXT_OUTBOX_CONFLICT"):r.Outcome==ExternalOrderOutboxWorkerStoreOutcome.ValidationFailed?Block("STORE"):r.Outcome==ExternalOrderOutboxWorkerStoreOutcome.Unavailable?Unavailable("STORE"):Unknown();
+ /// <summary>
+ /// A reconcile receipt must echo the caller's claim id, lease epoch and the provider status
+ /// fingerprint, and its state must match the one derived from the provider's delivery state. Only
+ /// NotSentConfirmed may carry a requeue authorization, and that authorization is itself
+ /// re-fingerprinted. A claim receipt must carry no status fingerprint and no requeue
+ /// authorization, and its lease may last at most LeaseDuration. Exactly one outbox, event and
+ /// audit row and zero mail rows are required for either path.
+ /// </summary>
+ static bool ReceiptExact(ExternalOrderOutboxWorkerStoreReceipt r,string intent,ActiveSession s,Core.Identity.ResourceKey scope,Guid outbox,OperationId op,DateTimeOffset now,bool isClaim,ExternalOrderProviderStatusAuthority? status,Guid expectedClaimId,long expectedEpoch){var x=r.Claim;if(x is null||r.IntentFingerprint!=intent||r.AppliedOperationId!=op||x.TenantId!=s.Tenant||x.ProjectId!=scope.Project||x.OutboxId!=outbox||x.WorkerUserId!=s.User||x.ClaimId==Guid.Empty||x.LeaseEpoch<=0||x.OutboxVersion!=r.OutboxVersion||x.State!=r.State||!x.ClaimOperationId.IsValid||!Hash64(x.AuthorityFingerprint)||!Fixed(x.AuthorityFingerprint,ClaimFingerprint(x))||r.OutboxRows!=1||r.EventRows!=1||r.AuditRows!=1||r.MailRows!=0)return false; if(isClaim)return status is null&&r.ProviderStatusFingerprint=="" && r.RequeueAuthorization is null&&x.ClaimOperationId==op&&x.State==ExternalOrderOutboxState.Claimed&&x.ClaimedAtUtc<=now&&x.LeaseExpiresAtUtc>now&&x.LeaseExpiresAtUtc-x.ClaimedAtUtc<=LeaseDuration; if(status is null||x.ClaimId!=expectedClaimId||x.LeaseEpoch!=expectedEpoch||!Fixed(r.ProviderStatusFingerprint,status.AuthorityFingerprint))return false; var state=status.State switch{ExternalOrderProviderDeliveryState.NotSentConfirmed=>ExternalOrderOutboxState.RequeueAuthorized,ExternalOrderProviderDeliveryState.InProgress=>ExternalOrderOutboxState.Claimed,ExternalOrderProviderDeliveryState.Sent=>ExternalOrderOutboxState.Sent,ExternalOrderProviderDeliveryState.Failed=>ExternalOrderOutboxState.Failed,_=>ExternalOrderOutboxState.OutcomeUnknown}; if(x.State!=state)return false; if(status.State!=ExternalOrderProviderDeliveryState.NotSentConfirmed)return r.RequeueAuthorization is null; var a=r.RequeueAuthorization; return a is not null&&a.TenantId==s.Tenant&&a.ProjectId==scope.Project&&a.OutboxId==outbox&&a.ClaimId==expectedClaimId&&a.LeaseEpoch==expectedEpoch&&Fixed(a.ProviderStatusFingerprint,status.AuthorityFingerprint)&&a.ReconcileOperationId==op&&a.IssuedAtUtc<=now&&a.ExpiresAtUtc>now&&a.AuthorityVersion.IsValid&&Hash64(a.AuthorityFingerprint)&&Fixed(a.AuthorityFingerprint,RequeueFingerprint(a));}
+ /// <summary>
+ /// These fingerprints hash anonymous objects, so the member names, their order, the schema string
+ /// and the ToString form of the enums all feed the hash. Renaming or reordering any of them
+ /// changes every fingerprint, and stored ones will stop matching.
+ /// </summary>
+ public static string StatusFingerprint(ExternalOrderProviderStatusAuthority x)=>Hash(new{schema="nws/external-order-provider-status/v1",TenantId=x.TenantId.Value,ProjectId=x.ProjectId.Value,x.OutboxId,x.ClaimId,x.LeaseEpoch,ProviderOperationId=x.ProviderOperationId.Value,State=x.State.ToString(),x.ProviderReferenceHash,ObservedAtUtc=x.ObservedAtUtc.ToUniversalTime(),ValidUntilUtc=x.ValidUntilUtc.ToUniversalTime(),AuthorityVersion=x.AuthorityVersion.Value,x.NotSentConfirmedAuthorized}); public static string ClaimFingerprint(ExternalOrderOutboxClaimAuthority x)=>Hash(new{schema="nws/external-order-outbox-claim-authority/v1",x.ClaimId,x.LeaseEpoch,x.OutboxId,TenantId=x.TenantId.Value,ProjectId=x.ProjectId.Value,x.OrderId,x.NotificationId,WorkerUserId=x.WorkerUserId.Value,OutboxVersion=x.OutboxVersion.Value,ClaimedAtUtc=x.ClaimedAtUtc.ToUniversalTime(),LeaseExpiresAtUtc=x.LeaseExpiresAtUtc.ToUniversalTime(),State=x.State.ToString(),ClaimOperationId=x.ClaimOperationId.Value}); public static string RequeueFingerprint(ExternalOrderRequeueAuthorizationReceipt x)=>Hash(new{schema="nws/external-order-requeue-authorization/v1",TenantId=x.TenantId.Value,ProjectId=x.ProjectId.Value,x.OutboxId,x.ClaimId,x.LeaseEpoch,x.ProviderStatusFingerprint,ReconcileOperationId=x.ReconcileOperationId.Value,IssuedAtUtc=x.IssuedAtUtc.ToUniversalTime(),ExpiresAtUtc=x.ExpiresAtUtc.ToUniversalTime(),AuthorityVersion=x.AuthorityVersion.Value});
+ /// <summary>
+ /// Hash produces 64 uppercase hex characters, and Hash64 accepts only that exact form. Fixed
+ /// compares lengths first, because FixedTimeEquals returns false on unequal lengths and the early
+ /// check only makes that explicit.
+ /// </summary>
+ static string Hash(object value)=>Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(value))); static bool Hash64(string? x)=>x is{Length:64}&&x.All(c=>c is>='0'and<='9'or>='A'and<='F'); static bool Fixed(string a,string b)=>a.Length==b.Length&&CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(a),Encoding.ASCII.GetBytes(b));
+ static ExternalOrderOutboxWorkerBlocked Block(string c)=>new("EXT_OUTBOX_"+c); static ExternalOrderOutboxWorkerUnavailable Unavailable(string c)=>new("EXT_OUTBOX_"+c+"_UNAVAILABLE"); static ExternalOrderOutboxWorkerCancelled Cancel()=>new("EXT_OUTBOX_CANCELLED"); static ExternalOrderOutboxWorkerOutcomeUnknown Unknown()=>new("EXT_OUTBOX_OUTCOME_UNKNOWN");
+}

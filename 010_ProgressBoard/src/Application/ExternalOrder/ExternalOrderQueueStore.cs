@@ -1,0 +1,27 @@
+using ProgressBoard.Domain.ExternalOrder;
+
+namespace ProgressBoard.Application.ExternalOrder;
+
+public enum ExternalOrderQueueStoreOutcome
+{
+    Queued,
+    BlockedSafely,
+    Conflict,
+    Unavailable,
+    Cancelled,
+    OutcomeUnknown
+}
+
+/// <summary>
+/// Every outcome, not only Queued, carries a snapshot, outbox entry, fingerprint and row counts, so
+/// each field must be filled even when nothing was written.
+/// </summary>
+public sealed record ExternalOrderQueueStoreReceipt(
+    ExternalOrderQueueStoreOutcome Outcome,
+    ExternalOrderNotificationQueueSnapshot Snapshot,
+    ExternalOrderSafeOutboxEntry Outbox,
+    string IntentFingerprint,
+    int OrderMutationCount,
+    int OutboxRows,
+    int AuditRows,
+    int EventRows);

@@ -1,0 +1,17 @@
+using ProgressBoard.Application.Tasks;
+using ProgressBoard.Domain.ExternalOrder;
+using ProgressBoard.Domain.Tasks;
+namespace ProgressBoard.Application.ExternalOrder;
+
+/// <summary>
+/// The task and the order are created in one atomic call, so neither exists without the other.
+/// </summary>
+public interface IExternalOrderTaskAtomicRepository
+{
+    Task<CreateExternalOrderStoreReceipt> CreateAsync(
+        TaskIdReservationKey key,
+        TaskAggregate task,
+        ExternalOrderAggregate order,
+        MiddleTaskAuthorityReceipt authority,
+        CancellationToken ct);
+}

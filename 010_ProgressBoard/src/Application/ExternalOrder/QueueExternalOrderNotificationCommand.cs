@@ -1,0 +1,2 @@
+namespace ProgressBoard.Application.ExternalOrder;
+using ProgressBoard.Core.Identity;using ProgressBoard.Core.Session;using ProgressBoard.Domain.Common;using ProgressBoard.Domain.ExternalOrder;public sealed record QueueExternalOrderNotificationRequest(ActiveSession Session,ResourceKey Scope,ExternalOrderId OrderId,ExternalNotificationId NotificationId,OperationId OperationId,EntityVersion ExpectedVersion);

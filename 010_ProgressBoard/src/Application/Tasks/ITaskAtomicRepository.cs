@@ -1,0 +1,19 @@
+using ProgressBoard.Domain.Tasks;
+
+namespace ProgressBoard.Application.Tasks;
+
+/// <summary>
+/// The authority receipt is stored together with the task so both commit as one.
+/// </summary>
+public interface ITaskAtomicRepository
+{
+    Task<CreateTaskStoreReceipt> CreateAsync(TaskIdReservationKey key, TaskAggregate task, MiddleTaskAuthorityReceipt authority, CancellationToken ct);
+}
+
+public enum CreateTaskStoreOutcome
+{
+    Committed,
+    Replayed,
+    Conflict,
+    Unavailable,
+}

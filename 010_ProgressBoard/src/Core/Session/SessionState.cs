@@ -1,0 +1,12 @@
+namespace ProgressBoard.Core.Session;
+
+/// <summary>
+/// Only Active allows commands.
+/// </summary>
+public enum SessionState
+{
+    NotSignedIn,
+    Active,
+    Expired,
+    Suspended,
+}

@@ -1,0 +1,12 @@
+using ProgressBoard.Core.Crypto;
+using ProgressBoard.Core.Identity;
+using ProgressBoard.Domain.Common;
+using ProgressBoard.Domain.Repositories;
+using ProgressBoard.Runtime.Changes;
+namespace ProgressBoard.Domain.Markdown;
+/// <summary>
+/// Carries the expected event version and request hash so issuing can be checked against the
+/// approval event it was built from.
+/// </summary>
+internal sealed record ApprovalEvidenceIssueRequest(string ApprovalEventId, ulong ExpectedEventVersion,
+    string ExpectedApprovalRequestHash, string OperationId);

@@ -1,0 +1,6 @@
+using System.Security.Cryptography;
+using Microsoft.Data.Sqlite;
+using ProgressBoard.Application.Migration;
+namespace ProgressBoard.Infrastructure.Migration;
+public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAtomicCommitStore,ILegacyHierarchyAtomicCommitStore,ILegacyMigrationCommitStatusReader,ILegacyHierarchyCommitStatusReader,ILegacyMigrationTargetAuthorityReader
+{static async Task Schema(SqliteConnection c,CancellationToken ct){await using(var cmd=c.CreateCommand()){cmd.CommandText=@"CREATE TABLE IF NOT EXISTS migration_schema_meta(schema_name TEXT PRIMARY KEY,schema_version INTEGER NOT NULL)";await cmd.ExecuteNonQueryAsync(ct);}long version;await using(var cmd=c.CreateCommand()){cmd.CommandText="SELECT schema_version FROM migration_schema_meta WHERE schema_name='brilevio/migration-staging'";var existing=await cmd.ExecuteScalarAsync(ct);if(existing is null){await using var insert=c.CreateCommand();insert.CommandText="INSERT INTO migration_schema_meta(schema_name,schema_version) VALUES('brilevio/migration-staging',2)";await insert.ExecuteNonQueryAsync(ct);version=2;}else version=Convert.ToInt64(existing);}if(version==2){await UpgradeV2ToV3(c,ct);version=3;}if(version==3){await UpgradeV3ToV4(c,ct);version=4;}if(version!=4)throw new InvalidOperationException("unsupported migration staging schema");await ValidateV4(c,ct);}}

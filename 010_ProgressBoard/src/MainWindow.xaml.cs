@@ -1,0 +1,489 @@
+using System.Data;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using LandeRia;
+using LandeRia.Excel;
+using LandeRia.Storage;
+using AltaRo;
+using ProgressBoard.Application.Tasks;
+using ProgressBoard.Application.Views;
+using ProgressBoard.Controls;
+using ProgressBoard.Infrastructure.Storage;
+using ProgressBoard.Services;
+using ProgressBoard.Secretary;
+using ProgressBoard.Views;
+using ProgressBoard.Views.Ai;
+using ProgressBoard.Views.Calendar;
+using ProgressBoard.Views.Project;
+using System.Net.Http;
+using DailyReports = ProgressBoard.Infrastructure.DailyReports;
+using ProgressBoard.Application.Health;
+
+namespace ProgressBoard
+{
+    public partial class MainWindow : Window, ICommonHeaderNavigator
+    {
+        private void SlideToday(bool open)
+        {
+            if (todayDrop == null || todayMove == null) return;
+            todayDrop.Measure(new Size(todayDrop.Width, double.PositiveInfinity));
+            // The height is measured with unlimited height, and is at least 80 plus a 24 margin,
+            // so the panel slides fully out of view even before it has been laid out.
+            double hidden = Math.Max(todayDrop.DesiredSize.Height, 80) + 24;
+            // The panel is made visible before an opening slide. On closing it is collapsed only
+            // once the slide completes, so it stays visible while sliding out.
+            if (open) todayDrop.Visibility = Visibility.Visible;
+            var slide = new System.Windows.Media.Animation.DoubleAnimation { From = open ? -hidden : 0, To = open ? 0 : -hidden, Duration = TimeSpan.FromMilliseconds(open ? 650 : 400), EasingFunction = open ? new System.Windows.Media.Animation.BounceEase { Bounces = 1, Bounciness = 6, EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } : new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn } };
+            if (!open) slide.Completed += (_, _) => { if (todayDrop != null) todayDrop.Visibility = Visibility.Collapsed; };
+            todayMove.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, slide);
+        }
+
+        private void OpenSecretary(Window owner)
+        {
+            // Only one secretary window exists at a time. A second request restores and activates
+            // the open one.
+            if (openSecretary is { } open)
+            {
+                if (open.WindowState == WindowState.Minimized) open.WindowState = WindowState.Normal;
+                open.Activate();
+                return;
+            }
+            try
+            {
+                var secretary = CreateSecretaryWindow();
+                openSecretary = secretary;
+                // The field is cleared when the window closes, so the next request creates a fresh
+                // window.
+                secretary.Closed += (_, _) => openSecretary = null;
+                secretary.OpenWorkspace = text => new ProjectAiWorkspaceWindow(new ProjectData { Name = "秘書" }, steps, new AiWorkspaceTaskInfo("秘書", CurrentPerson, "秘書", CurrentPerson, "", 0, "", Array.Empty<string>(), null, "本人"), text, null, null, secretary.WorkspaceFolder).ShowHidingOwner(secretary);
+                secretary.Owner = owner;
+                secretary.OpenDay = _ => WindowStack.ShowDialogHidingOwner(WithTaskJump(new CalendarView(boardData, steps, p => EditProjectAsync(p, secretary), "月表示")), secretary);
+                secretary.ShowDialog();
+                // The week strip and urgent list are rebuilt after the modal secretary closes,
+                // because it may have changed tasks.
+                BuildWeekStrip();
+                ShowOversight();
+            }
+            catch (Exception ex)
+            {
+                ShowOpenFailure("秘書", ex);
+            }
+        }
+
+        private void ReserveSpaceForCommonOverlay()
+        {
+            foreach (var overlay in VisualChildren(Content, 3)
+                .Where(x => x is TextBlock &&
+                    System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
+                    x.VerticalAlignment == VerticalAlignment.Top &&
+                    x.HorizontalAlignment == HorizontalAlignment.Right))
+            {
+                overlay.SizeChanged += (_, __) => ApplyOverlayClearance();
+                ApplyOverlayClearance();
+            }
+        }
+        private void MainAiConsult_Click(object sender, RoutedEventArgs e) { if (selectedProject == null) { MessageBox.Show(this, "先に相談するプロジェクトを一覧から選んでください。", "AI相談", MessageBoxButton.OK, MessageBoxImage.Information); return; } new ProjectAiChatWindow(selectedProject) { Owner = this }.ShowDialog(); }
+        private void FeatureWorkspace_Click(object sender, RoutedEventArgs e) { if (!DevelopmentAccessAllowed()) { MessageBox.Show(this, "この入口は開発用です。通常の業務画面からは開けません。", "開発用入口", MessageBoxButton.OK, MessageBoxImage.Information); return; } new ProgressBoard.Views.FeatureWorkspaceWindow { Owner = this }.ShowDialog(); }
+
+        internal static bool DevelopmentAccessAllowed()
+        {
+            // Access requires the variable to be exactly "1", compared ordinally.
+            return string.Equals(Environment.GetEnvironmentVariable("BRILEVIO_DEVELOPMENT_ACCESS"), "1", StringComparison.Ordinal);
+        }
+
+        private static void ShowActualVersion(DependencyObject parent, string startFolder)
+        {
+            foreach (object child in LogicalTreeHelper.GetChildren(parent))
+            {
+                // Only the first footer found in the logical tree is filled in. The search is
+                // depth-first and stops there.
+                if (child is BrandFooter footer && footer.FindName("VersionText") is TextBlock version)
+                {
+                    string value = "Ver " + BrilevioVersion.Read(startFolder);
+                    string? buildId = System.Reflection.Assembly.GetEntryAssembly()?
+                        .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+                        .SingleOrDefault(attribute => attribute.Key == "BrilevioBuildId")?.Value;
+                    // The build id is appended only when the entry assembly carries exactly one
+                    // non-blank BrilevioBuildId metadata value. SingleOrDefault throws if there
+                    // are two.
+                    version.Text = string.IsNullOrWhiteSpace(buildId) ? value : value + " / Build ID " + buildId;
+                    return;
+                }
+                if (child is DependencyObject childObject) ShowActualVersion(childObject, startFolder);
+            }
+        }
+
+        internal void RefreshAfterMobileImport()
+        {
+            // Skipped while the board is being saved, so an import cannot reload the ledger in the
+            // middle of a write.
+            if (!savingBoard) RefreshBoard();
+        }
+
+
+        /// <summary>
+        /// A project counts as unconfirmed while its scan is pending as well as after a scan
+        /// failed.
+        /// </summary>
+        private bool FolderActivityIsUnconfirmed(ProjectRow row) =>
+            unconfirmedFolderActivity.Contains(row.Project.ProjectId) || pendingFolderActivity.Contains(row.Project.ProjectId);
+
+        private string FolderActivityStatus(ProjectRow row)
+        {
+            Guid id = row.Project.ProjectId;
+            if (pendingFolderActivity.Contains(id)) return "資料の最終更新を確認中";
+            if (!unconfirmedFolderActivity.Contains(id)) return "";
+            // When the current check failed, the last confirmed time is still shown, labelled as a
+            // previous check.
+            return confirmedFolderActivity.TryGetValue(id, out var confirmed) && confirmed.Result.LastWriteTime is { } time
+                ? $"資料：前回確認 {time:yyyy/MM/dd HH:mm}（今は確認できません）"
+                : "資料の最終更新を確認できません";
+        }
+
+        internal static string TrashCleanupProblemText(ProjectTrash.CleanupResult result)
+        {
+            // Empty when nothing failed. RefreshHealthStatus appends the text only when it is
+            // non-empty.
+            return result.Failed != 0
+                ? $"一時保存の整理が {result.Failed} 件できませんでした。次に一覧を読み直した時にもう一度試します（資料は消えていません）。"
+                : "";
+        }
+
+        private void RefreshBoard(Guid? scanOnlyProjectId = null)
+        {
+            try
+            {
+                DateTime now = DateTime.Now;
+                boardData = service.Load(dataPath);
+                // Trash cleanup runs at most once per calendar day. The date is recorded only when
+                // nothing failed, so a failed cleanup is retried on the next refresh, as the
+                // status text promises.
+                if (trashCleanupDate != now.Date)
+                {
+                    ProjectTrash.CleanupResult cleanup;
+                    try { cleanup = ProjectTrash.CleanupAllWithReport(Path.GetDirectoryName(dataPath) ?? ".", boardData.Projects, now); }
+                    catch (Exception) { cleanup = new(0, 0, 1); }
+                    trashCleanupProblem = TrashCleanupProblemText(cleanup);
+                    if (cleanup.Failed == 0) trashCleanupDate = now.Date;
+                    else DiagnosticLog.TryWrite(Path.Combine(Path.GetDirectoryName(dataPath) ?? ".", "一時保存の整理の記録.txt"), $"{now:yyyy-MM-dd HH:mm:ss}　整理できなかった件数={cleanup.Failed}　整理した件数={cleanup.Purged}　見送った件数={cleanup.Skipped}", "一時保存の整理の失敗");
+                }
+                folderActivityCancellation?.Cancel();
+                // Each refresh bumps the generation and cancels the previous scan. The background
+                // callback compares against this number so that only the latest scan may touch the
+                // row state.
+                long generation = ++folderActivityGeneration;
+                var cancellation = folderActivityCancellation = new CancellationTokenSource();
+                var projects = boardData.Projects.Select(p => (p.ProjectId, Folder: p.Folder ?? "")).ToArray();
+                var currentIds = projects.Select(p => p.ProjectId).ToHashSet();
+                // Cached results and failure marks for projects that are no longer in the ledger
+                // are pruned here, so the sets only hold current project ids.
+                foreach (Guid id in confirmedFolderActivity.Keys.Where(id => !currentIds.Contains(id)).ToArray()) confirmedFolderActivity.Remove(id);
+                unconfirmedFolderActivity.RemoveWhere(id => !currentIds.Contains(id));
+                // Every id added to pending below is cleared again when the scan reports back. A
+                // refresh that finds nothing to scan leaves pending empty.
+                pendingFolderActivity.Clear();
+                // A project is rescanned when it is the single project asked for, when it has no
+                // confirmed result yet, or when its folder differs from the one last confirmed.
+                // All other projects reuse their cached result, so a normal refresh only scans
+                // what is new or changed.
+                var uncheckedProjects = projects
+                    .Where(p => !scanOnlyProjectId.HasValue || scanOnlyProjectId == p.ProjectId || !confirmedFolderActivity.TryGetValue(p.ProjectId, out var confirmed) || !string.Equals(confirmed.Folder, p.Folder, StringComparison.Ordinal))
+                    .ToArray();
+                foreach (var p in uncheckedProjects)
+                {
+                    // A cached result for an old folder is dropped before the rescan, so the row
+                    // cannot show the old folder's timestamp while the new one is pending.
+                    if (confirmedFolderActivity.TryGetValue(p.ProjectId, out var confirmed) && !string.Equals(confirmed.Folder, p.Folder, StringComparison.Ordinal))
+                        confirmedFolderActivity.Remove(p.ProjectId);
+                    pendingFolderActivity.Add(p.ProjectId);
+                }
+                string boardFolder = Path.GetDirectoryName(dataPath) ?? ".";
+                steps = ProgressStepSettings.Load(boardFolder);
+                ProjectKind.LoadFrom(boardFolder);
+                new RequestLogic().SyncMissingOwners(boardData, steps);
+                // A failure to read the daily-report database leaves dailyReportDays null. The
+                // board still loads without that data.
+                try { dailyReportDays = DailyReports.SqliteDailyReportRevisionStore.LatestSubmittedByProject(ProgressBoard.Views.Project.DailyReportScope.DatabasePath()); }
+                catch (Exception) { dailyReportDays = null; }
+                // Same folder-match rule as in the scan callback, applied to cached results before
+                // the background scan has reported.
+                allRows = boardData.Projects
+                    .Select(p => new ProjectRow(p, WithActivity(confirmedFolderActivity.TryGetValue(p.ProjectId, out var confirmed) && string.Equals(confirmed.Folder, p.Folder ?? "", StringComparison.Ordinal) ? confirmed.Result : new LastUpdateResult(null, null), p, now)))
+                    .ToList();
+                hierarchyCounts.Clear();
+                // The today drop is queued at background priority only after the window has
+                // loaded, so it runs after the current refresh finishes laying out.
+                if (IsLoaded) Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)ShowTodayDrop);
+                unreadCounts.Clear();
+                readMarksCache = null;
+                BuildWeekStrip();
+                LoadWeekStripWeatherAsync();
+                PopulatePeriodFilters();
+                PopulateListFilters();
+                // The "checking" suffix appears only while some project is being scanned. The scan
+                // callback replaces this text when it reports back.
+                AsOfText.Text = $"{now:yyyy-MM-dd HH:mm} 時点　／　data.json" + (uncheckedProjects.Length > 0 ? "　／　資料の最終更新を確認中" : "");
+                ApplyView();
+                ShowPileUp(now);
+                ShowInbox();
+                RefreshHealthStatus(true, null);
+                RefreshFolderActivityLater(generation, uncheckedProjects, cancellation);
+            }
+            catch (LedgerMissingException ex)
+            {
+                RefreshHealthStatus(false, "プロジェクト管理のデータが見つかりません。");
+                MessageBox.Show(this, ex.Message, AppName, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            catch (Exception ex)
+            {
+                RefreshHealthStatus(false, "会社の置き場に届きません。");
+                MessageBox.Show(this, "data.json の読み込みに失敗しました。\n" + ex.Message, AppName, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void RefreshFolderActivityLater(long generation, IReadOnlyList<(Guid ProjectId, string Folder)> projects, CancellationTokenSource cancellation)
+        {
+            if (projects.Count == 0) return;
+            Task.Run(() =>
+            {
+                var results = new List<(Guid ProjectId, string Folder, LastUpdateResult Result, bool Unavailable)>();
+                foreach (var p in projects)
+                {
+                    // Cancellation is checked between folders, so a superseded scan stops after
+                    // the folder it is currently reading.
+                    cancellation.Token.ThrowIfCancellationRequested();
+                    try
+                    {
+                        var result = service.GetLastUpdateVerified(p.Folder, DateTime.Now, cancellation.Token);
+                        results.Add((p.ProjectId, p.Folder, result, false));
+                    }
+                    catch (OperationCanceledException) { throw; }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+                    {
+                        results.Add((p.ProjectId, p.Folder, null, true));
+                    }
+                }
+                return results;
+            }, cancellation.Token).ContinueWith(task =>
+            {
+                // The continuation runs on the thread pool. All shared state is changed only
+                // inside the dispatcher callback below, on the UI thread.
+                if (task.IsCanceled || Dispatcher.HasShutdownStarted) return;
+                try
+                {
+                    Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+                {
+                    try
+                    {
+                        // A newer refresh may have started while this scan ran; its generation
+                        // number no longer matches, so stale results are dropped instead of
+                        // overwriting the newer state.
+                        if (generation != folderActivityGeneration || Dispatcher.HasShutdownStarted) return;
+                        pendingFolderActivity.Clear();
+                        if (task.IsFaulted)
+                        {
+                            // Reading Exception marks the task's fault as observed.
+                            _ = task.Exception;
+                            foreach (var p in projects) unconfirmedFolderActivity.Add(p.ProjectId);
+                        }
+                        else
+                        {
+                            foreach (var result in task.Result)
+                            {
+                                var current = boardData.Projects.FirstOrDefault(p => p.ProjectId == result.ProjectId);
+                                // Skip results whose project was removed or whose folder changed
+                                // while the scan ran. The folder recorded at scan time must still
+                                // match the ledger, or the timestamp would describe the wrong
+                                // folder.
+                                if (current == null || !string.Equals(current.Folder ?? "", result.Folder, StringComparison.Ordinal)) continue;
+                                if (result.Unavailable)
+                                {
+                                    unconfirmedFolderActivity.Add(result.ProjectId);
+                                }
+                                else
+                                {
+                                    unconfirmedFolderActivity.Remove(result.ProjectId);
+                                    confirmedFolderActivity[result.ProjectId] = (result.Folder, result.Result);
+                                }
+                            }
+                        }
+                        DateTime now = DateTime.Now;
+                        // Rows take only a confirmed result whose folder still matches the ledger.
+                        // Anything else gets an empty LastUpdateResult, so an unknown time shows
+                        // as unknown rather than as an old one.
+                        allRows = boardData.Projects
+                            .Select(p => new ProjectRow(p, WithActivity(confirmedFolderActivity.TryGetValue(p.ProjectId, out var confirmed) && string.Equals(confirmed.Folder, p.Folder ?? "", StringComparison.Ordinal) ? confirmed.Result : new LastUpdateResult(null, null), p, now)))
+                            .ToList();
+                        AsOfText.Text = unconfirmedFolderActivity.Count > 0 ? "資料の最終更新を確認できません。［更新］で再確認してください。" : $"{now:yyyy-MM-dd HH:mm} 時点　／　data.json";
+                        ApplyView();
+                    }
+                    catch (Exception)
+                    {
+                        if (generation != folderActivityGeneration || Dispatcher.HasShutdownStarted) return;
+                        pendingFolderActivity.Clear();
+                        foreach (var p in projects) unconfirmedFolderActivity.Add(p.ProjectId);
+                        AsOfText.Text = "資料の最終更新を確認できません。［更新］で再確認してください。";
+                        try { ApplyView(); } catch (Exception) { }
+                    }
+                }));
+                }
+                catch (Exception) when (Dispatcher.HasShutdownStarted) { }
+            }, TaskScheduler.Default);
+        }
+
+        private void RefreshHealthStatus(bool projectStoreReadable, string? projectStoreFailure)
+        {
+            var status = Scr006HealthStatus.Evaluate(projectStoreReadable, projectStoreFailure, App.BrokerLogin != null);
+            HealthStatusText.Inlines.Clear();
+            HealthStatusText.Inlines.Add(new Run(status.Summary)
+            {
+                Foreground = status.IsFault ? Brushes.Firebrick : Brushes.ForestGreen,
+                FontWeight = FontWeights.Bold
+            });
+            HealthStatusText.Inlines.Add(new Run($"　最終確認 {DateTime.Now:HH:mm}") { Foreground = Brushes.Gray });
+            if (trashCleanupProblem.Length > 0)
+                HealthStatusText.Inlines.Add(new Run("　" + trashCleanupProblem) { Foreground = Brushes.Firebrick });
+        }
+
+        // 放置警報を集めてガイド欄に告げる。既存ファイルは読むだけ
+        private void ShowPileUp(DateTime now)
+        {
+            try
+            {
+                // Any failure to collect alerts is treated as no alerts, so the board still shows.
+                piled = PileUp.CollectHierarchy(boardData.Projects ?? new(), steps,
+                    ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson), CurrentPerson, now);
+            }
+            catch (Exception)
+            {
+                piled = [];
+            }
+            PileUpBar.Visibility = PileUp.ShouldWarn(piled.Count) ? Visibility.Visible : Visibility.Collapsed;
+            InboxAllButton.Visibility = piled.Count == 0 || PileUp.ShouldWarn(piled.Count)
+                ? Visibility.Collapsed : Visibility.Visible;
+            InboxAllButton.Visibility = Visibility.Collapsed;
+            PileUpText.Text = PileUp.Notice(piled);
+        }
+
+        // どの入口からでも同じ一覧になるよう、受け取りは 1 箇所へまとめた
+        private void ShowInbox()
+        {
+            ShowInboxCore();
+            ShowOversight();
+            HideOldInboxOnMain();
+        }
+
+        // 急ぎのタスクを抜き出して一覧へ出す
+        // 表示だけを切り替える。条件作りは TaskOversight に閉じ込めてある
+        private void ShowOversight()
+        {
+            if (OversightList == null)
+                return;
+            OversightList.Children.Clear();
+            IReadOnlyList<TaskOversight.Row> rows;
+            try
+            {
+                string folder = Path.GetDirectoryName(dataPath) ?? ".";
+                ReadMarks marks = ReadMarks.Load(folder, CurrentPerson);
+                AltaRo.BrilevioNames names = AltaRo.BrilevioNames.Current(AppName);
+                rows = TaskOversight.RedOrange(TaskOversight.Collect(
+                    boardData.Projects, steps, CurrentPerson, DateOnly.FromDateTime(DateTime.Today),
+                    id => TaskSeenMarks.SeenOf(marks, id),
+                    x => names.Normalize(x ?? ""),
+                    key => ProjectChatReadMarks.SeenOf(marks, key)));
+            }
+            catch (Exception)
+            {
+                rows = [];
+            }
+            InboxCount.Text = rows.Count.ToString();
+            // Red if any row is red, OK colour when there are none, otherwise warning colour.
+            InboxCount.Foreground = R(rows.Any(x => x.Kind == TaskOversight.Kind.Red) ? "NgInk"
+                : rows.Count == 0 ? "OkInk" : "WarnInk");
+            ShowUnreadChats((from x in rows where x.Task != null select TaskSeenMarks.IdOf(x.Task)).ToHashSet());
+
+            if (rows.Count == 0)
+            {
+                OversightList.Children.Add(new System.Windows.Controls.TextBlock
+                {
+                    Text = "急ぎのタスクはありません",
+                    Foreground = R("OkInk"),
+                    Margin = new Thickness(4, 6, 4, 0),
+                    TextWrapping = TextWrapping.Wrap
+                });
+                return;
+            }
+            bool first = true;
+            // At most OversightMax rows are shown, and the rest are summarised as a count. Only
+            // the first row carries the guide mark.
+            foreach (var row in rows.Take(OversightMax))
+            {
+                var element = OversightRow(row);
+                if (first && element is System.Windows.Controls.Primitives.ButtonBase b) NextHereGuide.Mark(b, "メイン", "急ぎのタスクをここから見る");
+                first = false;
+                OversightList.Children.Add(element);
+            }
+            if (rows.Count > OversightMax)
+                OversightList.Children.Add(Caption($"ほか {rows.Count - OversightMax} 件", "InkFaint"));
+        }
+
+        private void SetupFlowGuide()
+        {
+            CommonHeader.HelpButton.Click += (_, _) => ShowFlowGuide(force: true);
+            ShowFlowGuide(force: false);
+        }
+
+        private (IReadOnlyList<(string Label, string Destination)> Steps, bool Done) BuildFlowSteps()
+        {
+            bool hasProject = false, hasTask = false, hasPartner = false;
+            int waiting = 0;
+            try
+            {
+                var projects = boardData.Projects ?? [];
+                hasProject = projects.Count > 0;
+                foreach (var p in projects)
+                {
+                    var (l, m, s) = CountsOf(p);
+                    if (l > 0) hasTask = true;
+                    if (m > 0 || s > 0) hasPartner = true;
+                }
+                // The waiting count is parsed from the displayed inbox count. A missing or
+                // non-numeric text leaves it at 0.
+                int.TryParse(InboxCount?.Text, out waiting);
+            }
+            catch (Exception) { }
+
+            bool[] visible = [hasProject, hasTask, hasPartner];
+            return (NextHereGuide.ClassifyFlowSteps([
+                "①［＋ 新規プロジェクト登録］でプロジェクトを登録",
+                "② L タスクを登録",
+                "③ M・S タスクを登録",
+            ], visible), NextHereGuide.AllDone(visible));
+        }
+
+        private void ShowFlowGuide(bool force)
+        {
+            if (FlowGuidePanel == null) return;
+            // Automatic display is skipped once the guide is marked done. A forced display from
+            // the help button ignores that mark.
+            if (!force && !NextHereGuide.ShouldShow("メイン_操作の流れ")) return;
+            var (steps, done) = BuildFlowSteps();
+            // When every step is already done, the guide is marked done without being shown.
+            if (!force && done) { NextHereGuide.MarkDone("メイン_操作の流れ"); return; }
+            FlowGuidePanel.Child = BuildFlowGuideContent(steps);
+            FlowGuidePanel.Visibility = Visibility.Visible;
+        }
+
+        private void HideFlowGuide()
+        {
+            if (FlowGuidePanel == null) return;
+            FlowGuidePanel.Visibility = Visibility.Collapsed;
+            FlowGuidePanel.Child = null;
+        }
+    }
+}

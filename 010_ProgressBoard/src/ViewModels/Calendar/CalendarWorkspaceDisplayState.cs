@@ -1,0 +1,12 @@
+using System.Windows;
+using ProgressBoard.Application.Common;
+using ProgressBoard.Application.Reminders;
+using ProgressBoard.Core.Session;
+using ProgressBoard.ViewModels.Common;
+
+namespace ProgressBoard.ViewModels.Calendar;
+
+/// <summary>
+/// Empty means the load succeeded with nothing to show, unlike Error.
+/// </summary>
+public enum CalendarWorkspaceDisplayState { Empty, Ready, Loading, PermissionDenied, Error }

@@ -1,0 +1,13 @@
+using System.ComponentModel;using System.Runtime.CompilerServices;using System.Windows;using ProgressBoard.Application.Master;using ProgressBoard.Domain.Master;
+namespace ProgressBoard.ViewModels.Hierarchy;public sealed class HierarchyLimitStatusViewModel:INotifyPropertyChanged{string _major="現在 0 / 12",_middle="現在 0 / 30",_failure="",_restore="復元可否を確認しています。";public event PropertyChangedEventHandler? PropertyChanged;public string MajorCountDisplay{get=>_major;private set=>Set(ref _major,value);}public string MiddleCountDisplay{get=>_middle;private set=>Set(ref _middle,value);}public string FailureReason{get=>_failure;private set{if(Set(ref _failure,value))Notify(nameof(FailureVisibility));}}public string RestoreStatusDisplay{get=>_restore;private set=>Set(ref _restore,value);}public Visibility FailureVisibility=>string.IsNullOrWhiteSpace(FailureReason)?Visibility.Collapsed:Visibility.Visible;public bool CanCreateMajor{get;private set;}public bool CanRestoreMajor{get;private set;}public bool CanCreateMiddle{get;private set;}public bool CanRestoreMiddle{get;private set;}public bool HasSelectedMajor{get;private set;}
+ /// <summary>
+ /// Without a selected major task the middle count is replaced by a hint, because middle limits are
+ /// counted per major task.
+ /// </summary>
+ public void Apply(HierarchyLimitView view){MajorCountDisplay=$"現在 {view.ActiveMajorCount} / {view.MajorLimit}";MiddleCountDisplay=view.SelectedMajorId is null?"MタスクはLタスクを選択すると表示します":$"現在 {view.ActiveMiddleCount} / {view.MiddleLimit}";CanCreateMajor=view.CanCreateMajor;CanRestoreMajor=view.CanRestoreMajor;CanCreateMiddle=view.CanCreateMiddle;CanRestoreMiddle=view.CanRestoreMiddle;HasSelectedMajor=view.SelectedMajorId is not null;FailureReason=FailureText(view.FailureCode);RestoreStatusDisplay=view.CanRestoreMajor||view.CanRestoreMiddle?"復元可能です。保存時に件数と版を再確認します。":"上限中は復元できません。保管済みfolder・file・履歴は維持されます。";foreach(var n in new[]{nameof(CanCreateMajor),nameof(CanRestoreMajor),nameof(CanCreateMiddle),nameof(CanRestoreMiddle),nameof(HasSelectedMajor)})Notify(n);}
+ /// <summary>
+ /// None maps to an empty string, which collapses the failure area through FailureVisibility.
+ /// </summary>
+ static string FailureText(HierarchyLimitFailureCode code)=>code switch{HierarchyLimitFailureCode.None=>"",HierarchyLimitFailureCode.InvalidCount=>"件数を確認できません。再読込してください。",HierarchyLimitFailureCode.Conflict=>"ほかの変更を検出しました。再読込してください。",HierarchyLimitFailureCode.HierarchyLimitExceeded=>"上限に達しています。既存項目と保管済みデータは維持し、新規作成・復元だけを停止します。",_=>"現在この操作を利用できません。再読込してください。"};
+ bool Set<T>(ref T f,T v,[CallerMemberName]string? n=null){if(Equals(f,v))return false;f=v;Notify(n);return true;}void Notify([CallerMemberName]string? n=null)=>PropertyChanged?.Invoke(this,new(n));
+}

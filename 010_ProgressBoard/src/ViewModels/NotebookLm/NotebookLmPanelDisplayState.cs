@@ -1,0 +1,15 @@
+using System.Windows;
+using ProgressBoard.Application.Common;
+using ProgressBoard.Application.NotebookLm;
+using ProgressBoard.Application.NotebookLm.Sources;
+using ProgressBoard.Core.Session;
+using ProgressBoard.Outsourcing;
+using ProgressBoard.Outsourcing.NotebookLm;
+using ProgressBoard.ViewModels.Common;
+
+namespace ProgressBoard.ViewModels.NotebookLm;
+
+/// <summary>
+/// Display states of the panel; Empty is a successful load with no items.
+/// </summary>
+public enum NotebookLmPanelDisplayState { Empty, Ready, Loading, PermissionDenied, Error }

@@ -1,0 +1,12 @@
+using System.Windows;
+using ProgressBoard.Application.Common;
+using ProgressBoard.Application.Project.Reports;
+
+namespace ProgressBoard.Views.Project;
+
+/// <summary>
+/// Ordering of the daily report list.
+/// </summary>
+public enum DailyReportSortMode { ByProject, Newest }
+
+public enum DailyReportSettledFilter { All, Unsettled, Settled }

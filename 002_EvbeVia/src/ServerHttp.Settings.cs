@@ -1,0 +1,8 @@
+using AltaRo;
+
+namespace EvbeVia;
+
+public static partial class ServerHttp
+{
+    static partial void ReadServerUrl(ref string? url) => url = BrilevioSettings.Load().ServerUrl;
+}

@@ -1,0 +1,145 @@
+using System.Net;
+using System.Text;
+using EvbeVia;
+
+namespace Suite.Tests.P002_EvbeVia;
+
+public class LauncherTests
+{
+    [Fact]
+    public void MenuNotices_ContractLevelAndStaffLine_FreeAppCode()
+    {
+        Assert.Equal(NoticeLevel.Danger, AdminNotices.ContractLevel("ご契約は停止しています"));
+        Assert.Equal(NoticeLevel.Caution, AdminNotices.ContractLevel("ご契約の残りが 5 日です"));
+        Assert.Equal(NoticeLevel.Info, AdminNotices.ContractLevel("ご利用ありがとうございます"));
+        Assert.Equal("お試し：2027/01/31 まで（残り 3 日）", ContractLine.ForStaff("trial", new DateOnly(2027, 1, 31), 3));
+        Assert.Equal("ご契約は 2026/12/01 で終わりました", ContractLine.ForStaff("paid", new DateOnly(2026, 12, 1), -1));
+        Assert.Equal("pc-diagnostic", DesktopLoginContract.AppCodeOf("brilevio.pc-diagnostic"));
+        Assert.Equal("customer-mail-ai", DesktopLoginContract.AppCodeOf("brilevio.customer-mail-ai"));
+    }
+
+    [Fact]
+    public void Launch_RefusesASecondPressWithinTwoSeconds_AndFindsTheExeUnderTheInstallRoot()
+    {
+        var now = new DateTime(2026, 12, 13, 9, 0, 0, DateTimeKind.Utc);
+        var gate = new OneAtATime(TimeSpan.FromSeconds(2), () => now);
+        Assert.True(gate.TryEnter());
+        Assert.False(gate.CanEnterNow);
+        gate.Exit();
+        now = now.AddSeconds(1.5);
+        Assert.False(gate.TryEnter());
+        now = now.AddSeconds(0.6);
+        Assert.True(gate.TryEnter());
+
+        var root = Directory.CreateTempSubdirectory("evbevia-").FullName;
+        try
+        {
+            var relative = Path.Combine("A03", "ProgressBoard.exe");
+            Assert.Null(AppInstallPlaces.ExePath(relative, root));
+            Directory.CreateDirectory(Path.Combine(root, "A03"));
+            File.WriteAllText(Path.Combine(root, relative), "");
+            Assert.Equal(Path.Combine(root, relative), AppInstallPlaces.ExePath(relative, root));
+            Assert.Equal("A01.0010.A0002", AppInstallPlaces.PickNewest(
+                [("a", "A01.0009.A0005"), ("b", "A01.0010.A0002"), ("c", null)]));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void MailOnly_KeepsRunningOnlyForTheRememberedUserWithLocalPermission()
+    {
+        var dir = Directory.CreateTempSubdirectory("evbevia-mail-").FullName;
+        var before = MailKeep.RememberFile;
+        try
+        {
+            MailKeep.RememberFile = Path.Combine(dir, "user.txt");
+            var user = Guid.NewGuid();
+            Assert.False(MailKeep.KeepsRunning(_ => true));
+            MailKeep.Remember(user);
+            Assert.True(MailKeep.KeepsRunning(id => id == user));
+            Assert.False(MailKeep.KeepsRunning(_ => false));
+            Assert.Null(MailKeep.SyncLocalPermission(true, true));
+            Assert.False(MailKeep.SyncLocalPermission(false, true));
+        }
+        finally { MailKeep.RememberFile = before; Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void UpdateCheck_ReadsTheServerVersionAndDecidesTheBanner()
+    {
+        var newer = DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0012.A0001","minimumVersion":"A01.0009.A0000"}""", "A01.0010.A0003"));
+        Assert.Equal(NoticeLevel.Info, newer!.Level);
+        Assert.Contains("A01.0012.A0001", newer.Title);
+        var tooOld = DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0012.A0001","minimumVersion":"A01.0011.A0000"}""", "A01.0010.A0003"));
+        Assert.Equal(NoticeLevel.Caution, tooOld!.Level);
+        Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0010.A0003"}""", "A01.0010.A0003")));
+        Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("not json", "A01.0010.A0003")));
+        Assert.Null(DesktopUpdate.NoticeFor(null));
+    }
+
+    [Fact]
+    public void IdleSession_AsksForSignInAgainOnceTheDeadlinePasses_AfterProjectManagementCloses()
+    {
+        var now = DateTimeOffset.Parse("2026-12-13T09:00:00Z");
+        var state = SessionGate.Read("""{"reloginAtUtc":"2026-12-13T08:59:00Z","reloginReason":"idle-90"}""");
+        Assert.Equal(IdleReloginWatch.Step.Relogin, IdleReloginWatch.Decide(state, now, projectManagementOpen: false));
+        Assert.Equal(IdleReloginWatch.Step.WaitForApps, IdleReloginWatch.Decide(state, now, projectManagementOpen: true));
+        Assert.Equal(IdleReloginWatch.Step.Keep, IdleReloginWatch.Decide(state, now.AddMinutes(-5), false));
+        Assert.Equal(IdleReloginWatch.Step.Keep, IdleReloginWatch.Decide(SessionGate.Read("{}"), now, false));
+        Assert.Equal(IdleReloginWatch.Step.Keep, IdleReloginWatch.Decide(null, now, false));
+    }
+
+    sealed class Answer(string path, string json) : HttpMessageHandler
+    {
+        public int Calls;
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            Calls++;
+            return Task.FromResult(request.RequestUri!.AbsolutePath == path
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") }
+                : new HttpResponseMessage(HttpStatusCode.NotFound));
+        }
+    }
+
+    [Fact]
+    public async Task DeletedSession_RaisesDeletedOnce_AndDeletedUsersAreRead()
+    {
+        var texts = new List<string>();
+        Action<string> seen = texts.Add;
+        SessionGate.Deleted += seen;
+        try
+        {
+            using var http = new HttpClient(new Answer("/api/v3/desktop/session-state", """{"sessionDeleted":true}""")) { BaseAddress = new Uri("http://server.invalid/") };
+            Assert.Null(await SessionGate.AskAsync(http, null, CancellationToken.None));
+            Assert.True((await SessionGate.AskAsync(http, "h1", CancellationToken.None))!.Deleted);
+            await SessionGate.AskAsync(http, "h1", CancellationToken.None);
+            Assert.Equal([SessionGate.DeletedText], texts);
+        }
+        finally { SessionGate.Deleted -= seen; }
+
+        using var users = new HttpClient(new Answer("/api/v3/desktop/deleted-users", """{"emailHashes":["ab12",""]}""")) { BaseAddress = new Uri("http://server.invalid/") };
+        Assert.Equal(["ab12"], (await SessionGate.DeletedEmailHashesAsync(users, "h1", CancellationToken.None))!);
+        using var down = new HttpClient(new Answer("/other", "{}")) { BaseAddress = new Uri("http://server.invalid/") };
+        Assert.Null(await SessionGate.DeletedEmailHashesAsync(down, "h1", CancellationToken.None));
+    }
+
+    [Fact]
+    public void StartGates_ZipTempAndUpdateMarker()
+    {
+        var temp = Path.GetTempPath();
+        Assert.True(ZipRunCheck.IsInsideZipTemp(Path.Combine(temp, "Temp1_ixvofen.zip", "IXVOFEN"), temp));
+        Assert.False(ZipRunCheck.IsInsideZipTemp(Path.Combine(temp, "ixvofen", "IXVOFEN"), temp));
+        Assert.False(ZipRunCheck.IsInsideZipTemp(Path.Combine(Path.GetPathRoot(temp)!, "x.zip"), temp));
+
+        var root = Directory.CreateTempSubdirectory("evbevia-upd-").FullName;
+        try
+        {
+            var now = new DateTime(2026, 12, 13, 9, 0, 0, DateTimeKind.Utc);
+            Assert.False(UpdateInProgress.Active(root, now));
+            File.WriteAllText(Path.Combine(root, UpdateInProgress.Marker), $"123\n{now.AddMinutes(-2):O}");
+            Assert.True(UpdateInProgress.Active(root, now));
+            Assert.False(UpdateInProgress.Active(root, now.AddMinutes(20)));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}

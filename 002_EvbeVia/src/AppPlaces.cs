@@ -40,6 +40,19 @@ public static partial class AppInstallPlaces
     public static string? ExePath(string relativePath, string baseDirectory) =>
         Roots(baseDirectory).Select(r => Path.Combine(r, relativePath)).FirstOrDefault(File.Exists);
 
+    /// <summary>
+    /// アプリを起こす支度：入っている exe、引き継ぎの引数、開く画面（IXVOFEN_A03_OPEN）。
+    /// どこにも入っていない時は FileNotFoundException。
+    /// </summary>
+    public static ProcessStartInfo StartInfo(string relativePath, string baseDirectory, IEnumerable<string> handoffArgs, string? open)
+    {
+        var exe = ExePath(relativePath, baseDirectory) ?? throw new FileNotFoundException("app-not-installed", relativePath);
+        var start = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe)! };
+        foreach (var a in handoffArgs) start.ArgumentList.Add(a);
+        if (open is not null) start.Environment["IXVOFEN_A03_OPEN"] = open;
+        return start;
+    }
+
     /// <summary>いちばん新しい版（版を読めたものの中から）。</summary>
     public static string? PickNewest(IEnumerable<(string Path, string? Version)> installed) =>
         installed.Select(x => x.Version).Where(v => v is { Length: > 0 })

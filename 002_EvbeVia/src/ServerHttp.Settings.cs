@@ -4,5 +4,5 @@ namespace EvbeVia;
 
 public static partial class ServerHttp
 {
-    static partial void ReadServerUrl(ref string? url) => url = BrilevioSettings.Load().ServerUrl;
+    static partial void ReadServerUrl(ref string? url) => url = BrilevioSettings.ServerUrlFromLauncher();
 }

@@ -39,6 +39,11 @@ public class LauncherTests
             Directory.CreateDirectory(Path.Combine(root, "A03"));
             File.WriteAllText(Path.Combine(root, relative), "");
             Assert.Equal(Path.Combine(root, relative), AppInstallPlaces.ExePath(relative, root));
+            var start = AppInstallPlaces.StartInfo(relative, root, ["--handoff", "h1"], "master");
+            Assert.Equal(Path.Combine(root, relative), start.FileName);
+            Assert.Equal(["--handoff", "h1"], start.ArgumentList);
+            Assert.Equal("master", start.Environment["IXVOFEN_A03_OPEN"]);
+            Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.StartInfo("none.exe", root, [], null));
             Assert.Equal("A01.0010.A0002", AppInstallPlaces.PickNewest(
                 [("a", "A01.0009.A0005"), ("b", "A01.0010.A0002"), ("c", null)]));
         }

@@ -47,10 +47,10 @@ public static class DiskWatch
     }
 }
 
-/// <summary>スマホからのお知らせを待ち受けます（POST api/v3/apps/project-management/mobile-sync）。</summary>
+/// <summary>スマホからのお知らせを待ち受けます（POST api/v3/desktop/mobile-notices）。</summary>
 public static class MobileSync
 {
-    public const string Path = "api/v3/apps/project-management/mobile-sync";
+    public const string Path = "api/v3/desktop/mobile-notices";
     public static TimeSpan Every { get; set; } = TimeSpan.FromMinutes(2);
     static DispatcherTimer? timer;
 

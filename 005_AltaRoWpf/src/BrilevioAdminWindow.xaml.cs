@@ -23,10 +23,10 @@ namespace AltaRo.Wpf
         private readonly IAuthenticationPolicyUiGateway authenticationPolicyGateway;
         private AuthenticationPolicyUiState authenticationPolicyState;
         private Guid? pendingAuthenticationPolicyOperationId;
-        private BrilevioFolders folders;
-        private BrilevioNames names;
+        private NwsFolders folders;
+        private NwsNames names;
         private BrilevioPlugins plugins;
-        private BrilevioUsage usage;
+        private NwsUsage usage;
         private readonly List<CheckBox> pluginBoxes = new List<CheckBox>();
         private bool planLoading;
         private BrilevioBackupSchedule plan = new BrilevioBackupSchedule();
@@ -37,25 +37,25 @@ namespace AltaRo.Wpf
             this.authenticationPolicyGateway = authenticationPolicyGateway;
             InitializeComponent();
 
-            folders = BrilevioFolders.Load(appName);
-            names = BrilevioNames.Load(appName);
+            folders = NwsFolders.Load(appName);
+            names = NwsNames.Load(appName);
             plugins = BrilevioPlugins.Load(appName);
-            usage = BrilevioUsage.Load(appName);
+            usage = NwsUsage.Load(appName);
 
             TitleText.Text = "管理者の設定　－　" + appName;
-            var (where, from) = BrilevioPaths.Decide(appName);
+            var (where, from) = NwsPaths.Decide(appName);
             SubText.Text = $"設定の置き場所：{where}　（{Explain(from)}）";
 
             FillTones();
             Show();
         }
 
-        private static string Explain(BrilevioPaths.Source from)
+        private static string Explain(NwsPaths.Source from)
         {
             switch (from)
             {
-                case BrilevioPaths.Source.EnvironmentVariable: return "環境変数で指定されています";
-                case BrilevioPaths.Source.DevMarker: return "開発中の印が見つかりました";
+                case NwsPaths.Source.EnvironmentVariable: return "環境変数で指定されています";
+                case NwsPaths.Source.DevMarker: return "開発中の印が見つかりました";
                 default: return "この端末の共有フォルダです";
             }
         }
@@ -65,7 +65,7 @@ namespace AltaRo.Wpf
             foreach (var box in new ComboBox[] { PrimaryToneBox, SecondaryToneBox })
             {
                 box.Items.Clear();
-                foreach (var t in BrilevioTone.All) box.Items.Add(t);
+                foreach (var t in NwsTone.All) box.Items.Add(t);
                 // The handler is attached once because FillTones runs only from the constructor.
                 box.SelectionChanged += (_, _) => ShowToneSample();
             }
@@ -223,14 +223,14 @@ namespace AltaRo.Wpf
         {
             if (!(PrimaryToneBox.SelectedItem is string tone)) return;
             // The sample uses only the primary tone and fills the {0} placeholder with 5.
-            ToneSampleText.Text = "例：" + BrilevioTone.Say(tone, "未返信がたまった").Replace("{0}", "5");
+            ToneSampleText.Text = "例：" + NwsTone.Say(tone, "未返信がたまった").Replace("{0}", "5");
         }
 
         private void ShowHealth()
         {
             HealthPanel.Children.Clear();
-            IReadOnlyList<BrilevioHealth.状態> states;
-            try { states = BrilevioHealth.調べる(appName); }
+            IReadOnlyList<NwsHealth.状態> states;
+            try { states = NwsHealth.調べる(appName); }
             catch (Exception) { HealthPanel.Children.Add(new TextBlock { Text = "状態を見られませんでした", Foreground = Gray }); return; }
 
             foreach (var s in states)
@@ -239,15 +239,15 @@ namespace AltaRo.Wpf
                 row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(22) });
                 row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(120) });
                 row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-                // Anything other than 正常 or 注意 is shown as ★ in red.
-                var (mark, brush) = s.しるし == BrilevioHealth.印.正常 ? ("○", Green)
-                                  : s.しるし == BrilevioHealth.印.注意 ? ("△", Amber) : ("★", Red);
+                // Anything other than よい or 気をつける is shown as ★ in red.
+                var (mark, brush) = s.しるし == NwsHealth.印.よい ? ("○", Green)
+                                  : s.しるし == NwsHealth.印.気をつける ? ("△", Amber) : ("★", Red);
                 row.Children.Add(new TextBlock { Text = mark, Foreground = brush, FontWeight = FontWeights.Bold });
                 var name = new TextBlock { Text = s.名前, Foreground = Gray };
                 System.Windows.Controls.Grid.SetColumn(name, 1);
                 row.Children.Add(name);
                 var body = new TextBlock { Text = s.中身, TextWrapping = TextWrapping.Wrap,
-                                           Foreground = s.しるし == BrilevioHealth.印.正常 ? Gray : brush };
+                                           Foreground = s.しるし == NwsHealth.印.よい ? Gray : brush };
                 System.Windows.Controls.Grid.SetColumn(body, 2);
                 row.Children.Add(body);
                 HealthPanel.Children.Add(row);
@@ -614,8 +614,8 @@ namespace AltaRo.Wpf
             try { folders.EnsureYear(DateTime.Now.Year); } catch (Exception) { }
             // The cached names are dropped and reloaded, so other readers get the saved values
             // rather than the copy edited here.
-            BrilevioNames.Forget();
-            names = BrilevioNames.Load(appName); // よそが読む分も、ここから取り直します
+            NwsNames.Forget();
+            names = NwsNames.Load(appName); // よそが読む分も、ここから取り直します
             // Show rereads the authentication policy from the gateway, which also refreshes the
             // version text.
             Show();

@@ -46,7 +46,7 @@ public static class BackupRunReporter
         if (string.IsNullOrWhiteSpace(handle)) return false; // 身分証がない＝送れない
 
         string baseUrl;
-        try { baseUrl = (BrilevioSettings.Load(appName).ServerUrl ?? "").TrimEnd('/'); }
+        try { baseUrl = (NwsSettings.Load(appName).ServerUrl ?? "").TrimEnd('/'); }
         catch (Exception) { return false; }
         // Plain http is accepted only for loopback hosts.
         if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri)
@@ -54,7 +54,7 @@ public static class BackupRunReporter
             return false; // 行き先が決まらない／https以外（ループバックを除く）＝送らない
 
         // Any folder name not listed maps to "", and nothing is sent.
-        var appSlug = BrilevioPaths.FolderNameOf(appName) switch
+        var appSlug = NwsPaths.FolderNameOf(appName) switch
         {
             "A03_プロジェクト管理" => "project-management",
             "A02_取引先管理"       => "partner-management",

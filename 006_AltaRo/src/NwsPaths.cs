@@ -150,22 +150,27 @@ public static class NwsPaths
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return null; }
     }
 
+    /// <summary>共通ログインの置き場に置く、利用者と権限の台帳。</summary>
+    private static readonly string[] AuthFiles = { "landeria.db", "社員の一覧.json", "AIユーザー別利用設定_v1.json" };
+
     /// <summary>
-    /// 共通ログインの利用者台帳を、アプリが初めて開くときに端末の置き場から会社の置き場へ一度だけ写す。
-    /// 会社の置き場にすでにあれば何もしない。
+    /// アプリの置き場に残っている古い利用者の台帳を、共通ログインの置き場へ一度だけ写す。
+    /// 共通ログインの置き場にすでにある台帳は触らない。
     /// </summary>
     public static void CopyAuthOnce(string appName)
     {
         try
         {
-            var from = Path.Combine(LocalBase, FolderNameOf("共通ログイン"));
+            var from = SharedDataFolder(appName);
             var to = AuthFolder;
             if (!Directory.Exists(from) || Path.GetFullPath(from) == Path.GetFullPath(to)) return;
-            Directory.CreateDirectory(to);
-            foreach (var file in Directory.EnumerateFiles(from))
+            foreach (var name in AuthFiles)
             {
-                var target = Path.Combine(to, Path.GetFileName(file));
-                if (!File.Exists(target)) File.Copy(file, target);
+                var source = Path.Combine(from, name);
+                var target = Path.Combine(to, name);
+                if (!File.Exists(source) || File.Exists(target)) continue;
+                Directory.CreateDirectory(to);
+                File.Copy(source, target);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* 写せなくても起動は止めない */ }

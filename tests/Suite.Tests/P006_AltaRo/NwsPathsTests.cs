@@ -37,4 +37,18 @@ public class NwsPathsTests
         Assert.Equal(chosen, NwsPaths.ChosenRoot);
         Assert.Null(NwsPaths.CheckRootWritable(chosen));
     }
+
+    [Fact]
+    public void AnAppsOldUserLedger_IsCopiedToTheCommonLoginFolderOnce_WithoutOverwriting()
+    {
+        using var root = new AltaRoRoot();
+        File.WriteAllText(NwsPaths.SharedFile("プロジェクト管理", "landeria.db"), "old");
+        NwsPaths.CopyAuthOnce("プロジェクト管理");
+        var copied = Path.Combine(NwsPaths.AuthFolder, "landeria.db");
+        Assert.Equal("old", File.ReadAllText(copied));
+
+        File.WriteAllText(copied, "current");
+        NwsPaths.CopyAuthOnce("プロジェクト管理");
+        Assert.Equal("current", File.ReadAllText(copied));
+    }
 }

@@ -52,7 +52,7 @@ public sealed class MailKeepRunner(SqliteAuthSessionAuthority authority, AppLaun
     {
         using var one = new Mutex(true, @"Local\IXVOFEN-mail-only", out var first);
         if (!first) { AppLog.Write("AIメール（画面なし）：もう動いている"); return; }
-        var database = new AuthDatabase(fixtureAuthRoot ?? BrilevioPaths.AuthFolder);
+        var database = new AuthDatabase(fixtureAuthRoot ?? NwsPaths.AuthFolder);
         database.Initialize();
         var authority = new SqliteAuthSessionAuthority(database);
         var runner = new MailKeepRunner(authority, AppLaunchManifest.Load(baseDirectory), baseDirectory)

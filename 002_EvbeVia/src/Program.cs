@@ -249,7 +249,7 @@ public static partial class Program
             DesktopShortcut.EnsureForThisPc(AppContext.BaseDirectory);
             // A fixture root from the command line takes precedence over the configured shared
             // folder; FixtureAuthRoot throws if that root is outside the temp folder.
-            var auth = FixtureAuthRoot(args) ?? StartupGuard.ResolveFolder(() => BrilevioPaths.AuthFolder);
+            var auth = FixtureAuthRoot(args) ?? StartupGuard.ResolveFolder(() => NwsPaths.AuthFolder);
             if (auth == null)
             {
                 BrilevioDialog.Show("会社の保存先（NAS）につながりません。社内のネットワークと NAS の電源を確かめて、もう一度開いてください。",

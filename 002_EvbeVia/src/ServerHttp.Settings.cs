@@ -4,5 +4,5 @@ namespace EvbeVia;
 
 public static partial class ServerHttp
 {
-    static partial void ReadServerUrl(ref string? url) => url = BrilevioSettings.ServerUrlFromLauncher();
+    static partial void ReadServerUrl(ref string? url) => url = NwsSettings.ServerUrlFromLauncher();
 }

@@ -1,6 +1,6 @@
 namespace EvbeVia;
 
-/// <summary>中央サーバーへの HttpClient。行き先は設定（BrilevioSettings の ServerUrl）から。</summary>
+/// <summary>中央サーバーへの HttpClient。行き先は設定（NwsSettings の ServerUrl）から。</summary>
 public static partial class ServerHttp
 {
     /// <summary>ServerHttp.Settings.cs が設定から読みます。</summary>

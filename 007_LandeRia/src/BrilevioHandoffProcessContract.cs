@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace A12.PcDiagnostic;
+namespace LandeRia;
 
 public sealed class BrilevioHandoffArgs
 {
@@ -25,4 +25,11 @@ public sealed class BrilevioCentralSessionDto
     [DataMember(Name = "Revoked")] public bool Revoked { get; set; }
     [DataMember(Name = "OrganizationCode")] public string? OrganizationCode { get; set; }
     [DataMember(Name = "CompanyName")] public string? CompanyName { get; set; }
+    [DataMember(Name = "AuthorizedAppCodes")] public string[]? AuthorizedAppCodes { get; set; }
+    [DataMember(Name = "DataFolder")] public string? DataFolder { get; set; }
+    [DataMember(Name = "ContractNotice")] public string? ContractNotice { get; set; }
+    [DataMember(Name = "ContractKind")] public string? ContractKind { get; set; }
+    [DataMember(Name = "ContractEndDate")] public string? ContractEndDate { get; set; }
+    [DataMember(Name = "ContractDaysLeft")] public int? ContractDaysLeft { get; set; }
+    [DataMember(Name = "ProjectManagementSetupSha256")] public string? ProjectManagementSetupSha256 { get; set; }
 }

@@ -2,19 +2,6 @@ using System.Diagnostics;
 
 namespace EvbeVia;
 
-/// <summary>アプリの合図（サーバーの一覧とそろえた呼び名）。</summary>
-public static class DesktopLoginContract
-{
-    public static string AppCodeOf(string appId) => appId switch
-    {
-        "brilevio.progressboard" => "project-management",
-        "brilevio.partnerboard" => "partner-management",
-        "brilevio.customer-mail-ai" => "customer-mail-ai",
-        "brilevio.pc-diagnostic" => "pc-diagnostic",
-        _ => appId.StartsWith("brilevio.", StringComparison.Ordinal) ? appId["brilevio.".Length..] : appId
-    };
-}
-
 /// <summary>直前の起動で、押した人に返す言葉（無ければ null）。</summary>
 public static class AppLaunchReport
 {

@@ -278,7 +278,7 @@ public static partial class Program
             }
 
             // 保存先の残り容量を見始める。
-            DiskWatch.Start(user.Role == UserRole.Administrator);
+            DiskWatch.Start(user.Role == UserRole.Admin);
 
             var 置き場 = BrilevioLoginWindow.LastCentralSession?.ProjectManagementSetupSha256;
             // A value of 64 characters is the length of a SHA-256 hex string; any other length
@@ -402,7 +402,7 @@ public static partial class Program
             {
                 // Administrators get no update or restart banners here, because their entry window
                 // is the admin panel, not this menu.
-                if (user.Role == UserRole.Administrator) return;
+                if (user.Role == UserRole.Admin) return;
 
                 // 再起動のしるしがあれば、最初の表示にひと言だけ添える。
                 var 消えた知らせ = DesktopUpdate.PendingBanner;
@@ -472,7 +472,7 @@ public static partial class Program
             if (ネットワークの置き場がいる) window.SetNote("管理者がデータの保存領域を準備するまでお待ちください", NoticeLevel.Caution);
 
             // プロジェクト管理に新しい版があれば知らせる。
-            if (user.Role != UserRole.Administrator && ids.Contains("brilevio.progressboard")
+            if (user.Role != UserRole.Admin && ids.Contains("brilevio.progressboard")
                 && !ネットワークの置き場がいる && プロジェクト管理の最新版をサーバーから調べて知らせる())
                 window.ShowProjectManagementUpdate(() => Launch("brilevio.progressboard"));
 
@@ -494,7 +494,7 @@ public static partial class Program
                     window.ShowShareUnreachable();
             }
 
-            if (user.Role == UserRole.Administrator)
+            if (user.Role == UserRole.Admin)
             {
                 // 管理パネルに、起動できるアプリの一覧を渡す。
                 var 業務アプリ = new List<AdminAppEntry>();
@@ -552,7 +552,7 @@ public static partial class Program
             if (BrilevioLoginWindow.LastCentralSession is not null)
                 UpdateHoldGate.StartWatch(
                     app.Dispatcher,
-                    user.Role == UserRole.Administrator,
+                    user.Role == UserRole.Admin,
                     () => pmProcs.Any(p => { try { return !p.HasExited; } catch { return false; } }),
                     () =>
                     {
@@ -598,7 +598,7 @@ public static partial class Program
                     知らせる(場所あり.GetValueOrDefault(true)
                             ? AppInstallPlaces.LaunchFailedMessage(MenuLabel(id))
                             : AppInstallPlaces.NotInstalledMessage(id, MenuLabel(id),
-                                  user is { Role: UserRole.Administrator }),
+                                  user is { Role: UserRole.Admin }),
                         MenuLabel(id));
                 }
                 finally

@@ -4,7 +4,7 @@ namespace AltaRo;
 
 /// <summary>
 /// 入口（共通ログイン）から開けるアプリの一覧。入れた場所の app-launch-manifest.json に置く。
-/// 無ければ、開けるアプリは無い。
+/// 無い・読めない時は InvalidDataException（入口はそれを「アプリが見つかりません」と出す）。
 /// </summary>
 public sealed class AppLaunchManifest
 {
@@ -17,12 +17,17 @@ public sealed class AppLaunchManifest
 
     public static AppLaunchManifest Load(string baseDirectory)
     {
-        var path = Path.Combine(baseDirectory, FileName);
-        if (!File.Exists(path)) return new AppLaunchManifest();
-        var m = JsonSerializer.Deserialize<AppLaunchManifest>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
-            ?? new AppLaunchManifest();
-        m.Apps ??= new();
-        return m;
+        try
+        {
+            var m = JsonSerializer.Deserialize<AppLaunchManifest>(File.ReadAllText(Path.Combine(baseDirectory, FileName)),
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new InvalidDataException(FileName);
+            m.Apps ??= new();
+            return m;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        {
+            throw new InvalidDataException(FileName, e);
+        }
     }
 
     /// <summary>開く先。一覧に無い・入れた場所の外を指すときは InvalidOperationException。</summary>

@@ -1,43 +1,11 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
+using AltaRo;
 using BriveNix.Core;
 using LandeRia.Storage;
 
 namespace LandeRia.Wpf;
-
-/// <summary>The apps the launcher can open: "apps.json" beside the launcher, {"Apps":[{"AppId","ExecutableRelativePath"}]}.</summary>
-public sealed class AppLaunchManifest
-{
-    public const string FileName = "apps.json";
-
-    public IReadOnlyList<AppLaunchEntry> Apps { get; init; } = [];
-
-    /// <summary>A missing or unreadable manifest throws InvalidDataException.</summary>
-    public static AppLaunchManifest Load(string baseDirectory)
-    {
-        try
-        {
-            return JsonSerializer.Deserialize<AppLaunchManifest>(File.ReadAllText(Path.Combine(baseDirectory, FileName)))
-                ?? throw new InvalidDataException(FileName);
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
-        {
-            throw new InvalidDataException(FileName, e);
-        }
-    }
-
-    /// <summary>The app's executable under baseDirectory; an app not listed throws InvalidDataException.</summary>
-    public AppLaunchTarget Target(string baseDirectory, string appId)
-    {
-        var entry = Apps.SingleOrDefault(a => a.AppId == appId) ?? throw new InvalidDataException(appId);
-        return new AppLaunchTarget(appId, Path.GetFullPath(Path.Combine(baseDirectory, entry.ExecutableRelativePath)));
-    }
-}
-
-public sealed record AppLaunchEntry(string AppId, string ExecutableRelativePath);
-
-public sealed record AppLaunchTarget(string AppId, string ExecutablePath);
 
 /// <summary>
 /// Starts an app with the signed-in session. The child gets only a request id and this process's

@@ -14,8 +14,6 @@ public class LauncherTests
         Assert.Equal(NoticeLevel.Info, AdminNotices.ContractLevel("ご利用ありがとうございます"));
         Assert.Equal("お試し：2027/01/31 まで（残り 3 日）", ContractLine.ForStaff("trial", new DateOnly(2027, 1, 31), 3));
         Assert.Equal("ご契約は 2026/12/01 で終わりました", ContractLine.ForStaff("paid", new DateOnly(2026, 12, 1), -1));
-        Assert.Equal("pc-diagnostic", DesktopLoginContract.AppCodeOf("brilevio.pc-diagnostic"));
-        Assert.Equal("customer-mail-ai", DesktopLoginContract.AppCodeOf("brilevio.customer-mail-ai"));
     }
 
     [Fact]

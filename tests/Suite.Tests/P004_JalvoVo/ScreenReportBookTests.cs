@@ -91,4 +91,22 @@ public class ScreenReportBookTests : IDisposable
         Assert.Single(ImproveReplyScope.Select(book, "販売", "受注入力", allScreens: false));
         Assert.Equal(2, ImproveReplyScope.Select(book, "販売", "", allScreens: true).Count);
     }
+
+    [Fact]
+    public async Task AnUnreachableServerGivesTheNetworkMessage_AndAnEmptyOwnList()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var session = new A00ImproveSession($"http://127.0.0.1:{port}/", "handle", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        IReleaseImprovePort sender = new A00ImprovePort(session, "販売", "1.0");
+        var identity = new ReleaseImproveIdentity(session.TenantId, session.UserId, "sales", "受注入力");
+        var id = sender.GetOrCreateImprovementId(identity);
+
+        var result = await sender.SubmitAsync(new ReleaseImproveRequest(id, identity, "不具合", "押せない", DateTimeOffset.UtcNow), default);
+        Assert.False(result.Saved);
+        Assert.Equal(A00ImprovePort.NetworkFailure, result.Status);
+        Assert.Empty(await sender.SearchOwnAsync(identity, default));
+    }
 }

@@ -48,6 +48,13 @@ public interface IMailAdapter
 
     string SendNewApproved(string to, string cc, string bcc, string subject, string body, string fingerprint)
         => throw new InvalidOperationException("送信前確認がないため新規メールを送れません。");
+
+    /// <summary>
+    /// The id of a message already sent under a fixed message id, or null when this mailbox cannot
+    /// find one; the caller then keeps the fixed id. No adapter here stamps or searches sent mail by
+    /// it, so every adapter answers null.
+    /// </summary>
+    string? LookupSentMessageId(string fixedMessageId) => null;
 }
 
 public sealed class SyntheticMailAdapter : IMailAdapter

@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
+using LandeRia.Storage;
+
 namespace PrineRel;
 
 /// <summary>

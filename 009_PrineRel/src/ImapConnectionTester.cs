@@ -255,7 +255,7 @@ public static class ImapInboxReader
     /// EXAMINE (never SELECT), BODY.PEEK never sets the seen flag, and
     /// nothing is stored, moved, flagged or deleted (REQ-F09-04,
     /// REQ-F09-05).
-    public static async Task<(bool ok, List<byte[]> messages, int tooLarge, string error)>
+    public static async Task<(bool Ok, List<byte[]> Mails, int OmittedCount, string Message)>
         FetchRecentAsync(ImapAccount account, string password, int max,
             CancellationToken cancel)
     {

@@ -37,3 +37,22 @@ public sealed record SubmitImprovementRequest(
     string Priority = "重要");
 
 public sealed record AnswerImprovementRequest(string Status, string Answer);
+
+/// <summary>The checks an improvement request passes before it is queued or sent.</summary>
+public static class ImprovementStore
+{
+    /// <summary>
+    /// The operation id must be a GUID; screen, category and message must be given, the message
+    /// within 2000 characters.
+    /// </summary>
+    public static void ValidateRequest(SubmitImprovementRequest request)
+    {
+        if (!Guid.TryParse(request.OperationId, out var operation) || operation == Guid.Empty)
+            throw new InvalidDataException("受付操作を確認できません。画面を再表示してください。");
+        if (string.IsNullOrWhiteSpace(request.ScreenId) || string.IsNullOrWhiteSpace(request.Category))
+            throw new InvalidDataException("画面と種別を確認できません。");
+        var message = (request.Message ?? "").Trim();
+        if (message.Length is < 1 or > 2000)
+            throw new InvalidDataException("内容を1～2000文字で入力してください。");
+    }
+}

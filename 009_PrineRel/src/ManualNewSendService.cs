@@ -7,10 +7,10 @@ namespace PrineRel;
 public sealed record ManualNewSendConfirmation(
     string ConfirmationToken,
     string DraftId,
-    string Version,
+    string ExpectedVersion,
     string ExpiresAtUtc,
     OutboundMailPreview Preview,
-    bool OverrideRequested,
+    bool IsPeerTest,
     string PartnerId);
 
 public sealed record ConfirmedNewSendRequest(
@@ -92,6 +92,61 @@ public sealed class ManualNewSendService
         return new ManualNewSendConfirmation(
             token,draftId,version,expires.ToString("O"),preview,
             draft.IsPeerTest,draft.PartnerId);
+    }
+
+    /// <summary>
+    /// Sends a previewed new mail once: the grant is spent, the draft and its recipients are checked
+    /// again, the operation is recorded, and only then the adapter sends. A replayed operation that is
+    /// already recorded returns the draft as it stands.
+    /// </summary>
+    public NewMailDraft Execute(
+        string draftId,
+        ConfirmedNewSendRequest request,
+        Func<NewMailDraft, OutboundMailPreview, bool> allowRecipients)
+    {
+        EnsureAuthorized();
+        if(string.IsNullOrWhiteSpace(request.OperationId)||string.IsNullOrWhiteSpace(request.ConfirmationToken))
+            throw new InvalidDataException("送信確認と操作IDを指定してください。");
+        Grant? grant;
+        lock(gate)
+        {
+            using var _ = LockFile();
+            ReloadOperations();
+            if(operations.Contains(request.OperationId))
+                return drafts.All().SingleOrDefault(x => x.DraftId == draftId) ?? throw new KeyNotFoundException(draftId);
+            if(operations.Contains("draft:"+draftId))
+                throw new InvalidOperationException("この新規メールの送信結果が未確認です。再送しません。");
+            // The grant is spent before any other check, so a token gets one attempt only.
+            if(!grants.Remove(request.ConfirmationToken,out grant)||grant.DraftId!=draftId||grant.Version!=request.ExpectedVersion)
+                throw new InvalidOperationException("送信前確認をやり直してください。");
+            if(grant.ExpiresAt<DateTimeOffset.UtcNow)
+                throw new InvalidOperationException("確認から時間が経ちました。最新の送信前確認からやり直してください。");
+            var draft = drafts.All().SingleOrDefault(x => x.DraftId == draftId) ?? throw new KeyNotFoundException(draftId);
+            if(draft.UpdatedAtUtc!=request.ExpectedVersion||draft.Receipt is not null)
+                throw new DraftConflictException("下書きが更新済みか、すでに送信操作が行われています。");
+            CaseStore.Guard(draft.Body);
+            var current = adapter.PreviewNew(draft.To,draft.Cc,draft.Bcc,draft.Subject,draft.Body);
+            if(current.Fingerprint!=grant.Fingerprint||!allowRecipients(draft,current))
+                throw new InvalidOperationException("宛先または本文を確認できません。送信を止めました。");
+            if(operations.Contains("fingerprint:"+current.Fingerprint))
+                throw new InvalidOperationException("同じ宛先と内容のメールは送信操作済みです。再送せずOutlookの送信済みを確認してください。");
+            // Recorded before the adapter is called, so a send whose outcome is lost is never repeated.
+            operations.Add(request.OperationId);
+            operations.Add("draft:"+draftId);
+            operations.Add("fingerprint:"+current.Fingerprint);
+            var temp = operationsPath+".tmp";
+            File.WriteAllText(temp,JsonSerializer.Serialize(operations),new System.Text.UTF8Encoding(false));
+            File.Move(temp,operationsPath,true);
+        }
+        try
+        {
+            return drafts.SendApproved(draftId,request.ExpectedVersion,
+                d => adapter.SendNewApproved(d.To,d.Cc,d.Bcc,d.Subject,d.Body,grant.Fingerprint));
+        }
+        catch(Exception ex) when(ex is not InvalidOperationException)
+        {
+            throw new InvalidOperationException("送信結果を確認できませんでした。再送を止めました。必要ならOutlookの送信済みを確認してください。",ex);
+        }
     }
 
     private void EnsureAuthorized()

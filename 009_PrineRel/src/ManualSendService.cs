@@ -1,3 +1,5 @@
+using LandeRia.Storage;
+
 namespace PrineRel;
 
 /// <summary>
@@ -82,6 +84,30 @@ public sealed class ManualSendService
     }
 
     /// <summary>
+    /// Sends the confirmed reply through Send and records it on the case. A replayed operation that
+    /// is already recorded returns the case as it stands and sends nothing.
+    /// </summary>
+    public MailCase Execute(string caseId, ConfirmedSendRequest request, Func<MailCase, OutboundMailPreview, bool> allowRecipients)
+    {
+        EnsureAuthorized();
+        if (string.IsNullOrWhiteSpace(request.OperationId) || string.IsNullOrWhiteSpace(request.ConfirmationToken))
+            throw new InvalidDataException("送信確認と操作IDを指定してください。");
+        var item = cases.All().SingleOrDefault(x => x.CaseId == caseId) ?? throw new KeyNotFoundException(caseId);
+        lock (gate)
+            using (LockFile())
+            {
+                ReloadOperations();
+                if (operations.Contains(request.OperationId)) return item;
+            }
+        if (string.IsNullOrWhiteSpace(item.Draft)) throw new InvalidOperationException("未送信の返信案を確認できません。");
+        // The case file is not held while Send runs; SendApproved then checks the version again and
+        // records the sent id.
+        var sent = Send(request.ConfirmationToken, request.OperationId, caseId, request.ExpectedVersion,
+            adapter.PreviewReply(item, item.Draft), allowRecipients);
+        return cases.SendApproved(caseId, request.ExpectedVersion, _ => sent);
+    }
+
+    /// <summary>
     /// Order matters: replay check, case block, grant match, grant removal, expiry, case recheck,
     /// prompt recheck, record write, then send.
     /// </summary>
@@ -90,7 +116,7 @@ public sealed class ManualSendService
     {
         if (allowRecipients is null)
             throw new InvalidOperationException("宛先を変更できませんでした。最新の送信前確認をやり直してください。");
-        var request = new ConfirmedSendRequest(caseId, version, token, requestId);
+        var request = new ConfirmedSendRequest(token, requestId, version);
         lock (gate)
         using (LockFile())
         {

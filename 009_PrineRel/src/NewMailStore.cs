@@ -1,4 +1,6 @@
 using System.Text.Json;
+using LandeRia.Storage;
+
 namespace PrineRel;
 public sealed record NewMailDraft(string DraftId,string To,string Cc,string Bcc,string Subject,string Body,bool IsPeerTest,string? PartnerId,string UpdatedAtUtc,string State="drafted",string? Receipt=null);
 public sealed record NewMailInput(string To,string Cc,string Bcc,string Subject,string Body,bool IsPeerTest,string? PartnerId=null);

@@ -6,8 +6,6 @@ namespace PrineRel;
 [SupportedOSPlatform("windows")]
 public sealed partial class OutlookComMailAdapter : IMailAdapter
 {
-    private readonly string expectedMailboxAddress;
-
     private void BindSenderAccount(dynamic mail, dynamic session)
     {
         if (string.IsNullOrWhiteSpace(expectedMailboxAddress)) return;

@@ -1,7 +1,3 @@
-using AltaRo.Config;
-using AltaRo.Text;
-using AltaRo.Types;
-
 namespace PrineRel;
 
 public sealed partial class OutlookComMailAdapter : IMailAdapter

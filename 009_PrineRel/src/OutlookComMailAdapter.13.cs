@@ -28,6 +28,32 @@ public sealed partial class OutlookComMailAdapter : IMailAdapter
         }
     }
 
+    /// <summary>
+    /// The sender's SMTP address. An Exchange sender ("EX") holds a directory path in
+    /// SenderEmailAddress, so its address is read from the Exchange user instead.
+    /// </summary>
+    private static string SenderAddress(dynamic mail)
+    {
+        if (string.Equals(Convert.ToString(mail.SenderEmailType), "EX", StringComparison.OrdinalIgnoreCase))
+        {
+            dynamic? sender = null;
+            dynamic? user = null;
+            try
+            {
+                sender = mail.Sender;
+                user = sender?.GetExchangeUser();
+                string? smtp = user is null ? null : Convert.ToString(user.PrimarySmtpAddress);
+                if (!string.IsNullOrWhiteSpace(smtp)) return smtp;
+            }
+            finally
+            {
+                Release(user);
+                Release(sender);
+            }
+        }
+        return Convert.ToString(mail.SenderEmailAddress) ?? "";
+    }
+
     private static object CreateOutlook()
     {
         // The environment variable overrides the ProgID; unset falls back to Outlook.Application.

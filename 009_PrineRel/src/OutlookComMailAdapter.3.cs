@@ -25,9 +25,9 @@ public sealed partial class OutlookComMailAdapter : IMailAdapter
                 // range.
                 int take = offset + pageSize;
                 // Outlook default folders: 6 = Inbox, 5 = Sent Items, 16 = Drafts
-                this.ScanHistoryFolder(session.GetDefaultFolder(6), "received", registeredAddress, take, raw);
-                this.ScanHistoryFolder(session.GetDefaultFolder(5), "sent", registeredAddress, take, raw);
-                this.ScanHistoryFolder(session.GetDefaultFolder(16), "draft", registeredAddress, take, raw);
+                ScanHistoryFolder(session.GetDefaultFolder(6), "received", registeredAddress, take, raw);
+                ScanHistoryFolder(session.GetDefaultFolder(5), "sent", registeredAddress, take, raw);
+                ScanHistoryFolder(session.GetDefaultFolder(16), "draft", registeredAddress, take, raw);
                 // Ordinal ordering on the timestamp string assumes a fixed sortable format.
                 return raw.OrderByDescending(x => x.OccurredAtUtc, StringComparer.Ordinal).Skip(offset).Take(pageSize).ToArray();
             }

@@ -4,7 +4,7 @@ public sealed partial class OutlookComMailAdapter : IMailAdapter
 {
     private IncomingMail ReceiveCore(string messageId)
     {
-        var o = CreateOutlook();
+        dynamic o = CreateOutlook();
         var ns = o.Session;
         dynamic? inbox = null;
         dynamic? items = null;

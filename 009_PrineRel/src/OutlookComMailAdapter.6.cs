@@ -16,6 +16,6 @@ public sealed partial class OutlookComMailAdapter : IMailAdapter
         // A blank or whitespace fingerprint is refused here, before ReplyCore runs, so sending
         // always requires a confirmation value.
         if (string.IsNullOrWhiteSpace(fingerprint)) throw new InvalidDataException("送信確認がありません。");
-        return ReplyCore(item, body, fingerprint, true).Sent;
+        return ReplyCore(item, body, fingerprint, true).ActionId;
     }
 }

@@ -16,7 +16,7 @@ public sealed partial class OutlookComMailAdapter : IMailAdapter
         bool send)
     {
         EnsureAvailable();
-        var outlook = CreateOutlook();
+        dynamic outlook = CreateOutlook();
         dynamic session = outlook.Session;
         var original = session.GetItemFromID(item.MessageId);
         var reply = original.Reply();

@@ -1,6 +1,8 @@
 using System.Net.Mail;
 using System.Text.Json;
 
+using LandeRia.Storage;
+
 namespace PrineRel;
 
 public sealed class PeerTestRegistrationStore

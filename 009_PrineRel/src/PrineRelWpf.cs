@@ -13,7 +13,11 @@ using LandeRia;
 namespace PrineRel;
 
 public sealed record SendConfirmation(string ConfirmationToken,string CaseId,string ExpectedVersion,string ExpiresAtUtc);
-public sealed record ConfirmedSendRequest(string ConfirmationToken,string OperationId,string ExpectedVersion);
+public sealed record ConfirmedSendRequest(string ConfirmationToken,string OperationId,string ExpectedVersion)
+{
+    /// <summary>The same operation always names the same message, so a replay finds the first send.</summary>
+    public string FixedMessageId=>"a09-send-"+Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(OperationId??""))).ToLowerInvariant()[..32];
+}
 public sealed class ReplyDeliveryService
 {
     readonly CaseStore caseStore;readonly AutoReplySettingsStore settingsStore;readonly IMailAdapter mailAdapter;

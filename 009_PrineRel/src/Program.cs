@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.DataProtection;
 using LandeRia;
 using LandeRia.Wpf;
 using PrineRel;
+using PrineRel.Wpf;
 
 public class Program
 {

@@ -4,6 +4,8 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using LandeRia.Storage;
+
 namespace PrineRel;
 /// <summary>送信直前にUIで明示した対象だけへ短時間有効な送信権を発行する。</summary>
 public sealed class SendConfirmationService{

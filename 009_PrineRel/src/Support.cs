@@ -155,4 +155,33 @@ public sealed class ActiveEmployeeSnapshot(Guid tenantId, IReadOnlySet<string> a
 public sealed class ActiveEmployeeDirectory(HttpClient http, CentralLoginAccessor login)
 {
     public const string PeoplePath = "/api/v3/apps/customer-mail-ai/people";
+
+    /// <summary>
+    /// Asks the central server for the company's active employees now, with the signed-in session.
+    /// No session, no answer, or another company's list leaves the directory unavailable.
+    /// </summary>
+    public ActiveEmployeeSnapshot Snapshot()
+    {
+        var v = login.Values ?? throw new EmployeeDirectoryUnavailableException();
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, PeoplePath)
+            {
+                Content = JsonContent.Create(new { v.SessionHandle, v.TenantId, v.UserId, v.DeviceId, v.SessionGeneration, v.DeviceGeneration })
+            };
+            using var response = http.Send(request);
+            if (!response.IsSuccessStatusCode) throw new EmployeeDirectoryUnavailableException();
+            var people = JsonSerializer.Deserialize<ActivePeople>(response.Content.ReadAsStream(), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            if (people is null || people.TenantId != v.TenantId) throw new EmployeeDirectoryUnavailableException();
+            return new ActiveEmployeeSnapshot(people.TenantId, (people.ActiveAddresses ?? [])
+                .Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+        {
+            throw new EmployeeDirectoryUnavailableException();
+        }
+    }
+
+    /// <summary>The central server's answer: the company and its active employees' addresses.</summary>
+    private sealed record ActivePeople(Guid TenantId, string[]? ActiveAddresses);
 }

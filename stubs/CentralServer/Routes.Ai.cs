@@ -37,9 +37,10 @@ public static partial class Routes
             if (body.Trim().Length == 0)
                 return Results.BadRequest(new { ok = false, text = "", reason = "empty body" });
             var appCode = AiRequest.Text(request, "app") ?? AiRequest.Text(request, "appCode") ?? "";
-            // The answer repeats the last part of the request (the user's input) under a stand-in mark.
-            var tail = body.Length > 400 ? body[^400..] : body;
-            var text = $"［代役サーバーの応答 / stand-in reply for {appCode}］\n{tail.Trim()}";
+            // The answer repeats the request's last paragraph (where the callers put the user's
+            // input) under a stand-in mark.
+            var last = body.Replace("\r\n", "\n").Trim().Split("\n\n")[^1].Trim();
+            var text = $"［代役サーバーの応答 / stand-in reply for {appCode}］\n{(last.Length > 400 ? last[..400] : last)}";
             return Results.Ok(new { ok = true, text, reason = "" });
         });
 

@@ -199,8 +199,8 @@ public class CustomerMailJobTests
         Assert.Equal(409, (await host.PostAsync($"/api/cases/{id}/project-intake", new { partnerId = "" })).Status);
         var listed = await host.Http.GetFromJsonAsync<JsonElement[]>($"/api/cases/{id}/project-intake");
         Assert.Equal(created.Body.GetProperty("intakeId").GetString(), Assert.Single(listed!).GetProperty("intakeId").GetString());
-        // The same request as 010 reads it from the data root.
-        Assert.Contains(AltaRo.BrilevioProjectIntake.ListBySourceCase(host.DataRoot, "A09", id!),
+        // The same request as 010 reads it from the data root (010 calls it NwsProjectIntake.ListPending).
+        Assert.Contains(AltaRo.BrilevioProjectIntake.ListPending(host.DataRoot),
             x => x.IntakeId.ToString() == created.Body.GetProperty("intakeId").GetString());
     }
 }

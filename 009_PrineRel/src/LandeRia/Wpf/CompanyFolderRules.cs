@@ -43,6 +43,8 @@ public static class CompanyFolderRules
 
     public static long? FreeBytes(string folder)
     {
+        // The free-space call is Windows' own; elsewhere the space is unknown (009 also runs on Linux).
+        if (!OperatingSystem.IsWindows()) return null;
         // The path always ends in exactly one backslash, as the free-space call expects a
         // directory root.
         var root = folder.TrimEnd('\\') + "\\";

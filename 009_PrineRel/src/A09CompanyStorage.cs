@@ -5,7 +5,7 @@ namespace PrineRel;
 
 public static class A09CompanyStorage
 {
-    public static string ResolveCompanyRoot() { var root = BrilevioPaths.ChosenRoot; if (string.IsNullOrWhiteSpace(root)) throw new InvalidOperationException("会社の置き場がまだ決まっていません。共通ログインの会社設定で、共有先を設定してから開いてください。"); if (BrilevioPaths.CheckRootWritable(root) is not null) throw new InvalidOperationException("会社の保存先（" + root + "）に書き込めません。社内のネットワークと NAS の電源、共有の書き込みの許可をご確認ください。"); return root; }
+    public static string ResolveCompanyRoot() { var root = NwsPaths.ChosenRoot; if (string.IsNullOrWhiteSpace(root)) throw new InvalidOperationException("会社の置き場がまだ決まっていません。共通ログインの会社設定で、共有先を設定してから開いてください。"); if (NwsPaths.CheckRootWritable(root) is not null) throw new InvalidOperationException("会社の保存先（" + root + "）に書き込めません。社内のネットワークと NAS の電源、共有の書き込みの許可をご確認ください。"); return root; }
     /// <summary>
     /// Warns below 1 TB in decimal units; for example 456,789,000,000 bytes shows as 456 GB, since
     /// the division truncates. An unknown size (null) gives no notice.
@@ -20,6 +20,6 @@ public static class A09CompanyStorage
     /// The company root is resolved first so a missing or unwritable root reports its own message
     /// before the shared folder is checked.
     /// </summary>
-    public static string ResolveSharedDataRoot() { var root = ResolveCompanyRoot(); var path = BrilevioPaths.SharedDataFolder("AIメール"); var ng = BrilevioPaths.CheckRootWritable(path); if (ng is not null) throw new InvalidOperationException(ng); return path; }
+    public static string ResolveSharedDataRoot() { var root = ResolveCompanyRoot(); var path = NwsPaths.SharedDataFolder("AIメール"); var ng = NwsPaths.CheckRootWritable(path); if (ng is not null) throw new InvalidOperationException(ng); return path; }
     public static string AdminPrivateRoot(Guid tenantId, Guid userId) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IXVOFEN", "A09_AIメール", "mailbox-settings", tenantId.ToString("N"), userId.ToString("N"));
 }

@@ -14,7 +14,7 @@ public static class A09PartnerDirectory
 
     /// <summary>台帳の入っている実体フォルダ（フォルダ名の別名も拾う）。</summary>
     public static string FolderFor(string companyRoot) => Path.Combine(
-        companyRoot, AltaRo.BrilevioPaths.FolderNameOf("取引先管理"));
+        companyRoot, AltaRo.NwsPaths.FolderNameOf("取引先管理"));
 
     /// <summary>
     /// The wait delegate can be replaced so the retry loop runs without sleeping.

@@ -114,7 +114,7 @@ public class Program
         // service is registered.
         if (!testMode)
         {
-            var securityRoot = authRoot ?? BrilevioPaths.AuthFolder;
+            var securityRoot = authRoot ?? NwsPaths.AuthFolder;
             login = HandoffLoginResolver.Resolve(args, "brilevio.customer-mail-ai", securityRoot);
             if (login == null)
             {
@@ -203,7 +203,7 @@ public class Program
         var partnerRoot = localSynthetic
             ? A09TestSandbox.LocalSyntheticPartnerRoot(
                 Environment.GetEnvironmentVariable("IXVOFEN_TEST_LOCAL"),
-                BrilevioPaths.CurrentRoot(),
+                NwsPaths.CurrentRoot(),
                 dataRoot)
             : intakeRoot!;
         // Without a central login, private files stay in the data root. Test and sandbox runs nest
@@ -228,7 +228,7 @@ public class Program
         builder.Services.AddSingleton(new ImapCredentialBoundary(Path.Combine(scopedPrivateRoot, "imap-app-password.protected")));
         builder.Services.AddSingleton(new ImapAccountStore(Path.Combine(scopedPrivateRoot, "imap-account.json")));
         // メール箱の接続の切り方を管理するのは会社の管理者だけ。
-        bool mailBoxAdmin = testMode || login?.User.Role == UserRole.Boss;
+        bool mailBoxAdmin = testMode || login?.User.Role == UserRole.Admin;
         builder.Services.AddSingleton<ScreenContextProvider>();
         var loginCentral = login?.CentralSession;
         CentralLoginValues? central = loginCentral is null ? null : new CentralLoginValues(
@@ -457,7 +457,7 @@ public class Program
         var partnerFolder = A09PartnerDirectory.FolderFor(partnerRoot);
         // Only the Boss role, or test mode, may see partner contact details or pick a partner
         // contact for a mail.
-        bool canSeePartnerContacts = testMode || login?.User.Role == UserRole.Boss;
+        bool canSeePartnerContacts = testMode || login?.User.Role == UserRole.Admin;
         app.MapGet("/api/partners", () =>
         {
             var res = A09PartnerDirectory.Read(partnerFolder, canSeePartnerContacts);
@@ -629,7 +629,7 @@ public class Program
         {
             try
             {
-                var records = BrilevioProjectIntake.ListBySourceCase(intakeRoot!, "A09", caseId)
+                var records = NwsProjectIntake.ListBySourceCase(intakeRoot!, "A09", caseId)
                     .Select(Program.ProjectIntakeResponse)
                     .ToArray();
                 return Results.Ok(records);
@@ -829,7 +829,7 @@ public class Program
                     "AIメールで対応中のメール案件です。詳細はAIメールの元の案件を確認してください。",
                     partnerId,
                     submitter);
-                var result = BrilevioProjectIntake.Create(intakeRoot!, request);
+                var result = NwsProjectIntake.Create(intakeRoot!, request);
                 return result.Outcome switch
                 {
                     ProjectIntakeOutcome.Created => Results.Created(

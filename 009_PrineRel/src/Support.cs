@@ -117,7 +117,7 @@ public static class A09TestSandbox
     {
         // Only IO and access failures become null; any other failure from the chosen root
         // propagates.
-        try { return BrilevioPaths.ChosenRoot; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+        try { return NwsPaths.ChosenRoot; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
 
     // 置き場を確かめられないときは元の文字列を返す。

@@ -200,7 +200,7 @@ public class CustomerMailJobTests
         var listed = await host.Http.GetFromJsonAsync<JsonElement[]>($"/api/cases/{id}/project-intake");
         Assert.Equal(created.Body.GetProperty("intakeId").GetString(), Assert.Single(listed!).GetProperty("intakeId").GetString());
         // The same request as 010 reads it from the data root (010 calls it NwsProjectIntake.ListPending).
-        Assert.Contains(AltaRo.BrilevioProjectIntake.ListPending(host.DataRoot),
+        Assert.Contains(AltaRo.NwsProjectIntake.ListPending(host.DataRoot),
             x => x.IntakeId.ToString() == created.Body.GetProperty("intakeId").GetString());
     }
 }

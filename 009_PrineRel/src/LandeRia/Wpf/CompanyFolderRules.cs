@@ -63,7 +63,7 @@ public static class CompanyFolderRules
     {
         if (!TryParse(folder, out var ip, out var share))
             return "共有先の IP アドレスと共有名を入れてください。";
-        if (BrilevioPaths.CheckRootWritable(folder) is not null)
+        if (NwsPaths.CheckRootWritable(folder) is not null)
             return $"共有先（\\\\{ip}\\{share}）に書き込めません。IP アドレスと共有名、共有の書き込みの許可をご確認ください。";
         var free = FreeBytes(folder);
         if (free is null) return "空き容量を確かめられませんでした。共有の設定をご確認ください。";

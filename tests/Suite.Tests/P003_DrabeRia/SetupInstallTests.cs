@@ -1,11 +1,35 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using DrabeRia;
 
 namespace Suite.Tests.P003_DrabeRia;
 
-public class SetupInstallTests
+// The setup's steps as Program.Main and Program.Uninstall join them, with IXVOFEN_SETUP_ROOT and
+// IXVOFEN_SETUP_DESKTOP in a temp folder. The registry test keys stay unset, so the stores are null and nothing
+// outside that folder is touched; message boxes, the WScript.Shell shortcut and Reopen run on Windows only.
+public sealed class SetupInstallTests : IDisposable
 {
+    private readonly string _home = Directory.CreateTempSubdirectory("setup-").FullName;
+    private readonly string? _root = Environment.GetEnvironmentVariable("IXVOFEN_SETUP_ROOT");
+    private readonly string? _desktop = Environment.GetEnvironmentVariable("IXVOFEN_SETUP_DESKTOP");
+    private static readonly DateTime Now = new(2026, 12, 1, 9, 0, 0);
+
+    public SetupInstallTests()
+    {
+        Environment.SetEnvironmentVariable("IXVOFEN_SETUP_ROOT", Path.Combine(_home, "IXVOFEN"));
+        Environment.SetEnvironmentVariable("IXVOFEN_SETUP_DESKTOP", Path.Combine(_home, "Desktop"));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("IXVOFEN_SETUP_ROOT", _root);
+        Environment.SetEnvironmentVariable("IXVOFEN_SETUP_DESKTOP", _desktop);
+        Directory.Delete(_home, true);
+    }
+
+    private static string Root => SetupCore.DefaultRoot;
+
     private static MemoryStream Zip(params (string Name, string Text)[] files)
     {
         var ms = new MemoryStream();
@@ -17,26 +41,102 @@ public class SetupInstallTests
         return ms;
     }
 
+    private static MemoryStream Payload(string version) => Zip(
+        (SetupCore.BrokerExe, version), (SetupCore.VersionFile, version), ("apps/ProgressBoard/ProgressBoard.dll", version));
+
+    private static string Read(params string[] path) => File.ReadAllText(Path.Combine([Root, .. path]));
+
     [Fact]
-    public void InstallsIntoAnEmptyRoot_ThenAnUpdateWithoutAVersionRollsBack()
+    public void TheBuiltPayloadInstallsIntoAnEmptyRoot()
     {
-        var root = Directory.CreateTempSubdirectory("setup-").FullName;
+        using var payload = new MemoryStream();
+        typeof(SetupCore).Assembly.GetManifestResourceStream("payload.zip")!.CopyTo(payload);
+        bool launcherIsAProgram;
+        using (var zip = new ZipArchive(payload, ZipArchiveMode.Read, leaveOpen: true))
+        {
+            Assert.NotNull(zip.GetEntry("apps/ProgressBoard/ProgressBoard.exe"));
+            launcherIsAProgram = zip.GetEntry("EvbeVia.runtimeconfig.json") != null;
+        }
+        payload.Position = 0;
+
+        Assert.Null(SetupCore.LockedFile(Path.GetFullPath(Root)));
+        var result = SetupCore.Install(payload, Root, Now, _ => false);
+
+        // While the launcher builds as a library it has no EvbeVia.exe, and setup refuses the payload as empty.
+        Assert.Equal(launcherIsAProgram ? SetupCore.Outcome.Installed : SetupCore.Outcome.EmptyPayload, result.Outcome);
+        if (!launcherIsAProgram) return;
+        Assert.False(string.IsNullOrWhiteSpace(result.Version));
+        Assert.Equal(result.Version, Read(SetupCore.VersionFile).Trim());
+        Assert.True(File.Exists(Path.Combine(Root, "apps", "ProgressBoard", "ProgressBoard.exe")));
+    }
+
+    [Fact]
+    public void AnUpdateKeepsTheOldVersionAndRollsBackWhenAFileCannotBeReplaced()
+    {
+        Assert.Equal(SetupCore.Outcome.Installed, SetupCore.Install(Payload("v1"), Root, Now, _ => false).Outcome);
+        // A folder stands where the new app file must go, so that file cannot be replaced.
+        File.Delete(Path.Combine(Root, "apps", "ProgressBoard", "ProgressBoard.dll"));
+        Directory.CreateDirectory(Path.Combine(Root, "apps", "ProgressBoard", "ProgressBoard.dll"));
+        var delay = SetupCore.RetryDelay;
+        SetupCore.RetryDelay = TimeSpan.Zero;
         try
         {
-            var now = new DateTime(2026, 12, 1, 9, 0, 0);
-            var first = SetupCore.Install(Zip((SetupCore.BrokerExe, "v1"), (SetupCore.VersionFile, "1.0.0")), root, now, _ => false);
-            Assert.Equal(SetupCore.Outcome.Installed, first.Outcome);
-            Assert.Equal("1.0.0", first.Version);
-            Assert.Equal("v1", File.ReadAllText(Path.Combine(root, SetupCore.BrokerExe)));
+            var update = SetupCore.Install(Payload("v2"), Root, Now.AddMinutes(1), _ => false);
 
-            // The payload lacks the version file: the update is rolled back to the kept copy.
-            File.Delete(Path.Combine(root, SetupCore.VersionFile));
-            var bad = SetupCore.Install(Zip((SetupCore.BrokerExe, "v2")), root, now.AddMinutes(1), _ => false);
-            Assert.Equal(SetupCore.Outcome.RolledBack, bad.Outcome);
-            Assert.Equal("v1", File.ReadAllText(Path.Combine(root, SetupCore.BrokerExe)));
-
-            Assert.Equal(SetupCore.Outcome.EmptyPayload, SetupCore.Install(Zip(("other.txt", "x")), root, now, _ => false).Outcome);
+            Assert.Equal(SetupCore.Outcome.RolledBack, update.Outcome);
+            Assert.Equal("v1", Read(SetupCore.BrokerExe));
+            Assert.Equal("v1", Read(SetupCore.VersionFile));
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(update.KeptAt!, SetupCore.BrokerExe)));
+            Assert.False(File.Exists(Path.Combine(Root, SetupCore.UpdatingMarker)));
         }
-        finally { Directory.Delete(root, true); }
+        finally { SetupCore.RetryDelay = delay; }
+    }
+
+    [Fact]
+    public void APayloadWithABlankVersionIsRefusedAndNothingStays()
+    {
+        var result = SetupCore.Install(Zip((SetupCore.BrokerExe, "x"), (SetupCore.VersionFile, "\uFEFF \r\n")), Root, Now, _ => false);
+
+        Assert.Equal(SetupCore.Outcome.Failed, result.Outcome);
+        Assert.False(File.Exists(Path.Combine(Root, SetupCore.BrokerExe)));
+        Assert.False(File.Exists(Path.Combine(Root, SetupCore.VersionFile)));
+    }
+
+    [Fact]
+    public void TheWaitMarkerIsPutFoundValidForItsLifetimeAndTaken()
+    {
+        var full = Path.GetFullPath(Root);
+        static string? ExeOf(int pid) { using var p = Process.GetProcessById(pid); return p.MainModule?.FileName; }
+
+        Assert.True(SetupCore.PutWaitMarker(full));
+        var text = File.ReadAllText(Path.Combine(full, SetupCore.UpdateWaitMarker));
+        Assert.True(SetupCore.ValidWaitMarker(text, DateTime.UtcNow, ExeOf));
+        Assert.False(SetupCore.ValidWaitMarker(text, DateTime.UtcNow + SetupCore.WaitMarkerLife + TimeSpan.FromMinutes(1), ExeOf));
+
+        SetupCore.TakeWaitMarker(full);
+        Assert.False(File.Exists(Path.Combine(full, SetupCore.UpdateWaitMarker)));
+    }
+
+    [Fact]
+    public void UninstallRemovesWhatInstallPut()
+    {
+        Assert.Equal(SetupCore.Outcome.Installed, SetupCore.Install(Payload("v1"), Root, Now, _ => false).Outcome);
+        var setup = Path.Combine(_home, "ixvofen-setup.exe");
+        File.WriteAllText(setup, "setup");
+        Assert.True(WindowsAppsEntry.PlaceUninstaller(setup, Root));
+        // On Windows, WScript.Shell writes this shortcut; here a file stands for it.
+        var shortcut = Path.Combine(Directory.CreateDirectory(SetupCore.DesktopFolder()).FullName, "IXVOFEN.lnk");
+        File.WriteAllText(shortcut, "lnk");
+
+        var (outcome, kept, left) = WindowsAppsEntry.Uninstall(Root, Now, _ => false,
+            WindowsAppsEntry.StoreFor(Environment.GetEnvironmentVariable),
+            WindowsStartup.StoreFor(Environment.GetEnvironmentVariable), SetupCore.DesktopFolder());
+
+        Assert.Equal(WindowsAppsEntry.UninstallOutcome.Removed, outcome);
+        Assert.Empty(left);
+        Assert.False(Directory.Exists(Root));
+        Assert.False(File.Exists(shortcut));
+        Assert.True(File.Exists(Path.Combine(kept!, WindowsAppsEntry.UninstallerFile)));
+        Assert.True(File.Exists(Path.Combine(kept!, "デスクトップ_IXVOFEN.lnk")));
     }
 }

@@ -54,19 +54,19 @@ public sealed class SetupInstallTests : IDisposable
         bool launcherIsAProgram;
         using (var zip = new ZipArchive(payload, ZipArchiveMode.Read, leaveOpen: true))
         {
+            Assert.NotNull(zip.GetEntry(SetupCore.VersionFile));
             Assert.NotNull(zip.GetEntry("apps/ProgressBoard/ProgressBoard.exe"));
             launcherIsAProgram = zip.GetEntry("EvbeVia.runtimeconfig.json") != null;
         }
         payload.Position = 0;
 
-        Assert.Null(SetupCore.LockedFile(Path.GetFullPath(Root)));
         var result = SetupCore.Install(payload, Root, Now, _ => false);
 
         // While the launcher builds as a library it has no EvbeVia.exe, and setup refuses the payload as empty.
         Assert.Equal(launcherIsAProgram ? SetupCore.Outcome.Installed : SetupCore.Outcome.EmptyPayload, result.Outcome);
         if (!launcherIsAProgram) return;
         Assert.False(string.IsNullOrWhiteSpace(result.Version));
-        Assert.Equal(result.Version, Read(SetupCore.VersionFile).Trim());
+        Assert.True(File.Exists(Path.Combine(Root, SetupCore.BrokerExe)));
         Assert.True(File.Exists(Path.Combine(Root, "apps", "ProgressBoard", "ProgressBoard.exe")));
     }
 

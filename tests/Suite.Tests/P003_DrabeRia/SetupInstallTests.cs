@@ -55,6 +55,7 @@ public sealed class SetupInstallTests : IDisposable
         using (var zip = new ZipArchive(payload, ZipArchiveMode.Read, leaveOpen: true))
         {
             Assert.NotNull(zip.GetEntry(SetupCore.VersionFile));
+            Assert.NotNull(zip.GetEntry(SetupCore.LauncherCmd));
             Assert.NotNull(zip.GetEntry("apps/ProgressBoard/ProgressBoard.exe"));
             launcherIsAProgram = zip.GetEntry("EvbeVia.runtimeconfig.json") != null;
         }

@@ -44,7 +44,7 @@ public sealed class SetupInstallTests : IDisposable
     private static MemoryStream Payload(string version) => Zip(
         (SetupCore.BrokerExe, version), (SetupCore.VersionFile, version), ("apps/ProgressBoard/ProgressBoard.dll", version));
 
-    private static string Read(params string[] path) => File.ReadAllText(Path.Combine([Root, .. path]));
+    private static string Read(string name) => File.ReadAllText(Path.Combine(Root, name));
 
     [Fact]
     public void TheBuiltPayloadInstallsIntoAnEmptyRoot()

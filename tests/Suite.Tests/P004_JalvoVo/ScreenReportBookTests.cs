@@ -109,4 +109,25 @@ public class ScreenReportBookTests : IDisposable
         Assert.Equal(A00ImprovePort.NetworkFailure, result.Status);
         Assert.Empty(await sender.SearchOwnAsync(identity, default));
     }
+
+    [Fact]
+    public async Task AnImprovementIsSubmittedAndFoundAmongTheUsersOwn()
+    {
+        var server = CentralServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        await server.StartAsync();
+        try
+        {
+            var session = new A00ImproveSession(server.Urls.First(), "handle", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+            IReleaseImprovePort sender = new A00ImprovePort(session, "販売", "1.0");
+            var identity = new ReleaseImproveIdentity(session.TenantId, session.UserId, "sales", "受注入力");
+            var id = sender.GetOrCreateImprovementId(identity);
+
+            var result = await sender.SubmitAsync(new ReleaseImproveRequest(id, identity, "不具合", "押せない", DateTimeOffset.UtcNow), default);
+            Assert.True(result.Saved);
+            var own = await sender.SearchOwnAsync(identity, default);
+            Assert.Equal(id, Assert.Single(own).ImprovementId);
+            Assert.Empty(await new A00ImprovePort(session with { UserId = Guid.NewGuid() }, "販売", "1.0").SearchOwnAsync(identity, default));
+        }
+        finally { await server.StopAsync(); }
+    }
 }

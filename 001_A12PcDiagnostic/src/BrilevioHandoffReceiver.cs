@@ -1,6 +1,5 @@
 using AltaRo;
 using JalvoVo;
-using LandeRia;
 using LandeRia.Wpf;
 
 namespace A12.PcDiagnostic;

@@ -1,4 +1,4 @@
-using System.Text.Json; using System.Text.Json.Nodes; using System.Text.Json.Serialization; using System.Security.Cryptography; using ProgressBoard.Core.Common; using ProgressBoard.Core.Identity; using ProgressBoard.Domain.Common; namespace ProgressBoard.Domain.Master;
+using System.Text.Json; using System.Text.Json.Nodes; using System.Text.Json.Serialization; using System.Security.Cryptography; using ProgressBoard.Core.Identity; using ProgressBoard.Domain.Common; namespace ProgressBoard.Domain.Master;
 public sealed record PmPaletteTone(string Background,string Foreground,string Border,string Focus);
 public sealed record PmPaletteToken(string Token,TenantId TenantId,bool IsActive,PmPaletteTone Light,PmPaletteTone Dark);
 public sealed record PmColorPalette(string PaletteVersion,TenantId TenantId,IReadOnlyList<PmPaletteToken> Tokens,string ContentHash,ForcedColorsContract ForcedColors);

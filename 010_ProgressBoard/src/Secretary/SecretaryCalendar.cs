@@ -1,4 +1,3 @@
-using ProgressBoard.Pages;
 using SchedSvc = ProgressBoard.Application.Scheduling;
 namespace ProgressBoard.Secretary;
 
@@ -18,7 +17,7 @@ public sealed class SecretaryCalendar : ISecretaryCalendar
     /// Returns Guid.Empty plus a message on failure and the occurrence id plus "" on success. It
     /// never throws for I/O, access or time-format errors.
     /// </summary>
-    public (Guid occurrenceId, string message) Register(string title, DateOnly date, string time, string note)
+    public (Guid occurrenceId, string reminderId) Register(string title, DateOnly date, string time, string note)
     {
         try
         {

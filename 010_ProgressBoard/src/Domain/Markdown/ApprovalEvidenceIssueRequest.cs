@@ -1,8 +1,5 @@
-using ProgressBoard.Core.Crypto;
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Domain.Common;
-using ProgressBoard.Domain.Repositories;
-using ProgressBoard.Runtime.Changes;
 namespace ProgressBoard.Domain.Markdown;
 /// <summary>
 /// Carries the expected event version and request hash so issuing can be checked against the

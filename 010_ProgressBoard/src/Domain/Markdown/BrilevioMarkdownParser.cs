@@ -13,5 +13,5 @@ public enum MarkdownAstKind
 {
     Document, Paragraph, Text, SoftBreak, HardBreak, Heading, Emphasis, Strong,
     BlockQuote, OrderedList, BulletList, ListItem, CodeSpan, FencedCodeBlock,
-    ThematicBreak, BrilevioInternalLink, BrilevioAttachmentEmbed
+    ThematicBreak, BrilevioInternalLink, BrilevioAttachmentEmbed, HtmlBlock, HtmlInline
 }

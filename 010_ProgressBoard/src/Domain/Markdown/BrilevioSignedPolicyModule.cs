@@ -35,7 +35,7 @@ public sealed partial class BrilevioSignedPolicyModule : IBrilevioSignedPolicyMo
         // Rejects text that fails canonical decoding, empty text, and text ending in a blank line.
         // Exactly one trailing newline is tolerated and removed below, so "a\n" and "a" both yield
         // one line while "a\n\n" fails.
-        if (!BrilevioMarkdownCanonicalizer.TryDecodeCanonical(
+        if (!NwsMarkdownCanonicalizer.TryDecodeCanonical(
                 utf8.Span, out var text, out _) ||
             text.Length == 0 || text.EndsWith("\n\n", StringComparison.Ordinal))
         {
@@ -318,7 +318,7 @@ public sealed partial class BrilevioSignedPolicyModule : IBrilevioSignedPolicyMo
 
         return SignedPolicyCompilationResult.Succeed(new SignedPolicyCompiledManifest(
             [.. decisions.Winners.Select(x => x.RuleId).Order(StringComparer.Ordinal)],
-            BrilevioMarkdownCanonicalizer.Sha256Upper(document.CanonicalRuleBytes.Span),
+            NwsMarkdownCanonicalizer.Sha256Upper(document.CanonicalRuleBytes.Span),
             bindingManifest.BindingManifestHash,
             usage.BudgetHash,
             usage.BudgetSchemaVersion,
@@ -406,7 +406,7 @@ public sealed partial class BrilevioSignedPolicyModule : IBrilevioSignedPolicyMo
         var ordered = bindings.OrderBy(x => x.RuleId, StringComparer.Ordinal).ToArray();
         var json = "[" + string.Join(',', ordered.Select(BindingJson)) + "]";
         return new ResolvedBindingManifest(ordered,
-            BrilevioMarkdownCanonicalizer.Sha256Upper(Encoding.UTF8.GetBytes(json)));
+            NwsMarkdownCanonicalizer.Sha256Upper(Encoding.UTF8.GetBytes(json)));
     }
 
     public CompileFailureCode? ValidateAggregateBudget(
@@ -586,7 +586,7 @@ public sealed partial class BrilevioSignedPolicyModule : IBrilevioSignedPolicyMo
             $"{{\"budgetSchemaVersion\":{usage.BudgetSchemaVersion},\"estimatedInputTokens\":{usage.EstimatedInputTokens}," +
             $"\"maxRequestTokens\":{maxRequestTokens},\"reservedOutputTokens\":{usage.ReservedOutputTokens}," +
             $"\"tokenEstimatorVersion\":{Quote(usage.TokenEstimatorVersion)}}}";
-        return BrilevioMarkdownCanonicalizer.Sha256Upper(Encoding.UTF8.GetBytes(json));
+        return NwsMarkdownCanonicalizer.Sha256Upper(Encoding.UTF8.GetBytes(json));
     }
 
     /// <summary>

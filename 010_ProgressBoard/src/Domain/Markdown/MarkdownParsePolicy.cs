@@ -1,4 +1,3 @@
-using ProgressBoard.Domain.ValueObjects;
 
 namespace ProgressBoard.Domain.Markdown;
 

@@ -1,4 +1,3 @@
-using ProgressBoard.Domain.Policy;
 
 namespace ProgressBoard.Domain.Markdown;
 

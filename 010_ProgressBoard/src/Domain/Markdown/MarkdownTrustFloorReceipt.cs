@@ -13,7 +13,7 @@ internal sealed class VerifiedPackageAcceptanceContext
         if (!TrustFloorValidation.IsIdentifier(expectedTenantId)
             || !TrustFloorValidation.IsTarget(expectedTarget)
             || !TrustFloorValidation.IsIdentifier(activationOperationId)
-            || !BrilevioMarkdownCanonicalizer.IsUpperSha256(acceptanceContextHash))
+            || !NwsMarkdownCanonicalizer.IsUpperSha256(acceptanceContextHash))
         {
             throw new ArgumentException("Verified package acceptance context is invalid.");
         }
@@ -47,8 +47,8 @@ internal sealed class TrustFloorSnapshotCandidate
         // and comparisons never start from an unset value.
         if (keysetVersion == 0
             || revocationVersion == 0
-            || !BrilevioMarkdownCanonicalizer.IsUpperSha256(keysetContentHash)
-            || !BrilevioMarkdownCanonicalizer.IsUpperSha256(revocationContentHash))
+            || !NwsMarkdownCanonicalizer.IsUpperSha256(keysetContentHash)
+            || !NwsMarkdownCanonicalizer.IsUpperSha256(revocationContentHash))
         {
             throw new ArgumentException("Trust snapshot floor candidate is invalid.");
         }
@@ -249,9 +249,9 @@ internal sealed class PersistedTrustSnapshotFloorReceiptRow
             || acceptedKeysetVersion == 0
             || acceptedRevocationVersion == 0
             || floorEntityVersion == 0
-            || !BrilevioMarkdownCanonicalizer.IsUpperSha256(acceptedKeysetContentHash)
-            || !BrilevioMarkdownCanonicalizer.IsUpperSha256(acceptedRevocationContentHash)
-            || !BrilevioMarkdownCanonicalizer.IsUpperSha256(floorEventHash)
+            || !NwsMarkdownCanonicalizer.IsUpperSha256(acceptedKeysetContentHash)
+            || !NwsMarkdownCanonicalizer.IsUpperSha256(acceptedRevocationContentHash)
+            || !NwsMarkdownCanonicalizer.IsUpperSha256(floorEventHash)
             || !TrustFloorValidation.IsIdentifier(advanceOperationId))
         {
             throw new ArgumentException("Persistent trust floor fields are invalid.");

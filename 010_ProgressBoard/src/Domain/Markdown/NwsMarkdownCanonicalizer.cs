@@ -115,10 +115,10 @@ public static partial class NwsMarkdownCanonicalizer
             case MarkdownAstKind.HtmlBlock:
             case MarkdownAstKind.HtmlInline:
                 break;
-            case MarkdownAstKind.NwsInternalLink:
+            case MarkdownAstKind.BrilevioInternalLink:
                 output.Append("node:").Append(node.TargetId?.ToString("D"));
                 break;
-            case MarkdownAstKind.NwsAttachmentEmbed:
+            case MarkdownAstKind.BrilevioAttachmentEmbed:
                 output.Append("attachment:").Append(node.TargetId?.ToString("D")).Append('@').Append(node.TargetVersion);
                 break;
             default:

@@ -7,11 +7,11 @@ using System.Text.RegularExpressions;
 namespace ProgressBoard.Domain.Markdown;
 
 /// <summary>Deterministic bounded graph closure, exact + semantic duplication checks.</summary>
-public sealed partial class NwsMarkdownGraphCompiler : INwsMarkdownGraphCompiler
+public sealed partial class NwsMarkdownGraphCompiler : IBrilevioMarkdownGraphCompiler
 {
-    private readonly INwsTokenEstimator _tokenEstimator;
+    private readonly IBrilevioTokenEstimator _tokenEstimator;
 
-    public NwsMarkdownGraphCompiler(INwsTokenEstimator tokenEstimator)
+    public NwsMarkdownGraphCompiler(IBrilevioTokenEstimator tokenEstimator)
     {
         _tokenEstimator = tokenEstimator ?? throw new ArgumentNullException(nameof(tokenEstimator));
     }

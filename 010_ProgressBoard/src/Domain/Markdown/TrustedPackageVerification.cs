@@ -44,7 +44,7 @@ public enum PackageFailureCode
     KeyRevoked, PackageRevoked, ReceiptInvalid, DependencyInvalid, ReplayDetected, SnapshotReplayDetected,
     DowngradeRejected, CompatibilityFailed, ActivationConflict, TrustSnapshotUnavailable,
     RevocationSnapshotStale, LkgUnavailable, OutcomeUnknown, ReconciliationRequired, RingOrTenantDenied,
-    PackageInputInvalid, PathInvalid, AttachmentReferenceInvalid
+    PackageInputInvalid, PathInvalid, AttachmentReferenceInvalid, LkgExpired
 }
 
 public enum PackageTargetKind { Ring, Tenant }

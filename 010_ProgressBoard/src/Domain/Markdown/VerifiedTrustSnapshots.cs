@@ -183,7 +183,7 @@ public sealed class VerifiedTrustSnapshots
             // is only sound because the hash of the exact bytes has already been matched against
             // that declared value.
             if (rawKeyset.RootSignatureAlgorithmId != pin.SignatureAlgorithmId
-                || !BrilevioMarkdownPackageTrustVerifier.VerifyP1363(
+                || !NwsMarkdownPackageTrustVerifier.VerifyP1363(
                     pin.SignatureAlgorithmId,
                     rawKeyset.DeclaredContentHash,
                     rawKeyset.RootSignatureBase64Url,
@@ -210,7 +210,7 @@ public sealed class VerifiedTrustSnapshots
             }
 
             if (rawRevocations.RootSignatureAlgorithmId != pin.SignatureAlgorithmId
-                || !BrilevioMarkdownPackageTrustVerifier.VerifyP1363(
+                || !NwsMarkdownPackageTrustVerifier.VerifyP1363(
                     pin.SignatureAlgorithmId,
                     rawRevocations.DeclaredContentHash,
                     rawRevocations.RootSignatureBase64Url,
@@ -259,7 +259,7 @@ public sealed class VerifiedTrustSnapshots
                 using var key = ECDsa.Create();
                 key.ImportSubjectPublicKeyInfo(spki, out var consumed);
                 // Trailing bytes after the SPKI structure make the pin invalid.
-                return consumed == spki.Length && BrilevioMarkdownPackageTrustVerifier.HasRequiredCurve(key);
+                return consumed == spki.Length && NwsMarkdownPackageTrustVerifier.HasRequiredCurve(key);
             }
             catch (Exception ex) when (ex is CryptographicException or ArgumentException or PlatformNotSupportedException)
             {
@@ -303,7 +303,7 @@ public sealed class VerifiedTrustSnapshots
                     // The whole decoded SPKI must be consumed and must be on the required curve.
                     // Trailing bytes or another curve reject the entire keyset.
                     key.ImportSubjectPublicKeyInfo(spki, out var consumed);
-                    if (consumed != spki.Length || !BrilevioMarkdownPackageTrustVerifier.HasRequiredCurve(key))
+                    if (consumed != spki.Length || !NwsMarkdownPackageTrustVerifier.HasRequiredCurve(key))
                     {
                         return false;
                     }
@@ -806,7 +806,7 @@ public sealed class VerifiedTrustSnapshots
         {
             // Only uppercase hex is accepted, so each digest has a single spelling. The comparison
             // runs in fixed time.
-            if (!BrilevioMarkdownCanonicalizer.IsUpperSha256(expectedUpperHex))
+            if (!NwsMarkdownCanonicalizer.IsUpperSha256(expectedUpperHex))
             {
                 return false;
             }

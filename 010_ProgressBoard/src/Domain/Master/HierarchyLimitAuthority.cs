@@ -16,6 +16,7 @@ public enum HierarchyMutationKind
     Create,
     Restore,
     Archive,
+    Update,
 }
 
 /// <summary>

@@ -2,40 +2,6 @@ using ProgressBoard.Domain.Common;
 
 namespace ProgressBoard.Domain.Migration;
 
-public enum LegacyPropertyKind
-{
-    Node,
-    Edge,
-    Face,
-    DerivedTarget,
-    Overlay,
-    IdempotencyKey,
-    Comment,
-    AuditEvent,
-    Notification,
-    ProjectMetadata,
-    RetentionMetadata
-}
-
-public enum LegacyEntryDisposition
-{
-    Mapped,
-    ProjectionOnly,
-    ExplicitlyExcluded,
-    Quarantined
-}
-
-public enum MigrationPlanState
-{
-    Captured,
-    Planned,
-    ReadyForApply,
-    ApplyAttempted,
-    Committed,
-    RolledBack,
-    Failed
-}
-
 /// <summary>
 /// One captured legacy entry. Disposition records how it is handled, and ReasonCode goes with it.
 /// </summary>

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LandeRia;
-using ProgressBoard.Storage;
 
 namespace ProgressBoard;
 public sealed class DataFileChangedException(string message) : IOException(message);

@@ -1,0 +1,132 @@
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Unicode;
+
+namespace ProgressBoard;
+
+/// <summary>
+/// data.json を読み書きする。読んだ時の中身の指紋を覚えておき、保存の時にほかの人が書き換えていたら
+/// （上書きを選んだ時を除き）<see cref="DataFileChangedException"/> で止める。
+/// 消したプロジェクトの印は data.json の中に持ち、<see cref="Deleting"/>・<see cref="Restoring"/> を保存で反映する。
+/// </summary>
+public sealed class ProgressDataService
+{
+    /// <summary>消したプロジェクトの印を置く拡張の欄。</summary>
+    public const string DeletedMarksKey = "消したプロジェクト";
+
+    private static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true,
+        Encoder = JavaScriptEncoder.Create(UnicodeRanges.All)
+    };
+
+    private readonly Dictionary<string, string> loadedHashes = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>次の保存で消した印を付けるプロジェクト。</summary>
+    public HashSet<Guid> Deleting { get; } = new();
+
+    /// <summary>次の保存で消した印を外すプロジェクト。</summary>
+    public HashSet<Guid> Restoring { get; } = new();
+
+    public BoardData Load(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var data = Parse(bytes);
+        loadedHashes[Path.GetFullPath(path)] = Hash(bytes);
+        return data;
+    }
+
+    public void Save(string path, BoardData data) => Save(path, data, null, false);
+
+    /// <param name="archiveFolder">指定があれば、上書きする前の data.json の写しをここへ置く。</param>
+    /// <param name="overwrite">true ならほかの人の書き換えがあっても上書きする。</param>
+    public void Save(string path, BoardData data, string? archiveFolder, bool overwrite)
+    {
+        ArgumentNullException.ThrowIfNull(data);
+        var full = Path.GetFullPath(path);
+        byte[]? current = File.Exists(full) ? File.ReadAllBytes(full) : null;
+        if (!overwrite && current != null && loadedHashes.TryGetValue(full, out var loaded) && loaded != Hash(current))
+            throw new DataFileChangedException("ほかの人がプロジェクト管理のデータを書き換えています。読み直してください。");
+        if (Deleting.Count > 0 || Restoring.Count > 0)
+        {
+            var marks = DeletedMarksOf(data);
+            marks.UnionWith(Deleting);
+            marks.ExceptWith(Restoring);
+            BoardExtensionState.WriteExtension(data, DeletedMarksKey, marks.OrderBy(x => x).ToList());
+        }
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(data, Json);
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+        if (archiveFolder != null && current != null)
+        {
+            Directory.CreateDirectory(archiveFolder);
+            File.WriteAllBytes(Path.Combine(archiveFolder, $"data_{DateTime.Now:yyyyMMdd_HHmmss_fff}.json"), current);
+        }
+        var temp = full + ".tmp-" + Guid.NewGuid().ToString("N");
+        File.WriteAllBytes(temp, bytes);
+        File.Move(temp, full, true);
+        loadedHashes[full] = Hash(bytes);
+        Deleting.Clear();
+        Restoring.Clear();
+    }
+
+    public Task SaveAsync(string path, BoardData data) => SaveAsync(path, data, null, false);
+
+    public Task SaveAsync(string path, BoardData data, string? archiveFolder, bool overwrite) =>
+        Task.Run(() => Save(path, data, archiveFolder, overwrite));
+
+    /// <summary>消したプロジェクトの印を読む。data.json が無ければ空。</summary>
+    public static IReadOnlySet<Guid> ReadDeletedMarks(string dataPath) =>
+        File.Exists(dataPath) ? DeletedMarksOf(Parse(File.ReadAllBytes(dataPath))) : new HashSet<Guid>();
+
+    public static void RemoveDeletedMark(BoardData board, Guid projectId)
+    {
+        var marks = DeletedMarksOf(board);
+        if (marks.Remove(projectId))
+            BoardExtensionState.WriteExtension(board, DeletedMarksKey, marks.OrderBy(x => x).ToList());
+    }
+
+    public static bool IsCompleted(ProjectData project) =>
+        project.Status is "完了" or "強制完了" or "終了";
+
+    /// <summary>プロジェクトの入力を確かめる。問題が無ければ null、あれば人へのひとこと。</summary>
+    public static string? Validate(ProjectData project, bool requireBasicInfo = false)
+    {
+        var name = (project.Name ?? "").Trim();
+        if (name.Length == 0) return "プロジェクト名を入れてください。";
+        if (name.Length > 100) return "プロジェクト名は100文字までです。";
+        if (!IsDateOrEmpty(project.EndDate) || !IsDateOrEmpty(project.FinalEndDate))
+            return "終了日は日付で入れてください。";
+        return requireBasicInfo && project.BasicInfo is not null ? ValidateBasicInfo(project, false) : null;
+    }
+
+    /// <summary>基本情報を確かめる。<paramref name="requireCreator"/> なら作った人の番号も要る。</summary>
+    public static string? ValidateBasicInfo(ProjectData project, bool requireCreator)
+    {
+        var info = project.BasicInfo;
+        if (info is null) return "基本情報がありません。";
+        if (info.ProjectId != Guid.Empty && project.ProjectId != Guid.Empty && info.ProjectId != project.ProjectId)
+            return "基本情報のプロジェクトが合いません。";
+        if (requireCreator && info.CreatorUserId <= 0) return "基本情報を作った人が分かりません。ログインし直してください。";
+        if ((info.Summary ?? "").Length > 2000) return "概要は2000文字までです。";
+        return null;
+    }
+
+    private static bool IsDateOrEmpty(string? text) =>
+        string.IsNullOrWhiteSpace(text) || DateTime.TryParse(text, out _);
+
+    private static BoardData Parse(byte[] bytes)
+    {
+        var data = JsonSerializer.Deserialize<BoardData>(bytes, Json) ?? new BoardData();
+        data.Projects ??= new();
+        var app = typeof(ProgressDataService).Assembly.GetName().Version ?? new Version(0, 0);
+        if (Version.TryParse(data.MinimumApp, out var minimum) && minimum > app)
+            throw new DataTooNewException($"このデータはアプリ {data.MinimumApp} 以降で書かれています。アプリを新しくしてください。");
+        return data;
+    }
+
+    private static HashSet<Guid> DeletedMarksOf(BoardData board) =>
+        new(BoardExtensionState.ReadExtension<List<Guid>>(board, DeletedMarksKey));
+
+    private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
+}

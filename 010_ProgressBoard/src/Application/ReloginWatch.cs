@@ -284,13 +284,13 @@ public sealed class ReloginWatch
             // half-written file.
             var tmp = path + ".tmp";
             // The file is written without a BOM.
-            File.WriteAllText(tmp, JsonSerializer.Serialize(new
+            System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(new
             {
                 reloginAtUtc = at.UtcDateTime.ToString("o"),
                 result = saved ? "saved" : "failed",
                 writtenAtUtc = utcNow().UtcDateTime.ToString("o"),
             }), new UTF8Encoding(false));
-            File.Move(tmp, path, overwrite: true);
+            System.IO.File.Move(tmp, path, overwrite: true);
         }
         catch (Exception) { }
     }

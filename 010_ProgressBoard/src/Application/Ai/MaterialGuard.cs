@@ -72,7 +72,7 @@ public static partial class MaterialGuard
                 Refuse(path, "フォルダーは材料にできません。", $"中のファイル（{AllowedText}）を 1 つずつ置いてください。");
                 continue;
             }
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
             {
                 Refuse(path, "ファイルが見つかりません。", "もう一度、置き直してください。");
                 continue;

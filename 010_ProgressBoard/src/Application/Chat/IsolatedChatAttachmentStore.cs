@@ -27,10 +27,10 @@ public sealed class IsolatedChatAttachmentStore
     private DateTimeOffset TrustedNow(DateTimeOffset observed)
     {
         Directory.CreateDirectory(root);
-        var previous=File.Exists(ClockFile)&&DateTimeOffset.TryParse(File.ReadAllText(ClockFile),out var parsed)
+        var previous=System.IO.File.Exists(ClockFile)&&DateTimeOffset.TryParse(System.IO.File.ReadAllText(ClockFile),out var parsed)
             ? parsed : DateTimeOffset.MinValue;
         var trusted=observed>previous?observed:previous;
-        if(trusted>previous)File.WriteAllText(ClockFile,trusted.ToString("O"));
+        if(trusted>previous)System.IO.File.WriteAllText(ClockFile,trusted.ToString("O"));
         return trusted;
     }
     /// <summary>
@@ -63,30 +63,30 @@ public sealed class IsolatedChatAttachmentStore
             // Bytes go to a ".pending" file first and are then moved over the final name, so a
             // reader never sees a partly written file. The manifest is written last, so an
             // attachment is readable only once its bytes are complete.
-            File.WriteAllBytes(pending,bytes.ToArray());File.Move(pending,final,true);
+            System.IO.File.WriteAllBytes(pending,bytes.ToArray());System.IO.File.Move(pending,final,true);
             var stored=new StoredChatAttachment(draft,trustedNowUtc,ChatAttachmentPolicy.ExpiresAtUtc(trustedNowUtc),Path.GetFileName(final));
-            File.WriteAllText(Manifest(draft.Identity),JsonSerializer.Serialize(stored));return stored;
+            System.IO.File.WriteAllText(Manifest(draft.Identity),JsonSerializer.Serialize(stored));return stored;
         }
         catch
         {
             // On any failure both files are removed and the original exception is rethrown;
             // cleanup errors are swallowed so they cannot hide it.
-            try{if(File.Exists(pending))File.Delete(pending);if(File.Exists(final))File.Delete(final);}catch{}throw;
+            try{if(System.IO.File.Exists(pending))System.IO.File.Delete(pending);if(System.IO.File.Exists(final))System.IO.File.Delete(final);}catch{}throw;
         }
     }
     public bool TryRead(ChatAttachmentIdentity id,DateTimeOffset trustedNowUtc,out byte[] bytes,out string reason)
     {
         // Advancing the clock here also records reads, so later checks cannot move back in time.
         bytes=Array.Empty<byte>();reason="添付が見つかりません。";trustedNowUtc=TrustedNow(trustedNowUtc);
-        if(!File.Exists(Manifest(id)))return false;
+        if(!System.IO.File.Exists(Manifest(id)))return false;
         // A manifest whose stored identity differs from the requested one is treated as not found.
-        var stored=JsonSerializer.Deserialize<StoredChatAttachment>(File.ReadAllText(Manifest(id)));if(stored is null||stored.Draft.Identity!=id)return false;
+        var stored=JsonSerializer.Deserialize<StoredChatAttachment>(System.IO.File.ReadAllText(Manifest(id)));if(stored is null||stored.Draft.Identity!=id)return false;
         if(!ChatAttachmentPolicy.IsAvailable(stored.ExpiresAtUtc,trustedNowUtc)){reason="添付の保存期限（24時間）が過ぎました。";return false;}
-        var file=Path.Combine(Folder(id),stored.RelativePath);if(!File.Exists(file))return false;
-        bytes=File.ReadAllBytes(file);reason="";return true;
+        var file=Path.Combine(Folder(id),stored.RelativePath);if(!System.IO.File.Exists(file))return false;
+        bytes=System.IO.File.ReadAllBytes(file);reason="";return true;
     }
     public void Remove(ChatAttachmentIdentity id)
-    {var f=Folder(id);if(!Directory.Exists(f))return;foreach(var file in Directory.EnumerateFiles(f,id.AttachmentId.ToString("N")+".*"))try{File.Delete(file);}catch(IOException){}catch(UnauthorizedAccessException){}}
+    {var f=Folder(id);if(!Directory.Exists(f))return;foreach(var file in Directory.EnumerateFiles(f,id.AttachmentId.ToString("N")+".*"))try{System.IO.File.Delete(file);}catch(IOException){}catch(UnauthorizedAccessException){}}
     public void PurgeExpired(DateTimeOffset trustedNowUtc)
     {
         trustedNowUtc=TrustedNow(trustedNowUtc);if(!Directory.Exists(root))return;
@@ -96,8 +96,8 @@ public sealed class IsolatedChatAttachmentStore
         foreach(var manifest in Directory.EnumerateFiles(root,"*.json",SearchOption.AllDirectories))
         try
         {
-            var stored=JsonSerializer.Deserialize<StoredChatAttachment>(File.ReadAllText(manifest));if(stored is null||ChatAttachmentPolicy.IsAvailable(stored.ExpiresAtUtc,trustedNowUtc))continue;
-            var file=Path.Combine(Path.GetDirectoryName(manifest)!,stored.RelativePath);if(File.Exists(file))File.Delete(file);File.Delete(manifest);
+            var stored=JsonSerializer.Deserialize<StoredChatAttachment>(System.IO.File.ReadAllText(manifest));if(stored is null||ChatAttachmentPolicy.IsAvailable(stored.ExpiresAtUtc,trustedNowUtc))continue;
+            var file=Path.Combine(Path.GetDirectoryName(manifest)!,stored.RelativePath);if(System.IO.File.Exists(file))System.IO.File.Delete(file);System.IO.File.Delete(manifest);
         }catch{}
     }
 }

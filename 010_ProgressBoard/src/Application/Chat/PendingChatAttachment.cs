@@ -42,7 +42,7 @@ public sealed record PendingChatAttachment(
             }
         }
         byte[] data;
-        try { data = File.ReadAllBytes(path); }
+        try { data = System.IO.File.ReadAllBytes(path); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             reason = $"{name}：開けませんでした。"; return null;

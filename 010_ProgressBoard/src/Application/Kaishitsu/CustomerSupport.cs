@@ -19,10 +19,10 @@ public static class CustomerSupportOutbox {
     public const string FileName="customer-support-outbox.json";
     static readonly JsonSerializerOptions Json=new(){WriteIndented=true};
     public static CustomerSupportOutboxDocument Load(string folder){
-        var path=Path.Combine(folder,FileName);if(!File.Exists(path))return new();
+        var path=Path.Combine(folder,FileName);if(!System.IO.File.Exists(path))return new();
         // Any read or parse failure surfaces as InvalidDataException, so Enqueue never replaces an
         // unreadable outbox with a fresh one.
-        try{return JsonSerializer.Deserialize<CustomerSupportOutboxDocument>(File.ReadAllText(path),Json)??new();}catch{throw new InvalidDataException("顧客サポート受付箱を確認できません。");}
+        try{return JsonSerializer.Deserialize<CustomerSupportOutboxDocument>(System.IO.File.ReadAllText(path),Json)??new();}catch{throw new InvalidDataException("顧客サポート受付箱を確認できません。");}
     }
     public static string Enqueue(string folder,CustomerSupportIdentity identity,string productKey,string screenId,string screenTitle,KaishitsuReceptionType type,string body,string operationId,DateTime at){
         if(string.IsNullOrWhiteSpace(folder)||identity is null||!identity.IsValid||string.IsNullOrWhiteSpace(productKey)||string.IsNullOrWhiteSpace(screenId)||string.IsNullOrWhiteSpace(body)||!Guid.TryParseExact(operationId,"N",out _))throw new ArgumentException("改質受付の本人・画面・内容を確認できません。");
@@ -39,7 +39,7 @@ public static class CustomerSupportOutbox {
         // The document is written to a per-operation temp file and moved over the outbox, so a
         // crash mid-write leaves the previous file intact; the finally removes the temp file if
         // the move did not happen.
-        try{File.WriteAllText(temp,JsonSerializer.Serialize(document,Json),new UTF8Encoding(false));File.Move(temp,path,true);}finally{if(File.Exists(temp))File.Delete(temp);}
+        try{System.IO.File.WriteAllText(temp,JsonSerializer.Serialize(document,Json),new UTF8Encoding(false));System.IO.File.Move(temp,path,true);}finally{if(System.IO.File.Exists(temp))System.IO.File.Delete(temp);}
         return receipt;
     }
     /// <summary>

@@ -18,7 +18,7 @@ public static class KaishitsuPlacementCatalog {
     /// Validation runs before the directory or file is touched, so a mismatched registry never
     /// produces a partial CSV.
     /// </summary>
-    public static void WriteCsv(string path,string buildId,string evidence){if(string.IsNullOrWhiteSpace(path)||string.IsNullOrWhiteSpace(buildId))throw new ArgumentException("path/buildId is required");Validate();var lines=new List<string>{"ScreenId,route,surface,permission,implementation,placement,test,BuildId,evidence"};lines.AddRange(Create(buildId,evidence).Select(x=>string.Join(',',new[]{x.ScreenId,x.Route,x.Surface,x.Permission,x.ImplementationState,x.PlacementMethod,x.TestId,x.BuildId,x.Evidence}.Select(Csv))));Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);File.WriteAllLines(path,lines,new UTF8Encoding(false));}
+    public static void WriteCsv(string path,string buildId,string evidence){if(string.IsNullOrWhiteSpace(path)||string.IsNullOrWhiteSpace(buildId))throw new ArgumentException("path/buildId is required");Validate();var lines=new List<string>{"ScreenId,route,surface,permission,implementation,placement,test,BuildId,evidence"};lines.AddRange(Create(buildId,evidence).Select(x=>string.Join(',',new[]{x.ScreenId,x.Route,x.Surface,x.Permission,x.ImplementationState,x.PlacementMethod,x.TestId,x.BuildId,x.Evidence}.Select(Csv))));Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);System.IO.File.WriteAllLines(path,lines,new UTF8Encoding(false));}
     /// <summary>
     /// Every field is quoted with inner quotes doubled, so commas and the " | " joined surfaces
     /// stay in one column; null becomes an empty quoted field.

@@ -15,11 +15,11 @@ public static class KaishitsuRuntimeProofHost
         var tracePath = output + ".trace";
         // Trace lines are appended one per call as UTF-8 without a byte order mark, so the trace
         // file stays plain line-oriented text.
-        void Trace(string value) => File.AppendAllText(tracePath, value + "\n", new System.Text.UTF8Encoding(false));
+        void Trace(string value) => System.IO.File.AppendAllText(tracePath, value + "\n", new System.Text.UTF8Encoding(false));
         Directory.CreateDirectory(Path.GetDirectoryName(output)!);
         // Creating the output directory first and then overwriting the trace file means each run
         // starts a fresh trace in a folder that exists.
-        File.WriteAllText(tracePath, "runtime-proof-start\n", new System.Text.UTF8Encoding(false));
+        System.IO.File.WriteAllText(tracePath, "runtime-proof-start\n", new System.Text.UTF8Encoding(false));
         var application = System.Windows.Application.Current;
         if (application is null)
         {
@@ -89,8 +89,8 @@ public static class KaishitsuRuntimeProofHost
         // Writing to a uniquely named temp file and then moving it over the output means readers
         // only ever see a complete JSON file.
         var temp = output + ".tmp." + Guid.NewGuid().ToString("N");
-        File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(proof, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), new System.Text.UTF8Encoding(false));
-        File.Move(temp, output, true);
+        System.IO.File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(proof, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), new System.Text.UTF8Encoding(false));
+        System.IO.File.Move(temp, output, true);
         return proof;
     }
 

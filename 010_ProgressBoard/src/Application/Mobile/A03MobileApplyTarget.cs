@@ -155,12 +155,12 @@ public sealed partial class A03MobileApplyTarget : IMobileApplyTarget
             // earlier counts as expired, even if the phone did not mark it.
             var expired = a.Expired || accepted + ChatAttachmentPolicy.Retention <= DateTimeOffset.UtcNow;
             if (!expired && store2 is not null
-                && a.LocalPath is not null && File.Exists(a.LocalPath)
+                && a.LocalPath is not null && System.IO.File.Exists(a.LocalPath)
                 && Guid.TryParse(a.AttachmentId, out var attachmentId))
             {
                 try
                 {
-                    var bytes = File.ReadAllBytes(a.LocalPath);
+                    var bytes = System.IO.File.ReadAllBytes(a.LocalPath);
                     // The type is judged from the bytes, not from the file name. Only PDF, JPEG
                     // and PNG are kept; any other type falls through to the name line.
                     var contentType = MobilePhotoShrink.Sniff(bytes);

@@ -35,8 +35,8 @@ public static class A03MobileCatchUp
         {
             // A missing or unreadable ledger starts empty. The next run then queues everything
             // once more.
-            return File.Exists(path)
-                ? JsonSerializer.Deserialize<Ledger>(File.ReadAllText(path)) ?? new Ledger()
+            return System.IO.File.Exists(path)
+                ? JsonSerializer.Deserialize<Ledger>(System.IO.File.ReadAllText(path)) ?? new Ledger()
                 : new Ledger();
         }
         catch (JsonException)
@@ -55,13 +55,13 @@ public static class A03MobileCatchUp
         var tmp = path + ".書き込み中";
         try
         {
-            File.WriteAllText(tmp, JsonSerializer.Serialize(ledger));
-            if (File.Exists(path)) File.Replace(tmp, path, null);
-            else File.Move(tmp, path);
+            System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(ledger));
+            if (System.IO.File.Exists(path)) System.IO.File.Replace(tmp, path, null);
+            else System.IO.File.Move(tmp, path);
         }
         finally
         {
-            try { if (File.Exists(tmp)) File.Delete(tmp); }
+            try { if (System.IO.File.Exists(tmp)) System.IO.File.Delete(tmp); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
     }

@@ -19,7 +19,7 @@ public sealed class MobileAppliedMarks
         {
             // A file that deserializes to null is treated like a missing one, giving an empty set
             // of marks.
-            return File.Exists(p) ? JsonSerializer.Deserialize<MobileAppliedMarks>(File.ReadAllText(p), Json) ?? new() : new();
+            return System.IO.File.Exists(p) ? JsonSerializer.Deserialize<MobileAppliedMarks>(System.IO.File.ReadAllText(p), Json) ?? new() : new();
         }
         catch (JsonException)
         {
@@ -33,7 +33,7 @@ public sealed class MobileAppliedMarks
         var p = Path.Combine(a03MobileDir, FileName);
         // The file is written to a temporary path and then moved over the target, so an
         // interrupted write leaves the previous file intact instead of a partial one.
-        var tmp = p + ".tmp"; File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json), new System.Text.UTF8Encoding(false)); File.Move(tmp, p, true);
+        var tmp = p + ".tmp"; System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json), new System.Text.UTF8Encoding(false)); System.IO.File.Move(tmp, p, true);
     }
 
     /// <summary>入っている印か(設計§12.5—OperationIdか同Mid、予定系はScheduleId+Revision以上)。</summary>

@@ -87,7 +87,7 @@ public static class MobileSendQueue
             string target = Path.Combine(QueueDir(placeRoot), Safe(opId) + ".json");
             // If the file already exists, this id was queued before. It is reported again but not
             // overwritten, so a repeat call adds nothing.
-            if (File.Exists(target))
+            if (System.IO.File.Exists(target))
             {
                 guids.Add(opId);    // 同じ操作番号は重ねない
                 continue;
@@ -96,8 +96,8 @@ public static class MobileSendQueue
             // The data is written to ".tmp" first and then moved. "*.json" does not match
             // ".json.tmp", so SendAllAsync never reads a half-written file.
             string temp = target + ".tmp";
-            File.WriteAllText(temp, body.ToJsonString(), new UTF8Encoding(false));
-            File.Move(temp, target);
+            System.IO.File.WriteAllText(temp, body.ToJsonString(), new UTF8Encoding(false));
+            System.IO.File.Move(temp, target);
             guids.Add(opId);
         }
 
@@ -128,13 +128,13 @@ public static class MobileSendQueue
         // Creation time and then ordinal name keep files in enqueue order. A batch named "op" is
         // sent before "op-2" and "op-3".
         foreach (string file in Directory.GetFiles(dir, "*.json")
-                     .OrderBy(f => File.GetCreationTimeUtc(f))
+                     .OrderBy(f => System.IO.File.GetCreationTimeUtc(f))
                      .ThenBy(Path.GetFileName, StringComparer.Ordinal))
         {
             JsonObject? body;
             try
             {
-                body = JsonNode.Parse(File.ReadAllText(file)) as JsonObject;
+                body = JsonNode.Parse(System.IO.File.ReadAllText(file)) as JsonObject;
             }
             catch (Exception ex) when (ex is IOException or JsonException)
             {
@@ -409,18 +409,18 @@ public static class MobileSendQueue
         // On a name clash the file is saved as name_2.json, name_3.json and so on, so earlier
         // results are never overwritten.
         int n = 2;
-        while (File.Exists(dest))
+        while (System.IO.File.Exists(dest))
         {
             dest = Path.Combine(destDir, $"{Path.GetFileNameWithoutExtension(file)}_{n}.json");
             n++;
         }
 
-        File.Move(file, dest);
+        System.IO.File.Move(file, dest);
         if (!string.IsNullOrEmpty(reason))
         {
             // The reason goes in a text file next to the moved file with the same stem, as
             // name.理由.txt.
-            File.WriteAllText(Path.ChangeExtension(dest, ".理由.txt"), reason, new UTF8Encoding(false));
+            System.IO.File.WriteAllText(Path.ChangeExtension(dest, ".理由.txt"), reason, new UTF8Encoding(false));
         }
     }
 }

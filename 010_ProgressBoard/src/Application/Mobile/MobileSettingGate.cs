@@ -34,11 +34,11 @@ public static class MobileSettingGate
         if (tenantId == Guid.Empty) return new(false, "MOBILE_TENANT_UNKNOWN");
 
         string file = Path.Combine(MobileDir(placeRoot), SettingFile);
-        if (!File.Exists(file)) return new(false, "MOBILE_SETTING_MISSING");
+        if (!System.IO.File.Exists(file)) return new(false, "MOBILE_SETTING_MISSING");
 
         try
         {
-            using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file));
+            using JsonDocument doc = JsonDocument.Parse(System.IO.File.ReadAllText(file));
             JsonElement r = doc.RootElement;
             if (r.ValueKind != JsonValueKind.Object) return new(false, "MOBILE_SETTING_UNREADABLE");
 

@@ -22,8 +22,8 @@ public sealed class EmployeeGoogleEmailRegistry
     public static EmployeeGoogleEmailRegistry Load(string folder)
     {
         var path = PathOf(folder);
-        var registry = File.Exists(path)
-            ? JsonSerializer.Deserialize<EmployeeGoogleEmailRegistry>(File.ReadAllText(path))
+        var registry = System.IO.File.Exists(path)
+            ? JsonSerializer.Deserialize<EmployeeGoogleEmailRegistry>(System.IO.File.ReadAllText(path))
             : new();
         // A file containing the JSON literal null is rejected instead of being treated as empty.
         if (registry is null) throw new InvalidDataException("Googleメール台帳を読み取れません。");
@@ -59,7 +59,7 @@ public sealed class EmployeeGoogleEmailRegistry
         {
             // Re-reads the file under the named mutex so another process's save made since Load is
             // detected; a missing file counts as version 0.
-            var current = File.Exists(path) ? Load(folder).Version : 0;
+            var current = System.IO.File.Exists(path) ? Load(folder).Version : 0;
             if (current != expectedVersion) throw new InvalidOperationException(ConflictText);
             Validate();
             // The version is raised before serializing, so the file holds the new number; the
@@ -70,7 +70,7 @@ public sealed class EmployeeGoogleEmailRegistry
             // one.
             NonDestructiveFile.WriteText(path, json, "NotebookLM社員Googleメール更新前", candidate =>
             {
-                (JsonSerializer.Deserialize<EmployeeGoogleEmailRegistry>(File.ReadAllText(candidate))
+                (JsonSerializer.Deserialize<EmployeeGoogleEmailRegistry>(System.IO.File.ReadAllText(candidate))
                     ?? throw new InvalidDataException()).Validate();
             });
         }

@@ -125,22 +125,22 @@ public sealed class ProcessFolderService
             var marker = Path.Combine(root, ProjectIdMarker);
             if (Directory.Exists(root))
             {
-                if (File.Exists(marker))
+                if (System.IO.File.Exists(marker))
                 {
                     // 既にある工程フォルダ: 印が合わない・読めないなら別プロジェクトの物として戻す（資料は動かさない）
-                    if (!Guid.TryParse(File.ReadAllText(marker).Trim(), out var got) || got != project.ProjectId)
+                    if (!Guid.TryParse(System.IO.File.ReadAllText(marker).Trim(), out var got) || got != project.ProjectId)
                     { return Result.Fail(OtherProjectText, ""); }
                 }
                 else
                 {
                     // 印の無い工程フォルダ: 印を置く
-                    File.WriteAllText(marker, project.ProjectId.ToString("D"), new UTF8Encoding(false));
+                    System.IO.File.WriteAllText(marker, project.ProjectId.ToString("D"), new UTF8Encoding(false));
                 }
             }
             else
             {
                 Directory.CreateDirectory(root);
-                File.WriteAllText(marker, project.ProjectId.ToString("D"), new UTF8Encoding(false));
+                System.IO.File.WriteAllText(marker, project.ProjectId.ToString("D"), new UTF8Encoding(false));
                 created = true;
             }
             // Runs on every call, so a project-wide area that was removed is recreated even when
@@ -209,7 +209,7 @@ public sealed class ProcessFolderService
         }
         var name = Path.GetFileName(sourcePath ?? "");
         // A leading period is refused so an import can never replace the marker or the ledger.
-        if (name.Length == 0 || name.StartsWith('.') || !File.Exists(sourcePath))
+        if (name.Length == 0 || name.StartsWith('.') || !System.IO.File.Exists(sourcePath))
         {
             return Result.Fail("入れるファイルが見つかりません。", "もう一度、ファイルを選んでください。");
         }
@@ -218,7 +218,7 @@ public sealed class ProcessFolderService
             return Result.Fail($"「{name}」：この種類のファイルは、安全のため工程フォルダに入れられません。", "文書や画像などの形にしてから入れてください。");
         }
         var destination = Path.Combine(dir, name);
-        if (File.Exists(destination) || Directory.Exists(destination))
+        if (System.IO.File.Exists(destination) || Directory.Exists(destination))
         {
             return Result.Fail($"「{name}」は同じ名前のファイルがもうあるので、上書きしません。", "名前を変えてから入れてください。");
         }
@@ -227,21 +227,21 @@ public sealed class ProcessFolderService
         var partial = Path.Combine(dir, $"{Guid.NewGuid():N}{PartialSuffix}");
         try
         {
-            File.Copy(sourcePath, partial, overwrite: false);
+            System.IO.File.Copy(sourcePath, partial, overwrite: false);
             // Reloads again after the copy, because a long copy can span a stop, a hold or a
             // membership change; the partial copy is removed so nothing appears in the folder.
             var afterCopy = Refresh(ref actor);
             if (afterCopy is not null) { TryRemove(partial); return afterCopy; }
             // Move without overwrite is the real name check: if another import took the name after
             // the earlier check, this throws and the existing file stays untouched.
-            try { File.Move(partial, destination, overwrite: false); }
+            try { System.IO.File.Move(partial, destination, overwrite: false); }
             catch (IOException) { TryRemove(partial); return Result.Fail($"「{name}」は、入れている間に同じ名前のファイルが先に入りました。", "名前を変えてから入れてください。"); }
             // The ledger is written only after the file has its final name, so a failed import
             // never leaves a ledger line pointing at a file that is not there.
             if (!RecordRegistrant(dir, destination, actor.UserId))
             {
                 // 入れた人を残せなかったファイルは「誰が入れたか分からない物」になるので置いたままにしない
-                try { File.Delete(destination); return Result.Fail(LedgerFailedText, "つながりを確かめて、もう一度入れてください。"); }
+                try { System.IO.File.Delete(destination); return Result.Fail(LedgerFailedText, "つながりを確かめて、もう一度入れてください。"); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 { return Result.Fail($"入れた人を記録できず、入れた「{name}」も取り消せませんでした。", "管理者に相談してください（変えられるのはユーザ管理者だけです）。"); }
             }
@@ -271,11 +271,11 @@ public sealed class ProcessFolderService
     {
         var refused = Refuse(ref actor, targetPath, out var target);
         if (refused is not null) { return refused; }
-        if (!File.Exists(sourcePath)) { return Result.Fail("上書きに使うファイルが見つかりません。", "もう一度、ファイルを選んでください。"); }
+        if (!System.IO.File.Exists(sourcePath)) { return Result.Fail("上書きに使うファイルが見つかりません。", "もう一度、ファイルを選んでください。"); }
         var partial = Path.Combine(Path.GetDirectoryName(target)!, $"{Guid.NewGuid():N}{PartialSuffix}");
         try
         {
-            File.Copy(sourcePath, partial, overwrite: false);
+            System.IO.File.Copy(sourcePath, partial, overwrite: false);
             // Rechecked after the copy for the same reason as on import; rights are also asked
             // again so a change of registrant or admin status during the copy refuses the
             // overwrite.
@@ -284,7 +284,7 @@ public sealed class ProcessFolderService
             if (!CanChange(actor, target)) { TryRemove(partial); return Result.Fail(RefuseText, "一覧を開き直してください。元のファイルは変えていません。"); }
             // The new content reaches the target only through a move from a copy in the same
             // folder, so a failed copy leaves the original file unchanged.
-            File.Move(partial, target, overwrite: true);
+            System.IO.File.Move(partial, target, overwrite: true);
             return Result.Done($"「{Path.GetFileName(target)}」を上書きしました。", target);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -317,7 +317,7 @@ public sealed class ProcessFolderService
         var blocked = Refresh(ref actor);
         if (blocked is not null) { return blocked; }
         // The target must be an existing file inside the root and not a marker or ledger file.
-        if (!InsideRoot(targetPath, out target) || !File.Exists(target) || Path.GetFileName(target).StartsWith('.'))
+        if (!InsideRoot(targetPath, out target) || !System.IO.File.Exists(target) || Path.GetFileName(target).StartsWith('.'))
         {
             return Result.Fail("そのファイルは工程フォルダの中にありません。", "一覧から選び直してください。");
         }
@@ -345,7 +345,7 @@ public sealed class ProcessFolderService
             // separator), so a reparse point at the root or any level between counts as outside.
             for (var p = target; p is not null && p.Length >= root.Length - 1; p = Path.GetDirectoryName(p))
             {
-                if ((File.Exists(p) || Directory.Exists(p)) && new FileInfo(p).Attributes.HasFlag(FileAttributes.ReparsePoint)) { return false; }
+                if ((System.IO.File.Exists(p) || Directory.Exists(p)) && new FileInfo(p).Attributes.HasFlag(FileAttributes.ReparsePoint)) { return false; }
             }
             full = target;
             return true;
@@ -362,12 +362,12 @@ public sealed class ProcessFolderService
         try
         {
             var ledger = Path.Combine(area, RegistrantLedger);
-            if (!File.Exists(ledger)) { return null; }
+            if (!System.IO.File.Exists(ledger)) { return null; }
             var name = Path.GetFileName(file);
             int? result = null;
             // Reads every line and keeps the last match, so a later record for the same name
             // replaces an earlier one; names compare ignoring case.
-            foreach (var line in File.ReadLines(ledger))
+            foreach (var line in System.IO.File.ReadLines(ledger))
             {
                 if (string.IsNullOrWhiteSpace(line)) { continue; }
                 try
@@ -394,7 +394,7 @@ public sealed class ProcessFolderService
             var name = Path.GetFileName(file);
             // One JSON object per line, written without a BOM so every line parses on its own; the
             // time is recorded in UTC round-trip format.
-            File.AppendAllText(ledger, JsonSerializer.Serialize(new { name, userId, at = DateTime.UtcNow.ToString("o") }) + "\n", new UTF8Encoding(false));
+            System.IO.File.AppendAllText(ledger, JsonSerializer.Serialize(new { name, userId, at = DateTime.UtcNow.ToString("o") }) + "\n", new UTF8Encoding(false));
             return true;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
@@ -404,7 +404,7 @@ public sealed class ProcessFolderService
     {
         // Errors are ignored because the partial suffix already hides a leftover copy from the
         // list.
-        try { if (File.Exists(partial)) { File.Delete(partial); } } catch (Exception) { /* 控えが残っても工程フォルダには出ない(重ねてだめにしない) */ }
+        try { if (System.IO.File.Exists(partial)) { System.IO.File.Delete(partial); } } catch (Exception) { /* 控えが残っても工程フォルダには出ない(重ねてだめにしない) */ }
     }
 
     public sealed record Result(bool Ok, string Message, string? Path = null)

@@ -184,13 +184,13 @@ public static class ReleaseRuntimeGate
         var authorityPath = Path.Combine(baseDirectory, "release-authority");
         var leasePath = Path.Combine(authorityPath, "release-lease.json");
         var statePath = Path.Combine(authorityPath, "activation-state.json");
-        if (!File.Exists(leasePath) || !File.Exists(statePath))
+        if (!System.IO.File.Exists(leasePath) || !System.IO.File.Exists(statePath))
             return ReleaseGateDecision.Denied("RELEASE_STATE_MISSING");
 
         try
         {
-            var lease = JsonSerializer.Deserialize<SignedReleaseDocument>(File.ReadAllBytes(leasePath), JsonOptions);
-            var state = JsonSerializer.Deserialize<SignedReleaseDocument>(File.ReadAllBytes(statePath), JsonOptions);
+            var lease = JsonSerializer.Deserialize<SignedReleaseDocument>(System.IO.File.ReadAllBytes(leasePath), JsonOptions);
+            var state = JsonSerializer.Deserialize<SignedReleaseDocument>(System.IO.File.ReadAllBytes(statePath), JsonOptions);
             if (lease is null || state is null) return ReleaseGateDecision.Denied("RELEASE_DOCUMENT_INVALID");
             return Validate(new ReleaseGateInput(
                 identity.ReleaseId,

@@ -20,7 +20,7 @@ public sealed class ScheduleStore
         {
             // The version is the SHA-256 hash of the file bytes. A missing file gets a fixed
             // marker, so expecting "missing" permits the first save.
-            return File.Exists(path) ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))) : "missing";
+            return System.IO.File.Exists(path) ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.IO.File.ReadAllBytes(path))) : "missing";
         }
         catch (IOException) { return "unreadable"; }
         catch (UnauthorizedAccessException) { return "unreadable"; }

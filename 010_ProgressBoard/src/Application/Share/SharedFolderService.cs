@@ -74,14 +74,14 @@ public sealed class SharedFolderService
     public int? RegistrantOf(ShareFolder top, string fileFullPath) {
         try {
             var ledger = Path.Combine(top.Path, RegistrantLedger);
-            if (!File.Exists(ledger)) return null;
+            if (!System.IO.File.Exists(ledger)) return null;
             // Ledger paths are stored relative to the top folder, so the lookup must build the
             // same relative form RecordRegistrant writes.
             var relative = Path.GetRelativePath(top.Path, Path.GetFullPath(fileFullPath));
             int? found = null;
             // The ledger is append-only, and the last matching line wins, so a later registration
             // of the same path replaces an earlier one.
-            foreach (var line in File.ReadLines(ledger)) {
+            foreach (var line in System.IO.File.ReadLines(ledger)) {
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 // A broken or incomplete line is skipped on its own so that one bad entry does not
                 // hide the others.
@@ -116,7 +116,7 @@ public sealed class SharedFolderService
                 new { path = relative, userId, at = DateTime.UtcNow.ToString("o") }) + "\n";
             // UTF-8 without a BOM keeps each line plain JSON for JsonDocument.Parse in
             // RegistrantOf.
-            File.AppendAllText(ledger, line, new UTF8Encoding(false));
+            System.IO.File.AppendAllText(ledger, line, new UTF8Encoding(false));
         } catch (IOException) {
         } catch (UnauthorizedAccessException) {
         } catch (ArgumentException) { }
@@ -194,7 +194,7 @@ public sealed class SharedFolderService
         if (actor.Stopped) return ShareResult.Fail(StoppedText, "会社の管理者にご相談ください。");
         if (IsBlockedType(path)) return ShareResult.Fail(BlockedOpenText, "必要なら会社の管理者にご相談ください。");
         if (!IsParticipant(project, actor)) return ShareResult.Fail(NotParticipantText, "参加メンバーに入れてもらってください。");
-        if (!TryInside(path, out var full) || (!File.Exists(full) && !Directory.Exists(full)))
+        if (!TryInside(path, out var full) || (!System.IO.File.Exists(full) && !Directory.Exists(full)))
             return ShareResult.Fail("その物は共有フォルダの中にありません。", "一覧を開き直してください。");
         // A path inside Root that is not under a marked top folder, such as the trash, cannot be
         // opened.
@@ -281,9 +281,9 @@ public sealed class SharedFolderService
                 Directory.CreateDirectory(folder);
                 // The id marker is written first. A folder left without it is not counted as a
                 // member folder, and it will be created again under a unique name.
-                File.WriteAllText(Path.Combine(folder, OwnerMarker),
+                System.IO.File.WriteAllText(Path.Combine(folder, OwnerMarker),
                     id.ToString(CultureInfo.InvariantCulture), new UTF8Encoding(false));
-                File.WriteAllText(Path.Combine(folder, NameMarker), name, new UTF8Encoding(false));
+                System.IO.File.WriteAllText(Path.Combine(folder, NameMarker), name, new UTF8Encoding(false));
             }
             return ShareResult.Done("", null);
         } catch (IOException ex) {
@@ -325,7 +325,7 @@ public sealed class SharedFolderService
         // A target folder that lost its marker counts as gone as well.
         if (!Directory.Exists(folder) || TopFolderOf(folder) == null)
             return ShareResult.Fail("入れている間に、入れる先のフォルダーが無くなりました。", "一覧を開き直して、フォルダーを選び直してください。");
-        if (mustNotExist && (File.Exists(dest) || Directory.Exists(dest)))
+        if (mustNotExist && (System.IO.File.Exists(dest) || Directory.Exists(dest)))
             return ShareResult.Fail($"「{Path.GetFileName(dest)}」は、入れている間に同じ名前のファイルが先に入りました。", "名前を変えてから入れるか、持ち主に相談してください。");
         return null;
     }
@@ -415,21 +415,21 @@ public sealed class SharedFolderService
         var fileName = Path.GetFileName(sourcePath ?? "");
         // Names starting with "." are refused so that an import cannot overwrite or pass for a
         // marker or ledger file.
-        if (fileName.Length == 0 || fileName.StartsWith('.') || !File.Exists(sourcePath))
+        if (fileName.Length == 0 || fileName.StartsWith('.') || !System.IO.File.Exists(sourcePath))
             return ShareResult.Fail("入れるファイルが見つかりません。", "もう一度、ファイルを選んでください。");
         if (IsBlockedType(fileName))
             return ShareResult.Fail($"「{fileName}」：この種類のファイルは、安全のため共有フォルダに入れられません。", "文書や画像などの形にしてから入れてください。");
         var dest = Path.Combine(folder, fileName);
         // Early check for a clearer message. The recheck and Move(overwrite: false) still guard
         // the race.
-        if (File.Exists(dest) || Directory.Exists(dest))
+        if (System.IO.File.Exists(dest) || Directory.Exists(dest))
             return ShareResult.Fail($"「{fileName}」は同じ名前のファイルがもうあるので、上書きしません。", "名前を変えてから入れるか、持ち主に相談してください。");
         // Example: dest "a.pdf" gives "a.pdf.<32 hex>.入れている途中", which ListFiles hides.
         var partial = PartialName(dest);
         try {
             // Copying to a unique temp name means a failed copy never leaves a partial file under
             // the real name.
-            File.Copy(sourcePath, partial, overwrite: false);
+            System.IO.File.Copy(sourcePath, partial, overwrite: false);
             var committed = RecheckBeforeCommit(actor, folder, dest, mustNotExist: true);
             if (committed != null) {
                 TryRemovePartial(partial);
@@ -438,7 +438,7 @@ public sealed class SharedFolderService
             try {
                 // overwrite: false makes the rename fail rather than replace a file that arrived
                 // after the recheck.
-                File.Move(partial, dest, overwrite: false);
+                System.IO.File.Move(partial, dest, overwrite: false);
             }
             catch (IOException) {
                 TryRemovePartial(partial);
@@ -487,7 +487,7 @@ public sealed class SharedFolderService
         // The trimmed name is used throughout so that the stored name matches the one that was
         // checked.
         var dest = Path.Combine(folder, name.Trim());
-        if (Directory.Exists(dest) || File.Exists(dest))
+        if (Directory.Exists(dest) || System.IO.File.Exists(dest))
             return ShareResult.Fail($"「{name.Trim()}」はもうあります。", "別の名前にしてください。");
         try {
             Directory.CreateDirectory(dest);
@@ -521,7 +521,7 @@ public sealed class SharedFolderService
             // IsSafeName already rules out TrashName, so an admin folder cannot take the trash's
             // place.
             var folder = Path.Combine(Root, name.Trim());
-            if (Directory.Exists(folder) || File.Exists(folder))
+            if (Directory.Exists(folder) || System.IO.File.Exists(folder))
                 return ShareResult.Fail($"「{name.Trim()}」はもうあります。", "別の名前にしてください。");
             Directory.CreateDirectory(folder);
             // The GUID only has to be present, because ReadTopFolders and TopFolderOf treat any
@@ -531,9 +531,9 @@ public sealed class SharedFolderService
                 createdUserId = actor.UserId,
                 createdAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
             };
-            File.WriteAllText(Path.Combine(folder, AdminMarker), JsonSerializer.Serialize(marker,
+            System.IO.File.WriteAllText(Path.Combine(folder, AdminMarker), JsonSerializer.Serialize(marker,
                 new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), new UTF8Encoding(false));
-            File.WriteAllText(Path.Combine(folder, NameMarker), name.Trim(), new UTF8Encoding(false));
+            System.IO.File.WriteAllText(Path.Combine(folder, NameMarker), name.Trim(), new UTF8Encoding(false));
             return ShareResult.Done($"フォルダー「{name.Trim()}」を作りました。", folder);
         } catch (IOException ex) {
             return ShareResult.Fail($"フォルダーを作れませんでした（{ex.GetType().Name}）。", "つながりを確かめて、もう一度作ってください。");
@@ -554,11 +554,11 @@ public sealed class SharedFolderService
         // anything.
         var ok = RefuseUnlessOwnFile(actor, targetPath, out var target, "上書き");
         if (ok != null) return ok;
-        if (!File.Exists(sourcePath))
+        if (!System.IO.File.Exists(sourcePath))
             return ShareResult.Fail("上書きに使うファイルが見つかりません。", "もう一度、ファイルを選んでください。");
         var partial = PartialName(target);
         try {
-            File.Copy(sourcePath, partial, overwrite: false);
+            System.IO.File.Copy(sourcePath, partial, overwrite: false);
             // mustNotExist is false because the target is expected to exist here.
             var committed = RecheckBeforeCommit(actor, Path.GetDirectoryName(target)!, target, mustNotExist: false);
             if (committed != null) {
@@ -574,7 +574,7 @@ public sealed class SharedFolderService
             }
             // Replaces the target in a single rename. The temp file stays next to the target, in
             // the same folder.
-            File.Move(partial, target, overwrite: true);
+            System.IO.File.Move(partial, target, overwrite: true);
             return ShareResult.Done($"「{Path.GetFileName(target)}」を上書きしました。", target);
         } catch (IOException ex) {
             TryRemovePartial(partial);
@@ -603,7 +603,7 @@ public sealed class SharedFolderService
             return ShareResult.Fail(NotParticipantText, "参加メンバーに入れてもらってください。");
         if (writesHeld())
             return ShareResult.Fail(HeldText, "管理者が「完了」を押してから、もう一度試してください。");
-        if (!TryInside(target, out var fileFull) || !File.Exists(fileFull))
+        if (!TryInside(target, out var fileFull) || !System.IO.File.Exists(fileFull))
             return ShareResult.Fail("削除の前にファイルまたは権限が変わりました。", "一覧を開き直してください。元のファイルは変えていません。");
         var folder = TopFolderOf(fileFull);
         if (folder == null || !CanChange(actor, folder, fileFull))
@@ -679,7 +679,7 @@ public sealed class SharedFolderService
             return ShareResult.Fail(NotParticipantText, "参加メンバーに入れてもらってください。");
         if (writesHeld())
             return ShareResult.Fail(HeldText, "管理者が「完了」を押してから、もう一度試してください。");
-        if (!TryInside(targetPath, out target) || !File.Exists(target))
+        if (!TryInside(targetPath, out target) || !System.IO.File.Exists(target))
             return ShareResult.Fail("そのファイルは共有フォルダの中にありません。", "一覧から選び直してください。");
         // Marker and ledger files cannot be overwritten or deleted, even by their folder's owner.
         if (Path.GetFileName(target).StartsWith('.')) {
@@ -716,8 +716,8 @@ public sealed class SharedFolderService
             foreach (var seg in Path.GetFullPath(path).Substring(root.Length)
                 .Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries)) {
                 current = Path.Combine(current, seg);
-                if ((Directory.Exists(current) || File.Exists(current))
-                    && File.GetAttributes(current).HasFlag(FileAttributes.ReparsePoint)) return false;
+                if ((Directory.Exists(current) || System.IO.File.Exists(current))
+                    && System.IO.File.GetAttributes(current).HasFlag(FileAttributes.ReparsePoint)) return false;
             }
             full = Path.GetFullPath(path);
             return true;
@@ -777,7 +777,7 @@ public sealed class SharedFolderService
         var candidate = name;
         // Counting starts at 2: "Name", then "Name_2", then "Name_3". Files with those names are
         // skipped as well.
-        for (var i = 2; Directory.Exists(Path.Combine(parent, candidate)) || File.Exists(Path.Combine(parent, candidate)); i++)
+        for (var i = 2; Directory.Exists(Path.Combine(parent, candidate)) || System.IO.File.Exists(Path.Combine(parent, candidate)); i++)
             candidate = $"{name}_{i}";
         return Path.Combine(parent, candidate);
     }
@@ -789,7 +789,7 @@ public sealed class SharedFolderService
         try {
             // The text is trimmed, so a trailing newline added in an editor does not break
             // parsing.
-            return File.Exists(path) ? File.ReadAllText(path, Encoding.UTF8).Trim() : null;
+            return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path, Encoding.UTF8).Trim() : null;
         } catch (IOException) {
             return null;
         } catch (UnauthorizedAccessException) {
@@ -817,7 +817,7 @@ public sealed class SharedFolderService
     /// Cleanup is best effort. A temp file left behind stays hidden from ListFiles by its suffix.
     /// </summary>
     private static void TryRemovePartial(string partial) {
-        try { if (File.Exists(partial)) File.Delete(partial); }
+        try { if (System.IO.File.Exists(partial)) System.IO.File.Delete(partial); }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
     }

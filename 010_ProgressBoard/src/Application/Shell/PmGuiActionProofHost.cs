@@ -23,8 +23,8 @@ public static class PmGuiActionProofHost
         // "UNSEALED" is reported when the metadata is absent. A duplicated key throws.
         string buildId=asm.GetCustomAttributes(typeof(AssemblyMetadataAttribute),false).OfType<AssemblyMetadataAttribute>().SingleOrDefault(x=>x.Key=="BrilevioBuildId")?.Value??"UNSEALED";
         // The hash covers the assembly file on disk, not the loaded image.
-        string hash=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(asm.Location)));
-        var trace=output+".trace";File.WriteAllText(trace,"BEGIN\n");var calendar=ProveCalendarActions(trace);
+        string hash=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.IO.File.ReadAllBytes(asm.Location)));
+        var trace=output+".trace";System.IO.File.WriteAllText(trace,"BEGIN\n");var calendar=ProveCalendarActions(trace);
         var exits=ProveCleanExitButtons(output+".trace");var alt=ProveAlternateExitPaths();
         // Every registered exit button must have been clicked and none may have failed. An empty
         // failure list alone is not enough.
@@ -32,7 +32,7 @@ public static class PmGuiActionProofHost
         var witness=new{schema="brilevio/pm-gui-action-proof/v1",status=pass?"PASS":"FAIL",binaryBuildId=buildId,executionBuildId=buildId,executableSha256=hash,CalendarActions=calendar,CleanProductionSignInCompanyRoles=exits,AlternateExitObservations=alt,ReviewSamples=samples,exitSource="real shared WPF exit seam; deterministic proof override only, normal product dialog unchanged",timestamp=DateTimeOffset.Now};
         // The report is written to a unique temp file and then moved over the target, so a reader
         // never sees a half-written report. Exit code 0 means pass and 91 means fail.
-        string temp=output+".tmp-"+Guid.NewGuid().ToString("N");File.WriteAllText(temp,JsonSerializer.Serialize(witness,new JsonSerializerOptions{WriteIndented=true}));File.Move(temp,output,true);return pass?0:91;
+        string temp=output+".tmp-"+Guid.NewGuid().ToString("N");System.IO.File.WriteAllText(temp,JsonSerializer.Serialize(witness,new JsonSerializerOptions{WriteIndented=true}));System.IO.File.Move(temp,output,true);return pass?0:91;
     }
     private sealed record CalendarActionProof(bool Pass,int RoutedButtonClicks,bool NonTodayDateSelected,bool PreviousNextMonthRoundTrip,bool EmployeeWeekRoundTrip,bool ProjectWeekRoundTrip,bool StableProjectIdAcrossProjectedEvents,Guid ProjectId);
     private sealed record ExitButtonProof(int Expected,int Invoked,IReadOnlyList<string> Failed);
@@ -49,21 +49,21 @@ public static class PmGuiActionProofHost
         var window=new CalendarView(new BoardData{Projects=[project]},ProgressStepSettings.Default(),null,null,Path.Combine(temp,"calendar.json"),Path.Combine(temp,"settings.json"),Path.Combine(temp,"calendar.ics"),null,null);
         // The window is shown off-screen without taking focus, so layout and named elements exist
         // without disturbing the desktop.
-        window.ShowActivated=false;window.Left=-20000;window.Show();Layout(window);File.AppendAllText(tracePath,"CALENDAR_SHOWN\n");
+        window.ShowActivated=false;window.Left=-20000;window.Show();Layout(window);System.IO.File.AppendAllText(tracePath,"CALENDAR_SHOWN\n");
         var initialMonth=Field<DateTime>(window,"shownMonth");var nav=(Panel)window.FindName("MonthNavigation");
         Click(nav.Children.OfType<Button>().Single(x=>Equals(x.Content,"次の月")));var nextMonth=Field<DateTime>(window,"shownMonth");
-        Click(nav.Children.OfType<Button>().Single(x=>Equals(x.Content,"前の月")));var previousMonth=Field<DateTime>(window,"shownMonth");File.AppendAllText(tracePath,"MONTH_CLICKED\n");
+        Click(nav.Children.OfType<Button>().Single(x=>Equals(x.Content,"前の月")));var previousMonth=Field<DateTime>(window,"shownMonth");System.IO.File.AppendAllText(tracePath,"MONTH_CLICKED\n");
         // A date other than today is chosen so that the selection change can be observed.
         var day=((Panel)window.FindName("DaysGrid")).Children.OfType<Button>().First(x=>x.Tag is DateTime d&&d.Date!=DateTime.Today);
-        var selected=((DateTime)day.Tag!).Date;Click(day);var selectedAfter=Field<DateTime>(window,"selectedDate");File.AppendAllText(tracePath,"DAY_CLICKED\n");
+        var selected=((DateTime)day.Tag!).Date;Click(day);var selectedAfter=Field<DateTime>(window,"selectedDate");System.IO.File.AppendAllText(tracePath,"DAY_CLICKED\n");
         Click((Button)window.FindName("PeopleViewButton"));var peopleStart=Field<DateTime>(window,"peopleStart");
         var peopleNav=(Panel)window.FindName("PeopleNavigation");Click(peopleNav.Children.OfType<Button>().Single(x=>Equals(x.Content,"次の週")));
         var peopleNext=Field<DateTime>(window,"peopleStart");Click(peopleNav.Children.OfType<Button>().Single(x=>Equals(x.Content,"前の週")));
-        var peoplePrev=Field<DateTime>(window,"peopleStart");File.AppendAllText(tracePath,"PEOPLE_CLICKED\n");
+        var peoplePrev=Field<DateTime>(window,"peopleStart");System.IO.File.AppendAllText(tracePath,"PEOPLE_CLICKED\n");
         Click((Button)window.FindName("WeekViewButton"));var projectWeek=Field<DateTime>(window,"shownWeekStart");
         var weekNav=(Panel)window.FindName("WeekNavigation");Click(weekNav.Children.OfType<Button>().Single(x=>Equals(x.Content,"次の週")));
         var weekNext=Field<DateTime>(window,"shownWeekStart");Click(weekNav.Children.OfType<Button>().Single(x=>Equals(x.Content,"前の週")));
-        var weekPrev=Field<DateTime>(window,"shownWeekStart");File.AppendAllText(tracePath,"WEEK_CLICKED\n");
+        var weekPrev=Field<DateTime>(window,"shownWeekStart");System.IO.File.AppendAllText(tracePath,"WEEK_CLICKED\n");
         var generated=CalendarLogic.MakeAutomatic(new BoardData{Projects=[project]},ProgressStepSettings.Default()).ToArray();
         // Each navigation must round-trip. For example, next month from March gives April, and
         // previous gives March again. Weeks move by 7 days. Every generated event must carry the
@@ -71,7 +71,7 @@ public static class PmGuiActionProofHost
         bool pass=nextMonth==initialMonth.AddMonths(1)&&previousMonth==initialMonth&&selectedAfter==selected&&
             peopleNext==peopleStart.AddDays(7)&&peoplePrev==peopleStart&&weekNext==projectWeek.AddDays(7)&&weekPrev==projectWeek&&
             generated.Length!=0&&generated.All(x=>x.ProjectId==projectId);
-        window.Close();File.AppendAllText(tracePath,"CALENDAR_CLOSED\n");
+        window.Close();System.IO.File.AppendAllText(tracePath,"CALENDAR_CLOSED\n");
         return new(pass,7,selectedAfter==selected,nextMonth==initialMonth.AddMonths(1)&&
         previousMonth==initialMonth,peopleNext==peopleStart.AddDays(7)&&peoplePrev==peopleStart,
         weekNext==projectWeek.AddDays(7)&&weekPrev==projectWeek,generated.Length!=0&&generated.All(x=>x.ProjectId==projectId),projectId);
@@ -86,7 +86,7 @@ public static class PmGuiActionProofHost
         {
             expected++;
             try{
-                File.AppendAllText(tracePath,"START "+registration.ScreenId+Environment.NewLine);
+                System.IO.File.AppendAllText(tracePath,"START "+registration.ScreenId+Environment.NewLine);
                 // SCR-018 is built from local proof data instead of the route factory. Its button
                 // is looked up by name, so the automation id check below is what ties it to the
                 // exit contract.
@@ -103,7 +103,7 @@ public static class PmGuiActionProofHost
                 // This guards the SCR-018 path. The other path already selected the button by this
                 // id.
                 if(System.Windows.Automation.AutomationProperties.GetAutomationId(button)!=id)throw new InvalidOperationException("EXIT_CONTROL_ID_MISMATCH:"+id);
-                Click(button);invoked++;File.AppendAllText(tracePath,"PASS "+registration.ScreenId+Environment.NewLine);
+                Click(button);invoked++;System.IO.File.AppendAllText(tracePath,"PASS "+registration.ScreenId+Environment.NewLine);
             }catch(Exception ex){failed.Add(registration.ScreenId+":"+ex.GetType().Name+":"+ex.Message);}
         }
         return new(expected,invoked,failed);

@@ -22,9 +22,9 @@ public static class PmV6RestartProofHost
         var validatedRoot = ValidateRoot(root);
         var data=Path.Combine(validatedRoot,"data.json");
         // Seeds an empty project list so Load has a file to read on first run.
-        if(!File.Exists(data))File.WriteAllText(data,"{\"プロジェクト\":[]}"+Environment.NewLine);
+        if(!System.IO.File.Exists(data))System.IO.File.WriteAllText(data,"{\"プロジェクト\":[]}"+Environment.NewLine);
         var projectId=Guid.NewGuid(); var basicId=Guid.NewGuid(); var jobId=Guid.NewGuid(); var writerPid=Environment.ProcessId;
-        var service=new ProgressDataService(); var board=File.Exists(data)?service.Load(data):new BoardData();
+        var service=new ProgressDataService(); var board=System.IO.File.Exists(data)?service.Load(data):new BoardData();
         var project=new ProjectData{ProjectId=projectId,Name="PM v6 project restart proof",Kind="受注",PartnerCode="TEST-ONLY",EndDate=DateTime.Today.AddDays(30).ToString("yyyy-MM-dd"),BasicInfo=new BasicInfoData{BasicInfoId=basicId,ProjectId=projectId,CreatorUserId=1}};
         // Exit code 81 means the fresh project id already exists; otherwise the project is saved
         // before the child starts, so the child reads persisted state.
@@ -39,7 +39,7 @@ public static class PmV6RestartProofHost
     public static int ReadBack(string root,string receiptPath,Guid projectId,Guid basicInfoId,Guid jobId,int writerProcessId)
     {
         var validatedRoot=ValidateRoot(root); var assembly=typeof(PmV6RestartProofHost).Assembly; var build=assembly.GetCustomAttributes<AssemblyMetadataAttribute>().SingleOrDefault(x=>x.Key=="NwsBuildId")?.Value??"UNSEALED";
-        var hash=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(assembly.Location))); var writerExited=WaitForWriterExit(writerProcessId);
+        var hash=Convert.ToHexString(SHA256.HashData(System.IO.File.ReadAllBytes(assembly.Location))); var writerExited=WaitForWriterExit(writerProcessId);
         var projects=new ProgressDataService().Load(Path.Combine(validatedRoot,"data.json")).Projects.Where(x=>x.ProjectId==projectId).ToArray();
         var basic=projects.Length==1?projects[0].BasicInfo:null;
         // PASS needs a different process that started after the writer exited, and exactly one
@@ -48,8 +48,8 @@ public static class PmV6RestartProofHost
         // Receipt must stay inside the isolated root (84); it is written to a temp file and then
         // moved so readers never see a partial receipt.
         var finalReceipt=Path.GetFullPath(receiptPath); if(!IsWithin(validatedRoot,finalReceipt)) return 84; var temporary=finalReceipt+".tmp-"+Guid.NewGuid().ToString("N");
-        File.WriteAllText(temporary,JsonSerializer.Serialize(new{schema="nws/pm-project-restart-proof/v1",result=pass?"PASS":"FAIL",buildId=build,readBackBuildId=build,exeSha256=hash,jobId,projectId,basicInfoId,duplicateCount=projects.Length,writerProcessId,childProcessId=Environment.ProcessId,processRestarted=writerProcessId!=Environment.ProcessId,writerExited,capturedAt=DateTimeOffset.Now},new JsonSerializerOptions{WriteIndented=true}));
-        File.Move(temporary,finalReceipt,true); return pass?0:85;
+        System.IO.File.WriteAllText(temporary,JsonSerializer.Serialize(new{schema="nws/pm-project-restart-proof/v1",result=pass?"PASS":"FAIL",buildId=build,readBackBuildId=build,exeSha256=hash,jobId,projectId,basicInfoId,duplicateCount=projects.Length,writerProcessId,childProcessId=Environment.ProcessId,processRestarted=writerProcessId!=Environment.ProcessId,writerExited,capturedAt=DateTimeOffset.Now},new JsonSerializerOptions{WriteIndented=true}));
+        System.IO.File.Move(temporary,finalReceipt,true); return pass?0:85;
     }
     private static bool WaitForWriterExit(int writerProcessId)
     {
@@ -62,7 +62,7 @@ public static class PmV6RestartProofHost
     {
         // Requires an absolute, existing folder holding the sentinel file; returns it with exactly
         // one trailing separator so prefix checks match whole folder names.
-        var fullRoot=Path.GetFullPath(root);if(!Path.IsPathFullyQualified(root)||!Directory.Exists(fullRoot)||!File.Exists(Path.Combine(fullRoot,Sentinel)))throw new InvalidOperationException("隔離試験rootを確認できません。");return fullRoot.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
+        var fullRoot=Path.GetFullPath(root);if(!Path.IsPathFullyQualified(root)||!Directory.Exists(fullRoot)||!System.IO.File.Exists(Path.Combine(fullRoot,Sentinel)))throw new InvalidOperationException("隔離試験rootを確認できません。");return fullRoot.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
     }
     private static bool IsWithin(string root,string path)=>path.StartsWith(root,StringComparison.OrdinalIgnoreCase);
 }

@@ -29,16 +29,16 @@ public static class SyntheticNwsChainProofHost
         Directory.CreateDirectory(dataRoot);
         // The stage file is overwritten at each step, so after a crash it names the last step
         // reached.
-        var stagePath = Path.Combine(dataRoot, "synthetic-nws-stage.txt"); File.WriteAllText(stagePath, "tls-start");
+        var stagePath = Path.Combine(dataRoot, "synthetic-nws-stage.txt"); System.IO.File.WriteAllText(stagePath, "tls-start");
         var tls = RunOpenSslTls(dataRoot);
-        File.WriteAllText(stagePath, "tls-pass");
+        System.IO.File.WriteAllText(stagePath, "tls-pass");
         var dbPath = Path.Combine(dataRoot, "synthetic-nws-chain.sqlite");
         // The schema script has no IF NOT EXISTS, so a leftover database from an earlier run would
         // make the CREATE TABLE statements throw.
-        if (File.Exists(dbPath)) File.Delete(dbPath);
+        if (System.IO.File.Exists(dbPath)) System.IO.File.Delete(dbPath);
         using (var connection = new SqliteConnection($"Data Source={dbPath};Mode=ReadWriteCreate;Cache=Private;Pooling=False"))
         {
-            connection.Open(); File.WriteAllText(stagePath, "sqlite-open");
+            connection.Open(); System.IO.File.WriteAllText(stagePath, "sqlite-open");
             Exec(connection, """
 PRAGMA foreign_keys=ON;
 CREATE TABLE users(id TEXT PRIMARY KEY,role TEXT NOT NULL,password_state TEXT NOT NULL);
@@ -67,7 +67,7 @@ UPDATE users SET password_state='changed' WHERE id='33333333-3333-4333-8333-3333
 """, tx); tx.Commit(); }
             // Closing first lets the file hash cover committed rows on disk; with Pooling=False no
             // pooled handle keeps the file open between the two hashes.
-            connection.Close(); var preHash = Hash(dbPath); File.WriteAllText(stagePath, "sqlite-commit");
+            connection.Close(); var preHash = Hash(dbPath); System.IO.File.WriteAllText(stagePath, "sqlite-commit");
             connection.Open();
             // Reads the grant through a fresh open of the same file, so a row that only lived in
             // the first session would fail here.
@@ -88,8 +88,8 @@ UPDATE users SET password_state='changed' WHERE id='33333333-3333-4333-8333-3333
             // Writing to a unique temp file and then moving it over the target means a reader
             // never sees a half-written receipt.
             var temporary = output + ".tmp." + Guid.NewGuid().ToString("N");
-            File.WriteAllText(temporary,JsonSerializer.Serialize(receipt,new JsonSerializerOptions{WriteIndented=true})); File.Move(temporary,output,overwrite:true);
-            File.WriteAllText(stagePath, "pass");
+            System.IO.File.WriteAllText(temporary,JsonSerializer.Serialize(receipt,new JsonSerializerOptions{WriteIndented=true})); System.IO.File.Move(temporary,output,overwrite:true);
+            System.IO.File.WriteAllText(stagePath, "pass");
         }
         return 0;
     }
@@ -156,10 +156,10 @@ UPDATE users SET password_state='changed' WHERE id='33333333-3333-4333-8333-3333
     private static object RunOpenSslTls(string dataRoot)
     {
         var openssl=Path.Combine(AppContext.BaseDirectory,"openssl","openssl.exe");
-        if(!File.Exists(openssl))throw new InvalidOperationException("synthetic sealed TLS client is missing");
+        if(!System.IO.File.Exists(openssl))throw new InvalidOperationException("synthetic sealed TLS client is missing");
         var directory=Path.Combine(Path.GetTempPath(),"NwsSyntheticTls-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(directory);
         var key=Path.Combine(directory,"server.key");var crt=Path.Combine(directory,"server.crt");var config=Path.Combine(directory,"openssl.cnf");
-        File.WriteAllText(config,"[ req ]\ndistinguished_name = dn\n[ dn ]\n");
+        System.IO.File.WriteAllText(config,"[ req ]\ndistinguished_name = dn\n[ dn ]\n");
         try{
             var cert=RunOpenSsl(openssl,$"req -config \"{config}\" -x509 -newkey rsa:2048 -nodes -keyout \"{key}\" -out \"{crt}\" -subj \"/CN=synthetic.nws.test\" -days 1");
             if(cert.ExitCode!=0)throw new AuthenticationException("synthetic TLS certificate failed:"+cert.Output);
@@ -178,8 +178,8 @@ UPDATE users SET password_state='changed' WHERE id='33333333-3333-4333-8333-3333
             if(result.Output==null||!result.Output.Contains("s_server",StringComparison.OrdinalIgnoreCase))throw new AuthenticationException($"synthetic TLS response missing exit={result.ExitCode}:{result.Output}; listenerExit={listener_process.ExitCode}:{listener_process.StandardOutput.ReadToEnd()}{listener_process.StandardError.ReadToEnd()}");
             // The certificate fingerprint is the SHA-256 of the PEM file as written, not of the
             // DER bytes.
-            return new{endpoint=$"https://127.0.0.1:{port}",authenticated=true,protocol="Tls12",cipher="OpenSSL",certificate=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(crt))),exitCode=result.ExitCode};
-        }finally{if(File.Exists(key))File.Delete(key);if(File.Exists(crt))File.Delete(crt);if(File.Exists(config))File.Delete(config);if(Directory.Exists(directory))Directory.Delete(directory,recursive:true);}
+            return new{endpoint=$"https://127.0.0.1:{port}",authenticated=true,protocol="Tls12",cipher="OpenSSL",certificate=Convert.ToHexString(SHA256.HashData(System.IO.File.ReadAllBytes(crt))),exitCode=result.ExitCode};
+        }finally{if(System.IO.File.Exists(key))System.IO.File.Delete(key);if(System.IO.File.Exists(crt))System.IO.File.Delete(crt);if(System.IO.File.Exists(config))System.IO.File.Delete(config);if(Directory.Exists(directory))Directory.Delete(directory,recursive:true);}
     }
     private static object RunTls()
     {
@@ -191,7 +191,7 @@ UPDATE users SET password_state='changed' WHERE id='33333333-3333-4333-8333-3333
         using var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();
         var port=((IPEndPoint)listener.LocalEndpoint).Port;
         var openssl=Path.Combine(AppContext.BaseDirectory,"openssl","openssl.exe");
-        if(!File.Exists(openssl))throw new InvalidOperationException("synthetic sealed TLS client is missing");
+        if(!System.IO.File.Exists(openssl))throw new InvalidOperationException("synthetic sealed TLS client is missing");
         using var process=Process.Start(new ProcessStartInfo(openssl,$"s_client -brief -no_ign_eof -tls1_2 -connect 127.0.0.1:{port} -servername synthetic.nws.test"){UseShellExecute=false,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true,WorkingDirectory=Path.GetDirectoryName(openssl)})??throw new InvalidOperationException("synthetic TLS client did not start");
         // Closing stdin right away with -no_ign_eof makes the client quit after the handshake
         // instead of waiting for input.
@@ -207,5 +207,5 @@ UPDATE users SET password_state='changed' WHERE id='33333333-3333-4333-8333-3333
     }
     private static void Exec(SqliteConnection connection,string sql,SqliteTransaction? transaction=null){using var command=connection.CreateCommand();command.Transaction=transaction;command.CommandText=sql;command.ExecuteNonQuery();}
     private static long Scalar(SqliteConnection connection,string sql){using var command=connection.CreateCommand();command.CommandText=sql;return Convert.ToInt64(command.ExecuteScalar());}
-    private static string Hash(string path)=>Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
+    private static string Hash(string path)=>Convert.ToHexString(SHA256.HashData(System.IO.File.ReadAllBytes(path)));
 }

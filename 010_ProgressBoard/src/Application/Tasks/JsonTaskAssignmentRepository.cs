@@ -33,17 +33,17 @@ internal sealed class TaskAssignmentLedgerStore
     /// A missing file yields an empty document, but a file whose JSON deserialises to null throws
     /// rather than silently starting over.
     /// </summary>
-    internal TaskAssignmentLedgerDocument Load() => File.Exists(receipt.LedgerPath) ? JsonSerializer.Deserialize<TaskAssignmentLedgerDocument>(File.ReadAllText(receipt.LedgerPath), Options) ?? throw new InvalidDataException("ledger") : new();
+    internal TaskAssignmentLedgerDocument Load() => System.IO.File.Exists(receipt.LedgerPath) ? JsonSerializer.Deserialize<TaskAssignmentLedgerDocument>(System.IO.File.ReadAllText(receipt.LedgerPath), Options) ?? throw new InvalidDataException("ledger") : new();
     internal void Save(TaskAssignmentLedgerDocument doc)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(receipt.LedgerPath)!);
         var temporary = receipt.LedgerPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         // The temporary file is flushed to disk before it replaces the ledger, so a crash leaves
-        // either the old or the new ledger whole. File.Replace keeps the prior ledger as the
-        // backup file; File.Move is used only for the first write, when there is nothing to
+        // either the old or the new ledger whole. System.IO.File.Replace keeps the prior ledger as the
+        // backup file; System.IO.File.Move is used only for the first write, when there is nothing to
         // replace.
-        try { File.WriteAllText(temporary, JsonSerializer.Serialize(doc, Options), new UTF8Encoding(false)); using (var s = new FileStream(temporary, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) s.Flush(true); if (File.Exists(receipt.LedgerPath)) File.Replace(temporary, receipt.LedgerPath, receipt.BackupPath, true); else File.Move(temporary, receipt.LedgerPath); }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        try { System.IO.File.WriteAllText(temporary, JsonSerializer.Serialize(doc, Options), new UTF8Encoding(false)); using (var s = new FileStream(temporary, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) s.Flush(true); if (System.IO.File.Exists(receipt.LedgerPath)) System.IO.File.Replace(temporary, receipt.LedgerPath, receipt.BackupPath, true); else System.IO.File.Move(temporary, receipt.LedgerPath); }
+        finally { if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }
     }
 }
 

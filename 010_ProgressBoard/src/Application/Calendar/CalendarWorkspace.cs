@@ -1,5 +1,4 @@
 using ProgressBoard.Application.Common;
-using ProgressBoard.Domain.Calendar;
 
 namespace ProgressBoard.Application.Calendar
 {

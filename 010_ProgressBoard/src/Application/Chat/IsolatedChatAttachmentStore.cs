@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using ProgressBoard.Core.Storage;
 
 namespace ProgressBoard.Application.Chat;
 /// <summary>保存時間固定の添付保管庫。</summary>

@@ -1,6 +1,5 @@
 namespace ProgressBoard.Application.Consistency;
 
-using ProgressBoard.Domain.Identity;
 
 /// <summary>
 /// One check returns a result carrying a failure code instead of throwing.

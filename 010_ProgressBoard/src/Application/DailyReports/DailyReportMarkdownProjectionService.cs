@@ -1,12 +1,7 @@
 using System.Buffers;
 using System.Security.Cryptography;
 using ProgressBoard.Core.Session;
-using ProgressBoard.Domain.Admission;
-using ProgressBoard.Domain.Audit;
 using ProgressBoard.Domain.Common;
-using ProgressBoard.Domain.DailyReports;
-using ProgressBoard.Domain.Documents;
-using ProgressBoard.Domain.Evidence;
 using ReportError=ProgressBoard.Domain.DailyReports.DailyReportDomainError;
 namespace ProgressBoard.Application.DailyReports;
 /// <summary>

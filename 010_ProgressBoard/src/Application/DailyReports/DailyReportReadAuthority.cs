@@ -1,4 +1,3 @@
-using ProgressBoard.Domain.DailyReports;
 
 namespace ProgressBoard.Application.DailyReports;
 

@@ -40,9 +40,3 @@ public sealed record CreateExternalOrderStoreReceipt(
     int AclRows,
     int UserRows);
 
-/// <summary>
-/// Abstract base with no members of its own, so it cannot be created directly. Every task-creation
-/// result is one of its derived records, and one result can only be told apart from another by
-/// which derived type it is.
-/// </summary>
-public abstract record CreateExternalOrderTaskResult;

@@ -171,7 +171,7 @@ public sealed class ExecuteExternalOrderGatewayInvocationService
         // Only Started with a receipt that matches field by field leads on to the gateway call;
         // any other outcome value, or a mismatch, is treated as unknown because a record may have
         // been written.
-        if (begin.Outcome != ExternalOrderGatewayBeginOutcome.Started
+        if (begin.Outcome != ExternalOrderGatewayBeginOutcome.StartedNow
             || !BeginExact(begin, q, a, intent, now))
         {
             return Unknown();
@@ -390,11 +390,11 @@ public sealed class ExecuteExternalOrderGatewayInvocationService
                     ? ExternalOrderOutboxState.Failed
                     : ExternalOrderOutboxState.OutcomeUnknown;
 
-        // AlreadyExists is accepted as well as Created, so a repeated completion for the same
+        // Replayed is accepted as well as Committed, so a repeated completion for the same
         // begin passes when every field still matches.
-        return (r.Outcome == ExternalOrderGatewayCompleteOutcome.Created
+        return (r.Outcome == ExternalOrderGatewayCompleteOutcome.Committed
                 || r.Outcome
-                == ExternalOrderGatewayCompleteOutcome.AlreadyExists)
+                == ExternalOrderGatewayCompleteOutcome.Replayed)
             && l is not null
             && r.ResultRows == 1
             && r.EventRows == 1

@@ -5,7 +5,6 @@ using ProgressBoard.Application.Common;
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.ExternalOrder;
-using ProgressBoard.Domain.Status;
 namespace ProgressBoard.Application.ExternalOrder;
 public sealed class ExternalOrderAuthorityService : IExternalOrderQuery, IExternalOrderCommands, IAsyncDisposable
 {

@@ -1,5 +1,4 @@
 using System;
-using ProgressBoard.Core.Abstractions;
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.ExternalOrder;

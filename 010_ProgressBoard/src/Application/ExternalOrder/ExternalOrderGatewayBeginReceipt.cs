@@ -1,9 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
-using ProgressBoard.Domain.Authority;
 using ProgressBoard.Domain.Common;
-using ProgressBoard.Domain.Identity.ResearchMachine;
-using ProgressBoard.Domain.Outbox;
 using ProgressBoard.Domain.ExternalOrder;
 
 namespace ProgressBoard.Application.ExternalOrder;

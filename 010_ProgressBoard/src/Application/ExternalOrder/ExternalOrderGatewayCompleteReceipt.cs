@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
-using ProgressBoard.Domain.Common.TerminalEvidence;
 using ProgressBoard.Domain.ExternalOrder;
 
 namespace ProgressBoard.Application.ExternalOrder;

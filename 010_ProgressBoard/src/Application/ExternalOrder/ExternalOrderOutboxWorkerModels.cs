@@ -33,15 +33,3 @@ public sealed record ExternalOrderOutboxWorkerStoreReceipt(
     int AuditRows,
     int MailRows);
 
-/// <summary>
-/// Closed set of worker outcomes: a caller gets either Ready, carrying the claim, state and version
-/// to act on, or Blocked, carrying only a code.
-/// </summary>
-public abstract record ExternalOrderOutboxWorkerResult;
-
-public sealed record ExternalOrderOutboxWorkerReady(
-    ExternalOrderOutboxClaimAuthority Claim,
-    ExternalOrderOutboxState State,
-    EntityVersion Version) : ExternalOrderOutboxWorkerResult;
-
-public sealed record ExternalOrderOutboxWorkerBlocked(string Code) : ExternalOrderOutboxWorkerResult;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.ExternalOrder;
-using ProgressBoard.Domain.Mail;
 
 namespace ProgressBoard.Application.ExternalOrder;
 

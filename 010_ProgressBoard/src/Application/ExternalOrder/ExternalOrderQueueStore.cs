@@ -2,16 +2,6 @@ using ProgressBoard.Domain.ExternalOrder;
 
 namespace ProgressBoard.Application.ExternalOrder;
 
-public enum ExternalOrderQueueStoreOutcome
-{
-    Queued,
-    BlockedSafely,
-    Conflict,
-    Unavailable,
-    Cancelled,
-    OutcomeUnknown
-}
-
 /// <summary>
 /// Every outcome, not only Queued, carries a snapshot, outbox entry, fingerprint and row counts, so
 /// each field must be filled even when nothing was written.

@@ -51,13 +51,14 @@ public sealed partial class GetExternalOrderPanelWorkspaceService
         var order=task.Value;if(ok.Value.OrderId.Value!=order)return new GetExternalOrderPanelWorkspaceAuthorityUnavailable();
         var d=await delivery.GetAsync(new GetExternalOrderDeliveryStatusRequest(q.Session,q.Screen.Scope,order),ct);
         if(d is GetExternalOrderDeliveryStatusCancelled)return new GetExternalOrderPanelWorkspaceCancelled();if(d is GetExternalOrderDeliveryStatusBlocked)return new GetExternalOrderPanelWorkspaceDenied();if(d is GetExternalOrderDeliveryStatusNotFound)return new GetExternalOrderPanelWorkspaceNotFound();
-        // Exact (declared in another part of this partial class) must confirm the panel snapshot
+        // Exact must confirm the panel snapshot
         // and the delivery view agree before they are merged.
         if(d is not GetExternalOrderDeliveryStatusReady r||!Exact(ok,r.View))return new GetExternalOrderPanelWorkspaceAuthorityUnavailable();
         // Each action is allowed only when both the panel and the delivery view allow it; for
         // example, CanSend true with CanQueue false gives CanQueue false.
         var v=r.View;return new GetExternalOrderPanelWorkspaceReady(new(order,$"{ok.Value.SupplierDisplay}",$"{v.MaskedRecipient}",v.StateCode,v.JapaneseLabel,$"{ok.Value.DetailMessage}",ok.Value.CanSelectSupplier,ok.Value.CanPreview&&v.CanPreview,ok.Value.CanSend&&v.CanQueue,ok.Value.CanCancelQueued&&v.CanCancelQueued,v.NeedsAdminConfirmation,v.Version));
     }
+    private static bool Exact(ServiceSucceeded<ExternalOrderPanelSnapshot> ok,ProgressBoard.Domain.ExternalOrder.ExternalOrderDeliveryStatusView v)=>v.OrderId==ok.Value.OrderId.Value&&v.NotificationId==ok.Value.NotificationId?.Value;
     /// <summary>
     /// FixedTimeEquals compares the UTF-8 bytes in time that does not depend on where they differ;
     /// strings of different length return false at once.

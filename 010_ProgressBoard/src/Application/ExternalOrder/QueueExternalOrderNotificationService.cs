@@ -105,7 +105,7 @@ public sealed class QueueExternalOrderNotificationService
         var s = a.Snapshot; var m = a.Manifest; var art = a.Artifact; var p = a.Protection;
         return s.TenantId == q.Session.Tenant && s.ProjectId == q.Scope.Project &&
             s.OrderId == q.OrderId.Value && s.NotificationId == q.NotificationId.Value &&
-            (((s.Version == q.ExpectedVersion) && s.State == ExternalOrderQueueState.NotQueued) ||
+            (((s.Version == q.ExpectedVersion) && s.State == ExternalOrderQueueState.PreviewReady) ||
                 (s.Version.Value == q.ExpectedVersion.Value + 1 &&
                     s.State == ExternalOrderQueueState.Queued)) &&
             m.TenantId == s.TenantId && m.ProjectId == s.ProjectId &&

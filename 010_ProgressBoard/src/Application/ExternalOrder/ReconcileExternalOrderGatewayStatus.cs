@@ -1,7 +1,6 @@
 using System;
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.ExternalOrder;
-using ProgressBoard.Domain.Mail;
 
 namespace ProgressBoard.Application.ExternalOrder;
 

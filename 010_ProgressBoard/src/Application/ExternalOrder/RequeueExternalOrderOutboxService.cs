@@ -147,7 +147,7 @@ public sealed class RequeueExternalOrderOutboxService
         r.ProjectId == q.Scope.Project && r.OutboxId == q.OutboxId && r.TombstonedClaimId == q.ClaimId &&
         r.TombstonedLeaseEpoch == q.LeaseEpoch &&
         r.PreviousState == ExternalOrderOutboxState.RequeueAuthorized &&
-        r.CurrentState == ExternalOrderOutboxState.Ready && r.PreviousVersion == q.ExpectedVersion &&
+        r.CurrentState == ExternalOrderOutboxState.Pending && r.PreviousVersion == q.ExpectedVersion &&
         r.CurrentVersion.Value == q.ExpectedVersion.Value + 1 && r.AppliedOperationId == q.OperationId &&
         Fixed(r.AuthorizationFingerprint, a.AuthorityFingerprint) && r.IntentFingerprint == intent &&
         r.PreviousRequeueCount >= 0 && r.NewRequeueCount == r.PreviousRequeueCount + 1 &&

@@ -1,7 +1,6 @@
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.File;
-using ProgressBoard.Contracts.File;
 
 namespace ProgressBoard.Application.File;
 

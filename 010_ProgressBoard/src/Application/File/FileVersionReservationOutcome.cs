@@ -1,6 +1,5 @@
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.File;
-using ProgressBoard.Contracts.File;
 
 namespace ProgressBoard.Application.File;
 

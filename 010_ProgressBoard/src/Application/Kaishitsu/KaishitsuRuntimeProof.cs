@@ -1,4 +1,3 @@
-using ProgressBoard.Application.Common.Release;
 
 namespace ProgressBoard.Application.Kaishitsu;
 

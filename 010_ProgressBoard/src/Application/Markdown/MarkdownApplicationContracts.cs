@@ -1,4 +1,3 @@
-using ProgressBoard.Contracts.Markdown;
 namespace ProgressBoard.Application.Markdown;
 /// <summary>
 /// Each identifier is its own struct type, so a tenant id cannot be passed where a project or

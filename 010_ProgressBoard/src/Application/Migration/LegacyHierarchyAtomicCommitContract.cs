@@ -1,9 +1,5 @@
 using ProgressBoard.Core.Identity;
-using ProgressBoard.Core.Security;
-using ProgressBoard.Domain.AccessControl;
-using ProgressBoard.Domain.Auditing;
 using ProgressBoard.Domain.Common;
-using ProgressBoard.Domain.Projects;
 
 namespace ProgressBoard.Application.Migration;
 

@@ -1,6 +1,5 @@
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.Hierarchy;
-using ProgressBoard.Domain.Migrations;
 
 namespace ProgressBoard.Application.Migration;
 

@@ -1,7 +1,5 @@
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Migration;
-using ProgressBoard.Domain.Projects;
-using ProgressBoard.Domain.Security;
 
 namespace ProgressBoard.Application.Migration;
 

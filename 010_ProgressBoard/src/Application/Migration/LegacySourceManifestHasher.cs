@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using ProgressBoard.Domain.Common;
-using ProgressBoard.Domain.Identity;
 using ProgressBoard.Domain.Migration;
 
 namespace ProgressBoard.Application.Migration;

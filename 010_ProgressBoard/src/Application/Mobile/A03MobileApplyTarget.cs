@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using ProgressBoard.Application.Chat;
-using ProgressBoard.Services;
 using ProgressBoard.Views.Hierarchy;
 
 namespace ProgressBoard.Application.Mobile;

@@ -1,5 +1,4 @@
 using ProgressBoard.Core.Identity;
-using ProgressBoard.Core.Readiness;
 
 namespace ProgressBoard.Application.NotebookLm;
 

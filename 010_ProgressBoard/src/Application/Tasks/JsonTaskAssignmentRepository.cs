@@ -4,8 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Domain.Common;
-using ProgressBoard.Domain.Financial;
-using ProgressBoard.Domain.People;
 using ProgressBoard.Domain.Tasks;
 
 namespace ProgressBoard.Application.Tasks;

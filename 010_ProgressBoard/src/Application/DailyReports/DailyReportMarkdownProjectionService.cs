@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Security.Cryptography;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
-using ReportError=ProgressBoard.Domain.DailyReports.DailyReportDomainError;
 namespace ProgressBoard.Application.DailyReports;
 /// <summary>
 /// Records the serializer identity that a markdown projection must carry.

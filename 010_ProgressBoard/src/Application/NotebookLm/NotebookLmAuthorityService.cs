@@ -396,8 +396,8 @@ public sealed class NotebookLmAuthorityService :
             state.State == NotebookLmConnectionState.Ready,
             state.State == NotebookLmConnectionState.Ready);
 
-    private static ServiceValidationFailed<T> Validation<T>(string code, string message) =>
-        new(new ServiceFailure(code, message));
+    private static ServiceResult<T> Validation<T>(string code, string message) =>
+        new ServiceValidationFailed<T>(new ServiceFailure(code, message));
 
     private static string Hash(string value) =>
         Hash(Encoding.UTF8.GetBytes(value));

@@ -11,12 +11,12 @@ public sealed class NotebookLmInMemoryAuthority
     {
         ArgumentNullException.ThrowIfNull(seeds);
         // Duplicate project ids in the seeds make ToDictionary throw. A seed that is not enabled
-        // starts as ContractOff.
+        // starts as Disabled.
         _projects = seeds.ToDictionary(seed => seed.ProjectId, seed => new NotebookLmAuthorityState
         {
             Seed = seed,
             Version = seed.Version.Value,
-            State = seed.Enabled ? NotebookLmConnectionState.Enabled : NotebookLmConnectionState.ContractOff
+            State = seed.Enabled ? NotebookLmConnectionState.NotLinked : NotebookLmConnectionState.Disabled
         });
     }
 

@@ -21,7 +21,7 @@ public sealed record CapacityVerificationResult(Domain.Common.CommandOutcome Out
 /// </summary>
 public sealed record CancelCleanupResult(Domain.Common.CommandOutcome Outcome, Guid CaseId, NotebookLmCapacityResolutionState State, Domain.Common.EntityVersion CaseVersion, NotebookLmCapacityFailureCode FailureCode, string SafeMessage) : NotebookLmCapacityCommandResult(Outcome, CaseId, State, CaseVersion, FailureCode, SafeMessage);
 /// <summary>
-/// Only AutoImportFailed, Imported, Failed and Cancelled count as final; every other resolution
+/// Only Resolved and Cancelled count as final; every other resolution
 /// state still permits further cleanup commands on the case.
 /// </summary>
-public static class NotebookLmCapacityStateRules { public static bool IsTerminal(NotebookLmCapacityResolutionState state)=>state is NotebookLmCapacityResolutionState.AutoImportFailed or NotebookLmCapacityResolutionState.Imported or NotebookLmCapacityResolutionState.Failed or NotebookLmCapacityResolutionState.Cancelled; }
+public static class NotebookLmCapacityStateRules { public static bool IsTerminal(NotebookLmCapacityResolutionState state)=>state is NotebookLmCapacityResolutionState.Resolved or NotebookLmCapacityResolutionState.Cancelled; }

@@ -76,7 +76,7 @@ public sealed record SignedNotebookLmGuide
         // Every check must pass, including a non-empty body; an empty or oversized asset never
         // renders as an image.
         var canRenderImage = signatureVerified
-            && classification == NotebookLmGuideAssetClassification.Verified
+            && classification == NotebookLmGuideAssetClassification.BrilevioPublicHelpAsset
             && AllowedImageMimeTypes.Contains(mimeType)
             && assetBytes.Length is > 0 and <= MaximumAssetBytes
             && HasExpectedImageSignature(mimeType, assetBytes.Span)

@@ -4,7 +4,7 @@ namespace ProgressBoard.Application.File;
 /// Closed set of outcomes returned by the publish service; callers switch on the concrete record
 /// type and its Code.
 /// </summary>
-public abstract record PublishProjectFileVersionResult;
+public abstract partial record PublishProjectFileVersionResult;
 public sealed record PublishProjectFileVersionInvalid(string Code)
   : PublishProjectFileVersionResult;
 public sealed record PublishProjectFileVersionConflict(string Code)

@@ -7,7 +7,7 @@ namespace ProgressBoard.Application.File;
 /// Closed set of publish outcomes; callers switch on Ready or Denied, and each result carries only
 /// the data for its own case.
 /// </summary>
-public abstract record PublishProjectFileVersionResult;
+public abstract partial record PublishProjectFileVersionResult;
 
 public sealed record PublishProjectFileVersionReady 
     (ResourceId FileId, ResourceId PublishedVersionId, DomainEntityVersion FileVersion) 

@@ -46,7 +46,7 @@ namespace ProgressBoard.Application.Consistency
         bool IsOneTime);
 
     /// <summary>タスク整合性検査の実装です。</summary>
-    public sealed class NwsTaskConsistencyCheck : INwsTaskConsistencyCheck
+    public sealed class NwsTaskConsistencyCheck : IBrilevioTaskConsistencyCheck
     {
         /// <summary>検査本体です。</summary>
         public Task<TaskConsistencyResult> CheckAsync(TaskConsistencyInput input, CancellationToken cancellationToken)

@@ -15,26 +15,6 @@ public interface ITaskConsistencyEvidenceReader
 }
 
 /// <summary>
-/// Unknown is zero, so an unset task state is never treated as Active.
-/// </summary>
-public enum TaskWorkState
-{
-    Unknown = 0,
-    Active = 1,
-    Completed = 2,
-    Cancelled = 3
-}
-
-public enum SourceChangeKind
-{
-    Added = 0,
-    Modified = 1,
-    Renamed = 2,
-    Moved = 3,
-    Deleted = 4
-}
-
-/// <summary>
 /// None is zero and means the check passed; every other value names one reason for refusal.
 /// </summary>
 public enum TaskConsistencyFailureCode

@@ -33,19 +33,3 @@ public sealed record ProjectFolderStoreReceipt(
     int IdentityCount,
     int JournalEventCount);
 
-/// <summary>
-/// Abstract base for create-folder results; callers tell success from refusal by matching on
-/// CreateProjectFolderReady or CreateProjectFolderDenied.
-/// </summary>
-public abstract record CreateProjectFolderResult;
-
-public sealed record CreateProjectFolderReady(
-    ResourceId NodeId,
-    EntityVersion Version,
-    string DisplayName,
-    ProjectFolderNodeKind Kind) : CreateProjectFolderResult;
-
-/// <summary>
-/// Code carries the denial reason as a plain string.
-/// </summary>
-public sealed record CreateProjectFolderDenied(string Code) : CreateProjectFolderResult;

@@ -1,6 +1,5 @@
 namespace ProgressBoard.Application.Consistency;
 
-using ProgressBoard.Domain.Identity;
 
 /// <summary>
 /// One check returns a result carrying a failure code instead of throwing.
@@ -13,26 +12,6 @@ public interface IBrilevioTaskConsistencyCheck
 public interface ITaskConsistencyEvidenceReader
 {
     Task<IReadOnlyList<TaskAuthorityEvidence>> ReadAsync(string productId, CancellationToken cancellationToken);
-}
-
-/// <summary>
-/// Unknown is zero, so an unset task state is never treated as Active.
-/// </summary>
-public enum TaskWorkState
-{
-    Unknown = 0,
-    Active = 1,
-    Completed = 2,
-    Cancelled = 3
-}
-
-public enum SourceChangeKind
-{
-    Added = 0,
-    Modified = 1,
-    Renamed = 2,
-    Moved = 3,
-    Deleted = 4
 }
 
 /// <summary>

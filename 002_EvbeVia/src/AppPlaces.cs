@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using AltaRo;
+using LandeRia;
+using LandeRia.Storage;
+using LandeRia.Wpf;
 
 namespace EvbeVia;
 
@@ -28,16 +32,25 @@ public static partial class AppInstallPlaces
         Roots(baseDirectory).Select(r => Path.Combine(r, relativePath)).FirstOrDefault(File.Exists);
 
     /// <summary>
-    /// アプリを起こす支度：入っている exe、引き継ぎの引数、開く画面（IXVOFEN_A03_OPEN）。
-    /// どこにも入っていない時は FileNotFoundException。
+    /// アプリを、共通ログインの引き継ぎを付けて起こす：一覧（AppLaunchManifest）の位置を入っている所から探し、
+    /// 手元の名簿に会期を出して渡します。開く画面は IXVOFEN_A03_OPEN で渡します。
+    /// 一覧に無い時は InvalidDataException、どこにも入っていない時は FileNotFoundException、許可が無い時は InvalidOperationException。
     /// </summary>
-    public static ProcessStartInfo StartInfo(string relativePath, string baseDirectory, IEnumerable<string> handoffArgs, string? open)
+    public static (IssuedAuthSession Session, Process Child) Launch(AppLaunchManifest manifest, string baseDirectory,
+        SqliteAuthSessionAuthority authority, StoredUser user, string appId, CentralSessionContext? central, string? open,
+        string? localFolder = null)
     {
-        var exe = ExePath(relativePath, baseDirectory) ?? throw new FileNotFoundException("app-not-installed", relativePath);
-        var start = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe)! };
-        foreach (var a in handoffArgs) start.ArgumentList.Add(a);
-        if (open is not null) start.Environment["IXVOFEN_A03_OPEN"] = open;
-        return start;
+        var relative = manifest.Apps.FirstOrDefault(a => a.AppId == appId)?.ExecutableRelativePath
+            ?? throw new InvalidDataException("manifest-has-no-" + appId);
+        var root = Roots(baseDirectory).FirstOrDefault(r => File.Exists(Path.Combine(r, relative)))
+            ?? throw new FileNotFoundException("app-not-installed", relative);
+        var target = manifest.Target(root, appId);
+        var session = authority.Issue(user.Id, appId, TimeSpan.FromHours(new LoginPolicy().SessionHours));
+        // 子は起こした時の環境を受け継ぐので、起こす間だけ開く画面を置く。
+        var before = Environment.GetEnvironmentVariable(Program.A03OpenVariable);
+        Environment.SetEnvironmentVariable(Program.A03OpenVariable, open);
+        try { return (session, AuthenticatedAppLauncher.Launch(target, session, central, null, localFolder)); }
+        finally { Environment.SetEnvironmentVariable(Program.A03OpenVariable, before); }
     }
 
     /// <summary>いちばん新しい版（版を読めたものの中から）。</summary>

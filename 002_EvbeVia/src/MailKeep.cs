@@ -16,23 +16,23 @@ public static class MailKeep
     public static string RememberFile { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IXVOFEN", "AIメールの利用者.txt");
 
-    public static void Remember(Guid userId)
+    public static void Remember(int userId)
     {
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(RememberFile)!);
-            File.WriteAllText(RememberFile, userId.ToString("D"), new UTF8Encoding(false));
+            File.WriteAllText(RememberFile, userId.ToString(System.Globalization.CultureInfo.InvariantCulture), new UTF8Encoding(false));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { AppLog.Write("AIメール：利用者を控えられない"); }
     }
 
-    public static Guid? RememberedUser()
+    public static int? RememberedUser()
     {
-        try { return File.Exists(RememberFile) && Guid.TryParse(File.ReadAllText(RememberFile).Trim(), out var id) ? id : null; }
+        try { return File.Exists(RememberFile) && int.TryParse(File.ReadAllText(RememberFile).Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var id) ? id : null; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
     }
 
     /// <summary>画面なしの AIメールを動かし続けるか：控えた利用者がいて、手元の許可があるときだけ。</summary>
-    public static bool KeepsRunning(Func<Guid, bool> localAllows) =>
+    public static bool KeepsRunning(Func<int, bool> localAllows) =>
         RememberedUser() is { } user && localAllows(user);
 }

@@ -12,9 +12,9 @@ namespace EvbeVia;
 public sealed class MailKeepRunner(SqliteAuthSessionAuthority authority, AppLaunchManifest manifest, string baseDirectory)
 {
     public const string MailAppId = "brilevio.customer-mail-ai";
-    Guid? 利用者;
+    int? 利用者;
 
-    public Task BeginAfterLoginAsync(CentralSessionContext session, Guid userId, bool use)
+    public Task BeginAfterLoginAsync(CentralSessionContext session, int userId, bool use)
     {
         利用者 = userId;
         if (use) MailKeep.Remember(userId);

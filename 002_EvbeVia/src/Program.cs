@@ -612,13 +612,8 @@ public static partial class Program
             // 押したアプリを、引き継ぎ（会期）を渡して起こす。渡した会期は閉じる時に取り消す。
             void LaunchCore(string id, string? 開く)
             {
-                var entry = manifest.Apps.FirstOrDefault(a => a.AppId == id)
-                    ?? throw new InvalidDataException("manifest-has-no-" + id);
-                var (issued, handoffArgs) = BrilevioHandoffLauncher.Prepare(
-                    authority, user, id, BrilevioLoginWindow.LastCentralSession);
-                var child = Process.Start(AppInstallPlaces.StartInfo(
-                    entry.ExecutableRelativePath, AppContext.BaseDirectory, handoffArgs, 開く))
-                    ?? throw new InvalidOperationException("app-did-not-start");
+                var (issued, child) = AppInstallPlaces.Launch(manifest, AppContext.BaseDirectory, authority, user, id,
+                    BrilevioLoginWindow.LastCentralSession, 開く);
                 handles.Add(issued);
                 if (id == "brilevio.progressboard") { pmHandles.Add(issued); pmProcs.Add(child); }
                 AppLog.Write($"起動：{id} を起こした（番号 {child.Id}）");

@@ -88,7 +88,7 @@ public static class LocalUserArchive
     {
         var hashes = deletedEmailHashes.Select(h => h.ToLowerInvariant()).ToHashSet();
         var removed = 0;
-        foreach (var user in database.Users())
+        foreach (var user in new UserRepository(database).GetAll())
         {
             if (string.Equals(user.UserName, signedInUserName, StringComparison.OrdinalIgnoreCase)) continue;
             var hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(
@@ -98,7 +98,13 @@ public static class LocalUserArchive
             Directory.CreateDirectory(archive);
             File.WriteAllText(System.IO.Path.Combine(archive, nowUtc.ToString("yyyyMMddHHmmss") + "_" + user.Id.ToString("N") + ".txt"),
                 user.UserName + "\n" + user.DisplayName + "\n" + nowUtc.ToString("O"));
-            database.DeleteUser(user.Id);
+            using (var connection = database.Open())
+            using (var delete = connection.CreateCommand())
+            {
+                delete.CommandText = "DELETE FROM users WHERE id = $id";
+                delete.Parameters.AddWithValue("$id", user.Id);
+                delete.ExecuteNonQuery();
+            }
             removed++;
         }
         return removed;

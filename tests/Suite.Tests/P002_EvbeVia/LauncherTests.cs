@@ -1,23 +1,54 @@
 using System.Net;
 using System.Text;
+using AltaRo;
 using EvbeVia;
+using LandeRia;
+using LandeRia.Storage;
+using LandeRia.Wpf;
 
 namespace Suite.Tests.P002_EvbeVia;
 
 public class LauncherTests
 {
     [Fact]
-    public void MenuNotices_ContractLevelAndStaffLine_FreeAppCode()
+    public void Menu_ShowsTheServersAppsForACentralSession_ElseTheLocalPermission_AndItsNotices()
     {
-        Assert.Equal(NoticeLevel.Danger, AdminNotices.ContractLevel("ご契約は停止しています"));
-        Assert.Equal(NoticeLevel.Caution, AdminNotices.ContractLevel("ご契約の残りが 5 日です"));
-        Assert.Equal(NoticeLevel.Info, AdminNotices.ContractLevel("ご利用ありがとうございます"));
-        Assert.Equal("お試し：2027/01/31 まで（残り 3 日）", ContractLine.ForStaff("trial", new DateOnly(2027, 1, 31), 3));
-        Assert.Equal("ご契約は 2026/12/01 で終わりました", ContractLine.ForStaff("paid", new DateOnly(2026, 12, 1), -1));
+        var root = Directory.CreateTempSubdirectory("evbevia-menu-").FullName;
+        try
+        {
+            var db = new AuthDatabase(root);
+            db.Initialize();
+            var user = new UserRepository(db).Create("staff@example.test", "Staff", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var authority = new SqliteAuthSessionAuthority(db);
+            authority.SetAppPermission(user.Id, "brilevio.partnerboard", false);
+            Func<string, bool> local = id => authority.IsAppAllowed(user.Id, id);
+            var now = DateTimeOffset.Parse("2026-12-13T09:00:00Z");
+
+            Assert.Equal(["brilevio.progressboard", "brilevio.pc-diagnostic"], Program.VisibleAppIds(local, null, now));
+            var central = new CentralSessionContext
+            {
+                SessionHandle = "h1", TenantId = Guid.NewGuid(), UserId = Guid.NewGuid(), ExpiresAtUtc = now.AddHours(1),
+                AuthorizedAppCodes = ["pc-diagnostic", "customer-mail-ai", "partner-management"]
+            };
+            Assert.Equal(["brilevio.partnerboard", "brilevio.customer-mail-ai", "brilevio.pc-diagnostic"], Program.VisibleAppIds(local, central, now));
+            Assert.Empty(Program.VisibleAppIds(local, central, now.AddHours(2)));
+            Assert.Equal(["brilevio.progressboard", "brilevio.pc-diagnostic"],
+                Program.VisibleAppIds(local, new CentralSessionContext { SessionHandle = "h1", ExpiresAtUtc = now.AddHours(1) }, now));
+
+            Assert.True(Program.OnlyFreeApps(["brilevio.pc-diagnostic"]));
+            Assert.False(Program.OnlyFreeApps(["brilevio.pc-diagnostic", "brilevio.progressboard"]));
+            Assert.False(Program.OnlyFreeApps([]));
+            Assert.Equal(NoticeLevel.Danger, AdminNotices.ContractLevel("ご契約は停止しています"));
+            Assert.Equal(NoticeLevel.Caution, AdminNotices.ContractLevel("ご契約の残りが 5 日です"));
+            Assert.Equal(NoticeLevel.Info, AdminNotices.ContractLevel("ご利用ありがとうございます"));
+            Assert.Equal("お試し：2027/01/31 まで（残り 3 日）", ContractLine.ForStaff("trial", new DateOnly(2027, 1, 31), 3));
+            Assert.Equal("ご契約は 2026/12/01 で終わりました", ContractLine.ForStaff("paid", new DateOnly(2026, 12, 1), -1));
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]
-    public void Launch_RefusesASecondPressWithinTwoSeconds_AndFindsTheExeUnderTheInstallRoot()
+    public async Task Launch_RefusesASecondPressWithinTwoSeconds_AndStartsTheManifestsExeWithAHandoff()
     {
         var now = new DateTime(2026, 12, 13, 9, 0, 0, DateTimeKind.Utc);
         var gate = new OneAtATime(TimeSpan.FromSeconds(2), () => now);
@@ -32,16 +63,32 @@ public class LauncherTests
         var root = Directory.CreateTempSubdirectory("evbevia-").FullName;
         try
         {
-            var relative = Path.Combine("A03", "ProgressBoard.exe");
-            Assert.Null(AppInstallPlaces.ExePath(relative, root));
-            Directory.CreateDirectory(Path.Combine(root, "A03"));
-            File.WriteAllText(Path.Combine(root, relative), "");
-            Assert.Equal(Path.Combine(root, relative), AppInstallPlaces.ExePath(relative, root));
-            var start = AppInstallPlaces.StartInfo(relative, root, ["--handoff", "h1"], "master");
-            Assert.Equal(Path.Combine(root, relative), start.FileName);
-            Assert.Equal(["--handoff", "h1"], start.ArgumentList);
-            Assert.Equal("master", start.Environment["IXVOFEN_A03_OPEN"]);
-            Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.StartInfo("none.exe", root, [], null));
+            var db = new AuthDatabase(Path.Combine(root, "auth"));
+            db.Initialize();
+            var user = new UserRepository(db).Create("staff@example.test", "Staff", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var authority = new SqliteAuthSessionAuthority(db);
+            var app = Path.Combine(root, "app");
+            Directory.CreateDirectory(Path.Combine(app, "A03"));
+            File.WriteAllText(Path.Combine(app, AppLaunchManifest.FileName),
+                """{"apps":[{"appId":"brilevio.progressboard","executableRelativePath":"A03/ProgressBoard"},{"appId":"brilevio.partnerboard","executableRelativePath":"A02/PartnerBoard"}]}""");
+            var exe = Path.Combine(app, "A03", "ProgressBoard");
+            File.WriteAllText(exe, "#!/bin/sh\necho \"$IXVOFEN_A03_OPEN $*\" > \"$(dirname \"$0\")/ran.txt\"\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var manifest = AppLaunchManifest.Load(app);
+            var local = Path.Combine(root, "local");
+
+            var (session, child) = AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.progressboard", null, Program.MasterOpen, local);
+            await child.WaitForExitAsync();
+            var ran = File.ReadAllText(Path.Combine(app, "A03", "ran.txt")).Trim().Split(' ');
+            Assert.Equal(["master", AuthenticatedAppLauncher.RequestArgument], ran[..2]);
+            Assert.True(File.Exists(Path.Combine(local, "IXVOFEN", "handoff", ran[2] + ".json")));
+            Assert.Equal("brilevio.progressboard", authority.Find(session.Handle)!.AppId);
+            Assert.Null(Environment.GetEnvironmentVariable(Program.A03OpenVariable));
+
+            Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.partnerboard", null, null, local));
+            Assert.Throws<InvalidDataException>(() => AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.pc-diagnostic", null, null, local));
+            authority.SetAppPermission(user.Id, "brilevio.progressboard", false);
+            Assert.Throws<InvalidOperationException>(() => AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.progressboard", null, null, local));
             Assert.Equal("A01.0010.A0002", AppInstallPlaces.PickNewest(
                 [("a", "A01.0009.A0005"), ("b", "A01.0010.A0002"), ("c", null)]));
         }
@@ -56,7 +103,7 @@ public class LauncherTests
         try
         {
             MailKeep.RememberFile = Path.Combine(dir, "user.txt");
-            var user = Guid.NewGuid();
+            var user = 7;
             Assert.False(MailKeep.KeepsRunning(_ => true));
             MailKeep.Remember(user);
             Assert.True(MailKeep.KeepsRunning(id => id == user));

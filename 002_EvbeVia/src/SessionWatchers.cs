@@ -31,7 +31,7 @@ public static class DiskWatch
         timer.Tick += (_, _) =>
         {
             NwsFolders folders;
-            try { folders = NwsFolders.Load("共通"); }
+            try { folders = NwsFolders.Load(BrilevioAdminTopWindow.SettingsAppName); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) { return; }
             var where = string.IsNullOrWhiteSpace(folders.MainFolder) ? AuthFolderRecheck.StartedWith : folders.MainFolder;
             if (string.IsNullOrWhiteSpace(where)) return;

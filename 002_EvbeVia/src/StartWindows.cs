@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using AltaRo;
+using AltaRo.Wpf;
 using LandeRia;
 using LandeRia.Storage;
 
@@ -58,6 +59,10 @@ public sealed class BrilevioAdminTopWindow : Window
         panel.Children.Add(new TextBlock { Text = user.DisplayName + " さん（管理者）", FontSize = 18 });
         panel.Children.Add(new TextBlock { Text = "保存先：" + authFolder, FontSize = 12, Opacity = 0.7, Margin = new Thickness(0, 2, 0, 12) });
         panel.Children.Add(契約);
+        // 管理者の設定（保存先・バックアップ・認証設定など）。認証設定は共通ログインの名簿に残す。
+        var settings = new Button { Content = "管理者の設定", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 10), Padding = new Thickness(12, 4, 12, 4) };
+        settings.Click += (_, _) => BrilevioAdminWindow.Open(SettingsAppName, this, new LoginPolicyGateway(database, user.Role == UserRole.Admin));
+        panel.Children.Add(settings);
         foreach (var app in apps)
         {
             var row = new DockPanel { Margin = new Thickness(0, 4, 0, 4) };
@@ -76,6 +81,9 @@ public sealed class BrilevioAdminTopWindow : Window
         if (apps.Count == 0) panel.Children.Add(new TextBlock { Text = "使えるアプリがありません。" });
         Content = panel;
     }
+
+    /// <summary>玄関の設定の置き場の名（A01_共通ログイン）。</summary>
+    public const string SettingsAppName = "共通ログイン";
 
     /// <summary>玄関として開いた時（閉じると玄関が終わる）。</summary>
     public bool AsEntry { get; set; }

@@ -55,6 +55,15 @@ public sealed class AuthDatabase
             allowed INTEGER NOT NULL,
             expires_at TEXT,
             PRIMARY KEY(tenant_id, user_id, app_id, capability));
+        CREATE TABLE IF NOT EXISTS login_policy(
+            id INTEGER PRIMARY KEY CHECK(id = 1),
+            require_mfa INTEGER NOT NULL,
+            max_failed_attempts INTEGER NOT NULL,
+            lock_minutes INTEGER NOT NULL,
+            auth_version INTEGER NOT NULL,
+            mfa_version INTEGER NOT NULL,
+            lockout_version INTEGER NOT NULL,
+            last_operation_id TEXT);
         """;
 
     static AuthDatabase() => SQLitePCL.Batteries_V2.Init();

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using AltaRo;
+using AltaRo.Wpf;
 using EvbeVia;
 using LandeRia;
 using LandeRia.Storage;
@@ -189,6 +190,41 @@ public class LauncherTests
             File.WriteAllText(Path.Combine(root, UpdateInProgress.Marker), $"123\n{now.AddMinutes(-2):O}");
             Assert.True(UpdateInProgress.Active(root, now));
             Assert.False(UpdateInProgress.Active(root, now.AddMinutes(20)));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
+
+public class LoginPolicyGatewayTests
+{
+    [Fact]
+    public void SignInPolicy_IsLoadedAndSavedWithItsVersionCheck_AStaleVersionIsRefused()
+    {
+        var root = Directory.CreateTempSubdirectory("evbevia-policy-").FullName;
+        try
+        {
+            var db = new AuthDatabase(root);
+            db.Initialize();
+            var gateway = new LoginPolicyGateway(db, canWrite: true);
+            var first = gateway.Read();
+            Assert.Equal((10, 30, 0), (first.MaxFailedAttempts, first.LockoutMinutes, first.AuthPolicyVersion));
+
+            var op = Guid.NewGuid();
+            var save = new AuthenticationPolicyUiSaveRequest(true, 5, 60, 0, 0, 0, op);
+            var saved = gateway.Save(save);
+            Assert.True(saved.Committed);
+            Assert.Equal(new AuthenticationPolicyUiState(true, 5, 60, 1, 1, 1), new LoginPolicyGateway(db, false).Read());
+            var again = gateway.Save(save);
+            Assert.True(again.Replayed);
+            Assert.Equal(1, again.Current.AuthPolicyVersion);
+
+            var stale = gateway.Save(save with { MaxFailedAttempts = 7, OperationId = Guid.NewGuid() });
+            Assert.False(stale.Committed || stale.Replayed);
+            Assert.Equal(5, gateway.Read().MaxFailedAttempts);
+            Assert.False(gateway.Save(new(true, 100, 60, 1, 1, 1, Guid.NewGuid())).Committed);
+            Assert.False(new LoginPolicyGateway(db, false).Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid())).Committed);
+            var next = gateway.Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid()));
+            Assert.Equal(new AuthenticationPolicyUiState(true, 7, 60, 2, 1, 2), next.Current);
         }
         finally { Directory.Delete(root, true); }
     }

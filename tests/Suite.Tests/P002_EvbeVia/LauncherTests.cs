@@ -116,19 +116,6 @@ public class LauncherTests
     }
 
     [Fact]
-    public void UpdateCheck_ReadsTheServerVersionAndDecidesTheBanner()
-    {
-        var newer = DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0012.A0001","minimumVersion":"A01.0009.A0000"}""", "A01.0010.A0003"));
-        Assert.Equal(NoticeLevel.Info, newer!.Level);
-        Assert.Contains("A01.0012.A0001", newer.Title);
-        var tooOld = DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0012.A0001","minimumVersion":"A01.0011.A0000"}""", "A01.0010.A0003"));
-        Assert.Equal(NoticeLevel.Caution, tooOld!.Level);
-        Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0010.A0003"}""", "A01.0010.A0003")));
-        Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("not json", "A01.0010.A0003")));
-        Assert.Null(DesktopUpdate.NoticeFor(null));
-    }
-
-    [Fact]
     public void IdleSession_AsksForSignInAgainOnceTheDeadlinePasses_AfterProjectManagementCloses()
     {
         var now = DateTimeOffset.Parse("2026-12-13T09:00:00Z");
@@ -227,5 +214,41 @@ public class LoginPolicyGatewayTests
             Assert.Equal(new AuthenticationPolicyUiState(true, 7, 60, 2, 1, 2), next.Current);
         }
         finally { Directory.Delete(root, true); }
+    }
+}
+
+/// <summary>Sets BRILEVIO_SERVER_URL, so it runs in the collection that owns that variable.</summary>
+[Collection(Suite.Tests.P006_AltaRo.AltaRoRoot.Name)]
+public class LauncherServerTests
+{
+    [Fact]
+    public async Task UpdateCheck_ReadsTheServersVersionAndDecidesTheBanner()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder(["--urls", "http://127.0.0.1:0"]);
+        await using var server = builder.Build();
+        CentralServer.Routes.MapLauncher(server);
+        await server.StartAsync();
+        var before = Environment.GetEnvironmentVariable(NwsSettings.ServerUrlVariable);
+        try
+        {
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, server.Urls.First());
+            Assert.Null(DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0010.A0003")));
+            CentralServer.Routes.DesktopVersions["desktop"] = new("A01.0012.A0001", "A01.0009.A0000", null);
+            var newer = DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0010.A0003"));
+            Assert.Equal(NoticeLevel.Info, newer!.Level);
+            Assert.Contains("A01.0012.A0001", newer.Title);
+            CentralServer.Routes.DesktopVersions["desktop"] = new("A01.0012.A0001", "A01.0011.A0000", null);
+            Assert.Equal(NoticeLevel.Caution, DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0010.A0003"))!.Level);
+            Assert.Null(DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0012.A0001")));
+            Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("not json", "A01.0010.A0003")));
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, "http://127.0.0.1:1");
+            Assert.Null(await DesktopUpdate.CheckAsync("A01.0010.A0003"));
+        }
+        finally
+        {
+            CentralServer.Routes.DesktopVersions.Clear();
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, before);
+            await server.StopAsync();
+        }
     }
 }

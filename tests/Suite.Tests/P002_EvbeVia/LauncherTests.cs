@@ -104,11 +104,16 @@ public class LauncherTests
         try
         {
             MailKeep.RememberFile = Path.Combine(dir, "user.txt");
-            var user = 7;
-            Assert.False(MailKeep.KeepsRunning(_ => true));
-            MailKeep.Remember(user);
-            Assert.True(MailKeep.KeepsRunning(id => id == user));
-            Assert.False(MailKeep.KeepsRunning(_ => false));
+            var db = new AuthDatabase(Path.Combine(dir, "auth"));
+            db.Initialize();
+            var user = new UserRepository(db).Create("staff@example.test", "Staff", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var authority = new SqliteAuthSessionAuthority(db);
+            Func<int, bool> local = id => authority.IsAppAllowed(id, MailKeepRunner.MailAppId);
+            Assert.False(MailKeep.KeepsRunning(local));
+            MailKeep.Remember(user.Id);
+            Assert.True(MailKeep.KeepsRunning(local));
+            authority.SetAppPermission(user.Id, MailKeepRunner.MailAppId, false);
+            Assert.False(MailKeep.KeepsRunning(local));
             Assert.Null(MailKeep.SyncLocalPermission(true, true));
             Assert.False(MailKeep.SyncLocalPermission(false, true));
         }

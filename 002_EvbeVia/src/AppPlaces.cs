@@ -37,7 +37,7 @@ public static partial class AppInstallPlaces
     /// 一覧に無い時は InvalidDataException、どこにも入っていない時は FileNotFoundException、許可が無い時は InvalidOperationException。
     /// </summary>
     public static (IssuedAuthSession Session, Process Child) Launch(AppLaunchManifest manifest, string baseDirectory,
-        SqliteAuthSessionAuthority authority, StoredUser user, string appId, CentralSessionContext? central, string? open,
+        SqliteAuthSessionAuthority authority, int userId, string appId, CentralSessionContext? central, string? open,
         string? localFolder = null)
     {
         var relative = manifest.Apps.FirstOrDefault(a => a.AppId == appId)?.ExecutableRelativePath
@@ -45,7 +45,7 @@ public static partial class AppInstallPlaces
         var root = Roots(baseDirectory).FirstOrDefault(r => File.Exists(Path.Combine(r, relative)))
             ?? throw new FileNotFoundException("app-not-installed", relative);
         var target = manifest.Target(root, appId);
-        var session = authority.Issue(user.Id, appId, TimeSpan.FromHours(new LoginPolicy().SessionHours));
+        var session = authority.Issue(userId, appId, TimeSpan.FromHours(new LoginPolicy().SessionHours));
         // 子は起こした時の環境を受け継ぐので、起こす間だけ開く画面を置く。
         var before = Environment.GetEnvironmentVariable(Program.A03OpenVariable);
         Environment.SetEnvironmentVariable(Program.A03OpenVariable, open);

@@ -13,10 +13,12 @@ public sealed class MailKeepRunner(SqliteAuthSessionAuthority authority, AppLaun
 {
     public const string MailAppId = "brilevio.customer-mail-ai";
     int? 利用者;
+    CentralSessionContext? 会期;
 
     public Task BeginAfterLoginAsync(CentralSessionContext session, int userId, bool use)
     {
         利用者 = userId;
+        会期 = session;
         if (use) MailKeep.Remember(userId);
         AppLog.Write("AIメール：サインインの後に" + (use ? "動かす" : "止める"));
         return Task.Run(() => Apply(use));
@@ -33,8 +35,10 @@ public sealed class MailKeepRunner(SqliteAuthSessionAuthority authority, AppLaun
         if (use && running.Length == 0)
         {
             if (exe is null) throw new InvalidDataException("AIメールが入っていません");
-            Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe)! });
-            AppLog.Write("AIメール：動かした");
+            // AIメールは共通ログインの引き継ぎ（会期つき）が無いと開かない。画面なしの時は会期が無いので、見張るだけ。
+            if (会期 is null || 利用者 is not { } user) { AppLog.Write("AIメール：会期が無いので起こさない"); return; }
+            var (_, child) = AppInstallPlaces.Launch(manifest, baseDirectory, authority, user, MailAppId, 会期, null);
+            AppLog.Write("AIメール：動かした（番号 " + child.Id + "）");
         }
         else if (!use && running.Length > 0)
         {

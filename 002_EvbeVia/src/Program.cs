@@ -612,7 +612,7 @@ public static partial class Program
             // 押したアプリを、引き継ぎ（会期）を渡して起こす。渡した会期は閉じる時に取り消す。
             void LaunchCore(string id, string? 開く)
             {
-                var (issued, child) = AppInstallPlaces.Launch(manifest, AppContext.BaseDirectory, authority, user, id,
+                var (issued, child) = AppInstallPlaces.Launch(manifest, AppContext.BaseDirectory, authority, user.Id, id,
                     BrilevioLoginWindow.LastCentralSession, 開く);
                 handles.Add(issued);
                 if (id == "brilevio.progressboard") { pmHandles.Add(issued); pmProcs.Add(child); }

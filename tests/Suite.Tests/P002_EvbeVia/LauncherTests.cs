@@ -78,7 +78,7 @@ public class LauncherTests
             var manifest = AppLaunchManifest.Load(app);
             var local = Path.Combine(root, "local");
 
-            var (session, child) = AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.progressboard", null, Program.MasterOpen, local);
+            var (session, child) = AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.progressboard", null, Program.MasterOpen, local);
             await child.WaitForExitAsync();
             var ran = File.ReadAllText(Path.Combine(app, "A03", "ran.txt")).Trim().Split(' ');
             Assert.Equal(["master", AuthenticatedAppLauncher.RequestArgument], ran[..2]);
@@ -86,10 +86,10 @@ public class LauncherTests
             Assert.Equal("brilevio.progressboard", authority.Find(session.Handle)!.AppId);
             Assert.Null(Environment.GetEnvironmentVariable(Program.A03OpenVariable));
 
-            Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.partnerboard", null, null, local));
-            Assert.Throws<InvalidDataException>(() => AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.pc-diagnostic", null, null, local));
+            Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.partnerboard", null, null, local));
+            Assert.Throws<InvalidDataException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.pc-diagnostic", null, null, local));
             authority.SetAppPermission(user.Id, "brilevio.progressboard", false);
-            Assert.Throws<InvalidOperationException>(() => AppInstallPlaces.Launch(manifest, app, authority, user, "brilevio.progressboard", null, null, local));
+            Assert.Throws<InvalidOperationException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.progressboard", null, null, local));
             Assert.Equal("A01.0010.A0002", AppInstallPlaces.PickNewest(
                 [("a", "A01.0009.A0005"), ("b", "A01.0010.A0002"), ("c", null)]));
         }

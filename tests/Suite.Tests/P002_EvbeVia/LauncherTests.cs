@@ -145,7 +145,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public async Task DeletedSession_RaisesDeletedOnce_AndDeletedUsersAreRead()
+    public async Task DeletedSession_RaisesDeletedOnce_AndEmployeesDeletedElsewhereAreArchivedAndRemoved()
     {
         var texts = new List<string>();
         Action<string> seen = texts.Add;
@@ -164,6 +164,22 @@ public class LauncherTests
         Assert.Equal(["ab12"], (await SessionGate.DeletedEmailHashesAsync(users, "h1", CancellationToken.None))!);
         using var down = new HttpClient(new Answer("/other", "{}")) { BaseAddress = new Uri("http://server.invalid/") };
         Assert.Null(await SessionGate.DeletedEmailHashesAsync(down, "h1", CancellationToken.None));
+
+        var root = Directory.CreateTempSubdirectory("evbevia-gone-").FullName;
+        try
+        {
+            var db = new AuthDatabase(root);
+            db.Initialize();
+            var repository = new UserRepository(db);
+            var gone = repository.Create("Gone@example.test", "Gone", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            repository.Create("me@example.test", "Me", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            string Hash(string mail) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(mail)));
+            Assert.Equal(1, LocalUserArchive.CleanUp(db, [Hash("gone@example.test").ToUpperInvariant(), Hash("me@example.test")],
+                "me@example.test", DateTime.UtcNow));
+            Assert.Equal(["me@example.test"], repository.GetAll().Select(u => u.UserName));
+            Assert.Contains("Gone@example.test", File.ReadAllText(Directory.GetFiles(Path.Combine(root, "消した物")).Single()));
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]

@@ -1,23 +1,55 @@
 using System.Net;
 using System.Text;
+using AltaRo;
+using AltaRo.Wpf;
 using EvbeVia;
+using LandeRia;
+using LandeRia.Storage;
+using LandeRia.Wpf;
 
 namespace Suite.Tests.P002_EvbeVia;
 
 public class LauncherTests
 {
     [Fact]
-    public void MenuNotices_ContractLevelAndStaffLine_FreeAppCode()
+    public void Menu_ShowsTheServersAppsForACentralSession_ElseTheLocalPermission_AndItsNotices()
     {
-        Assert.Equal(NoticeLevel.Danger, AdminNotices.ContractLevel("ご契約は停止しています"));
-        Assert.Equal(NoticeLevel.Caution, AdminNotices.ContractLevel("ご契約の残りが 5 日です"));
-        Assert.Equal(NoticeLevel.Info, AdminNotices.ContractLevel("ご利用ありがとうございます"));
-        Assert.Equal("お試し：2027/01/31 まで（残り 3 日）", ContractLine.ForStaff("trial", new DateOnly(2027, 1, 31), 3));
-        Assert.Equal("ご契約は 2026/12/01 で終わりました", ContractLine.ForStaff("paid", new DateOnly(2026, 12, 1), -1));
+        var root = Directory.CreateTempSubdirectory("evbevia-menu-").FullName;
+        try
+        {
+            var db = new AuthDatabase(root);
+            db.Initialize();
+            var user = new UserRepository(db).Create("staff@example.test", "Staff", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var authority = new SqliteAuthSessionAuthority(db);
+            authority.SetAppPermission(user.Id, "brilevio.partnerboard", false);
+            Func<string, bool> local = id => authority.IsAppAllowed(user.Id, id);
+            var now = DateTimeOffset.Parse("2026-12-13T09:00:00Z");
+
+            Assert.Equal(["brilevio.progressboard", "brilevio.pc-diagnostic"], Program.VisibleAppIds(local, null, now));
+            var central = new CentralSessionContext
+            {
+                SessionHandle = "h1", TenantId = Guid.NewGuid(), UserId = Guid.NewGuid(), ExpiresAtUtc = now.AddHours(1),
+                AuthorizedAppCodes = ["pc-diagnostic", "customer-mail-ai", "partner-management"]
+            };
+            Assert.Equal(["brilevio.partnerboard", "brilevio.customer-mail-ai", "brilevio.pc-diagnostic"], Program.VisibleAppIds(local, central, now));
+            Assert.Empty(Program.VisibleAppIds(local, central, now.AddHours(2)));
+            Assert.Equal(["brilevio.progressboard", "brilevio.pc-diagnostic"],
+                Program.VisibleAppIds(local, new CentralSessionContext { SessionHandle = "h1", ExpiresAtUtc = now.AddHours(1) }, now));
+
+            Assert.True(Program.OnlyFreeApps(["brilevio.pc-diagnostic"]));
+            Assert.False(Program.OnlyFreeApps(["brilevio.pc-diagnostic", "brilevio.progressboard"]));
+            Assert.False(Program.OnlyFreeApps([]));
+            Assert.Equal(NoticeLevel.Danger, AdminNotices.ContractLevel("ご契約は停止しています"));
+            Assert.Equal(NoticeLevel.Caution, AdminNotices.ContractLevel("ご契約の残りが 5 日です"));
+            Assert.Equal(NoticeLevel.Info, AdminNotices.ContractLevel("ご利用ありがとうございます"));
+            Assert.Equal("お試し：2027/01/31 まで（残り 3 日）", ContractLine.ForStaff("trial", new DateOnly(2027, 1, 31), 3));
+            Assert.Equal("ご契約は 2026/12/01 で終わりました", ContractLine.ForStaff("paid", new DateOnly(2026, 12, 1), -1));
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]
-    public void Launch_RefusesASecondPressWithinTwoSeconds_AndFindsTheExeUnderTheInstallRoot()
+    public async Task Launch_RefusesASecondPressWithinTwoSeconds_AndStartsTheManifestsExeWithAHandoff()
     {
         var now = new DateTime(2026, 12, 13, 9, 0, 0, DateTimeKind.Utc);
         var gate = new OneAtATime(TimeSpan.FromSeconds(2), () => now);
@@ -32,16 +64,32 @@ public class LauncherTests
         var root = Directory.CreateTempSubdirectory("evbevia-").FullName;
         try
         {
-            var relative = Path.Combine("A03", "ProgressBoard.exe");
-            Assert.Null(AppInstallPlaces.ExePath(relative, root));
-            Directory.CreateDirectory(Path.Combine(root, "A03"));
-            File.WriteAllText(Path.Combine(root, relative), "");
-            Assert.Equal(Path.Combine(root, relative), AppInstallPlaces.ExePath(relative, root));
-            var start = AppInstallPlaces.StartInfo(relative, root, ["--handoff", "h1"], "master");
-            Assert.Equal(Path.Combine(root, relative), start.FileName);
-            Assert.Equal(["--handoff", "h1"], start.ArgumentList);
-            Assert.Equal("master", start.Environment["IXVOFEN_A03_OPEN"]);
-            Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.StartInfo("none.exe", root, [], null));
+            var db = new AuthDatabase(Path.Combine(root, "auth"));
+            db.Initialize();
+            var user = new UserRepository(db).Create("staff@example.test", "Staff", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var authority = new SqliteAuthSessionAuthority(db);
+            var app = Path.Combine(root, "app");
+            Directory.CreateDirectory(Path.Combine(app, "A03"));
+            File.WriteAllText(Path.Combine(app, AppLaunchManifest.FileName),
+                """{"apps":[{"appId":"brilevio.progressboard","executableRelativePath":"A03/ProgressBoard"},{"appId":"brilevio.partnerboard","executableRelativePath":"A02/PartnerBoard"}]}""");
+            var exe = Path.Combine(app, "A03", "ProgressBoard");
+            File.WriteAllText(exe, "#!/bin/sh\necho \"$IXVOFEN_A03_OPEN $*\" > \"$(dirname \"$0\")/ran.txt\"\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var manifest = AppLaunchManifest.Load(app);
+            var local = Path.Combine(root, "local");
+
+            var (session, child) = AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.progressboard", null, Program.MasterOpen, local);
+            await child.WaitForExitAsync();
+            var ran = File.ReadAllText(Path.Combine(app, "A03", "ran.txt")).Trim().Split(' ');
+            Assert.Equal(["master", AuthenticatedAppLauncher.RequestArgument], ran[..2]);
+            Assert.True(File.Exists(Path.Combine(local, "IXVOFEN", "handoff", ran[2] + ".json")));
+            Assert.Equal("brilevio.progressboard", authority.Find(session.Handle)!.AppId);
+            Assert.Null(Environment.GetEnvironmentVariable(Program.A03OpenVariable));
+
+            Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.partnerboard", null, null, local));
+            Assert.Throws<InvalidDataException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.pc-diagnostic", null, null, local));
+            authority.SetAppPermission(user.Id, "brilevio.progressboard", false);
+            Assert.Throws<InvalidOperationException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.progressboard", null, null, local));
             Assert.Equal("A01.0010.A0002", AppInstallPlaces.PickNewest(
                 [("a", "A01.0009.A0005"), ("b", "A01.0010.A0002"), ("c", null)]));
         }
@@ -56,28 +104,20 @@ public class LauncherTests
         try
         {
             MailKeep.RememberFile = Path.Combine(dir, "user.txt");
-            var user = Guid.NewGuid();
-            Assert.False(MailKeep.KeepsRunning(_ => true));
-            MailKeep.Remember(user);
-            Assert.True(MailKeep.KeepsRunning(id => id == user));
-            Assert.False(MailKeep.KeepsRunning(_ => false));
+            var db = new AuthDatabase(Path.Combine(dir, "auth"));
+            db.Initialize();
+            var user = new UserRepository(db).Create("staff@example.test", "Staff", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var authority = new SqliteAuthSessionAuthority(db);
+            Func<int, bool> local = id => authority.IsAppAllowed(id, MailKeepRunner.MailAppId);
+            Assert.False(MailKeep.KeepsRunning(local));
+            MailKeep.Remember(user.Id);
+            Assert.True(MailKeep.KeepsRunning(local));
+            authority.SetAppPermission(user.Id, MailKeepRunner.MailAppId, false);
+            Assert.False(MailKeep.KeepsRunning(local));
             Assert.Null(MailKeep.SyncLocalPermission(true, true));
             Assert.False(MailKeep.SyncLocalPermission(false, true));
         }
         finally { MailKeep.RememberFile = before; Directory.Delete(dir, true); }
-    }
-
-    [Fact]
-    public void UpdateCheck_ReadsTheServerVersionAndDecidesTheBanner()
-    {
-        var newer = DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0012.A0001","minimumVersion":"A01.0009.A0000"}""", "A01.0010.A0003"));
-        Assert.Equal(NoticeLevel.Info, newer!.Level);
-        Assert.Contains("A01.0012.A0001", newer.Title);
-        var tooOld = DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0012.A0001","minimumVersion":"A01.0011.A0000"}""", "A01.0010.A0003"));
-        Assert.Equal(NoticeLevel.Caution, tooOld!.Level);
-        Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("""{"latestVersion":"A01.0010.A0003"}""", "A01.0010.A0003")));
-        Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("not json", "A01.0010.A0003")));
-        Assert.Null(DesktopUpdate.NoticeFor(null));
     }
 
     [Fact]
@@ -105,7 +145,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public async Task DeletedSession_RaisesDeletedOnce_AndDeletedUsersAreRead()
+    public async Task DeletedSession_RaisesDeletedOnce_AndEmployeesDeletedElsewhereAreArchivedAndRemoved()
     {
         var texts = new List<string>();
         Action<string> seen = texts.Add;
@@ -124,6 +164,22 @@ public class LauncherTests
         Assert.Equal(["ab12"], (await SessionGate.DeletedEmailHashesAsync(users, "h1", CancellationToken.None))!);
         using var down = new HttpClient(new Answer("/other", "{}")) { BaseAddress = new Uri("http://server.invalid/") };
         Assert.Null(await SessionGate.DeletedEmailHashesAsync(down, "h1", CancellationToken.None));
+
+        var root = Directory.CreateTempSubdirectory("evbevia-gone-").FullName;
+        try
+        {
+            var db = new AuthDatabase(root);
+            db.Initialize();
+            var repository = new UserRepository(db);
+            var gone = repository.Create("Gone@example.test", "Gone", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            repository.Create("me@example.test", "Me", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            string Hash(string mail) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(mail)));
+            Assert.Equal(1, LocalUserArchive.CleanUp(db, [Hash("gone@example.test").ToUpperInvariant(), Hash("me@example.test")],
+                "me@example.test", DateTime.UtcNow));
+            Assert.Equal(["me@example.test"], repository.GetAll().Select(u => u.UserName));
+            Assert.Contains("Gone@example.test", File.ReadAllText(Directory.GetFiles(Path.Combine(root, "消した物")).Single()));
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]
@@ -144,5 +200,76 @@ public class LauncherTests
             Assert.False(UpdateInProgress.Active(root, now.AddMinutes(20)));
         }
         finally { Directory.Delete(root, true); }
+    }
+}
+
+public class LoginPolicyGatewayTests
+{
+    [Fact]
+    public void SignInPolicy_IsLoadedAndSavedWithItsVersionCheck_AStaleVersionIsRefused()
+    {
+        var root = Directory.CreateTempSubdirectory("evbevia-policy-").FullName;
+        try
+        {
+            var db = new AuthDatabase(root);
+            db.Initialize();
+            var gateway = new LoginPolicyGateway(db, canWrite: true);
+            var first = gateway.Read();
+            Assert.Equal((10, 30, 0), (first.MaxFailedAttempts, first.LockoutMinutes, first.AuthPolicyVersion));
+
+            var op = Guid.NewGuid();
+            var save = new AuthenticationPolicyUiSaveRequest(true, 5, 60, 0, 0, 0, op);
+            var saved = gateway.Save(save);
+            Assert.True(saved.Committed);
+            Assert.Equal(new AuthenticationPolicyUiState(true, 5, 60, 1, 1, 1), new LoginPolicyGateway(db, false).Read());
+            var again = gateway.Save(save);
+            Assert.True(again.Replayed);
+            Assert.Equal(1, again.Current.AuthPolicyVersion);
+
+            var stale = gateway.Save(save with { MaxFailedAttempts = 7, OperationId = Guid.NewGuid() });
+            Assert.False(stale.Committed || stale.Replayed);
+            Assert.Equal(5, gateway.Read().MaxFailedAttempts);
+            Assert.False(gateway.Save(new(true, 100, 60, 1, 1, 1, Guid.NewGuid())).Committed);
+            Assert.False(new LoginPolicyGateway(db, false).Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid())).Committed);
+            var next = gateway.Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid()));
+            Assert.Equal(new AuthenticationPolicyUiState(true, 7, 60, 2, 1, 2), next.Current);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
+
+/// <summary>Sets BRILEVIO_SERVER_URL, so it runs in the collection that owns that variable.</summary>
+[Collection(Suite.Tests.P006_AltaRo.AltaRoRoot.Name)]
+public class LauncherServerTests
+{
+    [Fact]
+    public async Task UpdateCheck_ReadsTheServersVersionAndDecidesTheBanner()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder(["--urls", "http://127.0.0.1:0"]);
+        await using var server = builder.Build();
+        CentralServer.Routes.MapLauncher(server);
+        await server.StartAsync();
+        var before = Environment.GetEnvironmentVariable(NwsSettings.ServerUrlVariable);
+        try
+        {
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, server.Urls.First());
+            Assert.Null(DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0010.A0003")));
+            CentralServer.Routes.DesktopVersions["desktop"] = new("A01.0012.A0001", "A01.0009.A0000", null);
+            var newer = DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0010.A0003"));
+            Assert.Equal(NoticeLevel.Info, newer!.Level);
+            Assert.Contains("A01.0012.A0001", newer.Title);
+            CentralServer.Routes.DesktopVersions["desktop"] = new("A01.0012.A0001", "A01.0011.A0000", null);
+            Assert.Equal(NoticeLevel.Caution, DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0010.A0003"))!.Level);
+            Assert.Null(DesktopUpdate.NoticeFor(await DesktopUpdate.CheckAsync("A01.0012.A0001")));
+            Assert.Null(DesktopUpdate.NoticeFor(DesktopUpdate.Read("not json", "A01.0010.A0003")));
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, "http://127.0.0.1:1");
+            Assert.Null(await DesktopUpdate.CheckAsync("A01.0010.A0003"));
+        }
+        finally
+        {
+            CentralServer.Routes.DesktopVersions.Clear();
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, before);
+            await server.StopAsync();
+        }
     }
 }

@@ -68,7 +68,7 @@ public partial class AiTokenWindow : System.Windows.Window
     }
 
     private AltaRo.IxvoFenLimit limit = new();
-    private AltaRo.BrilevioUsage usage = new();
+    private AltaRo.NwsUsage usage = new();
     private AiUsageNotificationSettings notification = new();
     private static readonly System.Windows.Media.Brush Gray = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(105, 114, 126));
     private static readonly System.Windows.Media.Brush Red = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(176, 48, 48));
@@ -85,7 +85,7 @@ public partial class AiTokenWindow : System.Windows.Window
         // A missing or unreadable limit or usage file falls back to an empty object, so the window
         // still opens and shows default values rather than failing.
         try { limit = AltaRo.IxvoFenLimit.Load(appName); } catch (System.Exception) { limit = new AltaRo.IxvoFenLimit(); }
-        try { usage = AltaRo.BrilevioUsage.Load(appName); } catch (System.Exception) { usage = new AltaRo.BrilevioUsage(); }
+        try { usage = AltaRo.NwsUsage.Load(appName); } catch (System.Exception) { usage = new AltaRo.NwsUsage(); }
         notification = AiUsageNotificationSettings.Load(appName);
 
         // Non-admins get the cards disabled rather than hidden, so they can still read the current
@@ -313,7 +313,7 @@ public partial class AiTokenWindow : System.Windows.Window
         /// cannot make every user amber or disable the warning.
         /// </summary>
         public double NormalizedRatio => double.IsFinite(Ratio) && Ratio >= 0.5 && Ratio < 1 ? Ratio : 0.8;
-        static string PathFor(string app) => BrilevioPaths.SharedFile(app, "AI通知設定.json");
+        static string PathFor(string app) => NwsPaths.SharedFile(app, "AI通知設定.json");
         public static AiUsageNotificationSettings Load(string app)
         {
             // A missing, empty or corrupt file yields the defaults: enabled at 0.8.

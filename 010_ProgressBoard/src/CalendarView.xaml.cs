@@ -402,7 +402,7 @@ public partial class CalendarView : System.Windows.Window
         var lateProxy = FollowUpLogic.LateAfterProxy(data, new ProxyRecordStore(null).All(), DateTime.Today);
         // Assignee and viewer are compared after the same name normalization, so spelling variants
         // of one person match.
-        var mine = lateProxy.Count(x => AltaRo.BrilevioNames.Current("プロジェクト管理").Normalize(x.Assignee) == AltaRo.BrilevioNames.Current("プロジェクト管理").Normalize(Viewer));
+        var mine = lateProxy.Count(x => AltaRo.NwsNames.Current("プロジェクト管理").Normalize(x.Assignee) == AltaRo.NwsNames.Current("プロジェクト管理").Normalize(Viewer));
         var overdue = FollowUpLogic.OverdueHierarchy(data, Viewer, DateTime.Today).Count;
         FollowUpBanner.Visibility = (FollowUpLogic.ShouldOffer(unanswered.Count) || mine > 0 || overdue > 0)
             ? Visibility.Visible : Visibility.Collapsed;
@@ -410,7 +410,7 @@ public partial class CalendarView : System.Windows.Window
         {
             return;
         }
-        string aiLabel = AltaRo.BrilevioNames.Current("プロジェクト管理").Apply("{AI主}");
+        string aiLabel = AltaRo.NwsNames.Current("プロジェクト管理").Apply("{AI主}");
         // Message priority is unanswered first, then late proxies, then overdue tasks.
         FollowUpText.Text = FollowUpLogic.ShouldOffer(unanswered.Count)
             ? $"{aiLabel}から　未回答が {unanswered.Count}件 たまっています。"

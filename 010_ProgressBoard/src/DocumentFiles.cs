@@ -90,7 +90,7 @@ public static class DocumentFiles
         return AddWithAuthority(dataFolder, project, files, actor,
             () => new ProgressDataService().Load(MainWindow.FindDataPath()).Projects
                 .FirstOrDefault(p => p.ProjectId == project.ProjectId),
-            SharedFolderWindow.ReloadActorFrom(BrilevioPaths.AuthFolder),
+            SharedFolderWindow.ReloadActorFrom(NwsPaths.AuthFolder),
             () => Application.UpdateHoldWatch.HoldSeen);
     }
 
@@ -176,7 +176,7 @@ public static class DocumentFiles
         return DeleteWithAuthority(dataFolder, project, path, actor,
             () => new ProgressDataService().Load(MainWindow.FindDataPath()).Projects
                 .FirstOrDefault(p => p.ProjectId == project.ProjectId),
-            SharedFolderWindow.ReloadActorFrom(BrilevioPaths.AuthFolder),
+            SharedFolderWindow.ReloadActorFrom(NwsPaths.AuthFolder),
             () => Application.UpdateHoldWatch.HoldSeen);
     }
 

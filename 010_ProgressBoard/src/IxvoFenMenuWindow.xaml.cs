@@ -164,7 +164,7 @@ namespace ProgressBoard
                 // Any failure to read the manifest or find the target counts as "no partner app".
                 // The local window is used instead.
                 exe = AppLaunchManifest.Load(AppContext.BaseDirectory)
-                    .Target(AppContext.BaseDirectory, "nws.partnerboard").ExecutablePath;
+                    .Target(AppContext.BaseDirectory, "brilevio.partnerboard").ExecutablePath;
             }
             catch { }
 
@@ -182,9 +182,9 @@ namespace ProgressBoard
                         // An existing broker login's authority is reused when present. The session
                         // is issued for the partner app only and lasts 12 hours.
                         IssuedAuthSession session = (App.BrokerLogin?.Authority ?? new SqliteAuthSessionAuthority(db, null))
-                            .Issue(App.User.Id, "nws.partnerboard", TimeSpan.FromHours(12));
+                            .Issue(App.User.Id, "brilevio.partnerboard", TimeSpan.FromHours(12));
                         AuthenticatedAppLauncher.Launch(
-                            AppLaunchManifest.Load(AppContext.BaseDirectory).Target(AppContext.BaseDirectory, "nws.partnerboard"),
+                            AppLaunchManifest.Load(AppContext.BaseDirectory).Target(AppContext.BaseDirectory, "brilevio.partnerboard"),
                             session, null, null);
                     }
                     else
@@ -223,7 +223,7 @@ namespace ProgressBoard
             // Mirrors the lookup in 取引先管理をひらく. Both must resolve the same target name, or the note
             // and the behaviour disagree.
             try { return AppLaunchManifest.Load(AppContext.BaseDirectory)
-                .Target(AppContext.BaseDirectory, "nws.partnerboard").ExecutablePath; }
+                .Target(AppContext.BaseDirectory, "brilevio.partnerboard").ExecutablePath; }
             catch { return null; }
         }
 

@@ -390,7 +390,7 @@ namespace ProgressBoard
             {
                 string folder = Path.GetDirectoryName(dataPath) ?? ".";
                 ReadMarks marks = ReadMarks.Load(folder, CurrentPerson);
-                AltaRo.BrilevioNames names = AltaRo.BrilevioNames.Current(AppName);
+                AltaRo.NwsNames names = AltaRo.NwsNames.Current(AppName);
                 rows = TaskOversight.RedOrange(TaskOversight.Collect(
                     boardData.Projects, steps, CurrentPerson, DateOnly.FromDateTime(DateTime.Today),
                     id => TaskSeenMarks.SeenOf(marks, id),

@@ -524,7 +524,7 @@ public partial class App : System.Windows.Application
         if (!SignIn(e.Args)) { Shutdown(); return; }
 
         bool fromCommonLogin = BrokerLogin is not null;
-        bool isUserAdministrator = User?.Role == LandeRia.UserRole.Administrator;
+        bool isUserAdministrator = User?.Role == LandeRia.UserRole.Admin;
         // A general user from the common login skips the menu entirely. Only administrators, or
         // launches without a broker login, see the menu.
         if (FromCommonLoginAsGeneralUser(fromCommonLogin, isUserAdministrator))
@@ -536,7 +536,7 @@ public partial class App : System.Windows.Application
         string? openEnv = Environment.GetEnvironmentVariable("IXVOFEN_A03_OPEN");
 
         /* 管理者だけが入口の開く先を決められる。通常の利用者へ管理者の入口を触れさせない。 */
-        if (OpenMasterOnStart(openEnv, User?.Role == LandeRia.UserRole.Administrator))
+        if (OpenMasterOnStart(openEnv, User?.Role == LandeRia.UserRole.Admin))
             menu.Loaded += (_, _) => menu.OpenProjectMaster();
 
         // ShowDialog blocks until the menu closes. Its Choice then decides whether the board
@@ -580,7 +580,7 @@ public partial class App : System.Windows.Application
             || !CanEnterProjectManagement(
                 !(BrokerLogin is null),
                 User.Id,
-                User.Role == LandeRia.UserRole.Administrator))
+                User.Role == LandeRia.UserRole.Admin))
         {
             MessageBox.Show("プロジェクト管理の利用者としてまだ登録されていません。\nユーザー管理者へ登録を依頼してください。",
                 "プロジェクト管理", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -630,7 +630,7 @@ public partial class App : System.Windows.Application
         /* 入口のメニューはログインしていないと開けないため、ここで入る。 */
         AltaRo.NwsPaths.CopyAuthOnce("プロジェクト管理");
         string shared = AltaRo.NwsPaths.AuthFolder;
-        BrokerLogin = LandeRia.Wpf.HandoffLoginResolver.Resolve(args, "nws.progressboard", shared);
+        BrokerLogin = LandeRia.Wpf.HandoffLoginResolver.Resolve(args, "brilevio.progressboard", shared);
         // This ignores the developer flag. Without a broker login, every launch is refused,
         // including on a developer PC.
         if (MustComeFromCommonLogin(BrokerLogin is not null, AltaRo.NwsPaths.FindDeveloperFolder() is not null))
@@ -652,7 +652,7 @@ public partial class App : System.Windows.Application
         if (MustWaitForCompanyFolder(BrokerLogin is not null, effectiveCompany,
                 AltaRo.NwsPaths.FindDeveloperFolder() is not null))
         {
-            var admin = BrokerLogin?.User?.Role == LandeRia.UserRole.Administrator;
+            var admin = BrokerLogin?.User?.Role == LandeRia.UserRole.Admin;
             MessageBox.Show(CompanyFolderNotSetMessage(admin),
                 "プロジェクト管理", MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
@@ -717,7 +717,7 @@ public partial class App : System.Windows.Application
         {
             var authDb = new LandeRia.Storage.AuthDatabase(shared, "landeria.db");
             var identityResolver = new SqliteCommonUserTaskIdentityResolver(
-                new LandeRia.Storage.SqliteApplicationIdentityMappingStore(authDb), "nws.progressboard");
+                new LandeRia.Storage.SqliteApplicationIdentityMappingStore(authDb), "brilevio.progressboard");
             // The broker login is captured in a local variable so the lambdas below always use
             // this login.
             var brokerLogin = BrokerLogin!;
@@ -769,7 +769,7 @@ public partial class App : System.Windows.Application
                 // This prevents overlapping checks. Ticks that arrive during a slow read are
                 // dropped, not queued.
                 if (authorizationWatch.IsChecking || authorizationWatch.IsStopped) return;
-                bool? result = await authorizationWatch.CheckAsync(() => BrokerLogin.IsStillAuthorized("nws.progressboard"));
+                bool? result = await authorizationWatch.CheckAsync(() => BrokerLogin.IsStillAuthorized("brilevio.progressboard"));
                 // The await can finish after Exit has started. The result is ignored then so no
                 // window is touched during shutdown.
                 if (authorizationUiClosing) return;
@@ -838,7 +838,7 @@ public partial class App : System.Windows.Application
             };
             timer.Start();
             ProgressBoard.Application.UpdateHoldWatch.Start(AltaRo.NwsSettings.ServerUrlFromLauncher(),
-                BrokerLogin.CentralSession?.SessionHandle, User.Role == LandeRia.UserRole.Administrator);
+                BrokerLogin.CentralSession?.SessionHandle, User.Role == LandeRia.UserRole.Admin);
             ProgressBoard.Application.ReloginWatch.Start(AltaRo.NwsSettings.ServerUrlFromLauncher(),
                 BrokerLogin.CentralSession?.SessionHandle);
             ProgressBoard.Application.Options.CompanyOptions.LoadFromServer(
@@ -862,15 +862,15 @@ public partial class App : System.Windows.Application
         ReadMarks.SignedInUserKey = BrokerLogin?.CentralSession?.UserId is { } centralUserId && centralUserId != Guid.Empty
             ? centralUserId.ToString("N")
             : "local" + User.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        Permission.SignedInIsAdmin = User.Role == LandeRia.UserRole.Administrator;
-        AltaRo.Wpf.NwsRoleMark.Enable(Permission.SignedInIsAdmin);
+        Permission.SignedInIsAdmin = User.Role == LandeRia.UserRole.Admin;
+        AltaRo.Wpf.BrilevioRoleMark.Enable(Permission.SignedInIsAdmin);
 
         AiGate.用意するAsync(User.UserName,
-            BrokerLogin?.CentralSession?.SessionHandle is { Length: > 0 } handle ? handle : LandeRia.Wpf.NwsLoginWindow.LastSessionToken);
+            BrokerLogin?.CentralSession?.SessionHandle is { Length: > 0 } handle ? handle : LandeRia.Wpf.BrilevioLoginWindow.LastSessionToken);
 
         AltaRo.BackupRunReporter.SessionHandle = BrokerLogin?.CentralSession?.SessionHandle;
 
-        if (BackupSettingsSync.RunsOn(User.Role == LandeRia.UserRole.Administrator))
+        if (BackupSettingsSync.RunsOn(User.Role == LandeRia.UserRole.Admin))
             BackupSettingsSync.開いたときに写してから見る("プロジェクト管理",
                 BrokerLogin?.CentralSession?.SessionHandle, AltaRo.NwsSettings.ServerUrlFromLauncher());
 
@@ -905,7 +905,7 @@ public partial class App : System.Windows.Application
             try
             {
                 var authoritative = login.Authority.Reauthorize(new LandeRia.Storage.ReauthorizeRequest(
-                    login.Session.Handle, login.Session.UserId, login.Session.Generation, "nws.progressboard"));
+                    login.Session.Handle, login.Session.UserId, login.Session.Generation, "brilevio.progressboard"));
                 code = authoritative.Allowed ? "SESSION_CHECK_CHANGED" : authoritative.Reason;
             }
             catch (Exception ex)

@@ -142,7 +142,7 @@ public sealed class BrokerProjectAiChatSender : IProjectAiChatSender
                 // captured at sign-in.
                 current = login.Authority.Reauthorize(new(
                     login.Session.Handle, login.Session.UserId,
-                    login.Session.Generation, "nws.progressboard"));
+                    login.Session.Generation, "brilevio.progressboard"));
             }
             catch { return AuthorizationDecision.Deny(DenyReason.SessionNotActive); }
             // The broker must still allow the session for the same enabled user and report an
@@ -179,7 +179,7 @@ public sealed class BrokerProjectAiChatSender : IProjectAiChatSender
                 // With no policy store, aiDecision stays null and the Allowed check below fails,
                 // so AI use is denied.
                 aiDecision = aiPolicies?.GetEffective(identity.Tenant!.Value.ToString("N"),
-                    current.User.Id, "nws.progressboard", "Ai.Use");
+                    current.User.Id, "brilevio.progressboard", "Ai.Use");
                 // The clock is read again here because the broker call, gate read and policy
                 // lookup above may take time.
                 var refreshedNow = now();
@@ -220,7 +220,7 @@ public sealed class BrokerProjectAiChatSender : IProjectAiChatSender
                 // The role is re-evaluated against the broker on every call. It is None whenever
                 // the broker denies, has no user, has no expiry, has expired, or throws.
                 var result = login.Authority.Reauthorize(new(login.Session.Handle,
-                    login.Session.UserId, login.Session.Generation, "nws.progressboard"));
+                    login.Session.UserId, login.Session.Generation, "brilevio.progressboard"));
                 return result.Allowed && result.User is not null &&
                        result.ExpiresAtUtc is { } expires &&
                        new DateTimeOffset(DateTime.SpecifyKind(expires, DateTimeKind.Utc)) > now()

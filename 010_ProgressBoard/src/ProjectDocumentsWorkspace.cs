@@ -26,7 +26,7 @@ public static class ProjectDocumentsWorkspace
         var actor=new ShareActor(user.Id,user.DisplayName,user.Role==UserRole.Admin);
         return LoadWithAuthority(dataFolder,project,actor,
             ()=>new ProgressDataService().Load(MainWindow.FindDataPath()).Projects.FirstOrDefault(p=>p.ProjectId==project.ProjectId),
-            SharedFolderWindow.ReloadActorFrom(BrilevioPaths.AuthFolder));
+            SharedFolderWindow.ReloadActorFrom(NwsPaths.AuthFolder));
     }
 
     /// <summary>

@@ -200,7 +200,7 @@ public partial class ProjectDocumentsWorkspaceWindow : Window
         try{
             var source=App.User;if(source is null){HintText.Text="共通ログインを確認できないため、一時保存を開いていません。";return;}
             var actor=new ShareActor(source.Id,source.DisplayName,source.Role==LandeRia.UserRole.Admin,null);
-            var current=SharedFolderWindow.ReloadActorFrom(AltaRo.BrilevioPaths.AuthFolder).Invoke(actor);
+            var current=SharedFolderWindow.ReloadActorFrom(AltaRo.NwsPaths.AuthFolder).Invoke(actor);
             var latest=new ProgressDataService().Load(MainWindow.FindDataPath()).Projects.FirstOrDefault(p=>p.ProjectId==project.ProjectId);
             // Every check must pass before the trash opens. Admin status is read both from the
             // local permission and from the freshly reloaded actor, and the project is re-read

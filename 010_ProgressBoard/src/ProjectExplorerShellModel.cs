@@ -197,7 +197,7 @@ public static class ProjectExplorerPanePreferenceStore
         if (!TryValidate(actorContext, out var reasonCode))
             throw new InvalidOperationException(reasonCode);
         return Path.Combine(
-            AltaRo.BrilevioPaths.AuthFolder,
+            AltaRo.NwsPaths.AuthFolder,
             "personal-view",
             actorContext.AppId,
             actorContext.SurfaceFamily,

@@ -39,7 +39,7 @@ namespace ProgressBoard
             foreach(var name in folders)Directory.CreateDirectory(Path.Combine(root,name));
             // 置き場所が未設定のときは、データフォルダの下に作る。
             // そのことは UsedFallback で呼び出し側に伝える。
-            bool usedFallback=string.IsNullOrWhiteSpace(BrilevioFolders.Load(AppName).MainFolder);
+            bool usedFallback=string.IsNullOrWhiteSpace(NwsFolders.Load(AppName).MainFolder);
             // UsedFallback reads the setting again, apart from the one PathFor used.
             return new EnsureResult(root,"",usedFallback);}
             catch(Exception ex){return new EnsureResult(root,"フォルダを作れませんでした。"+ex.Message);}}
@@ -58,7 +58,7 @@ namespace ProgressBoard
             catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){return true;}}
         static void WriteMarkerIfChanged(string path,string content){ if(System.IO.File.Exists(path)&&System.IO.File.ReadAllText(path)==content)return; System.IO.File.WriteAllText(path,content); }
         public static string PathFor(string dataFolder,ProjectData project)
-        { var mainFolder=BrilevioFolders.Load(AppName).MainFolder;
+        { var mainFolder=NwsFolders.Load(AppName).MainFolder;
             // MainFolderがあるならそこに年・得意先別の資料を作る。ないときはdataFolder側に作る。
             var root=string.IsNullOrWhiteSpace(mainFolder)?Path.Combine(dataFolder,RootName):Path.Combine(mainFolder,AppName);
             var parent=string.IsNullOrWhiteSpace(mainFolder)?root:Path.Combine(root,ProjectYear(project).ToString(),CustomerSection(dataFolder,project));
@@ -109,7 +109,7 @@ namespace ProgressBoard
         {
             try
             {
-                var mainFolder=BrilevioFolders.Load(AppName).MainFolder?.Trim();
+                var mainFolder=NwsFolders.Load(AppName).MainFolder?.Trim();
                 if(string.IsNullOrWhiteSpace(mainFolder))return (false,"保存先を確認できないため登録していません。管理者に資料フォルダーの設定を確認してもらってください。");
                 if(!Directory.Exists(mainFolder))return (false,"保存先を確認できないため登録していません。設定された資料フォルダーに接続できません。");
                 // Permission is checked only after the configured main folder is set and

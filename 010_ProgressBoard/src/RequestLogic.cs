@@ -18,13 +18,13 @@ public sealed class RequestLogic
 
     public RequestLogic(string? path = null, Func<DateTime>? clock = null)
     {
-        this.path = path ?? AltaRo.BrilevioPaths.SharedFile("プロジェクト管理", "お願い.json");
+        this.path = path ?? AltaRo.NwsPaths.SharedFile("プロジェクト管理", "お願い.json");
         this.clock = clock ?? (() => DateTime.Now);
     }
 
     /// <summary>この名前（の行為者）が「決める人」か。</summary>
     public static bool IsAdmin(string? name)
-        => string.Equals(name?.Trim(), BrilevioNames.Current("プロジェクト管理").Apply("{決める人}"), StringComparison.Ordinal);
+        => string.Equals(name?.Trim(), NwsNames.Current("プロジェクト管理").Apply("{決める人}"), StringComparison.Ordinal);
 
     /// <summary>すべてのお願い。誰のでも読める（誰が何を頼んでいるかは共有）。</summary>
     public IReadOnlyList<ScheduleRequest> All() => Prioritize(Load());
@@ -121,8 +121,8 @@ public sealed class RequestLogic
         public void SyncMissingOwners(BoardData data, ProgressStepSettings settings)
         {
             var items = Load();
-            var ai = BrilevioNames.Current("プロジェクト管理").Apply("{AI主}");
-            var boss = BrilevioNames.Current("プロジェクト管理").Apply("{決める人}");
+            var ai = NwsNames.Current("プロジェクト管理").Apply("{AI主}");
+            var boss = NwsNames.Current("プロジェクト管理").Apply("{決める人}");
             var missingTargets = new HashSet<string>(StringComparer.Ordinal);
             foreach (var project in data.Projects ?? new())
             {

@@ -1025,7 +1025,7 @@ namespace ProgressBoard
             string replySpeaker = (SpeakerBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
             // The speaker name is normalized before it is written to chat or used in an apply
             // call.
-            replySpeaker = AltaRo.BrilevioNames.Current("プロジェクト管理").Normalize(replySpeaker);
+            replySpeaker = AltaRo.NwsNames.Current("プロジェクト管理").Normalize(replySpeaker);
             var urgentAction = urgentPush.ReplyMode(current.Id, MainWindow.CurrentPerson);
             if (tag == "相談したい")
             {
@@ -1184,7 +1184,7 @@ namespace ProgressBoard
             }
 
             // 相談したことを、このタスクの会話に残す
-            string speaker = AltaRo.BrilevioNames.Current("プロジェクト管理").Normalize(
+            string speaker = AltaRo.NwsNames.Current("プロジェクト管理").Normalize(
                 (SpeakerBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "");
             var note = ChatMessage.New(speaker, "AIへ渡す相談書を作りました（AI通信はしていません）");
             // The consultation file already exists at this point. A failed history save leaves the
@@ -1590,7 +1590,7 @@ namespace ProgressBoard
         private void AcceptPlan(AceFollow.Plan plan)
         {
             if (current is null) return;
-            string by = AltaRo.BrilevioNames.Current("プロジェクト管理").Normalize(
+            string by = AltaRo.NwsNames.Current("プロジェクト管理").Normalize(
                 (SpeakerBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "");
             try
             {

@@ -14,6 +14,8 @@ public static partial class Routes
         MapImprovements(app);
         MapDesktop(app);
         MapApps(app);
+        MapLauncher(app);
+        MapMobileSync(app);
     }
 
     // Each area's routes live in a file of their own (Routes.<Area>.cs).

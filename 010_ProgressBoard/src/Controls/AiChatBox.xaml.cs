@@ -49,8 +49,8 @@ public sealed class AiChatBox : UserControl
 	private System.Action<string>? workspaceRequested;
 	public bool IsExpanded => view.IsBig;
 
-	private readonly NwsChatSession session;
-	private readonly NwsChatView view;
+	private readonly BrilevioChatSession session;
+	private readonly BrilevioChatView view;
 	private bool canSend = true;
 	private System.Action? sendClicked;
 
@@ -58,8 +58,8 @@ public sealed class AiChatBox : UserControl
 	{
 		// The session sends through SendThroughScreenAsync, so every question follows
 		// SendRequested or the default sender chosen at send time, not at construction.
-		session = new NwsChatSession(SendThroughScreenAsync, "AIチャット");
-		view = new NwsChatView(session);
+		session = new BrilevioChatSession(SendThroughScreenAsync, "AIチャット");
+		view = new BrilevioChatView(session);
 		ExpandButton.ToolTip = "大きな窓で開きます。［元に戻す］で閉じても、やりとりは残ります";
 		WorkspaceButton = MakeButton("AIワークスペース", false);
 		WorkspaceButton.Margin = new Thickness(0, 0, 6, 0);
@@ -181,7 +181,7 @@ public sealed class AiChatBox : UserControl
 	}
 
 	/// <summary>画面の送信処理（未指定なら <see cref="ScreenAiSender"/>）で問いを送り、返事を枠へ返す。</summary>
-	private async Task<NwsChatReply> SendThroughScreenAsync(string question, CancellationToken ct)
+	private async Task<BrilevioChatReply> SendThroughScreenAsync(string question, CancellationToken ct)
 	{
 		if (NotesScreenId.Length > 0) AiChatNotes.CurrentScreen = NotesScreenId;
 		System.Func<string, Task<string>> send = SendRequested ?? (q => ScreenAiSender.SendAsync(NotesScreenId, q));
@@ -191,13 +191,13 @@ public sealed class AiChatBox : UserControl
 			if (raw.StartsWith("AI：", System.StringComparison.Ordinal)) raw = raw.Substring(3).TrimStart();
 			Log.Text = raw;
 			// An empty reply counts as failure and shows a retry hint instead of a blank answer.
-			return new NwsChatReply(raw.Length > 0, raw.Length > 0 ? raw : "AI から答えをもらえませんでした。時間をおいて、もう一度お試しください。");
+			return new BrilevioChatReply(raw.Length > 0, raw.Length > 0 ? raw : "AI から答えをもらえませんでした。時間をおいて、もう一度お試しください。");
 		}
 		catch (System.Exception)
 		{
 			// Any exception becomes a failed reply so the session keeps the input rather than
 			// failing the send.
-			return new NwsChatReply(false, "AIを利用できません。入力は残しています。");
+			return new BrilevioChatReply(false, "AIを利用できません。入力は残しています。");
 		}
 	}
 

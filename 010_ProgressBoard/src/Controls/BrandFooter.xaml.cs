@@ -12,7 +12,7 @@ public partial class BrandFooter : UserControl
 	public BrandFooter()
 	{
 		InitializeComponent();
-		VersionText.Text = AltaRo.NwsVersion.DisplayText;
+		VersionText.Text = AltaRo.BrilevioVersion.DisplayText;
 	}
 
 	private void ProductInfo_Click(object sender, RoutedEventArgs e)

@@ -30,10 +30,10 @@ public static class ResourceActorReload
             // which is the same answer as an unknown user.
             if (userId <= 0 || !System.IO.File.Exists(System.IO.Path.Combine(authFolder, "landeria.db"))) return null;
             var stored = new LandeRia.Storage.UserRepository(new LandeRia.Storage.AuthDatabase(authFolder, "landeria.db")).FindById(userId);
-            // The second argument is true only for an enabled Member. A disabled user still comes
+            // The second argument is true only for an enabled administrator. A disabled user still comes
             // back, with both flags false.
             return stored == null ? null
-                : new ResourceActor(stored.Id, stored.IsEnabled && stored.Role == LandeRia.UserRole.Member, stored.IsEnabled);
+                : new ResourceActor(stored.Id, stored.IsEnabled && stored.Role == LandeRia.UserRole.Admin, stored.IsEnabled);
         }
         catch (System.Exception)
         {

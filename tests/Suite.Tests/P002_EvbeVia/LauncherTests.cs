@@ -25,20 +25,20 @@ public class LauncherTests
             Func<string, bool> local = id => authority.IsAppAllowed(user.Id, id);
             var now = DateTimeOffset.Parse("2026-12-13T09:00:00Z");
 
-            Assert.Equal(["brilevio.progressboard", "brilevio.pc-diagnostic"], Program.VisibleAppIds(local, null, now));
+            Assert.Equal(["brilevio.progressboard", "brilevio.pc-diagnostic"], EvbeVia.Program.VisibleAppIds(local, null, now));
             var central = new CentralSessionContext
             {
                 SessionHandle = "h1", TenantId = Guid.NewGuid(), UserId = Guid.NewGuid(), ExpiresAtUtc = now.AddHours(1),
                 AuthorizedAppCodes = ["pc-diagnostic", "customer-mail-ai", "partner-management"]
             };
-            Assert.Equal(["brilevio.partnerboard", "brilevio.customer-mail-ai", "brilevio.pc-diagnostic"], Program.VisibleAppIds(local, central, now));
-            Assert.Empty(Program.VisibleAppIds(local, central, now.AddHours(2)));
+            Assert.Equal(["brilevio.partnerboard", "brilevio.customer-mail-ai", "brilevio.pc-diagnostic"], EvbeVia.Program.VisibleAppIds(local, central, now));
+            Assert.Empty(EvbeVia.Program.VisibleAppIds(local, central, now.AddHours(2)));
             Assert.Equal(["brilevio.progressboard", "brilevio.pc-diagnostic"],
-                Program.VisibleAppIds(local, new CentralSessionContext { SessionHandle = "h1", ExpiresAtUtc = now.AddHours(1) }, now));
+                EvbeVia.Program.VisibleAppIds(local, new CentralSessionContext { SessionHandle = "h1", ExpiresAtUtc = now.AddHours(1) }, now));
 
-            Assert.True(Program.OnlyFreeApps(["brilevio.pc-diagnostic"]));
-            Assert.False(Program.OnlyFreeApps(["brilevio.pc-diagnostic", "brilevio.progressboard"]));
-            Assert.False(Program.OnlyFreeApps([]));
+            Assert.True(EvbeVia.Program.OnlyFreeApps(["brilevio.pc-diagnostic"]));
+            Assert.False(EvbeVia.Program.OnlyFreeApps(["brilevio.pc-diagnostic", "brilevio.progressboard"]));
+            Assert.False(EvbeVia.Program.OnlyFreeApps([]));
             Assert.Equal(NoticeLevel.Danger, AdminNotices.ContractLevel("ご契約は停止しています"));
             Assert.Equal(NoticeLevel.Caution, AdminNotices.ContractLevel("ご契約の残りが 5 日です"));
             Assert.Equal(NoticeLevel.Info, AdminNotices.ContractLevel("ご利用ありがとうございます"));
@@ -78,13 +78,13 @@ public class LauncherTests
             var manifest = AppLaunchManifest.Load(app);
             var local = Path.Combine(root, "local");
 
-            var (session, child) = AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.progressboard", null, Program.MasterOpen, local);
+            var (session, child) = AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.progressboard", null, EvbeVia.Program.MasterOpen, local);
             await child.WaitForExitAsync();
             var ran = File.ReadAllText(Path.Combine(app, "A03", "ran.txt")).Trim().Split(' ');
             Assert.Equal(["master", AuthenticatedAppLauncher.RequestArgument], ran[..2]);
             Assert.True(File.Exists(Path.Combine(local, "IXVOFEN", "handoff", ran[2] + ".json")));
             Assert.Equal("brilevio.progressboard", authority.Find(session.Handle)!.AppId);
-            Assert.Null(Environment.GetEnvironmentVariable(Program.A03OpenVariable));
+            Assert.Null(Environment.GetEnvironmentVariable(EvbeVia.Program.A03OpenVariable));
 
             Assert.Throws<FileNotFoundException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.partnerboard", null, null, local));
             Assert.Throws<InvalidDataException>(() => AppInstallPlaces.Launch(manifest, app, authority, user.Id, "brilevio.pc-diagnostic", null, null, local));

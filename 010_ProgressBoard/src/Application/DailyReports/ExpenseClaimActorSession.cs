@@ -22,6 +22,6 @@ public sealed record ExpenseClaimActorSession(
         DeviceId != Guid.Empty &&
         SessionGeneration > 0 &&
         DeviceGeneration > 0 &&
-        AppId == "nws.progressboard" &&
+        AppId == "brilevio.progressboard" &&
         Entitlement == "PM";
 }

@@ -20,7 +20,7 @@ public static class KaishitsuSubmissionStore
             !Guid.TryParseExact(operationId,"N",out _))
             throw new ArgumentException("受付入力が不正です。");
         folder??=Path.Combine(
-            BrilevioPaths.SharedDataFolder(app),"顧客サポートAI","改質受付");
+            NwsPaths.SharedDataFolder(app),"顧客サポートAI","改質受付");
         // Serializes enqueues within this process only.
         lock(Sync)
             return CustomerSupportOutbox.Enqueue(

@@ -58,7 +58,7 @@ public static class ScreenRegistry
     /// </summary>
     static IReadOnlyList<ScreenRegistration> Create() =>
     [
-        Screen(1,"auth/login",ShellRole.All,"Auth.Login","LoginViewModel","auth.login","shell/home","PMT-191",ScreenImplementationState.Shared,"LandeRia.Wpf.NwsLoginWindow"),
+        Screen(1,"auth/login",ShellRole.All,"Auth.Login","LoginViewModel","auth.login","shell/home","PMT-191",ScreenImplementationState.Shared,"LandeRia.Wpf.BrilevioLoginWindow"),
         Screen(2,"shell/home",ShellRole.AllInternal,"Project.Read","HomeShellViewModel","shell.home","shell/home","PMT-192",ScreenImplementationState.Partial,"ProgressBoard.IxvoFenMenuWindow"),
         Screen(3,"shell/navigation",ShellRole.AllInternal,"Project.Read","ShellNavigationViewModel","shell.navigation","shell/home","PMT-193",ScreenImplementationState.Partial,"ProgressBoard.Views.Common.LegacyNavigationWindow"),
         Screen(4,"shell/activation",ShellRole.AllInternal,"Project.Read","ShellActivationViewModel","shell.activation","shell/home","PMT-194",ScreenImplementationState.Partial,"ProgressBoard.Views.Common.ExistingInstanceWindow"),
@@ -100,10 +100,10 @@ public static class ScreenRegistry
         Screen(40,"dialog/text/{field}",ShellRole.AllInternal,"Field.Edit","FieldInputViewModel","dialog.field-input","dialog/text/{field}","PMT-235",ScreenImplementationState.Partial,"ProgressBoard.TextInputWindow"),
         Screen(41,"shared/brand",ShellRole.All,"Brand.Read","BrandFooterViewModel","shared.brand","shared/brand","PMT-236",ScreenImplementationState.Partial,"ProgressBoard.Views.Common.BrandInfoWindow","ProgressBoard.Controls.BrandFooter"),
         Screen(42,"development/help",ShellRole.Administrator,"Development.Access","DevelopmentHelpViewModel","development.help","shell/home","PMT-237",ScreenImplementationState.Shared,"ProgressBoard.Controls.DevHelpButton"),
-        Screen(43,"shared/login",ShellRole.All,"Auth.Login","SharedLoginViewModel","shared.login","auth/login","PMT-238",ScreenImplementationState.Shared,"LandeRia.Wpf.NwsLoginWindow"),
+        Screen(43,"shared/login",ShellRole.All,"Auth.Login","SharedLoginViewModel","shared.login","auth/login","PMT-238",ScreenImplementationState.Shared,"LandeRia.Wpf.BrilevioLoginWindow"),
         Screen(44,"admin/users/{userId}",ShellRole.Administrator,"UserAdmin.Manage","UserEditViewModel","admin.user-edit","admin/users/{userId}","PMT-239",ScreenImplementationState.Shared,"LandeRia.Wpf.NwsUserEditWindow"),
         Screen(45,"admin/users",ShellRole.Administrator,"UserAdmin.Manage","UsersViewModel","admin.users","admin/users","PMT-240",ScreenImplementationState.Shared,"LandeRia.Wpf.NwsUsersWindow"),
-        Screen(46,"admin/settings",ShellRole.Administrator,"Settings.Manage","AdminSettingsViewModel","admin.settings","admin/settings","PMT-241",ScreenImplementationState.Shared,"AltaRo.Wpf.NwsAdminWindow"),
+        Screen(46,"admin/settings",ShellRole.Administrator,"Settings.Manage","AdminSettingsViewModel","admin.settings","admin/settings","PMT-241",ScreenImplementationState.Shared,"AltaRo.Wpf.BrilevioAdminWindow"),
         Screen(47,"dialog/print",ShellRole.AllInternal,"Print.Use","PrintSetupViewModel","dialog.print","schedule/print-preview","PMT-242",ScreenImplementationState.Partial,"ProgressBoard.Views.Project.SchedulePrintSetupWindow"),
         Screen(48,"dialog/message",ShellRole.All,"Dialog.Show","MessageDialogViewModel","dialog.message","dialog/message","PMT-243",ScreenImplementationState.Partial,"ProgressBoard.Views.Common.MessageDialogWindow"),
         Screen(49,"projects/{projectId}/tasks/{taskId}/daily-report",ShellRole.AllInternal,"DailyReport.Write","TaskDailyReportViewModel","report.task","projects/{projectId}/tasks/{taskId}/daily-report","PMT-244",ScreenImplementationState.Partial,"ProgressBoard.Views.Project.TaskDailyReportInputWindow"),

@@ -21,12 +21,12 @@ public sealed class SqliteTaskInteractionCurrentAuthorityReader : ITaskInteracti
     {
         // Any missing identifier, foreign app id or blank handle/generation fails closed with null
         // before the auth store is touched.
-        if (query.CommonUserId <= 0 || query.ActorUserId.IsNone || query.TenantId.IsNone || query.ProjectId.IsNone || query.TaskId.IsNone || query.AppId != "nws.progressboard" || string.IsNullOrWhiteSpace(query.Handle) || string.IsNullOrWhiteSpace(query.Generation)) return null;
+        if (query.CommonUserId <= 0 || query.ActorUserId.IsNone || query.TenantId.IsNone || query.ProjectId.IsNone || query.TaskId.IsNone || query.AppId != "brilevio.progressboard" || string.IsNullOrWhiteSpace(query.Handle) || string.IsNullOrWhiteSpace(query.Generation)) return null;
         ct.ThrowIfCancellationRequested();
         ReauthorizeResult login;
         // A throwing reauthorization is treated as a denial, so callers only ever see null, never
         // an exception.
-        try { login = auth.Reauthorize(new ReauthorizeRequest(query.Handle, query.CommonUserId, query.Generation, "nws.progressboard")); } catch { return null; }
+        try { login = auth.Reauthorize(new ReauthorizeRequest(query.Handle, query.CommonUserId, query.Generation, "brilevio.progressboard")); } catch { return null; }
         // The session must be allowed, belong to the same numeric user, be enabled and carry an
         // expiry; any gap denies.
         if (!login.Allowed || login.User is null || login.User.Id != query.CommonUserId || !login.User.IsEnabled || login.ExpiresAtUtc is null) return null;

@@ -31,7 +31,7 @@ public sealed class BrandInfoWindow : Window
         body.Children.Add(Row("製品名", "NWS AI プロジェクト管理"));
         // The build number row is only shown when the metadata is present.
         if(buildId.Length>0) body.Children.Add(Row("組み立て番号", buildId));
-        body.Children.Add(Row("バージョン", AltaRo.NwsVersion.DisplayText));
+        body.Children.Add(Row("バージョン", AltaRo.BrilevioVersion.DisplayText));
         body.Children.Add(new TextBlock{Text="表示値は現在実行中の製品から取得しています。",Margin=new Thickness(0,18,0,0),TextWrapping=TextWrapping.Wrap});
         panel.Children.Add(body);
         // Wrapped last so the AI panel sits beside the whole body including the action row.

@@ -23,7 +23,7 @@ public sealed class ResourceMasterWindow : Window
         return u == null
             ? new ProgressBoard.Resources.ResourceActor(0, IsAdmin: false, IsEnabled: false)
             : new ProgressBoard.Resources.ResourceActor(u.Id,
-                IsAdmin: u.IsEnabled && (u.Role == LandeRia.UserRole.Administrator || Permission.IsAdminNow()),
+                IsAdmin: u.IsEnabled && (u.Role == LandeRia.UserRole.Admin || Permission.IsAdminNow()),
                 IsEnabled: u.IsEnabled);
     }
 

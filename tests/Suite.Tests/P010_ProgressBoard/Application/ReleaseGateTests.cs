@@ -6,7 +6,7 @@ namespace Suite.Tests.P010_ProgressBoard.Application;
 
 public class ReleaseGateTests
 {
-    static readonly ReleaseInstallationIdentity Identity = new("r1", "b1", "nws.progressboard");
+    static readonly ReleaseInstallationIdentity Identity = new("r1", "b1", "brilevio.progressboard");
 
     static SignedReleaseDocument Sign(RSA key, object payload)
     {
@@ -31,11 +31,11 @@ public class ReleaseGateTests
         var pem = key.ExportSubjectPublicKeyInfoPem();
         var issued = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
         var expiry = issued.AddDays(200);
-        var claims = new ReleaseLeaseClaims("brilevio/release-lease/v1", "r1", "b1", "nws.progressboard", "p1", "act-1", 1,
+        var claims = new ReleaseLeaseClaims("brilevio/release-lease/v1", "r1", "b1", "brilevio.progressboard", "p1", "act-1", 1,
             issued, expiry, expiry, expiry, expiry);
         var lease = Sign(key, claims);
         var leaseHash = Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(lease.PayloadBase64)));
-        var state = Sign(key, new ReleaseActivationState("brilevio/release-activation-state/v1", "r1", "b1", "nws.progressboard", "act-1", 1,
+        var state = Sign(key, new ReleaseActivationState("brilevio/release-activation-state/v1", "r1", "b1", "brilevio.progressboard", "act-1", 1,
             leaseHash, issued.AddDays(10)));
 
         // A lease whose signature does not verify is refused, as is a missing authority folder.

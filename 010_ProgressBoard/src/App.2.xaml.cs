@@ -83,7 +83,7 @@ public enum ProjectHierarchyAttention { Problem, Overdue, DueSoon, Normal, Compl
 
 public enum ProjectScheduleScopeType { Project, Major, Middle, SmallTask }
 
-public enum ProjectSort { Priority, Importance, EndDate, OldestUpdate, Personal }
+public enum ProjectSort { Priority, Importance, EndDate, OldestUpdate, Personal, Smart }
 
 public enum ProjectSortField { Priority, Importance, EndDate, OpenTaskCount, Creator }
 

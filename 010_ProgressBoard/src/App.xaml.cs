@@ -7,16 +7,13 @@ using JalvoVo;
 
 namespace ProgressBoard;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     public static string? CurrentPerson;
-    public static StoredUser? User => UserStore?.CurrentUser;
 
     /// <summary>一つの画面でいま開いている板。タブバーで切り替わる。</summary>
     public static MainWindow? CurrentBoardWindow { get; set; }
 
-    /// <summary>同じ PC 上の他アプリへ渡す二分検証済みの統合ログイン資格。旧資格の再利用は行わない。</summary>
-    public static IssuedAuthSession? BrokerLogin { get; set; }
     public static CentralSessionContext? BrokerCentralSession { get; set; }
     public static IxvoFenMenuChoice LastAiMenuChoice { get; set; } = IxvoFenMenuChoice.None;
 

@@ -9,7 +9,6 @@ using LandeRia.Wpf;
 using AltaRo;
 using AltaRo.Wpf;
 using JalvoVo;
-using ProgressBoard.Views.Admin;
 
 namespace ProgressBoard
 {

@@ -12,19 +12,13 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LandeRia.Wpf;
-using ProgressBoard.Models;
-using ProgressBoard.Services;
 using ProgressBoard.Views;
 using ProgressBoard.Views.Master;
 using ProgressBoard.Controls;
 using Microsoft.Data.Sqlite;
-using AppSave = ProgressBoard.Services.ProgressAppSave;
-using ProgressBoard.Repositories.AiLearning;
-using ProgressBoard.Services.AiLearning;
 using System.Text.Json;
 using ProgressBoard.Views.Common;
 using ProgressBoard.Views.Ai;
-using ProgressBoard.Views.Progress;
 
 namespace ProgressBoard;
 
@@ -75,8 +69,8 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
     var stepKey = row.Task.StepId ?? "";
     var stepName = stepKey.Length > 0 ? steps.NameOf(stepKey) : "";
     // プロジェクト単位の重要度・優先度から順位コードを作る。
-    var rank = Rank.Code(row.Project.Importance, row.Project.Priority);
-    var rankColor = Rank.CodeColor(rank);
+    var rank = ProgressBoard.Rank.Code(row.Project.Importance, row.Project.Priority);
+    var rankColor = ProgressBoard.Rank.CodeColor(rank);
 
     var grid = new Grid();
     grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
@@ -91,7 +85,7 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
     var rankBadge = new Border()
     {
       Background = BrushFromRankColor(rankColor.bg),
-      CornerRadius = (CornerRadius)Application.Current.FindResource("ProgressInboxTagRadius")
+      CornerRadius = (CornerRadius)System.Windows.Application.Current.FindResource("ProgressInboxTagRadius")
     };
     rankBadge.Child = new TextBlock()
     {
@@ -164,10 +158,10 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
       Background = R("CardBg"),
       BorderBrush = R(CardLineResource(row.Days, grey)),
       BorderThickness = new Thickness(4, 0, 0, 0),
-      CornerRadius = (CornerRadius)Application.Current.FindResource("ProgressInboxCardRadius"),
-      Padding = (Thickness)Application.Current.FindResource("ProgressInboxCardPadding"),
-      Margin = (Thickness)Application.Current.FindResource("ProgressInboxCardMargin"),
-      Effect = (System.Windows.Media.Effects.Effect)Application.Current.FindResource("CardShadow"),
+      CornerRadius = (CornerRadius)System.Windows.Application.Current.FindResource("ProgressInboxCardRadius"),
+      Padding = (Thickness)System.Windows.Application.Current.FindResource("ProgressInboxCardPadding"),
+      Margin = (Thickness)System.Windows.Application.Current.FindResource("ProgressInboxCardMargin"),
+      Effect = (System.Windows.Media.Effects.Effect)System.Windows.Application.Current.FindResource("CardShadow"),
       Opacity = grey ? 0.75 : 1.0,
       Cursor = Cursors.Hand,
       Child = grid
@@ -477,7 +471,7 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
     {
       // The list is copied first because closing a window changes Application.Current.Windows
       // while it is being walked.
-      foreach (var window in Application.Current.Windows.OfType<Window>().ToList())
+      foreach (var window in System.Windows.Application.Current.Windows.OfType<Window>().ToList())
       {
         // The main window is never closed here, even if it would match.
         if (window == this) continue;

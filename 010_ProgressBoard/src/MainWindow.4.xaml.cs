@@ -167,7 +167,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
     {
         var dueWindow = Enum.TryParse(SelectedTag(DueFilterBox), out ProjectDueWindow parsedWindow)
             ? parsedWindow
-            : ProjectDueWindow.All;
+            : ProjectDueWindow.Any;
         return new ProjectListFilter(
             SelectedTag(CustomerFilterBox),
             SelectedTag(ImportanceFilterBox),
@@ -329,7 +329,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
         var grid = new InvokableGrid
         {
             Cursor = Cursors.Hand,
-            Height = (double)Application.Current.FindResource("ProgressRowHeight"),
+            Height = (double)System.Windows.Application.Current.FindResource("ProgressRowHeight"),
             Background = R("ProgressTransparent")
         };
 
@@ -465,7 +465,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
         var kind = new Border
         {
             Background = R("MutedBg"),
-            CornerRadius = (CornerRadius)Application.Current.FindResource("ProgressSquareTagRadius"),
+            CornerRadius = (CornerRadius)System.Windows.Application.Current.FindResource("ProgressSquareTagRadius"),
             Padding = new Thickness(0, 3, 0, 3),
             Margin = new Thickness(6, 0, 6, 0),
             VerticalAlignment = VerticalAlignment.Center,

@@ -44,14 +44,14 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
     /// <summary>
     /// The NwsCard style is used when it exists; otherwise the same look is built inline.
     /// </summary>
-    private static Border Card(UIElement child) { var border = new Border { Child = child }; if (Application.Current?.TryFindResource("NwsCard") is Style s) border.Style = s; else { border.Background = R("CardBg"); border.BorderBrush = R("LineStrong"); border.BorderThickness = new Thickness(1); border.CornerRadius = new CornerRadius(8); border.Padding = new Thickness(15); border.Margin = new Thickness(0, 0, 0, 9); } return border; }
+    private static Border Card(UIElement child) { var border = new Border { Child = child }; if (System.Windows.Application.Current?.TryFindResource("NwsCard") is Style s) border.Style = s; else { border.Background = R("CardBg"); border.BorderBrush = R("LineStrong"); border.BorderThickness = new Thickness(1); border.CornerRadius = new CornerRadius(8); border.Padding = new Thickness(15); border.Margin = new Thickness(0, 0, 0, 9); } return border; }
     private static Border Panel() => new() { Visibility = Visibility.Collapsed, Background = R("CardBg"), BorderBrush = R("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(13), Margin = new Thickness(40, 10, 0, 0) };
     private static Visibility Toggle(Visibility v) => v == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
     /// <summary>
     /// Without a running Application, brushes resolve to Transparent, so these builders can run
     /// outside the app; with one, a missing key throws from FindResource.
     /// </summary>
-    private static Brush R(string key) => Application.Current is { } app ? (Brush)app.FindResource(key) : Brushes.Transparent;
+    private static Brush R(string key) => System.Windows.Application.Current is { } app ? (Brush)app.FindResource(key) : Brushes.Transparent;
     internal static string CurrentPerson
     {
         // A non-empty signed-in user wins; a null or empty value falls back to the owner from

@@ -7,18 +7,14 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LandeRia;
-using LandeRia.Excel;
 using LandeRia.Storage;
 using AltaRo;
+using ProgressBoard.Application.Hierarchy;
 using ProgressBoard.Application.Tasks;
-using ProgressBoard.Application.Views;
 using ProgressBoard.Controls;
-using ProgressBoard.Infrastructure.Storage;
-using ProgressBoard.Services;
 using ProgressBoard.Secretary;
 using ProgressBoard.Views;
 using ProgressBoard.Views.Ai;
-using ProgressBoard.Views.Calendar;
 using ProgressBoard.Views.Project;
 using System.Net.Http;
 using DailyReports = ProgressBoard.Infrastructure.DailyReports;
@@ -28,6 +24,103 @@ namespace ProgressBoard
 {
     public partial class MainWindow : Window, ICommonHeaderNavigator
     {
+        internal const string AppName = "プロジェクト管理";
+        private const string SaveFailedGeneric = "保存できませんでした。入れた内容は残しています。もう一度お試しください。";
+        /// <summary>急ぎのタスク欄に並べる行の数。残りは件数だけを出す。</summary>
+        private const int OversightMax = 8;
+
+        private enum ConflictChoice { Reload, Cancel, Overwrite }
+
+        private readonly ProgressDataService service = new();
+        private readonly string dataPath = FindDataPath();
+        private PersonalOrder personalOrder = PersonalOrder.Load();
+        private readonly HierarchyNavigationMutationAdapter hierarchyMutations = new(Permission.CanWriteProjectsNow);
+        private readonly Button SevenAskButton = new() { Content = "AIに相談" };
+        private BoardData boardData = new();
+        private ProgressStepSettings steps = new();
+        private List<ProjectRow> allRows = [];
+        private ProjectData? selectedProject;
+        private string? selectedProjectName;
+        private readonly HashSet<string> openProjects = new(StringComparer.Ordinal);
+        private Panel? selectedPanelHome;
+        private int selectedPanelHomeIndex;
+        private IReadOnlyList<PileUp.Item> piled = [];
+        private string lastSaveFailureReason = "";
+        private string lastProjectSaveFailure = "";
+        private bool savingBoard, creatingProject;
+        private string trashCleanupProblem = "";
+        private DateTime? trashCleanupDate;
+        private IReadOnlyDictionary<Guid, DateOnly>? dailyReportDays;
+        private readonly Dictionary<Guid, (string Folder, LastUpdateResult Result)> confirmedFolderActivity = new();
+        private readonly HashSet<Guid> pendingFolderActivity = new(), unconfirmedFolderActivity = new();
+        private CancellationTokenSource? folderActivityCancellation;
+        private long folderActivityGeneration;
+        private readonly Dictionary<Guid, (int L, int M, int S)> hierarchyCounts = new();
+        private readonly Dictionary<Guid, int> unreadCounts = new();
+        private ReadMarks? readMarksCache;
+        private Window? openSecretary;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            Instance = this;
+            CommonHeaderBar.Navigator = this;
+            ShowActualVersion(this, AppContext.BaseDirectory);
+            ConnectScreenAiChat();
+            RefreshBoard();
+            SetupFlowGuide();
+        }
+
+        /// <summary>共通ヘッダーの行き先を、この一覧の画面から開く。</summary>
+        public void Open(CommonHeaderTarget target, Window owner)
+        {
+            switch (target)
+            {
+                case CommonHeaderTarget.MemberSchedule:
+                    WithTaskJump(new CalendarView(boardData, steps, p => EditProjectAsync(p, owner), "社員の予定表") { Owner = owner }).ShowDialog();
+                    BuildWeekStrip();
+                    break;
+                case CommonHeaderTarget.MonthlySchedule: OpenMonthCalendar(); break;
+                case CommonHeaderTarget.Secretary: OpenSecretary(owner); break;
+                case CommonHeaderTarget.Master: OpenMaster(owner); break;
+                case CommonHeaderTarget.Admin: OpenAdmin(owner); break;
+                case CommonHeaderTarget.AiNotesReview: OpenAiNotesReview(owner); break;
+            }
+        }
+
+        private bool IsMyProject(ProjectData project) => ProjectMemberNames(project).Contains(CurrentPerson);
+
+        /// <summary>L・M・S の数。一覧を読み直すまで覚えておく。</summary>
+        private (int L, int M, int S) CountsOf(ProjectData project)
+        {
+            if (hierarchyCounts.TryGetValue(project.ProjectId, out var counts)) return counts;
+            var majors = ProjectHierarchyCompatibility.Read(project, steps).Majors;
+            counts = (majors.Count, majors.Sum(l => l.Middles.Count), majors.Sum(l => l.Middles.Sum(m => m.SmallTasks.Count)));
+            hierarchyCounts[project.ProjectId] = counts;
+            return counts;
+        }
+
+        private void BringToFront()
+        {
+            Activate();
+            Topmost = true;
+            Topmost = false;
+            Focus();
+        }
+
+        /// <summary>右上に重なる共通の表示の幅だけ、見出しの帯の右側を空ける。</summary>
+        private void ApplyOverlayClearance()
+        {
+            double width = GridDescendants(Content, 3)
+                .Where(x => x is TextBlock && System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
+                    x.VerticalAlignment == VerticalAlignment.Top && x.HorizontalAlignment == HorizontalAlignment.Right)
+                .Select(x => x.ActualWidth).DefaultIfEmpty(0).Max();
+            CommonHeader.Margin = new Thickness(0, 0, width, 0);
+        }
+
+        private static TextBlock Caption(string text, string brushKey) =>
+            new() { Text = text, Foreground = R(brushKey), Margin = new Thickness(4, 6, 4, 0), TextWrapping = TextWrapping.Wrap };
+
         private void SlideToday(bool open)
         {
             if (todayDrop == null || todayMove == null) return;
@@ -77,7 +170,7 @@ namespace ProgressBoard
 
         private void ReserveSpaceForCommonOverlay()
         {
-            foreach (var overlay in VisualChildren(Content, 3)
+            foreach (var overlay in GridDescendants(Content, 3)
                 .Where(x => x is TextBlock &&
                     System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
                     x.VerticalAlignment == VerticalAlignment.Top &&
@@ -338,7 +431,7 @@ namespace ProgressBoard
 
         private void RefreshHealthStatus(bool projectStoreReadable, string? projectStoreFailure)
         {
-            var status = Scr006HealthStatus.Evaluate(projectStoreReadable, projectStoreFailure, App.BrokerLogin != null);
+            var status = Scr006HealthStatus.Evaluate(projectStoreReadable, projectStoreFailure, App.BrokerLogin != null, null);
             HealthStatusText.Inlines.Clear();
             HealthStatusText.Inlines.Add(new Run(status.Summary)
             {

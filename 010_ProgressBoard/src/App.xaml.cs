@@ -26,7 +26,7 @@ public partial class App : System.Windows.Application
         if (App.User is { } user)
         {
             ScreenAccessLogic.TrustResolvedAdministrator(user.Role);
-            VisibilityLogic.Login(user.Name);
+            VisibilityLogic.Login(user.DisplayName);
         }
 
         MainWindow? window = App.CurrentBoardWindow;

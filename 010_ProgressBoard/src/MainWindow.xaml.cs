@@ -121,6 +121,42 @@ namespace ProgressBoard
         private static TextBlock Caption(string text, string brushKey) =>
             new() { Text = text, Foreground = R(brushKey), Margin = new Thickness(4, 6, 4, 0), TextWrapping = TextWrapping.Wrap };
 
+        private FrameworkElement ProjectCard(ProjectRow row) => CompactRow(row, openProjects.Contains(row.Project.Name));
+
+        /// <summary>資料の最終更新と、その案件に最後に出た日報の日の、新しいほうで止まり日数を数える。</summary>
+        private LastUpdateResult WithActivity(LastUpdateResult folder, ProjectData project, DateTime now)
+        {
+            if (dailyReportDays is null || !dailyReportDays.TryGetValue(project.ProjectId, out var day)) return folder;
+            DateTime reported = day.ToDateTime(TimeOnly.MinValue);
+            return folder.LastWriteTime is { } written && written >= reported
+                ? folder
+                : new LastUpdateResult(reported, (now.Date - reported.Date).Days);
+        }
+
+        /// <summary>カレンダーから、予定のタスクを開き、プロジェクト日程を変え、車両・機材の台帳を引けるようにする。</summary>
+        private CalendarView WithTaskJump(CalendarView view)
+        {
+            view.OpenTaskRequested = item => TryOpenTaskProgress(item.ProjectId, item.TaskId, view);
+            view.ChangeScheduleRequested = async request => await ChangeScheduleAsync(request);
+            view.ResourceCatalogSource = () => LoadResourceCatalogOrNull()!;
+            return view;
+        }
+
+        /// <summary>
+        /// 新規プロジェクトを、置き場のフォルダー・工程フォルダー・台帳の順に登録する。登録できなければ
+        /// 理由を lastProjectSaveFailure に残す。
+        /// </summary>
+        private async Task<bool> SaveNewProjectAsync(ProjectData draft)
+        {
+            lastProjectSaveFailure = "";
+            var result = await new ProjectRegistrationCommitService().CommitAsync(Path.GetDirectoryName(dataPath) ?? ".", draft,
+                (project, _) => SaveNewProjectProjectionAsync(project), CancellationToken.None);
+            if (!result.Saved)
+                lastProjectSaveFailure = result.Code is "LEDGER_NOT_COMMITTED" or "LEDGER_COMMIT_FAILED" or "COMMIT_CANCELLED"
+                    ? SaveFailedGeneric : result.Code;
+            return result.Saved;
+        }
+
         private void SlideToday(bool open)
         {
             if (todayDrop == null || todayMove == null) return;
@@ -247,7 +283,7 @@ namespace ProgressBoard
                 : "";
         }
 
-        private void RefreshBoard(Guid? scanOnlyProjectId = null)
+        internal void RefreshBoard(Guid? scanOnlyProjectId = null)
         {
             try
             {

@@ -1014,6 +1014,25 @@ public partial class App : System.Windows.Application
         }
     }
 
+    /// <summary>画面の部品の名札（AutomationId・名前・種類）を、撮った画像の横に1行ずつ書き出す。</summary>
+    static void WriteControlIds(FrameworkElement content, string path)
+    {
+        var lines = new List<string>();
+        void Walk(DependencyObject node)
+        {
+            if (node is FrameworkElement element)
+            {
+                string id = System.Windows.Automation.AutomationProperties.GetAutomationId(element);
+                if (id.Length > 0 || element.Name.Length > 0)
+                    lines.Add(id + "\t" + element.Name + "\t" + element.GetType().Name);
+            }
+            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(node); i++)
+                Walk(System.Windows.Media.VisualTreeHelper.GetChild(node, i));
+        }
+        Walk(content);
+        File.WriteAllLines(path, lines);
+    }
+
     static Window TaskPreview(ProjectData project, ProgressStepSettings steps, string folder)
     {
         // The step is the first task step that has any tasks, and "ui" is used when none is found.

@@ -121,6 +121,87 @@ namespace ProgressBoard
         private static TextBlock Caption(string text, string brushKey) =>
             new() { Text = text, Foreground = R(brushKey), Margin = new Thickness(4, 6, 4, 0), TextWrapping = TextWrapping.Wrap };
 
+        /// <summary>急ぎのタスク欄の1行。押すとそのタスクを開き、閉じたら欄を読み直す。</summary>
+        private UIElement OversightRow(TaskOversight.Row row)
+        {
+            var lines = new StackPanel();
+            lines.Children.Add(new TextBlock
+            {
+                Text = row.Badge + "　" + row.Name, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis,
+                Foreground = R(row.Kind == TaskOversight.Kind.Red ? "NgInk" : row.Kind == TaskOversight.Kind.Orange ? "WarnInk" : "Ink"),
+            });
+            lines.Children.Add(new TextBlock
+            {
+                Text = row.Project.Name + (row.DueDate.Length > 0 ? "　期日 " + row.DueDate : ""),
+                FontSize = 11, Foreground = R("InkSub"), TextTrimming = TextTrimming.CharacterEllipsis,
+            });
+            var button = new Button
+            {
+                Content = lines, HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 4, 0, 0),
+                ToolTip = row.Reasons.Count > 0 ? string.Join("\n", row.Reasons) : null,
+            };
+            button.Click += (_, _) =>
+            {
+                TryOpenTaskProgress(row.Project.ProjectId, TaskSeenMarks.IdOf(row.Task), this);
+                ShowOversight();
+            };
+            return button;
+        }
+
+        /// <summary>今日が期日の自分のタスクを、一覧の上から滑らせて見せる。無い日は出さない。</summary>
+        private void ShowTodayDrop()
+        {
+            IReadOnlyList<TaskOversight.Row> rows;
+            try
+            {
+                string folder = Path.GetDirectoryName(dataPath) ?? ".";
+                ReadMarks marks = ReadMarks.Load(folder, CurrentPerson);
+                AltaRo.NwsNames names = AltaRo.NwsNames.Current(AppName);
+                string today = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                rows = TaskOversight.Collect(boardData.Projects, steps, CurrentPerson, DateOnly.FromDateTime(DateTime.Today),
+                        id => TaskSeenMarks.SeenOf(marks, id), x => names.Normalize(x ?? ""), key => ProjectChatReadMarks.SeenOf(marks, key))
+                    .Where(row => row.DueDate == today).ToList();
+            }
+            catch (Exception)
+            {
+                rows = [];
+            }
+            if (rows.Count == 0) { SlideToday(false); return; }
+            var panel = new StackPanel();
+            var head = new DockPanel();
+            var close = new Button { Content = "閉じる", Padding = new Thickness(10, 2, 10, 2) };
+            close.Click += (_, _) => SlideToday(false);
+            DockPanel.SetDock(close, Dock.Right);
+            head.Children.Add(close);
+            head.Children.Add(new TextBlock { Text = $"今日が期日のタスク（{rows.Count}件）", FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(head);
+            foreach (var row in rows.Take(OversightMax)) panel.Children.Add(OversightRow(row));
+            todayDrop.Child = panel;
+            SlideToday(true);
+        }
+
+        /// <summary>操作の流れの案内。済・いまここ・これからを順に並べ、［閉じる］で隠す。</summary>
+        private UIElement BuildFlowGuideContent(IReadOnlyList<(string Label, string Destination)> flow)
+        {
+            var panel = new StackPanel();
+            var head = new DockPanel();
+            var close = new Button { Content = "閉じる", Padding = new Thickness(10, 2, 10, 2) };
+            close.Click += (_, _) => HideFlowGuide();
+            DockPanel.SetDock(close, Dock.Right);
+            head.Children.Add(close);
+            head.Children.Add(new TextBlock { Text = "操作の流れ", FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(head);
+            foreach (var (label, state) in flow)
+                panel.Children.Add(new TextBlock
+                {
+                    Text = "［" + state + "］" + label, Margin = new Thickness(0, 4, 0, 0),
+                    Foreground = R(state == "いまここ" ? "Brand" : state == "済" ? "InkFaint" : "Ink"),
+                    FontWeight = state == "いまここ" ? FontWeights.Bold : FontWeights.Normal,
+                });
+            return panel;
+        }
+
         private FrameworkElement ProjectCard(ProjectRow row) => CompactRow(row, openProjects.Contains(row.Project.Name));
 
         /// <summary>資料の最終更新と、その案件に最後に出た日報の日の、新しいほうで止まり日数を数える。</summary>

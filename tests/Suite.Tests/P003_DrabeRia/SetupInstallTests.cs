@@ -51,24 +51,23 @@ public sealed class SetupInstallTests : IDisposable
     {
         using var payload = new MemoryStream();
         typeof(SetupCore).Assembly.GetManifestResourceStream("payload.zip")!.CopyTo(payload);
-        bool launcherIsAProgram;
         using (var zip = new ZipArchive(payload, ZipArchiveMode.Read, leaveOpen: true))
         {
             Assert.NotNull(zip.GetEntry(SetupCore.VersionFile));
             Assert.NotNull(zip.GetEntry(SetupCore.LauncherCmd));
             Assert.NotNull(zip.GetEntry("apps/ProgressBoard/ProgressBoard.exe"));
-            launcherIsAProgram = zip.GetEntry("EvbeVia.runtimeconfig.json") != null;
+            Assert.NotNull(zip.GetEntry(AltaRo.AppLaunchManifest.FileName));
         }
         payload.Position = 0;
 
         var result = SetupCore.Install(payload, Root, Now, _ => false);
 
-        // While the launcher builds as a library it has no EvbeVia.exe, and setup refuses the payload as empty.
-        Assert.Equal(launcherIsAProgram ? SetupCore.Outcome.Installed : SetupCore.Outcome.EmptyPayload, result.Outcome);
-        if (!launcherIsAProgram) return;
+        Assert.Equal(SetupCore.Outcome.Installed, result.Outcome);
         Assert.False(string.IsNullOrWhiteSpace(result.Version));
         Assert.True(File.Exists(Path.Combine(Root, SetupCore.BrokerExe)));
-        Assert.True(File.Exists(Path.Combine(Root, "apps", "ProgressBoard", "ProgressBoard.exe")));
+        // Every app the launcher's manifest names is where the manifest says.
+        foreach (var app in AltaRo.AppLaunchManifest.Load(Root).Apps)
+            Assert.True(File.Exists(Path.Combine(Root, app.ExecutableRelativePath)), app.AppId);
     }
 
     [Fact]

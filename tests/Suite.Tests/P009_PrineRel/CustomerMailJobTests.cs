@@ -1,5 +1,3 @@
-// Compiled once 009's Program.cs is wired (see A09Host.cs).
-#if A09_WIRED
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -204,4 +202,3 @@ public class CustomerMailJobTests
             x => x.IntakeId.ToString() == created.Body.GetProperty("intakeId").GetString());
     }
 }
-#endif

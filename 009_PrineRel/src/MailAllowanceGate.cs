@@ -42,7 +42,8 @@ public sealed class MailAllowanceGate
     public static MailAllowanceGate ForProcess(Func<string, string?> environment, string localAppData)
     {
         var path = Path.Combine(localAppData, "IXVOFEN", "A09_AIメール", FileName);
-        return new MailAllowanceGate(true, () => File.Exists(path) ? File.ReadAllText(path) : null, null);
+        // No LocalApplicationData folder (an empty path) has no record: never one beside the working folder.
+        return new MailAllowanceGate(true, () => Path.IsPathRooted(path) && File.Exists(path) ? File.ReadAllText(path) : null, null);
     }
 
     /// <summary>

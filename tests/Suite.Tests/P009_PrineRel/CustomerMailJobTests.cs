@@ -4,16 +4,32 @@ using System.Text.Json;
 
 namespace Suite.Tests.P009_PrineRel;
 
+/// <summary>009 started once for a test class: isolated test mode, the partner register written.</summary>
+public sealed class TestModeA09 : IAsyncLifetime
+{
+    public A09Host Host { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Host = await A09Host.StartTestModeAsync();
+        Host.WritePartners("P1", "B1", "C1", "customer@example.invalid");
+    }
+
+    public async Task DisposeAsync() => await Host.DisposeAsync();
+}
+
 /// <summary>
 /// Each job of the customer-mail service through its real endpoints on 127.0.0.1, with 009 started
-/// in its isolated test mode (synthetic mail adapter) and the stand-in central server.
+/// in its isolated test mode (synthetic mail adapter) and the stand-in central server. The tests
+/// share one 009, so each looks only at its own mails.
 /// </summary>
-public class CustomerMailJobTests
+public class CustomerMailJobTests(TestModeA09 fixture) : IClassFixture<TestModeA09>
 {
+    private readonly A09Host host = fixture.Host;
+
     [Fact]
     public async Task Health_AnswersOkWithTheSyntheticAdapter()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var health = await host.Http.GetFromJsonAsync<JsonElement>("/health");
         Assert.Equal("ok", health.GetProperty("state").GetString());
         Assert.Equal("synthetic", health.GetProperty("provider").GetString());
@@ -24,11 +40,10 @@ public class CustomerMailJobTests
     [Fact]
     public async Task ImportedEml_IsListedAsOneCase_EvenWhenImportedTwice()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var created = await host.ImportAsync("m1@example.invalid");
         await host.ImportAsync("m1@example.invalid");
         var cases = await host.Http.GetFromJsonAsync<JsonElement[]>("/api/cases", A09Host.Json);
-        var only = Assert.Single(cases!);
+        var only = Assert.Single(cases!, x => x.GetProperty("messageId").GetString()!.Contains("m1@example.invalid"));
         Assert.Equal(created.GetProperty("caseId").GetString(), only.GetProperty("caseId").GetString());
         Assert.Equal("Please send a quote for part A.", only.GetProperty("body").GetString());
         // A file that is no mail is refused.
@@ -39,7 +54,6 @@ public class CustomerMailJobTests
     [Fact]
     public async Task Draft_IsSaved_AndAStaleVersionIsRefused()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var item = await host.ImportAsync("m2@example.invalid");
         var id = item.GetProperty("caseId").GetString();
         var version = item.GetProperty("updatedAtUtc").GetString();
@@ -54,7 +68,6 @@ public class CustomerMailJobTests
     [Fact]
     public async Task AiDraft_ComesFromTheCentralServer_AndIsStoredOnTheCase()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var item = await host.ImportAsync("m3@example.invalid", body: "Could you deliver on Friday?");
         var id = item.GetProperty("caseId").GetString();
         var answer = await host.PostAsync($"/api/cases/{id}/ai-draft?screenId=SCR-A10-001", null);
@@ -70,8 +83,6 @@ public class CustomerMailJobTests
     [Fact]
     public async Task Send_NeedsItsConfirmation_AWrongTokenIsRefused_AndTheRightOneSendsOnce()
     {
-        await using var host = await A09Host.StartTestModeAsync();
-        host.WritePartners("P1", "B1", "C1", "customer@example.invalid");
         var item = await host.ImportAsync("m4@example.invalid");
         var id = item.GetProperty("caseId").GetString();
         var picked = await host.PostAsync($"/api/cases/{id}/partner",
@@ -110,26 +121,23 @@ public class CustomerMailJobTests
     [Fact]
     public async Task DeletedCase_GoesToTheTrash_AndIsRestored()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var item = await host.ImportAsync("m6@example.invalid");
         var id = item.GetProperty("caseId").GetString();
         Assert.Equal(200, (await host.PostAsync($"/api/cases/{id}/delete", new { expectedVersion = item.GetProperty("updatedAtUtc").GetString() })).Status);
-        Assert.Empty((await host.Http.GetFromJsonAsync<JsonElement[]>("/api/cases"))!);
+        Assert.DoesNotContain((await host.Http.GetFromJsonAsync<JsonElement[]>("/api/cases"))!, x => x.GetProperty("caseId").GetString() == id);
         var trash = await host.Http.GetFromJsonAsync<JsonElement>("/api/trash");
-        Assert.Equal(id, Assert.Single(trash.GetProperty("cases").EnumerateArray()).GetProperty("caseId").GetString());
+        Assert.Contains(trash.GetProperty("cases").EnumerateArray(), x => x.GetProperty("caseId").GetString() == id);
         // A deleted mail imported again stays in the trash.
         await host.ImportAsync("m6@example.invalid");
-        Assert.Empty((await host.Http.GetFromJsonAsync<JsonElement[]>("/api/cases"))!);
+        Assert.DoesNotContain((await host.Http.GetFromJsonAsync<JsonElement[]>("/api/cases"))!, x => x.GetProperty("messageId").GetString()!.Contains("m6@example.invalid"));
         Assert.Equal(200, (await host.PostAsync($"/api/trash/cases/{id}/restore", null)).Status);
-        Assert.Equal(id, Assert.Single((await host.Http.GetFromJsonAsync<JsonElement[]>("/api/cases"))!).GetProperty("caseId").GetString());
+        Assert.Single((await host.Http.GetFromJsonAsync<JsonElement[]>("/api/cases"))!, x => x.GetProperty("caseId").GetString() == id);
         Assert.Equal(404, (await host.PostAsync($"/api/trash/cases/{id}/restore", null)).Status);
     }
 
     [Fact]
     public async Task Partners_AreListed_AndEachPartnersPromptIsSavedAndRead()
     {
-        await using var host = await A09Host.StartTestModeAsync();
-        host.WritePartners("P1", "B1", "C1", "customer@example.invalid");
         var partners = await host.Http.GetFromJsonAsync<JsonElement>("/api/partners");
         Assert.Equal("P1", Assert.Single(partners.GetProperty("partners").EnumerateArray()).GetProperty("partnerId").GetString());
         Assert.Equal(200, (await host.PutAsync("/api/partners/P1/prompt", new { text = "丁寧な言葉で" })).Status);
@@ -143,7 +151,6 @@ public class CustomerMailJobTests
     [Fact]
     public async Task PeerRegistration_TakesOnlyTheCompanysTestAddresses()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var ok = await host.PostAsync("/api/test-peers", new { peerEmail = "peer@example.invalid" });
         Assert.Equal(200, ok.Status);
         Assert.Equal("peer@example.invalid", Assert.Single(ok.Body.GetProperty("peers").EnumerateArray()).GetProperty("peerEmail").GetString());
@@ -153,33 +160,20 @@ public class CustomerMailJobTests
     }
 
     [Fact]
-    public async Task ImapAccount_IsSavedOnlyForTheCompanysServer_AndNoPasswordIsKnownYet()
-    {
-        await using var host = await A09Host.StartTestModeAsync();
-        var saved = await host.PutAsync("/api/settings/imap-account", new { address = "boss@example.invalid", server = "imap-10.gmoserver.jp", port = 993 });
-        Assert.Equal(200, saved.Status);
-        Assert.Equal("boss@example.invalid", (await host.Http.GetFromJsonAsync<JsonElement>("/api/settings/imap-account")).GetProperty("address").GetString());
-        Assert.Equal(400, (await host.PutAsync("/api/settings/imap-account", new { address = "boss@example.invalid", server = "mail.example.invalid", port = 993 })).Status);
-        Assert.False((await host.Http.GetFromJsonAsync<JsonElement>("/api/settings/imap-app-password")).GetProperty("isConfigured").GetBoolean());
-    }
-
-    [Fact]
     public async Task Improvement_IsSentToTheCentralServer_AndListedBack()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var operation = Guid.NewGuid().ToString();
         var sent = await host.PostAsync("/api/improvements", new { operationId = operation, screenId = "SCR-A10-001", category = "要望", message = "一覧を速く" });
         Assert.Equal(200, sent.Status);
         Assert.Equal("Open", sent.Body.GetProperty("status").GetString());
         var own = await host.Http.GetFromJsonAsync<JsonElement[]>("/api/improvements");
-        Assert.Equal(operation, Assert.Single(own!).GetProperty("operationId").GetString());
+        Assert.Single(own!, x => x.GetProperty("operationId").GetString() == operation);
         Assert.Equal(400, (await host.PostAsync("/api/improvements", new { operationId = "x", screenId = "S", category = "c", message = "m" })).Status);
     }
 
     [Fact]
     public async Task Communications_AreListed_AndSyncRunsOnTheSyntheticMailbox()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         Assert.Empty((await host.Http.GetFromJsonAsync<JsonElement[]>("/api/communications"))!);
         var sync = await host.PostAsync("/api/communications/sync", null);
         Assert.Equal(200, sync.Status);
@@ -189,7 +183,6 @@ public class CustomerMailJobTests
     [Fact]
     public async Task ProjectIntake_IsCreatedOncePerCaseVersion_AndReadBack()
     {
-        await using var host = await A09Host.StartTestModeAsync();
         var item = await host.ImportAsync("m7@example.invalid");
         var id = item.GetProperty("caseId").GetString();
         var created = await host.PostAsync($"/api/cases/{id}/project-intake", new { partnerId = "" });

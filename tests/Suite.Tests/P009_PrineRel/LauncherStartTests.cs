@@ -44,6 +44,13 @@ public class LauncherStartTests(LauncherA09 fixture) : IClassFixture<LauncherA09
     }
 
     [Fact]
+    public async Task HandOff_OfACompanyThatHasNotPaidForTheApp_EndsTheStart()
+    {
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => A09Host.StartLauncherWayAsync(UserRole.User, testLaunch: false, paid: false));
+        Assert.Contains("会社・社員の利用権を確認できません", refused.Message);
+    }
+
+    [Fact]
     public async Task AllowanceGate_Answers503OnStartRoutes_UntilAnAllowingRecordIsWritten()
     {
         var eml = "From: customer@example.invalid\r\nTo: me@example.invalid\r\nSubject: Quote\r\nMessage-ID: <gate@example.invalid>\r\n\r\nHello.\r\n";

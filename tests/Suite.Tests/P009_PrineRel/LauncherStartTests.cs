@@ -54,15 +54,14 @@ public class LauncherStartTests(LauncherA09 fixture) : IClassFixture<LauncherA09
     public async Task AllowanceGate_Answers503OnStartRoutes_UntilAnAllowingRecordIsWritten()
     {
         var eml = "From: customer@example.invalid\r\nTo: me@example.invalid\r\nSubject: Quote\r\nMessage-ID: <gate@example.invalid>\r\n\r\nHello.\r\n";
+        if (File.Exists(host.AllowanceRecordPath)) File.Delete(host.AllowanceRecordPath);
         using (var refused = await host.Http.PostAsync("/api/import-eml", new StringContent(eml)))
             Assert.Equal(HttpStatusCode.ServiceUnavailable, refused.StatusCode);
         // Reading is no start route.
         using (var list = await host.Http.GetAsync("/api/cases")) Assert.Equal(HttpStatusCode.OK, list.StatusCode);
 
         // Only this test's own setup writes the record that the gate reads.
-        Directory.CreateDirectory(Path.GetDirectoryName(host.AllowanceRecordPath)!);
-        File.WriteAllText(host.AllowanceRecordPath,
-            JsonSerializer.Serialize(new { state = "allowed", validUntilUtc = DateTimeOffset.UtcNow.AddHours(1) }));
+        AllowForAnHour();
         using (var allowed = await host.Http.PostAsync("/api/import-eml", new StringContent(eml)))
             Assert.Equal(HttpStatusCode.OK, allowed.StatusCode);
 
@@ -71,6 +70,23 @@ public class LauncherStartTests(LauncherA09 fixture) : IClassFixture<LauncherA09
         Assert.Equal(HttpStatusCode.ServiceUnavailable, usedUp.StatusCode);
         Assert.Equal(PrineRel.MailAllowanceGate.TextFor(PrineRel.MailAllowanceGate.Decision.UsedUp),
             (await usedUp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task AiDraft_AsksTheCentralServer_WithTheHandedOffSession()
+    {
+        AllowForAnHour();
+        var item = await host.ImportAsync("launcher-ai@example.invalid", body: "Could you deliver on Friday?");
+        var answer = await host.PostAsync($"/api/cases/{item.GetProperty("caseId").GetString()}/ai-draft?screenId=SCR-A10-001", null);
+        Assert.Equal(200, answer.Status);
+        Assert.Contains("Could you deliver on Friday?", answer.Body.GetProperty("reply").GetString());
+    }
+
+    private void AllowForAnHour()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(host.AllowanceRecordPath)!);
+        File.WriteAllText(host.AllowanceRecordPath,
+            JsonSerializer.Serialize(new { state = "allowed", validUntilUtc = DateTimeOffset.UtcNow.AddHours(1) }));
     }
 }
 

@@ -4,8 +4,6 @@ using System.Text.Json;
 
 namespace ProgressBoard;
 
-public interface ICalendarWeatherProvider { Task<CalendarWeatherResult> GetAsync(string region, CancellationToken cancellationToken); }
-
 public sealed record CalendarWeatherResult(bool Available, string Text, string Error)
 {
     public IReadOnlyDictionary<DateOnly, string> Daily { get; init; } = new Dictionary<DateOnly, string>();

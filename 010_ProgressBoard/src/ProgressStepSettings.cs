@@ -28,6 +28,22 @@ public sealed class PriorityRankItem
     public string TextColor { get; set; } = "#69727E";
 }
 
+/// <summary>重要度の一件（記号・名前・説明・色）。優先度の一件と同じ形で、記号で引く。</summary>
+public sealed class ImportanceRankItem
+{
+    [JsonPropertyName("記号")]
+    public string Symbol { get; set; } = "";
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalData { get; set; }
+    [JsonPropertyName("名前")]
+    public string Name { get; set; } = "";
+    [JsonPropertyName("説明")]
+    public string Description { get; set; } = "";
+    [JsonPropertyName("色")]
+    public string Color { get; set; } = "";
+    [JsonPropertyName("文字色")]
+    public string TextColor { get; set; } = "";
+}
 public sealed class RankMaster
 {
     public const string FileName = "区分マスタ.json";

@@ -26,7 +26,7 @@ public enum AiPromptResolveCode { Allowed, TenantDenied, Disabled, ScreenDenied,
 
 public enum BoardRole { Admin, Viewer, Installer }
 
-public enum BusinessMasterKind { Attribute, Major, Middle, TaskRule }
+public enum BusinessMasterKind { Attribute, Major, Middle, TaskRule, Minor }
 
 public enum CalendarTarget { 専用, Google }
 
@@ -95,4 +95,4 @@ public enum ProjectWorkspaceDestination { Documents, Tasks, Schedule, AiConsulta
 
 public enum QuickReplyKind { 了解, 対応中, 今日やります, 明日やります, 今週中, 終わりました, 相談したい, 受けます, 迷っています, できません, 意味が分かりません, 受けません }
 
-public enum TaskNoticeKind { 通常, 期限超過, プッシュ, 緊急 }
+public enum TaskNoticeKind { 通常, 期限超過, プッシュ, 緊急, なし }

@@ -3,19 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace ProgressBoard;
 
-/// <summary>
-/// 工程管理Excelから独立した会社単位マスタ。管理画面と承認申請の選択肢で共用する。
-/// </summary>
-public enum BusinessMasterKind : byte
-{
-    Category,
-    Phase,
-    Calendar,
-    ParticipatingMember,
-    MeetingRecipient,
-    BusinessCode
-}
-
 public sealed class BusinessMasterItem
 {
     /// <summary>

@@ -36,6 +36,10 @@ public static class PlannedPeriod
             : null;
     }
 
+    /// <summary>空か、日付として読めるなら true。</summary>
+    public static bool IsValidOrEmpty(string? text) =>
+        string.IsNullOrWhiteSpace(text) || Day(text) is not null;
+
     /// <summary>
     /// 着手・終了が両方入っていて、終了が着手より前ならエラー文。同じ日はよい。
     /// </summary>

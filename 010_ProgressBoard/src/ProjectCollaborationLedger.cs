@@ -5,8 +5,8 @@ using System.Text.Json;
 
 namespace ProgressBoard
 {
-    public enum ProjectCollaborationKind { DailyReport, Issue, Evaluation }
-    public enum ProjectCollaborationStatus { Open, Resolved }
+    /// <summary>Holds every collaboration record of the board, stored as one extension.</summary>
+    public sealed class ProjectCollaborationLedger { public List<ProjectCollaborationRecord> Records { get; set; } = new(); }
 
     public sealed class ProjectCollaborationRecord
     {
@@ -33,7 +33,6 @@ namespace ProgressBoard
         string TenantId, int UserId, bool IsProjectMember, bool IsProjectManager, bool IsAdministrator);
     public sealed record ProjectCollaborationDecision(ProjectCollaborationCode Code)
     { public bool Allowed => Code == ProjectCollaborationCode.Allowed; }
-    public enum ProjectCollaborationCode { Allowed, TenantDenied, MembershipDenied, ManagerDenied, Conflict, Invalid }
 
     public static class ProjectCollaborationLedgerService
     {

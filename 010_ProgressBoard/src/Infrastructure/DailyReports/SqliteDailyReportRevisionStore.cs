@@ -61,9 +61,9 @@ public sealed class SqliteDailyReportRevisionStore : IDailyReportRevisionStore
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             // A repeated operation id with the same request hash is a replay and is reported as
-            // Duplicate without writing. The same id with a different hash means two different
+            // Replayed without writing. The same id with a different hash means two different
             // requests share one key.
-            return new DailyReportRevisionStoreResult(prior.RequestHash == commit.Receipt.RequestHash ? DailyReportRevisionStoreOutcome.Duplicate : DailyReportRevisionStoreOutcome.CollisionOrMismatch);
+            return new DailyReportRevisionStoreResult(prior.RequestHash == commit.Receipt.RequestHash ? DailyReportRevisionStoreOutcome.Replayed : DailyReportRevisionStoreOutcome.Conflict);
         }
         // Optimistic concurrency. The caller must have built this commit from the version that is
         // still current, otherwise nothing is written.

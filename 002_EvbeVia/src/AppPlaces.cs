@@ -49,7 +49,9 @@ public static partial class AppInstallPlaces
         // 子は起こした時の環境を受け継ぐので、起こす間だけ開く画面を置く。
         var before = Environment.GetEnvironmentVariable(Program.A03OpenVariable);
         Environment.SetEnvironmentVariable(Program.A03OpenVariable, open);
-        try { return (session, AuthenticatedAppLauncher.Launch(target, session, central, null, localFolder)); }
+        // AIメールは、共通ログインから開く時に接続方式を渡す（通常は Outlook）。渡さないと AIメールは開かずに終わる。
+        IReadOnlyList<string>? arguments = appId == "brilevio.customer-mail-ai" ? ["--MailAdapter=outlook"] : null;
+        try { return (session, AuthenticatedAppLauncher.Launch(target, session, central, arguments, localFolder)); }
         finally { Environment.SetEnvironmentVariable(Program.A03OpenVariable, before); }
     }
 

@@ -93,8 +93,9 @@ public sealed class UserRepository
 }
 
 /// <summary>
-/// Sign-in against the accounts in landeria.db through LoginService. Failure counts and locks
-/// live in this instance (the login window keeps one for as long as it is open).
+/// Sign-in against the accounts in landeria.db through LoginService, under the policy saved there
+/// unless one is given. Failure counts and locks live in this instance (the login window keeps one
+/// for as long as it is open).
 /// </summary>
 public sealed class DatabaseLogin
 {
@@ -104,7 +105,7 @@ public sealed class DatabaseLogin
     public DatabaseLogin(AuthDatabase db, LoginPolicy? policy = null, Func<DateTime>? clock = null)
     {
         users = new UserRepository(db);
-        service = new LoginService(users.LoadAccounts(), policy, clock);
+        service = new LoginService(users.LoadAccounts(), policy ?? new LoginPolicyStore(db).Read().ToLoginPolicy(), clock);
     }
 
     /// <summary>On Success, user is the signed-in account as stored; otherwise null.</summary>

@@ -231,8 +231,15 @@ public class LoginPolicyGatewayTests
             Assert.Equal(5, gateway.Read().MaxFailedAttempts);
             Assert.False(gateway.Save(new(true, 100, 60, 1, 1, 1, Guid.NewGuid())).Committed);
             Assert.False(new LoginPolicyGateway(db, false).Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid())).Committed);
-            var next = gateway.Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid()));
-            Assert.Equal(new AuthenticationPolicyUiState(true, 7, 60, 2, 1, 2), next.Current);
+            var next = gateway.Save(new(true, 3, 60, 1, 1, 1, Guid.NewGuid()));
+            Assert.Equal(new AuthenticationPolicyUiState(true, 3, 60, 2, 1, 2), next.Current);
+
+            // The saved policy governs sign-in (the login window's DatabaseLogin over landeria.db): the 3rd wrong password locks.
+            new UserRepository(db).Create("bob@example.test", "Bob", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var login = new DatabaseLogin(db);
+            login.Login("bob@example.test", "wrong", out _);
+            Assert.Equal(LoginResult.WrongPassword, login.Login("bob@example.test", "wrong", out _).Result);
+            Assert.Equal(LoginResult.Locked, login.Login("bob@example.test", "wrong", out _).Result);
         }
         finally { Directory.Delete(root, true); }
     }

@@ -111,4 +111,33 @@ public sealed class CommonLoginTests : IDisposable
         Assert.False(login.IsStillAuthorized(MailApp));
         Assert.Equal("SESSION_REVOKED", authority.Reauthorize(new(session.Handle, user.Id, session.Generation, MailApp)).Reason);
     }
+    [Fact]
+    public async Task TheProjectManagementActorReceiptIsBoundToTheCentralSession_AndDeniedOnceTheSessionIsRevoked()
+    {
+        var (db, user) = StoredAccount();
+        var authority = new SqliteAuthSessionAuthority(db);
+        var session = authority.Issue(user.Id, ProjectManagementActorReceipt.ProjectManagementAppKey, TimeSpan.FromHours(12));
+        var central = new CentralSessionContext
+        {
+            SessionHandle = "central-1", TenantId = Guid.NewGuid(), UserId = Guid.NewGuid(), DeviceId = Guid.NewGuid(),
+            SessionGeneration = 1, DeviceGeneration = 1, ExpiresAtUtc = DateTimeOffset.UtcNow.AddHours(1),
+        };
+        var login = new ResolvedLogin(user, session, central, authority, [], Environment.ProcessId);
+        var hash = new string('A', 64);
+        var issuer = new ProjectManagementActorHandoffIssuer(null, () => hash, () => hash);
+
+        var handoff = (await issuer.IssueAsync(login, CancellationToken.None))!;
+        var r = handoff.Receipt;
+        Assert.True(r.IsUsable(DateTimeOffset.UtcNow));
+        Assert.Equal((central.TenantId, central.UserId, "central-1", r.RequestId, r.Nonce),
+            (handoff.Request.TenantId, handoff.Request.UserId, handoff.Request.SessionHandle, handoff.Request.RequestId, handoff.Request.Nonce));
+        Assert.Equal(ProjectManagementActorReceipt.Fingerprint(r.TenantId, r.UserId, r.DeviceId, r.SessionGeneration, r.DeviceGeneration,
+            r.AppKey, r.Use, r.IssuedAtUtc, r.ExpiresAtUtc, r.AuthorityVersion, r.RequestId, r.Nonce, hash, hash), r.ReceiptFingerprint);
+
+        authority.Revoke(session.Handle);
+        var denied = (await issuer.IssueAsync(login, CancellationToken.None))!.Receipt;
+        Assert.False(denied.IsUsable(DateTimeOffset.UtcNow));
+        Assert.Equal("SESSION_REVOKED", denied.DecisionCode);
+        Assert.Null(await issuer.IssueAsync(new ResolvedLogin(user, session, null, authority, [], Environment.ProcessId), CancellationToken.None));
+    }
 }

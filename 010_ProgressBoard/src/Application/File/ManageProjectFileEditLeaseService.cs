@@ -1,6 +1,7 @@
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
+using ProgressBoard.Domain.File;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -30,7 +31,7 @@ public sealed class ManageProjectFileEditLeaseService
         // than ready, because the stored result cannot be tied to this request.
         if(receipt.Outcome==FileEditLeaseStoreOutcome.Conflict) return Conflict();if(receipt.Outcome==FileEditLeaseStoreOutcome.Unavailable) return Unavailable();return Exact(receipt,q,intent)?new ManageProjectFileEditLeaseReady(receipt.LeaseId,receipt.NewState,receipt.NewLeaseVersion,receipt.ExpiresAtUtc):Unknown(q.OperationId);
     }
-    bool ReleaseAuthority(ManageProjectFileEditLeaseRequest q,DateTimeOffset now){var a=q.LeaseReceipt;return a is not null&&verifier.Verify(a,q.Session.Tenant,q.ProjectScope.Project,q.FileReceipt.FileId,now)&&a.State==FileEditLeaseState.Active&&a.BaseFileEntityVersion==q.FileReceipt.FileVersion&&a.BasePublishedVersionId==q.FileReceipt.PublishedVersionId;}
+    bool ReleaseAuthority(ManageProjectFileEditLeaseRequest q,DateTimeOffset now){var a=q.LeaseReceipt;return a is not null&&verifier.Verify(a,q.Session.Tenant,q.ProjectScope.Project,q.FileReceipt.FileId,now)&&a.State==ProjectFileEditLeaseState.Active&&a.BaseFileEntityVersion==q.FileReceipt.FileVersion&&a.BasePublishedVersionId==q.FileReceipt.PublishedVersionId;}
     /// <summary>
     /// Accepts only the store shapes this command can produce: a first acquire, an acquire
     /// replacing one expired lease, or a release of the presented active lease. The new version is
@@ -38,7 +39,7 @@ public sealed class ManageProjectFileEditLeaseService
     /// report 4. Exactly one lease event must be recorded, with no ACL grant and no file write, and
     /// one active lease must remain after acquire and none after release.
     /// </summary>
-    static bool Exact(FileEditLeaseStoreReceipt r,ManageProjectFileEditLeaseRequest q,string intent){var acq=q.Command==FileEditLeaseCommand.Acquire;var a=q.LeaseReceipt;var first=acq&&r.PreviousState==FileEditLeasePriorState.None&&r.ExpiredPriorLeaseId is null&&r.ExpiredPriorLeaseVersion is null&&r.ExpiryEventCount==0&&r.PreviousLeaseVersion.Value==0;var replacement=acq&&r.PreviousState==FileEditLeasePriorState.Expired&&r.ExpiredPriorLeaseId is {IsNone:false}&&r.ExpiredPriorLeaseVersion is {Value:>=1}&&r.ExpiredPriorLeaseId!=r.LeaseId&&r.ExpiryEventCount==1&&r.PreviousLeaseVersion==r.ExpiredPriorLeaseVersion;var refresh=!acq&&r.PreviousState==FileEditLeasePriorState.Active&&r.ExpiredPriorLeaseId is null&&r.ExpiredPriorLeaseVersion is null&&r.ExpiryEventCount==0&&r.PreviousLeaseVersion==a!.LeaseVersion;return r.Outcome is FileEditLeaseStoreOutcome.Committed or FileEditLeaseStoreOutcome.Replayed&&r.Command==q.Command&&r.TenantId==q.Session.Tenant&&r.ProjectId==q.ProjectScope.Project&&r.FileId==q.FileReceipt.FileId&&!r.LeaseId.IsNone&&r.OwnerUserId==(acq?q.Session.User:a!.OwnerUserId)&&r.BaseFileEntityVersion==q.FileReceipt.FileVersion&&r.BasePublishedVersionId==q.FileReceipt.PublishedVersionId&&r.NewState==(acq?FileEditLeaseState.Active:FileEditLeaseState.Released)&&(first||replacement||refresh)&&r.NewLeaseVersion.Value==(acq?1:a!.LeaseVersion.Value+1)&&r.OperationId==q.OperationId&&r.IntentFingerprint==intent&&r.ActiveLeaseCount==(acq?1:0)&&r.LeaseEventCount==1&&r.AclGrantCount==0&&r.FileWriteCount==0;}
+    static bool Exact(FileEditLeaseStoreReceipt r,ManageProjectFileEditLeaseRequest q,string intent){var acq=q.Command==FileEditLeaseCommand.Acquire;var a=q.LeaseReceipt;var first=acq&&r.PreviousState==FileEditLeasePriorState.NoPriorLease&&r.ExpiredPriorLeaseId is null&&r.ExpiredPriorLeaseVersion is null&&r.ExpiryEventCount==0&&r.PreviousLeaseVersion.Value==0;var replacement=acq&&r.PreviousState==FileEditLeasePriorState.Expired&&r.ExpiredPriorLeaseId is {IsNone:false}&&r.ExpiredPriorLeaseVersion is {Value:>=1}&&r.ExpiredPriorLeaseId!=r.LeaseId&&r.ExpiryEventCount==1&&r.PreviousLeaseVersion==r.ExpiredPriorLeaseVersion;var refresh=!acq&&r.PreviousState==FileEditLeasePriorState.Active&&r.ExpiredPriorLeaseId is null&&r.ExpiredPriorLeaseVersion is null&&r.ExpiryEventCount==0&&r.PreviousLeaseVersion==a!.LeaseVersion;return r.Outcome is FileEditLeaseStoreOutcome.Committed or FileEditLeaseStoreOutcome.Replayed&&r.Command==q.Command&&r.TenantId==q.Session.Tenant&&r.ProjectId==q.ProjectScope.Project&&r.FileId==q.FileReceipt.FileId&&!r.LeaseId.IsNone&&r.OwnerUserId==(acq?q.Session.User:a!.OwnerUserId)&&r.BaseFileEntityVersion==q.FileReceipt.FileVersion&&r.BasePublishedVersionId==q.FileReceipt.PublishedVersionId&&r.NewState==(acq?ProjectFileEditLeaseState.Active:ProjectFileEditLeaseState.Released)&&(first||replacement||refresh)&&r.NewLeaseVersion.Value==(acq?1:a!.LeaseVersion.Value+1)&&r.OperationId==q.OperationId&&r.IntentFingerprint==intent&&r.ActiveLeaseCount==(acq?1:0)&&r.LeaseEventCount==1&&r.AclGrantCount==0&&r.FileWriteCount==0;}
     /// <summary>
     /// The fingerprint hashes the contract tag, identities, command and all receipts, so any
     /// changed input gives a different intent.

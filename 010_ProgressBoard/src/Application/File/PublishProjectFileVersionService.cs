@@ -55,7 +55,7 @@ public sealed class PublishProjectFileVersionService
                 ||!q.FileReceipt.CanReadFolder||!q.FileReceipt.CanWriteFolder
                 ||!q.FileReceipt.CanReadFile||!q.FileReceipt.CanWriteFile
                 ||q.StagedReceipt.State!=
-                  FilePublicationAuthorityState.StagedUnpublished
+                  ProjectFileVersionState.Staged
                 ||q.StagedReceipt.VersionEntityVersion.Value!=1
                 ||q.StagedReceipt.ScanState!=BlobScanState.Clean
                 ||q.StagedReceipt.IsExecutable

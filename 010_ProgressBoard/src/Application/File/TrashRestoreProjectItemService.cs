@@ -32,7 +32,7 @@ public sealed class TrashRestoreProjectItemService{
             if(q.ItemReceipt is null||q.ParentReceipt is null||q.PolicyReceipt is null||!verifier.Verify(q.ItemReceipt,q.Session.Tenant,q.ProjectScope.Project,now)||
                !verifier.Verify(q.ParentReceipt,q.Session.Tenant,q.ProjectScope.Project,now)||!verifier.Verify(q.PolicyReceipt,q.Session.Tenant,now)||
                !q.ItemReceipt.CanRead||!q.ItemReceipt.CanWrite||!q.ParentReceipt.CanRead||!q.ParentReceipt.CanWrite||!q.ParentReceipt.IsActive||
-               (q.Command==TrashRestoreCommand.Trash&&(q.TrashRecordReceipt is not null||q.ItemReceipt.State!=ProjectTrashState.Available||q.ItemReceipt.ParentId!=q.ParentReceipt.ParentId||
+               (q.Command==TrashRestoreCommand.Trash&&(q.TrashRecordReceipt is not null||q.ItemReceipt.State!=ProjectTrashState.Active||q.ItemReceipt.ParentId!=q.ParentReceipt.ParentId||
                    (q.ItemReceipt.Kind==TrashItemKind.Folder&&(q.ItemReceipt.ChildCount!=0||q.ItemReceipt.ReferenceCount!=0)))) ||
                (q.Command==TrashRestoreCommand.Restore&&(!RestoreAuthority(q,now))))return Invalid();
         }catch{return Invalid();}
@@ -91,7 +91,7 @@ public sealed class TrashRestoreProjectItemService{
     /// </summary>
     static bool Exact(TrashRestoreStoreReceipt r,TrashRestoreProjectItemRequest q,HiddenTrashRecord? n,string intent){
         var a=q.TrashRecordReceipt;var id=n?.TrashRecordId??a.TrashRecordId;return r.Command==q.Command&&r.TenantId==q.Session.Tenant&&r.ProjectId==q.ProjectScope.Project&&r.TrashRecordId==id&&
-        r.ItemId==q.ItemReceipt.ItemId&&r.PreviousState==q.ItemReceipt.State&&r.NewState==(q.Command==TrashRestoreCommand.Trash?ProjectTrashState.Trashed:ProjectTrashState.Available)&&
+        r.ItemId==q.ItemReceipt.ItemId&&r.PreviousState==q.ItemReceipt.State&&r.NewState==(q.Command==TrashRestoreCommand.Trash?ProjectTrashState.Trashed:ProjectTrashState.Active)&&
         r.PreviousItemVersion==q.ItemReceipt.Version&&r.NewItemVersion.Value==q.ItemReceipt.Version.Value+1&&r.TrashRecordVersion.Value==(q.Command==TrashRestoreCommand.Trash?1:a.RecordVersion.Value+1)&&
         r.OriginalParentId==(n?.OriginalParentId??a.OriginalParentId)&&r.OriginalDisplayName==(n?.OriginalDisplayName??a.OriginalDisplayName)&&r.OriginalCanonicalName==(n?.OriginalCanonicalName??a.OriginalCanonicalName)&&
         r.FileVersionCount==(n?.FileVersionCount??a.FileVersionCount)&&r.BlobReferenceCount==(n?.BlobReferenceCount??a.BlobReferenceCount)&&r.CurrentPublishedVersionId==(n!=null?n.CurrentPublishedVersionId:a.CurrentPublishedVersionId)&&

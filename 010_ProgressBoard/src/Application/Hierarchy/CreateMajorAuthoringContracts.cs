@@ -5,7 +5,6 @@ using ProgressBoard.Core.Identity;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
 
-public enum MajorIdReservationOutcome { Completed, Failed, Reserved, Retryable }
 
 /// <summary>
 /// Identifies one reservation attempt; the intent fingerprint is part of the key, so reusing an

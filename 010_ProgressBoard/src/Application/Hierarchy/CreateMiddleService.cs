@@ -8,14 +8,6 @@ using ProgressBoard.Domain.Master;
 
 namespace ProgressBoard.Application.Hierarchy;
 
-/// <summary>
-/// Base of every outcome; callers match on the concrete record, and each failure carries a fixed
-/// code string rather than an exception.
-/// </summary>
-public abstract record CreateMiddleResult;
-public sealed record CreateMiddleReady(
-    MiddleId MiddleId, int DisplayOrder, VersionToken MiddleVersion,
-    string DefaultPaletteToken, string DefaultPaletteVersion) : CreateMiddleResult;
 public sealed record CreateMiddleInvalid(string Code) : CreateMiddleResult;
 public sealed record CreateMiddleConflict(string Code) : CreateMiddleResult;
 public sealed record CreateMiddleLimitExceeded(string Code) : CreateMiddleResult;
@@ -124,7 +116,7 @@ public sealed class CreateMiddleService
     /// version 1. Any extra touched rows make the result unknown.
     /// </summary>
     private static bool Exact(CreateMiddleStoreReceipt r, CreateMiddleRequest q, MiddleParentAuthorityReceipt p,
-        MiddleAggregate m, string i) => r.Outcome is CreateMiddleStoreOutcome.Created or CreateMiddleStoreOutcome.Replayed
+        MiddleAggregate m, string i) => r.Outcome is CreateMiddleStoreOutcome.Committed or CreateMiddleStoreOutcome.Replayed
         && r.TenantId == q.Session.Tenant && r.ProjectId == q.ProjectScope.Project && r.MajorId == q.MajorId
         && r.MiddleId == m.MiddleId && r.PreviousMajorVersion == p.MajorVersion
         && r.NewMajorVersion.Value == p.MajorVersion.Value + 1 && r.PreviousCount == p.ActiveMiddleCount

@@ -71,15 +71,15 @@ public sealed class MiddleResponsibilityAssignmentService
         MiddleAssignmentStoreReceipt r;try{r=await repo.ExecuteAsync(key,q,p,now,ct);}catch{return Unknown(q.OperationId);}
         if(r.Outcome==MiddleAssignmentStoreOutcome.Conflict)return Conflict();
         if(r.Outcome==MiddleAssignmentStoreOutcome.Unavailable)return Unavailable();
-        bool proposing=q.Command==MiddleAssignmentCommand.Propose;var target=proposing?q.MemberReceipt!.UserId:q.AssignmentReceipt!.TargetUserId;var state=proposing?MiddleResponsibilityAssignmentState.Proposed:q.Command==MiddleAssignmentCommand.Accept?MiddleResponsibilityAssignmentState.Accepted:MiddleResponsibilityAssignmentState.Declined;
+        bool proposing=q.Command==MiddleAssignmentCommand.Propose;var target=proposing?q.MemberReceipt!.UserId:q.AssignmentReceipt!.TargetUserId;var state=proposing?MiddleResponsibilityAssignmentState.Proposed:q.Command==MiddleAssignmentCommand.Accept?MiddleResponsibilityAssignmentState.Accepted:MiddleResponsibilityAssignmentState.Rejected;
         // A proposal must find no prior record at version 0; a response must find the proposed
         // record at the version the caller expected.
-        bool priorOk=proposing?r.PreviousState==MiddleAssignmentPriorState.Absent&&r.PreviousVersion.Value==0:r.PreviousState==MiddleAssignmentPriorState.Proposed&&r.PreviousVersion==q.ExpectedAssignmentVersion;
+        bool priorOk=proposing?r.PreviousState==MiddleAssignmentPriorState.None&&r.PreviousVersion.Value==0:r.PreviousState==MiddleAssignmentPriorState.Proposed&&r.PreviousVersion==q.ExpectedAssignmentVersion;
         bool assignmentMatches=proposing?p is not null&&r.AssignmentId==p.AssignmentId:r.AssignmentId==q.AssignmentReceipt!.AssignmentId;
-        // Duplicate is accepted alongside Applied so a retried operation still reports success,
+        // Replayed is accepted alongside Committed so a retried operation still reports success,
         // provided every other field matches; any row count other than the single assignment and
         // event, or any side effect on other tables, fails the check.
-        bool ok=(r.Outcome==MiddleAssignmentStoreOutcome.Applied||r.Outcome==MiddleAssignmentStoreOutcome.Duplicate)&&r.Command==q.Command&&r.TenantId==q.Session.Tenant&&r.ProjectId==q.ProjectScope.Project&&r.MiddleId==q.MiddleId&&!r.AssignmentId.IsNone&&assignmentMatches&&priorOk&&r.TargetUserId==target&&r.NewState==state&&r.NewVersion.Value==r.PreviousVersion.Value+1&&r.OperationId==q.OperationId&&r.Intent==intent&&r.AssignmentRows==1&&r.AssignmentEvents==1&&r.AcceptedResponsibleCount==(q.Command==MiddleAssignmentCommand.Accept?1:0)&&r.MiddleUpdates==0&&r.AclRows==0&&r.TaskRows==0&&r.ExternalRows==0&&r.AiRows==0;
+        bool ok=(r.Outcome==MiddleAssignmentStoreOutcome.Committed||r.Outcome==MiddleAssignmentStoreOutcome.Replayed)&&r.Command==q.Command&&r.TenantId==q.Session.Tenant&&r.ProjectId==q.ProjectScope.Project&&r.MiddleId==q.MiddleId&&!r.AssignmentId.IsNone&&assignmentMatches&&priorOk&&r.TargetUserId==target&&r.NewState==state&&r.NewVersion.Value==r.PreviousVersion.Value+1&&r.OperationId==q.OperationId&&r.Intent==intent&&r.AssignmentRows==1&&r.AssignmentEvents==1&&r.AcceptedResponsibleCount==(q.Command==MiddleAssignmentCommand.Accept?1:0)&&r.MiddleUpdates==0&&r.AclRows==0&&r.TaskRows==0&&r.ExternalRows==0&&r.AiRows==0;
         return ok?new MiddleAssignmentReady(r.AssignmentId,r.NewState,r.NewVersion):Unknown(q.OperationId);
     }
     /// <summary>

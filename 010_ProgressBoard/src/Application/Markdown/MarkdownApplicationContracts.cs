@@ -9,7 +9,7 @@ public readonly record struct MarkdownTenantId(string Value); public readonly re
 /// SourceConflict when the stored source has moved on.
 /// </summary>
 public sealed record MarkdownRequestContext(MarkdownTenantId TenantId,MarkdownActorUserId ActorUserId,MarkdownSessionId SessionId,MarkdownProjectId ProjectId,MarkdownScopeId ScopeId,ulong ExpectedSourceVersion,MarkdownOperationId OperationId);
-public sealed record MarkdownApplicationFailure(MarkdownApplicationFailureCode Code); public enum MarkdownApplicationFailureCode { InvalidRequest, Unauthorized, SourceConflict, RevisionUnavailable, SemanticsUnsupported, UnsupportedScope, QuotaExceeded, PersistenceFailed, ProjectionFailed }
+public sealed record MarkdownApplicationFailure(MarkdownApplicationFailureCode Code);
 /// <summary>
 /// Retention names match by exact ordinal comparison, so casing or spelling differences are not
 /// accepted.

@@ -158,15 +158,15 @@ public sealed class MarkdownReferenceAuthorizationService : IMarkdownReferenceAu
         {
             rejection = MarkdownReferenceRejectionReason.ContainerMismatch; return false;
         }
-        if (!requiresContainer && (attachment.ContainerState != MarkdownAttachmentContainerState.NotContainer || attachment.ContainerMediaType is not null))
+        if (!requiresContainer && (attachment.ContainerState != MarkdownAttachmentContainerState.NotApplicable || attachment.ContainerMediaType is not null))
         {
             rejection = MarkdownReferenceRejectionReason.ContainerUnexpected; return false;
         }
-        if (attachment.ActiveContentState != MarkdownAttachmentActiveContentState.None)
+        if (attachment.ActiveContentState != MarkdownAttachmentActiveContentState.NoActiveContent)
         {
             rejection = MarkdownReferenceRejectionReason.ActiveContentDetected; return false;
         }
-        if (attachment.PolyglotState != MarkdownAttachmentPolyglotState.None)
+        if (attachment.PolyglotState != MarkdownAttachmentPolyglotState.NotPolyglot)
         {
             rejection = MarkdownReferenceRejectionReason.PolyglotDetected; return false;
         }

@@ -15,12 +15,12 @@ public sealed class MarkdownRuleBindingResolver : IMarkdownRuleBindingResolver
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
-    private readonly INwsSignedPolicyModule _policyModule;
+    private readonly IBrilevioSignedPolicyModule _policyModule;
     private readonly IRuleBindingAuthority _authority;
     private readonly IRuleBindingAuditWriter _auditWriter;
 
     public MarkdownRuleBindingResolver(
-        INwsSignedPolicyModule policyModule,
+        IBrilevioSignedPolicyModule policyModule,
         IRuleBindingAuthority authority,
         IRuleBindingAuditWriter auditWriter)
     {
@@ -93,7 +93,7 @@ public sealed class MarkdownRuleBindingResolver : IMarkdownRuleBindingResolver
         if (!ValidAuditResult(audit, record))
         {
             return Failed(audit.Outcome == RuleBindingAuditOutcome.Conflict
-                ? SignedPolicyFailureCode.IdempotencyConflict : SignedPolicyFailureCode.AuditUnavailable, audit.Outcome);
+                ? SignedPolicyFailureCode.OperationConflict : SignedPolicyFailureCode.AuditUnavailable, audit.Outcome);
         }
         return new ResolveRuleBindingsResult(manifest, null, audit.Outcome, audit.Receipt);
     }
@@ -112,7 +112,7 @@ public sealed class MarkdownRuleBindingResolver : IMarkdownRuleBindingResolver
         if (!ValidAuditResult(audit, record))
         {
             return Failed(audit.Outcome == RuleBindingAuditOutcome.Conflict
-                ? SignedPolicyFailureCode.IdempotencyConflict
+                ? SignedPolicyFailureCode.OperationConflict
                 : SignedPolicyFailureCode.AuditUnavailable,
                 audit.Outcome);
         }
@@ -257,7 +257,7 @@ public sealed class MarkdownRuleBindingResolver : IMarkdownRuleBindingResolver
     /// different record is rejected.
     /// </summary>
     private static bool ValidAuditResult(RuleBindingAuditWriteResult result, RuleBindingAuditRecord record) =>
-        result.Outcome is RuleBindingAuditOutcome.Written or RuleBindingAuditOutcome.Idempotent &&
+        result.Outcome is RuleBindingAuditOutcome.Committed or RuleBindingAuditOutcome.Replayed &&
         result.Receipt is not null && result.Receipt.OperationId == record.OperationId &&
         result.Receipt.Fingerprint == record.Fingerprint &&
         NwsMarkdownCanonicalizer.IsUpperSha256(result.Receipt.ReceiptHash) &&

@@ -112,12 +112,12 @@ public sealed record ResolveRuleBindingsResult
     public RuleBindingAuditOutcome? AuditOutcome { get; init; }
     public RuleBindingAuditReceipt? AuditReceipt { get; init; }
     /// <summary>
-    /// Succeeds only when all four hold: a manifest, no failure, an audit outcome of Recorded or
-    /// ReplayAccepted, and a receipt. The `or` is a pattern combinator inside the `is` test, so it
+    /// Succeeds only when all four hold: a manifest, no failure, an audit outcome of Committed or
+    /// Replayed, and a receipt. The `or` is a pattern combinator inside the `is` test, so it
     /// binds tighter than the surrounding `&amp;&amp;`. A null AuditOutcome matches neither enum
     /// value and so fails.
     /// </summary>
-    public bool IsSuccess => BindingManifest is not null && Failure is null && AuditOutcome is RuleBindingAuditOutcome.Recorded or RuleBindingAuditOutcome.ReplayAccepted && AuditReceipt is not null;
+    public bool IsSuccess => BindingManifest is not null && Failure is null && AuditOutcome is RuleBindingAuditOutcome.Committed or RuleBindingAuditOutcome.Replayed && AuditReceipt is not null;
 
     public void Deconstruct(out ResolvedBindingManifest? BindingManifest, out SignedPolicyFailure? Failure, out RuleBindingAuditOutcome? AuditOutcome, out RuleBindingAuditReceipt? AuditReceipt)
     {

@@ -65,7 +65,7 @@ public sealed class ReloginWatch
         // window.
         try
         {
-            var w = UpdateHoldWatch.BuildNotice(NoticeText + "", NoticeTitle, seconds, TimeSpan.FromSeconds(1), countdown: true);
+            var w = UpdateHoldWatch.BuildNotice(NoticeText + "", NoticeTitle, seconds, TimeSpan.FromSeconds(1), showCountdown: true);
             w.Show();
             return w;
         }

@@ -25,7 +25,7 @@ public sealed class ReleaseScreenLogicalSessionProvider : IReleaseScreenSessionP
     /// admin and development routes.
     /// </summary>
     private static readonly IReadOnlySet<string> AdminCapabilities = ScreenRegistry.All
-        .Where(x => x.Roles != ScreenAudienceRules.None)
+        .Where(x => x.Roles != ShellRole.None)
         .Select(x => x.Capability)
         .ToHashSet(StringComparer.Ordinal);
     /// <summary>
@@ -33,7 +33,7 @@ public sealed class ReleaseScreenLogicalSessionProvider : IReleaseScreenSessionP
     /// named capabilities; prefix and name checks are ordinal, so case matters.
     /// </summary>
     private static readonly IReadOnlySet<string> EmployeeCapabilities = ScreenRegistry.All
-        .Where(x => x.Roles != ScreenAudienceRules.None
+        .Where(x => x.Roles != ShellRole.None
             && !x.Route.StartsWith("admin/", StringComparison.Ordinal)
             && !x.Route.StartsWith("development/", StringComparison.Ordinal)
             && !string.Equals(x.Capability, "Development.Access", StringComparison.Ordinal)
@@ -120,7 +120,7 @@ public sealed class ReleaseScreenAuthorityService
         var decision = authority.Authorize(session.ActiveSession, scope, registration.Capability);
         // A screen with no audience is denied even when the authorizer allows it, and the code
         // still carries the authorizer's reason.
-        var allowed = registration.Roles != ScreenAudienceRules.None && decision.Allowed;
+        var allowed = registration.Roles != ShellRole.None && decision.Allowed;
         var code = allowed
             ? "ALLOW:" + registration.Capability
             : "DENY:" + registration.Capability + ":" + decision.Reason;

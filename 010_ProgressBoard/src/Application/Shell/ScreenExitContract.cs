@@ -13,8 +13,8 @@ public static class ScreenExitContractCatalog
     private static ScreenExitContract Create(ScreenRegistration screen)
     {
         // Routes under dialog/, auth/ or shared/ close with "閉じる"; all others go back with "戻る".
-        var kind = screen.Route.StartsWith("dialog/", StringComparison.Ordinal) || screen.Route.StartsWith("auth/", StringComparison.Ordinal) || screen.Route.StartsWith("shared/", StringComparison.Ordinal) ? ScreenExitKind.Exit : ScreenExitKind.Back;
-        return new(screen.ScreenId, "CTRL-" + screen.ScreenId + "-EXIT", kind == ScreenExitKind.Exit ? "閉じる" : "戻る", kind, ReturnRoute(screen), true, true, true);
+        var kind = screen.Route.StartsWith("dialog/", StringComparison.Ordinal) || screen.Route.StartsWith("auth/", StringComparison.Ordinal) || screen.Route.StartsWith("shared/", StringComparison.Ordinal) ? ScreenExitKind.Close : ScreenExitKind.Back;
+        return new(screen.ScreenId, "CTRL-" + screen.ScreenId + "-EXIT", kind == ScreenExitKind.Close ? "閉じる" : "戻る", kind, ReturnRoute(screen), true, true, true);
     }
     private static string ReturnRoute(ScreenRegistration screen)
     {

@@ -2,7 +2,6 @@ using System.Windows;
 using ProgressBoard.Application.Ai;
 using ProgressBoard.Application.Common;
 using ProgressBoard.Core.Session;
-using ProgressBoard.ViewModels.Common;
 
 namespace ProgressBoard.ViewModels.Ai;
 

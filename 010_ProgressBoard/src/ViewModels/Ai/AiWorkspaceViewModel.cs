@@ -99,7 +99,7 @@ public sealed partial class AiWorkspaceViewModel : System.ComponentModel.INotify
     /// A provider can be chosen only while no run is Queued or Running. After a run completes,
     /// fails or is cancelled, selection opens again.
     /// </summary>
-    public bool CanSelectProvider => Interactive && _snapshot?.RunState is AiRunState.NotStarted or AiRunState.Completed or AiRunState.Failed or AiRunState.Cancelled;
+    public bool CanSelectProvider => Interactive && _snapshot?.RunState is AiRunState.Idle or AiRunState.Completed or AiRunState.Failed or AiRunState.Cancelled;
 
     /// <summary>
     /// Needs a selected provider and a prompt that is not just whitespace. For example, "  " keeps
@@ -118,6 +118,9 @@ public sealed partial class AiWorkspaceViewModel : System.ComponentModel.INotify
     /// already allowed.
     /// </summary>
     public bool CanCompareAnswers => Interactive && (_snapshot?.Answers.Count ?? 0) > 1;
+
+    /// <summary>A generated draft can be previewed or downloaded once the snapshot holds one.</summary>
+    public bool CanUseGeneratedDraft => Interactive && _snapshot?.GeneratedDraftId != null;
 
     /// <summary>
     /// This reads _snapshot without ?., so it relies on CanUseGeneratedDraft being false while no
@@ -138,7 +141,7 @@ public sealed partial class AiWorkspaceViewModel : System.ComponentModel.INotify
             : string.Join("\n\n", snapshot.Answers.Select(x => x.AnswerText));
         // Empty is shown only when there are no answers and no run has started. A queued run with
         // zero answers already shows Ready, so Cancel stays reachable.
-        DisplayState = snapshot.Answers.Count == 0 && snapshot.RunState == AiRunState.NotStarted
+        DisplayState = snapshot.Answers.Count == 0 && snapshot.RunState == AiRunState.Idle
             ? AiWorkspaceDisplayState.Empty
             : AiWorkspaceDisplayState.Ready;
         // These are raised unconditionally for the same reason as in the calendar view model: the

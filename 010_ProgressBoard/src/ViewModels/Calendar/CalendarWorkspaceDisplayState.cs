@@ -1,8 +1,6 @@
 using System.Windows;
 using ProgressBoard.Application.Common;
-using ProgressBoard.Application.Reminders;
 using ProgressBoard.Core.Session;
-using ProgressBoard.ViewModels.Common;
 
 namespace ProgressBoard.ViewModels.Calendar;
 

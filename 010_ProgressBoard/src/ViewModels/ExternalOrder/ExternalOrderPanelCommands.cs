@@ -91,7 +91,7 @@ namespace ProgressBoard.ViewModels.ExternalOrder
                 {
                     return;
                 }
-                q = new QueryContext(c.Session, c.Screen, "ExternalOrder.Read");
+                q = new QueryContext(c.Session, c.Screen, "ExternalOrder.Read", null);
                 var a = await query.GetPanelAsync(q, token);
                 ServiceSucceeded<ExternalOrderPanelSnapshot> panel;
                 // The snapshot's order id must equal the screen's task id. This keeps the action

@@ -1,9 +1,7 @@
 using ProgressBoard.Application.Common;
 using ProgressBoard.Application.ExternalOrder;
 using ProgressBoard.Application.NotebookLm;
-using ProgressBoard.Application.NotebookLm.Sources;
 using ProgressBoard.Core.Session;
-using ProgressBoard.ViewModels.Common;
 
 namespace ProgressBoard.ViewModels.ExternalOrder;
 

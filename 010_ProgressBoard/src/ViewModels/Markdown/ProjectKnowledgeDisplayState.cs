@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using ProgressBoard.Application.Common;
 using ProgressBoard.Application.Markdown;
 using ProgressBoard.Core.Session;
-using ProgressBoard.ViewModels.Common;
 
 namespace ProgressBoard.ViewModels.Markdown;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using ProgressBoard.Application.Common;
 using ProgressBoard.Application.NotebookLm;
-using ProgressBoard.ViewModels.Common;
 
 namespace ProgressBoard.ViewModels.NotebookLm;
 

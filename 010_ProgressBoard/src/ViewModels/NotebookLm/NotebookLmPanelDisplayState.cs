@@ -1,11 +1,8 @@
 using System.Windows;
 using ProgressBoard.Application.Common;
 using ProgressBoard.Application.NotebookLm;
-using ProgressBoard.Application.NotebookLm.Sources;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Outsourcing;
-using ProgressBoard.Outsourcing.NotebookLm;
-using ProgressBoard.ViewModels.Common;
 
 namespace ProgressBoard.ViewModels.NotebookLm;
 

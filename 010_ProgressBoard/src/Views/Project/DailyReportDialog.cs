@@ -1,6 +1,5 @@
 using System.Windows;
 using ProgressBoard.Application.Common;
-using ProgressBoard.Application.Project.Reports;
 
 namespace ProgressBoard.Views.Project;
 

@@ -21,16 +21,15 @@ public sealed class ResourceMasterWindow : Window
     {
         var u = App.User;
         return u == null
-            ? new ProgressBoard.Resources.ResourceActor(0, IsAdmin: false, IsEnabled: false)
+            ? new ProgressBoard.Resources.ResourceActor(0, IsAdmin: false, Enabled: false)
             : new ProgressBoard.Resources.ResourceActor(u.Id,
                 IsAdmin: u.IsEnabled && (u.Role == LandeRia.UserRole.Admin || Permission.IsAdminNow()),
-                IsEnabled: u.IsEnabled);
+                Enabled: u.IsEnabled);
     }
 
     /// <summary>保存の直前に役を読み直す。既定は共通ログインを読む（テストは役を差し替える）。</summary>
     public Func<ProgressBoard.Resources.ResourceActor, ProgressBoard.Resources.ResourceActor?> ReloadActor { get; set; } = self =>
-        ProgressBoard.Resources.LandeRiaCatalogReader.ReadOrNull(MainWindow.CurrentPerson)
-        ?? RequirePasswordDialog.ActorFromUser(App.User) ?? self;
+        ProgressBoard.Resources.ResourceActorReload.Reload(self);
 
     /// <summary>削除の確認（テストは差し替える）。</summary>
     public Func<Window, string, bool> ConfirmDelete { get; set; } = (owner, name) => Common.MessageDialogWindow.AskChoice(

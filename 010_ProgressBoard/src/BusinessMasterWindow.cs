@@ -53,7 +53,7 @@ public sealed class BusinessMasterWindow : Window
         this.person=person;
         // Administrator status is fixed when the window is built and is not re-checked later.
         isAdmin=Permission.IsAdminNow(person)||Permission.Has("PM.Master.Manage");
-        OpenResources=()=>new ResourceMasterWindow(folder,ResourceMasterWindow.CurrentActor(),null){Owner=this}.ShowDialog();
+        OpenResources=()=>new ResourceMasterWindow(folder,ResourceMasterWindow.CurrentActor()){Owner=this}.ShowDialog();
         catalog=BusinessMasterCatalog.Load(folder);
         sourceVersion=catalog.Version;
         Title="プロジェクト管理マスター";Width=1040;Height=720;MinWidth=820;MinHeight=560;WindowStartupLocation=WindowStartupLocation.CenterOwner;

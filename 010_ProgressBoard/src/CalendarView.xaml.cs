@@ -54,10 +54,15 @@ public partial class CalendarView : System.Windows.Window
     /// <summary>読めない予定がある時の見出し横の案内</summary>
     private Border? unreadableBanner;
 
-    public CalendarView(string calendarPath, string settingsPath, string icsPath, List<CalendarEvent> events,
-        BoardData data, Func<ProjectData, System.Threading.Tasks.Task<bool>> editProject, List<string> members,
-        ICalendarWeatherProvider? weatherProvider = null, bool dedicatedMode = false, ProjectData? projectContext = null)
+    /// <summary>mode は最初に出す表示（null なら前回の表示）。パスを省くと台帳と同じフォルダーの予定・設定・ICS を使う</summary>
+    public CalendarView(BoardData data, ProgressStepSettings steps, Func<ProjectData, System.Threading.Tasks.Task<bool>>? editProject, string? mode,
+        string? calendarPath = null, string? settingsPath = null, string? icsPath = null,
+        ICalendarWeatherProvider? weatherProvider = null, ProjectData? projectContext = null, bool dedicatedMode = false)
     {
+        static string Beside(string name) => Path.Combine(Path.GetDirectoryName(MainWindow.FindDataPath()) ?? ".", name);
+        calendarPath ??= Beside("カレンダー.json");
+        settingsPath ??= Beside("カレンダー設定.json");
+        icsPath ??= Beside("カレンダー.ics");
         InitializeComponent();
         Loaded += (_, _) => ReserveSpaceForCommonOverlay();
         Closed += (_, _) => renderingLifetimeEnded = true;
@@ -106,23 +111,19 @@ public partial class CalendarView : System.Windows.Window
         this.calendarPath = calendarPath;
         this.settingsPath = settingsPath;
         this.icsPath = icsPath;
-        this.events = events;
         this.data = data;
         this.editProject = editProject;
-        this.members = members;
-        this.weatherProvider = weatherProvider ?? new JmaCalendarWeatherProvider();
+        this.steps = steps;
+        events = CalendarLogic.Sync(calendarPath, data, steps, out scheduleFileUnreadable);
+        members = ResolveCalendarMembers(ProjectManagementUsers.Load(), data);
+        this.weatherProvider = weatherProvider ?? new OpenMeteoCalendarWeatherProvider();
         this.projectContext = projectContext;
         this.dedicatedMode = dedicatedMode;
-        // Step settings come from the main window's data folder when the edit callback belongs to
-        // one. Otherwise the defaults apply.
-        steps = editProject.Target as MainWindow is { } main
-            ? ProgressStepSettings.Load(main.DataService.DataDirectory)
-            : new ProgressStepSettings();
         scheduleStore = new Application.Scheduling.ScheduleStore(calendarPath);
         calendarVersion = scheduleStore.CurrentVersion();
         // An unreadable settings file falls back to defaults rather than stopping the window from
         // opening.
-        try { settings = CalendarExportSettings.Load(settingsPath); }
+        try { settings = CalendarExport.LoadSettings(settingsPath); }
         catch { settings = new CalendarExportSettings(); }
         shownMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         peopleStart = DateTime.Today;
@@ -134,7 +135,7 @@ public partial class CalendarView : System.Windows.Window
         MonthViewButton.Style = (Style)FindResource(monthMode ? "ProgressHeaderEntry" : "ProgressHeaderAction");
         PeopleViewButton.Style = (Style)FindResource(monthMode ? "ProgressHeaderAction" : "ProgressHeaderEntry");
         // A missing saved mode keeps the month view.
-        viewMode = settings.ViewMode ?? viewMode;
+        viewMode = mode ?? settings.ViewMode ?? viewMode;
         if (dedicatedMode)
         {
             CalendarHeaderGrid.Visibility = Visibility.Collapsed;

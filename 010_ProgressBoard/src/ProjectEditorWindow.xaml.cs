@@ -69,6 +69,75 @@ namespace ProgressBoard
     /// <summary>下書きに記す入力者の表示名</summary>
     public static Func<string> DraftPerson { get; set; } = () => (MainWindow.CurrentPerson ?? "").Trim();
 
+    /// <summary>保存は呼び出し元に任せる編集（工程の一覧から開く）</summary>
+    public ProjectEditorWindow(ProjectData project)
+        : this(project, ProgressStepSettings.Load(Path.GetDirectoryName(MainWindow.FindDataPath()) ?? "."), null) { }
+
+    public ProjectEditorWindow(ProjectData project, ProgressStepSettings steps, Func<ProjectData, Task<bool>> persistAsync)
+        : this(project, steps, persistAsync, App.User?.Id ?? 0, null, null, null) { }
+
+    /// <summary>project が null なら新規登録。persistAsync が null なら台帳へは呼び出し元が書く</summary>
+    public ProjectEditorWindow(ProjectData project, ProgressStepSettings steps, Func<ProjectData, Task<bool>> persistAsync,
+        int creatorUserId, Action<ProjectExplorerNode> openExplorerNode, Func<string> persistFailure, Func<Task<ProjectData>> addMajor)
+    {
+        InitializeComponent();
+        isNew = project == null;
+        requiresBasicInfoRecovery = ProjectRegistrationFlow.RequiresBasicInfoRecovery(project);
+        this.project = project ?? new ProjectData();
+        this.steps = steps ?? throw new ArgumentNullException(nameof(steps));
+        this.persistAsync = persistAsync;
+        this.creatorUserId = creatorUserId;
+        this.openExplorerNode = openExplorerNode;
+        this.persistFailure = persistFailure;
+        this.addMajor = addMajor;
+        dataFolder = Path.GetDirectoryName(MainWindow.FindDataPath()) ?? ".";
+        projectTemplates = ProjectTemplateSettings.Load(dataFolder);
+        draftSession = Guid.NewGuid().ToString("N");
+        progressBoxes = new(StringComparer.OrdinalIgnoreCase);
+        progressStepChecks = new(StringComparer.OrdinalIgnoreCase);
+        memberChecks = new();
+        Title = isNew ? "プロジェクト新規登録" : "プロジェクトの基本情報";
+        CreatorText.Text = "登録者：" + (VisibilityLogic.SignedInUser ?? "").Trim();
+        NameBox.Text = this.project.Name ?? "";
+        StatusBox.Text = this.project.Status ?? "";
+        SelectByTag(ImportanceBox, this.project.Importance ?? "");
+        EndDatePicker.SelectedDate = DateTime.TryParse(this.project.EndDate, out var end) ? end : null;
+        FinalEndDatePicker.SelectedDate = DateTime.TryParse(this.project.FinalEndDate, out var finalEnd) ? finalEnd : null;
+        BuildKindSelection();
+        BuildPartnerSelection();
+        BuildMemberSelection();
+        BuildProgressStepSelection();
+        BuildProjectTemplates();
+        BuildProgressInputs();
+        ShowOverall();
+        ConfigureFigmaVisualState();
+        UpdatePastEndDateColor();
+        ConnectScreenAiChat();
+        AskKindName = () =>
+        {
+            var input = new TextInputWindow("足す種別の名前を入れてください", "") { Owner = this, Title = "種別を足す" };
+            return input.ShowDialog() == true ? input.Value : null;
+        };
+        NotifyKind = message => MessageBox.Show(this, message, "種別", MessageBoxButton.OK, MessageBoxImage.Information);
+        if (!isNew)
+        {
+            BuildMajorOrderEditor();
+            explorerPane = ProjectExplorerPaneController.Attach(this, ExplorerColumn, ExplorerSplitter, ExplorerToggle,
+                ProjectExplorerActorContexts.For(() => this.project));
+            ProjectExplorerBuilder.Render(ExplorerTreePanel, this.project, steps, ProjectExplorerSelection.Project(this.project.ProjectId), openExplorerNode, "SCR-008");
+        }
+        if (requiresBasicInfoRecovery) RegistrationStateText.Text = ProjectRegistrationFlow.ExplainBasicInfoRecovery();
+        // The summary box is found through the visual tree, which exists only once loaded; the
+        // fingerprint is taken after it is filled so an untouched form is not unsaved.
+        Loaded += (_, _) =>
+        {
+            if (FindTaggedTextBox(this, "BasicInfoSummary") is { } summary) summary.Text = this.project.BasicInfo?.Summary ?? "";
+            initialFormFingerprint = FormFingerprint();
+        };
+        Closed += (_, _) => aiChatLifetime.Cancel();
+        AttachReloginDraft();
+    }
+
     /// <summary>
     /// 再ログインの見張りへ登録し、表示後に自分の下書きを戻すかを尋ねる。
     /// </summary>

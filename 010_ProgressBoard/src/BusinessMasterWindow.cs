@@ -6,7 +6,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using ProgressBoard.Controls;
 using ProgressBoard.Resources;
-using ProgressBoard.Services;
 using ProgressBoard.Views.Common;
 using ProgressBoard.Views.Resources;
 namespace ProgressBoard;

@@ -7,7 +7,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Nws.Login;
 using AltaRo;
 using AltaRo.Wpf;
 using ProgressBoard.Application.Shell;

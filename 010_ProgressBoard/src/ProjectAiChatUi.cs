@@ -6,6 +6,7 @@ using ProgressBoard.Application.Release;
 using ProgressBoard.Application.Shell;
 using ProgressBoard.Application.Tasks;
 using ProgressBoard.Core.Identity;
+using ResourceKey = ProgressBoard.Core.Identity.ResourceKey;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
 using System.Net.Http;

@@ -7,17 +7,10 @@ using System.Windows.Interop;
 using System.Windows.Markup;
 using ProgressBoard.Views.Ai;
 using ProgressBoard.Views.Calendar;
-using ProgressBoard.Views.Chat;
 using ProgressBoard.Views.Common;
-using ProgressBoard.Views.Dashboard;
-using ProgressBoard.Views.Document;
 using ProgressBoard.Views.Hierarchy;
 using ProgressBoard.Views.Project;
-using ProgressBoard.Views.Risk;
 using ProgressBoard.Views.Share;
-using ProgressBoard.Views.Today;
-using ProgressBoard.Views.Work;
-using ProgressBoard.Views.Work.Model;
 using JalvoVo;
 
 namespace ProgressBoard;

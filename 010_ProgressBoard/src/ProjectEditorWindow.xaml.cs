@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using static ProgressBoard.Application.ReloginWatch;
 using ProgressBoard.Controls;
-using ProgressBoard.Models;
 
 namespace ProgressBoard
 {

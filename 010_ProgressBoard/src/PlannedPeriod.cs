@@ -1,13 +1,11 @@
 using System.Globalization;
-using System.Windows;
-using ProgressBoard.Views.Common;
 
 namespace ProgressBoard;
 
 /// <summary>
 /// 着手予定日・終了予定日の補助処理。
 /// </summary>
-public static class PlannedPeriod
+public static partial class PlannedPeriod
 {
     public const string OutsideText = "期間外";
     public const string ParentNoteText = "期間外作業あり";
@@ -90,28 +88,6 @@ public static class PlannedPeriod
     /// </summary>
     private static string Fmt(string? text) =>
         Day(text) is { } day ? day.ToString("M/d", CultureInfo.InvariantCulture) : "未設定";
-
-    /// <summary>
-    /// 子の日程が親の予定日（着手〜完了）から外れるとき、確認を出す。外れていれば「設定する」か
-    /// 「やめる」を選んでもらう。外れていなければそのまま進む。
-    /// 戻り値が false ならその保存をやめる。
-    /// </summary>
-    public static bool ConfirmOutsideBeforeSave(Window owner, string childName, string parentLabel,
-        string? childStart, string? childEnd, string? parentStart, string? parentEnd)
-    {
-        // Nothing is shown when the dates are inside the parent or cannot be compared, and the
-        // save goes ahead.
-        if (!IsOutside(childStart, childEnd, parentStart, parentEnd))
-        {
-            return true;
-        }
-
-        // A blank name falls back to a generic label so the message never shows empty quotes.
-        var name = string.IsNullOrWhiteSpace(childName) ? "この作業" : childName.Trim();
-        var message =
-            $"「{name}」の日程（{RangeText(childStart, childEnd)}）は、{parentLabel}（{RangeText(parentStart, parentEnd)}）の{OutsideText}です。このまま設定しますか？";
-        return MessageDialogWindow.AskChoice(owner, OutsideText, message, "設定する", "やめる");
-    }
 
     /// <summary>
     /// 着手予定日が空のときに出すメモ。工程表の始まりの日と、その日をどこから取ったかを書く。

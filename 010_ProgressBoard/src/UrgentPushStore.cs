@@ -54,7 +54,8 @@ public sealed class UrgentPushStore
         this.clock = clock ?? (() => DateTime.Now);
     }
 
-    private string FilePath => path ?? Path.Combine(Path.GetDirectoryName(MainWindow.FindDataPath()) ?? ".", FileName);
+    // 既定の置き場は data.json と同じ共有フォルダ。
+    private string FilePath => path ?? AltaRo.NwsPaths.SharedFile("プロジェクト管理", FileName);
 
     public UrgentPushData Load()
     {

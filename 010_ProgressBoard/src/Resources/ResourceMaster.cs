@@ -7,11 +7,6 @@ using System.Text.Json.Serialization;
 
 namespace ProgressBoard.Resources;
 /// <summary>
-/// Items keep one Kind for life: TryUpsert refuses an edit whose draft Kind differs from the stored
-/// item.
-/// </summary>
-public enum ResourceKind { Vehicle, Equipment }
-/// <summary>
 /// UserId of zero or less counts as no known user; every mutating method rejects it before any
 /// other check.
 /// </summary>

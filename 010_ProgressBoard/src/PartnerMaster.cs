@@ -267,3 +267,169 @@ public sealed class YearRecord
     [JsonExtensionData]
     public Dictionary<string, System.Text.Json.JsonElement>? AdditionalData { get; set; }
 }
+
+/// <summary>
+/// 取引先の台帳（business.mpartner、中身は JSON）。読んだ時の中身を覚えておき、保存の時に
+/// ほかの人が同じ取引先の同じ欄を直していれば <see cref="NwsPartnerLedger.Conflict"/> として返す。
+/// </summary>
+public sealed class PartnerMaster
+{
+    public const string FileName = "business.mpartner";
+
+    private static readonly System.Text.Json.JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(System.Text.Unicode.UnicodeRanges.All)
+    };
+
+    private string loaded = "[]";
+
+    [JsonPropertyName("取引先")] public List<Partner> Items { get; set; } = new();
+
+    [JsonExtensionData]
+    public Dictionary<string, System.Text.Json.JsonElement>? AdditionalData { get; set; }
+
+    [JsonIgnore] public IReadOnlyList<Partner> Customers => Live.Where(x => x.IsCustomer && !x.IsSupplier).ToList();
+    [JsonIgnore] public IReadOnlyList<Partner> Suppliers => Live.Where(x => x.IsSupplier && !x.IsCustomer).ToList();
+    [JsonIgnore] public IReadOnlyList<Partner> Both => Live.Where(x => x.IsCustomer && x.IsSupplier).ToList();
+    private IEnumerable<Partner> Live => (Items ?? new()).Where(x => !x.Deleted);
+
+    /// <summary>台帳を置くフォルダ。プロジェクト管理のデータと同じ所。</summary>
+    public static string 台帳の場所(string folder) => System.IO.Path.GetFullPath(string.IsNullOrWhiteSpace(folder) ? "." : folder);
+
+    public static PartnerMaster Load(string folder)
+    {
+        var path = System.IO.Path.Combine(folder, FileName);
+        var master = System.IO.File.Exists(path)
+            ? System.Text.Json.JsonSerializer.Deserialize<PartnerMaster>(System.IO.File.ReadAllText(path), Json) ?? new PartnerMaster()
+            : new PartnerMaster();
+        master.Items ??= new();
+        master.loaded = ItemsJson(master.Items);
+        return master;
+    }
+
+    /// <summary>コード（大文字小文字を問わない）か社名で探す。削除済みは除く。</summary>
+    public Partner? Find(string codeOrName)
+    {
+        var key = (codeOrName ?? "").Trim();
+        if (key.Length == 0) return null;
+        return Live.FirstOrDefault(x => string.Equals(x.Code, key, StringComparison.OrdinalIgnoreCase))
+            ?? Live.FirstOrDefault(x => x.Name == key || x.DisplayName == key);
+    }
+
+    /// <summary>この取引先を顧客か外注に持つプロジェクト。</summary>
+    public IEnumerable<ProjectData> ProjectsOf(BoardData data, Partner partner) =>
+        (data?.Projects ?? new()).Where(p => partner.Code.Length > 0
+            && (string.Equals(p.PartnerCode, partner.Code, StringComparison.OrdinalIgnoreCase)
+                || (p.SupplierCodes ?? new()).Contains(partner.Code, StringComparer.OrdinalIgnoreCase)));
+
+    public Partner Add(string name, bool isCustomer, bool isSupplier) =>
+        AddNew(new Partner { Name = (name ?? "").Trim(), IsCustomer = isCustomer, IsSupplier = isSupplier });
+
+    public Partner Add(string name, bool isOwnCompany, bool isClosed, string kind) =>
+        AddNew(new Partner { Name = (name ?? "").Trim(), InUse = !isClosed, RegistrationKind = isOwnCompany ? "自社" : kind ?? "その他" });
+
+    private Partner AddNew(Partner partner)
+    {
+        int next = (Items ?? new()).Select(x => x.Code.StartsWith('P') && int.TryParse(x.Code[1..], out var n) ? n : 0)
+            .DefaultIfEmpty(0).Max() + 1;
+        partner.Code = $"P{next:0000}";
+        partner.Id = Guid.NewGuid().ToString("N");
+        (Items ??= new()).Add(partner);
+        return partner;
+    }
+
+    /// <summary>自社（使っていて削除されていない最初の一件）のコード。無ければ空。</summary>
+    public string DefaultOwnCompanyCode() => Live.FirstOrDefault(x => x.IsOwnCompany && x.InUse)?.Code ?? "";
+
+    /// <summary>保存の前に直してもらうこと。</summary>
+    public IReadOnlyList<string> Check()
+    {
+        var problems = new List<string>();
+        if (Live.Any(x => string.IsNullOrWhiteSpace(x.Name))) problems.Add("社名の無い取引先があります。");
+        foreach (var code in Live.Where(x => x.Code.Length > 0).GroupBy(x => x.Code, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
+            problems.Add($"コード {code.Key} が重なっています。");
+        return problems;
+    }
+
+    /// <summary>保存はできたが伝えておくこと（実績の連動と手入力の食い違い）。</summary>
+    public IReadOnlyList<string> Notices() => Live
+        .SelectMany(p => (p.Records ?? new()).SelectMany(r => new[] { r.Mismatch(true), r.Mismatch(false) })
+            .Where(m => m != null).Select(m => $"{p.DisplayName}：{m}")).ToList();
+
+    /// <summary>
+    /// 保存する。読んだ後にほかの人が同じ欄を直していれば、<paramref name="keepMine"/> が無い時は
+    /// 書かずに食い違いを返す。ある時はそれで一つずつ決めて書く。<paramref name="scopedMarkPath"/> があればそこへ保存した印を置く。
+    /// </summary>
+    public NwsPartnerLedger.SaveOutcome Save(string folder, Func<NwsPartnerLedger.Conflict, bool>? keepMine = null, string? scopedMarkPath = null)
+    {
+        Directory.CreateDirectory(folder);
+        var path = System.IO.Path.Combine(folder, FileName);
+        var theirs = System.IO.File.Exists(path)
+            ? (System.Text.Json.JsonSerializer.Deserialize<PartnerMaster>(System.IO.File.ReadAllText(path), Json)?.Items ?? new())
+            : new List<Partner>();
+        var merged = NwsPartnerLedger.Merge(loaded, ItemsJson(Items ?? new()), ItemsJson(theirs), keepMine, out var conflicts);
+        if (merged == null) return new(false, conflicts);
+        Items = System.Text.Json.JsonSerializer.Deserialize<List<Partner>>(merged, Json) ?? new();
+        var temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
+        System.IO.File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(this, Json));
+        System.IO.File.Move(temp, path, true);
+        loaded = ItemsJson(Items);
+        if (scopedMarkPath != null) System.IO.File.WriteAllText(scopedMarkPath, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
+        return new(true, Array.Empty<NwsPartnerLedger.Conflict>());
+    }
+
+    private static string ItemsJson(List<Partner> items) => System.Text.Json.JsonSerializer.Serialize(items, Json);
+}
+
+/// <summary>取引先台帳の三者の突き合わせ（読んだ時・自分・いまのファイル）。取引先はコードで、欄は JSON の名前で比べる。</summary>
+public static class NwsPartnerLedger
+{
+    public sealed record Conflict(string Code, string Where, string Field, string Mine, string Theirs);
+
+    public sealed record SaveOutcome(bool Saved, IReadOnlyList<Conflict> Conflicts);
+
+    /// <summary>突き合わせた台帳の JSON。決められない食い違いが残れば null。</summary>
+    public static string? Merge(string baseJson, string mineJson, string theirsJson,
+        Func<Conflict, bool>? keepMine, out IReadOnlyList<Conflict> conflicts)
+    {
+        var bases = ByCode(baseJson); var mine = ByCode(mineJson); var theirs = ByCode(theirsJson);
+        var found = new List<Conflict>();
+        var result = new System.Text.Json.Nodes.JsonArray();
+        var undecided = false;
+        var order = mine.Keys.Concat(theirs.Keys.Where(k => !mine.ContainsKey(k))).ToList();
+        foreach (var code in order)
+        {
+            mine.TryGetValue(code, out var m); theirs.TryGetValue(code, out var t); bases.TryGetValue(code, out var b);
+            if (m == null || t == null || b == null) { result.Add((m ?? t)!.DeepClone()); continue; }
+            var row = new System.Text.Json.Nodes.JsonObject();
+            foreach (var field in m.Select(x => x.Key).Concat(t.Select(x => x.Key)).Distinct().ToList())
+            {
+                var mv = m[field]?.ToJsonString() ?? "null"; var tv = t[field]?.ToJsonString() ?? "null"; var bv = b[field]?.ToJsonString() ?? "null";
+                var take = mv == bv ? t[field] : tv == bv || tv == mv ? m[field] : null;
+                if (mv != bv && tv != bv && tv != mv)
+                {
+                    var conflict = new Conflict(code, m["社名"]?.ToString() ?? code, field, Plain(m[field]), Plain(t[field]));
+                    found.Add(conflict);
+                    if (keepMine == null) undecided = true;
+                    take = keepMine != null && keepMine(conflict) ? m[field] : t[field];
+                }
+                row[field] = take?.DeepClone();
+            }
+            result.Add(row);
+        }
+        conflicts = found;
+        return undecided ? null : result.ToJsonString();
+    }
+
+    private static string Plain(System.Text.Json.Nodes.JsonNode? node) =>
+        node is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<string>(out var s) ? s : node?.ToJsonString() ?? "";
+
+    private static Dictionary<string, System.Text.Json.Nodes.JsonObject> ByCode(string json)
+    {
+        var map = new Dictionary<string, System.Text.Json.Nodes.JsonObject>(StringComparer.OrdinalIgnoreCase);
+        foreach (var node in System.Text.Json.Nodes.JsonNode.Parse(json)?.AsArray() ?? new System.Text.Json.Nodes.JsonArray())
+            if (node is System.Text.Json.Nodes.JsonObject o) map.TryAdd(o["コード"]?.ToString() ?? "", o);
+        return map;
+    }
+}

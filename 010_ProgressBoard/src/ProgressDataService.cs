@@ -117,7 +117,9 @@ public sealed class ProgressDataService
 
     private static BoardData Parse(byte[] bytes)
     {
-        var data = JsonSerializer.Deserialize<BoardData>(bytes, Json) ?? new BoardData();
+        // Windows の道具で書いた data.json は先頭に BOM が付くことがある。
+        var body = bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF]) ? bytes.AsSpan(3) : bytes;
+        var data = JsonSerializer.Deserialize<BoardData>(body, Json) ?? new BoardData();
         data.Projects ??= new();
         var app = typeof(ProgressDataService).Assembly.GetName().Version ?? new Version(0, 0);
         if (Version.TryParse(data.MinimumApp, out var minimum) && minimum > app)

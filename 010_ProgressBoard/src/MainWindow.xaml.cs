@@ -202,6 +202,51 @@ namespace ProgressBoard
             return panel;
         }
 
+        /// <summary>
+        /// このプロジェクトのチャット（プロジェクト全体と各 L・M・S）で、自分がまだ見ていない数。
+        /// 一覧を読み直すまで覚えておく。
+        /// </summary>
+        private int UnreadOf(ProjectData project)
+        {
+            if (unreadCounts.TryGetValue(project.ProjectId, out int count)) return count;
+            var marks = readMarksCache ??= ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson);
+            var state = ProjectHierarchyCompatibility.Read(project, steps);
+            int Unread(List<ProjectChatMessage> chat, ProjectTaskRef? task) =>
+                ProjectChatReadMarks.Unread(chat, ProjectChatReadMarks.SeenOf(marks, ProjectChatReadMarks.Key(project, task)), CurrentPerson).Count();
+            count = Unread(ProjectHierarchyCompatibility.ProjectChatShown(state), null);
+            foreach (var major in state.Majors)
+            {
+                count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, major), new ProjectTaskRef(major.MajorId));
+                foreach (var middle in major.Middles)
+                {
+                    count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, middle), new ProjectTaskRef(major.MajorId, middle.MiddleId));
+                    foreach (var small in middle.SmallTasks)
+                        count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, small), new ProjectTaskRef(major.MajorId, middle.MiddleId, small.SmallTaskId));
+                }
+            }
+            unreadCounts[project.ProjectId] = count;
+            return count;
+        }
+
+        /// <summary>受信箱のボタンに、自分あてのお知らせの件数と、期日を過ぎた件数を出す。</summary>
+        private void ShowInboxCore()
+        {
+            IReadOnlyList<MyInboxHierarchy.Item> items;
+            try
+            {
+                readMarksCache ??= ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson);
+                items = MyInboxHierarchy.CollectAll(boardData, readMarksCache, CurrentPerson, DateTime.Now, steps);
+            }
+            catch (Exception)
+            {
+                items = [];
+            }
+            InboxButton.Content = InboxButtonText(items.Count);
+            int overdue = InboxOverdueCount(items);
+            InboxOverdueBadge.Text = OverdueBadgeText(overdue);
+            InboxOverdueBadge.Visibility = OverdueBadgeVisibility(overdue);
+        }
+
         private FrameworkElement ProjectCard(ProjectRow row) => CompactRow(row, openProjects.Contains(row.Project.Name));
 
         /// <summary>資料の最終更新と、その案件に最後に出た日報の日の、新しいほうで止まり日数を数える。</summary>

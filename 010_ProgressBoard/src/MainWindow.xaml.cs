@@ -114,7 +114,7 @@ namespace ProgressBoard
             double width = GridDescendants(Content, 3)
                 .Where(x => x is TextBlock && System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
                     x.VerticalAlignment == VerticalAlignment.Top && x.HorizontalAlignment == HorizontalAlignment.Right)
-                .Select(x => x.ActualWidth).DefaultIfEmpty(0).Max();
+                .Select(x => x.ActualWidth + x.Margin.Right).DefaultIfEmpty(0).Max();
             CommonHeader.Margin = new Thickness(0, 0, width, 0);
         }
 

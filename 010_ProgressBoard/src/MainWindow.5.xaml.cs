@@ -84,7 +84,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
         var task = Views.Project.TaskProgressLocator.Describe(project, steps, taskId);
         var info = Views.Hierarchy.HierarchyScreenData.ProjectInfo(project);
         return new Views.Project.DailyReportHeader(project.Name,
-            task?.Palette ?? "", task?.Task ?? "",
+            task?.level ?? "", task?.taskName ?? "",
             info.CustomerName, info.CustomerContact, info.CustomerPhone);
     }
 

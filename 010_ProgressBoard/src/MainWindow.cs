@@ -30,7 +30,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
     private async Task<bool> AddMiddleAsync(ProjectData original, Guid majorId, Window owner)
     {
         // Single throws if the major task is gone, before any dialog opens.
-        var parentName = ProjectHierarchyCompatibility.Read(original, steps).Majors.Single(m => m.MajorTaskId == majorId).Name;
+        var parentName = ProjectHierarchyCompatibility.Read(original, steps).Majors.Single(m => m.MajorId == majorId).Name;
         HierarchyTaskDraft continuation = null!;
         while (true)
         {
@@ -39,7 +39,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
             if (dialog.ShowDialog() != true || dialog.Draft is null) return false;
             // The major is read again after the dialog closes, so the period check uses its dates
             // as they are now, not as they were when the dialog opened.
-            var major = ProjectHierarchyCompatibility.Read(original, steps).Majors.Single(m => m.MajorTaskId == majorId);
+            var major = ProjectHierarchyCompatibility.Read(original, steps).Majors.Single(m => m.MajorId == majorId);
             // If the user declines a period outside the major's, the same draft goes back into the
             // dialog instead of being saved.
             if (!PlannedPeriod.ConfirmOutsideBeforeSave(owner, dialog.Draft.Name, "L", dialog.Draft.PlannedStart,

@@ -59,6 +59,8 @@ namespace ProgressBoard
         private readonly Dictionary<Guid, int> unreadCounts = new();
         private ReadMarks? readMarksCache;
         private Window? openSecretary;
+        /// <summary>この一覧で見せてよい画面を、サインインした人の役割で決めたもの（App.TrustResolvedAdminAccess が作り直す）。</summary>
+        internal ScreenAccessLogic? TabGate { get; set; }
 
         public MainWindow()
         {

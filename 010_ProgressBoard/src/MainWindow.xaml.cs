@@ -90,6 +90,30 @@ namespace ProgressBoard
             }
         }
 
+        /// <summary>右の急ぎのタスク欄の幅。この PC のこの人の分だけ覚えておく。</summary>
+        private static string InboxWidthFile() => Path.Combine(A03LocalUserData.Root(), "IXVOFEN", "A03_一覧の右欄の幅.txt");
+
+        private void LoadInboxWidth()
+        {
+            try
+            {
+                if (double.TryParse(File.ReadAllText(InboxWidthFile()).Trim(), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out double width) && width >= InboxColumn.MinWidth)
+                    InboxColumn.Width = new GridLength(width);
+            }
+            catch (Exception) { /* 覚えた幅が無ければ、既定の幅で開く。 */ }
+        }
+
+        private void SaveInboxWidth()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(InboxWidthFile())!);
+                File.WriteAllText(InboxWidthFile(), InboxColumn.ActualWidth.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+            catch (Exception) { /* 幅を覚えられなくても、閉じるのは止めない。 */ }
+        }
+
         private bool IsMyProject(ProjectData project) => ProjectMemberNames(project).Contains(CurrentPerson);
 
         /// <summary>L・M・S の数。一覧を読み直すまで覚えておく。</summary>

@@ -114,6 +114,52 @@ namespace ProgressBoard
             catch (Exception) { /* 幅を覚えられなくても、閉じるのは止めない。 */ }
         }
 
+        private string BesideData(string name) => Path.Combine(Path.GetDirectoryName(dataPath) ?? ".", name);
+
+        /// <summary>今週の7日と、その日の自分の予定の数（カレンダーと同じ予定から数える）。押すと月間カレンダーを開く。</summary>
+        private void BuildWeekStrip()
+        {
+            WeekStrip.Children.Clear();
+            List<CalendarEvent> events;
+            try { events = CalendarLogic.Merge(CalendarLogic.Load(BesideData("カレンダー.json")), CalendarLogic.MakeAutomatic(boardData, steps)); }
+            catch (Exception) { events = []; }
+            var japanese = System.Globalization.CultureInfo.GetCultureInfo("ja-JP");
+            foreach (DateTime day in CalendarLogic.WeekDays(DateTime.Today))
+            {
+                int count = CalendarLogic.CountFor(events, CurrentPerson, day);
+                bool today = CalendarLogic.IsToday(day, DateTime.Today);
+                var cell = new StackPanel { Margin = new Thickness(1) };
+                cell.Children.Add(new TextBlock
+                {
+                    Text = day.ToString("d(ddd)", japanese), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center,
+                    FontWeight = today ? FontWeights.Bold : FontWeights.Normal,
+                    Foreground = R(today ? "Brand" : CalendarLogic.IsWeekend(day) ? "InkFaint" : "Ink"),
+                });
+                cell.Children.Add(new TextBlock
+                {
+                    Text = count == 0 ? "―" : $"{count}件", FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center,
+                    Foreground = R(count == 0 ? "InkFaint" : "InkSub"),
+                });
+                WeekStrip.Children.Add(cell);
+            }
+        }
+
+        /// <summary>カレンダーで選んだ地域の天気を、週の帯の下に出す。取れなければその理由を出す。</summary>
+        private async void LoadWeekStripWeatherAsync()
+        {
+            try
+            {
+                string region = CalendarExport.LoadSettings(BesideData("カレンダー設定.json")).WeatherRegion;
+                if (string.IsNullOrWhiteSpace(region)) { WeekStripWeather.Text = ""; return; }
+                var result = await new OpenMeteoCalendarWeatherProvider().GetAsync(region, CancellationToken.None);
+                WeekStripWeather.Text = result.Available ? region + "　" + result.Text : result.Error;
+            }
+            catch (Exception)
+            {
+                WeekStripWeather.Text = "天気を取得できませんでした。";
+            }
+        }
+
         private bool IsMyProject(ProjectData project) => ProjectMemberNames(project).Contains(CurrentPerson);
 
         /// <summary>L・M・S の数。一覧を読み直すまで覚えておく。</summary>

@@ -59,6 +59,8 @@ namespace ProgressBoard
         private readonly Dictionary<Guid, int> unreadCounts = new();
         private ReadMarks? readMarksCache;
         private Window? openSecretary;
+        /// <summary>この一覧で見せてよい画面を、サインインした人の役割で決めたもの（App.TrustResolvedAdminAccess が作り直す）。</summary>
+        internal ScreenAccessLogic? TabGate { get; set; }
 
         public MainWindow()
         {
@@ -88,6 +90,76 @@ namespace ProgressBoard
             }
         }
 
+        /// <summary>右の急ぎのタスク欄の幅。この PC のこの人の分だけ覚えておく。</summary>
+        private static string InboxWidthFile() => Path.Combine(A03LocalUserData.Root(), "IXVOFEN", "A03_一覧の右欄の幅.txt");
+
+        private void LoadInboxWidth()
+        {
+            try
+            {
+                if (double.TryParse(File.ReadAllText(InboxWidthFile()).Trim(), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out double width) && width >= InboxColumn.MinWidth)
+                    InboxColumn.Width = new GridLength(width);
+            }
+            catch (Exception) { /* 覚えた幅が無ければ、既定の幅で開く。 */ }
+        }
+
+        private void SaveInboxWidth()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(InboxWidthFile())!);
+                File.WriteAllText(InboxWidthFile(), InboxColumn.ActualWidth.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+            catch (Exception) { /* 幅を覚えられなくても、閉じるのは止めない。 */ }
+        }
+
+        private string BesideData(string name) => Path.Combine(Path.GetDirectoryName(dataPath) ?? ".", name);
+
+        /// <summary>今週の7日と、その日の自分の予定の数（カレンダーと同じ予定から数える）。押すと月間カレンダーを開く。</summary>
+        private void BuildWeekStrip()
+        {
+            WeekStrip.Children.Clear();
+            List<CalendarEvent> events;
+            try { events = CalendarLogic.Merge(CalendarLogic.Load(BesideData("カレンダー.json")), CalendarLogic.MakeAutomatic(boardData, steps)); }
+            catch (Exception) { events = []; }
+            var japanese = System.Globalization.CultureInfo.GetCultureInfo("ja-JP");
+            foreach (DateTime day in CalendarLogic.WeekDays(DateTime.Today))
+            {
+                int count = CalendarLogic.CountFor(events, CurrentPerson, day);
+                bool today = CalendarLogic.IsToday(day, DateTime.Today);
+                var cell = new StackPanel { Margin = new Thickness(1) };
+                cell.Children.Add(new TextBlock
+                {
+                    Text = day.ToString("d(ddd)", japanese), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center,
+                    FontWeight = today ? FontWeights.Bold : FontWeights.Normal,
+                    Foreground = R(today ? "Brand" : CalendarLogic.IsWeekend(day) ? "InkFaint" : "Ink"),
+                });
+                cell.Children.Add(new TextBlock
+                {
+                    Text = count == 0 ? "―" : $"{count}件", FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center,
+                    Foreground = R(count == 0 ? "InkFaint" : "InkSub"),
+                });
+                WeekStrip.Children.Add(cell);
+            }
+        }
+
+        /// <summary>カレンダーで選んだ地域の天気を、週の帯の下に出す。取れなければその理由を出す。</summary>
+        private async void LoadWeekStripWeatherAsync()
+        {
+            try
+            {
+                string region = CalendarExport.LoadSettings(BesideData("カレンダー設定.json")).WeatherRegion;
+                if (string.IsNullOrWhiteSpace(region)) { WeekStripWeather.Text = ""; return; }
+                var result = await new OpenMeteoCalendarWeatherProvider().GetAsync(region, CancellationToken.None);
+                WeekStripWeather.Text = result.Available ? region + "　" + result.Text : result.Error;
+            }
+            catch (Exception)
+            {
+                WeekStripWeather.Text = "天気を取得できませんでした。";
+            }
+        }
+
         private bool IsMyProject(ProjectData project) => ProjectMemberNames(project).Contains(CurrentPerson);
 
         /// <summary>L・M・S の数。一覧を読み直すまで覚えておく。</summary>
@@ -114,7 +186,7 @@ namespace ProgressBoard
             double width = GridDescendants(Content, 3)
                 .Where(x => x is TextBlock && System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
                     x.VerticalAlignment == VerticalAlignment.Top && x.HorizontalAlignment == HorizontalAlignment.Right)
-                .Select(x => x.ActualWidth).DefaultIfEmpty(0).Max();
+                .Select(x => x.ActualWidth + x.Margin.Right).DefaultIfEmpty(0).Max();
             CommonHeader.Margin = new Thickness(0, 0, width, 0);
         }
 
@@ -200,6 +272,51 @@ namespace ProgressBoard
                     FontWeight = state == "いまここ" ? FontWeights.Bold : FontWeights.Normal,
                 });
             return panel;
+        }
+
+        /// <summary>
+        /// このプロジェクトのチャット（プロジェクト全体と各 L・M・S）で、自分がまだ見ていない数。
+        /// 一覧を読み直すまで覚えておく。
+        /// </summary>
+        private int UnreadOf(ProjectData project)
+        {
+            if (unreadCounts.TryGetValue(project.ProjectId, out int count)) return count;
+            var marks = readMarksCache ??= ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson);
+            var state = ProjectHierarchyCompatibility.Read(project, steps);
+            int Unread(List<ProjectChatMessage> chat, ProjectTaskRef? task) =>
+                ProjectChatReadMarks.Unread(chat, ProjectChatReadMarks.SeenOf(marks, ProjectChatReadMarks.Key(project, task)), CurrentPerson).Count();
+            count = Unread(ProjectHierarchyCompatibility.ProjectChatShown(state), null);
+            foreach (var major in state.Majors)
+            {
+                count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, major), new ProjectTaskRef(major.MajorId));
+                foreach (var middle in major.Middles)
+                {
+                    count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, middle), new ProjectTaskRef(major.MajorId, middle.MiddleId));
+                    foreach (var small in middle.SmallTasks)
+                        count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, small), new ProjectTaskRef(major.MajorId, middle.MiddleId, small.SmallTaskId));
+                }
+            }
+            unreadCounts[project.ProjectId] = count;
+            return count;
+        }
+
+        /// <summary>受信箱のボタンに、自分あてのお知らせの件数と、期日を過ぎた件数を出す。</summary>
+        private void ShowInboxCore()
+        {
+            IReadOnlyList<MyInboxHierarchy.Item> items;
+            try
+            {
+                readMarksCache ??= ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson);
+                items = MyInboxHierarchy.CollectAll(boardData, readMarksCache, CurrentPerson, DateTime.Now, steps);
+            }
+            catch (Exception)
+            {
+                items = [];
+            }
+            InboxButton.Content = InboxButtonText(items.Count);
+            int overdue = InboxOverdueCount(items);
+            InboxOverdueBadge.Text = OverdueBadgeText(overdue);
+            InboxOverdueBadge.Visibility = OverdueBadgeVisibility(overdue);
         }
 
         private FrameworkElement ProjectCard(ProjectRow row) => CompactRow(row, openProjects.Contains(row.Project.Name));

@@ -7,18 +7,14 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LandeRia;
-using LandeRia.Excel;
 using LandeRia.Storage;
 using AltaRo;
+using ProgressBoard.Application.Hierarchy;
 using ProgressBoard.Application.Tasks;
-using ProgressBoard.Application.Views;
 using ProgressBoard.Controls;
-using ProgressBoard.Infrastructure.Storage;
-using ProgressBoard.Services;
 using ProgressBoard.Secretary;
 using ProgressBoard.Views;
 using ProgressBoard.Views.Ai;
-using ProgressBoard.Views.Calendar;
 using ProgressBoard.Views.Project;
 using System.Net.Http;
 using DailyReports = ProgressBoard.Infrastructure.DailyReports;
@@ -28,6 +24,220 @@ namespace ProgressBoard
 {
     public partial class MainWindow : Window, ICommonHeaderNavigator
     {
+        internal const string AppName = "プロジェクト管理";
+        private const string SaveFailedGeneric = "保存できませんでした。入れた内容は残しています。もう一度お試しください。";
+        /// <summary>急ぎのタスク欄に並べる行の数。残りは件数だけを出す。</summary>
+        private const int OversightMax = 8;
+
+        private enum ConflictChoice { Reload, Cancel, Overwrite }
+
+        private readonly ProgressDataService service = new();
+        private readonly string dataPath = FindDataPath();
+        private PersonalOrder personalOrder = PersonalOrder.Load();
+        private readonly HierarchyNavigationMutationAdapter hierarchyMutations = new(Permission.CanWriteProjectsNow);
+        private readonly Button SevenAskButton = new() { Content = "AIに相談" };
+        private BoardData boardData = new();
+        private ProgressStepSettings steps = new();
+        private List<ProjectRow> allRows = [];
+        private ProjectData? selectedProject;
+        private string? selectedProjectName;
+        private readonly HashSet<string> openProjects = new(StringComparer.Ordinal);
+        private Panel? selectedPanelHome;
+        private int selectedPanelHomeIndex;
+        private IReadOnlyList<PileUp.Item> piled = [];
+        private string lastSaveFailureReason = "";
+        private string lastProjectSaveFailure = "";
+        private bool savingBoard, creatingProject;
+        private string trashCleanupProblem = "";
+        private DateTime? trashCleanupDate;
+        private IReadOnlyDictionary<Guid, DateOnly>? dailyReportDays;
+        private readonly Dictionary<Guid, (string Folder, LastUpdateResult Result)> confirmedFolderActivity = new();
+        private readonly HashSet<Guid> pendingFolderActivity = new(), unconfirmedFolderActivity = new();
+        private CancellationTokenSource? folderActivityCancellation;
+        private long folderActivityGeneration;
+        private readonly Dictionary<Guid, (int L, int M, int S)> hierarchyCounts = new();
+        private readonly Dictionary<Guid, int> unreadCounts = new();
+        private ReadMarks? readMarksCache;
+        private Window? openSecretary;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            Instance = this;
+            CommonHeaderBar.Navigator = this;
+            ShowActualVersion(this, AppContext.BaseDirectory);
+            ConnectScreenAiChat();
+            RefreshBoard();
+            SetupFlowGuide();
+        }
+
+        /// <summary>共通ヘッダーの行き先を、この一覧の画面から開く。</summary>
+        public void Open(CommonHeaderTarget target, Window owner)
+        {
+            switch (target)
+            {
+                case CommonHeaderTarget.MemberSchedule:
+                    WithTaskJump(new CalendarView(boardData, steps, p => EditProjectAsync(p, owner), "社員の予定表") { Owner = owner }).ShowDialog();
+                    BuildWeekStrip();
+                    break;
+                case CommonHeaderTarget.MonthlySchedule: OpenMonthCalendar(); break;
+                case CommonHeaderTarget.Secretary: OpenSecretary(owner); break;
+                case CommonHeaderTarget.Master: OpenMaster(owner); break;
+                case CommonHeaderTarget.Admin: OpenAdmin(owner); break;
+                case CommonHeaderTarget.AiNotesReview: OpenAiNotesReview(owner); break;
+            }
+        }
+
+        private bool IsMyProject(ProjectData project) => ProjectMemberNames(project).Contains(CurrentPerson);
+
+        /// <summary>L・M・S の数。一覧を読み直すまで覚えておく。</summary>
+        private (int L, int M, int S) CountsOf(ProjectData project)
+        {
+            if (hierarchyCounts.TryGetValue(project.ProjectId, out var counts)) return counts;
+            var majors = ProjectHierarchyCompatibility.Read(project, steps).Majors;
+            counts = (majors.Count, majors.Sum(l => l.Middles.Count), majors.Sum(l => l.Middles.Sum(m => m.SmallTasks.Count)));
+            hierarchyCounts[project.ProjectId] = counts;
+            return counts;
+        }
+
+        private void BringToFront()
+        {
+            Activate();
+            Topmost = true;
+            Topmost = false;
+            Focus();
+        }
+
+        /// <summary>右上に重なる共通の表示の幅だけ、見出しの帯の右側を空ける。</summary>
+        private void ApplyOverlayClearance()
+        {
+            double width = GridDescendants(Content, 3)
+                .Where(x => x is TextBlock && System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
+                    x.VerticalAlignment == VerticalAlignment.Top && x.HorizontalAlignment == HorizontalAlignment.Right)
+                .Select(x => x.ActualWidth).DefaultIfEmpty(0).Max();
+            CommonHeader.Margin = new Thickness(0, 0, width, 0);
+        }
+
+        private static TextBlock Caption(string text, string brushKey) =>
+            new() { Text = text, Foreground = R(brushKey), Margin = new Thickness(4, 6, 4, 0), TextWrapping = TextWrapping.Wrap };
+
+        /// <summary>急ぎのタスク欄の1行。押すとそのタスクを開き、閉じたら欄を読み直す。</summary>
+        private UIElement OversightRow(TaskOversight.Row row)
+        {
+            var lines = new StackPanel();
+            lines.Children.Add(new TextBlock
+            {
+                Text = row.Badge + "　" + row.Name, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis,
+                Foreground = R(row.Kind == TaskOversight.Kind.Red ? "NgInk" : row.Kind == TaskOversight.Kind.Orange ? "WarnInk" : "Ink"),
+            });
+            lines.Children.Add(new TextBlock
+            {
+                Text = row.Project.Name + (row.DueDate.Length > 0 ? "　期日 " + row.DueDate : ""),
+                FontSize = 11, Foreground = R("InkSub"), TextTrimming = TextTrimming.CharacterEllipsis,
+            });
+            var button = new Button
+            {
+                Content = lines, HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 4, 0, 0),
+                ToolTip = row.Reasons.Count > 0 ? string.Join("\n", row.Reasons) : null,
+            };
+            button.Click += (_, _) =>
+            {
+                TryOpenTaskProgress(row.Project.ProjectId, TaskSeenMarks.IdOf(row.Task), this);
+                ShowOversight();
+            };
+            return button;
+        }
+
+        /// <summary>今日が期日の自分のタスクを、一覧の上から滑らせて見せる。無い日は出さない。</summary>
+        private void ShowTodayDrop()
+        {
+            IReadOnlyList<TaskOversight.Row> rows;
+            try
+            {
+                string folder = Path.GetDirectoryName(dataPath) ?? ".";
+                ReadMarks marks = ReadMarks.Load(folder, CurrentPerson);
+                AltaRo.NwsNames names = AltaRo.NwsNames.Current(AppName);
+                string today = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                rows = TaskOversight.Collect(boardData.Projects, steps, CurrentPerson, DateOnly.FromDateTime(DateTime.Today),
+                        id => TaskSeenMarks.SeenOf(marks, id), x => names.Normalize(x ?? ""), key => ProjectChatReadMarks.SeenOf(marks, key))
+                    .Where(row => row.DueDate == today).ToList();
+            }
+            catch (Exception)
+            {
+                rows = [];
+            }
+            if (rows.Count == 0) { SlideToday(false); return; }
+            var panel = new StackPanel();
+            var head = new DockPanel();
+            var close = new Button { Content = "閉じる", Padding = new Thickness(10, 2, 10, 2) };
+            close.Click += (_, _) => SlideToday(false);
+            DockPanel.SetDock(close, Dock.Right);
+            head.Children.Add(close);
+            head.Children.Add(new TextBlock { Text = $"今日が期日のタスク（{rows.Count}件）", FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(head);
+            foreach (var row in rows.Take(OversightMax)) panel.Children.Add(OversightRow(row));
+            todayDrop.Child = panel;
+            SlideToday(true);
+        }
+
+        /// <summary>操作の流れの案内。済・いまここ・これからを順に並べ、［閉じる］で隠す。</summary>
+        private UIElement BuildFlowGuideContent(IReadOnlyList<(string Label, string Destination)> flow)
+        {
+            var panel = new StackPanel();
+            var head = new DockPanel();
+            var close = new Button { Content = "閉じる", Padding = new Thickness(10, 2, 10, 2) };
+            close.Click += (_, _) => HideFlowGuide();
+            DockPanel.SetDock(close, Dock.Right);
+            head.Children.Add(close);
+            head.Children.Add(new TextBlock { Text = "操作の流れ", FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(head);
+            foreach (var (label, state) in flow)
+                panel.Children.Add(new TextBlock
+                {
+                    Text = "［" + state + "］" + label, Margin = new Thickness(0, 4, 0, 0),
+                    Foreground = R(state == "いまここ" ? "Brand" : state == "済" ? "InkFaint" : "Ink"),
+                    FontWeight = state == "いまここ" ? FontWeights.Bold : FontWeights.Normal,
+                });
+            return panel;
+        }
+
+        private FrameworkElement ProjectCard(ProjectRow row) => CompactRow(row, openProjects.Contains(row.Project.Name));
+
+        /// <summary>資料の最終更新と、その案件に最後に出た日報の日の、新しいほうで止まり日数を数える。</summary>
+        private LastUpdateResult WithActivity(LastUpdateResult folder, ProjectData project, DateTime now)
+        {
+            if (dailyReportDays is null || !dailyReportDays.TryGetValue(project.ProjectId, out var day)) return folder;
+            DateTime reported = day.ToDateTime(TimeOnly.MinValue);
+            return folder.LastWriteTime is { } written && written >= reported
+                ? folder
+                : new LastUpdateResult(reported, (now.Date - reported.Date).Days);
+        }
+
+        /// <summary>カレンダーから、予定のタスクを開き、プロジェクト日程を変え、車両・機材の台帳を引けるようにする。</summary>
+        private CalendarView WithTaskJump(CalendarView view)
+        {
+            view.OpenTaskRequested = item => TryOpenTaskProgress(item.ProjectId, item.TaskId, view);
+            view.ChangeScheduleRequested = async request => await ChangeScheduleAsync(request);
+            view.ResourceCatalogSource = () => LoadResourceCatalogOrNull()!;
+            return view;
+        }
+
+        /// <summary>
+        /// 新規プロジェクトを、置き場のフォルダー・工程フォルダー・台帳の順に登録する。登録できなければ
+        /// 理由を lastProjectSaveFailure に残す。
+        /// </summary>
+        private async Task<bool> SaveNewProjectAsync(ProjectData draft)
+        {
+            lastProjectSaveFailure = "";
+            var result = await new ProjectRegistrationCommitService().CommitAsync(Path.GetDirectoryName(dataPath) ?? ".", draft,
+                (project, _) => SaveNewProjectProjectionAsync(project), CancellationToken.None);
+            if (!result.Saved)
+                lastProjectSaveFailure = result.Code is "LEDGER_NOT_COMMITTED" or "LEDGER_COMMIT_FAILED" or "COMMIT_CANCELLED"
+                    ? SaveFailedGeneric : result.Code;
+            return result.Saved;
+        }
+
         private void SlideToday(bool open)
         {
             if (todayDrop == null || todayMove == null) return;
@@ -77,7 +287,7 @@ namespace ProgressBoard
 
         private void ReserveSpaceForCommonOverlay()
         {
-            foreach (var overlay in VisualChildren(Content, 3)
+            foreach (var overlay in GridDescendants(Content, 3)
                 .Where(x => x is TextBlock &&
                     System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
                     x.VerticalAlignment == VerticalAlignment.Top &&
@@ -154,7 +364,7 @@ namespace ProgressBoard
                 : "";
         }
 
-        private void RefreshBoard(Guid? scanOnlyProjectId = null)
+        internal void RefreshBoard(Guid? scanOnlyProjectId = null)
         {
             try
             {
@@ -338,7 +548,7 @@ namespace ProgressBoard
 
         private void RefreshHealthStatus(bool projectStoreReadable, string? projectStoreFailure)
         {
-            var status = Scr006HealthStatus.Evaluate(projectStoreReadable, projectStoreFailure, App.BrokerLogin != null);
+            var status = Scr006HealthStatus.Evaluate(projectStoreReadable, projectStoreFailure, App.BrokerLogin != null, null);
             HealthStatusText.Inlines.Clear();
             HealthStatusText.Inlines.Add(new Run(status.Summary)
             {

@@ -51,7 +51,7 @@ public sealed class CreateTaskService
         // main-task-only rule.
         if (q.Kind == TaskKind.ExternalOrder)
             return new CreateTaskRequiresExternalOrderFlow("TASK_EXTERNAL_ORDER_FLOW_REQUIRED");
-        if (q.Kind != TaskKind.Main) return Invalid();
+        if (q.Kind != TaskKind.Internal) return Invalid();
 
         MiddleTaskAuthorityReceipt middle;
         try { middle = await source.ReadAsync(q.Session.Tenant, q.ProjectScope.Project, q.MiddleId, ct); }
@@ -110,7 +110,7 @@ public sealed class CreateTaskService
     /// assignment, event and parent rows may be written.
     /// </summary>
     private static bool Exact(CreateTaskStoreReceipt r, CreateTaskRequest q, MiddleTaskAuthorityReceipt m, TaskAggregate t, string i) =>
-        r.Outcome is CreateTaskStoreOutcome.Created or CreateTaskStoreOutcome.Replayed &&
+        r.Outcome is CreateTaskStoreOutcome.Committed or CreateTaskStoreOutcome.Replayed &&
         r.TenantId == q.Session.Tenant && r.ProjectId == q.ProjectScope.Project && r.MajorId == m.MajorId &&
         r.MiddleId == q.MiddleId && r.TaskId == t.TaskId && r.PreviousMiddleVersion == m.MiddleVersion &&
         r.NewMiddleVersion.Value == m.MiddleVersion.Value + 1L && r.TaskVersion.Value == 1L &&

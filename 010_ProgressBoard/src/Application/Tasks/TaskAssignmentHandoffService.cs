@@ -60,7 +60,7 @@ public sealed class TaskAssignmentHandoffService
         // A proposal needs no pending handoff, a real proposed assignee who differs from the
         // current one, and an actor who is either the current assignee or the requester.
         if (!Valid(authority, command.TenantId, command.ProjectId, command.TaskId, command.ActorUserId, command.ExpectedAssignmentVersion, operationTime) ||
-            authority.State != TaskAssignmentAuthorityState.None ||
+            authority.State != TaskAssignmentAuthorityState.Current ||
             command.ProposedAssigneeUserId.IsNone ||
             command.ProposedAssigneeUserId == authority.CurrentAssigneeUserId ||
             (command.ActorUserId != authority.CurrentAssigneeUserId && command.ActorUserId != authority.RequesterUserId))

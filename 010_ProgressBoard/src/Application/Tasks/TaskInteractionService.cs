@@ -38,9 +38,9 @@ public sealed class TaskInteractionService
   // operation id rather than a failure.
   TaskInteractionStoreReceipt r;try{r=await repository.ExecuteAsync(new(q.Session.Tenant,q.Session.User,q.OperationId,intent),q,a,now,ct);}catch{return new TaskInteractionOutcomeUnknown("TASK_INTERACTION_OUTCOME_UNKNOWN",q.OperationId);}
   if(r.Outcome==TaskInteractionStoreOutcome.Conflict)return new TaskInteractionConflict("TASK_INTERACTION_CONFLICT");if(r.Outcome==TaskInteractionStoreOutcome.Unavailable)return new TaskInteractionUnavailable("TASK_INTERACTION_UNAVAILABLE");
-  // Applied must land exactly one version past the expected one, e.g. 4 becomes 5; a replay of a
+  // A commit must land exactly one version past the expected one, e.g. 4 becomes 5; a replay of a
   // stored operation may have moved further, so it only needs to be at least 5.
-  var s=r.Snapshot;var versionOk=r.Outcome==TaskInteractionStoreOutcome.Applied?s.Version.Value==q.ExpectedVersion.Value+1:s.Version.Value>=q.ExpectedVersion.Value+1;
+  var s=r.Snapshot;var versionOk=r.Outcome==TaskInteractionStoreOutcome.Committed?s.Version.Value==q.ExpectedVersion.Value+1:s.Version.Value>=q.ExpectedVersion.Value+1;
   // Any mismatch between the receipt and this request means what was stored cannot be confirmed,
   // so the caller gets the operation id instead of a success.
   if(!versionOk||r.OperationId!=q.OperationId||r.IntentFingerprint!=intent||s.TenantId!=q.Session.Tenant||s.ProjectId!=q.ProjectScope.Project||s.TaskId!=q.TaskId||r.InteractionRows!=1||r.EventRows!=1)return new TaskInteractionOutcomeUnknown("TASK_INTERACTION_OUTCOME_UNKNOWN",q.OperationId);
@@ -52,7 +52,7 @@ public sealed class TaskInteractionService
  /// </summary>
  private static bool ValidTransition(TaskInteractionRequest q,TaskInteractionAuthorityReceipt a)=>q.Kind switch
  {
-  TaskInteractionCommandKind.Request=>a.State==TaskInteractionState.Assigned&&q.Session.User==a.RequesterUserId&&q.TargetUserId==a.AssigneeUserId,
+  TaskInteractionCommandKind.Request=>a.State==TaskInteractionState.None&&q.Session.User==a.RequesterUserId&&q.TargetUserId==a.AssigneeUserId,
   TaskInteractionCommandKind.MarkRead=>a.State==TaskInteractionState.Requested&&q.Session.User==a.AssigneeUserId&&q.TargetUserId==a.RequesterUserId,
   TaskInteractionCommandKind.Reply=>a.State==TaskInteractionState.Read&&q.Session.User==a.AssigneeUserId&&q.TargetUserId==a.RequesterUserId,
   TaskInteractionCommandKind.CompleteWithEvidence=>a.State==TaskInteractionState.Replied&&q.Session.User==a.AssigneeUserId&&q.TargetUserId==a.RequesterUserId,

@@ -159,7 +159,7 @@ public static class ScheduleSeriesLogic
     /// ときも作成者には同じ系列が見えるので、無条件に広げると他人の本人可能な枝まで対象へ入ってしまう。</summary>
     public static IReadOnlyList<CalendarEvent> TargetsOf(IReadOnlyList<CalendarEvent> events,
         CalendarEvent selected, ScheduleScope scope, ScheduleActor actor)
-        => scope == ScheduleScope.Occurrence
+        => scope == ScheduleScope.ThisDay
             ? events.Where(x => x.OccurrenceId == selected.OccurrenceId).Take(1).ToList()
             : events.Where(x => x.ScheduleId == selected.ScheduleId && IsSeriesEntry(x))
                 .Where(x => IsCreator(x, actor) || IsTarget(x, actor))
@@ -179,7 +179,7 @@ public static class ScheduleSeriesLogic
                 if (patch.Note != null) item.Note = patch.Note.Trim();
                 // A new date is honoured only for a single occurrence. Moving all days at once is
                 // already refused by the validate callback.
-                if (scope == ScheduleScope.Occurrence && patch.NewDate is { } date)
+                if (scope == ScheduleScope.ThisDay && patch.NewDate is { } date)
                     item.Date = date.ToString("yyyy-MM-dd");
             },
             () => patch.Title != null && patch.Title.Trim().Length == 0 ? "作業内容を入力してください。"

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using ProgressBoard.Authentication;
 using ProgressBoard.Outsourcing;
 using ProgressBoard.Resources;
 using ProgressBoard.Views.Common;
@@ -63,26 +62,26 @@ public sealed class OutsourceMailWindow : Window
     public Func<IReadOnlyList<string>> PickAttachments { get; set; }
 
     [SupportedOSPlatform("windows")]
-    public OutsourceMailWindow(ProjectData project, ProgressStepSettings steps, ProjectScheduleEntry entry,
-        Func<string> getSenderMail, Func<Task<bool>>? persist = null,
+    public OutsourceMailWindow(ProjectData project, ProgressStepSettings steps, Guid scheduleId, int actorId, bool isAdmin,
+        string senderMail, Func<Task<bool>>? persist = null,
         IOutsourceMailTransport? transport = null, Func<ProjectScheduleEntry>? reloadEntry = null,
-        Func<string>? reloadSenderMail = null, Func<ResourceActor, ResourceActor>? reloadActor = null)
+        Func<ResourceActor, ResourceActor>? reloadActor = null, Func<string>? reloadSenderMail = null)
     {
         this.project = project;
         this.steps = steps;
-        scheduleId = entry.ScheduleId;
+        this.scheduleId = scheduleId;
         // 開いた時点の送信者。送る直前に reloadSenderMail で読み直し、変わっていたら送らない。
-        senderMail = getSenderMail();
+        this.senderMail = senderMail;
         // With no login, actorId is 0.
-        actorId = Auth.Current?.PersonId ?? 0;
+        this.actorId = actorId;
         // 管理者だけ台帳の上書きを許す（ProgressBoard 台帳の is_admin。共通ログインの管理者ではない）。
-        isAdmin = MasterStore2.CurrentUserIsAdministrator(Auth.Current?.PersonId);
+        this.isAdmin = isAdmin;
         this.persist = persist;
         this.transport = transport ?? new GraphRestOutsourceMailTransport();
         this.reloadEntry = reloadEntry;
         this.reloadSenderMail = reloadSenderMail;
-        // Without an injected reload, the actor is read again through Auth.Reload.
-        this.reloadActor = reloadActor ?? Auth.Reload;
+        // Without an injected reload, the actor is read again from the common login register.
+        this.reloadActor = reloadActor ?? (actor => ResourceActorReload.Reload(actor)!);
 
         ConfirmSend = text => MessageDialogWindow.AskChoice(this, "外注へメール", text, "送る", "やめる");
         PickAttachments = () =>

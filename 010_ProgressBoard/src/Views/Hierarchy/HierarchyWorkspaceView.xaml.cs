@@ -47,6 +47,7 @@ public partial class HierarchyWorkspaceView : UserControl
         SaveButton.Click += (_, _) => SaveClicked?.Invoke();
         MemoAddButton.Click += (_, _) => { if (!string.IsNullOrWhiteSpace(MemoInput.Text)) MemoAddRequested?.Invoke(MemoInput.Text.Trim()); };
         ChatModeButton.Click += (_, _) => changeChatMode?.Invoke(!WholeChat);
+        StatusTimelineHost.Content = StatusTimeline.Element;
         StatusTimeline.MiddleOpened = (majorId, middleId) => MiddleOpened?.Invoke(majorId, middleId);
         foreach (var panel in new[] { MemberChat, SideMemberChat })
             panel.SendRequested = (text, to) => ChatSendRequested?.Invoke(text, to);
@@ -96,6 +97,8 @@ public partial class HierarchyWorkspaceView : UserControl
     public Action<string, IReadOnlyList<string>>? ChatSendRequested { get; set; }
     public Func<string, Task<string>>? AiSendRequested { get => AiBox.SendRequested; set => AiBox.SendRequested = value; }
     public Action<string>? AiWorkspaceRequested { get => AiBox.WorkspaceRequested; set => AiBox.WorkspaceRequested = value; }
+
+    public ProjectStatusTimeline StatusTimeline { get; } = new();
 
     /// <summary>子の行の持ち分を押して直せるか。</summary>
     public bool CanEditShare { get; set; }

@@ -8,13 +8,14 @@ using System.Windows.Media;
 namespace ProgressBoard.Views.Hierarchy;
 
 /// <summary>
-/// プロジェクトの基本情報に出す L／M の進み具合の一覧。Build が行を作り、Show が描く。
+/// プロジェクトの基本情報に出す L／M の進み具合の一覧。Build が行を作り、Show が Element へ描く。
+/// 行を作る所は画面の型に触れない。
 /// </summary>
-public sealed class ProjectStatusTimeline : UserControl
+public sealed class ProjectStatusTimeline
 {
     /// <summary>ViewStateKey ごとに、畳んだ L を覚える（開いている間だけ）。</summary>
     private static readonly Dictionary<string, HashSet<Guid>> Collapsed = new(StringComparer.Ordinal);
-    private readonly StackPanel rows = new();
+    private StackPanel? rows;
 
     public Func<Guid, string>? MajorShareText { get; set; }
     /// <summary>null のときは持ち分を文字だけで出す。</summary>
@@ -23,7 +24,8 @@ public sealed class ProjectStatusTimeline : UserControl
     public string ViewStateKey { get; set; } = "";
     public string NoMiddlesText { get; set; } = "Mタスクはまだありません。";
 
-    public ProjectStatusTimeline() => Content = rows;
+    /// <summary>画面に置く部品。</summary>
+    public FrameworkElement Element => rows ??= new StackPanel();
 
     /// <summary>
     /// 削除していない L と M を表示順に並べる。開始日は着手予定日、空なら中の一番早い日。
@@ -64,6 +66,7 @@ public sealed class ProjectStatusTimeline : UserControl
 
     public void Show(IReadOnlyList<HierarchyMajorStatus> status, DateTime today)
     {
+        var rows = (StackPanel)Element;
         rows.Children.Clear();
         if (!Collapsed.TryGetValue(ViewStateKey, out var collapsed)) Collapsed[ViewStateKey] = collapsed = new();
         foreach (var major in status)

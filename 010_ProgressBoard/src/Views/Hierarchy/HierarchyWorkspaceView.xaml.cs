@@ -63,7 +63,8 @@ public partial class HierarchyWorkspaceView : UserControl
         EditPanel.Visibility = Visibility.Collapsed;
         NameLinkButton.Visibility = Visibility.Collapsed;
         CompleteButton.Visibility = ForceButton.Visibility = ResolveButton.Visibility = Visibility.Collapsed;
-        SaveButton.Visibility = task ? Visibility.Visible : Visibility.Collapsed;
+        // 表紙の「保存」は基本情報の編集を開く。
+        if (!task) SaveButton.Content = "基本情報を編集";
         MemoEntry.Visibility = Visibility.Collapsed;
         Loaded += (_, _) => ShowAssignedButtons();
         ApplyIds(ids);

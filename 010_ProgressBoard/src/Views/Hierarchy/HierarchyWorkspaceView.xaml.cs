@@ -47,6 +47,7 @@ public partial class HierarchyWorkspaceView : UserControl
         SaveButton.Click += (_, _) => SaveClicked?.Invoke();
         MemoAddButton.Click += (_, _) => { if (!string.IsNullOrWhiteSpace(MemoInput.Text)) MemoAddRequested?.Invoke(MemoInput.Text.Trim()); };
         ChatModeButton.Click += (_, _) => changeChatMode?.Invoke(!WholeChat);
+        StatusTimelineHost.Content = StatusTimeline.Element;
         StatusTimeline.MiddleOpened = (majorId, middleId) => MiddleOpened?.Invoke(majorId, middleId);
         foreach (var panel in new[] { MemberChat, SideMemberChat })
             panel.SendRequested = (text, to) => ChatSendRequested?.Invoke(text, to);
@@ -62,7 +63,8 @@ public partial class HierarchyWorkspaceView : UserControl
         EditPanel.Visibility = Visibility.Collapsed;
         NameLinkButton.Visibility = Visibility.Collapsed;
         CompleteButton.Visibility = ForceButton.Visibility = ResolveButton.Visibility = Visibility.Collapsed;
-        SaveButton.Visibility = task ? Visibility.Visible : Visibility.Collapsed;
+        // 表紙の「保存」は基本情報の編集を開く。
+        if (!task) SaveButton.Content = "基本情報を編集";
         MemoEntry.Visibility = Visibility.Collapsed;
         Loaded += (_, _) => ShowAssignedButtons();
         ApplyIds(ids);
@@ -96,6 +98,8 @@ public partial class HierarchyWorkspaceView : UserControl
     public Action<string, IReadOnlyList<string>>? ChatSendRequested { get; set; }
     public Func<string, Task<string>>? AiSendRequested { get => AiBox.SendRequested; set => AiBox.SendRequested = value; }
     public Action<string>? AiWorkspaceRequested { get => AiBox.WorkspaceRequested; set => AiBox.WorkspaceRequested = value; }
+
+    public ProjectStatusTimeline StatusTimeline { get; } = new();
 
     /// <summary>子の行の持ち分を押して直せるか。</summary>
     public bool CanEditShare { get; set; }

@@ -238,7 +238,7 @@ public partial class MajorWorkspaceWindow : Window, IProjectOwnedWindow
     private void NotReady(string name) => MessageBox.Show(this, name + "は準備中です。", "Lタスク", MessageBoxButton.OK, MessageBoxImage.Information);
 
     private void Explorer_Click(ProjectExplorerNode node)
-    { if(openExplorerNode!=null){openExplorerNode(node);return;}if(node.Kind==ProjectExplorerNodeKind.Project||node.Kind==ProjectExplorerNodeKind.Major||node.Kind==ProjectExplorerNodeKind.Documents)Close();else if(node.Kind==ProjectExplorerNodeKind.Middle||node.Kind==ProjectExplorerNodeKind.Small)if(node.MiddleId!=Guid.Empty)OpenMiddle(node.MiddleId);}
+    { if(openExplorerNode!=null){openExplorerNode(node);return;}if(node.Kind==ProjectExplorerNodeKind.Project||node.Kind==ProjectExplorerNodeKind.Major||node.Kind==ProjectExplorerNodeKind.Documents)Close();else if(node.Kind==ProjectExplorerNodeKind.Middle||node.Kind==ProjectExplorerNodeKind.SmallTask)if(node.MiddleId!=Guid.Empty)OpenMiddle(node.MiddleId);}
     private void OpenMiddle(Guid id) => OpenMiddle(id, this);
     private void OpenMiddle(Guid id, Window owner)
     {

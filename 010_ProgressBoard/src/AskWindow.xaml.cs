@@ -304,7 +304,7 @@ public partial class AskWindow : Window
         {
             Title = "タスク依頼の確認",
             Message = $"依頼先：{(Person.Length == 0 ? "未定" : Person)}\n依頼内容：{Subject}\n区分：{TaskRank}\n期限：{DueDate}\n\nこの内容で同じTask IDへ依頼を作成します。",
-            ButtonSet = new ButtonSet<string>("依頼する", "キャンセル")
+            ButtonSet = ["依頼する", "キャンセル"]
         }) { Owner = this };
         confirm.ShowDialog();
         // Only the "依頼する" button sets DialogResult; cancelling or closing the confirm dialog keeps
@@ -328,7 +328,7 @@ public partial class AskWindow : Window
         {
             Title = "タスク依頼のAI相談",
             Message = "依頼内容の整理を支援します。AIが利用できない場合も入力内容とタスクは変更しません。",
-            ButtonSet = new SingleButtonSet<string>("閉じる")
+            ButtonSet = ["閉じる"]
         }) { Owner = this };
         result.ShowDialog();
     }

@@ -192,7 +192,7 @@ public sealed class BusinessMasterWindow : Window
         // Guards against the hidden duplicate save button as well as the visible one when the
         // current tab is read-only.
         if(!CanEditSelected()) return;
-        var confirmation=new MessageDialogViewModel{Title="プロジェクト管理マスター",Message="表示中の追加・利用状態変更をまとめて保存します。",ButtonSet=new MessageDialogButtonSet("確定","閉じる")};
+        var confirmation=new MessageDialogViewModel{Title="プロジェクト管理マスター",Message="表示中の追加・利用状態変更をまとめて保存します。",ButtonSet=["確定","閉じる"]};
         if(new MessageDialogWindow(confirmation){Owner=this}.ShowDialog()!=true)return;
         // The catalog is saved against the version it was loaded with. Only after a successful
         // save does sourceVersion move to the new version, so the next save compares against it.

@@ -163,13 +163,13 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
         // Each command is checked completely before any connection is opened. Input that fails the
         // check returns ValidationFailed without touching the database.
         if (command.Kind == ExternalOrderStoreCommandKind.CancelQueued)
-            return CancelInputExact(key, command) ? await CancelQueuedAsync(key, command, ct) : new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint);
+            return CancelInputExact(key, command) ? await CancelQueuedAsync(key, command, ct) : new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint, 0, 0, 0);
         // The time is read once here, so every expiry check in PreviewInputExact compares against
         // the same instant.
-        if (command.Kind == ExternalOrderStoreCommandKind.PreviewReady)
-            return PreviewInputExact(key, command, DateTimeOffset.UtcNow) ? await PreviewReadyAsync(key, command, ct) : new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint);
+        if (command.Kind == ExternalOrderStoreCommandKind.Preview)
+            return PreviewInputExact(key, command, DateTimeOffset.UtcNow) ? await PreviewReadyAsync(key, command, ct) : new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint, 0, 0, 0);
         // This branch handles only SelectSupplier; any other kind ends as ValidationFailed.
-        if (command.Kind != ExternalOrderStoreCommandKind.SelectSupplier || !SelectInputExact(key, command)) return new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint);
+        if (command.Kind != ExternalOrderStoreCommandKind.SelectSupplier || !SelectInputExact(key, command)) return new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint, 0, 0, 0);
         var committed = false;
         try
         {
@@ -189,7 +189,7 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             {
                 // The same operation id was used for a different command or intent. The stored
                 // intent is returned so the caller can see which intent owns the id.
-                if (storedCommand != key.Command || storedIntent != key.IntentFingerprint) return new(ExternalOrderStoreOutcome.Conflict, null, storedIntent);
+                if (storedCommand != key.Command || storedIntent != key.IntentFingerprint) return new(ExternalOrderStoreOutcome.Conflict, null, storedIntent, 0, 0, 0);
                 var replay = JsonSerializer.Deserialize<ExternalOrderAuthoritySnapshot>(json);
                 // The replay is accepted only if it is fully consistent. The stored JSON must
                 // re-serialize byte for byte, its SHA-256 must match the stored hash, and it must
@@ -198,15 +198,15 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
                 // means the log row must hold 5. Anything else is treated as corruption, not as a
                 // fresh write.
                 if (outcome != "Committed" || replay is null || JsonSerializer.Serialize(replay) != json || HashText(json) != hash || !SnapshotExact(replay, key) || !SnapshotMatchesSupplier(replay, selected) || replay.Version.Value != key.ExpectedVersion.Value + 1 || replay.Version.Value != resultVersion) throw new ExternalOrderSqliteAuthorityException("Corrupt operation replay.");
-                await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Replayed, replay, key.IntentFingerprint);
+                await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Replayed, replay, key.IntentFingerprint, 0, 0, 0);
             }
             var current = await ReadAuthority(c, tx, key, ct);
-            if (current is null) return new(ExternalOrderStoreOutcome.NotFound, null, key.IntentFingerprint);
+            if (current is null) return new(ExternalOrderStoreOutcome.NotFound, null, key.IntentFingerprint, 0, 0, 0);
             // A stale ExpectedVersion gives Conflict and returns the current row, so the caller
             // can re-read and decide again.
-            if (current.Version != key.ExpectedVersion) return new(ExternalOrderStoreOutcome.Conflict, current, key.IntentFingerprint);
+            if (current.Version != key.ExpectedVersion) return new(ExternalOrderStoreOutcome.Conflict, current, key.IntentFingerprint, 0, 0, 0);
             if (current.NotificationState != ExternalNotificationState.Draft || current.NotificationId is not null)
-                return new(ExternalOrderStoreOutcome.ValidationFailed, current, key.IntentFingerprint);
+                return new(ExternalOrderStoreOutcome.ValidationFailed, current, key.IntentFingerprint, 0, 0, 0);
             var supplier = selected.Supplier;
             await using var cas = c.CreateCommand(); cas.Transaction = tx;
             // This is a compare-and-swap. The WHERE clause repeats the version, Draft state and
@@ -225,7 +225,7 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             Scope(cas, key); cas.Parameters.AddWithValue("$ev", key.ExpectedVersion.Value);
             // Zero rows updated means the guard no longer held, so the caller gets Conflict and no
             // log row is written.
-            if (await cas.ExecuteNonQueryAsync(ct) != 1) return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint);
+            if (await cas.ExecuteNonQueryAsync(ct) != 1) return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint, 0, 0, 0);
             // The row is read back through Map inside the same transaction. The logged snapshot is
             // exactly what was persisted and has passed the same row rules as any read.
             var next = await ReadAuthority(c, tx, key, ct);
@@ -240,12 +240,12 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             committed = true;
             // The final argument is 1 here because exactly one row changed. Replays and failures
             // use the constructor without it.
-            await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Committed, next, key.IntentFingerprint, 1);
+            await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Committed, next, key.IntentFingerprint, 1, 0, 0);
         }
         catch (OperationCanceledException) { throw; }
         catch when (committed) { throw; }
-        catch (Microsoft.Data.Sqlite.SqliteException exception) when (exception.SqliteErrorCode is 5 or 6) { return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint); }
-        catch { return new(ExternalOrderStoreOutcome.Unavailable, null, key.IntentFingerprint); }
+        catch (Microsoft.Data.Sqlite.SqliteException exception) when (exception.SqliteErrorCode is 5 or 6) { return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint, 0, 0, 0); }
+        catch { return new(ExternalOrderStoreOutcome.Unavailable, null, key.IntentFingerprint, 0, 0, 0); }
     }
     private async Task<ExternalOrderStoreReceipt> PreviewReadyAsync(ExternalOrderStoreKey key, ExternalOrderStoreCommand command, CancellationToken ct)
     {
@@ -261,18 +261,18 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             var existing = await ReadOperation(c, tx, key, ct);
             if (existing is var (storedCommand, storedIntent, outcome, resultVersion, json, hash))
             {
-                if (storedCommand != key.Command || storedIntent != key.IntentFingerprint) return new(ExternalOrderStoreOutcome.Conflict, null, storedIntent);
+                if (storedCommand != key.Command || storedIntent != key.IntentFingerprint) return new(ExternalOrderStoreOutcome.Conflict, null, storedIntent, 0, 0, 0);
                 var replay = JsonSerializer.Deserialize<ExternalOrderAuthoritySnapshot>(json);
                 if (outcome != "Committed" || replay is null || JsonSerializer.Serialize(replay) != json || HashText(json) != hash || !PreviewSnapshotExact(replay, key, command) || replay.Version.Value != key.ExpectedVersion.Value + 1 || replay.Version.Value != resultVersion) throw new ExternalOrderSqliteAuthorityException("Corrupt operation replay.");
-                await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Replayed, replay, key.IntentFingerprint);
+                await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Replayed, replay, key.IntentFingerprint, 0, 0, 0);
             }
             var current = await ReadAuthority(c, tx, key, ct);
-            if (current is null) return new(ExternalOrderStoreOutcome.NotFound, null, key.IntentFingerprint);
-            if (current.Version != key.ExpectedVersion) return new(ExternalOrderStoreOutcome.Conflict, current, key.IntentFingerprint);
+            if (current is null) return new(ExternalOrderStoreOutcome.NotFound, null, key.IntentFingerprint, 0, 0, 0);
+            if (current.Version != key.ExpectedVersion) return new(ExternalOrderStoreOutcome.Conflict, current, key.IntentFingerprint, 0, 0, 0);
             // The current row must still be a clean Draft for the same verified supplier the
             // command carries, so the preview is tied to that supplier selection.
             if (current.NotificationState != ExternalNotificationState.Draft || !SnapshotExact(current, key) || !SnapshotMatchesSupplier(current, command.VerifiedSupplier!))
-                return new(ExternalOrderStoreOutcome.ValidationFailed, current, key.IntentFingerprint);
+                return new(ExternalOrderStoreOutcome.ValidationFailed, current, key.IntentFingerprint, 0, 0, 0);
             // A fresh notification id is created for each first execution. A replay returns the id
             // stored in the logged snapshot instead of making a new one.
             var notification = new NotificationId(Guid.NewGuid()); var manifest = command.PreviewManifest!; var artifact = command.PreviewArtifact!;
@@ -290,7 +290,7 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             cas.Parameters.AddWithValue("$keyVersion", artifact.KeyVersion);
             cas.Parameters.AddWithValue("$policyVersion", artifact.ProtectionPolicyVersion);
             Scope(cas, key); cas.Parameters.AddWithValue("$ev", key.ExpectedVersion.Value);
-            if (await cas.ExecuteNonQueryAsync(ct) != 1) return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint);
+            if (await cas.ExecuteNonQueryAsync(ct) != 1) return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint, 0, 0, 0);
             var next = await ReadAuthority(c, tx, key, ct);
             if (next is null) throw new ExternalOrderSqliteAuthorityException("CAS readback missing.");
             if (!PreviewSnapshotExact(next, key, command) || next.Version.Value != key.ExpectedVersion.Value + 1) throw new ExternalOrderSqliteAuthorityException("CAS readback mismatch.");
@@ -300,12 +300,12 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             Scope(insert, key); insert.Parameters.AddWithValue("$op", key.OperationId.Value); insert.Parameters.AddWithValue("$c", key.Command); insert.Parameters.AddWithValue("$i", key.IntentFingerprint); insert.Parameters.AddWithValue("$v", next.Version.Value); insert.Parameters.AddWithValue("$j", snapshot); insert.Parameters.AddWithValue("$h", snapshotHash);
             if (await insert.ExecuteNonQueryAsync(ct) != 1) throw new ExternalOrderSqliteAuthorityException("Operation insert failed.");
             committed = true;
-            await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Committed, next, key.IntentFingerprint, 1);
+            await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Committed, next, key.IntentFingerprint, 1, 0, 0);
         }
         catch (OperationCanceledException) { throw; }
         catch when (committed) { throw; }
-        catch (Microsoft.Data.Sqlite.SqliteException exception) when (exception.SqliteErrorCode is 5 or 6) { return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint); }
-        catch { return new(ExternalOrderStoreOutcome.Unavailable, null, key.IntentFingerprint); }
+        catch (Microsoft.Data.Sqlite.SqliteException exception) when (exception.SqliteErrorCode is 5 or 6) { return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint, 0, 0, 0); }
+        catch { return new(ExternalOrderStoreOutcome.Unavailable, null, key.IntentFingerprint, 0, 0, 0); }
     }
     private async Task<ExternalOrderStoreReceipt> CancelQueuedAsync(ExternalOrderStoreKey key, ExternalOrderStoreCommand command, CancellationToken ct)
     {
@@ -321,7 +321,7 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             var existing = await ReadOperation(c, tx, key, ct);
             if (existing is var (storedCommand, storedIntent, outcome, resultVersion, json, hash))
             {
-                if (storedCommand != key.Command || storedIntent != key.IntentFingerprint) return new(ExternalOrderStoreOutcome.Conflict, null, storedIntent);
+                if (storedCommand != key.Command || storedIntent != key.IntentFingerprint) return new(ExternalOrderStoreOutcome.Conflict, null, storedIntent, 0, 0, 0);
                 var replay = JsonSerializer.Deserialize<ExternalOrderAuthoritySnapshot>(json);
                 var stored = await ReadAuthority(c, tx, key, ct);
                 // The live row must still equal the logged snapshot. A cancel replay therefore
@@ -329,19 +329,19 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
                 // change makes the replay fail as corrupt.
                 if (outcome != "Committed" || replay is null || stored != replay || JsonSerializer.Serialize(replay) != json || HashText(json) != hash || replay.TenantId != key.TenantId || replay.ProjectId != key.ProjectId || replay.OrderId != key.OrderId || replay.Version.Value != key.ExpectedVersion.Value + 1 || replay.Version.Value != resultVersion || replay.NotificationState != ExternalNotificationState.Cancelled || replay.NotificationId != command.NotificationId)
                     throw new ExternalOrderSqliteAuthorityException("Corrupt cancel replay.");
-                await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Replayed, replay, key.IntentFingerprint);
+                await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Replayed, replay, key.IntentFingerprint, 0, 0, 0);
             }
             var current = await ReadAuthority(c, tx, key, ct);
-            if (current is null) return new(ExternalOrderStoreOutcome.NotFound, null, key.IntentFingerprint);
-            if (current.Version != key.ExpectedVersion) return new(ExternalOrderStoreOutcome.Conflict, current, key.IntentFingerprint);
+            if (current is null) return new(ExternalOrderStoreOutcome.NotFound, null, key.IntentFingerprint, 0, 0, 0);
+            if (current.Version != key.ExpectedVersion) return new(ExternalOrderStoreOutcome.Conflict, current, key.IntentFingerprint, 0, 0, 0);
             // Only a Queued notification with the same id can be cancelled. Any other state gives
             // ValidationFailed along with the current row.
             if (current.NotificationState != ExternalNotificationState.Queued || current.NotificationId != command.NotificationId)
-                return new(ExternalOrderStoreOutcome.ValidationFailed, current, key.IntentFingerprint);
+                return new(ExternalOrderStoreOutcome.ValidationFailed, current, key.IntentFingerprint, 0, 0, 0);
             await using var cas = c.CreateCommand(); cas.Transaction = tx;
             cas.CommandText = "UPDATE external_order_authority SET version=version+1,notification_state='Cancelled' WHERE tenant_id=$t AND project_id=$p AND order_id=$o AND version=$ev AND notification_state='Queued' AND notification_id=$n";
             Scope(cas, key); cas.Parameters.AddWithValue("$ev", key.ExpectedVersion.Value); cas.Parameters.AddWithValue("$n", command.NotificationId.Value.Value.ToString("D"));
-            if (await cas.ExecuteNonQueryAsync(ct) != 1) return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint);
+            if (await cas.ExecuteNonQueryAsync(ct) != 1) return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint, 0, 0, 0);
             var next = await ReadAuthority(c, tx, key, ct);
             if (next is null) throw new ExternalOrderSqliteAuthorityException("Cancel readback missing.");
             // Cancelling may change only the version, which goes up by one, and the state, which
@@ -355,12 +355,12 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             Scope(insert, key); insert.Parameters.AddWithValue("$op", key.OperationId.Value); insert.Parameters.AddWithValue("$c", key.Command); insert.Parameters.AddWithValue("$i", key.IntentFingerprint); insert.Parameters.AddWithValue("$v", next.Version.Value); insert.Parameters.AddWithValue("$j", snapshot); insert.Parameters.AddWithValue("$h", snapshotHash);
             if (await insert.ExecuteNonQueryAsync(ct) != 1) throw new ExternalOrderSqliteAuthorityException("Cancel operation insert failed.");
             committed = true;
-            await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Committed, next, key.IntentFingerprint, 1);
+            await tx.CommitAsync(ct); return new(ExternalOrderStoreOutcome.Committed, next, key.IntentFingerprint, 1, 0, 0);
         }
         catch (OperationCanceledException) { throw; }
         catch when (committed) { throw; }
-        catch (Microsoft.Data.Sqlite.SqliteException exception) when (exception.SqliteErrorCode is 5 or 6) { return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint); }
-        catch { return new(ExternalOrderStoreOutcome.Unavailable, null, key.IntentFingerprint); }
+        catch (Microsoft.Data.Sqlite.SqliteException exception) when (exception.SqliteErrorCode is 5 or 6) { return new(ExternalOrderStoreOutcome.Conflict, null, key.IntentFingerprint, 0, 0, 0); }
+        catch { return new(ExternalOrderStoreOutcome.Unavailable, null, key.IntentFingerprint, 0, 0, 0); }
     }
     /// <summary>
     /// Ids are bound as Guid text in "D" format, matching how ReadAsync binds them and how Map

@@ -7,18 +7,14 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LandeRia;
-using LandeRia.Excel;
 using LandeRia.Storage;
 using AltaRo;
+using ProgressBoard.Application.Hierarchy;
 using ProgressBoard.Application.Tasks;
-using ProgressBoard.Application.Views;
 using ProgressBoard.Controls;
-using ProgressBoard.Infrastructure.Storage;
-using ProgressBoard.Services;
 using ProgressBoard.Secretary;
 using ProgressBoard.Views;
 using ProgressBoard.Views.Ai;
-using ProgressBoard.Views.Calendar;
 using ProgressBoard.Views.Project;
 using System.Net.Http;
 using DailyReports = ProgressBoard.Infrastructure.DailyReports;
@@ -28,6 +24,337 @@ namespace ProgressBoard
 {
     public partial class MainWindow : Window, ICommonHeaderNavigator
     {
+        internal const string AppName = "プロジェクト管理";
+        private const string SaveFailedGeneric = "保存できませんでした。入れた内容は残しています。もう一度お試しください。";
+        /// <summary>急ぎのタスク欄に並べる行の数。残りは件数だけを出す。</summary>
+        private const int OversightMax = 8;
+
+        private enum ConflictChoice { Reload, Cancel, Overwrite }
+
+        private readonly ProgressDataService service = new();
+        private readonly string dataPath = FindDataPath();
+        private PersonalOrder personalOrder = PersonalOrder.Load();
+        private readonly HierarchyNavigationMutationAdapter hierarchyMutations = new(Permission.CanWriteProjectsNow);
+        private readonly Button SevenAskButton = new() { Content = "AIに相談" };
+        private BoardData boardData = new();
+        private ProgressStepSettings steps = new();
+        private List<ProjectRow> allRows = [];
+        private ProjectData? selectedProject;
+        private string? selectedProjectName;
+        private readonly HashSet<string> openProjects = new(StringComparer.Ordinal);
+        private Panel? selectedPanelHome;
+        private int selectedPanelHomeIndex;
+        private IReadOnlyList<PileUp.Item> piled = [];
+        private string lastSaveFailureReason = "";
+        private string lastProjectSaveFailure = "";
+        private bool savingBoard, creatingProject;
+        private string trashCleanupProblem = "";
+        private DateTime? trashCleanupDate;
+        private IReadOnlyDictionary<Guid, DateOnly>? dailyReportDays;
+        private readonly Dictionary<Guid, (string Folder, LastUpdateResult Result)> confirmedFolderActivity = new();
+        private readonly HashSet<Guid> pendingFolderActivity = new(), unconfirmedFolderActivity = new();
+        private CancellationTokenSource? folderActivityCancellation;
+        private long folderActivityGeneration;
+        private readonly Dictionary<Guid, (int L, int M, int S)> hierarchyCounts = new();
+        private readonly Dictionary<Guid, int> unreadCounts = new();
+        private ReadMarks? readMarksCache;
+        private Window? openSecretary;
+        /// <summary>この一覧で見せてよい画面を、サインインした人の役割で決めたもの（App.TrustResolvedAdminAccess が作り直す）。</summary>
+        internal ScreenAccessLogic? TabGate { get; set; }
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            Instance = this;
+            CommonHeaderBar.Navigator = this;
+            ShowActualVersion(this, AppContext.BaseDirectory);
+            ConnectScreenAiChat();
+            RefreshBoard();
+            SetupFlowGuide();
+        }
+
+        /// <summary>共通ヘッダーの行き先を、この一覧の画面から開く。</summary>
+        public void Open(CommonHeaderTarget target, Window owner)
+        {
+            switch (target)
+            {
+                case CommonHeaderTarget.MemberSchedule:
+                    WithTaskJump(new CalendarView(boardData, steps, p => EditProjectAsync(p, owner), "社員の予定表") { Owner = owner }).ShowDialog();
+                    BuildWeekStrip();
+                    break;
+                case CommonHeaderTarget.MonthlySchedule: OpenMonthCalendar(); break;
+                case CommonHeaderTarget.Secretary: OpenSecretary(owner); break;
+                case CommonHeaderTarget.Master: OpenMaster(owner); break;
+                case CommonHeaderTarget.Admin: OpenAdmin(owner); break;
+                case CommonHeaderTarget.AiNotesReview: OpenAiNotesReview(owner); break;
+            }
+        }
+
+        /// <summary>右の急ぎのタスク欄の幅。この PC のこの人の分だけ覚えておく。</summary>
+        private static string InboxWidthFile() => Path.Combine(A03LocalUserData.Root(), "IXVOFEN", "A03_一覧の右欄の幅.txt");
+
+        private void LoadInboxWidth()
+        {
+            try
+            {
+                if (double.TryParse(File.ReadAllText(InboxWidthFile()).Trim(), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out double width) && width >= InboxColumn.MinWidth)
+                    InboxColumn.Width = new GridLength(width);
+            }
+            catch (Exception) { /* 覚えた幅が無ければ、既定の幅で開く。 */ }
+        }
+
+        private void SaveInboxWidth()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(InboxWidthFile())!);
+                File.WriteAllText(InboxWidthFile(), InboxColumn.ActualWidth.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+            catch (Exception) { /* 幅を覚えられなくても、閉じるのは止めない。 */ }
+        }
+
+        private string BesideData(string name) => Path.Combine(Path.GetDirectoryName(dataPath) ?? ".", name);
+
+        /// <summary>今週の7日と、その日の自分の予定の数（カレンダーと同じ予定から数える）。押すと月間カレンダーを開く。</summary>
+        private void BuildWeekStrip()
+        {
+            WeekStrip.Children.Clear();
+            List<CalendarEvent> events;
+            try { events = CalendarLogic.Merge(CalendarLogic.Load(BesideData("カレンダー.json")), CalendarLogic.MakeAutomatic(boardData, steps)); }
+            catch (Exception) { events = []; }
+            var japanese = System.Globalization.CultureInfo.GetCultureInfo("ja-JP");
+            foreach (DateTime day in CalendarLogic.WeekDays(DateTime.Today))
+            {
+                int count = CalendarLogic.CountFor(events, CurrentPerson, day);
+                bool today = CalendarLogic.IsToday(day, DateTime.Today);
+                var cell = new StackPanel { Margin = new Thickness(1) };
+                cell.Children.Add(new TextBlock
+                {
+                    Text = day.ToString("d(ddd)", japanese), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center,
+                    FontWeight = today ? FontWeights.Bold : FontWeights.Normal,
+                    Foreground = R(today ? "Brand" : CalendarLogic.IsWeekend(day) ? "InkFaint" : "Ink"),
+                });
+                cell.Children.Add(new TextBlock
+                {
+                    Text = count == 0 ? "―" : $"{count}件", FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center,
+                    Foreground = R(count == 0 ? "InkFaint" : "InkSub"),
+                });
+                WeekStrip.Children.Add(cell);
+            }
+        }
+
+        /// <summary>カレンダーで選んだ地域の天気を、週の帯の下に出す。取れなければその理由を出す。</summary>
+        private async void LoadWeekStripWeatherAsync()
+        {
+            try
+            {
+                string region = CalendarExport.LoadSettings(BesideData("カレンダー設定.json")).WeatherRegion;
+                if (string.IsNullOrWhiteSpace(region)) { WeekStripWeather.Text = ""; return; }
+                var result = await new OpenMeteoCalendarWeatherProvider().GetAsync(region, CancellationToken.None);
+                WeekStripWeather.Text = result.Available ? region + "　" + result.Text : result.Error;
+            }
+            catch (Exception)
+            {
+                WeekStripWeather.Text = "天気を取得できませんでした。";
+            }
+        }
+
+        private bool IsMyProject(ProjectData project) => ProjectMemberNames(project).Contains(CurrentPerson);
+
+        /// <summary>L・M・S の数。一覧を読み直すまで覚えておく。</summary>
+        private (int L, int M, int S) CountsOf(ProjectData project)
+        {
+            if (hierarchyCounts.TryGetValue(project.ProjectId, out var counts)) return counts;
+            var majors = ProjectHierarchyCompatibility.Read(project, steps).Majors;
+            counts = (majors.Count, majors.Sum(l => l.Middles.Count), majors.Sum(l => l.Middles.Sum(m => m.SmallTasks.Count)));
+            hierarchyCounts[project.ProjectId] = counts;
+            return counts;
+        }
+
+        private void BringToFront()
+        {
+            Activate();
+            Topmost = true;
+            Topmost = false;
+            Focus();
+        }
+
+        /// <summary>右上に重なる共通の表示の幅だけ、見出しの帯の右側を空ける。</summary>
+        private void ApplyOverlayClearance()
+        {
+            double width = GridDescendants(Content, 3)
+                .Where(x => x is TextBlock && System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
+                    x.VerticalAlignment == VerticalAlignment.Top && x.HorizontalAlignment == HorizontalAlignment.Right)
+                .Select(x => x.ActualWidth + x.Margin.Right).DefaultIfEmpty(0).Max();
+            CommonHeader.Margin = new Thickness(0, 0, width, 0);
+        }
+
+        private static TextBlock Caption(string text, string brushKey) =>
+            new() { Text = text, Foreground = R(brushKey), Margin = new Thickness(4, 6, 4, 0), TextWrapping = TextWrapping.Wrap };
+
+        /// <summary>急ぎのタスク欄の1行。押すとそのタスクを開き、閉じたら欄を読み直す。</summary>
+        private UIElement OversightRow(TaskOversight.Row row)
+        {
+            var lines = new StackPanel();
+            lines.Children.Add(new TextBlock
+            {
+                Text = row.Badge + "　" + row.Name, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis,
+                Foreground = R(row.Kind == TaskOversight.Kind.Red ? "NgInk" : row.Kind == TaskOversight.Kind.Orange ? "WarnInk" : "Ink"),
+            });
+            lines.Children.Add(new TextBlock
+            {
+                Text = row.Project.Name + (row.DueDate.Length > 0 ? "　期日 " + row.DueDate : ""),
+                FontSize = 11, Foreground = R("InkSub"), TextTrimming = TextTrimming.CharacterEllipsis,
+            });
+            var button = new Button
+            {
+                Content = lines, HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 4, 0, 0),
+                ToolTip = row.Reasons.Count > 0 ? string.Join("\n", row.Reasons) : null,
+            };
+            button.Click += (_, _) =>
+            {
+                TryOpenTaskProgress(row.Project.ProjectId, TaskSeenMarks.IdOf(row.Task), this);
+                ShowOversight();
+            };
+            return button;
+        }
+
+        /// <summary>今日が期日の自分のタスクを、一覧の上から滑らせて見せる。無い日は出さない。</summary>
+        private void ShowTodayDrop()
+        {
+            IReadOnlyList<TaskOversight.Row> rows;
+            try
+            {
+                string folder = Path.GetDirectoryName(dataPath) ?? ".";
+                ReadMarks marks = ReadMarks.Load(folder, CurrentPerson);
+                AltaRo.NwsNames names = AltaRo.NwsNames.Current(AppName);
+                string today = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                rows = TaskOversight.Collect(boardData.Projects, steps, CurrentPerson, DateOnly.FromDateTime(DateTime.Today),
+                        id => TaskSeenMarks.SeenOf(marks, id), x => names.Normalize(x ?? ""), key => ProjectChatReadMarks.SeenOf(marks, key))
+                    .Where(row => row.DueDate == today).ToList();
+            }
+            catch (Exception)
+            {
+                rows = [];
+            }
+            if (rows.Count == 0) { SlideToday(false); return; }
+            var panel = new StackPanel();
+            var head = new DockPanel();
+            var close = new Button { Content = "閉じる", Padding = new Thickness(10, 2, 10, 2) };
+            close.Click += (_, _) => SlideToday(false);
+            DockPanel.SetDock(close, Dock.Right);
+            head.Children.Add(close);
+            head.Children.Add(new TextBlock { Text = $"今日が期日のタスク（{rows.Count}件）", FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(head);
+            foreach (var row in rows.Take(OversightMax)) panel.Children.Add(OversightRow(row));
+            todayDrop.Child = panel;
+            SlideToday(true);
+        }
+
+        /// <summary>操作の流れの案内。済・いまここ・これからを順に並べ、［閉じる］で隠す。</summary>
+        private UIElement BuildFlowGuideContent(IReadOnlyList<(string Label, string Destination)> flow)
+        {
+            var panel = new StackPanel();
+            var head = new DockPanel();
+            var close = new Button { Content = "閉じる", Padding = new Thickness(10, 2, 10, 2) };
+            close.Click += (_, _) => HideFlowGuide();
+            DockPanel.SetDock(close, Dock.Right);
+            head.Children.Add(close);
+            head.Children.Add(new TextBlock { Text = "操作の流れ", FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(head);
+            foreach (var (label, state) in flow)
+                panel.Children.Add(new TextBlock
+                {
+                    Text = "［" + state + "］" + label, Margin = new Thickness(0, 4, 0, 0),
+                    Foreground = R(state == "いまここ" ? "Brand" : state == "済" ? "InkFaint" : "Ink"),
+                    FontWeight = state == "いまここ" ? FontWeights.Bold : FontWeights.Normal,
+                });
+            return panel;
+        }
+
+        /// <summary>
+        /// このプロジェクトのチャット（プロジェクト全体と各 L・M・S）で、自分がまだ見ていない数。
+        /// 一覧を読み直すまで覚えておく。
+        /// </summary>
+        private int UnreadOf(ProjectData project)
+        {
+            if (unreadCounts.TryGetValue(project.ProjectId, out int count)) return count;
+            var marks = readMarksCache ??= ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson);
+            var state = ProjectHierarchyCompatibility.Read(project, steps);
+            int Unread(List<ProjectChatMessage> chat, ProjectTaskRef? task) =>
+                ProjectChatReadMarks.Unread(chat, ProjectChatReadMarks.SeenOf(marks, ProjectChatReadMarks.Key(project, task)), CurrentPerson).Count();
+            count = Unread(ProjectHierarchyCompatibility.ProjectChatShown(state), null);
+            foreach (var major in state.Majors)
+            {
+                count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, major), new ProjectTaskRef(major.MajorId));
+                foreach (var middle in major.Middles)
+                {
+                    count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, middle), new ProjectTaskRef(major.MajorId, middle.MiddleId));
+                    foreach (var small in middle.SmallTasks)
+                        count += Unread(ProjectHierarchyCompatibility.TaskChatShown(state, small), new ProjectTaskRef(major.MajorId, middle.MiddleId, small.SmallTaskId));
+                }
+            }
+            unreadCounts[project.ProjectId] = count;
+            return count;
+        }
+
+        /// <summary>受信箱のボタンに、自分あてのお知らせの件数と、期日を過ぎた件数を出す。</summary>
+        private void ShowInboxCore()
+        {
+            IReadOnlyList<MyInboxHierarchy.Item> items;
+            try
+            {
+                readMarksCache ??= ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson);
+                items = MyInboxHierarchy.CollectAll(boardData, readMarksCache, CurrentPerson, DateTime.Now, steps);
+            }
+            catch (Exception)
+            {
+                items = [];
+            }
+            InboxButton.Content = InboxButtonText(items.Count);
+            int overdue = InboxOverdueCount(items);
+            InboxOverdueBadge.Text = OverdueBadgeText(overdue);
+            InboxOverdueBadge.Visibility = OverdueBadgeVisibility(overdue);
+        }
+
+        private FrameworkElement ProjectCard(ProjectRow row) => CompactRow(row, openProjects.Contains(row.Project.Name));
+
+        /// <summary>資料の最終更新と、その案件に最後に出た日報の日の、新しいほうで止まり日数を数える。</summary>
+        private LastUpdateResult WithActivity(LastUpdateResult folder, ProjectData project, DateTime now)
+        {
+            if (dailyReportDays is null || !dailyReportDays.TryGetValue(project.ProjectId, out var day)) return folder;
+            DateTime reported = day.ToDateTime(TimeOnly.MinValue);
+            return folder.LastWriteTime is { } written && written >= reported
+                ? folder
+                : new LastUpdateResult(reported, (now.Date - reported.Date).Days);
+        }
+
+        /// <summary>カレンダーから、予定のタスクを開き、プロジェクト日程を変え、車両・機材の台帳を引けるようにする。</summary>
+        private CalendarView WithTaskJump(CalendarView view)
+        {
+            view.OpenTaskRequested = item => TryOpenTaskProgress(item.ProjectId, item.TaskId, view);
+            view.ChangeScheduleRequested = async request => await ChangeScheduleAsync(request);
+            view.ResourceCatalogSource = () => LoadResourceCatalogOrNull()!;
+            return view;
+        }
+
+        /// <summary>
+        /// 新規プロジェクトを、置き場のフォルダー・工程フォルダー・台帳の順に登録する。登録できなければ
+        /// 理由を lastProjectSaveFailure に残す。
+        /// </summary>
+        private async Task<bool> SaveNewProjectAsync(ProjectData draft)
+        {
+            lastProjectSaveFailure = "";
+            var result = await new ProjectRegistrationCommitService().CommitAsync(Path.GetDirectoryName(dataPath) ?? ".", draft,
+                (project, _) => SaveNewProjectProjectionAsync(project), CancellationToken.None);
+            if (!result.Saved)
+                lastProjectSaveFailure = result.Code is "LEDGER_NOT_COMMITTED" or "LEDGER_COMMIT_FAILED" or "COMMIT_CANCELLED"
+                    ? SaveFailedGeneric : result.Code;
+            return result.Saved;
+        }
+
         private void SlideToday(bool open)
         {
             if (todayDrop == null || todayMove == null) return;
@@ -77,7 +404,7 @@ namespace ProgressBoard
 
         private void ReserveSpaceForCommonOverlay()
         {
-            foreach (var overlay in VisualChildren(Content, 3)
+            foreach (var overlay in GridDescendants(Content, 3)
                 .Where(x => x is TextBlock &&
                     System.Windows.Controls.Panel.GetZIndex(x) == int.MaxValue &&
                     x.VerticalAlignment == VerticalAlignment.Top &&
@@ -154,7 +481,7 @@ namespace ProgressBoard
                 : "";
         }
 
-        private void RefreshBoard(Guid? scanOnlyProjectId = null)
+        internal void RefreshBoard(Guid? scanOnlyProjectId = null)
         {
             try
             {
@@ -338,7 +665,7 @@ namespace ProgressBoard
 
         private void RefreshHealthStatus(bool projectStoreReadable, string? projectStoreFailure)
         {
-            var status = Scr006HealthStatus.Evaluate(projectStoreReadable, projectStoreFailure, App.BrokerLogin != null);
+            var status = Scr006HealthStatus.Evaluate(projectStoreReadable, projectStoreFailure, App.BrokerLogin != null, null);
             HealthStatusText.Inlines.Clear();
             HealthStatusText.Inlines.Add(new Run(status.Summary)
             {

@@ -24,7 +24,7 @@ public interface IProjectAiChatSender
 
 public enum AiPromptResolveCode { Allowed, TenantDenied, Disabled, ScreenDenied, CapabilityDenied }
 
-public enum BoardRole { Admin, Viewer, Installer }
+public enum BoardRole { Admin, Reader, Installer }
 
 public enum BusinessMasterKind { Attribute, Major, Middle, TaskRule, Minor }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Encodings.Web;
-using AltaRo.Data;
 
 namespace ProgressBoard;
 

@@ -262,7 +262,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
         string? selected = (ProjectYearBox.SelectedItem as ComboBoxItem)?.Tag?.ToString();
         // The current year is always offered even when no project was created in it. Years of 0 or
         // less are dropped.
-        var years = boardData.Projects.Select(p => ProjectNumbering.CreatedOn(p)?.Year ?? 0).Where(y => y > 0).Append(DateTime.Now.Year).Distinct().OrderByDescending(y => y).ToList();
+        var years = boardData.Projects.Select(p => DateTimeOffset.TryParse(p.CreatedAt, out var created) ? created.ToLocalTime().Year : 0).Where(y => y > 0).Append(DateTime.Now.Year).Distinct().OrderByDescending(y => y).ToList();
         // The handler is detached while the items are rebuilt so that a period change does not
         // fire mid-rebuild. The earlier year is then restored by tag, or "all" is used.
         ProjectYearBox.SelectionChanged -= PeriodFilter_Changed;

@@ -263,7 +263,7 @@ namespace ProgressBoard
             body.AppendLine($"管理者が設定したプロジェクト保管場所へ保存しています。");
             body.AppendLine();
             body.AppendLine("© 株式会社サンプル　AI プロジェクト管理");
-            return AltaRo.NonDestructiveFile.CreateUniqueText(folder,defaultName,body.ToString()); }
+            return NonDestructiveFile.CreateUniqueText(folder,defaultName,body.ToString()); }
         /// <summary>
         /// Invalid file-name characters become underscores after trimming, so "a/b " becomes "a_b".
         /// Null or blank input returns the fallback text.

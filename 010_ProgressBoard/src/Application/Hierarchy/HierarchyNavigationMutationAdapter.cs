@@ -1,4 +1,4 @@
-using System.Security.Cryptography; using System.Text; using System.Text.Json; using ProgressBoard.Application.AtomicSaveOrchestration; using ProgressBoard.Core.Identity; using ProgressBoard.Core.Session; using ProgressBoard.Domain.Common; using ProgressBoard.Domain.Hierarchy; using ProgressBoard.Domain.Master;
+using System.Security.Cryptography; using System.Text; using System.Text.Json; using ProgressBoard.Core.Identity; using ProgressBoard.Core.Session; using ProgressBoard.Domain.Common; using ProgressBoard.Domain.Hierarchy; using ProgressBoard.Domain.Master;
 namespace ProgressBoard.Application.Hierarchy;
 /// <summary>
 /// Adds large, middle and small task levels to a copy of the ledger and saves it through the
@@ -45,7 +45,7 @@ public sealed class HierarchyNavigationMutationAdapter
         // enrich and Rewrite, so both see the final id.
         created.MajorId = ready.MajorId!.Value; enrich?.Invoke(created); Rewrite(next,state);
         return await persist(next)
-            ? new(true,ready.MajorId,"")
+            ? new(true,ready.MajorId.Value,"")
             : new(false,null,"保存できませんでした。元の台帳は変更していません。");
     }
     public async Task<HierarchyNavigationMutationResult> CreateMiddleAsync(
@@ -70,7 +70,7 @@ public sealed class HierarchyNavigationMutationAdapter
         var created = state.Majors.Single(x=>x.MajorId==majorId).Middles.Single(x=>x.DisplayOrder==ready.DisplayOrder);
         created.MiddleId = ready.MiddleId!.Value; enrich?.Invoke(created); Rewrite(next,state);
         return await persist(next)
-            ? new(true,ready.MiddleId,"")
+            ? new(true,ready.MiddleId.Value,"")
             : new(false,null,"保存できませんでした。元の台帳は変更していません。");
     }
     public async Task<HierarchyNavigationMutationResult> CreateSmallTaskAsync(

@@ -125,7 +125,7 @@ public sealed class JsonTaskAssignmentHandoffAtomicRepository : ITaskAssignmentH
             // version 3 later fail the version check. Declining leaves the task untouched.
             var next = accept ? new EntityVersion(task.AssignmentVersion.Value + 1) : task.AssignmentVersion;
             var assignee = accept ? h.ProposedAssigneeUserId : h.PreviousAssigneeUserId;
-            d.Handoffs[i] = h with { CurrentAssigneeUserId = assignee, AssignmentVersion = next, State = accept ? TaskAssignmentHandoffProjectionState.Accepted : TaskAssignmentHandoffProjectionState.Declined, OperationId = c.OperationId, IntentFingerprint = c.IntentFingerprint, ActorUserId = c.ActorUserId, AtUtc = c.AtUtc };
+            d.Handoffs[i] = h with { CurrentAssigneeUserId = assignee, AssignmentVersion = next, State = accept ? TaskAssignmentHandoffProjectionState.Accepted : TaskAssignmentHandoffProjectionState.Rejected, OperationId = c.OperationId, IntentFingerprint = c.IntentFingerprint, ActorUserId = c.ActorUserId, AtUtc = c.AtUtc };
             // The task row is replaced by index because records are immutable; with is used to
             // copy the row.
             if (accept) { int ti = d.Tasks.IndexOf(task); d.Tasks[ti] = task with { CurrentAssigneeUserId = assignee, AssignmentVersion = next }; }

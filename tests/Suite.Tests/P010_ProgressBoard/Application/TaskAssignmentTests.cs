@@ -1,0 +1,63 @@
+using ProgressBoard;
+using ProgressBoard.Application.Tasks;
+using ProgressBoard.Core.Identity;
+using ProgressBoard.Core.Session;
+using ProgressBoard.Domain.Common;
+using ProgressBoard.Domain.Tasks;
+
+namespace Suite.Tests.P010_ProgressBoard.Application;
+
+public class TaskAssignmentTests
+{
+    sealed class AllowAll : ICapabilityAuthorizer
+    {
+        public AuthorizationDecision Authorize(ActiveSession session, ResourceKey resource, string capabilityCode) => AuthorizationDecision.Allow;
+    }
+
+    // The middle item's authority and the task-id reservation are handed in by the caller.
+    sealed class Middle(MiddleTaskAuthorityReceipt receipt) : IMiddleTaskAuthoritySource, ITaskCreationAuthorityVerifier, ITaskIdReservationStore
+    {
+        public Task<MiddleTaskAuthorityReceipt> ReadAsync(TenantId tenant, ResourceId project, ResourceId middle, CancellationToken ct) => Task.FromResult(receipt);
+        public bool Verify(MiddleTaskAuthorityReceipt r, TenantId tenant, ResourceId project, ResourceId middle, DateTimeOffset now) => r.TenantId == tenant && r.ProjectId == project && r.MiddleId == middle && r.ExpiresAtUtc > now;
+        public bool Verify(ActiveTaskMemberReceipt r, TenantId tenant, ResourceId project, UserId user, DateTimeOffset now) => r.TenantId == tenant && r.ProjectId == project && r.UserId == user && r.ExpiresAtUtc > now;
+        public Task<TaskIdReservation> ReserveAsync(TaskIdReservationKey key, CancellationToken ct) => Task.FromResult(new TaskIdReservation(TaskIdReservationOutcome.Committed, new ResourceId(Guid.NewGuid()), DateTimeOffset.UtcNow, key.IntentFingerprint));
+    }
+
+    [Fact]
+    public async Task ATaskCreatedUnderAMiddleItemIsHandedToAnotherMember_AndAStaleHandoffIsRefused()
+    {
+        var dataFolder = Directory.CreateTempSubdirectory("p010-task").FullName;
+        var project = new ProjectData { ProjectId = Guid.NewGuid(), Name = "倉庫改修" };
+        var tenant = new TenantId(Guid.NewGuid());
+        var projectId = new ResourceId(project.ProjectId);
+        UserId responsible = new(Guid.NewGuid()), worker = new(Guid.NewGuid()), next = new(Guid.NewGuid());
+        var middleId = new ResourceId(Guid.NewGuid());
+        var soon = DateTimeOffset.UtcNow.AddMinutes(5);
+        var middle = new Middle(new MiddleTaskAuthorityReceipt(tenant, projectId, new ResourceId(Guid.NewGuid()), middleId, new EntityVersion(3), new string('A', 64), true, true, responsible, 1, new EntityVersion(1), new string('B', 64), soon));
+        // The same ledger paths and repositories the task panel composes.
+        var path = new ProjectTaskAssignmentPathProvider(new ProjectFolderTaskInteractionRootAuthority()).Resolve(project, dataFolder);
+        var ledger = new JsonTaskAssignmentAtomicRepository(path);
+        var handoffs = new JsonTaskAssignmentHandoffAtomicRepository(path);
+        var graph = new TaskAssignmentTypedGraphReaderAdapter(ledger, handoffs);
+
+        var session = new ActiveSession(tenant, responsible, ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        var request = new CreateTaskRequest(session, new ResourceKey(tenant, projectId, projectId), new OperationId("op-create"), middleId, TaskKind.Internal, "足場の点検", "",
+            new ActiveTaskMemberReceipt(tenant, projectId, worker, new EntityVersion(1), new string('C', 64), true, soon), [], null, new EntityVersion(3));
+        var created = Assert.IsType<CreateTaskReady>(await new CreateTaskService(new AllowAll(), middle, middle, middle, ledger).ExecuteAsync(request, default));
+        Assert.True(File.Exists(path.LedgerPath));
+        Assert.Equal(worker, (await graph.ReadAsync(tenant, projectId, created.TaskId, default))!.AssigneeUserId);
+
+        var proposed = await handoffs.ProposeAsync(new(tenant, projectId, created.TaskId, worker, next, new EntityVersion(1), new OperationId("op-propose"), "P", DateTimeOffset.UtcNow), default);
+        Assert.Equal(TaskAssignmentHandoffStoreOutcome.Committed, proposed.Outcome);
+        var accepted = await handoffs.ResolveAsync(new(tenant, projectId, created.TaskId, proposed.HandoffId, next, TaskAssignmentHandoffDecision.Accept, new EntityVersion(1), new OperationId("op-accept"), "A", DateTimeOffset.UtcNow), default);
+        Assert.Equal(TaskAssignmentHandoffStoreOutcome.Committed, accepted.Outcome);
+        Assert.Equal(2, accepted.AssignmentVersion.Value);
+        Assert.Equal(next, (await graph.ReadAsync(tenant, projectId, created.TaskId, default))!.AssigneeUserId);
+
+        // A handoff proposed against the version before the accept no longer fits.
+        var stale = await handoffs.ProposeAsync(new(tenant, projectId, created.TaskId, next, worker, new EntityVersion(1), new OperationId("op-stale"), "S", DateTimeOffset.UtcNow), default);
+        Assert.Equal(TaskAssignmentHandoffStoreOutcome.Conflict, stale.Outcome);
+        // Creating the same operation again with other content is refused, not a second task.
+        Assert.IsType<CreateTaskConflict>(await new CreateTaskService(new AllowAll(), middle, middle, middle, ledger).ExecuteAsync(request with { Title = "別の題名" }, default));
+    }
+}

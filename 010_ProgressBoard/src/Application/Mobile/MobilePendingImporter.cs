@@ -10,6 +10,8 @@ namespace ProgressBoard.Application.Mobile;
 public sealed record MobilePending(
     long Seq, string OperationId, string Kind, string? MessageId, string? ScheduleId, int? Revision, JsonElement Payload)
 {
+    /// <summary>書き込みに添えた写真・PDF。LocalPath は受け取りの箱に置かれた中身。</summary>
+    public IReadOnlyList<MobilePendingAttachment> Attachments { get; init; } = [];
     [JsonIgnore] public bool IsChat => Kind == "chat.post";
     [JsonIgnore] public bool IsSchedule => Kind.StartsWith("schedule.", StringComparison.Ordinal);
 
@@ -18,6 +20,8 @@ public sealed record MobilePending(
         => payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString() : null;
 }
+
+public sealed record MobilePendingAttachment(string AttachmentId, string FileName, bool Expired, string? LocalPath);
 
 /// <summary>1 件を入れた結果。Retry は箱に残して次の回にもう一度入れます。</summary>
 public sealed record MobileApplyResult(MobileApplyOutcome Outcome, string Message)

@@ -1,16 +1,7 @@
 using System.Windows;
 using AltaRo;
-using JalvoVo.Analytics;
-using JalvoVo.Analytics.Runtime;
-using JalvoVo.Analytics.Types;
-using JalvoVo.Archive;
-using JalvoVo.Features.Report;
-using JalvoVo.Recorder;
 using ProgressBoard.Application.Folder;
 using ProgressBoard.Infrastructure.DailyReports;
-using ProgressBoard.Infrastructure.Reports;
-using ProgressBoard.Services.Reporting;
-using ProgressBoard.Views.Folder.Chat;
 using ProgressBoard.Views.Hierarchy;
 
 namespace ProgressBoard.Views.Project;

@@ -36,23 +36,11 @@ public sealed class ProjectNumberSettings
     }
 }
 
-/// <summary>プロジェクト番号の略号と、一覧の年・月で絞る期間（登録した日で数える）。</summary>
-public static class ProjectNumbering
+/// <summary>会社略号の形（マスター画面の入力）。</summary>
+public static partial class ProjectNumbering
 {
     /// <summary>会社略号は英字1～3文字。</summary>
     public static bool IsValidPrefix(string? prefix) => Regex.IsMatch((prefix ?? "").Trim(), "^[A-Za-z]{1,3}$");
 
     public static string NormalizePrefix(string? prefix) => (prefix ?? "").Trim().ToUpperInvariant();
-
-    /// <summary>年が null なら全期間、月が null ならその年。登録日の読めないプロジェクトは全期間にだけ入る。</summary>
-    public static bool IsInPeriod(ProjectData project, int? year, int? month)
-    {
-        if (year is null) return true;
-        if (!DateTimeOffset.TryParse(project.CreatedAt, out var created)) return false;
-        var local = created.ToLocalTime();
-        return local.Year == year && (month is null || local.Month == month);
-    }
-
-    public static int Count(IEnumerable<ProjectData>? projects, int? year, int? month)
-        => (projects ?? Enumerable.Empty<ProjectData>()).Count(p => IsInPeriod(p, year, month));
 }

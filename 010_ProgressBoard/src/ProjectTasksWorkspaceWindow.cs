@@ -18,14 +18,3 @@ public partial class ProjectTasksWorkspaceWindow : Window
         JalvoVo.ImproveButtons.AttachTo(this, "プロジェクト管理", "プロジェクトのタスク", () => MainWindow.CurrentPerson);
     }
 }
-
-public sealed record ProjectTaskRef(Guid MajorId, Guid MiddleId = default, Guid SmallTaskId = default)
-{
-    /// <summary>
-    /// The deepest non-empty id decides the level: a small-task id wins even if the middle id is
-    /// empty.
-    /// </summary>
-    public string Level => SmallTaskId != Guid.Empty ? "Sタスク" : MiddleId != Guid.Empty ? "Mタスク" : "Lタスク";
-}
-
-public sealed record ProjectTaskStateEvent(string Kind, string Text, string By, string At);

@@ -260,7 +260,7 @@ public static class CalendarLogic
                 throw new InvalidDataException("カレンダー予定を確認できませんでした。");
         }
         NonDestructiveFile.WriteText(path, System.Text.Json.JsonSerializer.Serialize(events, JsonOptions), "カレンダー予定更新前", Verify,
-            wroteNow: (from, to) =>
+            move: (from, to) =>
             {
                 var targetFull = Path.GetFullPath(to);
                 var inFolder = targetFull.StartsWith(archive + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);

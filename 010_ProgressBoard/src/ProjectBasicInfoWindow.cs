@@ -425,8 +425,3 @@ public static class ProjectChangeNotice
         Changed?.Invoke(projectId, sender);
     }
 }
-
-public sealed class ProjectCollaborationLedger
-{
-    public List<ProjectCollaborationRecord> Records { get; set; } = new();
-}

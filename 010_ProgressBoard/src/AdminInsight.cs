@@ -72,7 +72,7 @@ public partial class AdminWindow : System.Windows.Window
     {
         InitializeComponent();
         ScreenControlBinder.Set(PeriodBox, "CTRL-SCR-022-001");
-        ScreenControlBinder.Bind(this, new() { ["閉じる"] = "CTRL-SCR-022-004" });
+        ScreenControlBinder.Bind(this, new Dictionary<string, string> { ["閉じる"] = "CTRL-SCR-022-004" });
         store.EnsureFile();
         RefreshRows();
         JalvoVo.ImproveButtons.AttachTo(this, "プロジェクト管理", "管理者の設定", () => MainWindow.CurrentPerson);

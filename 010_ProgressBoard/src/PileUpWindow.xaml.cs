@@ -327,8 +327,8 @@ namespace ProgressBoard
                     HintText.Text = "このタスクはメイン画面から開いてください。";
                     return;
                 }
-                openHierarchyTask(new MyInboxHierarchy.Item(choice.Item.Project, "task",
-                    "未回答", "", choice.Item.Task.Subject ?? "", "", null, 0, hierarchyTask), this);
+                openHierarchyTask(new MyInboxHierarchy.Item(choice.Item.Project, hierarchyTask,
+                    "未回答", "", choice.Item.Task.Subject ?? "", 0, "task"), this);
                 return;
             }
             // Nothing opens when the legacy screen is refused.

@@ -86,6 +86,9 @@ public sealed class ProjectScheduleEntry
     public List<ProjectScheduleHistory>? History { get; set; }
     [JsonExtensionData]
     public Dictionary<string, JsonElement>? AdditionalData { get; set; }
+
+    /// <summary>この予定に、その人が入っているか（主の人か、一緒の人の一覧）。</summary>
+    public bool Involves(int userId) => MemberUserId == userId || (MemberUserIds?.Contains(userId) ?? false);
 }
 
 /// <summary>チャットの一件（工程・プロジェクト・全体）。</summary>

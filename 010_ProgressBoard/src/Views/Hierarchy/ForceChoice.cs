@@ -1,4 +1,3 @@
-using ProgressBoard.Domain.Master.Definitions;
 using ProgressBoard.Domain.Project;
 using ProgressBoard.ViewModels.Master;
 

@@ -64,8 +64,8 @@ public static class ProjectKnowledgeUiAdapterFactory
         // permission-denied state.
         var openKnowledge = query(queries.OpenKnowledge, _ => viewModel?.State != ProjectKnowledgeDisplayState.Loading);
         var previewMarkdownFile = query(queries.PreviewMarkdownFile, _ =>
-            viewModel?.State is ProjectKnowledgeDisplayState.Idle or ProjectKnowledgeDisplayState.Ready);
-        // An attachment preview needs a loaded Ready state. A file preview also allows Idle,
+            viewModel?.State is ProjectKnowledgeDisplayState.Empty or ProjectKnowledgeDisplayState.Ready);
+        // An attachment preview needs a loaded Ready state. A file preview also allows Empty,
         // before anything has been opened.
         var previewMarkdownAttachment = query(queries.PreviewMarkdownAttachment, _ => viewModel?.State == ProjectKnowledgeDisplayState.Ready);
 

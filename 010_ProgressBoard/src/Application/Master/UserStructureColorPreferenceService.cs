@@ -218,9 +218,9 @@ public sealed class UserStructureColorPreferenceService : IUserStructureColorPre
         // For master targets, the requested target is used as-is for the tenant-wide lookup.
         var all = target.TargetId == Guid.Empty ? null : Active(d, tenant, user, null, StructureColorPreferenceScope.TenantAllMyProjects, target);
         // Precedence is project preference, then tenant-wide preference, then the entity's
-        // snapshot color, then the default token. The source is marked PersonalPreference whenever
+        // snapshot color, then the default token. The source is marked Override whenever
         // either preference exists.
-        return new(requested, currentProject, all, defaultToken, currentProject?.PaletteToken ?? all?.PaletteToken ?? defaultToken, currentProject is not null || all is not null ? ProjectColorSource.PersonalPreference : ProjectColorSource.SeedDefault, new EntityVersion(d.AuthorityVersion));
+        return new(requested, currentProject, all, defaultToken, currentProject?.PaletteToken ?? all?.PaletteToken ?? defaultToken, currentProject is not null || all is not null ? ProjectColorSource.Override : ProjectColorSource.Inherited, new EntityVersion(d.AuthorityVersion));
     }
 
     private static PmColorPalette ActivatedPalette(PmMasterAuthorityDocument d, TenantId tenant)

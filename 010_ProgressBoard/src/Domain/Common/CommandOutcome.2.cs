@@ -10,4 +10,5 @@ public enum CommandOutcome
     Conflict,
     AuthorityUnavailable,
     Cancelled,
+    BreakGlass,
 }

@@ -165,9 +165,9 @@ public sealed class JsonTaskInteractionAtomicRepository(string path) : ITaskInte
             // Replays return the current snapshot, not the one recorded when the operation first
             // ran.
             if (replay is not null) return Task.FromResult(replay.IntentFingerprint == key.IntentFingerprint ? new TaskInteractionStoreReceipt(TaskInteractionStoreOutcome.Replayed, current, key.OperationId, key.IntentFingerprint, 1, 1) : new TaskInteractionStoreReceipt(TaskInteractionStoreOutcome.Conflict, current, key.OperationId, key.IntentFingerprint, 0, 0));
-            // Optimistic check: both the version and the state the caller saw must still hold.
-            // Otherwise nothing is written.
-            if (current.Version != authority.InteractionVersion || current.State != authority.State) return Task.FromResult(new TaskInteractionStoreReceipt(TaskInteractionStoreOutcome.Conflict, current, key.OperationId, key.IntentFingerprint, 0, 0));
+            // Optimistic check: the version the screen expected, and the version and state the
+            // caller read, must still hold. Otherwise nothing is written.
+            if (current.Version != command.ExpectedVersion || current.Version != authority.InteractionVersion || current.State != authority.State) return Task.FromResult(new TaskInteractionStoreReceipt(TaskInteractionStoreOutcome.Conflict, current, key.OperationId, key.IntentFingerprint, 0, 0));
             // Unknown command kinds keep the state but still append an event and bump the version.
             var next = command.Kind switch { TaskInteractionCommandKind.Request => TaskInteractionState.Requested, TaskInteractionCommandKind.MarkRead => TaskInteractionState.Read, TaskInteractionCommandKind.Reply => TaskInteractionState.Replied, TaskInteractionCommandKind.CompleteWithEvidence => TaskInteractionState.Completed, _ => current.State };
             // Event sequence numbers are 1-based and dense, so the third event gets 3.

@@ -156,7 +156,7 @@ public sealed class LegacyHierarchyAtomicCommitService
             // A Duplicate outcome counts as success only when the receipt matches this payload
             // exactly. Any other outcome, or a receipt that does not match, is treated as unknown
             // rather than as a failure.
-            if (receipt.Outcome is not (LegacyHierarchyAtomicStoreOutcome.Committed or LegacyHierarchyAtomicStoreOutcome.Duplicate)
+            if (receipt.Outcome is not (LegacyHierarchyAtomicStoreOutcome.Committed or LegacyHierarchyAtomicStoreOutcome.Replayed)
                 || !ReceiptExact(receipt, payload))
             {
                 return Unknown(payload);

@@ -3,18 +3,6 @@ using ProgressBoard.Domain.Common;
 namespace ProgressBoard.Application.Migration;
 
 /// <summary>
-/// Commit states from not started through committed; a committed receipt is either detached or
-/// bound.
-/// </summary>
-public enum LegacyHierarchyCommitStatusKind
-{
-    NotCommitted,
-    CommitInProgress,
-    CommittedReceiptDetached,
-    CommittedReceiptBound,
-}
-
-/// <summary>
 /// Snapshot of commit state; ClaimId and LeaseEpoch are meaningful only when ClaimExists is true.
 /// </summary>
 public sealed record LegacyHierarchyCommitStatus(

@@ -87,7 +87,7 @@ public sealed class LegacyHierarchyMappingPolicyService
             if (p.Steps.Any(x => !majorKeys.Contains(x.ParentMajorKey)) || p.Tasks.Any(x => !middleKeys.Contains(x.ParentMiddleKey)))
                 return Reject("MIGRATION_HIERARCHY_ORPHAN");
             var prefix = e.ProjectPointer + "/残件/";
-            var taskTokens = inv.Entries.Where(x => x.RootKind == LegacySourceRootKind.CanonicalData
+            var taskTokens = inv.Entries.Where(x => x.RootKind == LegacySourceRootKind.BoardData
                 && x.Pointer.StartsWith(prefix, StringComparison.Ordinal) && x.Pointer.EndsWith("/ID", StringComparison.Ordinal)).ToArray();
             // Task pointers in the inventory must be unique, and must equal the policy's source
             // pointers as a set.
@@ -99,7 +99,7 @@ public sealed class LegacyHierarchyMappingPolicyService
             // canonical data under a different project's pointer. The trailing "/" stops a project
             // pointer from matching a sibling whose name merely starts with it.
             var quarantine = inv.Entries.Where(x => x.Classification == LegacyTokenClassification.Unknown
-                || (x.RootKind == LegacySourceRootKind.CanonicalData && x.Pointer.StartsWith("/プロジェクト/", StringComparison.Ordinal)
+                || (x.RootKind == LegacySourceRootKind.BoardData && x.Pointer.StartsWith("/プロジェクト/", StringComparison.Ordinal)
                 && !x.Pointer.StartsWith(e.ProjectPointer + "/", StringComparison.Ordinal))).OrderBy(x => x.RootKind)
                 .ThenBy(x => x.Pointer, StringComparer.Ordinal).ToArray();
             var witnesses = request.QuarantineWitnesses.OrderBy(x => x.RootKind)

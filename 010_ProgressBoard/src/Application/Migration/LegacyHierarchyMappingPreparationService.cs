@@ -93,7 +93,7 @@ public sealed class LegacyHierarchyMappingPreparationService
                 .CreatePlanAsync(snapshot, cancellationToken).GetAwaiter().GetResult();
             // The plan must echo this manifest and hold exactly one version-0 identity and one
             // non-empty mapping per expected key.
-            if (result.State != LegacyPlanState.Planned || result.SourceManifestHash != plannedManifest ||
+            if (result.State != MigrationPlanState.Draft || result.SourceManifestHash != plannedManifest ||
                 result.OperationId is not { IsValid: true } ||
                 result.Identities.Count != expectedKeys.Length || result.IdMappings.Count != expectedKeys.Length ||
                 result.Identities.Any(x => x.EntityVersion.Value != 0) ||
@@ -111,7 +111,7 @@ public sealed class LegacyHierarchyMappingPreparationService
             // the witness list stable across runs.
             var quarantine = source.Inventory.Entries
                 .Where(x => x.Classification == LegacyTokenClassification.Unknown ||
-                    (x.RootKind == LegacySourceRootKind.CurrentProject &&
+                    (x.RootKind == LegacySourceRootKind.BoardData &&
                      x.Pointer.StartsWith("/プロジェクト/", StringComparison.Ordinal) &&
                      !x.Pointer.StartsWith(source.ProjectPointer + "/", StringComparison.Ordinal)))
                 .OrderBy(x => x.RootKind).ThenBy(x => x.Pointer, StringComparer.Ordinal)

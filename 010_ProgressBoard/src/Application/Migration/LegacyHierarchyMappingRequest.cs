@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ProgressBoard.Domain.Migration;
-using AltaRo.Domain;
 
 namespace ProgressBoard.Application.Migration;
 

@@ -47,7 +47,7 @@ public sealed class LegacyMigrationAtomicCommitService
             if (receipt.Outcome == LegacyMigrationAtomicCommitStoreOutcome.Unavailable) return Unavailable();
             // Any outcome other than Committed or Idempotent may mean the store did write, so it
             // is reported as unknown with a token rather than as a clean failure.
-            if (receipt.Outcome is not LegacyMigrationAtomicCommitStoreOutcome.Committed and not LegacyMigrationAtomicCommitStoreOutcome.Idempotent) return Unknown(payload);
+            if (receipt.Outcome is not LegacyMigrationAtomicCommitStoreOutcome.Committed and not LegacyMigrationAtomicCommitStoreOutcome.Replayed) return Unknown(payload);
             // Idempotent replays go through the same exact check, so a stored receipt from a
             // different payload under the same key is never accepted as ready.
             if (!ReceiptExact(receipt, payload)) return Unknown(payload);

@@ -2,10 +2,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using ProgressBoard.Domain.Common; using ProgressBoard.Domain.Migration;
 namespace ProgressBoard.Application.Migration;
-/// <summary>sealedなdiscriminated result。</summary>
-public abstract record LegacyMigrationCommitEnvelopeResult;
-/// <summary>再確認済みのcommit envelopeとparent入力。</summary>
-public sealed record LegacyMigrationCommitEnvelopeReady(LegacyMigrationCommitEnvelope Envelope, LegacyMigrationCommitEnvelopeReceipt Receipt) : LegacyMigrationCommitEnvelopeResult;
 /// <summary>準備blocked。</summary>
 public sealed record LegacyMigrationCommitEnvelopeBlocked(string Code,string SafeMessage):LegacyMigrationCommitEnvelopeResult;
 /// <summary>authority不一致。</summary>
@@ -96,7 +92,7 @@ public sealed class LegacyMigrationCommitEnvelopeService
             // Exactly one disposition must exist for the value, it must be MappedToPlan, and it
             // must carry a plan reference; excluded or unmapped values stop the commit here.
             var dispositions=c.Dispositions.Where(x=>x.RootKind==value.RootKind&&x.Pointer==value.Pointer&&x.CanonicalValueHash==value.CanonicalValueHash).ToArray();
-            if(dispositions.Length!=1||dispositions[0].Kind!=LegacySourceTokenDispositionKind.MappedToPlan||dispositions[0].PlanReference is null)return Conflict("MIGRATION_COMMIT_VALUE_DISPOSITION_CONFLICT");
+            if(dispositions.Length!=1||dispositions[0].Kind!=LegacySourceTokenDispositionKind.Mapped||dispositions[0].PlanReference is null)return Conflict("MIGRATION_COMMIT_VALUE_DISPOSITION_CONFLICT");
             var reference=dispositions[0].PlanReference!;
             // The reference must resolve to exactly one plan entry with the same hash, and that
             // hash must be the materialized value's, which ties the value to a single plan row.

@@ -1,5 +1,5 @@
 using ProgressBoard.Core.Session;
-using ProgressBoard.Domain.Audit; using ProgressBoard.Domain.Comments; using ProgressBoard.Domain.Common;
+using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.Migration;
 using ProgressBoard.Domain.Tasks;
 namespace ProgressBoard.Application.Migration;

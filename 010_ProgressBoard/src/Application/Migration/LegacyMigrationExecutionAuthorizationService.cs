@@ -132,8 +132,8 @@ public sealed class LegacyMigrationExecutionAuthorizationService
                 return Conflict("MIGRATION_EXECUTION_AUTHORIZATION_AUDIT_CONFLICT");
             }
             if (audit.Outcome is not (
-                LegacyMigrationExecutionAuthorizationAuditOutcome.Recorded or
-                LegacyMigrationExecutionAuthorizationAuditOutcome.Existing))
+                LegacyMigrationExecutionAuthorizationAuditOutcome.Committed or
+                LegacyMigrationExecutionAuthorizationAuditOutcome.Replayed))
             {
                 // Reached only for outcomes other than Recorded, Existing, Conflict and
                 // Unavailable, so any unknown outcome fails closed as unavailable.

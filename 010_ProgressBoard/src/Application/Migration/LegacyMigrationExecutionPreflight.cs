@@ -79,7 +79,7 @@ public sealed class LegacyMigrationExecutionPreflight
         {
             return new LegacyMigrationExecutionPreflightConflict("MIGRATION_PREFLIGHT_AUDIT_CONFLICT", "監査記録の内容が一致しません。");
         }
-        if (request.AuditReceipt.Outcome is not (LegacyMigrationAuditOutcome.Created or LegacyMigrationAuditOutcome.Replayed))
+        if (request.AuditReceipt.Outcome is not (LegacyMigrationAuditOutcome.Committed or LegacyMigrationAuditOutcome.Replayed))
         {
             return Block("MIGRATION_PREFLIGHT_AUDIT_NOT_COMMITTED");
         }
@@ -123,7 +123,7 @@ public sealed class LegacyMigrationExecutionPreflight
             return false;
         }
         // Both the recomputed report and the audit must say ready; either alone is not enough.
-        if (!verified.CanCommit || request.AuditEvent!.ResultCategory != LegacyMigrationAuditResultCategory.Ready)
+        if (!verified.CanCommit || request.AuditEvent!.ResultCategory != LegacyMigrationDryRunAuditCategory.Ready)
         {
             conflict = Block("MIGRATION_PREFLIGHT_NOT_READY");
             return false;

@@ -60,7 +60,7 @@ public sealed class LegacyMigrationInventoryBinding
  /// All three snapshot roots and the progress-item root must each hold at least one pointer, either
  /// the root itself or a path beneath it.
  /// </summary>
- static bool HasAuthorityRoots(IEnumerable<LegacySourceTokenEntry> entries){var core=new[]{"/版","/これより古いアプリは使えない","/プロジェクト"};return core.All(root=>entries.Any(x=>x.RootKind==LegacySourceRootKind.LocalDataSnapshot&&(x.Pointer==root||x.Pointer.StartsWith(root+"/",StringComparison.Ordinal))))&&entries.Any(x=>x.RootKind==LegacySourceRootKind.ProgressStepSettings&&(x.Pointer=="/進捗項目"||x.Pointer.StartsWith("/進捗項目/",StringComparison.Ordinal)));}
+ static bool HasAuthorityRoots(IEnumerable<LegacySourceTokenEntry> entries){var core=new[]{"/版","/これより古いアプリは使えない","/プロジェクト"};return core.All(root=>entries.Any(x=>x.RootKind==LegacySourceRootKind.BoardData&&(x.Pointer==root||x.Pointer.StartsWith(root+"/",StringComparison.Ordinal))))&&entries.Any(x=>x.RootKind==LegacySourceRootKind.ProgressStepSettings&&(x.Pointer=="/進捗項目"||x.Pointer.StartsWith("/進捗項目/",StringComparison.Ordinal)));}
  static bool IsCanonicalHash(string? value)=>value?.Length==64&&value.All(c=>(c>='0'&&c<='9')||(c>='A'&&c<='F'));
  static bool FixedEquals(string left,string right)=>System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(System.Text.Encoding.ASCII.GetBytes(left),System.Text.Encoding.ASCII.GetBytes(right));
  /// <summary>

@@ -112,7 +112,7 @@ namespace ProgressBoard.Application.Migration
                 // Any outcome other than Created or Replayed is reported as unavailable, so new
                 // store outcomes fail closed.
                 if (put.Outcome !=
-                        LegacyMigrationPreparationEvidenceStoreOutcome.Created &&
+                        LegacyMigrationPreparationEvidenceStoreOutcome.Committed &&
                     put.Outcome !=
                         LegacyMigrationPreparationEvidenceStoreOutcome.Replayed)
                 {

@@ -66,7 +66,7 @@ public sealed class LegacyProjectSnapshotFactory
         string[] prefixes = ["進捗", "進捗メモ", "項目の区分", "項目の担当", "項目の開始日", "項目の期限"];
         // Only active-project pointers under this project's six dictionaries are counted, so
         // tokens elsewhere in the board never cause a mismatch.
-        var projected = envelope.Inventory.Entries.Where(x => x.RootKind == LegacySourceRootKind.ActiveProject && prefixes.Any(p => x.Pointer.StartsWith(envelope.ProjectPointer + "/" + p + "/", StringComparison.Ordinal))).Select(x => x.Pointer).ToHashSet(StringComparer.Ordinal);
+        var projected = envelope.Inventory.Entries.Where(x => x.RootKind == LegacySourceRootKind.BoardData && prefixes.Any(p => x.Pointer.StartsWith(envelope.ProjectPointer + "/" + p + "/", StringComparison.Ordinal))).Select(x => x.Pointer).ToHashSet(StringComparer.Ordinal);
         // Both directions must hold: every inventory token has a dictionary key, and every key
         // consumed a token. A token the deserializer dropped or a key the inventory missed fails
         // the whole snapshot rather than being silently skipped.
@@ -85,7 +85,7 @@ public sealed class LegacyProjectSnapshotFactory
             // Escape follows JSON Pointer rules so the pointer built here matches inventory
             // pointers exactly. For example, key "a/b" under 進捗 becomes ".../進捗/a~1b".
             var pointer = $"{envelope.ProjectPointer}/{jsonName}/{Escape(key)}";
-            var tokens = envelope.Inventory.Entries.Where(x => x.RootKind == LegacySourceRootKind.ActiveProject && x.Pointer == pointer).ToArray();
+            var tokens = envelope.Inventory.Entries.Where(x => x.RootKind == LegacySourceRootKind.BoardData && x.Pointer == pointer).ToArray();
             // Zero matches means the inventory lacks the key, and more than one means the pointer
             // is ambiguous. Both are rejected so each entry hashes exactly one token.
             if (tokens.Length != 1) throw Failure("MIGRATION_INVENTORY_TOKEN_MISSING", "Dictionary tokenが一意ではありません。");

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using ProgressBoard.Application.Configuration;
 using ProgressBoard.Application.Migration;
 
 namespace ProgressBoard.Infrastructure.Migration;

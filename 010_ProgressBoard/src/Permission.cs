@@ -43,7 +43,7 @@ namespace ProgressBoard
 
         public static bool CanView(BoardRole role)
         {
-            return role == BoardRole.Admin || role == BoardRole.Installer || role == BoardRole.Viewer;
+            return role == BoardRole.Admin || role == BoardRole.Installer || role == BoardRole.Reader;
         }
 
         /// <summary>[PD-204] マスターの編集は、管理者権限だけ。設置・閲覧は見るだけ。この画面で案件や印を触らせない。</summary>

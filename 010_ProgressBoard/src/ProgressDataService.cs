@@ -127,6 +127,79 @@ public sealed class ProgressDataService
         return data;
     }
 
+    /// <summary>
+    /// 一覧に出す行を絞って並べる。検索・完了の表示・目的別の条件で絞り、選んだ並びで返す。
+    /// フォルダの更新を確かめ中の案件（unconfirmedIds）は、更新の古い順では日数が分からないものとして扱う。
+    /// </summary>
+    public List<ProjectRow> FilterAndSort(IEnumerable<ProjectRow> rows, string? search, ProjectSort sort, bool showCompleted,
+        PersonalOrder personalOrder, string person, ProjectListFilter? filter, DateTime? now, IReadOnlySet<Guid> unconfirmedIds)
+    {
+        var today = (now ?? DateTime.Now).Date;
+        filter ??= ProjectListFilter.None;
+        var list = rows.ToList();
+        var found = ProjectQuery.Search(list.Select(r => r.Project), search).ToHashSet();
+        var shown = list.Where(r => found.Contains(r.Project)
+            && (showCompleted || !IsCompleted(r.Project))
+            && Matches(r.Project, filter, today)).ToList();
+        int? KnownDays(ProjectRow r) => unconfirmedIds.Contains(r.Project.ProjectId) ? null : r.LastUpdate?.Days;
+        IEnumerable<ProjectRow> ByField(ProjectSortField field) =>
+            ProjectQuery.Sort(shown.Select(r => r.Project), field).Select(p => shown.First(r => r.Project == p));
+        IOrderedEnumerable<ProjectRow> Smart(IEnumerable<ProjectRow> source) => source
+            .OrderBy(r => IsCompleted(r.Project))
+            .ThenByDescending(r => Rank.IsOverdue(r.Project.EffectiveEndDate, today))
+            .ThenByDescending(r => Rank.SortWeight(r.Project.Importance, Rank.EffectivePriority(r.Project.EffectiveEndDate, r.Project.Priority, today)))
+            .ThenBy(r => Rank.DaysLeft(r.Project.EffectiveEndDate, today) ?? int.MaxValue);
+        return (sort switch
+        {
+            ProjectSort.Priority => ByField(ProjectSortField.Priority),
+            ProjectSort.Importance => ByField(ProjectSortField.Importance),
+            ProjectSort.EndDate => ByField(ProjectSortField.EndDate),
+            ProjectSort.OldestUpdate => shown.OrderBy(r => KnownDays(r) is null).ThenByDescending(r => KnownDays(r) ?? 0),
+            ProjectSort.Personal => Smart(shown).ToList().OrderBy(r => personalOrder.SortKey(person, r.Project.Name)),
+            _ => Smart(shown),
+        }).ToList();
+    }
+
+    private static bool Matches(ProjectData p, ProjectListFilter filter, DateTime today)
+    {
+        static bool Same(string? wanted, string? value) =>
+            string.IsNullOrEmpty(wanted) || string.Equals(wanted.Trim(), value?.Trim(), StringComparison.OrdinalIgnoreCase);
+        if (!Same(filter.Customer, p.Customer) || !Same(filter.Attribute, p.Kind)) return false;
+        if (!string.IsNullOrEmpty(filter.Importance) && Rank.Normalize(p.Importance) != filter.Importance) return false;
+        if (filter.Completion == "完了" && !IsCompleted(p)) return false;
+        if (filter.Completion == "未完了" && IsCompleted(p)) return false;
+        if (filter.DueWindow == ProjectDueWindow.Any) return true;
+        if (!DateTime.TryParse(p.EffectiveEndDate, out var end)) return false;
+        var last = filter.DueWindow == ProjectDueWindow.ThisWeek
+            ? today.AddDays(6 - ((int)today.DayOfWeek + 6) % 7)
+            : new DateTime(today.Year, today.Month, DateTime.DaysInMonth(today.Year, today.Month));
+        return end.Date <= last;
+    }
+
+    /// <summary>
+    /// 案件フォルダの中でいちばん新しいファイルの更新日時と、今日までの日数を読む。
+    /// フォルダが無い・読めない時は例外のまま返す（呼び出し側が「届かない」として扱う）。
+    /// </summary>
+    public LastUpdateResult GetLastUpdateVerified(string folder, DateTime now, CancellationToken token)
+    {
+        if (string.IsNullOrWhiteSpace(folder)) return new LastUpdateResult(null, null);
+        if (!Directory.Exists(folder)) throw new DirectoryNotFoundException(folder);
+        DateTime? latest = null;
+        var pending = new Stack<string>([folder]);
+        while (pending.Count > 0)
+        {
+            token.ThrowIfCancellationRequested();
+            var dir = pending.Pop();
+            foreach (var file in Directory.EnumerateFiles(dir))
+            {
+                var written = File.GetLastWriteTime(file);
+                if (latest is null || written > latest) latest = written;
+            }
+            foreach (var sub in Directory.EnumerateDirectories(dir)) pending.Push(sub);
+        }
+        return latest is { } at ? new LastUpdateResult(at, Math.Max(0, (now.Date - at.Date).Days)) : new LastUpdateResult(null, null);
+    }
+
     private static HashSet<Guid> DeletedMarksOf(BoardData board) =>
         new(BoardExtensionState.ReadExtension<List<Guid>>(board, DeletedMarksKey));
 

@@ -336,10 +336,10 @@ public partial class CalendarView : System.Windows.Window
                 }
                 body.Children.Add(tag);
             }
-            if (fit.More > 0)
+            if (fit.Hidden > 0)
             {
                 // 入りきらない分は右上に件数で出す
-                more.Text = fit.Shown.Count == 0 ? $"{fit.More}件" : $"ほか{fit.More}件";
+                more.Text = fit.Shown.Count == 0 ? $"{fit.Hidden}件" : $"ほか{fit.Hidden}件";
             }
             // マスの色は表示を絞る前の予定で決める
             var cell = EventsOn(day).ToList();

@@ -125,7 +125,7 @@ namespace ProgressBoard
         private void UsersPermissions_Click(object sender, RoutedEventArgs e)
         {
             if (!EnsureAdminNow()) return;
-            new ProjectUsersPermissionsWindow { Owner = this }.ShowDialog();
+            new ProjectManagementUsersWindow { Owner = this }.ShowDialog();
         }
 
         private void Users_Click(object sender, RoutedEventArgs e)

@@ -43,4 +43,12 @@ public static partial class ProjectNumbering
     public static bool IsValidPrefix(string? prefix) => Regex.IsMatch((prefix ?? "").Trim(), "^[A-Za-z]{1,3}$");
 
     public static string NormalizePrefix(string? prefix) => (prefix ?? "").Trim().ToUpperInvariant();
+
+    /// <summary>登録した年・月の期間に入るか。年が null なら全期間、月は年を選んだときだけ効く。登録日時が読めないものは入らない。</summary>
+    public static bool IsInPeriod(ProjectData project, int? year, int? month) =>
+        year is null || DateTimeOffset.TryParse(project.CreatedAt, out var created) && created.ToLocalTime() is var at
+            && at.Year == year && (month is null || at.Month == month);
+
+    public static int Count(IEnumerable<ProjectData> projects, int year, int? month) =>
+        projects.Count(project => IsInPeriod(project, year, month));
 }

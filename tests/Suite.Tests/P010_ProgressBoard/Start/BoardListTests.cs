@@ -28,6 +28,17 @@ public sealed class BoardListTests : IDisposable
     }
 
     [Fact]
+    public void BoardPeriodCountsProjectsByTheirRegistrationMonth()
+    {
+        ProjectData Made(string at) => new() { ProjectId = Guid.NewGuid(), CreatedAt = at };
+        var projects = new[] { Made("2026-03-15T09:00:00+09:00"), Made("2026-04-15T09:00:00+09:00"), Made("2025-03-10T09:00:00+09:00"), Made("") };
+
+        Assert.Equal(2, ProjectNumbering.Count(projects, 2026, null));
+        Assert.Equal(1, ProjectNumbering.Count(projects, 2026, 4));
+        Assert.All(projects, p => Assert.True(ProjectNumbering.IsInPeriod(p, null, 4)));
+    }
+
+    [Fact]
     public void LastUpdateReadsTheNewestFileUnderTheFolderAndRefusesAMissingOne()
     {
         Directory.CreateDirectory(Path.Combine(root, "図面"));

@@ -144,6 +144,16 @@ public static partial class ProjectDeletion
         else Directory.Move(from, to);
     }
 
+    /// <summary>書き込み中の部屋を本来の名前へ変える。一時的に開かれている時のため、少し待って何度か試す。</summary>
+    private static void PublishRoomWithRetry(string moving, string folder)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { Directory.Move(moving, folder); return; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException && attempt < 5 && !Directory.Exists(folder)) { Thread.Sleep(200 * attempt); }
+        }
+    }
+
     /// <summary>ファイルもフォルダーも複製する（上書きしない）。</summary>
     private static void CopyAny(string from, string to)
     {

@@ -52,7 +52,8 @@ public static class ProjectRecords
         return tables.Where(t =>
         {
             using var cmd = c.CreateCommand();
-            cmd.CommandText = $"SELECT 1 FROM pragma_table_info(\"{t.Replace("\"", "\"\"")}\") WHERE name='project_id'";
+            cmd.CommandText = "SELECT 1 FROM pragma_table_info($t) WHERE name='project_id'";
+            cmd.Parameters.AddWithValue("$t", t);
             return cmd.ExecuteScalar() != null;
         }).ToList();
     }

@@ -38,4 +38,63 @@ public static class TaskImportantFiles
             .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
+
+    /// <summary>重要ファイルを一時保存へ移す（一時保存から戻せる）。</summary>
+    public static ProjectTrash.MoveResult TryDeleteFile(string dataFolder, ProjectData project, Guid taskId, string name,
+        string person, DateTime now, string taskName)
+    {
+        var path = Path.Combine(Folder(dataFolder, project, taskId), Path.GetFileName(name));
+        if (Path.GetFileName(name) == LinkFile) return new ProjectTrash.MoveResult(false, "「" + name + "」が見つかりません。", null);
+        return ProjectTrash.TryMove(dataFolder, project, path, "重要ファイル", taskId, person, person, now, false,
+            description: "「" + taskName + "」の重要ファイル");
+    }
+
+    public static IReadOnlyList<TaskImportantLink> LoadLinks(string dataFolder, ProjectData project, Guid taskId)
+    {
+        var path = Path.Combine(Folder(dataFolder, project, taskId), LinkFile);
+        if (!File.Exists(path)) return Array.Empty<TaskImportantLink>();
+        return JsonSerializer.Deserialize<List<TaskImportantLink>>(File.ReadAllText(path)) ?? new List<TaskImportantLink>();
+    }
+
+    /// <summary>URL を登録する。linkId が空でなければ、その URL を直す。</summary>
+    public static void SaveLink(string dataFolder, ProjectData project, Guid taskId, Guid linkId, string displayName, string url)
+    {
+        url = (url ?? "").Trim();
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
+            throw new InvalidOperationException("http または https で始まるURLを入れてください。");
+        var name = string.IsNullOrWhiteSpace(displayName) ? url : displayName.Trim();
+        var links = LoadLinks(dataFolder, project, taskId).ToList();
+        var at = links.FindIndex(x => x.LinkId == linkId);
+        if (linkId != Guid.Empty && at < 0) throw new InvalidOperationException("直すURLが見つかりません。読み直してください。");
+        var link = new TaskImportantLink(linkId == Guid.Empty ? Guid.NewGuid() : linkId, project.ProjectId, taskId, name, url);
+        if (at < 0) links.Add(link); else links[at] = link with { RegisteredByUserId = links[at].RegisteredByUserId };
+        WriteLinks(dataFolder, project, taskId, links);
+    }
+
+    /// <summary>URL を台帳から外し、その控えを一時保存へ移す。</summary>
+    public static ProjectTrash.MoveResult DeleteLink(string dataFolder, ProjectData project, Guid taskId, Guid linkId)
+    {
+        var links = LoadLinks(dataFolder, project, taskId).ToList();
+        var link = links.FirstOrDefault(x => x.LinkId == linkId);
+        if (link is null) return new ProjectTrash.MoveResult(false, "そのURLが見つかりません。読み直してください。", null);
+        var copy = Path.Combine(Path.GetTempPath(), linkId.ToString("N"), DocumentFilesSafe(link.DisplayName) + ".url.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+        File.WriteAllText(copy, JsonSerializer.Serialize(link));
+        var moved = ProjectTrash.TryMove(dataFolder, project, copy, "重要ファイルのURL", taskId, "", "", DateTime.Now, false,
+            description: link.Url, displayName: link.DisplayName);
+        if (!moved.Ok) return moved;
+        links.Remove(link);
+        WriteLinks(dataFolder, project, taskId, links);
+        return moved;
+    }
+
+    private static string DocumentFilesSafe(string name)
+        => new string(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+
+    private static void WriteLinks(string dataFolder, ProjectData project, Guid taskId, List<TaskImportantLink> links)
+    {
+        var path = Path.Combine(Folder(dataFolder, project, taskId, true), LinkFile);
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(links));
+        File.Move(path + ".tmp", path, true);
+    }
 }

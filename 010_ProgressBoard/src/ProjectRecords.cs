@@ -60,6 +60,10 @@ public static class ProjectRecords
 
     private static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
+    /// <summary>お願い中の依頼（片付いていない・止めていない、頼んだ人のあるタスク）の件数。</summary>
+    public static int OpenRequests(ProjectData project)
+        => (project.Tasks ?? new List<TaskData>()).Count(t => !t.IsDone && !TaskLimit.IsParked(t) && !string.IsNullOrWhiteSpace(t.RequestedBy));
+
     /// <summary>消す前に、そのプロジェクトの記録の写しを部屋へ置く（台帳が無くても、空の写しを置く）。</summary>
     public static void Backup(string room, ProjectData project)
     {

@@ -1227,7 +1227,7 @@ public partial class CalendarView : System.Windows.Window
             var result = CommitSchedule(operation);
             // A replayed result counts as success, so a retried press that was already applied
             // still refreshes the view.
-            if (result.Outcome is Application.Scheduling.ScheduleOutcome.Succeeded or Application.Scheduling.ScheduleOutcome.Replayed)
+            if (result.Outcome is Application.Scheduling.ScheduleOutcome.Committed or Application.Scheduling.ScheduleOutcome.Replayed)
             {
                 // 確定した後は、確認の欄を残してさらに変更できないようにする
                 scheduleNotice = result.Message + "\n" + Application.Scheduling.ScheduleSeriesLogic.DescribeTargets(result.Affected ?? Array.Empty<CalendarEvent>());
@@ -1271,7 +1271,7 @@ public partial class CalendarView : System.Windows.Window
         // The store is given the version this window last read. A write by someone else since then
         // comes back as a conflict instead of being applied over it.
         var result = scheduleStore.Commit(candidate, calendarVersion);
-        if (result.Outcome == Application.Scheduling.ScheduleOutcome.Succeeded)
+        if (result.Outcome == Application.Scheduling.ScheduleOutcome.Committed)
         {
             events = result.Events;
             // The version is re-read only after a successful commit, so the next commit is checked

@@ -225,7 +225,7 @@ public sealed class BrokerProjectAiChatSender : IProjectAiChatSender
                 return result.Allowed && result.User is not null &&
                        result.ExpiresAtUtc is { } expires &&
                        new DateTimeOffset(DateTime.SpecifyKind(expires, DateTimeKind.Utc)) > now()
-                    ? (result.User.Role == LandeRia.UserRole.Admin ? ShellRole.AccountAdmin : ShellRole.Member)
+                    ? (result.User.Role == LandeRia.UserRole.Admin ? ShellRole.Administrator : ShellRole.General)
                     : ShellRole.None;
             }
             catch { return ShellRole.None; }

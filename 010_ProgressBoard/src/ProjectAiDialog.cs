@@ -133,7 +133,7 @@ public sealed record LoadResult(ProgressStepSettings Value,bool IsTemporary,
     string UserMessage);
 }
 public sealed record ProjectAiImage(string MediaType, string Base64);
-public sealed record ProjectAiChatSendResult(bool Sent, string SafeMessage, string Answer);
+public sealed record ProjectAiChatSendResult(bool Sent, string SafeMessage, string Answer = "");
 public sealed class UnavailableProjectAiChatSender:IProjectAiChatSender
 {public Task<ProjectAiChatSendResult>SendAsync(ProjectData project,string question,System.Threading.CancellationToken cancellationToken,IReadOnlyList<ProjectAiImage>?images=null)
 =>Task.FromResult(new ProjectAiChatSendResult(false,"AI providerは未設定です。入力内容とProjectデータは送信していません。",""));}

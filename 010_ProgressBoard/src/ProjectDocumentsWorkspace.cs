@@ -23,7 +23,7 @@ public static class ProjectDocumentsWorkspace
         // matched.
         var mark=CompanyMarkGuard.Check(dataFolder,App.BrokerLogin?.CentralSession?.OrganizationCode);
         if(mark is not null) throw new InvalidOperationException(mark);
-        var actor=new ShareActor(user.Id,user.DisplayName,user.Role==UserRole.Admin);
+        var actor=new ShareActor(user.Id,user.DisplayName,user.Role==UserRole.Admin,App.BrokerLogin?.CentralSession?.OrganizationCode??"");
         return LoadWithAuthority(dataFolder,project,actor,
             ()=>new ProgressDataService().Load(MainWindow.FindDataPath()).Projects.FirstOrDefault(p=>p.ProjectId==project.ProjectId),
             SharedFolderWindow.ReloadActorFrom(NwsPaths.AuthFolder));

@@ -147,7 +147,7 @@ public partial class ScheduleWindow : Window
         int pending = (project.Tasks ?? new List<TaskData>()).Count(t => !t.IsDone);
         TaskButton.Content = $"残件（{pending}）";
         var bar = ProgressBars.Build(project, pending, steps, id => OpenDocument(id),
-            () => { }, readOnly: false);
+            () => { });
         if (bar != null) StepBarPanel.Children.Add(bar);
     }
 

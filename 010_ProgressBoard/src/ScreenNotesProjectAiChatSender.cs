@@ -77,15 +77,13 @@ public sealed class ScreenNotesProjectAiChatSender : IProjectAiChatSender
         if (guard.Count == 0)
         {
             if (!result.Sent) return result;
-            var ok = result with { };
-            ok.Answer = result.Answer + "\n" + recent;
-            return ok;
+            return result with { Answer = result.Answer + "\n" + recent };
         }
         // Duplicate problem messages are shown once, joined with a slash.
         var message = "（" + string.Join("／", guard.Distinct()) + "。管理者があとで確認します）";
         // For an unsent result the notice goes into SafeMessage, since Answer is not shown in that
         // case.
-        if (!result.Sent) { var partial = result with { }; partial.SafeMessage = result.SafeMessage + "\n" + message; return partial; }
+        if (!result.Sent) return result with { SafeMessage = result.SafeMessage + "\n" + message };
         return result with { Answer = result.Answer + "\n" + message + "\n" + recent };
     }
 

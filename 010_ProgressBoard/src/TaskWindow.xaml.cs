@@ -228,7 +228,7 @@ namespace ProgressBoard
                     ShowTaskList();
                     return;
                 }
-                var result = await interaction.CompleteAsync("完了しました", evidence, NewInteractionOperation("COMPLETE"));
+                var result = await interaction.CompleteAsync("完了しました", evidence, NewInteractionOperation("COMPLETE"), System.Threading.CancellationToken.None);
                 HintText.Text = result.Message;
                 ShowTaskList();
                 return;
@@ -253,7 +253,7 @@ namespace ProgressBoard
             var interaction = interactionFactory?.Invoke(task);
             if (interaction is not null)
             {
-                var result = await interaction.MarkReadAsync(NewInteractionOperation("READ"));
+                var result = await interaction.MarkReadAsync(NewInteractionOperation("READ"), System.Threading.CancellationToken.None);
                 HintText.Text = result.Message;
             }
             else
@@ -937,7 +937,7 @@ namespace ProgressBoard
             var interaction = interactionFactory?.Invoke(current);
             if (interaction is not null)
             {
-                var result = await interaction.ReplyAsync(text, NewInteractionOperation("REPLY"));
+                var result = await interaction.ReplyAsync(text, NewInteractionOperation("REPLY"), System.Threading.CancellationToken.None);
                 HintText.Text = result.Message;
                 if (result.IsSuccess) ChatInput.Clear();
                 return;
@@ -1018,7 +1018,7 @@ namespace ProgressBoard
                 string replyText = tag == "相談したい"
                     ? ("相談したいことがあります。" + ReasonBox.Text?.Trim()).Trim()
                     : tag;
-                var interactionResult = await interaction.ReplyAsync(replyText, NewInteractionOperation("QUICK-REPLY"));
+                var interactionResult = await interaction.ReplyAsync(replyText, NewInteractionOperation("QUICK-REPLY"), System.Threading.CancellationToken.None);
                 HintText.Text = interactionResult.Message;
                 return;
             }

@@ -220,7 +220,7 @@ public sealed class EmployeeDailyReportWindow : Window
             // under deleted projects therefore never reach the filter, the counts or the list.
             // `all` is replaced only when the load succeeds. On failure only the list is cleared,
             // and the previous rows stay in memory.
-            all = DailyReportScope.WithoutDeletedProjects(await DailyReportScope.Store().ListForTenantAsync(tenantId, pickedUser, begins, ends));
+            all = DailyReportScope.WithoutDeletedProjects(await DailyReportScope.Store().ListForTenantAsync(tenantId, pickedUser, begins, ends, System.Threading.CancellationToken.None));
             // The project choices are rebuilt from the new rows before Render runs. This way the
             // project filter is applied against the names that exist in this load.
             filter.SetProjects(all.Select(ProjectNameOf));
@@ -338,7 +338,7 @@ public sealed class EmployeeDailyReportWindow : Window
             var value = check.IsChecked == true;
             try
             {
-                await DailyReportScope.Store().SetSettledAsync(tenantId, row.Report.DailyReportId, value, adminName);
+                await DailyReportScope.Store().SetSettledAsync(tenantId, row.Report.DailyReportId, value, adminName, System.Threading.CancellationToken.None);
                 message.Text = value ? "「" + row.Report.Subject + "」を精算済みにしました。" : "「" + row.Report.Subject + "」の精算済みを外しました。";
                 // The tooltip is built from the local clock and this window's admin name rather
                 // than re-read from the store. It can differ from the stored settled time until
@@ -367,7 +367,7 @@ public sealed class EmployeeDailyReportWindow : Window
             }
             try
             {
-                var (done, note) = await DailyReportScope.Store().DeleteAsync(tenantId, row.Report.DailyReportId, 0, Permission.SignedInIsAdmin, adminName);
+                var (done, note) = await DailyReportScope.Store().DeleteAsync(tenantId, row.Report.DailyReportId, 0, Permission.SignedInIsAdmin, adminName, System.Threading.CancellationToken.None);
                 message.Text = note;
                 // The list is reloaded only when the store reports success. Otherwise its note is
                 // shown, and the row stays as it was.
@@ -427,7 +427,7 @@ public sealed class EmployeeDailyReportWindow : Window
     {
         try
         {
-            var record = await DailyReportScope.Store().ReadAsync(tenantId, row.Report.DailyReportId);
+            var record = await DailyReportScope.Store().ReadAsync(tenantId, row.Report.DailyReportId, System.Threading.CancellationToken.None);
             // Only the snapshot whose version equals the pointer's current version is shown. If
             // none matches, the report is not opened. If more than one matches, SingleOrDefault
             // throws, and the catch below reports it as a failure to open.

@@ -834,7 +834,7 @@ public sealed class TaskDailyReportInputWindow : Window
             WorkMinutes = minutes,
             Status = SavedStatus
         };
-        var result = await _service.SaveAsync(request);
+        var result = await _service.SaveAsync(request, System.Threading.CancellationToken.None);
         if (result is DailyReportRevisionTransactionReady ready)
         {
             // Adopting the returned version makes the next save in this window expect it. Without

@@ -58,10 +58,10 @@ public sealed class TaskExpenseEditorWindow:Window
         // A new Guid per attempt identifies this submission; the expected version comes from
         // _version, not the view model.
         var request=new ExpenseClaimSaveRequest(_viewModel.TenantId,_viewModel.ExpenseId,_viewModel.DailyReportId,_viewModel.ProjectId,_viewModel.TaskId,_viewModel.UserId,_version,Guid.NewGuid(),(_payment.SelectedItem?.ToString()??string.Empty),amount,_purpose.Text.Trim(),ExpenseClaimStatus.Submitted);
-        var service=new ExpenseClaimCommandService(_store,_authority);var result=await service.SaveAsync(_viewModel.ActorSession,request);
+        var service=new ExpenseClaimCommandService(_store,_authority);var result=await service.SaveAsync(_viewModel.ActorSession,request,System.Threading.CancellationToken.None);
         // Only an applied result with a snapshot advances the version; any other outcome leaves
         // it, so a retry still sends the old version.
-        if(result.Outcome==ExpenseClaimSaveOutcome.Applied&&result.Snapshot is not null){_version=result.Snapshot.Version;_message.Text=$"精算を申請しました（版 {_version}）。";}
+        if(result.Outcome==ExpenseClaimSaveOutcome.Committed&&result.Snapshot is not null){_version=result.Snapshot.Version;_message.Text=$"精算を申請しました（版 {_version}）。";}
         else _message.Text=result.Outcome==ExpenseClaimSaveOutcome.Conflict?"ほかの変更があります。再読込して確認してください。":result.Outcome==ExpenseClaimSaveOutcome.ValidationFailed?"入力内容を確認してください。":result.Outcome==ExpenseClaimSaveOutcome.AuthorizationDenied?"書込み権限またはログイン状態を確認できません。再送せず管理者へ確認してください。":"保存結果を確認できません。再送せず管理者へ確認してください。";
     }
     /// <summary>

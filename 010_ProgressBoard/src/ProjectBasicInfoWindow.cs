@@ -142,7 +142,7 @@ public partial class ProjectBasicInfoWindow : Window, IProjectOwnedWindow
         {
             // The admin check is repeated here because the button state may be out of date by the
             // time of the click.
-            if (!Permission.IsAdminNow(assign: null)) { MessageBox.Show(this, "一時保存から戻せるのは管理者だけです。", "一時保存", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+            if (!Permission.IsAdminNow()) { MessageBox.Show(this, "一時保存から戻せるのは管理者だけです。", "一時保存", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             new ProjectTrashWindow(Path.GetDirectoryName(MainWindow.FindDataPath()) ?? ".", project, steps: steps, restoreTask: restoreTask) { Owner = this }.ShowDialog();
             ShowProject();
         };

@@ -174,6 +174,16 @@ public sealed class ProcessFolderService
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* 片付かなくても正本は壊さない */ }
     }
 
+    /// <summary>場所(プロジェクト全体か、タスクごと)のフォルダを用意し、その場所を Path で返す。</summary>
+    public Result EnsureArea(ShareActor actor, Guid? taskId, string label)
+    {
+        var blocked = Refresh(ref actor, forWrite: false);
+        if (blocked is not null) { return blocked; }
+        var dir = taskId is { } id ? Path.Combine(Root, TaskAreaFolder, id.ToString("D")) : Path.Combine(Root, ProjectAreaName);
+        try { Directory.CreateDirectory(dir); return Result.Done("", dir); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return Result.Fail($"「{label}」の場所を用意できませんでした。", "工程フォルダを確かめてください。"); }
+    }
+
     /// <summary>画面に出す前の読み取りの確認。</summary>
     public Result CheckRead(ShareActor actor) => Refresh(ref actor, forWrite: false) ?? Result.Done("");
     public bool AdminNow(ShareActor actor) => Refresh(ref actor, forWrite: false) is null && actor.IsAdmin;

@@ -71,6 +71,12 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
         return NwsPaths.SharedFile(AppName, "data.json");
     }
 
+    /// <summary>The task an event was made for (its schedule), or null for a plain event.</summary>
+    internal static Guid? WeekStripTask(CalendarEvent item) => item.TaskId == Guid.Empty ? null : item.TaskId;
+
+    /// <summary>The secretary keeps its own items beside the shared data.</summary>
+    internal Secretary.SecretaryWindow CreateSecretaryWindow() => new(BesideData("秘書"));
+
     internal static MainWindow? Instance { get; private set; }
 
     /// <summary>

@@ -195,7 +195,7 @@ public sealed class ProjectMembershipService
 
         // A newly created acceptance must carry exactly the time passed in; a replay may carry an
         // earlier time but never a later one.
-        var acceptedAt=result.Outcome==ProjectMembershipStoreOutcome.Created?now==result.AcceptedAtUtc:
+        var acceptedAt=result.Outcome==ProjectMembershipStoreOutcome.Committed?now==result.AcceptedAtUtc:
 
             result.Outcome==ProjectMembershipStoreOutcome.Replayed&&result.AcceptedAtUtc<=now;
 

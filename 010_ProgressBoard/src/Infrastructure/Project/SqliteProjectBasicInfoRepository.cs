@@ -41,34 +41,33 @@ public sealed class SqliteProjectBasicInfoRepository : IProjectBasicInfoReposito
         await using var tx = c.BeginTransaction(IsolationLevel.Serializable);
         try
         {
+            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.BeforeActiveCommonUserValidation);
             var prior = ReadLedger(c, tx, k.TenantId, k.OperationId.Value);
             // A ledger row for this tenant and operation id means the request was seen before. The
             // transaction is committed with no writes; only an identical fingerprint, project id
             // and basic info id count as a replay, anything else is a conflict. Either way the
             // stored sequence is returned.
             if (prior is not null) { await tx.CommitAsync(ct); return Receipt(prior.Value.Fingerprint == a.Fingerprint && prior.Value.ProjectId == a.ProjectId.Value && prior.Value.BasicInfoId == a.BasicInfoId.Value ? ProjectBasicInfoRepositoryCandidateOutcome.Replayed : ProjectBasicInfoRepositoryCandidateOutcome.Conflict, a, prior.Value.Sequence); }
-            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.BeforeProject);
+            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.AfterActiveCommonUserValidation); Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.BeforePhysicalWrite);
             // The project row stores the project id twice: $p in "D" format and $n in "N" format,
             // without hyphens. Both come from the same Guid.
             Exec(c, tx, "INSERT INTO project VALUES($t,$p,$n,$name,'','B',NULL,NULL,$end,'UTC',1,'Active',$at,$u,$at,$u)", a, ("$n", a.ProjectId.Value.ToString("N")), ("$name", a.ProjectName), ("$end", a.PlannedEndDate.ToString("O")));
-            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.AfterProject);
             Exec(c, tx, "INSERT INTO project_basic_info VALUES($t,$p,$b,$u,$customer,$master,$mv,$start,$end,$at,1,$fp)", a, ("$b", a.BasicInfoId.Value.ToString("D")), ("$customer", a.CustomerAuthorityId), ("$master", a.MasterItemId.Value.ToString("D")), ("$mv", a.MasterVersion.Value), ("$start", a.PlannedStartDate.ToString("O")), ("$end", a.PlannedEndDate.ToString("O")), ("$fp", a.Fingerprint));
-            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.AfterBasicInfo);
             // One ACL row is written per initial grant, always for the creator ($u); an empty
             // grant list writes no ACL rows.
             foreach (var g in a.InitialBasicInfoAclGrants) Exec(c, tx, "INSERT INTO project_acl VALUES($t,$p,$b,$u,$cap)", a, ("$b", a.BasicInfoId.Value.ToString("D")), ("$cap", g.CapabilityCode));
-            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.AfterAcl);
+            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.AfterPhysicalWrite);
             Exec(c, tx, "INSERT INTO project_commit_ledger(tenant_id,operation_id,command_code,actor_user_id,project_id,basic_info_id,aggregate_fingerprint,committed_at_utc) VALUES($t,$op,$cmd,$u,$p,$b,$fp,$at)", a, ("$op", k.OperationId.Value), ("$cmd", k.CommandCode), ("$b", a.BasicInfoId.Value.ToString("D")), ("$fp", a.Fingerprint));
             // last_insert_rowid() is read straight after the ledger insert on the same connection,
             // so the sequence is the ledger row's id; another insert placed between them would
             // change it.
-            var sequence = LastSequence(c, tx); Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.AfterLedger);
+            Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.BeforeReadback); var sequence = LastSequence(c, tx); Fault(faultPoint, ProjectBasicInfoRepositoryFaultPoint.DuringCommit);
             await tx.CommitAsync(ct);
             // With AfterCommitResponse the data is already committed, but the caller is told
             // OutcomeUnknown, as if the reply had been lost after the commit.
             return Receipt(faultPoint == ProjectBasicInfoRepositoryFaultPoint.AfterCommitResponse ? ProjectBasicInfoRepositoryCandidateOutcome.OutcomeUnknown : ProjectBasicInfoRepositoryCandidateOutcome.Committed, a, sequence);
         }
-        catch (InjectedFault) { await tx.RollbackAsync(CancellationToken.None); return Receipt(ProjectBasicInfoRepositoryCandidateOutcome.Unavailable, a, 0); }
+        catch (InjectedFault) { await tx.RollbackAsync(CancellationToken.None); return Receipt(ProjectBasicInfoRepositoryCandidateOutcome.OutcomeUnknown, a, 0); }
         catch (SqliteException) { await tx.RollbackAsync(CancellationToken.None); return Receipt(ProjectBasicInfoRepositoryCandidateOutcome.Conflict, a, 0); }
     }
     public async ValueTask<ProjectBasicInfoStoredSnapshot?> GetAsync(TenantId tenant, ResourceId project, ResourceId basic, CancellationToken ct)

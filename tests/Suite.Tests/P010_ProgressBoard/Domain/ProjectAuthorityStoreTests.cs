@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using ProgressBoard.Application.Project;
 using ProgressBoard.Core.Identity;
+using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Infrastructure.Project;
 
@@ -35,5 +36,46 @@ public sealed class ProjectAuthorityStoreTests : IDisposable
         Assert.Equal(first.BasicInfoId, again.BasicInfoId);
         Assert.Equal(ProjectBasicInfoReservationOutcome.Conflict, other.Outcome);
         Assert.Equal(first.ProjectId, other.ProjectId);
+    }
+
+    sealed class AllowCreate : ICapabilityAuthorizer
+    {
+        public AuthorizationDecision Authorize(ActiveSession session, ResourceKey resource, string capabilityCode)
+            => capabilityCode == "Project.Create" ? AuthorizationDecision.Allow : AuthorizationDecision.Deny(DenyReason.NoGrant);
+    }
+
+    [Fact]
+    public async Task ProjectIsCreatedWithItsCreatorGrantsOnceAndTheSameReservationIsReplayedOrRefused()
+    {
+        var path = Path.Combine(root, "authority.db");
+        Func<SqliteConnection> open = () => new SqliteConnection($"Data Source={path}");
+        var tenant = new TenantId(Guid.NewGuid());
+        var actor = new UserId(Guid.NewGuid());
+        var scope = new ResourceId(Guid.NewGuid());
+        var session = new ActiveSession(tenant, actor, ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        // Wired as ProjectCreationRuntimeComposition wires it, over one SQLite store.
+        var selections = new SqliteProjectCreationAuthorityStore(open);
+        var repository = new SqliteProjectBasicInfoRepository(open);
+        var service = new CreateProjectBasicInfoService(new AllowCreate(), new SqliteProjectCreationReceiptVerifier(open), new SqliteProjectBasicInfoReservationStore(open), repository);
+        var request = new CreateProjectBasicInfoRequest(session, new ResourceKey(tenant, scope, scope), new OperationId("GUI-PROJECT-1"), "新築工事",
+            new DateOnly(2026, 1, 5), new DateOnly(2026, 3, 31),
+            selections.SynchronizeMaster(tenant, "工事", "kind:工事"), selections.SynchronizeCustomer(tenant, "C-001", "customer:C-001", true));
+
+        var first = Assert.IsType<CreateProjectBasicInfoReady>(await service.ExecuteAsync(request, CancellationToken.None));
+        var again = await service.ExecuteAsync(request, CancellationToken.None);
+        var changed = await service.ExecuteAsync(request with { ProjectName = "別の工事" }, CancellationToken.None);
+
+        Assert.Equal(first, again);
+        Assert.IsType<CreateProjectBasicInfoConflict>(changed);
+        var stored = await repository.GetAsync(tenant, first.ProjectId, first.BasicInfoId, CancellationToken.None);
+        Assert.Equal(("新築工事", actor, 1L), (stored!.ProjectName, stored.CreatorUserId, stored.PhysicalCommitSequence));
+        using var c = open();
+        c.Open();
+        using var q = c.CreateCommand();
+        q.CommandText = "SELECT COUNT(*) FROM project_acl WHERE tenant_id=$t AND project_id=$p AND user_id=$u";
+        q.Parameters.AddWithValue("$t", tenant.Value.ToString("D"));
+        q.Parameters.AddWithValue("$p", first.ProjectId.Value.ToString("D"));
+        q.Parameters.AddWithValue("$u", actor.Value.ToString("D"));
+        Assert.Equal(2L, q.ExecuteScalar());
     }
 }

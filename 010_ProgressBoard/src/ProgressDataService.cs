@@ -204,4 +204,18 @@ public sealed class ProgressDataService
         new(BoardExtensionState.ReadExtension<List<Guid>>(board, DeletedMarksKey));
 
     private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
+
+    /// <summary>
+    /// このプロジェクトだけを、いまの data.json に書き戻す。ほかのプロジェクトはいまの中身のまま残す。
+    /// 読み直してから保存までにほかの人が書いたときは <see cref="DataFileChangedException"/>。
+    /// プロジェクトが消えていたら <see cref="InvalidDataException"/>。
+    /// </summary>
+    public void SaveProjectPreservingOthers(string path, Guid projectId, ProjectData project)
+    {
+        var latest = Load(path);
+        var index = latest.Projects.FindIndex(x => x.ProjectId == projectId);
+        if (index < 0) throw new InvalidDataException("プロジェクトが data.json にありません。");
+        latest.Projects[index] = project;
+        Save(path, latest, null, false);
+    }
 }

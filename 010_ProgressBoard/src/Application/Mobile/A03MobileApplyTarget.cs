@@ -213,11 +213,11 @@ public sealed partial class A03MobileApplyTarget : IMobileApplyTarget
         if (!ProjectHierarchyCompatibility.TryPostChat(
             project, _steps, task, text, sender,
             Array.Empty<string>(),   // 宛先は取りません。いま送り先に選んでいる相手になる
-            appendNotice: true,
-            explicitMessageId: messageId,
+            callerAuthorized: true,
+            messageId: messageId,
             attachments: placed,
             out var error,
-            stableIdentity: senderUserId.ToString("D"),
+            senderUserId: senderUserId.ToString("D"),
             origin: "mobile"))
         {
             // The post failed, so this removes only the files placed during this call.

@@ -55,4 +55,15 @@ public static class MobilePhotoShrink
         enc.Save(outp);
         return outp.ToArray();
     }
+
+    /// <summary>送る前の整形。写真は再エンコードし、PDF は元のまま。正体不明・整形できない写真は null（送らない）。</summary>
+    public static Prepared? Prepare(byte[] data, string fileName)
+    {
+        var kind = Sniff(data);
+        if (kind == "application/pdf") return new Prepared(data, fileName, kind);
+        if (kind.Length == 0) return null;
+        try { return new Prepared(Reencode(data, kind), fileName, kind); }
+        catch (Exception ex) when (ex is NotSupportedException or FormatException or IOException
+            or ArgumentException or InvalidOperationException or OverflowException) { return null; }
+    }
 }

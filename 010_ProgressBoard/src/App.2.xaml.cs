@@ -75,7 +75,7 @@ public enum ProjectCoverAction { Documents, Tasks, Schedule, AiConsultation, Mem
 
 public enum ProjectDueWindow { Any, ThisWeek, ThisMonth }
 
-public enum ProjectExplorerNodeKind { Project, BasicInfo, Major, Middle, SmallTask, Documents }
+public enum ProjectExplorerNodeKind { Project, BasicInfo, Major, Middle, SmallTask, Documents, Category }
 
 public enum ProjectExplorerRoute { ProjectCover, BasicInfo, Major, Middle, SmallTask, Documents }
 

@@ -393,7 +393,7 @@ public sealed class ProjectBasicInfoHubWindow : Window, IProjectOwnedWindow
     private void Explorer_Click(ProjectExplorerNode node)
     {
         // The project node points to this screen itself, so there is nothing to open.
-        if (node.Kind == ProjectExplorerKind.Project) return;
+        if (node.Kind == ProjectExplorerNodeKind.Project) return;
         if (!registered) { Notify("プロジェクトを登録してから開けます。", "プロジェクトの基本情報", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         if (openExplorerNode is not null) { openExplorerNode(node); ShowProject(); return; }
         // 開き先が渡されていないときは、Lタスクを開く

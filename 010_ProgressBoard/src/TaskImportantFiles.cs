@@ -97,4 +97,78 @@ public static class TaskImportantFiles
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(links));
         File.Move(path + ".tmp", path, true);
     }
+    /// <summary>ファイルを重要ファイルのフォルダーへ写す（同じ名前があれば「名前 (2)」のように付け直す）。</summary>
+    public static DocumentFiles.AddResult AddFiles(string dataFolder, ProjectData project, Guid taskId, IEnumerable<string> paths)
+    {
+        var added = 0;
+        var problems = new List<string>();
+        foreach (var file in paths ?? Array.Empty<string>())
+        {
+            var shown = Path.GetFileName(file);
+            try
+            {
+                if (!File.Exists(file)) { problems.Add(shown + " はファイルではないか、見つかりません。"); continue; }
+                if (Application.Share.SharedFolderService.IsBlockedType(file)) { problems.Add(shown + " は安全のため取り込めない形式です。"); continue; }
+                var folder = Folder(dataFolder, project, taskId, true);
+                var name = DocumentFiles.SafeFileName(shown);
+                var target = Path.Combine(folder, name);
+                // The link ledger's name is never given to a file, so the ledger can't be overwritten.
+                for (var n = 2; File.Exists(target) || Path.GetFileName(target) == LinkFile; n++)
+                    target = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)} ({n}){Path.GetExtension(name)}");
+                File.Copy(file, target, false);
+                added++;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+            {
+                problems.Add(shown + "：" + e.Message);
+            }
+        }
+        if (added == 0 && problems.Count == 0) problems.Add("ファイルが選ばれていません。");
+        return new DocumentFiles.AddResult(added, string.Join("\u3000", problems));
+    }
+
+    // The ...WithAuthority forms re-read the project and the actor (DocumentFiles.TryCurrent) and act
+    // on the re-read project only when the actor still takes part and writes are not held.
+
+    internal static IReadOnlyList<TaskImportantFile> ListFilesWithAuthority(string dataFolder, ProjectData project, Guid taskId,
+        Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
+        Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor)
+        => ListFiles(dataFolder, Current(project, actor, reloadProject, reloadActor, () => false), taskId);
+
+    internal static IReadOnlyList<TaskImportantLink> LoadLinksWithAuthority(string dataFolder, ProjectData project, Guid taskId,
+        Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
+        Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor)
+        => LoadLinks(dataFolder, Current(project, actor, reloadProject, reloadActor, () => false), taskId);
+
+    internal static DocumentFiles.AddResult AddFilesWithAuthority(string dataFolder, ProjectData project, Guid taskId,
+        IEnumerable<string> paths, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
+        Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
+        => DocumentFiles.TryCurrent(project, actor, reloadProject, reloadActor, writesHeld, out var current, out _, out var reason)
+            ? AddFiles(dataFolder, current, taskId, paths)
+            : new DocumentFiles.AddResult(0, reason);
+
+    internal static ProjectTrash.MoveResult TryDeleteFileWithAuthority(string dataFolder, ProjectData project, Guid taskId,
+        string name, Application.Share.ShareActor actor, DateTime now, string taskName, Func<ProjectData> reloadProject,
+        Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
+        => DocumentFiles.TryCurrent(project, actor, reloadProject, reloadActor, writesHeld, out var current, out var fresh, out var reason)
+            ? TryDeleteFile(dataFolder, current, taskId, name, fresh.DisplayName, now, taskName)
+            : new ProjectTrash.MoveResult(false, reason, null);
+
+    internal static void SaveLinkWithAuthority(string dataFolder, ProjectData project, Guid taskId, Guid linkId,
+        string displayName, string url, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
+        Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
+        => SaveLink(dataFolder, Current(project, actor, reloadProject, reloadActor, writesHeld), taskId, linkId, displayName, url);
+
+    internal static ProjectTrash.MoveResult DeleteLinkWithAuthority(string dataFolder, ProjectData project, Guid taskId,
+        Guid linkId, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
+        Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
+        => DocumentFiles.TryCurrent(project, actor, reloadProject, reloadActor, writesHeld, out var current, out _, out var reason)
+            ? DeleteLink(dataFolder, current, taskId, linkId)
+            : new ProjectTrash.MoveResult(false, reason, null);
+
+    private static ProjectData Current(ProjectData project, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
+        Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
+        => DocumentFiles.TryCurrent(project, actor, reloadProject, reloadActor, writesHeld, out var current, out _, out var reason)
+            ? current
+            : throw new InvalidOperationException(reason);
 }

@@ -33,6 +33,13 @@ public static class HierarchyScreenData
         try { return TaskImportantFiles.ListFiles(Path.GetDirectoryName(MainWindow.FindDataPath()) ?? ".", project, taskId).Select(x => x.Name).ToList(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException or ArgumentException) { return Array.Empty<string>(); }
     }
+
+    /// <summary>プロジェクトの資料のファイル名（読めないときは空）。</summary>
+    public static IReadOnlyList<string> Files(ProjectData project)
+    {
+        try { return DocumentFiles.List(Path.GetDirectoryName(MainWindow.FindDataPath()) ?? ".", project).Select(x => x.Name).ToList(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException) { return Array.Empty<string>(); }
+    }
 }
 
 public sealed record HierarchyProjectInfo(string Name, string Attribute, string Creator, string EndDate, string CustomerName, string CustomerContact, string CustomerPhone, string Importance);

@@ -28,7 +28,7 @@ public enum BoardRole { Admin, Reader, Installer }
 
 public enum BusinessMasterKind { Attribute, Major, Middle, TaskRule, Minor }
 
-public enum CalendarTarget { 専用, Google }
+public enum CalendarTarget { 専用, Google, TaskAndEvent, EventOnly }
 
 public enum CompanyFileReferenceCode { Allowed, TenantDenied, NotLatest, NotEffective, Expired, VisibilityDenied }
 

@@ -102,7 +102,7 @@ public partial class CalendarView : System.Windows.Window
                 }));
             }
         };
-        CommonHeader.SwitchScreen = target => target switch
+        CommonHeader.Handle = target => target switch
         {
             Controls.CommonHeaderTarget.MemberSchedule => SwitchFromHeader("社員の予定表"),
             Controls.CommonHeaderTarget.MonthlySchedule => SwitchFromHeader("月表示"),

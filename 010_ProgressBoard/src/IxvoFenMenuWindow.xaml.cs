@@ -354,7 +354,7 @@ namespace ProgressBoard
         /// <summary>
         /// 取説（利用方法PDF）の入口の見せ方。PDF があれば入口を出し、無ければ案内の1行を出す。
         /// </summary>
-        internal static void ShowManualEntry(Button button, TextBlock? note)
+        internal static void ShowManualEntry(Button button, TextBlock? note = null)
         {
             // Without the PDF, the button is hidden and the note pointing to the per-screen button
             // is shown.

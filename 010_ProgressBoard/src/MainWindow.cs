@@ -49,9 +49,8 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
             // The mutation is applied to the board as it is on disk, inside CommitBoardAsync, so a
             // change someone else saved meanwhile is kept. RetryOnceSilently wraps the whole
             // creation request.
-            var result = await RetryOnceSilently(() => HierarchyTaskDraftCreationUseCase.AddMiddleAsync(new HierarchyTaskCreationRequest(
-                original, majorId, dialog.Draft, steps, boardVersion => CommitBoardAsync(original, latest => (ProjectHierarchyBoardApplier.TryApply(
-                    boardVersion.Projects, original, b => HierarchyTaskMutationUseCase.AddMiddle(b, majorId, dialog.Draft, steps, specialKind), out _), "")))));
+            var result = await RetryOnceSilently(() => CommitHierarchyAsync(original,
+                latest => HierarchyTaskMutationUseCase.AddMiddle(latest, majorId, dialog.Draft, steps, specialKind)));
             // The master name is recorded as used only after a successful change, so failed
             // attempts do not count.
             if (result.Changed)
@@ -62,6 +61,35 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
             MessageBox.Show(owner, RetryText(result.Message, "M"), "Mタスクを作る", MessageBoxButton.OK, MessageBoxImage.Information);
             continuation = dialog.Draft;
         }
+    }
+    /// <summary>
+    /// Same loop as <see cref="AddMiddleAsync"/> for a small task under one middle task. Small tasks
+    /// have no master, so the dialog offers no master names.
+    /// </summary>
+    private async Task<bool> AddSmallTaskAsync(ProjectData original, Guid majorId, Guid middleId, Window owner)
+    {
+        HierarchyTaskDraft? continuation = null;
+        while (true)
+        {
+            var dialog = new HierarchyTaskRegistrationWindow(HierarchyTaskLevel.S, Array.Empty<string>(),
+                ProjectMemberNames(original), Path.GetDirectoryName(dataPath) ?? ".", null, MasterUsage(), continuation) { Owner = owner };
+            if (dialog.ShowDialog() != true || dialog.Draft is null) return false;
+            var middle = ProjectHierarchyCompatibility.Read(original, steps).Majors.Single(m => m.MajorId == majorId).Middles.Single(m => m.MiddleId == middleId);
+            if (!PlannedPeriod.ConfirmOutsideBeforeSave(owner, dialog.Draft.Name, "M", dialog.Draft.PlannedStart,
+                dialog.Draft.DueDate, middle.PlannedStart, middle.DueDate)) { continuation = dialog.Draft; continue; }
+            var result = await RetryOnceSilently(() => CommitHierarchyAsync(original,
+                latest => HierarchyTaskMutationUseCase.AddSmallTask(latest, majorId, middleId, dialog.Draft, steps)));
+            if (result.Changed) return true;
+            MessageBox.Show(owner, RetryText(result.Message, "S"), "Sタスクを作る", MessageBoxButton.OK, MessageBoxImage.Information);
+            continuation = dialog.Draft;
+        }
+    }
+    /// <summary>Applies a hierarchy change to the project as it is on disk, when the user may write projects.</summary>
+    private async Task<HierarchyNavigationMutationResult> CommitHierarchyAsync(ProjectData original, Func<ProjectData, (bool Ok, string Message)> apply)
+    {
+        if (!Permission.CanWriteProjectsNow()) return new(false, null, Permission.DeniedFor("タスクを作る・直す"));
+        var (ok, message) = await CommitBoardAsync(original, apply);
+        return new(ok, null, message);
     }
     /// <summary>
     /// Any load failure becomes null, and callers pass that null on to the booking check.

@@ -759,6 +759,37 @@ namespace ProgressBoard
                 OversightList.Children.Add(Caption($"ほか {rows.Count - OversightMax} 件", "InkFaint"));
         }
 
+        /// <summary>
+        /// 未読のチャットがあるタスクのうち、急ぎの一覧に出ていないものを欄の頭に出す。
+        /// </summary>
+        private void ShowUnreadChats(HashSet<Guid> shown)
+        {
+            List<TaskOversight.Row> rows;
+            try
+            {
+                ReadMarks marks = ReadMarks.Load(Path.GetDirectoryName(dataPath) ?? ".", CurrentPerson);
+                AltaRo.NwsNames names = AltaRo.NwsNames.Current(AppName);
+                rows = TaskOversight.Collect(boardData.Projects, steps, CurrentPerson, DateOnly.FromDateTime(DateTime.Today),
+                        id => TaskSeenMarks.SeenOf(marks, id), x => names.Normalize(x ?? ""), key => ProjectChatReadMarks.SeenOf(marks, key))
+                    .Where(x => x.UnreadChat > 0 && x.Task != null && !shown.Contains(TaskSeenMarks.IdOf(x.Task))).ToList();
+            }
+            catch (Exception)
+            {
+                rows = [];
+            }
+            if (rows.Count == 0) return;
+            OversightList.Children.Add(Caption($"未読のチャット {rows.Count} 件", "InkSub"));
+            foreach (var row in rows.Take(OversightMax)) OversightList.Children.Add(OversightRow(row));
+        }
+
+        /// <summary>古い受信箱は共通ログインで入った時は開けない（App.RefuseLegacyScreen）ので、メインの入口を畳む。</summary>
+        private void HideOldInboxOnMain()
+        {
+            if (App.LegacyScreensAllowed) return;
+            InboxButton.Visibility = Visibility.Collapsed;
+            InboxOverdueBadge.Visibility = Visibility.Collapsed;
+        }
+
         private void SetupFlowGuide()
         {
             CommonHeader.HelpButton.Click += (_, _) => ShowFlowGuide(force: true);

@@ -170,7 +170,7 @@ namespace ProgressBoard
             error = "新規登録の途中は下書きに残せません。";
             return false;
         }
-        return Application.Drafts.TaskInputDraft.TrySave(DraftFolder, project, new Application.Drafts.TaskInputDraft.Draft
+        return TaskInputDraft.TrySave(DraftFolder, project, new TaskInputDraft.Draft
         {
             TaskId = project.ProjectId, Level = DraftLevel, TaskName = project.Name, By = DraftPerson?.Invoke() ?? "",
             ByKey = final, Machine = Environment.MachineName, Session = draftSession, SavedAt = DateTime.Now,
@@ -186,9 +186,9 @@ namespace ProgressBoard
         if (isNew || final.Length == 0) return;
         // Takes only drafts from this window's session, so drafts left by the same person in other
         // sessions or on other machines stay in place.
-        foreach (var d in Application.Drafts.TaskInputDraft.ListMine(DraftFolder, project, project.ProjectId, final)
+        foreach (var d in TaskInputDraft.ListMine(DraftFolder, project, project.ProjectId, final)
             .Where(x => x.Session == draftSession))
-            Application.Drafts.TaskInputDraft.TryTake(DraftFolder, project, d, DraftPerson?.Invoke() ?? "", DateTime.Now);
+            TaskInputDraft.TryTake(DraftFolder, project, d, DraftPerson?.Invoke() ?? "", DateTime.Now);
     }
 
     /// <summary>フォーム全項目の部品名 → 値（下書きへ残す／戻す）</summary>
@@ -265,19 +265,19 @@ namespace ProgressBoard
         if (final.Length == 0) return;
         // Only basic-info drafts are offered. ToList copies the list first because TryTake moves
         // files while the loop runs.
-        foreach (var d in Application.Drafts.TaskInputDraft.ListMine(DraftFolder, project, project.ProjectId, final)
+        foreach (var d in TaskInputDraft.ListMine(DraftFolder, project, project.ProjectId, final)
             .Where(d => d.Level == DraftLevel).ToList())
         {
             var ok = ConfirmRestoreDraft != null
-                ? ConfirmRestoreDraft(this, "前に保存せずに閉じた入力があります（" + Application.Drafts.TaskInputDraft.Describe(d)
+                ? ConfirmRestoreDraft(this, "前に保存せずに閉じた入力があります（" + TaskInputDraft.Describe(d)
                     + "）。この画面に戻しますか？\n戻した下書きは一時保存へ移します（消しません）。")
                 : Views.Common.ConfirmChoiceWindow.Ask(this, "入力を戻す",
-                    "前に保存せずに閉じた入力があります（" + Application.Drafts.TaskInputDraft.Describe(d)
+                    "前に保存せずに閉じた入力があります（" + TaskInputDraft.Describe(d)
                     + "）。この画面に戻しますか？\n戻した下書きは一時保存へ移します（消しません）。", "戻す", "BASICINFO-DRAFT-RESTORE");
             // A declined draft is kept, and the next one is offered.
             if (!ok) continue;
             ApplyDraftFields(d.Fields);
-            var r = Application.Drafts.TaskInputDraft.TryTake(DraftFolder, project, d,
+            var r = TaskInputDraft.TryTake(DraftFolder, project, d,
                 DraftPerson?.Invoke() ?? "", DateTime.Now);
             // Restored values are not written to the ledger until Save is pressed. Restoring also
             // does not reset the fingerprint, so a restored form counts as unsaved.

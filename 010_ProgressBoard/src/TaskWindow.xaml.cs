@@ -68,9 +68,9 @@ namespace ProgressBoard
             });
             JalvoVo.ImproveButtons.AttachTo(
                 this,
-                screen: "プロジェクト管理",
-                function: "作業",
-                personGetter: () => MainWindow.CurrentPerson);
+                "プロジェクト管理",
+                "作業",
+                () => MainWindow.CurrentPerson);
             this.project = project;
             this.stepId = stepId ?? "";
             this.steps = steps;

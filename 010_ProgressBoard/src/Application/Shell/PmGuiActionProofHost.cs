@@ -109,13 +109,13 @@ public static class PmGuiActionProofHost
         return new(expected,invoked,failed);
     }
 
-    private static ProgressBoard.Application.Shell.PendingLockWindow PendingLockProofWindow()
+    private static ProgressBoard.PendingLockWindow PendingLockProofWindow()
     {
         string temp=Path.Combine(Path.GetTempPath(),"brilevio-pm-pending-lock-proof-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(temp);
         // The single task is due three days before today.
         var board=new BoardData{Projects=[new ProjectData{Name="終了操作証明",Tasks=[new TaskData{Id="T-PROOF-018",Subject="終了操作証明",Assignee="runtime-proof",DueDate=DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd")}]}]};
-        return new ProgressBoard.Application.Shell.PendingLockWindow(board,"runtime-proof",temp,
-            new ProgressBoard.Application.Shell.PendingLockSettings{みんなに使う=true,何日でとめる=1},ProgressStepSettings.Default(),
+        return new ProgressBoard.PendingLockWindow(board,"runtime-proof",temp,
+            new ProgressBoard.PendingLockSettings{みんなに使う=true,何日でとめる=1},ProgressStepSettings.Default(),
             ()=>System.Threading.Tasks.Task.CompletedTask);
     }
 

@@ -96,7 +96,7 @@ public partial class MajorWorkspaceWindow : Window, IProjectOwnedWindow
         view.DeleteTaskClicked = () => DeleteTask?.Invoke();
         view.SaveClicked = SaveMajor;
         view.AiExpandClicked = () => new ProjectAiChatWindow(project) { Owner = this }.ShowDialog();
-        view.AiWorkspaceRequested = prompt => { var m = CurrentMajor(); new ProjectAiWorkspaceWindow(project, steps, new(taskClass: "Lタスク", title: m.Name, path: project.Name + " › " + m.Name, person: m.Responsible, due: m.DueDate, progress: ProjectProgressShare.Round(ProjectProgressShare.OfMajor(project, m)), memo: m.ProblemSummary, facts: new[] { $"ProjectId: {project.ProjectId:D}", $"MajorId: {majorId:D}" }, selection:ProjectExplorerSelection.Major(majorId),personRole:"責任者"), prompt, node => Explorer_Click(node)).ShowHidingOwner(this); };
+        view.AiWorkspaceRequested = prompt => { var m = CurrentMajor(); new ProjectAiWorkspaceWindow(project, steps, new(Level: "Lタスク", Name: m.Name, Route: project.Name + " › " + m.Name, Responsible: m.Responsible, DueDate: m.DueDate, ProgressPercent: ProjectProgressShare.Round(ProjectProgressShare.OfMajor(project, m)), Overview: m.ProblemSummary, IdLines: new[] { $"ProjectId: {project.ProjectId:D}", $"MajorId: {majorId:D}" }, Selection:ProjectExplorerSelection.Major(majorId),ResponsibleLabel:"責任者"), prompt, node => Explorer_Click(node)).ShowHidingOwner(this); };
         view.AiSendRequested = async question =>
         {
             try

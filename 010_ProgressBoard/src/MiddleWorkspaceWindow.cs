@@ -107,10 +107,10 @@ public sealed class MiddleWorkspaceWindow : Window, IProjectOwnedWindow
         view.AiWorkspaceRequested = prompt =>
         {
             var m = CurrentMiddle();
-            new ProjectAiWorkspaceWindow(project, steps, new(taskClass: "Mタスク", title: m.Name, path: project.Name + " › " + CurrentMajor().Name + " › " + m.Name,
-                person: m.Responsible, due: m.DueDate, progress: m.ProgressPercent, memo: m.ProblemSummary,
-                facts: new[] { $"ProjectId: {project.ProjectId:D}", $"MajorId: {majorId:D}", $"MiddleId: {middleId:D}" },
-                selection: ProjectExplorerSelection.Middle(middleId), personRole: "責任者"), prompt, Explorer_Click).ShowHidingOwner(this);
+            new ProjectAiWorkspaceWindow(project, steps, new(Level: "Mタスク", Name: m.Name, Route: project.Name + " › " + CurrentMajor().Name + " › " + m.Name,
+                Responsible: m.Responsible, DueDate: m.DueDate, ProgressPercent: m.ProgressPercent, Overview: m.ProblemSummary,
+                IdLines: new[] { $"ProjectId: {project.ProjectId:D}", $"MajorId: {majorId:D}", $"MiddleId: {middleId:D}" },
+                Selection: ProjectExplorerSelection.Middle(middleId), ResponsibleLabel: "責任者"), prompt, Explorer_Click).ShowHidingOwner(this);
         };
         view.AiSendRequested = async question =>
         {

@@ -66,7 +66,7 @@ public partial class SmallTaskWorkspaceWindow : Window, IProjectOwnedWindow
         view.AiWorkspaceRequested = text =>
         {
             if (steps is null)
-                new ProjectAiChatWindow(project, null, Scoped(text), allowWorkspace: true) { Owner = this }.ShowDialog();
+                new ProjectAiChatWindow(project, null, Scoped(text), workspaceMode: true) { Owner = this }.ShowDialog();
             else
             {
                 var latest = CurrentTask();
@@ -81,7 +81,7 @@ public partial class SmallTaskWorkspaceWindow : Window, IProjectOwnedWindow
         {
             try
             {
-                var chat = await ProjectAiChatComposition.Current.SendAsync(project, Scoped(question));
+                var chat = await ProjectAiChatComposition.Current.SendAsync(project, Scoped(question), System.Threading.CancellationToken.None);
                 return chat.Sent ? chat.Answer : chat.SafeMessage;
             }
             catch { return "AIを利用できません。入力は残しています。"; }
@@ -144,7 +144,7 @@ public partial class SmallTaskWorkspaceWindow : Window, IProjectOwnedWindow
             new ProgressBoard.Views.Hierarchy.HierarchySelfInfo("St", "Sマスタ名", latest.Name, latest.Responsible,
                 latest.Participants, "S終了期日", latest.DueDate, latest.Importance, 0, latest.PlannedStart,
                 steps is null ? "" : PlannedPeriod.EmptyStartNote(ProgressBoard.Views.Project.ProjectScopeTimelineWindow
-                    .ForSmall(project, steps, major.MajorId, middle.MiddleId, task.SmallTaskId).FirstOrDefault()?.Start, false),
+                    .ForSmall(project, steps, major.MajorId, middle.MiddleId, task.SmallTaskId).FirstOrDefault()?.Start, false, ""),
                 PlannedPeriod.SmallOutside(middle, latest) ? "期間外" : ""), latest.ProblemSummary, "Sタスク概要（手入力）", "", "", Array.Empty<ProgressBoard.Views.Hierarchy.HierarchyChildItem>(),
             "Sタスク", ProgressBoard.Views.Hierarchy.HierarchyScreenData.Files(project, task.SmallTaskId), true);
         view.ShowAiMessage($"AI：現在地 Sタスク｜{project.Name} › {major.Name} › {middle.Name} › {latest.Name}。この場所の表示内容と許可済み資料を前提に回答します。");

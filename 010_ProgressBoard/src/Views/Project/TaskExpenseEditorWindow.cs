@@ -54,7 +54,7 @@ public sealed class TaskExpenseEditorWindow:Window
         // decimal mark does not; zero, negative and blank purpose are rejected before the
         // confirmation.
         if(!decimal.TryParse(_amount.Text,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var amount)||amount<=0||string.IsNullOrWhiteSpace(_purpose.Text)){_message.Text="0より大きい金額と用途を入力してください。";return;}
-        var confirmation=new MessageDialogWindow(new(){Title="精算の申請確認",Message="この精算を申請します。よろしいですか。",ButtonSet=new MessageItems<string>("申請","キャンセル")}){Owner=this};if(confirmation.ShowDialog()!=true)return;
+        var confirmation=new MessageDialogWindow(new(){Title="精算の申請確認",Message="この精算を申請します。よろしいですか。",ButtonSet=["申請","キャンセル"]}){Owner=this};if(confirmation.ShowDialog()!=true)return;
         // A new Guid per attempt identifies this submission; the expected version comes from
         // _version, not the view model.
         var request=new ExpenseClaimSaveRequest(_viewModel.TenantId,_viewModel.ExpenseId,_viewModel.DailyReportId,_viewModel.ProjectId,_viewModel.TaskId,_viewModel.UserId,_version,Guid.NewGuid(),(_payment.SelectedItem?.ToString()??string.Empty),amount,_purpose.Text.Trim(),ExpenseClaimStatus.Submitted);

@@ -23,7 +23,7 @@ public static class TaskOpenGuard
         // An unreadable user becomes id 0, so the no-user message comes first.
         var reason=Reason(project,steps,taskId,user?.UserId??0,user?.IsAdmin==true,user?.Enabled==true);
         if(reason is null)return true;
-        var m=new Views.Common.MessageDialogWindow(new(){Title="工程",Message=reason,ButtonSet=new MessageItem<string>("閉じる"),Compact=true});
+        var m=new Views.Common.MessageDialogWindow(new(){Title="工程",Message=reason,ButtonSet=["閉じる"],Compact=true});
         // The dialog is owned only by a visible window; otherwise it opens unowned.
         if(owner is not null&&owner.IsVisible)m.Owner=owner; m.ShowDialog(); return false;
     }

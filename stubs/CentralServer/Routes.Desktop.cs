@@ -1,5 +1,5 @@
 // STAND-IN: desktop routes of the central server that 010 ProgressBoard calls
-// (ReloginWatch, UpdateHoldWatch, Options/CompanyOptions, NotebookLm/A00AppOptionsClient).
+// (ReloginWatch, UpdateHoldWatch, Options/CompanyOptions, NotebookLm/A00AppOptionsClient, A00FileExportCheck).
 // State lives in memory; nothing is announced until a test's own call sets it.
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -67,5 +67,11 @@ public static partial class Routes
                 },
             });
         });
+
+        // A file leaves the PC (PDF save) only for a request made with a session handle.
+        app.MapPost("/api/v3/desktop/file-export-check", (JsonElement body) =>
+            string.IsNullOrWhiteSpace(Text(body, "sessionHandle"))
+                ? Results.Ok(new { allowed = false, message = "セッションがありません。" })
+                : Results.Ok(new { allowed = true, message = "" }));
     }
 }

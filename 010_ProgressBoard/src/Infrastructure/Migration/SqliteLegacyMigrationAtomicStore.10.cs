@@ -14,7 +14,7 @@ public sealed partial class SqliteLegacyMigrationAtomicStore : ILegacyMigrationA
     /// the request and receipt exactly; any mismatch, missing row or extra row yields false rather
     /// than an exception.
     /// </summary>
-    private static async Task<bool> CompleteAsync(SqliteConnection c, LegacyMigrationAtomicCommitRequest p, LegacyMigrationAtomicCommitReceipt receipt, CancellationToken ct) {
+    private static async Task<bool> CompleteAsync(SqliteConnection c, LegacyHierarchyAtomicCommitPayload p, LegacyHierarchyAtomicStoreReceipt receipt, CancellationToken ct) {
         // The live target versions must already equal the receipt's new versions, so a commit that
         // was never applied or was overtaken by a later write fails here before any row is read.
         if (await ReadTarget(c, p.TenantId, p.ProjectId, ct, null).ConfigureAwait(false) is not { } at || at.ProjectVersion != receipt.NewProjectVersion || at.HierarchyVersion != receipt.NewHierarchyVersion || at.MigrationLedgerVersion != receipt.NewMigrationLedgerVersion) return false;

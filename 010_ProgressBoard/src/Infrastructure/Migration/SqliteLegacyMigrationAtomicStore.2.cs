@@ -78,17 +78,17 @@ public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAto
         // Exactly one project row is expected, and the major, middle and task counts must equal
         // the canonical row counts of the payload. Any difference means the receipt belongs to
         // another commit.
-        if(receipt.TenantId!=p.TenantId||receipt.ProjectId!=p.ProjectId||receipt.OperationId!=p.ExecutionOperationId||receipt.Fingerprint!=p.CommitFingerprint||receipt.InsertedProjectRows!=1||receipt.InsertedMajorRows!=p.CanonicalMajorRows.Count()||receipt.InsertedMiddleRows!=p.CanonicalMiddleRows.Count()||receipt.InsertedTaskRows!=p.CanonicalTaskRows.Count())return false;
+        if(receipt.TenantId!=p.TenantId||receipt.ProjectId!=p.ProjectId||receipt.ExecutionOperationId!=p.ExecutionOperationId||receipt.CommitFingerprint!=p.CommitFingerprint||receipt.ProjectRowCount!=1||receipt.MajorRowCount!=CanonicalRows(p,LegacyEntityType.Major).Count()||receipt.MiddleRowCount!=CanonicalRows(p,LegacyEntityType.Middle).Count()||receipt.TaskRowCount!=CanonicalRows(p,LegacyEntityType.Task).Count())return false;
         // A first hierarchy commit moves the project and ledger versions up by exactly one and
         // sets the hierarchy version to 1. With an expected project version of 7 and ledger
         // version of 3, the receipt must read 8, 1 and 4.
-        if(receipt.AfterProjectVersion!=new EntityVersion(p.ExpectedProjectVersion.Value+1)||receipt.AfterHierarchyVersion!=new EntityVersion(1)||receipt.AfterMigrationLedgerVersion!=new EntityVersion(p.ExpectedMigrationLedgerVersion.Value+1))return false;
+        if(receipt.NewProjectVersion!=new EntityVersion(p.ExpectedProjectVersion.Value+1)||receipt.NewHierarchyVersion!=new EntityVersion(1)||receipt.NewMigrationLedgerVersion!=new EntityVersion(p.ExpectedMigrationLedgerVersion.Value+1))return false;
         using var q=c.CreateCommand();q.CommandText="SELECT pver,hver,lver,phv,nhv,plv,nlv,active_run,execution_operation,execution_fingerprint,recovery_started_at,recovery_expires_at,source_hash,manifest_hash FROM migration_target WHERE tenant=$t AND project=$p";P(q,"$t",p.TenantId.ToString());P(q,"$p",p.ProjectId.ToString());
         // Besides versions, the target row must show the run fully released: no active run or
         // recovery window. It must still carry this operation and fingerprint, and both manifest
         // hashes must equal the payload's. A mismatch in any column reports the snapshot as not
         // exact.
-        using var r=await q.ExecuteReaderAsync(ct);if(!await r.ReadAsync(ct)||r.GetInt64(0)!=p.ExpectedProjectVersion.Value+1||r.GetInt64(1)!=1||r.GetInt64(2)!=p.ExpectedMigrationLedgerVersion.Value+1||r.GetInt64(3)!=p.ExpectedProjectVersion.Value||r.GetInt64(4)!=1||r.GetInt64(5)!=p.ExpectedMigrationLedgerVersion.Value||r.GetInt64(6)!=p.ExpectedMigrationLedgerVersion.Value+1||!r.IsDBNull(7)||r.GetString(8)!=p.ExecutionOperationId.Value||r.GetString(9)!=p.CommitFingerprint||!r.IsDBNull(10)||!r.IsDBNull(11)||r.GetString(12)!=p.LegacySourceManifestHash||r.GetString(13)!=p.PreparedManifestHash)return false;
+        using var r=await q.ExecuteReaderAsync(ct);if(!await r.ReadAsync(ct)||r.GetInt64(0)!=p.ExpectedProjectVersion.Value+1||r.GetInt64(1)!=1||r.GetInt64(2)!=p.ExpectedMigrationLedgerVersion.Value+1||r.GetInt64(3)!=p.ExpectedProjectVersion.Value||r.GetInt64(4)!=1||r.GetInt64(5)!=p.ExpectedMigrationLedgerVersion.Value||r.GetInt64(6)!=p.ExpectedMigrationLedgerVersion.Value+1||!r.IsDBNull(7)||r.GetString(8)!=p.ExecutionOperationId.Value||r.GetString(9)!=p.CommitFingerprint||!r.IsDBNull(10)||!r.IsDBNull(11)||r.GetString(12)!=p.InventoryManifestHash||r.GetString(13)!=p.BindingReceipt.InventoryManifestHash)return false;
         // Only the project row written by this operation counts here. A project row left by any
         // other operation makes the count differ from 1.
         using var st=c.CreateCommand();st.CommandText="WITH rows AS (SELECT entity_type,entity_id,entity_version,parent_id,source_hash,storage_version FROM entities WHERE tenant=$t AND project=$p AND entity_write_operation=$op) SELECT COUNT(*) FROM rows WHERE entity_type=0";P(st,"$t",p.TenantId.ToString());P(st,"$p",p.ProjectId.ToString());P(st,"$op",p.ExecutionOperationId.Value);if(Convert.ToInt64(await st.ExecuteScalarAsync(ct))!=1)return false;
@@ -107,9 +107,9 @@ public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAto
         if(projectCount!=1||majorCount!=major.Length||middleCount!=middle.Length||taskCount!=task.Length||middleMajor!=0||taskMiddle!=0||orphanMajors+orphanMiddles+orphanTasks!=0||project[0].TargetResourceId!=p.ProjectId.Value||project[0].ParentTargetResourceId!=null||project[0].EntityVersion!=new EntityVersion(1))return false;
         // The comparison keeps order, so canonical rows must come in the same order as the
         // matching payload rows, not just as the same set.
-        if(!major.Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId}).SequenceEqual(p.CanonicalMajorRows.Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId})))return false;
-        if(!middle.Select(x=>new{x.TargetResourceId,ParentTargetResourceId=x.ParentTargetResourceId}).SequenceEqual(p.CanonicalMiddleRows.Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId})))return false;
-        if(!task.Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId}).SequenceEqual(p.CanonicalTaskRows.Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId})))return false;
+        if(!major.Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId}).SequenceEqual(CanonicalRows(p,LegacyEntityType.Major).Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId})))return false;
+        if(!middle.Select(x=>new{x.TargetResourceId,ParentTargetResourceId=x.ParentTargetResourceId}).SequenceEqual(CanonicalRows(p,LegacyEntityType.Middle).Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId})))return false;
+        if(!task.Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId}).SequenceEqual(CanonicalRows(p,LegacyEntityType.Task).Select(x=>new{x.TargetResourceId,x.ParentTargetResourceId})))return false;
         async Task<int> Count(SqliteConnection c,LegacyHierarchyAtomicCommitPayload p,string where){using var q=c.CreateCommand();q.CommandText=$"SELECT COUNT(*) FROM entities WHERE tenant=$t AND project=$p AND {where}";P(q,"$t",p.TenantId.ToString());P(q,"$p",p.ProjectId.ToString());return Convert.ToInt32(await q.ExecuteScalarAsync(ct));}
         async Task<int> CountRaw(SqliteConnection c,LegacyHierarchyAtomicCommitPayload p,string sql){using var q=c.CreateCommand();q.CommandText=sql;P(q,"$t",p.TenantId.ToString());P(q,"$p",p.ProjectId.ToString());return Convert.ToInt32(await q.ExecuteScalarAsync(ct));}
         foreach(var row in rows)
@@ -171,7 +171,7 @@ public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAto
         using var q=c.CreateCommand();q.Transaction=tx;q.CommandText="SELECT executor,evidence_id,evidence_version,migration_run,fingerprint,ppv,phv,plv,source_count,mapped_count,entity_count,mapping_count,value_count FROM migration_commit WHERE tenant=$t AND project=$p AND op=$o";
         P(q,"$t",token.TenantId.ToString());P(q,"$p",token.ProjectId.ToString());P(q,"$o",token.ExecutionOperationId.Value);
         using var e=await q.ExecuteReaderAsync(ct);if(!await e.ReadAsync(ct))return false;
-        var expected=new LegacyMigrationPersistedCommitEvidence(token.TenantId,token.ProjectId,token.ExecutionOperator,token.ExecutionOperationId,token.ExpectedMigrationExecutionEvidenceId,token.ExpectedMigrationExecutionEvidenceVersion,token.ExpectedMigrationRunId,token.ExpectedFingerprint,token.ExpectedProjectVersion,token.ExpectedHierarchyVersion,token.ExpectedMigrationLedgerVersion,token.ExpectedSourceProjectCount,token.ExpectedSourceMajorCount,token.ExpectedSourceMiddleCount,token.ExpectedSourceTaskCount);
+        var expected=new LegacyMigrationPersistedCommitEvidence(token.TenantId,token.ProjectId,token.OriginalExecutorUserId,token.ExecutionOperationId,token.EvidenceId,token.EvidenceVersion,token.MigrationRunId,token.CommitFingerprint,token.ExpectedProjectVersion,token.ExpectedHierarchyVersion,token.ExpectedMigrationLedgerVersion,token.SourceCount,token.MappedCount,token.EntityCount,token.MappingCount,e.GetInt32(12));
         var actual=new LegacyMigrationPersistedCommitEvidence(token.TenantId,token.ProjectId,new UserId(Guid.Parse(e.GetString(0))),token.ExecutionOperationId,new ResourceId(Guid.Parse(e.GetString(1))),new EntityVersion(e.GetInt64(2)),e.GetString(3),e.GetString(4),new EntityVersion(e.GetInt64(5)),new EntityVersion(e.GetInt64(6)),new EntityVersion(e.GetInt64(7)),e.GetInt32(8),e.GetInt32(9),e.GetInt32(10),e.GetInt32(11),e.GetInt32(12));
         // Record equality compares the stored evidence with the token, field by field, including
         // executor, evidence id and version, run, fingerprint, prior versions and source counts.
@@ -226,9 +226,9 @@ public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAto
         // versions must still equal the receipt's after-versions. Any later write to the target
         // therefore reports the commit as not exact.
         return exact==receipt
-            && target.ProjectVersion==exact.AfterProjectVersion
-            && target.HierarchyVersion==exact.AfterHierarchyVersion
-            && target.MigrationLedgerVersion==exact.AfterMigrationLedgerVersion;
+            && target.ProjectVersion==exact.NewProjectVersion
+            && target.HierarchyVersion==exact.NewHierarchyVersion
+            && target.MigrationLedgerVersion==exact.NewMigrationLedgerVersion;
     }
     /// <summary>
     /// Only 64-character uppercase hex passes. Lowercase hex, or null, is rejected.

@@ -13,7 +13,7 @@ public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAto
  /// repeated key with the same fingerprint returns the stored receipt as Replayed, and a different
  /// fingerprint returns Conflict.
  /// </summary>
- public async Task<LegacyMigrationAtomicCommitStoreReceipt> CommitAtomicallyAsync(LegacyMigrationAtomicCommitStorePayload p,IdempotencyKey key,CancellationToken cancellationToken)
+ public async Task<LegacyMigrationAtomicCommitStoreReceipt> CommitAsync(LegacyMigrationAtomicCommitKey key,LegacyMigrationAtomicCommitPayload p,CancellationToken cancellationToken)
  {
   if(cancellationToken.IsCancellationRequested) throw new OperationCanceledException(cancellationToken);
   // The key must match the payload's tenant, project and operation and carry the

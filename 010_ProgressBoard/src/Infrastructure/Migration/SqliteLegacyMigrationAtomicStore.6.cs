@@ -10,7 +10,7 @@ using System.Reflection;
 namespace ProgressBoard.Infrastructure.Migration;
 public sealed partial class SqliteLegacyMigrationAtomicStore : ILegacyMigrationAtomicCommitStore, ILegacyHierarchyAtomicCommitStore, ILegacyMigrationCommitStatusReader, ILegacyHierarchyCommitStatusReader, ILegacyMigrationTargetAuthorityReader
 {
-    public async Task<LegacyHierarchyAtomicStoreReceipt> CommitAsync(IdempotencyKey key, LegacyHierarchyAtomicStoreCommitRequest p, CancellationToken cancellationToken)
+    public async Task<LegacyHierarchyAtomicStoreReceipt> CommitAsync(LegacyHierarchyAtomicCommitKey key, LegacyHierarchyAtomicCommitPayload p, CancellationToken cancellationToken)
     {
         if (cancellationToken.IsCancellationRequested) throw new OperationCanceledException(cancellationToken);
         // A key that belongs to another tenant, project, operation or command, or a payload that

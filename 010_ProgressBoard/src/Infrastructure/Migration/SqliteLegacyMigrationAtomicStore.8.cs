@@ -13,8 +13,8 @@ public sealed partial class SqliteLegacyMigrationAtomicStore : ILegacyMigrationA
     /// matches the expected row exactly; any mismatch or missing row returns false rather than
     /// throwing.
     /// </summary>
-    private static async Task<bool> HierarchyTargetMatches(SqliteConnection c, SqliteTransaction tx, LegacyHierarchyAtomicCommitRow t,
-        LegacyHierarchyCommitTarget target, LegacyHierarchyCommitReceipt receipt, CancellationToken ct)
+    private static async Task<bool> HierarchyTargetMatches(SqliteConnection c, SqliteTransaction tx, LegacyHierarchyAtomicOutcomeUnknownToken t,
+        LegacyMigrationTargetAuthoritySnapshot target, LegacyHierarchyAtomicStoreReceipt receipt, CancellationToken ct)
     {
         // Each version must advance by exactly one from its expected value, and the receipt must
         // agree with the target, before any database read is spent.

@@ -47,11 +47,11 @@ public sealed partial class SqliteLegacyMigrationAtomicStore : ILegacyMigrationA
         // The reader is disposed before the commit so that no statement is still open on the
         // connection. For InProgress, the lease epoch is reported both as the version and as the
         // epoch.
-        if(await r.ReadAsync(cancellationToken)){var id=Guid.Parse(r.GetString(0));var epoch=r.GetInt64(1);await r.DisposeAsync();await tx.CommitAsync(cancellationToken);return new(LegacyMigrationCommitStatusKind.InProgress,new EntityVersion(epoch),true,id,epoch,false,target.ProjectVersion,target.HierarchyVersion,target.MigrationLedgerVersion,"sqlite",null);} 
+        if(await r.ReadAsync(cancellationToken)){var id=Guid.Parse(r.GetString(0));var epoch=r.GetInt64(1);await r.DisposeAsync();await tx.CommitAsync(cancellationToken);return new(LegacyMigrationCommitStatusKind.InProgress,new EntityVersion(epoch),true,id,epoch,false,target.ProjectVersion,target.HierarchyVersion,target.MigrationLedgerVersion,"sqlite",null,null,null);} 
         await r.DisposeAsync();await tx.CommitAsync(cancellationToken);
         // Neither a receipt nor a claim exists, so the step is confirmed as never run. The version
         // is fixed at 1.
-        return new(LegacyMigrationCommitStatusKind.NotCommittedConfirmed,new EntityVersion(1),false,Guid.Empty,0,true,target.ProjectVersion,target.HierarchyVersion,target.MigrationLedgerVersion,null,null);
+        return new(LegacyMigrationCommitStatusKind.NotCommittedConfirmed,new EntityVersion(1),false,Guid.Empty,0,true,target.ProjectVersion,target.HierarchyVersion,target.MigrationLedgerVersion,null,null,null,null);
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ public sealed class NwsMarkdownPackageTrustVerifier : IPackageTrustVerifier
 {
     private static readonly BigInteger Order = BigInteger.Parse("0FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551", NumberStyles.AllowHexSpecifier);
     private static readonly BigInteger HalfOrder = Order >> 1;
-    public const string AlgorithmId = "NWS-ECDSA-P256-SHA256-P1363/v1";
+    public const string AlgorithmId = "BRILEVIO-ECDSA-P256-SHA256-P1363/v1";
     public const string RootKeyId = "NWS-MARKDOWN-ROOT-P256-2026-01";
     internal const string RequiredCurveOid = "1.2.840.10045.3.1.7";
 

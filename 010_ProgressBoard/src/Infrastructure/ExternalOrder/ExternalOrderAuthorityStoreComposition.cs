@@ -101,7 +101,14 @@ public sealed class ExternalOrderAuthorityStoreComposition
             // The fingerprint is part of the key, so each newly issued receipt yields its own
             // store even for the same tenant, project and factory.
             var key = new CacheKey(scope.Tenant, scope.Project, options.ExpectedSchemaVersion, receipt.AuthorityVersion, receipt.Fingerprint, factoryId);
-            if (!stores.TryGetValue(key, out var store)) { store = new SqliteExternalOrderAuthorityStore(options.ConnectionFactory, options.ExpectedSchemaVersion, clock); stores.Add(key, store); }
+            if (!stores.TryGetValue(key, out var store))
+            {
+                // The tables are created before the first store for a key is handed out; a
+                // database that cannot be opened or written gives a NotReady code.
+                try { using var c = options.ConnectionFactory(); c.Open(); SqliteExternalOrderAuthorityStore.EnsureSchema(c, options.ExpectedSchemaVersion); }
+                catch { return NotReady("EXT_STORE_UNAVAILABLE"); }
+                store = new SqliteExternalOrderAuthorityStore(options.ConnectionFactory, options.ExpectedSchemaVersion, clock); stores.Add(key, store);
+            }
             return Task.FromResult<ExternalOrderStoreCompositionResult>(new ExternalOrderStoreCompositionReady(store, new ExternalOrderStoreSafeReceipt(scope.Tenant, scope.Project, options.ExpectedSchemaVersion, receipt.AuthorityVersion, receipt.Fingerprint, receipt.ExpiresAtUtc)));
         }
     }

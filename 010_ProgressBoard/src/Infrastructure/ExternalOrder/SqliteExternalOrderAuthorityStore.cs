@@ -205,14 +205,14 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
             // A stale ExpectedVersion gives Conflict and returns the current row, so the caller
             // can re-read and decide again.
             if (current.Version != key.ExpectedVersion) return new(ExternalOrderStoreOutcome.Conflict, current, key.IntentFingerprint, 0, 0, 0);
-            if (current.NotificationState != ExternalNotificationState.Draft || current.NotificationId is not null)
+            if (current.NotificationState is not (ExternalNotificationState.NotCreated or ExternalNotificationState.Draft) || current.NotificationId is not null)
                 return new(ExternalOrderStoreOutcome.ValidationFailed, current, key.IntentFingerprint, 0, 0, 0);
             var supplier = selected.Supplier;
             await using var cas = c.CreateCommand(); cas.Transaction = tx;
-            // This is a compare-and-swap. The WHERE clause repeats the version, Draft state and
-            // null notification checks made above, so a row changed between the read and this
-            // write updates zero rows.
-            cas.CommandText = "UPDATE external_order_authority SET version=version+1,supplier_authority=$a,partner_id=$p_id,branch_id=$b,contact_id=$co,supplier_version=$v,supplier_display=$display,masked_recipient=$masked,supplier_authority_version=$av,supplier_authority_fingerprint=$fp WHERE tenant_id=$t AND project_id=$p AND order_id=$o AND version=$ev AND notification_state='Draft' AND notification_id IS NULL";
+            // This is a compare-and-swap. The WHERE clause repeats the version, NotCreated or Draft
+            // state and null notification checks made above, so a row changed between the read and
+            // this write updates zero rows. A first selection moves the order to Draft.
+            cas.CommandText = "UPDATE external_order_authority SET version=version+1,notification_state='Draft',supplier_authority=$a,partner_id=$p_id,branch_id=$b,contact_id=$co,supplier_version=$v,supplier_display=$display,masked_recipient=$masked,supplier_authority_version=$av,supplier_authority_fingerprint=$fp WHERE tenant_id=$t AND project_id=$p AND order_id=$o AND version=$ev AND notification_state IN ('NotCreated','Draft') AND notification_id IS NULL";
             cas.Parameters.AddWithValue("$a", supplier.Authority);
             cas.Parameters.AddWithValue("$p_id", supplier.PartnerId);
             cas.Parameters.AddWithValue("$b", supplier.BranchId);
@@ -443,7 +443,7 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
         // The artifact must have been staged no later than now and must not have expired, and its
         // lifetime can be at most 15 minutes. For example, staged at 10:00 and expiring at 10:15
         // passes, but expiring at 10:16 fails.
-        if (artifact.SchemaVersion != "brilevio/external-order-preview-artifact/v1" || artifact.TenantId != key.TenantId || artifact.ProjectId != key.ProjectId || artifact.OrderId != key.OrderId || artifact.ActorUserId != key.Actor || artifact.Scope != manifest.Scope || artifact.OperationId != key.OperationId || artifact.EvidenceId == Guid.Empty || !Fixed(artifact.ManifestFingerprint, manifest.ManifestFingerprint) || !Fixed(artifact.BodyHash, manifest.BodyHash) || !Fixed(artifact.RecipientHash, manifest.RecipientHash) || artifact.ProtectionAlgorithm != "AES-256-GCM" || !Canonical(artifact.KeyVersion) || !Canonical(artifact.ProtectionPolicyVersion) || !Hash(artifact.CiphertextHash) || artifact.StagedAtUtc > now || artifact.ExpiresAtUtc <= now || artifact.ExpiresAtUtc <= artifact.StagedAtUtc || artifact.ExpiresAtUtc - artifact.StagedAtUtc > TimeSpan.FromMinutes(15) || !artifact.IsEncrypted || !artifact.IsAccessControlled || !artifact.IsCustomerScoped || !artifact.IsKeySeparated || artifact.PlaintextFallbackUsed || !Hash(artifact.ReceiptFingerprint) || !Fixed(artifact.ReceiptFingerprint, ArtifactHash(artifact))) return false;
+        if (artifact.SchemaVersion != "nws/external-order-preview-artifact/v1" || artifact.TenantId != key.TenantId || artifact.ProjectId != key.ProjectId || artifact.OrderId != key.OrderId || artifact.ActorUserId != key.Actor || artifact.Scope != manifest.Scope || artifact.OperationId != key.OperationId || artifact.EvidenceId == Guid.Empty || !Fixed(artifact.ManifestFingerprint, manifest.ManifestFingerprint) || !Fixed(artifact.BodyHash, manifest.BodyHash) || !Fixed(artifact.RecipientHash, manifest.RecipientHash) || artifact.ProtectionAlgorithm != "AES-256-GCM" || !Canonical(artifact.KeyVersion) || !Canonical(artifact.ProtectionPolicyVersion) || !Hash(artifact.CiphertextHash) || artifact.StagedAtUtc > now || artifact.ExpiresAtUtc <= now || artifact.ExpiresAtUtc <= artifact.StagedAtUtc || artifact.ExpiresAtUtc - artifact.StagedAtUtc > TimeSpan.FromMinutes(15) || !artifact.IsEncrypted || !artifact.IsAccessControlled || !artifact.IsCustomerScoped || !artifact.IsKeySeparated || artifact.PlaintextFallbackUsed || !Hash(artifact.ReceiptFingerprint) || !Fixed(artifact.ReceiptFingerprint, ArtifactHash(artifact))) return false;
         // The protection receipt follows the same timing rule, with a window of at most 15
         // minutes. It must report every storage surface as encrypted, and its key and policy
         // versions must match the artifact's.
@@ -456,15 +456,39 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
     private static bool SelectSupplierEnvelope(ExternalOrderStoreKey k, ExternalSupplierAuthorityReceipt s) => s.TenantId == k.TenantId && s.ProjectId == k.ProjectId && s.ActorUserId == k.Actor && s.Scope.Tenant == k.TenantId && s.Scope.Project == k.ProjectId && s.Scope.Resource.Value == k.OrderId.Value && s.IsActive && s.IsEligible && s.AuthorityVersion == s.Supplier.Version && Canonical(s.Supplier.Authority) && Canonical(s.Supplier.PartnerId) && Canonical(s.Supplier.BranchId) && Canonical(s.Supplier.ContactId) && Canonical(s.Supplier.Version) && Canonical(s.DisplayName) && Canonical(s.MaskedRecipient) && !s.MaskedRecipient.Contains('@') && !s.MaskedRecipient.Contains('\r') && !s.MaskedRecipient.Contains('\n') && Hash(s.Fingerprint);
     private static string ManifestHash(ExternalOrderPreviewManifestReceipt m) => ExternalOrderPreviewManifestHash.Compute(m);
     /// <summary>
-    /// The fingerprint covers this exact set and order of properties, serialized as JSON. Adding,
-    /// renaming or reordering a property changes every fingerprint and makes stored receipts fail
-    /// the comparison.
+    /// The same fingerprint the authority service checks before the command reaches this store, so
+    /// a receipt the service accepts is accepted here too.
     /// </summary>
-    private static string ArtifactHash(ExternalOrderPreviewArtifactReceipt a) => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new { a.SchemaVersion, TenantId = a.TenantId.Value, ProjectId = a.ProjectId.Value, OrderId = a.OrderId.Value, Actor = a.ActorUserId.Value, Scope = a.Scope.Tenant.Value, ScopeProject = a.Scope.Project.Value, ScopeResource = a.Scope.Resource.Value, Operation = a.OperationId.Value, Evidence = a.EvidenceId, a.ManifestFingerprint, a.BodyHash, a.RecipientHash, a.ProtectionAlgorithm, a.KeyVersion, a.ProtectionPolicyVersion, a.CiphertextHash, StagedAt = a.StagedAtUtc.ToUniversalTime(), ExpiresAt = a.ExpiresAtUtc.ToUniversalTime(), a.IsEncrypted, a.IsAccessControlled, a.IsCustomerScoped, a.IsKeySeparated, a.PlaintextFallbackUsed })));
+    private static string ArtifactHash(ExternalOrderPreviewArtifactReceipt a) => ExternalOrderAuthorityService.ArtifactHash(a);
     /// <summary>
     /// The comparison takes the same time for any two strings of equal length. Differing lengths
     /// return false at once, which reveals only the length.
     /// </summary>
     private static bool Fixed(string a, string b) => a.Length == b.Length && CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(a), Encoding.ASCII.GetBytes(b));
     private sealed record Column(string Name, string Type, bool NotNull, int Pk);
+    /// <summary>
+    /// Creates the three tables this store verifies, in the exact column shape of Meta, Authority
+    /// and Operations, and records the schema version once; an existing database keeps its stored
+    /// version, so a different one still fails Verify.
+    /// </summary>
+    public static void EnsureSchema(SqliteConnection connection, string schemaVersion)
+    {
+        using var c = connection.CreateCommand();
+        c.CommandText = """
+            CREATE TABLE IF NOT EXISTS schema_meta(key TEXT NOT NULL, value TEXT NOT NULL, PRIMARY KEY(key));
+            CREATE TABLE IF NOT EXISTS external_order_authority(tenant_id TEXT NOT NULL, project_id TEXT NOT NULL, order_id TEXT NOT NULL, version INTEGER NOT NULL,
+              supplier_authority TEXT, partner_id TEXT, branch_id TEXT, contact_id TEXT, supplier_version TEXT,
+              supplier_display TEXT NOT NULL, masked_recipient TEXT NOT NULL, supplier_authority_version TEXT NOT NULL, supplier_authority_fingerprint TEXT NOT NULL,
+              notification_id TEXT, notification_state TEXT NOT NULL, preview_content_hash TEXT NOT NULL, recipient_hash TEXT NOT NULL, template_id TEXT NOT NULL,
+              template_version TEXT NOT NULL, source_fingerprint TEXT NOT NULL, manifest_fingerprint TEXT NOT NULL, preview_evidence_id TEXT NOT NULL,
+              artifact_receipt_fingerprint TEXT NOT NULL, artifact_key_version TEXT NOT NULL, artifact_policy_version TEXT NOT NULL,
+              PRIMARY KEY(tenant_id, project_id, order_id));
+            CREATE TABLE IF NOT EXISTS external_order_operations(tenant_id TEXT NOT NULL, project_id TEXT NOT NULL, order_id TEXT NOT NULL, operation_id TEXT NOT NULL,
+              command TEXT NOT NULL, intent TEXT NOT NULL, outcome TEXT NOT NULL, result_version INTEGER NOT NULL, snapshot_json TEXT NOT NULL, snapshot_hash TEXT NOT NULL,
+              PRIMARY KEY(tenant_id, project_id, order_id, operation_id));
+            INSERT OR IGNORE INTO schema_meta(key, value) VALUES('external_order_schema_version', $v);
+            """;
+        c.Parameters.AddWithValue("$v", schemaVersion);
+        c.ExecuteNonQuery();
+    }
 }

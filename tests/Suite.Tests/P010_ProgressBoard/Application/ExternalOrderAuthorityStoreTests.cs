@@ -1,0 +1,74 @@
+using Microsoft.Data.Sqlite;
+using ProgressBoard.Application.ExternalOrder;
+using ProgressBoard.Core.Identity;
+using ProgressBoard.Core.Session;
+using ProgressBoard.Domain.Common;
+using ProgressBoard.Infrastructure.ExternalOrder;
+
+namespace Suite.Tests.P010_ProgressBoard.Application;
+
+public sealed class ExternalOrderAuthorityStoreTests : IDisposable
+{
+    private readonly string root = Directory.CreateTempSubdirectory("p010-external-order-").FullName;
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(root, true);
+    }
+
+    sealed class AllowAll : ICapabilityAuthorizer
+    {
+        public AuthorizationDecision Authorize(ActiveSession session, ResourceKey resource, string capabilityCode) => AuthorizationDecision.Allow;
+    }
+
+    sealed class Clock : IExternalOrderServerClock { public DateTimeOffset UtcNow => DateTimeOffset.UtcNow; }
+
+    [Fact]
+    public async Task TheComposedStoreTakesTheFirstSupplierOfANewOrder_AndReplaysTheSameOperation()
+    {
+        var tenant = new TenantId(Guid.NewGuid());
+        var project = new ResourceId(Guid.NewGuid());
+        var order = new ExternalOrderId(Guid.NewGuid());
+        var actor = new UserId(Guid.NewGuid());
+        var now = DateTimeOffset.UtcNow;
+        var session = new ActiveSession(tenant, actor, ExternalUserRef.FromCommonUser(7, now), now, SessionState.Active);
+        var path = Path.Combine(root, "external-order.db");
+        Func<SqliteConnection> connect = () => new SqliteConnection($"Data Source={path}");
+        var receipt = new ExternalOrderStoreAuthorityReceipt(tenant, project, "authority-1", "", now.AddMinutes(-1), now.AddMinutes(10));
+        receipt = receipt with { Fingerprint = ExternalOrderAuthorityStoreComposition.AuthorityFingerprint(receipt, "external-order/1") };
+        var composed = await new ExternalOrderAuthorityStoreComposition(new AllowAll(), new Clock())
+            .ComposeAsync(session, new ResourceKey(tenant, project, project), new(true, "external-order/1", connect), receipt, default);
+        var store = Assert.IsType<ExternalOrderStoreCompositionReady>(composed).Store;
+
+        // The order row as task creation leaves it: no supplier, no notification yet.
+        using (var c = connect())
+        {
+            c.Open();
+            using var insert = c.CreateCommand();
+            insert.CommandText = "INSERT INTO external_order_authority VALUES($t,$p,$o,1,NULL,NULL,NULL,NULL,NULL,'','','','',NULL,'NotCreated','','','','','','',$e,'','','')";
+            insert.Parameters.AddWithValue("$t", tenant.Value.ToString("D"));
+            insert.Parameters.AddWithValue("$p", project.Value.ToString("D"));
+            insert.Parameters.AddWithValue("$o", order.Value.ToString("D"));
+            insert.Parameters.AddWithValue("$e", Guid.Empty.ToString("D"));
+            insert.ExecuteNonQuery();
+        }
+
+        var supplier = new ExternalSupplierAuthorityReceipt(tenant, project, actor, new ResourceKey(tenant, project, new ResourceId(order.Value)),
+            new ExternalSupplierRef("partner", "P1", "B1", "C1", "1"), "一の会社", "a***", "1", true, true, new string('F', 64));
+        var key = new ExternalOrderStoreKey(tenant, project, order, actor, "ExternalOrder.Supplier.Select", new OperationId("op-1"), new EntityVersion(1), new string('A', 64));
+        var command = new ExternalOrderStoreCommand(ExternalOrderStoreCommandKind.SelectSupplier, supplier, null, null, null, null);
+
+        var first = await store.ExecuteAsync(key, command, default);
+        Assert.Equal(ExternalOrderStoreOutcome.Committed, first.Outcome);
+        Assert.Equal(ExternalNotificationState.Draft, first.Snapshot.NotificationState);
+        Assert.Equal(supplier.Supplier, first.Snapshot.Supplier);
+        Assert.Equal(2, first.Snapshot.Version.Value);
+
+        var replay = await store.ExecuteAsync(key, command, default);
+        Assert.Equal(ExternalOrderStoreOutcome.Replayed, replay.Outcome);
+        Assert.Equal(first.Snapshot, replay.Snapshot);
+        Assert.Equal(first.Snapshot, await store.ReadAsync(tenant, project, order, default));
+        Assert.Equal(ExternalOrderStoreOutcome.Conflict, (await store.ExecuteAsync(key with { OperationId = new OperationId("op-2") }, command, default)).Outcome);
+    }
+}

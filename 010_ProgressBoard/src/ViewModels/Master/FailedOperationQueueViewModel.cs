@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using AltaRo.Core;
 using ProgressBoard.Application.Common;
 
 namespace ProgressBoard.ViewModels.Master;

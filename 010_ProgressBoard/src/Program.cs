@@ -522,6 +522,7 @@ public partial class App : System.Windows.Application
         // Any sign-in refusal has already shown its own message, so the application only shuts
         // down here.
         if (!SignIn(e.Args)) { Shutdown(); return; }
+        PrepareLifecycleJournal(AltaRo.NwsPaths.SessionRoot);
 
         bool fromCommonLogin = BrokerLogin is not null;
         bool isUserAdministrator = User?.Role == LandeRia.UserRole.Admin;
@@ -533,6 +534,7 @@ public partial class App : System.Windows.Application
             return;
         }
         var menu = new IxvoFenMenuWindow();
+        ObserveLifecycle(menu);
         string? openEnv = Environment.GetEnvironmentVariable("IXVOFEN_A03_OPEN");
 
         /* 管理者だけが入口の開く先を決められる。通常の利用者へ管理者の入口を触れさせない。 */
@@ -598,6 +600,7 @@ public partial class App : System.Windows.Application
         }
 
         var mainWindow = new MainWindow();
+        ObserveLifecycle(mainWindow);
         MainWindow = mainWindow;
         // From here on, closing the main window ends the application.
         ShutdownMode = ShutdownMode.OnMainWindowClose;

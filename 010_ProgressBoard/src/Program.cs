@@ -535,6 +535,7 @@ public partial class App : System.Windows.Application
         }
         var menu = new IxvoFenMenuWindow();
         ObserveLifecycle(menu);
+        WireMenu(menu);
         string? openEnv = Environment.GetEnvironmentVariable("IXVOFEN_A03_OPEN");
 
         /* 管理者だけが入口の開く先を決められる。通常の利用者へ管理者の入口を触れさせない。 */
@@ -545,6 +546,28 @@ public partial class App : System.Windows.Application
         // opens.
         menu.ShowDialog();
         ContinueAfterMenu(menu);
+    }
+
+    /// <summary>メニューの［ヘルプ］［カレンダー］［AI の使い方の決まり］［ログアウト］を、それぞれの画面へつなぐ。</summary>
+    static void WireMenu(IxvoFenMenuWindow menu)
+    {
+        menu.HelpRequested += (_, _) => ScreenHelp.Open(menu, "SCR-002");
+        menu.CalendarRequested += (_, _) =>
+        {
+            string dataPath = ProgressBoard.MainWindow.FindDataPath();
+            BoardData data;
+            try { data = new ProgressDataService().Load(dataPath); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
+            {
+                MessageBox.Show(menu, "プロジェクト管理のデータを開けませんでした。", "カレンダー", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            new CalendarView(data, ProgressStepSettings.Load(Path.GetDirectoryName(dataPath) ?? "."), null, "月表示") { Owner = menu }.ShowDialog();
+        };
+        menu.AiPolicyRequested += (_, _) => new AiUserPolicyWindow(Path.GetDirectoryName(ProgressBoard.MainWindow.FindDataPath()) ?? ".",
+            ProgressBoard.MainWindow.CurrentPerson) { Owner = menu }.ShowDialog();
+        // Closing the menu without a choice ends the application (ContinueAfterMenu).
+        menu.LogoutRequested += (_, _) => menu.Close();
     }
 
     /// <summary>起動指定を書き換えない。master は管理者だけ。</summary>

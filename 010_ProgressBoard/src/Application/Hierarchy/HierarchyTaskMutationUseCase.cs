@@ -36,5 +36,4 @@ public static class HierarchyTaskMutationUseCase
         ProjectHierarchyCompatibility.WriteState(project, state);
         return (true, "");
     }
-
 }

@@ -25,6 +25,13 @@ public sealed class BoardListTests : IDisposable
 
         Assert.Equal([stale, fresh, pending], rows);
         Assert.Empty(service.FilterAndSort([fresh], "", ProjectSort.Smart, true, new PersonalOrder(), "山田", new ProjectListFilter(Customer: "西工業"), now, new HashSet<Guid>()));
+
+        // Importance, due this week and not completed, as the board's filter names them.
+        ProjectRow Due(string importance, string end, string status = "") =>
+            new(new ProjectData { ProjectId = Guid.NewGuid(), Name = importance + end, Importance = importance, EndDate = end, Status = status }, new LastUpdateResult(null, 1), now);
+        var wanted = Due("S", "2026-12-12");
+        Assert.Equal([wanted], service.FilterAndSort([Due("S", "2027-01-05"), wanted, Due("A", "2026-12-11"), Due("S", "2026-12-11", "完了")], "", ProjectSort.Smart, true,
+            new PersonalOrder(), "山田", new ProjectListFilter(Importance: "S", DueWindow: ProjectDueWindow.ThisWeek, Completion: "未完了"), now, new HashSet<Guid>()));
     }
 
     [Fact]

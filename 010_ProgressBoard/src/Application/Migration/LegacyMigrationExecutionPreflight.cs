@@ -128,7 +128,7 @@ public sealed class LegacyMigrationExecutionPreflight
             conflict = Block("MIGRATION_PREFLIGHT_NOT_READY");
             return false;
         }
-        if (request.AuditEvent.SchemaVersion != "nws/migration-dryrun-audit/v1" ||
+        if (request.AuditEvent.SchemaVersion != "brilevio/migration-dryrun-audit/v1" ||
             request.AuditEvent.SourceManifestHash != request.Plan!.SourceManifestHash ||
             request.AuditEvent.MigrationRunId != request.Plan.MigrationRunId)
         {
@@ -251,13 +251,13 @@ public sealed class LegacyMigrationExecutionPreflight
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(new
         {
-            TenantId = request.AuditEvent!.TenantId.ToString(),
-            ProjectId = request.AuditEvent.ProjectId.ToString(),
-            ActorUserId = request.AuditEvent.ActorUserId.ToString(),
-            OperationId = request.AuditEvent.OperationId.Value,
-            SourceProjectFingerprint = request.ExpectedSourceProjectFingerprint,
+            Tenant = request.AuditEvent!.TenantId.ToString(),
+            Project = request.AuditEvent.ProjectId.ToString(),
+            Actor = request.AuditEvent.ActorUserId.ToString(),
+            Operation = request.AuditEvent.OperationId.Value,
+            SourceFingerprint = request.ExpectedSourceProjectFingerprint,
             SourceManifestHash = request.AuditEvent.SourceManifestHash,
-            Result = (int)request.AuditEvent.ResultCategory
+            Category = (int)request.AuditEvent.ResultCategory
         });
         // Produces uppercase hex, which is the form the canonical hash check accepts.
         return Convert.ToHexString(SHA256.HashData(payload));

@@ -39,9 +39,9 @@ public sealed class A00FileExportCheck
         {
             using var response = await client.PostAsJsonAsync(serverUrl + "/" + CheckPath,
                 new { SessionHandle = sessionHandle, SystemId = "project-management", Action = action, Device = device, FileName = fileName },
-                cancellationToken);
+                cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return new Result(false, Unchecked);
-            using var document = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(cancellationToken), cancellationToken: cancellationToken);
+            using var document = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false), cancellationToken: cancellationToken).ConfigureAwait(false);
             var root = document.RootElement;
             var allowed = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("allowed", out var a) && a.ValueKind == JsonValueKind.True;
             var message = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String

@@ -21,6 +21,7 @@ public static class BackupSettingsSync
             var now = DateTime.Now;
             if (!Due(plan, now)) return;
             var folders = NwsFolders.Load(appName);
+            if (BrilevioBackup.CheckBefore(folders.WorksRoot(appName), folders.BackupFolder).Count > 0) return;
             var r = BrilevioBackup.Run(folders.WorksRoot(appName), folders.BackupFolder);
             if (r.Success) { plan.取りました(now); plan.Save(appName); }
             // Without a session or a server there is nobody to tell.

@@ -48,7 +48,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
                 Path.GetDirectoryName(dataPath) ?? ".", dialog.Draft.Name);
             // The mutation is applied to the board as it is on disk, inside CommitBoardAsync, so a
             // change someone else saved meanwhile is kept. RetryOnceSilently wraps the whole
-            // creation request.
+            // change.
             var result = await RetryOnceSilently(() => CommitHierarchyAsync(original,
                 latest => HierarchyTaskMutationUseCase.AddMiddle(latest, majorId, dialog.Draft, steps, specialKind)));
             // The master name is recorded as used only after a successful change, so failed

@@ -68,10 +68,10 @@ public static partial class Routes
             });
         });
 
-        // A file leaves the PC (PDF save) only for a request made with a session handle.
+        // A file leaves the PC (PDF save) only for a request made with a live session this stand-in issued.
         app.MapPost("/api/v3/desktop/file-export-check", (JsonElement body) =>
-            string.IsNullOrWhiteSpace(Text(body, "sessionHandle"))
-                ? Results.Ok(new { allowed = false, message = "セッションがありません。" })
-                : Results.Ok(new { allowed = true, message = "" }));
+            IssuedSessions.TryGetValue(Text(body, "sessionHandle") ?? "", out var expires) && expires > DateTimeOffset.UtcNow
+                ? Results.Ok(new { allowed = true, message = "" })
+                : Results.Ok(new { allowed = false, message = "セッションが確かめられません。" }));
     }
 }

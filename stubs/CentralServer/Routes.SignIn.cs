@@ -13,6 +13,9 @@ public static partial class Routes
     /// <summary>App codes authorised per organisation code; empty unless a test sets them.</summary>
     public static readonly ConcurrentDictionary<string, string[]> PaidApps = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Session handles this stand-in issued, with their expiry.</summary>
+    public static readonly ConcurrentDictionary<string, DateTimeOffset> IssuedSessions = new(StringComparer.Ordinal);
+
     public sealed record SignInRequest(string? UserName, string? DisplayName, string? DeviceName);
 
     static partial void MapSignIn(WebApplication app)
@@ -24,15 +27,18 @@ public static partial class Routes
             if (at <= 0 || at == userName.Length - 1) return Results.BadRequest();
             var organization = userName[(at + 1)..];
             var device = string.IsNullOrWhiteSpace(request.DeviceName) ? "device" : request.DeviceName.Trim();
+            var handle = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            var expires = DateTimeOffset.UtcNow.AddHours(12);
+            IssuedSessions[handle] = expires;
             return Results.Ok(new
             {
-                SessionHandle = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
+                SessionHandle = handle,
                 TenantId = NameGuid("tenant:" + organization),
                 UserId = NameGuid("user:" + userName),
                 DeviceId = NameGuid("device:" + organization + ":" + device),
                 SessionGeneration = 1L,
                 DeviceGeneration = 1L,
-                ExpiresAtUtc = DateTimeOffset.UtcNow.AddHours(12).ToString("O"),
+                ExpiresAtUtc = expires.ToString("O"),
                 Revoked = false,
                 OrganizationCode = organization,
                 CompanyName = organization,

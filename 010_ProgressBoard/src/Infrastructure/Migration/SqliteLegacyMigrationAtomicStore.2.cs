@@ -174,7 +174,8 @@ public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAto
         var expected=new LegacyMigrationPersistedCommitEvidence(token.TenantId,token.ProjectId,token.OriginalExecutorUserId,token.ExecutionOperationId,token.EvidenceId,token.EvidenceVersion,token.MigrationRunId,token.CommitFingerprint,token.ExpectedProjectVersion,token.ExpectedHierarchyVersion,token.ExpectedMigrationLedgerVersion,token.SourceCount,token.MappedCount,token.EntityCount,token.MappingCount,e.GetInt32(12));
         var actual=new LegacyMigrationPersistedCommitEvidence(token.TenantId,token.ProjectId,new UserId(Guid.Parse(e.GetString(0))),token.ExecutionOperationId,new ResourceId(Guid.Parse(e.GetString(1))),new EntityVersion(e.GetInt64(2)),e.GetString(3),e.GetString(4),new EntityVersion(e.GetInt64(5)),new EntityVersion(e.GetInt64(6)),new EntityVersion(e.GetInt64(7)),e.GetInt32(8),e.GetInt32(9),e.GetInt32(10),e.GetInt32(11),e.GetInt32(12));
         // Record equality compares the stored evidence with the token, field by field, including
-        // executor, evidence id and version, run, fingerprint, prior versions and source counts.
+        // executor, evidence id and version, run, fingerprint, prior versions and source counts;
+        // the value count, which the token does not carry, is taken as stored.
         if(actual!=expected)return false;
         long ProjectVersionFloor=expected.ExpectedProjectVersion.Value+1;
         // The project version may have moved past expected plus 1, as long as the hierarchy

@@ -24,6 +24,18 @@ public static class MyInboxHierarchy
         }
     }
 
+    /// <summary>読める案件の階層（読めない案件は飛ばす）。</summary>
+    private static IEnumerable<(ProjectData Project, ProjectHierarchyState State)> States(IEnumerable<ProjectData>? projects, ProgressStepSettings steps)
+    {
+        foreach (var project in projects ?? Array.Empty<ProjectData>())
+        {
+            ProjectHierarchyState state;
+            try { state = ProjectHierarchyCompatibility.Read(project, steps); }
+            catch (Exception) { continue; }
+            yield return (project, state);
+        }
+    }
+
     private static bool Open(IProjectTaskEntry entry) => !entry.State.Completed && !entry.State.ForceCompleted;
 
     private static string SeenKey(ProjectTaskRef task) =>
@@ -35,11 +47,8 @@ public static class MyInboxHierarchy
         var me = (person ?? "").Trim();
         var items = new List<Item>();
         if (me.Length == 0) return items;
-        foreach (var project in projects ?? Array.Empty<ProjectData>())
+        foreach (var (project, state) in States(projects, steps))
         {
-            ProjectHierarchyState state;
-            try { state = ProjectHierarchyCompatibility.Read(project, steps); }
-            catch (Exception) { continue; }
             string? Seen(string key) => marks is null ? null : ProjectChatReadMarks.SeenOf(marks, key);
             if (ProjectChatReadMarks.PushedToMe(ProjectHierarchyCompatibility.ProjectChatShown(state),
                     Seen(ProjectChatReadMarks.Key(project, null)), me).LastOrDefault() is { } projectPush)
@@ -73,15 +82,10 @@ public static class MyInboxHierarchy
         var me = (person ?? "").Trim();
         var items = new List<Item>();
         if (me.Length == 0) return items;
-        foreach (var project in projects ?? Array.Empty<ProjectData>())
-        {
-            ProjectHierarchyState state;
-            try { state = ProjectHierarchyCompatibility.Read(project, steps); }
-            catch (Exception) { continue; }
+        foreach (var (project, state) in States(projects, steps))
             foreach (var (task, entry, due, deleted) in Entries(state))
                 if (!deleted && Open(entry) && string.Equals(entry.Responsible?.Trim(), me, StringComparison.Ordinal))
                     items.Add(new Item(project, task, "担当", entry.Name, "", Rank.DaysLeft(due, today), "responsible"));
-        }
         return items.OrderBy(x => x.Days ?? int.MaxValue).ToList();
     }
 

@@ -1,5 +1,5 @@
 // STAND-IN: a small local replacement for the suite's central server (sign-in token, AI ask,
-// company prompts, improvements, desktop session state, app options, mobile sync, backup-run
+// company prompts, improvements, company people, desktop session state, app options, mobile sync, backup-run
 // reports, health). It holds only the routes the suite's code calls, in the shapes that code reads,
 // and keeps its state in memory. It is not the real server.
 namespace CentralServer;

@@ -15,14 +15,15 @@ public static partial class Routes
 
     static partial void MapAi(WebApplication app)
     {
-        // 009 sends {ra, si}; 010 sends {sessionHandle}. A token is given for any non-empty session.
+        // 009 sends {ra, si}; 010 sends {sessionHandle}. A token is given only for a live session
+        // this stand-in issued at sign-in.
         app.MapPost("/api/v1/auth/token", (JsonElement request) =>
         {
             var session = AiRequest.Text(request, "si") ?? AiRequest.Text(request, "sessionHandle");
-            if (string.IsNullOrWhiteSpace(session))
-                return Results.Json(new { ok = false, reason = "no session" }, statusCode: 401);
+            if (LiveSession(session) is null)
+                return Results.Json(new { ok = false, reason = "session not known" }, statusCode: 401);
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            AiTokens[token] = session;
+            AiTokens[token] = session!;
             return Results.Ok(new { ok = true, token });
         });
 

@@ -1,5 +1,6 @@
 // STAND-IN: the central server's per-app routes (api/v3/apps/{app}/...). Only what the suite calls.
 using System.Collections.Concurrent;
+using System.Text.Json;
 
 namespace CentralServer;
 
@@ -19,6 +20,19 @@ public static partial class Routes
             if (string.IsNullOrWhiteSpace(body.sessionHandle)) return Results.Unauthorized();
             BackupRuns.Enqueue(new BackupRunReport(appSlug, body.sessionHandle, body.ranAtUtc ?? "", body.result ?? ""));
             return Results.Ok(new { ok = true });
+        });
+
+        // 009 ActiveEmployeeDirectory: body {sessionHandle, tenantId, ...} → {tenantId, activeAddresses}:
+        // the login names of the live sessions this stand-in issued in the caller's tenant, less the
+        // users it was told are deleted (DeletedEmailHashes).
+        app.MapPost("/api/v3/apps/customer-mail-ai/people", (JsonElement request) =>
+        {
+            if (LiveSession(AiRequest.Text(request, "sessionHandle")) is not { } caller) return Results.Unauthorized();
+            var now = DateTimeOffset.UtcNow;
+            var addresses = IssuedSessions.Values
+                .Where(s => s.TenantId == caller.TenantId && s.ExpiresAtUtc > now && !IsDeleted(s.UserName))
+                .Select(s => s.UserName).Distinct().Order(StringComparer.Ordinal).ToArray();
+            return Results.Ok(new { tenantId = caller.TenantId, activeAddresses = addresses });
         });
     }
 }

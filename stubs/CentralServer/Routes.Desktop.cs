@@ -38,6 +38,8 @@ public static partial class Routes
                 reloginReason = s.ReloginReason,
                 updateHold = s.UpdateHold,
                 updateHoldCloseAtUtc = s.UpdateHoldCloseAtUtc?.ToString("O"),
+                // A session this stand-in issued to a user it was told is deleted (DeletedEmailHashes).
+                sessionDeleted = IssuedSessions.TryGetValue(handle, out var issued) && IsDeleted(issued.UserName),
             });
         });
 
@@ -70,7 +72,7 @@ public static partial class Routes
 
         // A file leaves the PC (PDF save) only for a request made with a live session this stand-in issued.
         app.MapPost("/api/v3/desktop/file-export-check", (JsonElement body) =>
-            IssuedSessions.TryGetValue(Text(body, "sessionHandle") ?? "", out var expires) && expires > DateTimeOffset.UtcNow
+            LiveSession(Text(body, "sessionHandle")) is not null
                 ? Results.Ok(new { allowed = true, message = "" })
                 : Results.Ok(new { allowed = false, message = "セッションが確かめられません。" }));
     }

@@ -23,7 +23,7 @@ public static partial class Routes
         {
             var owner = ImprovementOwner(request);
             if (owner is null)
-                return Results.Json(new { allowed = false, code = "SESSION_DENIED", message = "session not given" }, statusCode: 403);
+                return Results.Json(new { allowed = false, code = "SESSION_DENIED", message = "session not known" }, statusCode: 403);
             var message = AiRequest.Text(request, "message") ?? "";
             var productId = AiRequest.Text(request, "productId") ?? "";
             if (message.Trim().Length == 0 || productId.Trim().Length == 0)
@@ -54,11 +54,12 @@ public static partial class Routes
         });
     }
 
-    /// <summary>The tenant and user of a request that carries a session (009: sessionHandle, 004: sessionToken).</summary>
+    /// <summary>The tenant and user of a request that carries a live session this stand-in issued
+    /// (009: sessionHandle, 004: sessionToken).</summary>
     static (Guid Tenant, Guid User)? ImprovementOwner(JsonElement request)
     {
         var session = AiRequest.Text(request, "sessionHandle") ?? AiRequest.Text(request, "sessionToken");
-        return !string.IsNullOrWhiteSpace(session)
+        return LiveSession(session) is not null
                && Guid.TryParse(AiRequest.Text(request, "tenantId"), out var tenant)
                && Guid.TryParse(AiRequest.Text(request, "userId"), out var user)
             ? (tenant, user) : null;

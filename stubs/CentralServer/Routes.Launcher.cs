@@ -4,6 +4,8 @@
 // yet answers "nothing known" (no version, no setup, no manual, no notices, no deleted employees,
 // no usage, an empty prompt). It is not the real server.
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace CentralServer;
 
@@ -14,6 +16,10 @@ public static partial class Routes
 
     /// <summary>Mail hashes (SHA-256 hex of the trimmed lower-case address) of employees deleted on other PCs.</summary>
     public static readonly ConcurrentBag<string> DeletedEmailHashes = new();
+
+    /// <summary>Whether the login name's mail hash is among DeletedEmailHashes.</summary>
+    static bool IsDeleted(string userName) => DeletedEmailHashes.Contains(Convert.ToHexStringLower(
+        SHA256.HashData(Encoding.UTF8.GetBytes(userName.Trim().ToLowerInvariant()))), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Notices waiting per session handle; each is handed out once.</summary>
     public static readonly ConcurrentDictionary<string, ConcurrentQueue<string>> MobileNotices = new();

@@ -2,6 +2,8 @@
 // central session plainly from what it is asked: the organisation is the login name's mail
 // domain, the tenant, user and device ids are derived from those names, and the session lasts 12
 // hours. The apps a company has paid for start empty (unpaid); only a test's own call fills PaidApps.
+// The company data folder is the folder named by the CompanyDataFolder setting given at start
+// (e.g. --CompanyDataFolder /path/on/this/machine); without it no folder is returned.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,8 +15,15 @@ public static partial class Routes
     /// <summary>App codes authorised per organisation code; empty unless a test sets them.</summary>
     public static readonly ConcurrentDictionary<string, string[]> PaidApps = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Session handles this stand-in issued, with their expiry.</summary>
-    public static readonly ConcurrentDictionary<string, DateTimeOffset> IssuedSessions = new(StringComparer.Ordinal);
+    /// <summary>A session this stand-in issued: its expiry, the signed-in login name and its tenant.</summary>
+    public sealed record IssuedSession(DateTimeOffset ExpiresAtUtc, string UserName, string TenantId);
+
+    /// <summary>Session handles this stand-in issued.</summary>
+    public static readonly ConcurrentDictionary<string, IssuedSession> IssuedSessions = new(StringComparer.Ordinal);
+
+    /// <summary>The live session this stand-in issued under the handle, or null.</summary>
+    static IssuedSession? LiveSession(string? handle) =>
+        handle is not null && IssuedSessions.TryGetValue(handle, out var s) && s.ExpiresAtUtc > DateTimeOffset.UtcNow ? s : null;
 
     public sealed record SignInRequest(string? UserName, string? DisplayName, string? DeviceName);
 
@@ -29,11 +38,13 @@ public static partial class Routes
             var device = string.IsNullOrWhiteSpace(request.DeviceName) ? "device" : request.DeviceName.Trim();
             var handle = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             var expires = DateTimeOffset.UtcNow.AddHours(12);
-            IssuedSessions[handle] = expires;
+            var tenant = NameGuid("tenant:" + organization);
+            IssuedSessions[handle] = new IssuedSession(expires, userName, tenant);
+            var dataFolder = app.Configuration["CompanyDataFolder"];
             return Results.Ok(new
             {
                 SessionHandle = handle,
-                TenantId = NameGuid("tenant:" + organization),
+                TenantId = tenant,
                 UserId = NameGuid("user:" + userName),
                 DeviceId = NameGuid("device:" + organization + ":" + device),
                 SessionGeneration = 1L,
@@ -43,6 +54,7 @@ public static partial class Routes
                 OrganizationCode = organization,
                 CompanyName = organization,
                 AuthorizedAppCodes = PaidApps.TryGetValue(organization, out var paid) ? paid : [],
+                DataFolder = string.IsNullOrWhiteSpace(dataFolder) ? null : Path.GetFullPath(dataFolder),
             });
         });
     }

@@ -117,7 +117,10 @@ public class ScreenReportBookTests : IDisposable
         await server.StartAsync();
         try
         {
-            var session = new A00ImproveSession(server.Urls.First(), "handle", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+            using var http = new HttpClient();
+            var central = (await LandeRia.Wpf.CentralSignIn.SignInAsync(http, server.Urls.First(),
+                new LandeRia.Storage.StoredUser { UserName = "sales@jalvovo.example.test" }, "PC-1", default))!;
+            var session = new A00ImproveSession(server.Urls.First(), central.SessionHandle, central.TenantId, central.UserId, central.DeviceId);
             IReleaseImprovePort sender = new A00ImprovePort(session, "販売", "1.0");
             var identity = new ReleaseImproveIdentity(session.TenantId, session.UserId, "sales", "受注入力");
             var id = sender.GetOrCreateImprovementId(identity);

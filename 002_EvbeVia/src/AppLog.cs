@@ -24,6 +24,13 @@ public static class AppLog
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
+    /// <summary>記録を開きます（管理者の設定の［操作の記録を見る］）。</summary>
+    public static void Open()
+    {
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(FilePath) { UseShellExecute = true }); }
+        catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { Error("記録を開く", e); }
+    }
+
     public static void Error(string where, Exception? e) =>
         Write("エラー：" + where + "：" + (e is null ? "不明" : e.GetType().Name + " " + e.Message));
 }

@@ -1,12 +1,11 @@
 using AltaRo.Wpf;
-using LandeRia;
 using LandeRia.Storage;
 
 namespace EvbeVia;
 
 /// <summary>
 /// 管理者の設定（BrilevioAdminWindow）の「認証設定」を、共通ログインの名簿（landeria.db の login_policy）に読み書きします。
-/// 失敗回数とロックの分は LoginPolicy が受け付ける範囲だけ。保存は読んだ時の版が今の版と同じ時だけ通し、
+/// 失敗回数とロックの分は画面と同じ 1～100 回・1～10080 分（サインインでは LoginPolicy の範囲に収めて使う）。保存は読んだ時の版が今の版と同じ時だけ通し、
 /// 同じ OperationId の二度目は保存済み（Replayed）と答えます。行の読み書きは LandeRia の LoginPolicyStore（サインインも同じ行を使う）。
 /// </summary>
 public sealed class LoginPolicyGateway(AuthDatabase database, bool canWrite) : IAuthenticationPolicyUiGateway
@@ -20,12 +19,9 @@ public sealed class LoginPolicyGateway(AuthDatabase database, bool canWrite) : I
     public AuthenticationPolicyUiSaveResult Save(AuthenticationPolicyUiSaveRequest request)
     {
         if (!CanWrite) return new(false, false, false, Read(), "認証設定を変える権限がありません。");
-        LoginPolicy policy;
-        try { policy = new LoginPolicy { MaxFailedAttempts = request.MaxFailedAttempts, LockMinutes = request.LockoutMinutes }; }
-        catch (ArgumentOutOfRangeException)
-        {
-            return new(false, false, false, Read(), "失敗の回数は 3～20 回、ロックは 5～120 分で入れてください。");
-        }
+        // 管理者の設定の画面が出して確かめる範囲（1～100 回、1～10080 分）。
+        if (request.MaxFailedAttempts is < 1 or > 100 || request.LockoutMinutes is < 1 or > 10080)
+            return new(false, false, false, Read(), "失敗の回数は 1～100 回、ロックは 1～10080 分で入れてください。");
         var store = new LoginPolicyStore(database);
         using var connection = database.Open();
         using var transaction = connection.BeginTransaction(deferred: false);
@@ -38,8 +34,8 @@ public sealed class LoginPolicyGateway(AuthDatabase database, bool canWrite) : I
             || request.ExpectedLockoutPolicyVersion != current.LockoutPolicyVersion)
             return new(false, false, false, current, "ほかの所で認証設定が変わりました。開き直してから、もう一度保存してください。");
 
-        var lockoutChanged = policy.MaxFailedAttempts != current.MaxFailedAttempts || policy.LockMinutes != current.LockoutMinutes;
-        var next = new AuthenticationPolicyUiState(request.RequireMfa, policy.MaxFailedAttempts, policy.LockMinutes,
+        var lockoutChanged = request.MaxFailedAttempts != current.MaxFailedAttempts || request.LockoutMinutes != current.LockoutMinutes;
+        var next = new AuthenticationPolicyUiState(request.RequireMfa, request.MaxFailedAttempts, request.LockoutMinutes,
             current.AuthPolicyVersion + 1,
             current.MfaPolicyVersion + (request.RequireMfa != current.RequireMfa ? 1 : 0),
             current.LockoutPolicyVersion + (lockoutChanged ? 1 : 0));

@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using LandeRia;
+using LandeRia.Storage;
 
 namespace EvbeVia;
 
@@ -28,54 +30,60 @@ static class SmallWindow
     public static string? Handle => SessionGate.Handle?.Invoke();
 }
 
-/// <summary>自分のパスワードを変えます（POST api/v3/desktop/password）。</summary>
+/// <summary>
+/// 自分のパスワードを変えます。今のパスワードは共通ログインの確かめ（DatabaseLogin：サインインと同じ名簿・同じ止め方）で確かめ、
+/// 新しいものはパスワードのきまり（PasswordRule）に合う時だけ landeria.db に残します（UserRepository.ChangePassword）。
+/// </summary>
 public static class ChangeOwnPassword
 {
-    public const string Path = "api/v3/desktop/password";
+    /// <summary>サインインした人と、その名簿（玄関がサインインの後に決めます）。</summary>
+    public static (AuthDatabase Database, StoredUser User)? SignedIn { get; set; }
 
     public static void Open(Window owner)
     {
+        if (SignedIn is not { } signedIn) return;
+        // 窓を開いている間は一つの確かめを使うので、続けて間違えるとサインインと同じきまりで止まる。
+        var login = new DatabaseLogin(signedIn.Database);
         var (window, panel) = SmallWindow.Make(owner, "パスワードを変える");
         SmallWindow.Label(panel, "今のパスワード");
         var current = new PasswordBox(); panel.Children.Add(current);
-        SmallWindow.Label(panel, "新しいパスワード");
+        SmallWindow.Label(panel, "新しいパスワード（" + PasswordRule.案内(signedIn.User.Role) + "）");
         var next = new PasswordBox(); panel.Children.Add(next);
         SmallWindow.Label(panel, "新しいパスワード（もう一度）");
         var again = new PasswordBox(); panel.Children.Add(again);
         var save = SmallWindow.Button(panel, "変える");
-        save.Click += async (_, _) =>
+        save.Click += (_, _) =>
         {
             if (next.Password != again.Password)
             {
                 MessageBox.Show(window, "新しいパスワードが二つで違います。", window.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            save.IsEnabled = false;
-            try
+            var problems = Change(login, signedIn.Database, signedIn.User, current.Password, next.Password);
+            if (problems.Count == 0)
             {
-                using var http = ServerHttp.Create(TimeSpan.FromSeconds(15));
-                using var r = await http.PostAsJsonAsync(Path, new { handle = SmallWindow.Handle, currentPassword = current.Password, newPassword = next.Password });
-                var answer = await r.Content.ReadFromJsonAsync<Answer>();
-                if (r.IsSuccessStatusCode && answer?.Ok == true)
-                {
-                    AppLog.Write("パスワード：変えた");
-                    MessageBox.Show(window, "パスワードを変えました。", window.Title, MessageBoxButton.OK, MessageBoxImage.Information);
-                    window.Close();
-                    return;
-                }
-                MessageBox.Show(window, answer?.Message ?? "変えられませんでした。", window.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                AppLog.Write("パスワード：変えた");
+                MessageBox.Show(window, "パスワードを変えました。", window.Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                window.Close();
+                return;
             }
-            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
-            {
-                AppLog.Error("パスワード", e);
-                MessageBox.Show(window, "サーバーにつながりません。少し待ってから、もう一度。", window.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-            save.IsEnabled = true;
+            MessageBox.Show(window, string.Join("\n", problems), window.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
         };
         window.ShowDialog();
     }
 
-    sealed record Answer(bool Ok, string? Message);
+    /// <summary>変えられなかった理由。変えた時は空。</summary>
+    public static IReadOnlyList<string> Change(DatabaseLogin login, AuthDatabase database, StoredUser user, string current, string next)
+    {
+        var checkedIn = login.Login(user.UserName, current, out _);
+        if (checkedIn.Result != LoginResult.Success)
+            return [checkedIn.PublicResult == LoginResult.Locked
+                ? "続けて間違えたため、しばらく変えられません。時間をおいてからお試しください。"
+                : "今のパスワードが違います。"];
+        var problems = PasswordRule.調べる(next, user.UserName, user.Role);
+        if (problems.Count == 0) new UserRepository(database).ChangePassword(user.Id, next);
+        return problems;
+    }
 }
 
 /// <summary>自分の AI への頼み方（POST api/v3/ai-prompts/own/read で読み、PUT api/v3/ai-prompts/own で残す）。</summary>
@@ -118,10 +126,21 @@ public static class MyAiPrompt
     sealed record Prompt(string? Text);
 }
 
-/// <summary>自分が出した AI へのお願い（改善の依頼）の一覧（POST api/v3/improvements/own/search）。</summary>
+/// <summary>自分が出した AI へのお願い（改善の依頼）の一覧（POST api/v3/improvements/own/search、送る形は QuestionButton と同じ）。</summary>
 public static class AiRequestsUi
 {
     public const string Path = "api/v3/improvements/own/search";
+
+    /// <summary>玄関から出した自分の依頼。中央の会期が無い・読めない時は null。</summary>
+    public static async Task<List<Item>?> ReadAsync(HttpClient http, LandeRia.Wpf.CentralSessionContext? central)
+    {
+        if (central is null) return null;
+        using var r = await http.PostAsJsonAsync(Path, new
+        {
+            central.SessionHandle, central.TenantId, central.UserId, central.DeviceId, QuestionButton.ProductId
+        });
+        return r.IsSuccessStatusCode ? await r.Content.ReadFromJsonAsync<List<Item>>() : null;
+    }
 
     public static async void OpenStaff(Window owner)
     {
@@ -132,10 +151,9 @@ public static class AiRequestsUi
         try
         {
             using var http = ServerHttp.Create(TimeSpan.FromSeconds(10));
-            using var r = await http.PostAsJsonAsync(Path, new { handle = SmallWindow.Handle });
-            var items = r.IsSuccessStatusCode ? await r.Content.ReadFromJsonAsync<List<Item>>() : null;
+            var items = await ReadAsync(http, LandeRia.Wpf.BrilevioLoginWindow.LastCentralSession);
             foreach (var i in items ?? [])
-                list.Items.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, Text = (i.Title ?? i.ImprovementId) + "：" + i.Status + (string.IsNullOrEmpty(i.AdminReply) ? "" : "\n" + i.AdminReply) });
+                list.Items.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, Text = (i.Body ?? i.ImprovementId) + "：" + i.Status + (string.IsNullOrEmpty(i.AdminReply) ? "" : "\n" + i.AdminReply) });
             if (list.Items.Count == 0) list.Items.Add(items is null ? "読めませんでした。" : "まだありません。");
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
@@ -145,7 +163,7 @@ public static class AiRequestsUi
         }
     }
 
-    sealed record Item(string ImprovementId, string? Title, string? Status, string? AdminReply);
+    public sealed record Item(string ImprovementId, string? Body, string? Status, string? AdminReply);
 }
 
 /// <summary>更新で困った時の AI の手伝い（POST api/v1/auth/token → POST api/v1/ai/ask）。</summary>
@@ -153,27 +171,32 @@ public static class RescueEntry
 {
     public const string Instruction = "IXVOFEN の更新や起動で困っている人に、やさしく、順に手順を示してください。";
 
-    public static Task OpenAsync(Window owner)
+    /// <summary>AI の窓を開きます。<paramref name="ask"/> があれば、それを入れて聞きます。</summary>
+    public static Task OpenAsync(Window owner, string? ask = null)
     {
         var (window, panel) = SmallWindow.Make(owner, "AIレスキュー");
         SmallWindow.Label(panel, "困っていることを書いてください（出た知らせの文など）。");
         var question = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 100, MaxWidth = 480 };
         panel.Children.Add(question);
-        var ask = SmallWindow.Button(panel, "聞く");
+        var askButton = SmallWindow.Button(panel, "聞く");
         var reply = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120, MaxWidth = 480, Margin = new Thickness(0, 10, 0, 0) };
         panel.Children.Add(reply);
-        ask.Click += async (_, _) =>
+        async Task Ask()
         {
-            ask.IsEnabled = false;
+            askButton.IsEnabled = false;
             reply.Text = "聞いています…";
             reply.Text = await AskAsync(question.Text + "\n（版：" + (SharedUpdate.InstalledVersion(Environment.ProcessPath ?? "") ?? "不明") + "）");
-            ask.IsEnabled = true;
-        };
+            askButton.IsEnabled = true;
+        }
+        askButton.Click += async (_, _) => await Ask();
         window.Show();
-        return Task.CompletedTask;
+        if (string.IsNullOrWhiteSpace(ask)) return Task.CompletedTask;
+        question.Text = ask;
+        return Ask();
     }
 
-    static async Task<string> AskAsync(string body)
+    /// <summary>中央の会期で通行証をもらい、AI に聞きます。答え、または聞けなかった訳を返します。</summary>
+    public static async Task<string> AskAsync(string body)
     {
         try
         {

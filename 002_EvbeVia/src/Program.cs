@@ -321,6 +321,7 @@ public static partial class Program
 
             var database = new AuthDatabase(auth);
             database.Initialize();
+            ChangeOwnPassword.SignedIn = (database, user);
 
             var authority = new SqliteAuthSessionAuthority(database);
             var handles = new List<IssuedAuthSession>();
@@ -609,14 +610,18 @@ public static partial class Program
                 }
             }
 
-            // 押したアプリを、引き継ぎ（会期）を渡して起こす。渡した会期は閉じる時に取り消す。
+            // 押したアプリを、引き継ぎ（会期）を渡して起こし、見張る。渡した会期は閉じる時に取り消す。
             void LaunchCore(string id, string? 開く)
             {
+                // PC診断は、引き継ぎで渡す中央の利用者（印の名）と開いた時刻を控え、閉じた時に印を確かめる。
+                var 診断の回 = DesktopLoginContract.AppCodeOf(id) == "pc-diagnostic"
+                    ? new PcDiagnosticDone.Launch(BrilevioLoginWindow.LastCentralSession?.UserId ?? Guid.Empty, DateTime.UtcNow)
+                    : null;
                 var (issued, child) = AppInstallPlaces.Launch(manifest, AppContext.BaseDirectory, authority, user.Id, id,
                     BrilevioLoginWindow.LastCentralSession, 開く);
                 handles.Add(issued);
                 if (id == "brilevio.progressboard") { pmHandles.Add(issued); pmProcs.Add(child); }
-                AppLog.Write($"起動：{id} を起こした（番号 {child.Id}）");
+                見張る(child, id, 診断の回);
             }
 
             /// <summary>

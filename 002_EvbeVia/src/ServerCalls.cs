@@ -95,10 +95,29 @@ public static class ShareCredentials
     }
 }
 
-/// <summary>当社への質問（POST api/v3/improvements）。どの窓でも F1 で開きます。</summary>
+/// <summary>
+/// 当社への質問（POST api/v3/improvements）。どの窓でも F1 で開きます。送る形は、ほかのアプリの改善の依頼
+/// （009 の A08ImprovementClient）と同じ：中央の会期（ハンドル・テナント・利用者・端末）と、製品・画面・種別・本文。
+/// </summary>
 public static class QuestionButton
 {
     public const string Path = "api/v3/improvements";
+
+    /// <summary>玄関の製品名（サーバーが玄関の更新・AI に使う呼び名と同じ）。</summary>
+    public const string ProductId = "desktop";
+
+    /// <summary>質問を送ります。中央の会期が無い時は送らずに false。</summary>
+    public static async Task<bool> SendAsync(HttpClient http, LandeRia.Wpf.CentralSessionContext? central, string screenId, string title, string body)
+    {
+        if (central is null) return false;
+        using var r = await http.PostAsJsonAsync(Path, new
+        {
+            central.SessionHandle, central.TenantId, central.UserId, central.DeviceId,
+            OperationId = Guid.NewGuid().ToString("D"), ProductId, ScreenId = screenId, OccurredAtUtc = DateTime.UtcNow,
+            Category = "質問", Message = "【" + title + "】\n" + body
+        });
+        return r.IsSuccessStatusCode;
+    }
 
     public static void Install() =>
         EventManager.RegisterClassHandler(typeof(Window), UIElement.KeyDownEvent,
@@ -128,8 +147,8 @@ public static class QuestionButton
             try
             {
                 using var http = ServerHttp.Create(TimeSpan.FromSeconds(15));
-                using var r = await http.PostAsJsonAsync(Path, new { handle = SessionGate.Handle?.Invoke(), screenId, title, body = text.Text });
-                if (!r.IsSuccessStatusCode) throw new HttpRequestException(r.StatusCode.ToString());
+                if (!await SendAsync(http, LandeRia.Wpf.BrilevioLoginWindow.LastCentralSession, screenId, title, text.Text))
+                    throw new HttpRequestException("not sent");
                 MessageBox.Show(window, "送りました。", window.Title, MessageBoxButton.OK, MessageBoxImage.Information);
                 window.Close();
             }

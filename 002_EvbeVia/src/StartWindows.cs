@@ -61,7 +61,14 @@ public sealed class BrilevioAdminTopWindow : Window
         panel.Children.Add(契約);
         // 管理者の設定（保存先・バックアップ・認証設定など）。認証設定は共通ログインの名簿に残す。
         var settings = new Button { Content = "管理者の設定", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 10), Padding = new Thickness(12, 4, 12, 4) };
-        settings.Click += (_, _) => BrilevioAdminWindow.Open(SettingsAppName, this, new LoginPolicyGateway(database, user.Role == UserRole.Admin));
+        settings.Click += (_, _) =>
+        {
+            var admin = new BrilevioAdminWindow(SettingsAppName, new LoginPolicyGateway(database, user.Role == UserRole.Admin)) { Owner = this };
+            // ［操作の記録を見る］は玄関の記録、AI の［送る］は玄関の AI（AIレスキュー）へ。AI の作業場所は玄関には無い。
+            admin.OpenAuditRequested += (_, _) => AppLog.Open();
+            admin.AiChatSendRequested += (_, text) => RescueEntry.OpenAsync(admin, text);
+            admin.ShowDialog();
+        };
         panel.Children.Add(settings);
         foreach (var app in apps)
         {

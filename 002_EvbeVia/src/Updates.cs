@@ -77,7 +77,7 @@ public static class DesktopUpdate
             var start = new ProcessStartInfo(setup) { UseShellExecute = false };
             start.ArgumentList.Add("/update");
             start.ArgumentList.Add(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            SharedUpdate.LastStarted = Process.Start(start);
+            Process.Start(start)?.Dispose();
             Application.Current?.Shutdown();
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException

@@ -9,8 +9,15 @@ namespace LandeRia.Storage;
 public sealed record StoredLoginPolicy(bool RequireMfa, int MaxFailedAttempts, int LockMinutes,
     int AuthVersion, int MfaVersion, int LockoutVersion, string? LastOperationId = null)
 {
-    /// <summary>The limits that sign-in uses; LoginPolicy's ranges apply.</summary>
-    public LoginPolicy ToLoginPolicy() => new() { MaxFailedAttempts = MaxFailedAttempts, LockMinutes = LockMinutes };
+    /// <summary>
+    /// The limits that sign-in uses. The admin window saves 1–100 attempts and 1–10080 minutes, while
+    /// LoginPolicy takes 3–20 and 5–120, so a saved value outside those applies at their nearest end.
+    /// </summary>
+    public LoginPolicy ToLoginPolicy() => new()
+    {
+        MaxFailedAttempts = Math.Clamp(MaxFailedAttempts, 3, 20),
+        LockMinutes = Math.Clamp(LockMinutes, 5, 120),
+    };
 }
 
 public sealed class LoginPolicyStore(AuthDatabase db)

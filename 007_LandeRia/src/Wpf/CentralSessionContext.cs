@@ -122,7 +122,9 @@ public static class DesktopLoginContract
 
 /// <summary>
 /// Asks the central sign-in service for the signed-in user's central session
-/// (POST {server}/api/v3/desktop/sign-in).
+/// (POST {server}/api/v3/desktop/sign-in). The request names the user and the device, the codes
+/// (DesktopLoginContract.AppCodeOf) of the desktop apps the session is asked for — the codes the
+/// answer's AuthorizedAppCodes are given in — and the desktop's version.
 /// </summary>
 public static class CentralSignIn
 {
@@ -132,10 +134,14 @@ public static class CentralSignIn
 
     /// <summary>Null when the server refuses; network errors are thrown to the caller.</summary>
     public static async Task<CentralSessionContext?> SignInAsync(HttpClient http, string serverUrl, StoredUser user,
-        string deviceName, CancellationToken cancellationToken)
+        string deviceName, CancellationToken cancellationToken, IEnumerable<string>? appIds = null, string? appVersion = null)
     {
         using var response = await http.PostAsJsonAsync(serverUrl.TrimEnd('/') + "/" + Path,
-            new { user.UserName, user.DisplayName, DeviceName = deviceName }, Json, cancellationToken).ConfigureAwait(false);
+            new
+            {
+                user.UserName, user.DisplayName, DeviceName = deviceName,
+                AppCodes = (appIds ?? []).Select(DesktopLoginContract.AppCodeOf).Distinct().ToArray(), AppVersion = appVersion,
+            }, Json, cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) return null;
         var dto = await response.Content.ReadFromJsonAsync<BrilevioCentralSessionDto>(Json, cancellationToken).ConfigureAwait(false);
         return dto is null ? null : CentralSessionContext.FromDto(dto);

@@ -132,6 +132,28 @@ public class LauncherTests
         Assert.Equal(IdleReloginWatch.Step.Keep, IdleReloginWatch.Decide(null, now, false));
     }
 
+    [Fact]
+    public void OwnPasswordChange_ChecksTheCurrentPasswordAndTheRules_ThenSignInTakesOnlyTheNewOne()
+    {
+        var root = Directory.CreateTempSubdirectory("evbevia-pass-").FullName;
+        try
+        {
+            var db = new AuthDatabase(root);
+            db.Initialize();
+            var user = new UserRepository(db).Create("staff@example.test", "Staff", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
+            var login = new DatabaseLogin(db);
+
+            Assert.Equal(["今のパスワードが違います。"], ChangeOwnPassword.Change(login, db, user, "Wrong-Horse-9", "Better-Horse-12"));
+            Assert.NotEmpty(ChangeOwnPassword.Change(login, db, user, "Correct-Horse-9", "short"));
+            Assert.Empty(ChangeOwnPassword.Change(login, db, user, "Correct-Horse-9", "Better-Horse-12"));
+
+            var after = new DatabaseLogin(db);
+            Assert.Equal(LoginResult.Success, after.Login("staff@example.test", "Better-Horse-12", out _).Result);
+            Assert.Equal(LoginResult.WrongPassword, after.Login("staff@example.test", "Correct-Horse-9", out _).Result);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
     sealed class Answer(string path, string json) : HttpMessageHandler
     {
         public int Calls;
@@ -229,12 +251,15 @@ public class LoginPolicyGatewayTests
             var stale = gateway.Save(save with { MaxFailedAttempts = 7, OperationId = Guid.NewGuid() });
             Assert.False(stale.Committed || stale.Replayed);
             Assert.Equal(5, gateway.Read().MaxFailedAttempts);
-            Assert.False(gateway.Save(new(true, 100, 60, 1, 1, 1, Guid.NewGuid())).Committed);
+            // The admin window's bounds: 1–100 attempts, 1–10080 minutes.
+            Assert.False(gateway.Save(new(true, 101, 60, 1, 1, 1, Guid.NewGuid())).Committed);
+            Assert.False(gateway.Save(new(true, 5, 10081, 1, 1, 1, Guid.NewGuid())).Committed);
             Assert.False(new LoginPolicyGateway(db, false).Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid())).Committed);
-            var next = gateway.Save(new(true, 3, 60, 1, 1, 1, Guid.NewGuid()));
-            Assert.Equal(new AuthenticationPolicyUiState(true, 3, 60, 2, 1, 2), next.Current);
+            var next = gateway.Save(new(true, 1, 10080, 1, 1, 1, Guid.NewGuid()));
+            Assert.Equal(new AuthenticationPolicyUiState(true, 1, 10080, 2, 1, 2), next.Current);
 
-            // The saved policy governs sign-in (the login window's DatabaseLogin over landeria.db): the 3rd wrong password locks.
+            // The saved policy governs sign-in (the login window's DatabaseLogin over landeria.db) within the login
+            // core's own limits: 1 attempt applies as 3, so the 3rd wrong password locks.
             new UserRepository(db).Create("bob@example.test", "Bob", UserRole.User, "Correct-Horse-9", DateTime.UtcNow);
             var login = new DatabaseLogin(db);
             login.Login("bob@example.test", "wrong", out _);
@@ -242,6 +267,32 @@ public class LoginPolicyGatewayTests
             Assert.Equal(LoginResult.Locked, login.Login("bob@example.test", "wrong", out _).Result);
         }
         finally { Directory.Delete(root, true); }
+    }
+}
+
+/// <summary>Sets IXVOFEN_TEST_LOCAL, so it runs in the collection that owns that variable.</summary>
+[Collection(Suite.Tests.P006_AltaRo.AltaRoRoot.Name)]
+public class PcDiagnosticWatchTests
+{
+    [Fact]
+    public void ADiagnosticRun_IsFinishedOnlyWhenTheDiagnosticWroteItsMarkDuringALongEnoughRun()
+    {
+        using var root = new Suite.Tests.P006_AltaRo.AltaRoRoot();
+        var user = Guid.NewGuid();
+        var run = new PcDiagnosticDone.Launch(user, DateTime.UtcNow.AddMinutes(-1));
+        var mark = PcDiagnosticDone.MarkPath(user);
+        // The launcher looks where the diagnostic (001) writes its mark for the user it was handed.
+        Assert.Equal(Path.Combine(A12.PcDiagnostic.DiagnosticDoneMark.DefaultFolder(
+            Environment.GetEnvironmentVariable(A12.PcDiagnostic.DiagnosticDoneMark.TestLocalEnvName)),
+            A12.PcDiagnostic.DiagnosticDoneMark.FileName(user)), mark);
+        Assert.False(PcDiagnosticDone.CheckFinished(run, DateTime.UtcNow, true));
+
+        Directory.CreateDirectory(Path.GetDirectoryName(mark)!);
+        File.WriteAllText(mark, "調べ終えた日時=2026-12-13T09:00:00+09:00");
+        Assert.True(PcDiagnosticDone.CheckFinished(run, DateTime.UtcNow, true));
+        Assert.False(PcDiagnosticDone.CheckFinished(run, DateTime.UtcNow, false));
+        Assert.False(PcDiagnosticDone.CheckFinished(run with { StartedUtc = DateTime.UtcNow.AddMinutes(1) }, DateTime.UtcNow.AddMinutes(2), true));
+        Assert.False(PcDiagnosticDone.CheckFinished(run with { UserId = Guid.Empty }, DateTime.UtcNow, true));
     }
 }
 
@@ -276,6 +327,50 @@ public class LauncherServerTests
         {
             CentralServer.Routes.DesktopVersions.Clear();
             Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, before);
+            await server.StopAsync();
+        }
+    }
+
+    static async Task<CentralSessionContext> SignInAsync(string serverUrl, string userName)
+    {
+        using var http = new HttpClient();
+        return (await CentralSignIn.SignInAsync(http, serverUrl, new StoredUser { UserName = userName, DisplayName = "Staff" }, "PC-1", CancellationToken.None))!;
+    }
+
+    [Fact]
+    public async Task AQuestionSentWithF1_ComesBackInTheOwnRequestsList_UnderTheSignedInSession()
+    {
+        var server = CentralServer.Program.Build(["--urls", "http://127.0.0.1:0"]);
+        await server.StartAsync();
+        try
+        {
+            var central = await SignInAsync(server.Urls.First(), "asker@launcher-questions.test");
+            using var http = new HttpClient { BaseAddress = new Uri(server.Urls.First() + "/") };
+            Assert.True(await QuestionButton.SendAsync(http, central, "L10", "IXVOFEN メニュー", "メニューが開きません"));
+            var item = Assert.Single((await AiRequestsUi.ReadAsync(http, central))!);
+            Assert.Contains("メニューが開きません", item.Body);
+            Assert.Equal("Open", item.Status);
+        }
+        finally { await server.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task TheAdminAiChat_AsksTheAiWithATokenForTheSignedInSession()
+    {
+        var server = CentralServer.Program.Build(["--urls", "http://127.0.0.1:0"]);
+        await server.StartAsync();
+        var before = (Environment.GetEnvironmentVariable(NwsSettings.ServerUrlVariable), SessionGate.Handle);
+        try
+        {
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, server.Urls.First());
+            var central = await SignInAsync(server.Urls.First(), "admin@launcher-chat.test");
+            SessionGate.Handle = () => central.SessionHandle;
+            Assert.Contains("保存先を変えたい", await RescueEntry.AskAsync("保存先を変えたい"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(NwsSettings.ServerUrlVariable, before.Item1);
+            SessionGate.Handle = before.Handle;
             await server.StopAsync();
         }
     }

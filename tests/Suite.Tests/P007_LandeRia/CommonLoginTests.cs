@@ -90,6 +90,31 @@ public sealed class CommonLoginTests : IDisposable
         }
     }
 
+    private sealed class Capture : HttpMessageHandler
+    {
+        public string? Body;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            Body = await request.Content!.ReadAsStringAsync(cancel);
+            return new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+        }
+    }
+
+    [Fact]
+    public async Task TheDesktopSignInNamesTheUserTheDeviceTheAppCodesAndTheVersion()
+    {
+        var (_, user) = StoredAccount();
+        var capture = new Capture();
+        using var http = new HttpClient(capture);
+        Assert.Null(await CentralSignIn.SignInAsync(http, "http://server.invalid/", user, "PC-1", CancellationToken.None,
+            ["brilevio.progressboard", "brilevio.customer-mail-ai", "brilevio.pc-diagnostic"], "A01.0012.A0001"));
+        var sent = JsonDocument.Parse(capture.Body!).RootElement;
+        Assert.Equal(("alice@example.test", "Alice", "PC-1", "A01.0012.A0001"), (sent.GetProperty("userName").GetString(),
+            sent.GetProperty("displayName").GetString(), sent.GetProperty("deviceName").GetString(), sent.GetProperty("appVersion").GetString()));
+        Assert.Equal(["project-management", "customer-mail-ai", "pc-diagnostic"],
+            sent.GetProperty("appCodes").EnumerateArray().Select(c => c.GetString()));
+    }
+
     [Fact]
     public void IsStillAuthorizedTurnsFalseWhenTheAppPermissionIsTakenOrTheSessionRevoked()
     {

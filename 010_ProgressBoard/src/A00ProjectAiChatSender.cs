@@ -55,7 +55,7 @@ public sealed class A00ProjectAiChatSender : IProjectAiChatSender
                 {
                     Content = JsonContent.Create(new
                     {
-                        instruction = Instruction,
+                        instruction = AdminAiWishStore.指示に足す(Instruction),
                         body = BodyFor(project, question),
                         images = (images ?? Array.Empty<ProjectAiImage>()).Select(image => new { mediaType = image.MediaType, base64 = image.Base64 }).ToArray(),
                         appCode = AppCode

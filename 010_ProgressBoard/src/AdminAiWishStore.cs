@@ -160,4 +160,14 @@ public sealed class AdminAiWishStore
         // text.
         return 文章.ToString().TrimEnd();
     }
+
+    /// <summary>
+    /// AIに渡す指示文の頭に、会社のお願い（プロジェクト管理の置き場の AIへのお願い.json）を積む。
+    /// お願いが無ければ指示文のまま。
+    /// </summary>
+    public static string 指示に足す(string 指示)
+    {
+        var 足す文 = new AdminAiWishStore(置き場(AltaRo.NwsPaths.SharedDataFolder("プロジェクト管理"))).AIへ渡す文();
+        return 足す文.Length == 0 ? 指示 : 足す文 + "\r\n\r\n" + 指示;
+    }
 }

@@ -38,6 +38,8 @@ public static class AiGate
             return Task.FromResult(new AltaRo.IxvoFenClient.Reply(false, "", stopReason));
         }
 
+        // 管理者のお願い（AIへのお願い.json）は、送る指示文の頭に積む。
+        request = AdminAiWishStore.指示に足す(request);
         // No cancellation token is passed, so a started request cannot be cancelled from here.
         return client.聞くAsync(request, body, default);
     }
@@ -110,6 +112,8 @@ public static class AiGate
     /// <summary>★起動時に、通行証をもらえるかを確かめておく。</summary>
     public static async Task 用意するAsync(string user, string sessionToken)
     {
+        // 使った分は、上限を確かめるときと同じ名前（VisibilityLogic.SignedInUser）で残す。
+        if (VisibilityLogic.SignedInUser is { Length: > 0 } 表示名) user = 表示名;
         try
         {
             var 中身 = AltaRo.IxvoFenClient.For("プロジェクト管理");

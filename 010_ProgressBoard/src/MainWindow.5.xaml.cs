@@ -74,8 +74,13 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
     /// <summary>The task an event was made for (its schedule), or null for a plain event.</summary>
     internal static Guid? WeekStripTask(CalendarEvent item) => item.TaskId == Guid.Empty ? null : item.TaskId;
 
-    /// <summary>The secretary keeps its own items beside the shared data.</summary>
-    internal Secretary.SecretaryWindow CreateSecretaryWindow() => new(BesideData("秘書"));
+    /// <summary>
+    /// The secretary keeps each signed-in person's items in their own folder beside the shared data;
+    /// its plans go on the shared calendar as that person's, as the calendar screen enters them.
+    /// </summary>
+    internal Secretary.SecretaryWindow CreateSecretaryWindow() => new(
+        Secretary.SecretaryBook.FolderOf(BesideData("秘書"), ReadMarks.SignedInUserKey, CurrentPerson),
+        new Secretary.SecretaryCalendar(BesideData("カレンダー.json"), new Application.Scheduling.ScheduleActor(App.User?.Id ?? 0, CurrentPerson)));
 
     internal static MainWindow? Instance { get; private set; }
 

@@ -528,13 +528,10 @@ public partial class MainWindow
                 original,
                 steps,
                 draft.Name,
-                edited =>
-                {
-                    // The created hierarchy is copied onto the original, and the callback always
-                    // reports success.
-                    ProjectHierarchyCompatibility.CopyHierarchy(edited, original);
-                    return Task.FromResult(true);
-                },
+                // The created L is saved the way M and S are: added to the project as it is on
+                // disk inside CommitBoardAsync, which then brings the original up to date.
+                async edited => (await CommitBoardAsync(original,
+                    latest => HierarchyTaskMutationUseCase.AddMajor(latest, original, edited, steps))).Ok,
                 CancellationToken.None,
                 enrich: added =>
                 {

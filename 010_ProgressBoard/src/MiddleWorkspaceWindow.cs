@@ -160,7 +160,7 @@ public sealed class MiddleWorkspaceWindow : Window, IProjectOwnedWindow
                 .WithCard(project, "S", x.Name, x.Responsible, x.Participants.Count, x.DueDate, string.IsNullOrWhiteSpace(x.Importance) ? importance : x.Importance, middle.Priority, x.State, x.CreatedAt)
                 with { PeriodNote = PlannedPeriod.SmallOutside(middle, x) ? "期間外" : "", Deleted = x.Deleted }).ToList(),
             "Mタスク", HierarchyScreenData.Files(project, middleId),
-            middle.SmallTasks.Count >= 20);
+            middle.SmallTasks.Count >= ProjectHierarchyCompatibility.SmallTaskLimit);
         ProjectExplorerBuilder.Render(view.ExplorerPanel, project, steps, ProjectExplorerSelection.Middle(middleId), Explorer_Click, "SCR-010");
         stateUi?.Show();
         extrasUi?.Show();

@@ -32,7 +32,8 @@ public static class QuickReply
     public static string AceName(string appName) => AltaRo.NwsNames.Current(appName).Primary;
 
     /// <summary>
-    /// 答えを書き込む。requests があれば、頼んだ人へのお願いとして残し、それを返す。
+    /// 答えを書き込む。requests があり、相談や AI の助けを求める答えなら、頼んだ人へのお願い
+    /// （AI相談の種類）として残し、それを返す。ほかの答えはお願いを残さない。
     /// </summary>
     public static ScheduleRequest? Apply(TaskData task, QuickReplyKind kind, string speaker, DateTime today,
         RequestLogic? requests, string reason, string when, string appName)
@@ -46,7 +47,9 @@ public static class QuickReply
         MarkReplied(task, speaker);
         task.Chat.Add(message);
         task.Touch();
-        return requests?.Create(kind.ToString(), speaker, asker, task.Id, task.DueDate, when ?? "", text);
+        return kind == QuickReplyKind.相談したい || AceHelps(kind)
+            ? requests?.Create(ProductKinds.AiHelp, speaker, asker, task.Id, task.DueDate, when ?? "", text)
+            : null;
     }
 
     /// <summary>返事の期限を過ぎても、この人がまだ返していない発言。</summary>

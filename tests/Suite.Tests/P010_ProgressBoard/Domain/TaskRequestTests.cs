@@ -36,4 +36,22 @@ public sealed class TaskRequestTests
         Assert.True(QuickReply.NeedsDate(QuickReplyKind.迷っています));
         Assert.False(QuickReply.AceHelps(QuickReplyKind.了解));
     }
+
+    [Fact]
+    public void AQuickReplyAskingForHelpIsLeftAsARequestToTheAsker()
+    {
+        var requests = new RequestLogic(Path.Combine(Directory.CreateTempSubdirectory("p010-ask").FullName, "お願い.json"));
+        var task = new TaskData { Id = "t2", Subject = "配管の手配", RequestedBy = "佐藤", Assignee = "田中", DueDate = "2026-12-20" };
+        var ask = ChatMessage.New("佐藤", "手配できますか");
+        ask.NeedsReply = true;
+        task.Chat.Add(ask);
+
+        var asked = QuickReply.Apply(task, QuickReplyKind.迷っています, "田中", DateTime.Today, requests, "業者が未定", "2026-12-18", "プロジェクト管理");
+
+        Assert.NotNull(asked);
+        var saved = Assert.Single(requests.All());
+        Assert.Equal((ProductKinds.AiHelp, "田中", "佐藤", "t2"), (saved.Kind, saved.From, saved.To, saved.TargetId));
+        Assert.Null(QuickReply.Apply(task, QuickReplyKind.了解, "田中", DateTime.Today, requests, "", "", "プロジェクト管理"));
+        Assert.Single(requests.All());
+    }
 }

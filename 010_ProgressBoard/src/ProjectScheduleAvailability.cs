@@ -122,6 +122,8 @@ public static class ProjectScheduleProjection
                 // 終わりを「翌日0:00」として読みこんだ日程は、終了日を前日にそろえる。
                 EndDate = (x.EndImplied && x.End.TimeOfDay == TimeSpan.Zero && x.End > x.Start
                     ? x.End.AddDays(-1) : x.End).ToString("yyyy-MM-dd"),
+                // A schedule has its times, so it is not an all-day event (the ICS writes it timed).
+                IsAllDay = false,
                 StartTime = x.Start.ToString("HH:mm"),
                 EndTime = x.EndImplied ? "24:00" : x.End.ToString("HH:mm"),
                 Owner = x.Member,
@@ -200,8 +202,10 @@ public static class ProjectScheduleProjection
     }
 
     /// <summary>
-    /// The path runs from project down to the narrowest scope set; empty ids are left out, so a
-    /// project-wide schedule is just "project:{id}".
+    /// The path runs from project down to the narrowest scope set and ends with the schedule's own
+    /// id; empty scope ids are left out, so a project-wide schedule is
+    /// "project:{id}/schedule:{scheduleId}". Each schedule has its own source, so two schedules of
+    /// one scope on one day both stay when the calendar merges by source and date.
     /// </summary>
     private static string SourceId(ProjectData project, ProjectScheduleEntry entry)
     {
@@ -209,7 +213,7 @@ public static class ProjectScheduleProjection
         if (entry.ScopeMajorId != Guid.Empty) sourceId += "/major:" + entry.ScopeMajorId.ToString("D");
         if (entry.ScopeMiddleId != Guid.Empty) sourceId += "/middle:" + entry.ScopeMiddleId.ToString("D");
         if (entry.TaskId != Guid.Empty) sourceId += "/task:" + entry.TaskId.ToString("D");
-        return sourceId;
+        return sourceId + "/schedule:" + entry.ScheduleId.ToString("D");
     }
 }
 

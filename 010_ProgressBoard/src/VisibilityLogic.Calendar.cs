@@ -6,12 +6,13 @@ public static partial class VisibilityLogic
 
     /// <summary>
     /// 見る人がメンバーでないプロジェクトの予定は、題名・場所・メモを伏せた写しにする。
-    /// 管理者と、プロジェクトに付かない予定はそのまま。「みんな」はログイン中の人の目で見る。
+    /// サインインした人が管理者（Permission.SignedInIsAdmin）なら、またプロジェクトに付かない予定はそのまま。
+    /// 「みんな」はログイン中の人の目で見る。
     /// </summary>
     public static List<CalendarEvent> MaskAll(IEnumerable<CalendarEvent> events, BoardData data, string viewer)
     {
         var person = string.Equals(viewer, "みんな", StringComparison.Ordinal) ? SignedInUser ?? "" : viewer ?? "";
-        if (RequestLogic.IsAdmin(person)) return events.ToList();
+        if (Permission.SignedInIsAdmin) return events.ToList();
         var projects = (data?.Projects ?? new()).ToDictionary(p => p.ProjectId);
         return events.Select(ev => ev.ProjectId == Guid.Empty || !projects.TryGetValue(ev.ProjectId, out var project)
                 || IsMember(project, person) ? ev : Masked(ev)).ToList();

@@ -753,6 +753,9 @@ public partial class App : System.Windows.Application
             ProjectExplorerActorContexts.Configure(
                 project => new BrokerProjectExplorerActorContextProvider(
                     brokerLogin, identityResolver, project));
+            var expenseAuthority = new BrokerExpenseClaimAuthority(brokerLogin);
+            ProgressBoard.Application.DailyReports.ExpenseClaimAuthorizations.Current = expenseAuthority;
+            ProgressBoard.Application.DailyReports.ExpenseClaimAuthorizations.CurrentSession = expenseAuthority.Session;
             ConfigureTaskInteractionComposition(BrokerLogin, (IProjectTaskIdentityResolver)identityResolver);
             var central = BrokerLogin.CentralSession;
             string? aiServerUrl = AltaRo.NwsSettings.ServerUrlFromLauncher();

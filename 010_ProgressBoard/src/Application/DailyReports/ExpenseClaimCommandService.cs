@@ -180,6 +180,12 @@ namespace ProgressBoard.Application.DailyReports
         /// </summary>
         public static IExpenseClaimExactCapabilityAuthority Current { get; set; } = new DenyAll();
 
+        /// <summary>
+        /// The signed-in actor session the expense editor writes with, set at startup with Current;
+        /// until then there is none and the editor cannot submit.
+        /// </summary>
+        public static Func<ExpenseClaimActorSession?> CurrentSession { get; set; } = () => null;
+
         private sealed class DenyAll : IExpenseClaimExactCapabilityAuthority
         {
             public ValueTask<ExpenseClaimAuthorizationReceipt> ReauthorizeAsync(

@@ -316,7 +316,8 @@ public sealed class TaskDailyReportInputWindow : Window
                 DailyReportId = _viewModel.DailyReportId,
                 ProjectId = _viewModel.ProjectId,
                 TaskId = _viewModel.TaskId,
-                UserId = _viewModel.UserId
+                UserId = _viewModel.UserId,
+                ActorSession = ExpenseClaimAuthorizations.CurrentSession()
             });
             window.Owner = this;
             window.ShowDialog();

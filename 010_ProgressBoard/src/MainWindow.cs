@@ -78,16 +78,20 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
             if (!PlannedPeriod.ConfirmOutsideBeforeSave(owner, dialog.Draft.Name, "M", dialog.Draft.PlannedStart,
                 dialog.Draft.DueDate, middle.PlannedStart, middle.DueDate)) { continuation = dialog.Draft; continue; }
             var result = await RetryOnceSilently(() => CommitHierarchyAsync(original,
-                latest => HierarchyTaskMutationUseCase.AddSmallTask(latest, majorId, middleId, dialog.Draft, steps)));
+                latest => HierarchyTaskMutationUseCase.AddSmallTask(latest, majorId, middleId, dialog.Draft, steps), Permission.CanWriteTasksNow));
             if (result.Changed) return true;
             MessageBox.Show(owner, RetryText(result.Message, "S"), "Sタスクを作る", MessageBoxButton.OK, MessageBoxImage.Information);
             continuation = dialog.Draft;
         }
     }
-    /// <summary>Applies a hierarchy change to the project as it is on disk, when the user may write projects.</summary>
-    private async Task<HierarchyNavigationMutationResult> CommitHierarchyAsync(ProjectData original, Func<ProjectData, (bool Ok, string Message)> apply)
+    /// <summary>
+    /// Applies a hierarchy change to the project as it is on disk, when the user may make it: an M
+    /// needs project write, an S task write (Permission.CanWriteTasksNow, passed as mayWrite).
+    /// </summary>
+    private async Task<HierarchyNavigationMutationResult> CommitHierarchyAsync(ProjectData original, Func<ProjectData, (bool Ok, string Message)> apply,
+        Func<bool>? mayWrite = null)
     {
-        if (!Permission.CanWriteProjectsNow()) return new(false, null, Permission.DeniedFor("タスクを作る・直す"));
+        if (!(mayWrite ?? Permission.CanWriteProjectsNow)()) return new(false, null, Permission.DeniedFor("タスクを作る・直す"));
         var (ok, message) = await CommitBoardAsync(original, apply);
         return new(ok, null, message);
     }

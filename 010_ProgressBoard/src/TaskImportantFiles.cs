@@ -39,8 +39,14 @@ public static class TaskImportantFiles
             .ToList();
     }
 
-    /// <summary>重要ファイルを一時保存へ移す（一時保存から戻せる）。</summary>
+    /// <summary>重要ファイルを一時保存へ移す（一時保存から戻せる）。確かめ方は DocumentFiles.Delete と同じ。</summary>
     public static ProjectTrash.MoveResult TryDeleteFile(string dataFolder, ProjectData project, Guid taskId, string name,
+        string person, DateTime now, string taskName)
+        => SignedIn(dataFolder, out var actor) is { } refused
+            ? new ProjectTrash.MoveResult(false, refused, null)
+            : TryDeleteFileWithAuthority(dataFolder, project, taskId, name, actor, now, taskName, Reload(project), ReloadActor(), WritesHeld);
+
+    private static ProjectTrash.MoveResult DeleteFileCore(string dataFolder, ProjectData project, Guid taskId, string name,
         string person, DateTime now, string taskName)
     {
         var path = Path.Combine(Folder(dataFolder, project, taskId), Path.GetFileName(name));
@@ -56,8 +62,14 @@ public static class TaskImportantFiles
         return JsonSerializer.Deserialize<List<TaskImportantLink>>(File.ReadAllText(path)) ?? new List<TaskImportantLink>();
     }
 
-    /// <summary>URL を登録する。linkId が空でなければ、その URL を直す。</summary>
+    /// <summary>URL を登録する。linkId が空でなければ、その URL を直す。確かめ方は DocumentFiles.Add と同じ。</summary>
     public static void SaveLink(string dataFolder, ProjectData project, Guid taskId, Guid linkId, string displayName, string url)
+    {
+        if (SignedIn(dataFolder, out var actor) is { } refused) throw new InvalidOperationException(refused);
+        SaveLinkWithAuthority(dataFolder, project, taskId, linkId, displayName, url, actor, Reload(project), ReloadActor(), WritesHeld);
+    }
+
+    private static void SaveLinkCore(string dataFolder, ProjectData project, Guid taskId, Guid linkId, string displayName, string url)
     {
         url = (url ?? "").Trim();
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
@@ -71,8 +83,13 @@ public static class TaskImportantFiles
         WriteLinks(dataFolder, project, taskId, links);
     }
 
-    /// <summary>URL を台帳から外し、その控えを一時保存へ移す。</summary>
+    /// <summary>URL を台帳から外し、その控えを一時保存へ移す。確かめ方は DocumentFiles.Delete と同じ。</summary>
     public static ProjectTrash.MoveResult DeleteLink(string dataFolder, ProjectData project, Guid taskId, Guid linkId)
+        => SignedIn(dataFolder, out var actor) is { } refused
+            ? new ProjectTrash.MoveResult(false, refused, null)
+            : DeleteLinkWithAuthority(dataFolder, project, taskId, linkId, actor, Reload(project), ReloadActor(), WritesHeld);
+
+    private static ProjectTrash.MoveResult DeleteLinkCore(string dataFolder, ProjectData project, Guid taskId, Guid linkId)
     {
         var links = LoadLinks(dataFolder, project, taskId).ToList();
         var link = links.FirstOrDefault(x => x.LinkId == linkId);
@@ -97,8 +114,16 @@ public static class TaskImportantFiles
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(links));
         File.Move(path + ".tmp", path, true);
     }
-    /// <summary>ファイルを重要ファイルのフォルダーへ写す（同じ名前があれば「名前 (2)」のように付け直す）。</summary>
+    /// <summary>
+    /// ファイルを重要ファイルのフォルダーへ写す（同じ名前があれば「名前 (2)」のように付け直す）。
+    /// 確かめ方は DocumentFiles.Add と同じ（共通ログイン・会社の刻印・参加・更新停止）。
+    /// </summary>
     public static DocumentFiles.AddResult AddFiles(string dataFolder, ProjectData project, Guid taskId, IEnumerable<string> paths)
+        => SignedIn(dataFolder, out var actor) is { } refused
+            ? new DocumentFiles.AddResult(0, refused)
+            : AddFilesWithAuthority(dataFolder, project, taskId, paths, actor, Reload(project), ReloadActor(), WritesHeld);
+
+    private static DocumentFiles.AddResult AddFilesCore(string dataFolder, ProjectData project, Guid taskId, IEnumerable<string> paths)
     {
         var added = 0;
         var problems = new List<string>();
@@ -127,6 +152,27 @@ public static class TaskImportantFiles
         return new DocumentFiles.AddResult(added, string.Join("\u3000", problems));
     }
 
+    // The program's forms above check as DocumentFiles.Add and Delete do: a signed-in user and the
+    // company mark, then the ...WithAuthority form with the project re-read from data.json, the actor
+    // re-read from the common login and the update hold.
+    private static string? SignedIn(string dataFolder, out Application.Share.ShareActor actor)
+    {
+        actor = null!;
+        var user = App.User;
+        if (user == null) return "共通ログインを確認できないため、資料は変更していません。";
+        if (CompanyMarkGuard.Check(dataFolder, App.BrokerLogin?.CentralSession?.OrganizationCode) is { } blocked) return blocked;
+        actor = new Application.Share.ShareActor(user.Id, user.DisplayName, user.Role == LandeRia.UserRole.Admin, null, false);
+        return null;
+    }
+
+    private static Func<ProjectData> Reload(ProjectData project) => () => new ProgressDataService().Load(MainWindow.FindDataPath()).Projects
+        .FirstOrDefault(p => p.ProjectId == project.ProjectId)!;
+
+    private static Func<Application.Share.ShareActor, Application.Share.ShareActor> ReloadActor()
+        => Views.Share.SharedFolderWindow.ReloadActorFrom(AltaRo.NwsPaths.AuthFolder)!;
+
+    private static bool WritesHeld() => Application.UpdateHoldWatch.HoldSeen;
+
     // The ...WithAuthority forms re-read the project and the actor (DocumentFiles.TryCurrent) and act
     // on the re-read project only when the actor still takes part and writes are not held.
 
@@ -144,26 +190,26 @@ public static class TaskImportantFiles
         IEnumerable<string> paths, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
         Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
         => DocumentFiles.TryCurrent(project, actor, reloadProject, reloadActor, writesHeld, out var current, out _, out var reason)
-            ? AddFiles(dataFolder, current, taskId, paths)
+            ? AddFilesCore(dataFolder, current, taskId, paths)
             : new DocumentFiles.AddResult(0, reason);
 
     internal static ProjectTrash.MoveResult TryDeleteFileWithAuthority(string dataFolder, ProjectData project, Guid taskId,
         string name, Application.Share.ShareActor actor, DateTime now, string taskName, Func<ProjectData> reloadProject,
         Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
         => DocumentFiles.TryCurrent(project, actor, reloadProject, reloadActor, writesHeld, out var current, out var fresh, out var reason)
-            ? TryDeleteFile(dataFolder, current, taskId, name, fresh.DisplayName, now, taskName)
+            ? DeleteFileCore(dataFolder, current, taskId, name, fresh.DisplayName, now, taskName)
             : new ProjectTrash.MoveResult(false, reason, null);
 
     internal static void SaveLinkWithAuthority(string dataFolder, ProjectData project, Guid taskId, Guid linkId,
         string displayName, string url, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
         Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
-        => SaveLink(dataFolder, Current(project, actor, reloadProject, reloadActor, writesHeld), taskId, linkId, displayName, url);
+        => SaveLinkCore(dataFolder, Current(project, actor, reloadProject, reloadActor, writesHeld), taskId, linkId, displayName, url);
 
     internal static ProjectTrash.MoveResult DeleteLinkWithAuthority(string dataFolder, ProjectData project, Guid taskId,
         Guid linkId, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,
         Func<Application.Share.ShareActor, Application.Share.ShareActor> reloadActor, Func<bool> writesHeld)
         => DocumentFiles.TryCurrent(project, actor, reloadProject, reloadActor, writesHeld, out var current, out _, out var reason)
-            ? DeleteLink(dataFolder, current, taskId, linkId)
+            ? DeleteLinkCore(dataFolder, current, taskId, linkId)
             : new ProjectTrash.MoveResult(false, reason, null);
 
     private static ProjectData Current(ProjectData project, Application.Share.ShareActor actor, Func<ProjectData> reloadProject,

@@ -68,6 +68,9 @@ namespace ProgressBoard
             Instance = this;
             CommonHeaderBar.Navigator = this;
             ShowActualVersion(this, AppContext.BaseDirectory);
+            // The development workspace and 自分の順番 (a DevelopmentOnly screen) show only under the
+            // development gate.
+            if (DevelopmentAccessAllowed()) DevelopmentButton.Visibility = PersonalOrderButton.Visibility = Visibility.Visible;
             ConnectScreenAiChat();
             RefreshBoard();
             SetupFlowGuide();

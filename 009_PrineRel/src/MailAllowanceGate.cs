@@ -81,12 +81,12 @@ public sealed class MailAllowanceGate
     /// <summary>
     /// The POST routes that start mail or AI work: imports, AI drafts and chat, the quick reply,
     /// send confirmations and sends, and the communication sync. Reading, saving drafts, deleting
-    /// and settings are not start routes.
+    /// and settings are not start routes. Letter case is ignored, as routing ignores it.
     /// </summary>
     public static bool IsStartRoute(string method, string path)
     {
         if (!HttpMethods.IsPost(method)) return false;
-        var p = path.TrimEnd('/');
+        var p = path.TrimEnd('/').ToLowerInvariant();
         return p is "/api/import-eml" or "/api/imap/import" or "/api/ai-chat" or "/api/communications/sync"
             || p.StartsWith("/api/import/", StringComparison.Ordinal)
             || p.StartsWith("/api/outlook/", StringComparison.Ordinal)

@@ -43,7 +43,8 @@ public sealed class SevenDraftService
         {
             return (new ServerDraftReply(false, "", "NWSサーバー用の共通ログイン情報がありません。" + Kept), null);
         }
-        string? userIdText = values?.UserId.ToString();
+        // Test mode keys the saved partner prompts under the fixed user id, as the prompt routes do.
+        string? userIdText = login.TestMode ? null : values?.UserId.ToString();
         if (userIdText is null)
         {
             userIdText = "TEST-ONLY-AI-MAIL-USER";

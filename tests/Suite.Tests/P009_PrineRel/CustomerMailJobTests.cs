@@ -81,6 +81,21 @@ public class CustomerMailJobTests(TestModeA09 fixture) : IClassFixture<TestModeA
     }
 
     [Fact]
+    public async Task AiDraft_UsesTheSavedPartnerPrompt_AndRecordsItsVersion()
+    {
+        var saved = await host.PutAsync("/api/partners/P1/prompt", new { text = "敬語で短く" });
+        Assert.Equal(200, saved.Status);
+        var item = await host.ImportAsync("m8@example.invalid");
+        var id = item.GetProperty("caseId").GetString();
+        Assert.Equal(200, (await host.PostAsync($"/api/cases/{id}/partner",
+            new { partnerId = "P1", branchId = "B1", contactId = "C1", expectedVersion = item.GetProperty("updatedAtUtc").GetString() })).Status);
+        var answer = await host.PostAsync($"/api/cases/{id}/ai-draft?screenId=SCR-A10-001", null);
+        Assert.Equal(200, answer.Status);
+        Assert.Contains("敬語で短く", answer.Body.GetProperty("reply").GetString());
+        Assert.Equal(saved.Body.GetProperty("version").GetInt32(), (await host.CaseAsync(id!)).GetProperty("draftPromptVersion").GetInt32());
+    }
+
+    [Fact]
     public async Task Send_NeedsItsConfirmation_AWrongTokenIsRefused_AndTheRightOneSendsOnce()
     {
         var item = await host.ImportAsync("m4@example.invalid");
@@ -140,11 +155,12 @@ public class CustomerMailJobTests(TestModeA09 fixture) : IClassFixture<TestModeA
     {
         var partners = await host.Http.GetFromJsonAsync<JsonElement>("/api/partners");
         Assert.Equal("P1", Assert.Single(partners.GetProperty("partners").EnumerateArray()).GetProperty("partnerId").GetString());
-        Assert.Equal(200, (await host.PutAsync("/api/partners/P1/prompt", new { text = "丁寧な言葉で" })).Status);
+        var first = await host.PutAsync("/api/partners/P1/prompt", new { text = "丁寧な言葉で" });
+        Assert.Equal(200, first.Status);
         Assert.Equal(200, (await host.PutAsync("/api/partners/P1/prompt", new { text = "短く" })).Status);
         var prompt = await host.Http.GetFromJsonAsync<JsonElement>("/api/partners/P1/prompt");
         Assert.Equal("短く", prompt.GetProperty("text").GetString());
-        Assert.Equal(2, prompt.GetProperty("version").GetInt32());
+        Assert.Equal(first.Body.GetProperty("version").GetInt32() + 1, prompt.GetProperty("version").GetInt32());
         Assert.Equal(404, (await host.PutAsync("/api/partners/NOPE/prompt", new { text = "x" })).Status);
     }
 

@@ -70,6 +70,12 @@ public class LauncherStartTests(LauncherA09 fixture) : IClassFixture<LauncherA09
         Assert.Equal(HttpStatusCode.ServiceUnavailable, usedUp.StatusCode);
         Assert.Equal(PrineRel.MailAllowanceGate.TextFor(PrineRel.MailAllowanceGate.Decision.UsedUp),
             (await usedUp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+        // Routing ignores letter case, and so does the gate.
+        foreach (var path in new[] { "/API/IMPORT-EML", "/Api/Cases/none/AI-DRAFT" })
+        {
+            using var upper = await host.Http.PostAsync(path, new StringContent(eml));
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, upper.StatusCode);
+        }
     }
 
     [Fact]

@@ -38,6 +38,16 @@ public class CustomerMailJobTests(TestModeA09 fixture) : IClassFixture<TestModeA
     }
 
     [Fact]
+    public async Task ScreenContext_IsReadForEveryScreenTheProviderNames()
+    {
+        foreach (var id in new[] { "001", "002", "003", "005", "006", "007", "008", "009" })
+        {
+            using var answer = await host.Http.GetAsync("/api/ai/context/SCR-A10-" + id);
+            Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task ImportedEml_IsListedAsOneCase_EvenWhenImportedTwice()
     {
         var created = await host.ImportAsync("m1@example.invalid");

@@ -239,7 +239,7 @@ public static class SetupCore
         }
         catch (Exception ex)
         {
-            var rollbackError = RollBack(full, keptAt, written, now);
+            var rollbackError = RollBack(full, keptAt, written, now, failedEntry);
             TakeMarker(full);
             var lockers = failedEntry == null ? "" : string.Join("・", FileLockers.Who(Target(full, failedEntry)));
             // RolledBack is reported only for an update whose rollback fully succeeded. Every
@@ -283,7 +283,7 @@ public static class SetupCore
     /// 戻せなかった最初の理由を返す（全部戻せたら null）。
     /// </summary>
     private static string? RollBack(string full, string? kept,
-        List<(ZipArchiveEntry Entry, string Dest, bool Existed)> written, DateTime now)
+        List<(ZipArchiveEntry Entry, string Dest, bool Existed)> written, DateTime now, string? unchanged = null)
     {
         string? error = null;
         // Files moved aside share a stamp to the second. Two rollbacks within the same second
@@ -303,6 +303,8 @@ public static class SetupCore
                     Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                     File.Move(dest + ".ixvofen-new", to, overwrite: true);
                 }
+                // The entry whose replacement failed still holds the old file, so it is not copied back.
+                if (existed && entry.FullName == unchanged) continue;
                 if (existed)
                 {
                     if (kept == null)

@@ -93,6 +93,30 @@ public sealed class SetupInstallTests : IDisposable
     }
 
     [Fact]
+    public void AnUpdateRollsBackWhenAFileInUseCannotBeReplacedAndLeavesThatFileAsItWas()
+    {
+        Assert.Equal(SetupCore.Outcome.Installed, SetupCore.Install(Payload("v1"), Root, Now, _ => false).Outcome);
+        // The running board holds its dll open for reading (.NET's lock then refuses writers, as Windows does), and a
+        // folder stands where the new copy is written beside it, so the replacement fails as on a locked Windows file.
+        var dll = Path.Combine(Root, "apps", "ProgressBoard", "ProgressBoard.dll");
+        Directory.CreateDirectory(dll + ".ixvofen-new");
+        var delay = SetupCore.RetryDelay;
+        SetupCore.RetryDelay = TimeSpan.Zero;
+        try
+        {
+            SetupCore.Result update;
+            using (new FileStream(dll, FileMode.Open, FileAccess.Read, FileShare.Read))
+                update = SetupCore.Install(Payload("v2"), Root, Now.AddMinutes(1), _ => false);
+
+            Assert.Equal(SetupCore.Outcome.RolledBack, update.Outcome);
+            Assert.Equal("v1", Read(SetupCore.BrokerExe));
+            Assert.Equal("v1", Read(SetupCore.VersionFile));
+            Assert.Equal("v1", File.ReadAllText(dll));
+        }
+        finally { SetupCore.RetryDelay = delay; }
+    }
+
+    [Fact]
     public void APayloadWithABlankVersionIsRefusedAndNothingStays()
     {
         var result = SetupCore.Install(Zip((SetupCore.BrokerExe, "x"), (SetupCore.VersionFile, "\uFEFF \r\n")), Root, Now, _ => false);

@@ -55,6 +55,7 @@ public sealed class SetupInstallTests : IDisposable
         {
             Assert.NotNull(zip.GetEntry(SetupCore.VersionFile));
             Assert.NotNull(zip.GetEntry(SetupCore.LauncherCmd));
+            Assert.NotNull(zip.GetEntry("IXVOFEN.ico"));
             Assert.NotNull(zip.GetEntry("apps/ProgressBoard/ProgressBoard.exe"));
             Assert.NotNull(zip.GetEntry(AltaRo.AppLaunchManifest.FileName));
         }

@@ -55,6 +55,7 @@ public sealed class SetupInstallTests : IDisposable
         {
             Assert.NotNull(zip.GetEntry(SetupCore.VersionFile));
             Assert.NotNull(zip.GetEntry(SetupCore.LauncherCmd));
+            Assert.NotNull(zip.GetEntry("IXVOFEN.ico"));
             Assert.NotNull(zip.GetEntry("apps/ProgressBoard/ProgressBoard.exe"));
             Assert.NotNull(zip.GetEntry(AltaRo.AppLaunchManifest.FileName));
         }
@@ -88,6 +89,30 @@ public sealed class SetupInstallTests : IDisposable
             Assert.Equal("v1", Read(SetupCore.VersionFile));
             Assert.Equal("v1", File.ReadAllText(Path.Combine(update.KeptAt!, SetupCore.BrokerExe)));
             Assert.False(File.Exists(Path.Combine(Root, SetupCore.UpdatingMarker)));
+        }
+        finally { SetupCore.RetryDelay = delay; }
+    }
+
+    [Fact]
+    public void AnUpdateRollsBackWhenAFileInUseCannotBeReplacedAndLeavesThatFileAsItWas()
+    {
+        Assert.Equal(SetupCore.Outcome.Installed, SetupCore.Install(Payload("v1"), Root, Now, _ => false).Outcome);
+        // The running board holds its dll open for reading (.NET's lock then refuses writers, as Windows does), and a
+        // folder stands where the new copy is written beside it, so the replacement fails as on a locked Windows file.
+        var dll = Path.Combine(Root, "apps", "ProgressBoard", "ProgressBoard.dll");
+        Directory.CreateDirectory(dll + ".ixvofen-new");
+        var delay = SetupCore.RetryDelay;
+        SetupCore.RetryDelay = TimeSpan.Zero;
+        try
+        {
+            SetupCore.Result update;
+            using (new FileStream(dll, FileMode.Open, FileAccess.Read, FileShare.Read))
+                update = SetupCore.Install(Payload("v2"), Root, Now.AddMinutes(1), _ => false);
+
+            Assert.Equal(SetupCore.Outcome.RolledBack, update.Outcome);
+            Assert.Equal("v1", Read(SetupCore.BrokerExe));
+            Assert.Equal("v1", Read(SetupCore.VersionFile));
+            Assert.Equal("v1", File.ReadAllText(dll));
         }
         finally { SetupCore.RetryDelay = delay; }
     }

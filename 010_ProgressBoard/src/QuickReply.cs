@@ -47,9 +47,10 @@ public static class QuickReply
         MarkReplied(task, speaker);
         task.Chat.Add(message);
         task.Touch();
-        return kind == QuickReplyKind.相談したい || AceHelps(kind)
-            ? requests?.Create(ProductKinds.AiHelp, speaker, asker, task.Id, task.DueDate, when ?? "", text)
-            : null;
+        if (requests is null || !(kind == QuickReplyKind.相談したい || AceHelps(kind))) return null;
+        // RequestLogic keeps one open request a task: a second call for help goes with the open one.
+        return requests.All().FirstOrDefault(x => x.Status == RequestLogic.OpenStatus && x.TargetId == task.Id)
+            ?? requests.Create(ProductKinds.AiHelp, speaker, asker, task.Id, task.DueDate, when ?? "", text);
     }
 
     /// <summary>返事の期限を過ぎても、この人がまだ返していない発言。</summary>

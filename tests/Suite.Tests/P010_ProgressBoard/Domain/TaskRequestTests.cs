@@ -52,6 +52,8 @@ public sealed class TaskRequestTests
         var saved = Assert.Single(requests.All());
         Assert.Equal((ProductKinds.AiHelp, "田中", "佐藤", "t2"), (saved.Kind, saved.From, saved.To, saved.TargetId));
         Assert.Null(QuickReply.Apply(task, QuickReplyKind.了解, "田中", DateTime.Today, requests, "", "", "プロジェクト管理"));
+        // A second call for help on the same task goes with the open request instead of being refused.
+        Assert.Equal(saved.Id, QuickReply.Apply(task, QuickReplyKind.相談したい, "田中", DateTime.Today, requests, "まだ未定", "", "プロジェクト管理")?.Id);
         Assert.Single(requests.All());
     }
 }

@@ -29,8 +29,11 @@ public sealed class ProgressDataService
     /// <summary>次の保存で消した印を外すプロジェクト。</summary>
     public HashSet<Guid> Restoring { get; } = new();
 
+    /// <exception cref="LedgerMissingException">data.json がまだ無い時（一覧はその言い方を出す）。</exception>
     public BoardData Load(string path)
     {
+        if (!File.Exists(path))
+            throw new LedgerMissingException($"プロジェクト管理のデータ（{path}）がまだありません。会社の置き場が合っているか、管理者に確かめてもらってください。");
         var bytes = File.ReadAllBytes(path);
         var data = Parse(bytes);
         loadedHashes[Path.GetFullPath(path)] = Hash(bytes);

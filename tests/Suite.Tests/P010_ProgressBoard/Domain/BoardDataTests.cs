@@ -28,9 +28,11 @@ public sealed class BoardDataTests : IDisposable
     }
 
     [Fact]
-    public void DataFromANewerAppIsRefused()
+    public void DataFromANewerAppIsRefused_AndAMissingDataFileGivesTheMessageTheBoardShowsForIt()
     {
         var path = Path.Combine(root, "data.json");
+        // A fresh company: the board catches LedgerMissingException and says the data is not there yet.
+        Assert.Throws<LedgerMissingException>(() => new ProgressDataService().Load(path));
         File.WriteAllText(path, """{"これより古いアプリは使えない":"999.0","プロジェクト":[]}""");
         Assert.Throws<DataTooNewException>(() => new ProgressDataService().Load(path));
     }

@@ -61,11 +61,13 @@ public static partial class ProjectDeletion
         list = [];
         problem = "";
         var root = Path.GetFullPath(dataFolder);
-        var docRoot = Path.Combine(root, "プロジェクト資料");
+        // Project folders sit where ProjectFolder puts them: under the configured 資料フォルダー
+        // (year and customer below it), else under the data folder.
+        var docRoot = ProjectFolder.RootFor(root);
         try
         {
             if (Directory.Exists(docRoot))
-                foreach (var candidate in Directory.EnumerateDirectories(docRoot))
+                foreach (var candidate in Directory.EnumerateDirectories(docRoot, "*", SearchOption.AllDirectories))
                 {
                     var marker = Path.Combine(candidate, ".project-id");
                     try
@@ -133,6 +135,15 @@ public static partial class ProjectDeletion
         }
         return list;
     }
+
+    /// <summary>
+    /// 部屋の中で、動かす物を置く所（files の下、データのフォルダーからの相対）。データのフォルダーの外にある物
+    /// （資料フォルダーの下のプロジェクトの資料）は、部屋から出ないよう files/資料フォルダー の下へ置く。
+    /// </summary>
+    private static string InRoom(string dataFolder, string relative)
+        => Path.IsPathRooted(relative) || relative.StartsWith("..", StringComparison.Ordinal)
+            ? Path.Combine(FilesFolder, "資料フォルダー", Path.GetRelativePath(ProjectFolder.RootFor(dataFolder), Path.GetFullPath(Path.Combine(dataFolder, relative))))
+            : Path.Combine(FilesFolder, relative);
 
     /// <summary>ファイルもフォルダーも、移し先を作ってから動かす。</summary>
     private static void MoveAny(string from, string to)
@@ -420,7 +431,7 @@ public static partial class ProjectDeletion
                 .ToList();
             // Each item keeps its path relative to the data folder, placed under "files" in the
             // room. Restore copies To back to From.
-            var back = from.Select(r => new Moved(r, Path.Combine(FilesFolder, r))).ToList();
+            var back = from.Select(r => new Moved(r, InRoom(dataFolder, r))).ToList();
             // RecordsForm 2 is stored so that Restore can pass RecordsForm >= 2 to MissingBackups.
             // Info files without the field read as 0.
             var info = new Info(projectId, project.ProjectNumber, project.Name, now.ToUniversalTime(), actor.Trim(), back, BrilevioVersion.Current, 2);

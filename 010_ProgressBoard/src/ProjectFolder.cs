@@ -57,6 +57,10 @@ namespace ProgressBoard
             try{return System.IO.File.Exists(markerPath)&&!Guid.TryParse(System.IO.File.ReadAllText(markerPath).Trim(),out _);}
             catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){return true;}}
         static void WriteMarkerIfChanged(string path,string content){ if(System.IO.File.Exists(path)&&System.IO.File.ReadAllText(path)==content)return; System.IO.File.WriteAllText(path,content); }
+        /// <summary>プロジェクトの資料フォルダーを置く所（資料フォルダーの下。決まっていなければデータフォルダーの下）。消す・戻すもここを見る。</summary>
+        public static string RootFor(string dataFolder)
+        { var mainFolder=NwsFolders.Load(AppName).MainFolder;
+            return string.IsNullOrWhiteSpace(mainFolder)?Path.Combine(dataFolder,RootName):Path.Combine(mainFolder,AppName); }
         public static string PathFor(string dataFolder,ProjectData project)
         { var mainFolder=NwsFolders.Load(AppName).MainFolder;
             // MainFolderがあるならそこに年・得意先別の資料を作る。ないときはdataFolder側に作る。

@@ -43,3 +43,37 @@ public sealed class ProjectDeletionTests : IDisposable
         Assert.Empty(ProjectDeletion.DeletedNumbers(root));
     }
 }
+
+/// <summary>With the 資料フォルダー configured (as registration requires), deletion finds the folder registration made.</summary>
+[Collection(Suite.Tests.P006_AltaRo.AltaRoRoot.Name)]
+public sealed class ProjectDeletionInDocumentFolderTests
+{
+    [Fact]
+    public void TheFolderRegistrationMadeUnderTheDocumentFolderIsCheckedMovedToTheTrashAndRestored()
+    {
+        using var altaRo = new Suite.Tests.P006_AltaRo.AltaRoRoot();
+        var main = Directory.CreateDirectory(Path.Combine(altaRo.Root, "資料")).FullName;
+        new AltaRo.NwsFolders { MainFolder = main, BackupFolder = Path.Combine(altaRo.Root, "控え") }.Save("プロジェクト管理");
+        var dataPath = AltaRo.NwsPaths.SharedFile("プロジェクト管理", "data.json");
+        var dataFolder = Path.GetDirectoryName(dataPath)!;
+        var project = new ProjectData { ProjectId = Guid.NewGuid(), ProjectNumber = "P-002", Name = "倉庫の改修", CreatedAt = "2026-04-01" };
+        new ProgressDataService().Save(dataPath, new BoardData { Projects = [project] });
+        var folder = ProjectFolder.EnsureFor(dataFolder, project).Path;
+        Assert.StartsWith(main, folder);
+        File.WriteAllText(Path.Combine(folder, "見積.txt"), "1");
+
+        var refused = ProjectDeletion.Delete(dataPath, project.ProjectId, "山田", new DateTime(2026, 12, 10, 9, 0, 0), requireNoUserFiles: true);
+        Assert.False(refused.Ok);
+        Assert.StartsWith(ProjectDeletion.FilesRemainText, refused.Message);
+
+        File.Delete(Path.Combine(folder, "見積.txt"));
+        var deleted = ProjectDeletion.Delete(dataPath, project.ProjectId, "山田", new DateTime(2026, 12, 10, 9, 5, 0), requireNoUserFiles: true);
+        Assert.True(deleted.Ok, deleted.Message);
+        Assert.False(Directory.Exists(folder));
+        Assert.StartsWith(deleted.RoomPath!, Directory.GetFiles(deleted.RoomPath!, ".project-id", SearchOption.AllDirectories).Single());
+
+        var restored = ProjectDeletion.Restore(dataPath, deleted.RoomPath!, "山田", new DateTime(2026, 12, 11, 9, 0, 0));
+        Assert.True(restored.Ok, restored.Message);
+        Assert.Equal(project.ProjectId.ToString("D"), File.ReadAllText(Path.Combine(folder, ".project-id")));
+    }
+}

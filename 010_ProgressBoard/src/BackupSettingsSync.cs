@@ -21,14 +21,31 @@ public static class BackupSettingsSync
             var now = DateTime.Now;
             if (!Due(plan, now)) return;
             var folders = NwsFolders.Load(appName);
-            if (BrilevioBackup.CheckBefore(folders.WorksRoot(appName), folders.BackupFolder).Count > 0) return;
-            var r = BrilevioBackup.Run(folders.WorksRoot(appName), folders.BackupFolder);
-            if (r.Success) { plan.取りました(now); plan.Save(appName); }
+            var results = new List<BrilevioBackup.Result>();
+            foreach (var (source, name) in Sources(NwsPaths.SharedDataFolder(appName)))
+            {
+                // A source that is missing, or that overlaps the backup folder, is not copied.
+                if (BrilevioBackup.CheckBefore(source, folders.BackupFolder).Count > 0) continue;
+                results.Add(BrilevioBackup.Run(source, Path.Combine(folders.BackupFolder, name)));
+            }
+            if (results.Count == 0) return;
+            if (results.All(r => r.Success)) { plan.取りました(now); plan.Save(appName); }
             // Without a session or a server there is nobody to tell.
             if (!string.IsNullOrWhiteSpace(sessionHandle) && !string.IsNullOrWhiteSpace(serverUrl))
-                BackupRunReporter.Report(appName, now.ToUniversalTime(), r.Message);
+                BackupRunReporter.Report(appName, now.ToUniversalTime(), string.Join("\n", results.Select(r => r.Message)));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+    }
+
+    /// <summary>
+    /// 写す物：プロジェクト管理のデータのフォルダー（data.json と、その横の台帳）と、プロジェクトの資料フォルダー
+    /// （資料フォルダーの下。データのフォルダーの中にあれば一つ目に含まれる）。それぞれバックアップ先の名前の下へ写す。
+    /// </summary>
+    private static IReadOnlyList<(string Source, string Name)> Sources(string dataFolder)
+    {
+        var projects = ProjectFolder.RootFor(dataFolder);
+        var inside = Path.GetFullPath(projects).StartsWith(Path.GetFullPath(dataFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        return inside ? [(dataFolder, "プロジェクト管理のデータ")] : [(dataFolder, "プロジェクト管理のデータ"), (projects, "プロジェクトの資料")];
     }
 
     /// <summary>予定の時刻（毎日、または選んだ曜日）のうち最近のものを過ぎ、その後まだ取っていないか。</summary>

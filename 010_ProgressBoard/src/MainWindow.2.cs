@@ -75,6 +75,18 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
         ApplyView();
     }
 
+    /// <summary>
+    /// A project opened from the board becomes the selected one: ApplyView puts its panel under its
+    /// card, and the board's 削除, AI相談 and the agent act on it.
+    /// </summary>
+    private void SelectProject(ProjectData project)
+    {
+        selectedProject = project;
+        selectedProjectName = project.Name;
+        InitializeSevenFor(project);
+        ApplyView();
+    }
+
     private void SelectedProjectCover_Click(object sender, RoutedEventArgs e)
     {
         if (selectedProject is not null) OpenProject(selectedProject);
@@ -337,6 +349,8 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
     {
         var window = new PersonalOrderWindow(personalOrder, CurrentPerson,
             boardData.Projects.Select(p => p.Name)) { Owner = this };
+        window.AiChatSendRequested += async (_, text) => window.StatusText.Text = await ScreenAiSender.SendAsync("SCR-017", text);
+        window.AiWorkspaceOpenRequested += (_, text) => App.OpenScreenAiWorkspace(window, "SCR-017", text);
         window.ShowDialog();
         if (!window.Saved) return;
         // After saving, the order is reloaded from storage so the view uses exactly what the

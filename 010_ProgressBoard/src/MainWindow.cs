@@ -356,6 +356,7 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
         try
         {
             var menu = new IxvoFenMenuWindow { Owner = this };
+            App.WireMenu(menu);
             menu.ShowDialog();
             if (menu.Choice == IxvoFenMenuChoice.Exit) System.Windows.Application.Current.Shutdown();
         }

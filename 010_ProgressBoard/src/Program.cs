@@ -548,8 +548,11 @@ public partial class App : System.Windows.Application
         ContinueAfterMenu(menu);
     }
 
-    /// <summary>メニューの［ヘルプ］［カレンダー］［AI の使い方の決まり］［ログアウト］を、それぞれの画面へつなぐ。</summary>
-    static void WireMenu(IxvoFenMenuWindow menu)
+    /// <summary>
+    /// メニューの［ヘルプ］［カレンダー］［AI］［AI の使い方の決まり］［ログアウト］と AI 相談・相談室の欄を、それぞれの
+    /// 画面へつなぐ。起動時のメニューも、一覧の［メニュー］から開くメニューも、ここを通す。
+    /// </summary>
+    internal static void WireMenu(IxvoFenMenuWindow menu)
     {
         menu.HelpRequested += (_, _) => ScreenHelp.Open(menu, "SCR-002");
         menu.CalendarRequested += (_, _) =>
@@ -566,8 +569,23 @@ public partial class App : System.Windows.Application
         };
         menu.AiPolicyRequested += (_, _) => new AiUserPolicyWindow(Path.GetDirectoryName(ProgressBoard.MainWindow.FindDataPath()) ?? ".",
             ProgressBoard.MainWindow.CurrentPerson) { Owner = menu }.ShowDialog();
-        // Closing the menu without a choice ends the application (ContinueAfterMenu).
-        menu.LogoutRequested += (_, _) => menu.Close();
+        // Logging out ends the application, from the start-up menu and from the board's menu alike.
+        menu.LogoutRequested += (_, _) => { menu.Close(); Current.Shutdown(); };
+        menu.AiRequested += (_, _) => OpenScreenAiWorkspace(menu, "SCR-002", "");
+        menu.AiChatSendRequested += async (_, text) => menu.MenuAiChatBox.ShowMessage(await ScreenAiSender.SendAsync("SCR-002", text));
+        menu.AiWorkspaceOpenRequested += (_, text) => OpenScreenAiWorkspace(menu, "SCR-002", text);
+    }
+
+    /// <summary>
+    /// 画面の相談室：プロジェクトに属さない画面から開く AI ワークスペース。送る先はその画面の AI（ScreenAiSender）、
+    /// 添える物はデータの横の AIワークスペース/画面ID に置く。
+    /// </summary>
+    internal static void OpenScreenAiWorkspace(Window owner, string screenId, string? prompt)
+    {
+        string folder = Path.Combine(Path.GetDirectoryName(ProgressBoard.MainWindow.FindDataPath()) ?? ".", "AIワークスペース", screenId);
+        var task = new ProgressBoard.Views.Ai.AiWorkspaceTaskInfo("画面", owner.Title, owner.Title, ProgressBoard.MainWindow.CurrentPerson, "", 0, "", Array.Empty<string>(), null!, "本人");
+        new ProgressBoard.Views.Ai.ProjectAiWorkspaceWindow(new ProjectData { Name = owner.Title }, null, task, prompt, null,
+            text => ScreenAiSender.SendAsync(screenId, text), folder).ShowHidingOwner(owner);
     }
 
     /// <summary>起動指定を書き換えない。master は管理者だけ。</summary>
@@ -732,6 +750,8 @@ public partial class App : System.Windows.Application
         ProgressBoard.Views.Project.DailyReportScope.GrantedPermissionCodes =
             BrokerLogin?.GrantedPermissionCodes is { } gp
                 ? new HashSet<string>(gp, StringComparer.Ordinal) : null;
+        // Deleting and restoring a project copies and purges its daily-report rows in this database.
+        ProjectDeletion.DailyReportDatabase = () => ProgressBoard.Views.Project.DailyReportScope.DatabasePath();
 
         JalvoVo.ImproveButtons.ReleaseFor = QuestionSenderFor(BrokerLogin?.CentralSession, AltaRo.NwsSettings.ServerUrlFromLauncher());
         JalvoVo.ImproveButtons.ScreenIdFor = ResolveQuestionScreenId;

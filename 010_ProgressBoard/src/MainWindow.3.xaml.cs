@@ -178,6 +178,7 @@ public partial class MainWindow
 
     private void OpenProject(ProjectData project)
     {
+        SelectProject(project);
         // A test-stage destination, when resolved, replaces the normal basic-info window entirely.
         if (TryOpenTestStage(project)) return;
         ProjectBasicInfoWindow? basic = null;

@@ -100,6 +100,8 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
         // This must run after all cards are added, because it looks up the selected card's index
         // in ProjectsPanel.
         PlaceSelectedProjectPanel(selectedCard);
+        // The panel is shown, with the project's current figures, while its card is in the list.
+        if (selectedCard is not null) ShowSelectedProject(selectedProject!);
 
         // Two different messages separate a board with no projects at all from a board whose
         // filters match nothing.

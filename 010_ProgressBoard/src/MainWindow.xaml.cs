@@ -487,6 +487,9 @@ namespace ProgressBoard
             {
                 DateTime now = DateTime.Now;
                 boardData = service.Load(dataPath);
+                // The selection follows the project into the reloaded data, and is dropped when it is gone.
+                selectedProject = boardData.Projects.FirstOrDefault(p => p.ProjectId == selectedProject?.ProjectId);
+                selectedProjectName = selectedProject?.Name;
                 // Trash cleanup runs at most once per calendar day. The date is recorded only when
                 // nothing failed, so a failed cleanup is retried on the next refresh, as the
                 // status text promises.

@@ -9,6 +9,7 @@ using LandeRia.Wpf;
 using AltaRo;
 using AltaRo.Wpf;
 using JalvoVo;
+using ProgressBoard.Views.Admin;
 
 namespace ProgressBoard
 {
@@ -125,7 +126,7 @@ namespace ProgressBoard
         private void UsersPermissions_Click(object sender, RoutedEventArgs e)
         {
             if (!EnsureAdminNow()) return;
-            new ProjectManagementUsersWindow { Owner = this }.ShowDialog();
+            new ProjectUsersPermissionsWindow { Owner = this }.ShowDialog();
         }
 
         private void Users_Click(object sender, RoutedEventArgs e)

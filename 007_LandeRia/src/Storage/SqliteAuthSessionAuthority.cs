@@ -91,5 +91,12 @@ public sealed class SqliteAuthSessionAuthority : IAuthSessionAuthority
         db.Query("SELECT code FROM permission_grants WHERE user_id = $user AND app_id = $app ORDER BY code",
             r => r.GetString(0), ("$user", userId), ("$app", appId));
 
+    /// <summary>Grants (or revokes) one permission code for the user in the app; sign-in reads them through GrantedPermissionCodes.</summary>
+    public void SetPermissionGrant(int userId, string appId, string code, bool granted) =>
+        db.Execute(granted
+                ? "INSERT INTO permission_grants(user_id, app_id, code) VALUES($user, $app, $code) ON CONFLICT(user_id, app_id, code) DO NOTHING"
+                : "DELETE FROM permission_grants WHERE user_id = $user AND app_id = $app AND code = $code",
+            ("$user", userId), ("$app", appId), ("$code", code));
+
     private static string Token() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 }

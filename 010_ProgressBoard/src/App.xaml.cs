@@ -26,7 +26,7 @@ public partial class App : System.Windows.Application
         if (App.User is { } user)
         {
             ScreenAccessLogic.TrustResolvedAdministrator(user.Role);
-            VisibilityLogic.Login(user.DisplayName);
+            VisibilityLogic.Login(user.Name);
         }
 
         MainWindow? window = App.CurrentBoardWindow;

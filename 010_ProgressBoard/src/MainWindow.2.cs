@@ -175,7 +175,7 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
     private void ScreenAiWorkspaceOpen_Click(object sender,RoutedEventArgs e)
     {
         if(selectedProject is null){SevenStatusText.Text="先に対象プロジェクトを選んでください。";return;}
-        new ProjectAiChatWindow(selectedProject,null,ScreenAiWorkspaceInput.Text,true){Owner=this}.ShowDialog();
+        new ProjectAiChatWindow(selectedProject,prefill:ScreenAiWorkspaceInput.Text){Owner=this}.ShowDialog();
     }
 
     private async void SevenAsk_Click(object sender,RoutedEventArgs e)

@@ -25,7 +25,7 @@ public partial class MainWindow
         // A project already in the list is not added twice and counts as not saved.
         if (target.Contains(project)) return false;
         target.Add(project);
-        var saved = await SaveWithConflictAsync(false, true);
+        var saved = await SaveWithConflictAsync(pull: false, union: true);
         if (!saved) target.Remove(project);
         return saved;
     }
@@ -50,7 +50,7 @@ public partial class MainWindow
             () => OpenProjectWorkspace(project, ProjectWorkspaceNavigation.ForCover(project.ProjectId, ProjectCoverAction.Documents), hub!),
             node => OpenExplorerNode(project, node, hub!),
             null,
-            () => SaveWithConflictAsync(false, true),
+            () => SaveWithConflictAsync(pull: false, union: true),
             target => RestoreTaskAsync(project, target))
         { Owner = owner };
         WindowStack.ShowDialogHidingOwner(hub, owner);
@@ -108,8 +108,7 @@ public partial class MainWindow
                 ProjectHierarchyCompatibility.CopyHierarchy(edited, draft);
                 return Task.FromResult(true);
             },
-            CancellationToken.None,
-            enrich: added =>
+            configure: added =>
             {
                 added.ProblemSummary = input.Summary;
                 added.Importance = input.Importance;
@@ -198,7 +197,7 @@ public partial class MainWindow
             },
             (majorId, middleId) => OpenMiddle(project, majorId, middleId, basic!),
             () => OpenProjectSchedule(project, ProjectScheduleScope.ForProject(project.ProjectId), basic!),
-            () => SaveWithConflictAsync(false, true),
+            () => SaveWithConflictAsync(pull: false, union: true),
             target => RestoreTaskAsync(project, target))
         { Owner = this };
         if (WindowStack.ShowDialogHidingOwner(basic, this) == true)
@@ -337,9 +336,9 @@ public partial class MainWindow
         // change while restoring then leaves nothing stored.
         if (!Permission.IsAdminNow())
             return (false, "管理者権限が変わりました。何も変更していません。");
-        // A restore never overwrites another user's newer save; the restore itself only flips the
-        // target back.
-        if (!await SaveEditedProjectAsync(project, edited, false))
+        // removeDeleted: false keeps the other deleted entries in the saved data; the restore
+        // itself only flips the target back.
+        if (!await SaveEditedProjectAsync(project, edited, removeDeleted: false))
             return (false, lastSaveFailureReason.Length > 0 ? lastSaveFailureReason : SaveFailedGeneric);
         return (true, "戻しました。");
     }
@@ -355,7 +354,7 @@ public partial class MainWindow
             (parentMajorId, middleId) => AddSmallTaskAsync(project, parentMajorId, middleId, window!),
             scope => OpenProjectSchedule(project, scope, owner),
             node => MoveFromTaskWindow(project, node, window!),
-            () => SaveWithConflictAsync(false, true),
+            () => SaveWithConflictAsync(pull: false, union: true),
             edited => SaveEditedProjectAsync(project, edited),
             w => OpenProjectNotebookAsync(project.ProjectId, w))
         { Owner = owner };
@@ -391,7 +390,7 @@ public partial class MainWindow
             id => AddSmallTaskAsync(project, majorId, id, window!),
             scope => OpenProjectSchedule(project, scope, owner),
             node => MoveFromTaskWindow(project, node, window!),
-            () => SaveWithConflictAsync(false, true),
+            () => SaveWithConflictAsync(pull: false, union: true),
             null,
             null,
             null,
@@ -416,7 +415,7 @@ public partial class MainWindow
             task,
             id => OpenProjectSchedule(project, ProjectScheduleScope.ForTask(project.ProjectId, majorId, middleId, id), owner),
             steps,
-            () => SaveWithConflictAsync(false, true),
+            () => SaveWithConflictAsync(pull: false, union: true),
             node => MoveFromTaskWindow(project, node, window!),
             w => OpenProjectNotebookAsync(project.ProjectId, w))
         { Owner = owner };
@@ -475,7 +474,7 @@ public partial class MainWindow
             null,
             LoadResourceCatalogOrNull(),
             null,
-            () => SaveWithConflictAsync(false, true),
+            () => SaveWithConflictAsync(pull: false, union: true),
             id => ReloadScheduleFromDisk(project.ProjectId, id),
             () => ProjectManagementUsers.Load(null)), hostOwner);
         // The board refreshes after the schedule closes, whatever happened inside it.
@@ -536,8 +535,7 @@ public partial class MainWindow
                     ProjectHierarchyCompatibility.CopyHierarchy(edited, original);
                     return Task.FromResult(true);
                 },
-                CancellationToken.None,
-                enrich: added =>
+                configure: added =>
                 {
                     added.ProblemSummary = draft.Summary;
                     added.Importance = draft.Importance;

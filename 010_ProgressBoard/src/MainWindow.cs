@@ -334,8 +334,13 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
     private Task<bool> SaveEditedProjectAsync(ProjectData original, ProjectData edited)
         => SaveEditedProjectAsync(original, edited, true);
 
-    private async Task<bool> SaveEditedProjectAsync(ProjectData original, ProjectData edited, bool allowOverwriteOnConflict)
+    /// <param name="removeDeleted">
+    /// false saves only over the data as it was read: a conflict with another person's save fails
+    /// without the overwrite choice, so what others deleted or kept meanwhile stays as saved.
+    /// </param>
+    private async Task<bool> SaveEditedProjectAsync(ProjectData original, ProjectData edited, bool removeDeleted)
     {
+        bool allowOverwriteOnConflict = removeDeleted;
         // The reason is set before the permission check, so a refusal leaves a message for callers
         // that read lastSaveFailureReason.
         lastSaveFailureReason = "この操作の権限がありません。保存していません（入力は残しています）。";
@@ -365,8 +370,14 @@ public partial class MainWindow : Window, ICommonHeaderNavigator
             ShowOpenFailure("NWS-AIメニュー", ex);
         }
     }
-    private async Task<bool> SaveWithConflictAsync(bool refreshAfterSave = true, bool allowOverwriteOnConflict = true)
+    /// <param name="pull">true reads the board again after the save.</param>
+    /// <param name="union">
+    /// true offers reload, cancel or overwrite when another person saved meanwhile; false then
+    /// fails without asking.
+    /// </param>
+    private async Task<bool> SaveWithConflictAsync(bool pull = true, bool union = true)
     {
+        bool refreshAfterSave = pull, allowOverwriteOnConflict = union;
         // Reentrancy guard. A second save while one is running returns false at once and does not
         // wait.
         if (savingBoard) return false;

@@ -313,9 +313,12 @@ public sealed class ProjectAiChatWindow : Window
     /// <summary>true when the company Options gate refuses the AI workspace.</summary>
     public bool Refused { get; }
 
+    /// <param name="prefill">the text put in the prompt box when the window opens.</param>
+    /// <param name="allowWorkspace">opens the AI workspace (behind the company option) instead of the chat.</param>
     public ProjectAiChatWindow(ProjectData project, IProjectAiChatSender? sender = null,
-        string? initialPrompt = null, bool workspaceMode = false)
+        string? prefill = null, bool allowWorkspace = false)
     {
+        string? initialPrompt = prefill; bool workspaceMode = allowWorkspace;
         this.project = project ?? throw new ArgumentNullException(nameof(project));
         // With no sender passed in, Current is read once, at construction time.
         this.sender = sender ?? ProjectAiChatComposition.Current;

@@ -66,7 +66,7 @@ public partial class SmallTaskWorkspaceWindow : Window, IProjectOwnedWindow
         view.AiWorkspaceRequested = text =>
         {
             if (steps is null)
-                new ProjectAiChatWindow(project, null, Scoped(text), workspaceMode: true) { Owner = this }.ShowDialog();
+                new ProjectAiChatWindow(project, null, Scoped(text), allowWorkspace: true) { Owner = this }.ShowDialog();
             else
             {
                 var latest = CurrentTask();

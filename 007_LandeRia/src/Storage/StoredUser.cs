@@ -10,6 +10,9 @@ public sealed class StoredUser
 
     public string DisplayName { get; set; } = "";
 
+    /// <summary>The name the apps sign the user in under (the display name).</summary>
+    public string Name => DisplayName;
+
     public UserRole Role { get; set; }
 
     public bool IsEnabled { get; set; } = true;

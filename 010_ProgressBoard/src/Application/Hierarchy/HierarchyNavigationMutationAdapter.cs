@@ -18,9 +18,10 @@ public sealed class HierarchyNavigationMutationAdapter
         Func<bool>? authorityCurrent = null) { mutationAllowed = canMutate; callObserver = observer; available = authorityAvailable ?? (() => true); current = authorityCurrent ?? (() => true); }
     public async Task<HierarchyNavigationMutationResult> CreateMajorAsync(
         ProjectData original, ProgressStepSettings steps, string name,
-        Func<ProjectData, Task<bool>> persist, CancellationToken cancellationToken,
-        Action<ProjectMajorEntry>? enrich = null)
+        Func<ProjectData, Task<bool>> persist, CancellationToken cancellationToken = default,
+        Action<ProjectMajorEntry>? configure = null)
     {
+        var enrich = configure;
         // The current major count is read from the untouched original and passed to the authority
         // source, which the limit policy checks against.
         var before = ProjectHierarchyCompatibility.Read(original, steps);

@@ -122,8 +122,9 @@ public static class ProjectScheduleProjection
                 // 終わりを「翌日0:00」として読みこんだ日程は、終了日を前日にそろえる。
                 EndDate = (x.EndImplied && x.End.TimeOfDay == TimeSpan.Zero && x.End > x.Start
                     ? x.End.AddDays(-1) : x.End).ToString("yyyy-MM-dd"),
-                // A schedule has its times, so it is not an all-day event (the ICS writes it timed).
-                IsAllDay = false,
+                // A schedule with its times is not an all-day event (the ICS writes it timed); one
+                // whose end was left open runs to the end of the day and stays all-day.
+                IsAllDay = x.EndImplied,
                 StartTime = x.Start.ToString("HH:mm"),
                 EndTime = x.EndImplied ? "24:00" : x.End.ToString("HH:mm"),
                 Owner = x.Member,

@@ -29,6 +29,14 @@ public sealed class CalendarScheduleTests
         Assert.Contains("DTEND:20261214T160000", ics);
         Assert.DoesNotContain("VALUE=DATE", ics);
 
+        // A schedule whose end was left open runs to the end of its day and is written all-day.
+        var open = new DateTimeOffset(2026, 12, 15, 10, 0, 0, TimeSpan.FromHours(9));
+        Assert.True(ProjectHierarchyCompatibility.TryAddSchedule(project, steps, new ProjectScheduleSaveCommand(
+            ProjectScheduleScope.ForProject(project.ProjectId), Guid.Empty, "資材搬入", open, open.AddHours(14), "佐藤", 7, "",
+            "Asia/Tokyo", Guid.NewGuid(), project.UpdatedAt, EndImplied: true, CreatedByUserId: 7), out _, out var openError), openError);
+        var allDay = Assert.Single(CalendarLogic.MakeAutomatic(board, steps), x => x.Title == "資材搬入");
+        Assert.Contains("DTSTART;VALUE=DATE:20261215", CalendarExport.BuildIcs([allDay], DateTime.UtcNow));
+
         // A viewer who is not a member sees the schedules masked, even under the deciding person's name.
         var boss = AltaRo.NwsNames.Current("プロジェクト管理").Apply("{決める人}");
         Assert.All(VisibilityLogic.MaskAll(events, board, boss), x => Assert.Equal(VisibilityLogic.MaskedTitle, x.Title));

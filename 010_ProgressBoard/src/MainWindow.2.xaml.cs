@@ -84,13 +84,13 @@ public partial class MainWindow : Window, Controls.ICommonHeaderNavigator
     r1.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
     var rankBadge = new Border()
     {
-      Background = BrushFromRankColor(rankColor.Fill),
+      Background = BrushFromRankColor(rankColor.bg),
       CornerRadius = (CornerRadius)System.Windows.Application.Current.FindResource("ProgressInboxTagRadius")
     };
     rankBadge.Child = new TextBlock()
     {
       Text = rank,
-      Foreground = BrushFromRankColor(rankColor.Ink),
+      Foreground = BrushFromRankColor(rankColor.fg),
       FontSize = 11,
       FontWeight = FontWeights.Bold
     };

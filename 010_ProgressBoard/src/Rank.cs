@@ -43,7 +43,7 @@ public static class Rank
 
     public static bool IsOverdue(string? dueDate, DateTime now) => DaysLeft(dueDate, now) is < 0;
 
-    public static (string Fill, string Ink) CodeColor(string? code) =>
+    public static (string bg, string fg) CodeColor(string? code) =>
         Master.FindImportance(Parse(code).Importance) is { } item ? (item.Color, item.TextColor) : ("#EFF1F4", "#69727E");
 
     public static string ImportanceLabel(string? importance) => Master.FindImportance(Normalize(importance))?.Name ?? "未設定";

@@ -50,7 +50,7 @@ public sealed class AiChatBox : UserControl
 	public bool IsExpanded => view.IsBig;
 
 	private readonly BrilevioChatSession session;
-	private readonly BrilevioChatView view;
+	private readonly NwsChatView view;
 	private bool canSend = true;
 	private System.Action? sendClicked;
 
@@ -59,7 +59,7 @@ public sealed class AiChatBox : UserControl
 		// The session sends through SendThroughScreenAsync, so every question follows
 		// SendRequested or the default sender chosen at send time, not at construction.
 		session = new BrilevioChatSession(SendThroughScreenAsync, "AIチャット");
-		view = new BrilevioChatView(session);
+		view = new NwsChatView(session);
 		ExpandButton.ToolTip = "大きな窓で開きます。［元に戻す］で閉じても、やりとりは残ります";
 		WorkspaceButton = MakeButton("AIワークスペース", false);
 		WorkspaceButton.Margin = new Thickness(0, 0, 6, 0);

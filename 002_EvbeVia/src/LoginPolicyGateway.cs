@@ -43,7 +43,11 @@ public sealed class LoginPolicyGateway(AuthDatabase database, bool canWrite) : I
             next.MfaPolicyVersion, next.LockoutPolicyVersion, request.OperationId.ToString("N")), transaction);
         transaction.Commit();
         AppLog.Write("認証設定：保存した（v" + next.AuthPolicyVersion + "）");
-        return new(true, false, false, next, "認証設定を保存しました。");
+        // サインインは LoginPolicy の範囲に収めて使うので、外れた値はそう使うと知らせる。
+        var used = new StoredLoginPolicy(false, next.MaxFailedAttempts, next.LockoutMinutes, 0, 0, 0).ToLoginPolicy();
+        return new(true, false, false, next, "認証設定を保存しました。"
+            + (used.MaxFailedAttempts != next.MaxFailedAttempts || used.LockMinutes != next.LockoutMinutes
+                ? $"サインインでは {used.MaxFailedAttempts} 回・{used.LockMinutes} 分として使います。" : ""));
     }
 
     static AuthenticationPolicyUiState State(StoredLoginPolicy p) =>

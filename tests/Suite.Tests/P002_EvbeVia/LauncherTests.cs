@@ -257,6 +257,7 @@ public class LoginPolicyGatewayTests
             Assert.False(new LoginPolicyGateway(db, false).Save(new(true, 7, 60, 1, 1, 1, Guid.NewGuid())).Committed);
             var next = gateway.Save(new(true, 1, 10080, 1, 1, 1, Guid.NewGuid()));
             Assert.Equal(new AuthenticationPolicyUiState(true, 1, 10080, 2, 1, 2), next.Current);
+            Assert.Contains("サインインでは 3 回・120 分として使います", next.Message);
 
             // The saved policy governs sign-in (the login window's DatabaseLogin over landeria.db) within the login
             // core's own limits: 1 attempt applies as 3, so the 3rd wrong password locks.

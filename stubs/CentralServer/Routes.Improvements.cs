@@ -55,13 +55,13 @@ public static partial class Routes
     }
 
     /// <summary>The tenant and user of a request that carries a live session this stand-in issued
-    /// (009: sessionHandle, 004: sessionToken).</summary>
+    /// (009: sessionHandle, 004: sessionToken), when they are that session's own.</summary>
     static (Guid Tenant, Guid User)? ImprovementOwner(JsonElement request)
     {
-        var session = AiRequest.Text(request, "sessionHandle") ?? AiRequest.Text(request, "sessionToken");
-        return LiveSession(session) is not null
-               && Guid.TryParse(AiRequest.Text(request, "tenantId"), out var tenant)
-               && Guid.TryParse(AiRequest.Text(request, "userId"), out var user)
+        var session = LiveSession(AiRequest.Text(request, "sessionHandle") ?? AiRequest.Text(request, "sessionToken"));
+        return session is not null
+               && Guid.TryParse(AiRequest.Text(request, "tenantId"), out var tenant) && tenant.ToString() == session.TenantId
+               && Guid.TryParse(AiRequest.Text(request, "userId"), out var user) && user.ToString() == NameGuid("user:" + session.UserName)
             ? (tenant, user) : null;
     }
 }

@@ -1,5 +1,5 @@
 // STAND-IN: the central server's routes that the launcher (002 EvbeVia) calls: desktop version,
-// setup and manual, presence, mobile notices, deleted employees, own password, own AI usage and
+// setup and manual, presence, mobile notices, deleted employees (filled only by a test's own call), own AI usage and
 // own AI prompt. Everything is kept in memory and answered from what was sent; what nobody has sent
 // yet answers "nothing known" (no version, no setup, no manual, no notices, no deleted employees,
 // no usage, an empty prompt). It is not the real server.
@@ -30,7 +30,6 @@ public static partial class Routes
     /// <summary>Tokens used per session handle (other routes may add to it).</summary>
     public static readonly ConcurrentDictionary<string, long> AiUsage = new();
 
-    private static readonly ConcurrentDictionary<string, string> Passwords = new();
     private static readonly ConcurrentDictionary<string, string> OwnPrompts = new();
 
     public static void MapLauncher(WebApplication app)
@@ -64,18 +63,6 @@ public static partial class Routes
             string.IsNullOrWhiteSpace(body.handle) ? Results.Unauthorized()
             : Results.Ok(new { emailHashes = DeletedEmailHashes.Distinct().ToList() }));
 
-        // The first change for a session sets its password; later ones must name it.
-        app.MapPost("/api/v3/desktop/password", (PasswordBody body) =>
-        {
-            if (string.IsNullOrWhiteSpace(body.handle)) return Results.Unauthorized();
-            if (string.IsNullOrEmpty(body.newPassword))
-                return Results.Ok(new { ok = false, message = "新しいパスワードを入れてください。" });
-            if (Passwords.TryGetValue(body.handle, out var known) && known != body.currentPassword)
-                return Results.Ok(new { ok = false, message = "今のパスワードが違います。" });
-            Passwords[body.handle] = body.newPassword;
-            return Results.Ok(new { ok = true, message = (string?)null });
-        });
-
         app.MapPost("/api/v3/ai/usage/own", (HandleBody body) =>
             string.IsNullOrWhiteSpace(body.handle) ? Results.Unauthorized()
             : Results.Ok(new { usedTokens = AiUsage.GetValueOrDefault(body.handle), limitTokens = (long?)null }));
@@ -99,7 +86,5 @@ public sealed record Presence(string State, bool ProjectManagementOpen, DateTime
 public sealed record HandleBody(string? handle);
 
 public sealed record PresenceBody(string? handle, string? state, bool projectManagementOpen);
-
-public sealed record PasswordBody(string? handle, string? currentPassword, string? newPassword);
 
 public sealed record PromptBody(string? handle, string? text);

@@ -51,6 +51,22 @@ public class LauncherStartTests(LauncherA09 fixture) : IClassFixture<LauncherA09
     }
 
     [Fact]
+    public async Task TestPeers_AreOnlyEmployeesTheCentralServerKnowsInTheSameCompany()
+    {
+        var company = host.User!.UserName[(host.User.UserName.IndexOf('@') + 1)..];
+        using (var unknown = await host.Http.PostAsJsonAsync("/api/test-peers", new { peerEmail = "peer@" + company }))
+            Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+
+        // The colleague signs in to the central server from their own PC.
+        using (var http = new HttpClient())
+            Assert.NotNull(await LandeRia.Wpf.CentralSignIn.SignInAsync(http, host.CentralUrl,
+                new LandeRia.Storage.StoredUser { UserName = "peer@" + company, DisplayName = "Peer" }, "PC-2", CancellationToken.None));
+        using var known = await host.Http.PostAsJsonAsync("/api/test-peers", new { peerEmail = "peer@" + company });
+        Assert.Equal(HttpStatusCode.OK, known.StatusCode);
+        Assert.Contains("peer@" + company, await known.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task AllowanceGate_Answers503OnStartRoutes_UntilAnAllowingRecordIsWritten()
     {
         var eml = "From: customer@example.invalid\r\nTo: me@example.invalid\r\nSubject: Quote\r\nMessage-ID: <gate@example.invalid>\r\n\r\nHello.\r\n";

@@ -34,14 +34,20 @@ public sealed class ProjectManagementUsersWindow : Window
         }
         if (registry.Users.Count == 0) list.Children.Add(new TextBlock { Text = "登録も社員の一覧もまだありません。" });
         var save = new Button { Content = "選んだ人を足す", MinWidth = 120, IsEnabled = candidates.Count > 0 };
-        save.SetResourceReference(StyleProperty, "NwsButtonPrimary");
         save.Click += (_, _) => Save();
+        Content = ListLayout(this, "プロジェクト管理を使える人です。社員の一覧にいる人を選んで足せます。", list, status, save);
+    }
+
+    /// <summary>利用者の窓の形：上に説明、下に［保存］［閉じる］と知らせ、その間に一覧。</summary>
+    internal static DockPanel ListLayout(Window window, string headText, UIElement list, TextBlock status, Button save)
+    {
+        save.SetResourceReference(StyleProperty, "NwsButtonPrimary");
         var close = new Button { Content = "閉じる", MinWidth = 88, Margin = new Thickness(8, 0, 0, 0), IsCancel = true };
         close.SetResourceReference(StyleProperty, "NwsButton");
-        close.Click += (_, _) => Close();
+        close.Click += (_, _) => window.Close();
         var footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { save, close } };
         var root = new DockPanel { Margin = new Thickness(20) };
-        var head = new TextBlock { Text = "プロジェクト管理を使える人です。社員の一覧にいる人を選んで足せます。", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) };
+        var head = new TextBlock { Text = headText, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) };
         DockPanel.SetDock(head, Dock.Top);
         DockPanel.SetDock(footer, Dock.Bottom);
         DockPanel.SetDock(status, Dock.Bottom);
@@ -49,7 +55,7 @@ public sealed class ProjectManagementUsersWindow : Window
         root.Children.Add(footer);
         root.Children.Add(status);
         root.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list });
-        Content = root;
+        return root;
     }
 
     private void Save()

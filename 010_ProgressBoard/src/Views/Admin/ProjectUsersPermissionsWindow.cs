@@ -60,22 +60,9 @@ public sealed class ProjectUsersPermissionsWindow : Window
         }
         if (marks.Count == 0) list.Children.Add(new TextBlock { Text = "プロジェクト管理の利用者がまだいません。", TextWrapping = TextWrapping.Wrap });
         var save = new Button { Content = "印を保存する", MinWidth = 120, IsEnabled = marks.Count > 0 };
-        save.SetResourceReference(StyleProperty, "NwsButtonPrimary");
         save.Click += (_, _) => Save();
-        var close = new Button { Content = "閉じる", MinWidth = 88, Margin = new Thickness(8, 0, 0, 0), IsCancel = true };
-        close.SetResourceReference(StyleProperty, "NwsButton");
-        close.Click += (_, _) => Close();
-        var footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { save, close } };
-        var head = new TextBlock { Text = "利用者ごとに、できる事へ印を付けます。管理者はすべてできます。印は、その人が次にサインインした時から効きます。", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
-        var root = new DockPanel { Margin = new Thickness(20) };
-        DockPanel.SetDock(head, Dock.Top);
-        DockPanel.SetDock(footer, Dock.Bottom);
-        DockPanel.SetDock(status, Dock.Bottom);
-        root.Children.Add(head);
-        root.Children.Add(footer);
-        root.Children.Add(status);
-        root.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list });
-        Content = root;
+        Content = ProjectManagementUsersWindow.ListLayout(this,
+            "利用者ごとに、できる事へ印を付けます。管理者はすべてできます。印は、その人が次にサインインした時から効きます。", list, status, save);
     }
 
     /// <summary>変えた印だけを台帳へ書く（付けた印は与え、外した印は取り上げる）。</summary>

@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         if (measure)
         {
             ShowSteps(4, 4);
-            CancelButton.Visibility = Visibility.Visible; CancelButton.IsEnabled = true;
+            CancelButton.Visibility = Visibility.Visible; CancelButton.IsEnabled = true; SampleButton.IsEnabled = false;
             // The token fires after 30 seconds, or when Cancel_Click cancels it through the
             // cancellation field.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             // Any exception becomes a 失敗 result, so the flow still reaches the verdict.
             try { sample = await Task.Run(() => SafeSample.Run(cts.Token)); }
             catch (Exception) { sample = new SampleResult { Code = "失敗", Reason = "動作の速さを確認できませんでした。" }; }
-            finally { cancellation = null; CancelButton.IsEnabled = false; CancelButton.Visibility = Visibility.Collapsed; }
+            finally { cancellation = null; CancelButton.IsEnabled = false; CancelButton.Visibility = Visibility.Collapsed; SampleButton.IsEnabled = true; }
             ResultText.Text = readout.ToDisplay(false, sample) + "\n\n" + sample.ToDisplay();
         }
 

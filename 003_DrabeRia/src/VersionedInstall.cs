@@ -154,7 +154,8 @@ public static class VersionedInstall
                 // version form; every other version folder is moved to 一時保存.
                 if (name == version || name == prevNow || name.EndsWith(Halfway, StringComparison.Ordinal)
                     || !Regex.IsMatch(name, @"^A01\.\d{4}\.A\d{4}$")) continue;
-                MoveAside(full, d, now, "古い版");
+                try { MoveAside(full, d, now, "古い版"); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             }
             return new Result(Outcome.Installed, version, prevNow);
         }

@@ -147,7 +147,7 @@ public sealed class ScreenReport
             });
         // Keeps the top-level image in step with page 1, so list views that read only ImageFile
         // show the first page even after pages were reordered or loaded.
-        if (Pages.Count > 0) ImageFile = Pages[0].ImageFile ?? "";
+        if (Pages.Count > 0) ImageFile = Pages[0]?.ImageFile ?? "";
         for (int i = 0; i < Pages.Count; i++)
         {
             var p = Pages[i] ?? new ReportPage();

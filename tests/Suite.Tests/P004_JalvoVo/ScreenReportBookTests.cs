@@ -54,6 +54,16 @@ public class ScreenReportBookTests : IDisposable
     }
 
     [Fact]
+    public void ASavedReportWhoseFirstPageIsNullIsRepairedOnLoad()
+    {
+        File.WriteAllText(Path.Combine(folder, ScreenReportBook.FileName),
+            "{\"報告\": [{\"受付番号\": \"r1\", \"ページ\": [null, {\"画像\": \"b.png\"}]}]}");
+        var report = Assert.Single(ScreenReportBook.Load(folder).Items);
+        Assert.Equal(new[] { "", "b.png" }, report.Pages.Select(p => p.ImageFile));
+        Assert.Equal("", report.ImageFile);
+    }
+
+    [Fact]
     public void TheBadgeCountComesFromTheSavedReports()
     {
         var book = new ScreenReportBook();

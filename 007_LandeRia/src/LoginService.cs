@@ -13,6 +13,7 @@ public sealed class LoginService
     private readonly LoginRecordStore _records;
     private readonly Dictionary<int, State> _states = new();
     private readonly Dictionary<string, LoginSession> _sessions = new();
+    private static readonly Func<string, bool> _verifyDummy = CreateDummyVerifier();
 
     public LoginService(
         IEnumerable<BrilevioUser> users,
@@ -40,8 +41,7 @@ public sealed class LoginService
         {
             // Run a full verify against throwaway credentials so an unknown name is not answered
             // faster than a known one.
-            var (dummyHash, dummySalt) = PasswordHasher.HashPassword("missing-account-dummy");
-            PasswordHasher.Verify(password, dummyHash, dummySalt);
+            _verifyDummy(password);
             return Finish(userName, LoginResult.NotFound, null, "Authentication failed.", now);
         }
 
@@ -127,6 +127,12 @@ public sealed class LoginService
             _states[id] = state;
         }
         return state;
+    }
+
+    private static Func<string, bool> CreateDummyVerifier()
+    {
+        var (dummyHash, dummySalt) = PasswordHasher.HashPassword("missing-account-dummy");
+        return p => PasswordHasher.Verify(p, dummyHash, dummySalt);
     }
 
     private LoginResponse Finish(

@@ -167,7 +167,7 @@ public sealed class CaseStore
             // Test replies qualify by their own due time; normal ones need Enabled, state
             // "received" and UpdatedAtUtc older than DelayMinutes. Any save that touches a
             // received case restarts that delay.
-            return Load().Where(x => x.SentMessageId is null && ((x.AutoReplyMode == "test" &&
+            return Load().Where(x => x.SentMessageId is null && ((x.AutoReplyMode == "test" && x.State == "auto-reply-scheduled" &&
                 DateTimeOffset.TryParse(x.AutoReplyDueAtUtc, out var due) && due <= now) ||
                 (settings.Enabled && x.State == "received" &&
                     DateTimeOffset.TryParse(x.UpdatedAtUtc, out var at) && at.AddMinutes(settings.DelayMinutes) <= now))).ToArray();

@@ -659,7 +659,7 @@ public static class AiChatNotes
 
     /// <summary>確認済にする。確認の署名（誰が・いつ）を書き、もう上げない。</summary>
     public static bool Confirm(PendingNote note, string admin, DateTime? now = null)
-        => Rewrite(note, e => e with { Lines = e.Lines.Select(l => l.Trim() == Unconfirmed
+        => Rewrite(note, e => e with { Lines = e.Lines.Where(l => l.Trim() != "- くり返し").Select(l => l.Trim() == Unconfirmed
             ? $"- 確認：済（{OneLine(admin)} {(now ?? DateTime.Now):yyyy-MM-dd HH:mm}）" : l).ToList() }, false);
 
     /// <summary>取り消し。過去分へ移します（AI へは送らなくなる）</summary>

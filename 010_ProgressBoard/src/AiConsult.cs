@@ -114,7 +114,7 @@ public static class AiConsult
         IEnumerable<string> みんな;
         try
         {
-            みんな = Directory.EnumerateFiles(根, "*", SearchOption.AllDirectories);
+            みんな = Directory.EnumerateFiles(根, "*", SearchOption.AllDirectories).ToList();
         }
         catch (Exception)
         {

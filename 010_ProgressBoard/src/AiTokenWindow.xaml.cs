@@ -285,7 +285,8 @@ public partial class AiTokenWindow : System.Windows.Window
         notification.Enabled = NotifyEnabledBox.IsChecked == true;
         // Any index other than 0 or 2, including -1 for no selection, saves 0.8.
         notification.Ratio = NotifyRatioBox.SelectedIndex switch { 0 => 0.7, 2 => 0.9, _ => 0.8 };
-        notification.Save(appName);
+        try { notification.Save(appName); }
+        catch (System.Exception x) { SummaryText.Text = "保存できませんでした。" + x.Message; SummaryText.Foreground = Red; return; }
         ShowNow();
         SummaryText.Text = "通知設定を保存しました。";
         SummaryText.Foreground = Green;

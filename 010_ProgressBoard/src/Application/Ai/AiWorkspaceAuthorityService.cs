@@ -94,6 +94,7 @@ public sealed class AiWorkspaceAuthorityService :
         }
 
         var request = new AiRequestId(Guid.NewGuid());
+        var fresh = false;
         var prepared = Write(c.Context, state =>
         {
             // A run whose outcome is unknown, or one still pending, blocks any new run, so a
@@ -128,11 +129,12 @@ public sealed class AiWorkspaceAuthorityService :
             state.Answers = Array.Empty<AiAnswerView>();
             state.DraftId = null;
             state.DraftBytes = ReadOnlyMemory<byte>.Empty;
+            fresh = true;
             return Success(state);
         });
         // A replayed operation id returns its stored result here. This stops the runner from being
         // called a second time for the same operation.
-        if (prepared is not ServiceSucceeded<AiWorkspaceSnapshot>)
+        if (!fresh || prepared is not ServiceSucceeded<AiWorkspaceSnapshot>)
         {
             return prepared;
         }

@@ -42,6 +42,7 @@ public sealed class CalendarWorkspaceAuthorityService:ICalendarWorkspaceQuery,IC
     public Task<ServiceResult<CalendarWorkspaceSnapshot>> RegenerateAsync(RegenerateCalendarProposalCommand command,CancellationToken cancellationToken)=>GenerateAsync(new GenerateCalendarProposalCommand(command.Context,_authority.Access(command.Context.Screen.Scope.Project,s=>s.Mode??CalendarProposalMode.UserSpecified),command.UserConditions),cancellationToken);
     public async Task<ServiceResult<CalendarWorkspaceSnapshot>> ApplyAsync(ApplyCalendarProposalCommand command,CancellationToken cancellationToken){
         var pre=Precheck(command.Context,cancellationToken);if(pre is not null)return pre;
+        var replay=_authority.Access<ServiceResult<CalendarWorkspaceSnapshot>?>(command.Context.Screen.Scope.Project,s=>s.Results.TryGetValue(command.Context.OperationId.Value,out var old)?(ServiceResult<CalendarWorkspaceSnapshot>)old:s.Seed.TenantId!=command.Context.Session.Tenant?Invalid("CAL-SCOPE-MISMATCH","対象範囲が一致しません。"):null);if(replay is not null)return replay;
         // When an apply is pending, its outcome is unknown, or the proposal is stale or not Ready,
         // this yields an empty selection and so reports selection-required.
         var input=_authority.Access(command.Context.Screen.Scope.Project,s=>s.ApplyOutcomeUnknown||s.PendingApplyOperationId is not null||s.ProposalId!=command.ProposalId||s.State!=CalendarProposalState.Ready?(Items:Array.Empty<CalendarProposalItem>() as IReadOnlyList<CalendarProposalItem>,Fingerprint:string.Empty):(Items:s.Items.Where(x=>command.SelectedItems.Contains(x.ItemId)).ToArray() as IReadOnlyList<CalendarProposalItem>,Fingerprint:s.SourceFingerprint));
@@ -52,7 +53,9 @@ public sealed class CalendarWorkspaceAuthorityService:ICalendarWorkspaceQuery,IC
         {if(s.Version!=command.Context.ExpectedVersion.Value||s.PendingApplyOperationId is not null||s.ApplyOutcomeUnknown)return false;
             s.PendingApplyOperationId=command.Context.OperationId.Value;s.Version++;return true;});
         if(!reserved)return Invalid("CAL-APPLY-IN-FLIGHT","採用処理中または結果確認中です。");
-        var published=await _publisher.DryRunAndPublishAsync(command.Context,command.ProposalId,input.Items,input.Fingerprint,cancellationToken).ConfigureAwait(false);
+        ServiceResult<UnitValue> published;
+        try{published=await _publisher.DryRunAndPublishAsync(command.Context,command.ProposalId,input.Items,input.Fingerprint,cancellationToken).ConfigureAwait(false);}
+        catch{_authority.Access(command.Context.Screen.Scope.Project,s=>{if(s.PendingApplyOperationId==command.Context.OperationId.Value){s.PendingApplyOperationId=null;s.Version++;}return true;});throw;}
         // The fence: only the operation that reserved may record the outcome.
         return _authority.Access(command.Context.Screen.Scope.Project,s=>
         {if(s.PendingApplyOperationId!=command.Context.OperationId.Value)return new ServiceConflict<CalendarWorkspaceSnapshot>(new("CAL-FENCE","採用処理の所有権が変わりました。"),new(s.Version));
@@ -73,7 +76,7 @@ public sealed class CalendarWorkspaceAuthorityService:ICalendarWorkspaceQuery,IC
     /// A stored result for the same operation id is returned unchanged before tenant and version
     /// checks, so a replay never applies twice. Only successes bump the version and are stored.
     /// </summary>
-    private ServiceResult<CalendarWorkspaceSnapshot> Write(CommandContext c,Func<CalendarWorkspaceState,ServiceResult<CalendarWorkspaceSnapshot>> action)=>_authority.Access(c.Screen.Scope.Project,s=>{var key=c.OperationId.Value;if(s.Results.TryGetValue(key,out var old))return (ServiceResult<CalendarWorkspaceSnapshot>)old;if(s.Seed.TenantId!=c.Session.Tenant)return Invalid("CAL-SCOPE-MISMATCH","対象範囲が一致しません。");if(s.Version!=c.ExpectedVersion.Value)return new ServiceConflict<CalendarWorkspaceSnapshot>(new("VERSION-CONFLICT","別の変更が先に保存されています。"),new(s.Version));var r=action(s);if(r is ServiceSucceeded<CalendarWorkspaceSnapshot>){s.Version++;r=Success(s);s.Results[key]=r;}return r;});
+    private ServiceResult<CalendarWorkspaceSnapshot> Write(CommandContext c,Func<CalendarWorkspaceState,ServiceResult<CalendarWorkspaceSnapshot>> action)=>_authority.Access(c.Screen.Scope.Project,s=>{var key=c.OperationId.Value;if(s.Results.TryGetValue(key,out var old))return (ServiceResult<CalendarWorkspaceSnapshot>)old;if(s.Seed.TenantId!=c.Session.Tenant)return Invalid("CAL-SCOPE-MISMATCH","対象範囲が一致しません。");if(s.PendingApplyOperationId is not null)return Invalid("CAL-APPLY-IN-FLIGHT","採用処理中または結果確認中です。");if(s.Version!=c.ExpectedVersion.Value)return new ServiceConflict<CalendarWorkspaceSnapshot>(new("VERSION-CONFLICT","別の変更が先に保存されています。"),new(s.Version));var r=action(s);if(r is ServiceSucceeded<CalendarWorkspaceSnapshot>){s.Version++;r=Success(s);s.Results[key]=r;}return r;});
     private ServiceResult<T>? Authorize<T>(ActiveSession s,Core.Identity.ResourceKey r,string c){var d=_authorizer.Authorize(s,r,c);return d.Allowed?null:new ServiceAuthorityUnavailable<T>(new($"AUTH-{d.Reason}","この操作は許可されていません。"));}
     /// <summary>
     /// Discarding stays possible unless the proposal is Applied; the other three flags require

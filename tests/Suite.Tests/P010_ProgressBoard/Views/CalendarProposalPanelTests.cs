@@ -108,4 +108,48 @@ public class CalendarProposalPanelTests
         Assert.False(vm.CanApply);
         Assert.True(vm.CanGenerate);
     }
+
+    // Stands in for a calendar whose first call breaks off in transport.
+    sealed class DropsFirstCall : ICalendarProposalAtomicPublisher
+    {
+        int calls;
+        public Task<ServiceResult<UnitValue>> DryRunAndPublishAsync(CommandContext context, CalendarProposalId proposalId, IReadOnlyList<CalendarProposalItem> items, string sourceFingerprint, CancellationToken ct)
+            => ++calls == 1 ? throw new HttpRequestException("接続が切れました。") : Task.FromResult<ServiceResult<UnitValue>>(new ServiceSucceeded<UnitValue>(UnitValue.Value, new EntityVersion(1)));
+    }
+
+    static async Task<(CalendarWorkspaceAuthorityService Service, Func<ApplyCalendarProposalCommand> Apply)> Generated(ICalendarProposalAtomicPublisher calendar)
+    {
+        var tenant = new TenantId(Guid.NewGuid());
+        var project = new ResourceId(Guid.NewGuid());
+        var service = new CalendarWorkspaceAuthorityService(new CalendarWorkspaceInMemoryAuthority([new CalendarWorkspaceSeed(tenant, project, new EntityVersion(0))]), new AllowAll(), new TwoSlots(), calendar);
+        var session = new ActiveSession(tenant, new UserId(Guid.NewGuid()), ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        var screen = new TypedScreenContext("SCR-032", new ResourceKey(tenant, project, project), null, null, null, null, null, new Dictionary<string, string>());
+        CommandContext Ctx()
+        {
+            var read = (ServiceSucceeded<CalendarWorkspaceSnapshot>)service.GetAsync(new QueryContext(session, screen, "Calendar.Read", null), default).Result;
+            return new(session, screen, "Calendar.Propose", read.EntityVersion, new OperationId(Guid.NewGuid().ToString()));
+        }
+        var generated = (ServiceSucceeded<CalendarWorkspaceSnapshot>)await service.GenerateAsync(new GenerateCalendarProposalCommand(Ctx(), CalendarProposalMode.DeadlineRecovery, ""), default);
+        return (service, () => new ApplyCalendarProposalCommand(Ctx(), generated.Value.ProposalId!.Value, generated.Value.Items.Where(x => x.Selected).Select(x => x.ItemId).ToHashSet()));
+    }
+
+    [Fact]
+    public async Task AnApplyRetriedAfterALostResponseGetsItsSuccessBack_AndPublishesOnce()
+    {
+        var calendar = new Calendar(reachable: true);
+        var (service, apply) = await Generated(calendar);
+        var command = apply();
+        var first = Assert.IsType<ServiceSucceeded<CalendarWorkspaceSnapshot>>(await service.ApplyAsync(command, default));
+        var retried = Assert.IsType<ServiceSucceeded<CalendarWorkspaceSnapshot>>(await service.ApplyAsync(command, default));
+        Assert.Equal(first.EntityVersion, retried.EntityVersion);
+        Assert.Single(calendar.Published);
+    }
+
+    [Fact]
+    public async Task AnApplyBrokenOffInTransportCanBeAppliedAgain()
+    {
+        var (service, apply) = await Generated(new DropsFirstCall());
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.ApplyAsync(apply(), default));
+        Assert.IsType<ServiceSucceeded<CalendarWorkspaceSnapshot>>(await service.ApplyAsync(apply(), default));
+    }
 }

@@ -13,7 +13,9 @@ public sealed class IsolatedChatAttachmentStore
     public IsolatedChatAttachmentStore(string root) => this.root=Path.GetFullPath(root);
     static string SafeFileName(string name)=>Path.GetFileName(name);
 
-    private string Folder(ChatAttachmentIdentity id)=>Path.Combine(root,id.TenantId.ToString("N"),id.ProjectId.ToString("N"),id.ThreadId,id.MessageId.ToString("N"));
+    private string Folder(ChatAttachmentIdentity id)=>id.ThreadId is "." or ".."||SafeFileName(id.ThreadId)!=id.ThreadId
+        ? throw new InvalidOperationException("添付の識別子が不正です。")
+        : Path.Combine(root,id.TenantId.ToString("N"),id.ProjectId.ToString("N"),id.ThreadId,id.MessageId.ToString("N"));
     private string Manifest(ChatAttachmentIdentity id)=>Path.Combine(Folder(id),id.AttachmentId.ToString("N")+".json");
 
     /// <summary>消滅時刻を戻しうるユーザー変更可能な壁時計で判定しない（再起動間も単調増加）。</summary>
@@ -50,7 +52,7 @@ public sealed class IsolatedChatAttachmentStore
     public StoredChatAttachment Commit(ChatAttachmentDraft draft,ReadOnlySpan<byte> bytes,DateTimeOffset trustedNowUtc)
     {
         if(!ChatAttachmentPolicy.CanStage(draft,out var reason))throw new InvalidOperationException(reason);
-        if(!MagicMatches(draft,bytes)||bytes.Length!=draft.Bytes||!string.Equals(ChatAttachmentPolicy.Sha256Of(bytes),draft.Sha256,StringComparison.Ordinal))throw new InvalidOperationException("添付の内容確認に失敗しました。");
+        if(!MagicMatches(draft,bytes)||bytes.Length!=draft.Bytes||!string.Equals(ChatAttachmentPolicy.Sha256Of(bytes),draft.Sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("添付の内容確認に失敗しました。");
         // Expiry is computed from the monotonic time, not the caller's value.
         trustedNowUtc=TrustedNow(trustedNowUtc);
         var extension=draft.Kind==ChatAttachmentKind.Pdf?".pdf":draft.ContentType=="image/png"?".png":".jpg";

@@ -174,9 +174,9 @@ public sealed class MarkdownRuleBindingResolver : IMarkdownRuleBindingResolver
         IReadOnlySet<string>? adminCapabilitySet = null;
         if (scope == SignedPolicyScope.Admin)
         {
-            // The lookup uses the runtime screen id, not the template's ProductScreenId used when
-            // collecting required capabilities.
-            AdminCapabilityRegistryV1.TryResolve(screenId,
+            // The lookup uses the template's ProductScreenId, the same key used when collecting
+            // required capabilities.
+            AdminCapabilityRegistryV1.TryResolve(template.ScopeTemplate.ProductScreenId,
                 template.ScopeTemplate.AdminAccessMode,
                 template.ScopeTemplate.AdminCapabilityRegistryVersion,
                 out var required);

@@ -37,7 +37,7 @@ var items=new List<ProjectColorMigrationItem>();bool invalid=false;foreach(var m
 // The hash covers both versions, the palette content hash and the items sorted by ID. Selection
 // order therefore doesn't change it, and any version bump makes it stale. With no items, CanApply
 // is false.
-if(invalid)return new(projectKey,[],lkg.PaletteVersion,lkg.ContentHash,"",new(p.EntityVersion),false,[PmMasterColorFailureCode.InventoryRequired]);var hash=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{doc.AuthorityVersion}|{p.EntityVersion}|{seedSet.Palette.ContentHash}|"+string.Join('|',items.OrderBy(x=>x.ResourceId.Value).Select(x=>$"{x.ResourceId.Value:D}:{x.After.ResolvedVisualStyleHash}")))));return new(projectKey,items,seedSet.Palette.PaletteVersion,seedSet.Palette.ContentHash,hash,new(p.EntityVersion),items.Count>0,[]);}
+if(invalid)return new(projectKey,[],lkg.PaletteVersion,lkg.ContentHash,"",new(p.EntityVersion),false,[PmMasterColorFailureCode.InventoryRequired]);var hash=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{doc.AuthorityVersion}|{p.EntityVersion}|{lkg.ContentHash}|"+string.Join('|',items.OrderBy(x=>x.ResourceId.Value).Select(x=>$"{x.ResourceId.Value:D}:{x.After.ResolvedVisualStyleHash}")))));return new(projectKey,items,lkg.PaletteVersion,lkg.ContentHash,hash,new(p.EntityVersion),items.Count>0,[]);}
  /// <summary>
  /// A non-legacy snapshot only needs to pass style validation. A legacy snapshot is accepted only
  /// if all of these hold: palette version 1, the current palette content hash, a recomputed

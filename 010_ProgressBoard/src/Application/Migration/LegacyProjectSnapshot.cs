@@ -94,6 +94,7 @@ public sealed class LegacyProjectSnapshotFactory
             // null, matching the nullable string values hashed on the other path.
             if ((kind == LegacyPropertyKind.Progress && token.ValueKind != System.Text.Json.JsonValueKind.Number) || (kind != LegacyPropertyKind.Progress && token.ValueKind is not System.Text.Json.JsonValueKind.String and not System.Text.Json.JsonValueKind.Null)) throw Failure("MIGRATION_INVENTORY_TOKEN_TYPE", "Dictionary tokenの型が一致しません。");
             LegacyEntityClassification classification = _classifier.Classify(collection, key) ?? throw Failure("MIGRATION_CLASSIFICATION_REQUIRED", "旧entityの分類結果がありません。");
+            if (classification.EntityType == LegacyEntityType.Unknown && classification.Disposition == LegacyEntryDisposition.Mapped) throw Failure("MIGRATION_UNKNOWN_ENTITY_MAPPED", "不明な旧entityをMappedにできません。");
             // Classifications are keyed by key alone across all six collections, so one legacy key
             // must resolve to one entity type wherever it appears. The disposition may differ, and
             // the last one seen is kept.

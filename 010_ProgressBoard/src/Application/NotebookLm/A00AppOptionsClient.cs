@@ -42,6 +42,22 @@ public sealed class A00AppOptionsClient
     /// <summary>読めないときは Available:false。</summary>
     public async Task<Result> FetchAsync(CancellationToken cancellationToken = default)
     {
+        try
+        {
+            return await FetchCoreAsync(cancellationToken);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return new Result(false, false, false);
+        }
+        catch (Exception e) when (e is HttpRequestException or JsonException or InvalidOperationException)
+        {
+            return new Result(false, false, false);
+        }
+    }
+
+    private async Task<Result> FetchCoreAsync(CancellationToken cancellationToken)
+    {
         using var response = await client.PostAsJsonAsync(
             serverUrl + "/" + CompanyOptions.AppOptionsPath,
             new { SessionHandle = sessionHandle },

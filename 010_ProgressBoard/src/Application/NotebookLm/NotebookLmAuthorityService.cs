@@ -236,16 +236,40 @@ public sealed class NotebookLmAuthorityService :
         });
         if (!reserved)
         {
+            ServiceResult<NotebookLmPanelSnapshot>? replay = _authority.Access(
+                command.Context.Screen.Scope.Project,
+                state => state.OperationResults.TryGetValue(
+                    nameof(NotebookLmPanelSnapshot) + ":" + command.Context.OperationId.Value,
+                    out object? cached)
+                        ? (ServiceResult<NotebookLmPanelSnapshot>)cached!
+                        : null);
+            if (replay is not null) return replay;
             return Validation<NotebookLmPanelSnapshot>(
                 "NLM-IMPORT-IN-FLIGHT",
                 "取込処理中または結果確認中です。");
         }
-        ServiceResult<UnitValue> published = await _publisher.PublishAsync(
-            command.Context,
-            command.ResultDisplayName,
-            command.ResultBytes,
-            command.ContentSha256,
-            cancellationToken).ConfigureAwait(false);
+        ServiceResult<UnitValue> published;
+        try
+        {
+            published = await _publisher.PublishAsync(
+                command.Context,
+                command.ResultDisplayName,
+                command.ResultBytes,
+                command.ContentSha256,
+                cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            _authority.Access(command.Context.Screen.Scope.Project, state =>
+            {
+                if (state.PendingImportOperationId == command.Context.OperationId.Value)
+                {
+                    state.PendingImportOperationId = null;
+                }
+                return true;
+            });
+            throw;
+        }
         // Third phase: the pending id is compared with this operation's id before writing, so only
         // the operation that made the reservation can settle it; a changed id yields a conflict
         // instead of overwriting.

@@ -25,6 +25,38 @@ public class NotebookLmWorkflowTests
         }
     }
 
+    // Throws on its first call, as a transport error would, then publishes.
+    sealed class FailOncePublisher : INotebookLmImportedResultPublisher
+    {
+        int calls;
+        public Task<ServiceResult<UnitValue>> PublishAsync(CommandContext context, string displayName, ReadOnlyMemory<byte> bytes, string sha256, CancellationToken ct)
+            => ++calls == 1 ? throw new HttpRequestException("down") : Task.FromResult<ServiceResult<UnitValue>>(new ServiceSucceeded<UnitValue>(UnitValue.Value, new EntityVersion(1)));
+    }
+
+    [Fact]
+    public async Task ImportAfterAPublisherError_IsNotHeldInFlight_AndARetryOfTheDoneImportGetsItsSuccess()
+    {
+        var tenant = new TenantId(Guid.NewGuid());
+        var project = new ResourceId(Guid.NewGuid());
+        var source = new NotebookLmSourcePreviewItem(new ResourceId(Guid.NewGuid()), "仕様書.md", new string('A', 64), true);
+        var service = new NotebookLmAuthorityService(new NotebookLmInMemoryAuthority([new NotebookLmAuthoritySeed(tenant, project, new EntityVersion(0), true, 5, [source])]), new AllowAll(), new FailOncePublisher());
+        var session = new ActiveSession(tenant, new UserId(Guid.NewGuid()), ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        var screen = new TypedScreenContext("notebooklm", new ResourceKey(tenant, project, project), null, null, null, null, null, new Dictionary<string, string>());
+        async Task<CommandContext> Ctx() => new(session, screen, "NotebookLm.Use",
+            ((ServiceSucceeded<NotebookLmPanelSnapshot>)await service.GetPanelAsync(new(session, screen, "NotebookLm.Use", null), default)).EntityVersion,
+            new OperationId(Guid.NewGuid().ToString()));
+        var manifest = Assert.IsType<ServiceSucceeded<NotebookLmManifestView>>(await service.CreateManifestAsync(new(await Ctx(), [source.SourceId]), default));
+        var link = Assert.IsType<ServiceSucceeded<NotebookLmPanelSnapshot>>(await service.RegisterLinkAsync(new(await Ctx(), manifest.Value.ManifestId, "https://notebooklm.example/n/1"), default)).Value.LinkId!.Value;
+        var bytes = Encoding.UTF8.GetBytes("# まとめ\n");
+        var hash = Convert.ToHexString(SHA256.HashData(bytes));
+
+        var first = new ImportNotebookLmResultCommand(await Ctx(), link, "まとめ.md", bytes, hash);
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.ImportResultAsync(first, default));
+        var import = new ImportNotebookLmResultCommand(await Ctx(), link, "まとめ.md", bytes, hash);
+        var done = Assert.IsType<ServiceSucceeded<NotebookLmPanelSnapshot>>(await service.ImportResultAsync(import, default));
+        Assert.Equal(done, await service.ImportResultAsync(import, default));
+    }
+
     [Fact]
     public async Task SourcesManifestLinkOpenAndImport_ThenAStaleManifestAndABadHashAreRefused()
     {

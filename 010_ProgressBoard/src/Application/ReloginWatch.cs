@@ -351,11 +351,17 @@ public sealed class ReloginWatch
         closeTimer = new DispatcherTimer { Interval = due };
         closeTimer.Tick += async (_, _) =>
         {
-            // Stopped first so that the timer fires only once per arming.
+            // Stopped first so that the timer does not fire again while this call is running.
             closeTimer!.Stop();
             // Runs on the dispatcher thread, as the polling tick does, so the two never run at the
             // same time.
             await running!.CloseTimeReachedAsync();
+            // 不達で閉じられなかったときは、同じ締め切りのまま PollInterval 後にもう一度試す
+            if (!running.Closed && running.PendingAt == at && running.LastResult == "saved")
+            {
+                closeTimer.Interval = PollInterval;
+                closeTimer.Start();
+            }
         };
         closeTimer.Start();
     }

@@ -118,7 +118,7 @@ public sealed class JsonTaskAssignmentHandoffAtomicRepository : ITaskAssignmentH
             var task = d.Tasks.SingleOrDefault(x => x.TenantId == c.TenantId && x.ProjectId == c.ProjectId && x.TaskId == c.TaskId);
             // Only the proposed assignee may resolve, only while the handoff is pending, and only
             // if the task has not moved on since the caller read its version.
-            if (i < 0 || task is null || d.Handoffs[i].State != TaskAssignmentHandoffProjectionState.Pending || d.Handoffs[i].ProposedAssigneeUserId != c.ActorUserId || task.AssignmentVersion != c.ExpectedAssignmentVersion)
+            if (i < 0 || task is null || d.Handoffs[i].State != TaskAssignmentHandoffProjectionState.Pending || d.Handoffs[i].ProposedAssigneeUserId != c.ActorUserId || task.AssignmentVersion != c.ExpectedAssignmentVersion || d.Handoffs[i].AssignmentVersion != task.AssignmentVersion)
                 return Task.FromResult(new TaskAssignmentHandoffStoreReceipt(TaskAssignmentHandoffStoreOutcome.Conflict, c.HandoffId, c.ExpectedAssignmentVersion, c.OperationId, c.IntentFingerprint));
             var h = d.Handoffs[i]; bool accept = c.Decision == TaskAssignmentHandoffDecision.Accept;
             // Accepting bumps the version, for example 3 to 4, so other pending handoffs made at

@@ -60,4 +60,31 @@ public class TaskAssignmentTests
         // Creating the same operation again with other content is refused, not a second task.
         Assert.IsType<CreateTaskConflict>(await new CreateTaskService(new AllowAll(), middle, middle, middle, ledger).ExecuteAsync(request with { Title = "別の題名" }, default));
     }
+
+    [Fact]
+    public async Task AHandoffProposedBeforeAnotherWasAcceptedIsRefused_EvenWithTheCurrentVersion()
+    {
+        var project = new ProjectData { ProjectId = Guid.NewGuid(), Name = "倉庫改修" };
+        var tenant = new TenantId(Guid.NewGuid());
+        var projectId = new ResourceId(project.ProjectId);
+        UserId responsible = new(Guid.NewGuid()), worker = new(Guid.NewGuid()), next = new(Guid.NewGuid()), third = new(Guid.NewGuid());
+        var middleId = new ResourceId(Guid.NewGuid());
+        var soon = DateTimeOffset.UtcNow.AddMinutes(5);
+        var middle = new Middle(new MiddleTaskAuthorityReceipt(tenant, projectId, new ResourceId(Guid.NewGuid()), middleId, new EntityVersion(3), new string('A', 64), true, true, responsible, 1, new EntityVersion(1), new string('B', 64), soon));
+        var path = new ProjectTaskAssignmentPathProvider(new ProjectFolderTaskInteractionRootAuthority()).Resolve(project, Directory.CreateTempSubdirectory("p010-task").FullName);
+        var ledger = new JsonTaskAssignmentAtomicRepository(path);
+        var handoffs = new JsonTaskAssignmentHandoffAtomicRepository(path);
+        var session = new ActiveSession(tenant, responsible, ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        var created = Assert.IsType<CreateTaskReady>(await new CreateTaskService(new AllowAll(), middle, middle, middle, ledger).ExecuteAsync(new CreateTaskRequest(session, new ResourceKey(tenant, projectId, projectId), new OperationId("op-create"), middleId, TaskKind.Internal, "足場の点検", "",
+            new ActiveTaskMemberReceipt(tenant, projectId, worker, new EntityVersion(1), new string('C', 64), true, soon), [], null, new EntityVersion(3)), default));
+
+        // Two handoffs are proposed at version 1; accepting the first moves the task to version 2.
+        var toNext = await handoffs.ProposeAsync(new(tenant, projectId, created.TaskId, worker, next, new EntityVersion(1), new OperationId("op-next"), "N", DateTimeOffset.UtcNow), default);
+        var toThird = await handoffs.ProposeAsync(new(tenant, projectId, created.TaskId, worker, third, new EntityVersion(1), new OperationId("op-third"), "T", DateTimeOffset.UtcNow), default);
+        Assert.Equal(TaskAssignmentHandoffStoreOutcome.Committed, (await handoffs.ResolveAsync(new(tenant, projectId, created.TaskId, toNext.HandoffId, next, TaskAssignmentHandoffDecision.Accept, new EntityVersion(1), new OperationId("op-accept-next"), "A", DateTimeOffset.UtcNow), default)).Outcome);
+
+        var late = await handoffs.ResolveAsync(new(tenant, projectId, created.TaskId, toThird.HandoffId, third, TaskAssignmentHandoffDecision.Accept, new EntityVersion(2), new OperationId("op-accept-third"), "A", DateTimeOffset.UtcNow), default);
+        Assert.Equal(TaskAssignmentHandoffStoreOutcome.Conflict, late.Outcome);
+        Assert.Equal(next, (await new TaskAssignmentTypedGraphReaderAdapter(ledger, handoffs).ReadAsync(tenant, projectId, created.TaskId, default))!.AssigneeUserId);
+    }
 }

@@ -18,7 +18,7 @@ public sealed class TaskProjectionToProjectDataAdapter
         // The middle must occur exactly once across all majors; zero or repeated matches both
         // deny.
         if (hierarchy is null || hierarchy.Majors.SelectMany(x => x.Middles).Count(x => x.MiddleId == request.MiddleId) != 1) return Deny("middle-mismatch");
-        var member = source.Members.SingleOrDefault(x => x.CommonUserId == request.AssigneeCommonUserId); if (member is null || source.Members.Count(x => x.CommonUserId == request.AssigneeCommonUserId) != 1) return Deny("assignee-mismatch");
+        var member = source.Members.FirstOrDefault(x => x.CommonUserId == request.AssigneeCommonUserId); if (member is null || source.Members.Count(x => x.CommonUserId == request.AssigneeCommonUserId) != 1) return Deny("assignee-mismatch");
         // Task ids compare case-insensitively against the "D" form, so an uppercase stored id
         // still counts as the same task.
         var id = request.TaskId.ToString("D"); var same = source.Tasks.Where(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase)).ToArray();

@@ -47,7 +47,7 @@ public static class AiPromptCatalog
   {error="AIプロンプトへ資格情報を保存できません。";return false;}
   // A repeated OperationId returns the stored record unchanged before any version check, so a
   // retried publish succeeds without bumping the version again.
-  var idem=state.Prompts.SingleOrDefault(x=>x.OperationId==command.OperationId);
+  var idem=state.Prompts.SingleOrDefault(x=>x.OperationId==command.OperationId&&x.TenantId==tenant);
   if(idem is not null){record=idem;error="";return true;}
   // An existing prompt is found only within the same tenant; an id from another tenant reads as
   // missing and asks for a reload.

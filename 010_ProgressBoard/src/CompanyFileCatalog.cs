@@ -18,7 +18,7 @@ public static class CompanyFileCatalog
         ArgumentNullException.ThrowIfNull(command);
         // A repeated OperationId returns the record it created earlier without checking the new
         // fields, so retries never add a second version.
-        record = state.Files.SingleOrDefault(x => x.OperationId == command.OperationId) ?? new();
+        record = state.Files.SingleOrDefault(x => x.OperationId == command.OperationId && x.TenantId == (command.TenantId ?? "").Trim()) ?? new();
         // An all-zero FileId means no earlier record matched, because only records made below get
         // a fresh FileId.
         if (record.FileId != Guid.Empty) { error = ""; return true; }

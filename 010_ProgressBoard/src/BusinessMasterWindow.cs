@@ -26,9 +26,9 @@ public sealed class BusinessMasterWindow : Window
     private long sourceVersion;
     private bool CanEditSelected()
     {
-        // Members may edit only the Minor and Middle kinds; every other kind needs isAdmin. This
+        // Members may edit only the Major and Middle kinds; every other kind needs isAdmin. This
         // one check gates the footer buttons, the draft and parent inputs, and Save itself.
-        return isAdmin||selectedKind is BusinessMasterKind.Minor or BusinessMasterKind.Middle;
+        return isAdmin||selectedKind is BusinessMasterKind.Major or BusinessMasterKind.Middle;
     }
 
     public bool Saved{get;private set;}

@@ -303,8 +303,8 @@ public static class CalendarLogic
         {
             if (File.Exists(path)) raw = File.ReadAllText(path);
         }
-        catch (IOException) { return Merge(Array.Empty<CalendarEvent>(), MakeAutomatic(data, steps)); }
-        catch (UnauthorizedAccessException) { return Merge(Array.Empty<CalendarEvent>(), MakeAutomatic(data, steps)); }
+        catch (IOException) { partlyUnreadable = true; return Merge(Array.Empty<CalendarEvent>(), MakeAutomatic(data, steps)); }
+        catch (UnauthorizedAccessException) { partlyUnreadable = true; return Merge(Array.Empty<CalendarEvent>(), MakeAutomatic(data, steps)); }
 
         var current = new List<CalendarEvent>();
         var loadError = false;

@@ -460,11 +460,11 @@ public sealed class CommonHeaderBar : UserControl
         userText.ToolTip = MainWindow.CurrentPerson + "の社員設定を開きます（NotebookLMのGoogleメール）";
         // N0 adds group separators from the current culture, for example 12345 shows as "12,345".
         tokenText.Text = $"本日のAI使用量 {TodayTokens():N0}";
-        Permission.IsAdminNow(MainWindow.CurrentPerson);
+        var isAdmin = Permission.IsAdminNow(MainWindow.CurrentPerson);
         EmployeeDailyReportButton.Visibility = ProgressBoard.Views.Project.DailyReportScope.CanReadAllDailyReports()
             ? Visibility.Visible : Visibility.Collapsed;
-        AdminButton.Visibility = Visibility.Collapsed;
-        AiNotesReviewButton.Visibility = Visibility.Collapsed;
+        AdminButton.Visibility = isAdmin ? Visibility.Visible : Visibility.Collapsed;
+        AiNotesReviewButton.Visibility = isAdmin ? Visibility.Visible : Visibility.Collapsed;
         FitBand();
     }
     private void OpenTokenMonth()

@@ -663,6 +663,12 @@ public partial class DocumentWindow : Window
         // The note is stored at once, so a pasted or dropped image counts as a change without
         // pressing "save".
         project.SetNote(stepId, text);
+        if (editing)
+        {
+            var edit = EditBox.Text;
+            if (edit.Length > 0 && !edit.EndsWith(Environment.NewLine)) edit += Environment.NewLine;
+            EditBox.Text = edit + Environment.NewLine + NoteImages.MarkdownLine(caption, relativePath) + Environment.NewLine;
+        }
         Saved = true;
         HintText.Text = "画像を貼りました：" + relativePath;
         ShowBody();

@@ -244,23 +244,29 @@ public sealed partial class NwsMarkdownGraphCompiler : IBrilevioMarkdownGraphCom
         int maxDepth, ICollection<MarkdownCompileFailure> failures)
     {
         var state = new Dictionary<string, byte>(StringComparer.Ordinal);
-        void Visit(string id, int depth)
+        var height = new Dictionary<string, int>(StringComparer.Ordinal);
+        int Visit(string id, int depth)
         {
             if (depth > maxDepth)
             {
                 failures.Add(new(CompileFailureCode.DepthExceeded, id));
-                return;
+                return 0;
             }
             if (state.TryGetValue(id, out var current))
             {
                 if (current == 1)
                     failures.Add(new(cycleCode, id));
-                return;
+                else if (depth + height[id] > maxDepth)
+                    failures.Add(new(CompileFailureCode.DepthExceeded, id));
+                return current == 2 ? height[id] : 0;
             }
             state[id] = 1;
+            var longest = 0;
             foreach (var child in edges(byId[id]))
-                Visit(child, depth + 1);
+                longest = Math.Max(longest, Visit(child, depth + 1) + 1);
             state[id] = 2;
+            height[id] = longest;
+            return longest;
         }
         foreach (var id in byId.Keys)
             Visit(id, 0);

@@ -156,7 +156,15 @@ public sealed class NwsMarkdownPackageTrustVerifier : IPackageTrustVerifier
         foreach (var d in manifest.Dependencies) if (!dict.TryGetValue(d.PackageId, out var i) || i.Version < d.RequiredMinVersion || i.Version > d.RequiredMaxVersion || i.ContentManifestHash != d.ContentManifestHash) return false;
         // Installed packages must still satisfy their own dependency ranges and hashes, so
         // activation cannot leave an existing package unsatisfied.
-        foreach (var w in installed) foreach (var d in w.Dependencies) if (!dict.TryGetValue(d.PackageId, out var i) || i.Version < d.RequiredMinVersion || i.Version > d.RequiredMaxVersion || i.ContentManifestHash != d.ContentManifestHash) return false;
+        var candidateHash = NwsMarkdownPackageCanonicalizer.HashContentManifest(manifest);
+        foreach (var w in installed) foreach (var d in w.Dependencies)
+        {
+            if (d.PackageId == manifest.PackageId)
+            {
+                if (manifest.PackageVersion < d.RequiredMinVersion || manifest.PackageVersion > d.RequiredMaxVersion || candidateHash != d.ContentManifestHash) return false;
+            }
+            else if (!dict.TryGetValue(d.PackageId, out var i) || i.Version < d.RequiredMinVersion || i.Version > d.RequiredMaxVersion || i.ContentManifestHash != d.ContentManifestHash) return false;
+        }
         var graph = installed.ToDictionary(x => x.PackageId, x => x.Dependencies.Select(d => d.PackageId).ToArray(), System.StringComparer.Ordinal);
         // The candidate's own edges replace any installed entry with the same id, so the check
         // sees the graph as it would be after activation.

@@ -176,8 +176,8 @@ public partial class HelpWindow : Window
             var top = originY + pictureHeight * tag.TopPercent / 100.0;
             // The mark's top-left corner is clamped so the whole 30-wide mark stays on the
             // picture. A tag at 100% is drawn at originX + width − 30.
-            Canvas.SetLeft(mark, Math.Clamp(left, originX, originX + pictureWidth - MarkSize));
-            Canvas.SetTop(mark, Math.Clamp(top, originY, originY + pictureHeight - MarkSize));
+            Canvas.SetLeft(mark, Math.Clamp(left, originX, Math.Max(originX, originX + pictureWidth - MarkSize)));
+            Canvas.SetTop(mark, Math.Clamp(top, originY, Math.Max(originY, originY + pictureHeight - MarkSize)));
             Sheet.Children.Add(mark);
         }
     }

@@ -94,12 +94,15 @@ public sealed class ProjectGuiCreationCoordinator
             project.ProjectId = basicInfo.ProjectId.Value;
             (project.BasicInfo ??= new BasicInfoData()).ProjectId = basicInfo.ProjectId.Value;
             project.BasicInfo.BasicInfoId = basicInfo.BasicInfoId.Value;
+            // From this point the database row exists, so every failure must compensate it.
+            var key = new ProjectBasicInfoCreateKey(actor.Tenant, actor.User, "Project.CreateWithBasicInfo", operation);
             var folderPreparation = ProjectFolder.PrepareNewProject(dataFolder, project);
             if (!string.IsNullOrWhiteSpace(folderPreparation.Result.Notice))
-                return Fail("資料フォルダーを準備できません。保存先を確認してください。"
-                    + folderPreparation.Result.Notice);
-            var key = new ProjectBasicInfoCreateKey(actor.Tenant, actor.User, "Project.CreateWithBasicInfo", operation);
-            // From this point the database row exists, so every failure must compensate it.
+                return Fail(await engine.Repository.CompensateCreateAsync(key, basicInfo.ProjectId,
+                        basicInfo.BasicInfoId, basicInfo.AggregateFingerprint, CancellationToken.None)
+                    ? "資料フォルダーを準備できません。保存先を確認してください。"
+                        + folderPreparation.Result.Notice
+                    : "保存結果を確定できません。再試行せず、管理者に確認してください。");
             if (!ProcessFolderService.EnsureRoot(dataFolder, project, out var rootCreated).Ok)
             {
                 ProjectFolder.RollbackPreparedNewProject(folderPreparation);

@@ -35,7 +35,7 @@ public sealed class Sqlite3McProjectAuthorityStoreProtectionProvider : IProjectA
    var entropy=System.Text.Encoding.UTF8.GetBytes($"NWS|Project.Authority.Store|v2|{session.Tenant.Value:D}|{scope.Resource.Value:D}");var bound=SHA256.HashData(entropy);
    // The first acquire for a scope creates the key; later ones must unprotect the existing file or
    // the acquire fails.
-   byte[] raw; if(File.Exists(keyPath))raw=protector.Unprotect(File.ReadAllBytes(keyPath),bound);else{raw=RandomNumberGenerator.GetBytes(32);File.WriteAllBytes(keyPath,protector.Protect(raw,bound));SecureFile(keyPath);}
+   byte[] raw; if(File.Exists(keyPath))raw=protector.Unprotect(File.ReadAllBytes(keyPath),bound);else{raw=RandomNumberGenerator.GetBytes(32);var tmp=keyPath+"."+Guid.NewGuid().ToString("N")+".tmp";File.WriteAllBytes(tmp,protector.Protect(raw,bound));SecureFile(tmp);try{File.Move(tmp,keyPath,false);}catch(IOException)when(File.Exists(keyPath)){File.Delete(tmp);CryptographicOperations.ZeroMemory(raw);raw=protector.Unprotect(File.ReadAllBytes(keyPath),bound);}}
    if(raw.Length!=32)throw new CryptographicException("Invalid protected key length.");
    // The key is used as an uppercase hex string of 64 characters; the raw bytes are zeroed
    // straight after.

@@ -12,9 +12,9 @@ public sealed class SqliteProjectBasicInfoReservationStore : IProjectBasicInfoRe
   // concurrent first requests insert; the other then sees the row as existing.
   await using var tx=c.BeginTransaction(System.Data.IsolationLevel.Serializable,deferred:false);
   // A reservation for this tenant and operation already exists, so no new identifiers are issued.
-  // The same intent fingerprint replays the stored ids; a different one reports Conflict with the
-  // stored ids.
-  var existing=Read(c,tx,key);if(existing is not null){await tx.CommitAsync(ct);return existing.IntentFingerprint==key.IntentFingerprint?existing with{Outcome=ProjectBasicInfoReservationOutcome.Replayed}:existing with{Outcome=ProjectBasicInfoReservationOutcome.Conflict};}
+  // The same actor, command and intent fingerprint replays the stored ids; anything else reports
+  // Conflict with the stored ids.
+  var existing=Read(c,tx,key);if(existing is not null){await tx.CommitAsync(ct);return existing.Outcome==ProjectBasicInfoReservationOutcome.Replayed&&existing.IntentFingerprint==key.IntentFingerprint?existing with{Outcome=ProjectBasicInfoReservationOutcome.Replayed}:existing with{Outcome=ProjectBasicInfoReservationOutcome.Conflict};}
   var pid=new ResourceId(Guid.NewGuid());var bid=new ResourceId(Guid.NewGuid());var ts=utcNow().ToUniversalTime();
   await using(var insert=c.CreateCommand())
   {
@@ -39,8 +39,8 @@ public sealed class SqliteProjectBasicInfoReservationStore : IProjectBasicInfoRe
  private static ProjectBasicInfoReservation? Read(SqliteConnection c,SqliteTransaction tx,ProjectBasicInfoReservationKey key)
  {
   using var q=c.CreateCommand();q.Transaction=tx;q.CommandText="SELECT actor_user_id,command_code,intent_fingerprint,project_id,basic_info_id,created_at_utc,completion_outcome,completion_fingerprint FROM project_creation_reservation WHERE tenant_id=$t AND operation_id=$o";q.Parameters.AddWithValue("$t",key.TenantId.Value.ToString("D"));q.Parameters.AddWithValue("$o",key.OperationId.Value);using var r=q.ExecuteReader();if(!r.Read())return null;
-  // Replayed here only means actor and command match; the caller replaces this outcome by
-  // comparing intent fingerprints.
+  // Replayed here only means actor and command match; the caller keeps Conflict and turns
+  // Replayed into Conflict too when the intent fingerprints differ.
   int outcome=r.GetString(0)==key.ActorUserId.Value.ToString("D")&&r.GetString(1)==key.CommandCode?(int)ProjectBasicInfoReservationOutcome.Replayed:(int)ProjectBasicInfoReservationOutcome.Conflict;
   // Completion is rebuilt only when both completion columns are set and the outcome name parses;
   // both versions are always reported as 1.

@@ -38,6 +38,19 @@ public sealed class ProjectAuthorityStoreTests : IDisposable
         Assert.Equal(first.ProjectId, other.ProjectId);
     }
 
+    [Fact]
+    public async Task AnotherActorReusingTheOperationWithTheSameIntentIsRefused()
+    {
+        var path = Path.Combine(root, "authority.db");
+        var store = new SqliteProjectBasicInfoReservationStore(() => new SqliteConnection($"Data Source={path}"));
+        var key = new ProjectBasicInfoReservationKey(new TenantId(Guid.NewGuid()), new UserId(Guid.NewGuid()), "project.create", new OperationId("op-1"), new string('A', 64));
+
+        await store.ReserveAsync(key, CancellationToken.None);
+        var otherActor = await store.ReserveAsync(key with { ActorUserId = new UserId(Guid.NewGuid()) }, CancellationToken.None);
+
+        Assert.Equal(ProjectBasicInfoReservationOutcome.Conflict, otherActor.Outcome);
+    }
+
     sealed class AllowCreate : ICapabilityAuthorizer
     {
         public AuthorizationDecision Authorize(ActiveSession session, ResourceKey resource, string capabilityCode)

@@ -183,8 +183,7 @@ public partial class MajorWorkspaceWindow : Window, IProjectOwnedWindow
     {
         // A rejected report returns at once, with no save and no refresh.
         if (!ProjectHierarchyCompatibility.TryRecordDailyReport(project, steps, new ProjectTaskRef(majorId), subject, Person(), out _)) return;
-        if (persistMajor != null)
-            await persistMajor();
+        if (persistMajor != null && !await persistMajor()) { MessageBox.Show(this, "日報は保存しました。Lタスクへの記録は保存できませんでした。", "Lタスク", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         ShowMajor();
     }
     /// <summary>

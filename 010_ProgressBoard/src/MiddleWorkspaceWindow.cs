@@ -187,7 +187,7 @@ public sealed class MiddleWorkspaceWindow : Window, IProjectOwnedWindow
     private async void DailyReportSubmitted(string subject)
     {
         if (!ProjectHierarchyCompatibility.TryRecordDailyReport(project, steps, new ProjectTaskRef(majorId, middleId), subject, Person(), out _)) return;
-        if (persistMiddle != null) await persistMiddle();
+        if (persistMiddle != null && !await persistMiddle()) { MessageBox.Show(this, "日報は保存しました。Mタスクへの記録は保存できませんでした。", "Mタスク", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         ShowMiddle();
     }
 

@@ -127,7 +127,8 @@ public partial class SmallTaskWorkspaceWindow : Window, IProjectOwnedWindow
         if (!ProjectHierarchyCompatibility.TryRecordDailyReport(project, steps,
                 new ProjectTaskRef(major.MajorId, middle.MiddleId, task.SmallTaskId), subject,
                 stateUi?.CurrentPerson() ?? MainWindow.CurrentPerson, out _)) return;
-        if (persistSmall is not null) await persistSmall();
+        if (persistSmall is not null && !await persistSmall())
+        { System.Windows.MessageBox.Show(this, "日報は保存しました。Sタスクへの記録は保存できませんでした。", "Sタスク", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         ShowSmall();
     }
     private void ShowSmall()

@@ -42,9 +42,9 @@ public static class NoteImages
     public static string SaveFromClipboard(BitmapSource image, string dataFolder, string projectName, string stepId)
     {
         var folder = FolderFor(dataFolder, projectName, stepId);
-        // Names have a precision of one second, so two saves to the same step in the same second
-        // get the same name. File.Create overwrites silently, while File.Copy throws.
-        var name = NewName(".png");
+        // Names have a precision of one second; a numbered suffix keeps two saves to the same step
+        // in the same second apart.
+        var name = UniqueName(folder, ".png");
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(image));
         using (var stream = File.Create(Path.Combine(folder, name)))
@@ -60,7 +60,7 @@ public static class NoteImages
             throw new InvalidOperationException("この形式は貼れません（" + extension + "）。png / jpg / bmp / gif を使ってください。");
 
         var folder = FolderFor(dataFolder, projectName, stepId);
-        var name = NewName(extension);
+        var name = UniqueName(folder, extension);
         File.Copy(sourceFile, Path.Combine(folder, name));
         return RelativePath(projectName, stepId, name);
     }
@@ -68,6 +68,16 @@ public static class NoteImages
     public static bool IsImageFile(string path) => AllowedExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
 
     private static string NewName(string extension) => DateTime.Now.ToString("yyyy-MM-dd_HHmmss") + extension;
+
+    // 同じ秒に作った名前が既にあれば、番号を付けて重ならない名前にする
+    private static string UniqueName(string folder, string extension)
+    {
+        var stem = NewName("");
+        var name = stem + extension;
+        for (var i = 2; File.Exists(Path.Combine(folder, name)); i++)
+            name = $"{stem}_{i}{extension}";
+        return name;
+    }
 
     // ファイル名に使えない字を除く。何も残らなければ「その他」
     private static string Safe(string name)

@@ -84,7 +84,7 @@ namespace ProgressBoard
                 var check = new CheckBox { Content = "選択", Margin = new Thickness(0, 0, 8, 0) };
                 AutomationProperties.SetAutomationId(check, "CTRL-SCR-020-001");
                 // Ticking the box sets 受けます. Unticking it does not clear the choice.
-                check.Checked += (_, _) => choice.Kind = QuickReplyKind.受けます;
+                check.Checked += (_, _) => { choice.Kind = QuickReplyKind.受けます; ShowCount(); };
                 var open = new Button { Content = "Taskを開く", Style = (Style)FindResource("NwsButton"), Margin = new Thickness(0, 0, 8, 0), Tag = choice };
                 AutomationProperties.SetAutomationId(open, "CTRL-SCR-020-002");
                 open.Click += TaskOpen_Click;
@@ -294,7 +294,7 @@ namespace ProgressBoard
 
             // 返せたのだけ手元から抜く（返せなかったのは残して直せるようにする）
             choices.RemoveAll(c => c.Kind != null
-                && !result.Problems.Any(p => p.StartsWith(c.Item.Task.Subject, StringComparison.Ordinal)));
+                && !result.Problems.Any(p => p.StartsWith(c.Item.Task.Subject ?? "", StringComparison.Ordinal)));
             // The rows that remain are reset to "not picked". A second send therefore never
             // repeats an answer unless it is chosen again.
             foreach (var choice in choices) choice.Kind = null;

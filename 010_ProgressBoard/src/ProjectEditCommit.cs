@@ -7,10 +7,10 @@ public static class ProjectEditCommit
         int originalIndex = projects.IndexOf(original);
         if (originalIndex < 0)
         {
-            // Not in the list: a copy with the same ProjectId replaces it, but the edit is still
-            // refused and returns false.
+            // Not in the list: unless a save of it is running, a copy with the same ProjectId replaces it,
+            // but the edit is still refused and returns false.
             int replacementIndex = IndexOfSameProject(projects, original);
-            if (replacementIndex >= 0)
+            if (replacementIndex >= 0 && !IsActive(original))
             {
                 CopyAllProperties(projects[replacementIndex], original);
                 projects[replacementIndex] = original;
@@ -74,7 +74,7 @@ public static class ProjectEditCommit
         }
 
         int replacementIndex = IndexOfSameProject(projects, original);
-        if (replacementIndex < 0)
+        if (replacementIndex < 0 || IsActive(original))
         {
             return false;
         }
@@ -82,6 +82,14 @@ public static class ProjectEditCommit
         CopyAllProperties(projects[replacementIndex], original);
         projects[replacementIndex] = original;
         return true;
+    }
+
+    private static bool IsActive(ProjectData project)
+    {
+        lock (gate)
+        {
+            return active.Contains(project);
+        }
     }
 
     private static int IndexOfSameProject(IList<ProjectData> projects, ProjectData stale)

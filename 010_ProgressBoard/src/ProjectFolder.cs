@@ -130,7 +130,8 @@ namespace ProgressBoard
         }
         // 打ち合わせメモは、プロジェクトの資料フォルダの最初の進捗項目フォルダに入る
         public static string MeetingFolder(string dataFolder,ProjectData project)
-            => Path.Combine(EnsureFor(dataFolder,project).Path,FoldersFor(dataFolder,project)[0]);
+        { var result=EnsureFor(dataFolder,project); if(!string.IsNullOrWhiteSpace(result.Notice))throw new IOException(result.Notice);
+            return Path.Combine(result.Path,FoldersFor(dataFolder,project)[0]); }
         public static IReadOnlyList<string> FoldersFor(string dataFolder,ProjectData project)
             => ProgressSubFolders(dataFolder,project);
         static int ProjectYear(ProjectData project)
@@ -170,7 +171,8 @@ namespace ProgressBoard
                 var marker=Path.Combine(path,ProjectNameMarker);var idMarker=Path.Combine(path,ProjectIdMarker);
                 // 同名の別プロジェクトは年と得意先が同じでも決して同じフォルダを返さない。
                 // 同じIDが入っているときだけこのフォルダを返す
-                if(project.ProjectId!=Guid.Empty&&System.IO.File.Exists(idMarker)){
+                if(System.IO.File.Exists(idMarker)){
+                    if(project.ProjectId==Guid.Empty)continue;
                     string? recorded=null;try{recorded=System.IO.File.ReadAllText(idMarker).Trim();}catch{}
                     if(recorded!=null&&string.Equals(recorded,project.ProjectId.ToString("D"),StringComparison.OrdinalIgnoreCase))return path;
                     // 印が読めない・IDとして読めない・今のデータに載っていないIDのときだけ、名前印が同じなら使う

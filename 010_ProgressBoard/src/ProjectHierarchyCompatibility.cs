@@ -748,6 +748,7 @@ public static class ProjectHierarchyCompatibility {
     /// <summary>掲示板だけを、外部から取り込んだ最新の内容に差し替える。</summary>
     public static void ReplaceBoardFrom(
         ProjectData held, ProjectData fresh, ProgressStepSettings steps) {
+        ThrowIfUnreadable(held);
         var state = Read(held, steps);
         // Only the board comes from `fresh`. Write is skipped, so UpdatedAt keeps its value.
         state.Board = (Read(fresh, steps).Board ?? new()).ToList();
@@ -756,7 +757,15 @@ public static class ProjectHierarchyCompatibility {
         // 世代（UpdatedAt）は変えない。
     }
 
+    // Read falls back to the legacy step majors when the stored entry cannot be read; writing that
+    // copy back would destroy the stored tasks, chats, schedules and board posts, so it throws.
+    private static void ThrowIfUnreadable(ProjectData project) {
+        if (project.AdditionalData?.TryGetValue(ExtensionKey, out var stored) == true)
+            System.Text.Json.JsonSerializer.Deserialize<ProjectHierarchyState>(stored);
+    }
+
     private static void Write(ProjectData project, ProjectHierarchyState state) {
+        ThrowIfUnreadable(project);
         (project.AdditionalData ??= new(StringComparer.Ordinal))[ExtensionKey] =
             System.Text.Json.JsonSerializer.SerializeToElement(Normalize(state));
         // UpdatedAt is the project's generation stamp, written to seven fractional-second digits.

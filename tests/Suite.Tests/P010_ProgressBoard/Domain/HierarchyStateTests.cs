@@ -75,4 +75,15 @@ public sealed class HierarchyStateTests
         Assert.False(ProjectHierarchyCompatibility.TryAddSchedule(project, Steps, command, out _, out var error));
         Assert.Contains("参加メンバー", error);
     }
+
+    [Fact]
+    public void AStoredHierarchyThatCannotBeReadIsNotOverwrittenByAChange()
+    {
+        var project = new ProjectData { ProjectId = Guid.NewGuid(), Name = "現場A" };
+        var stored = System.Text.Json.JsonDocument.Parse("""{"Majors":"基礎工事"}""").RootElement.Clone();
+        project.AdditionalData = new() { [ProjectHierarchyCompatibility.ExtensionKey] = stored };
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => ProjectHierarchyCompatibility.TryAddMajor(project, Steps, "配管", out _));
+        Assert.Equal(stored.GetRawText(), project.AdditionalData[ProjectHierarchyCompatibility.ExtensionKey].GetRawText());
+    }
 }

@@ -144,7 +144,12 @@ namespace ProgressBoard
                 // 台帳に届かない時は取り込まない
                 StatusText.Text = "登録依頼の台帳に届かないため、取込できませんでした。" + ex.Message;
             }
-            finally { Reload(); }
+            finally
+            {
+                var message = StatusText.Text;
+                Reload();
+                StatusText.Text = (message + " " + StatusText.Text).Trim();
+            }
         }
 
         private void Reject_Click(object sender, RoutedEventArgs e)
@@ -168,7 +173,12 @@ namespace ProgressBoard
             {
                 StatusText.Text = "登録依頼の台帳に届かないため、処理できませんでした。" + ex.Message;
             }
-            finally { Reload(); }
+            finally
+            {
+                var message = StatusText.Text;
+                Reload();
+                StatusText.Text = (message + " " + StatusText.Text).Trim();
+            }
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) => Close();

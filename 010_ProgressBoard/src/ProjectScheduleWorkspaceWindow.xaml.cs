@@ -101,10 +101,10 @@ public partial class ProjectScheduleWorkspaceWindow : Window
         StartTimeInput.Text = "09:00";
         EndTimeInput.Text = "10:00";
         MemberInput.SelectionChanged += (_, _) => UpdateAvailability();
-        StartDateInput.SelectedDateChanged += (_, _) => UpdateAvailability();
-        EndDateInput.SelectedDateChanged += (_, _) => UpdateAvailability();
+        StartDateInput.SelectedDateChanged += (_, _) => { UpdateAvailability(); UpdateResourceNote(); };
+        EndDateInput.SelectedDateChanged += (_, _) => { UpdateAvailability(); UpdateResourceNote(); };
         StartTimeInput.TextChanged += (_, _) => UpdateAvailability();
-        EndTimeInput.TextChanged += (_, _) => UpdateAvailability();
+        EndTimeInput.TextChanged += (_, _) => { UpdateAvailability(); UpdateResourceNote(); };
         string scopeName = "";
         // A single pass over the hierarchy does two jobs. It finds the scope's name for the
         // default title, and it fills the task list with only the in-scope small tasks of majors

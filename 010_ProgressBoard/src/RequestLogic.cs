@@ -27,7 +27,7 @@ public sealed class RequestLogic
         => string.Equals(name?.Trim(), NwsNames.Current("プロジェクト管理").Apply("{決める人}"), StringComparison.Ordinal);
 
     /// <summary>すべてのお願い。誰のでも読める（誰が何を頼んでいるかは共有）。</summary>
-    public IReadOnlyList<ScheduleRequest> All() => Prioritize(Load());
+    public IReadOnlyList<ScheduleRequest> All() => Prioritize(Load(readOnly: true));
 
     /// <summary>
     /// 出す。同じ対象にお願い中のものがあれば、増やさない
@@ -64,7 +64,7 @@ public sealed class RequestLogic
             To = to?.Trim() ?? "",
             TargetId = targetId,
             CurrentDate = currentDate?.Trim() ?? "",
-            WishDate = kind is "SOS" or OwnerRequestKind ? "" : wishDate.Trim(),
+            WishDate = kind is "SOS" or OwnerRequestKind ? "" : wishDate?.Trim() ?? "",
             Reason = reason,
             Status = OpenStatus,
             CreatedAt = Stamp()
@@ -107,12 +107,12 @@ public sealed class RequestLogic
 
     /// <summary>あてて来ている、お願い中の依頼（決められる人の受信箱）。SOSはここに出ない：誰でも見える呼びかけであって、ひとりの返事を待つものではない。</summary>
     public IReadOnlyList<ScheduleRequest> OpenFor(string person)
-        => Prioritize(Load().Where(x => x.Status == OpenStatus && x.Kind != "SOS"
+        => Prioritize(Load(readOnly: true).Where(x => x.Status == OpenStatus && x.Kind != "SOS"
                                         && x.To == person?.Trim()));
 
     /// <summary>開いているSOS（誰でも見える：手が空いている人が、行ける／行けないを返す）。</summary>
     public IReadOnlyList<ScheduleRequest> OpenSos()
-        => Load().Where(x => x.Status == OpenStatus && x.Kind == "SOS").ToList();
+        => Load(readOnly: true).Where(x => x.Status == OpenStatus && x.Kind == "SOS").ToList();
         /// <summary>
         /// Opens an owner request addressed from the AI role to the decider for each missing owner,
         /// and closes open owner requests whose target no longer lacks an owner, recording them as
@@ -120,7 +120,10 @@ public sealed class RequestLogic
         /// </summary>
         public void SyncMissingOwners(BoardData data, ProgressStepSettings settings)
         {
-            var items = Load();
+            // A damaged file is left as it is; the owner requests are synced once it reads again.
+            List<ScheduleRequest> items;
+            try { items = Load(); }
+            catch (InvalidOperationException) { return; }
             var ai = NwsNames.Current("プロジェクト管理").Apply("{AI主}");
             var boss = NwsNames.Current("プロジェクト管理").Apply("{決める人}");
             var missingTargets = new HashSet<string>(StringComparer.Ordinal);
@@ -184,7 +187,7 @@ public sealed class RequestLogic
     private static bool ValidDate(string? value)
         => DateTime.TryParseExact(value?.Trim(), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _);
 
-    private List<ScheduleRequest> Load()
+    private List<ScheduleRequest> Load(bool readOnly = false)
     {
         try
         {
@@ -193,7 +196,10 @@ public sealed class RequestLogic
                 : new List<ScheduleRequest>();
             return items ?? new List<ScheduleRequest>();
         }
-        catch (JsonException) { return new List<ScheduleRequest>(); }
+        // A damaged file reads as empty only for showing; a change refuses, so its save does not
+        // overwrite the requests kept in the file.
+        catch (JsonException) when (readOnly) { return new List<ScheduleRequest>(); }
+        catch (JsonException e) { throw new InvalidOperationException("お願いのファイルを読めません。", e); }
     }
 
     private void Save(List<ScheduleRequest> items)

@@ -56,4 +56,19 @@ public sealed class TaskRequestTests
         Assert.Equal(saved.Id, QuickReply.Apply(task, QuickReplyKind.相談したい, "田中", DateTime.Today, requests, "まだ未定", "", "プロジェクト管理")?.Id);
         Assert.Single(requests.All());
     }
+
+    [Fact]
+    public void AHelpRequestNeedsNoWishDate_AndADamagedRequestFileIsNotOverwritten()
+    {
+        var folder = Directory.CreateTempSubdirectory("p010-ask").FullName;
+        var requests = new RequestLogic(Path.Combine(folder, "お願い.json"));
+        Assert.Equal("", requests.Create(ProductKinds.AiHelp, "田中", "佐藤", "t3", "", null!, "業者が未定").WishDate);
+
+        var damaged = Path.Combine(folder, "壊れたお願い.json");
+        File.WriteAllText(damaged, "[{\"Id\":\"a1\",\"Kind\":\"SOS\"");
+        var fromDamaged = new RequestLogic(damaged);
+        Assert.Empty(fromDamaged.All());
+        Assert.Throws<InvalidOperationException>(() => fromDamaged.Create(ProductKinds.AiHelp, "田中", "佐藤", "t4", "", "", "業者が未定"));
+        Assert.Equal("[{\"Id\":\"a1\",\"Kind\":\"SOS\"", File.ReadAllText(damaged));
+    }
 }

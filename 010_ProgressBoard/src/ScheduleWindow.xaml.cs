@@ -97,10 +97,17 @@ public partial class ScheduleWindow : Window
         if (string.IsNullOrWhiteSpace(ScheduleContentBox.Text))
         { ShowScheduleFailure("作業内容を入力してください。入力内容は保持しています。"); return; }
         var member = ScheduleMemberBox.Text.Trim();
+        Action rollback = null;
         if (scope == "task")
         {
             var task = (project.Tasks ?? new List<TaskData>()).FirstOrDefault(x => x.Id == taskId);
             if (task == null) { ShowScheduleFailure("対象Taskを再確認してください。保存は行っていません。"); return; }
+            var (oldStart, oldDue, oldAssignee, oldDetail) = (task.StartDate, task.DueDate, task.Assignee, task.Detail);
+            rollback = () =>
+            {
+                task.StartDate = oldStart; task.DueDate = oldDue;
+                task.Assignee = oldAssignee; task.Detail = oldDetail;
+            };
             // Only the date part is kept on the task; the times entered in the boxes are dropped.
             task.StartDate = start.ToString("yyyy-MM-dd"); task.DueDate = end.ToString("yyyy-MM-dd");
             task.Assignee = member;
@@ -113,7 +120,7 @@ public partial class ScheduleWindow : Window
         // With no persistAsync the change stays in memory and counts as saved; the caller decides
         // when to store it.
         if (persistAsync != null && !await persistAsync())
-        { ShowScheduleFailure("保存を完了できませんでした。入力内容は保持しています。"); return; }
+        { rollback?.Invoke(); ShowScheduleFailure("保存を完了できませんでした。入力内容は保持しています。"); return; }
         Saved = true;
         ScheduleFailureText.Visibility = Visibility.Collapsed;
         Refresh();

@@ -12,9 +12,9 @@ public sealed class TaskAssignmentTypedGraphReaderAdapter : ITaskInteractionType
  private ITaskCreationAssignmentProjectionReader creation; private ITaskAssignmentHandoffProjectionReader handoffs;
  public TaskAssignmentTypedGraphReaderAdapter(ITaskCreationAssignmentProjectionReader creation, ITaskAssignmentHandoffProjectionReader handoffs){this.creation=creation;this.handoffs=handoffs;}
  public async Task<TaskInteractionTypedGraphRecord?> ReadAsync(ProgressBoard.Core.Identity.TenantId tenant, ProgressBoard.Core.Identity.ResourceId project, ProgressBoard.Core.Identity.ResourceId task, CancellationToken ct){
-  // Any read failure, including cancellation, yields null, the same as a missing creation record,
-  // so callers cannot tell "absent" from "unreadable".
-  TaskCreationAssignmentProjection? created;IReadOnlyList<TaskAssignmentHandoffProjection>? all;try{created=await creation.ReadAsync(tenant,project,task,ct);all=await handoffs.ReadAsync(tenant,project,task,ct);}catch{return null;}
+  // Any read failure, including cancellation, propagates to the caller; only a missing creation
+  // record yields null, so callers can tell "absent" from "unreadable".
+  TaskCreationAssignmentProjection? created=await creation.ReadAsync(tenant,project,task,ct);IReadOnlyList<TaskAssignmentHandoffProjection>? all=await handoffs.ReadAsync(tenant,project,task,ct);
   if(created==null)return null;
   // A creation record that is for another task, not current, lacks either user or has a version
   // below 1 is returned as invalid rather than null.

@@ -251,9 +251,9 @@ public sealed class ExternalOrderPanelViewModel : INotifyPropertyChanged, IExter
         // selecting a supplier can still be enabled there.
         DisplayState = snapshot.Supplier is null ? ExternalOrderPanelDisplayState.Empty : ExternalOrderPanelDisplayState.Ready;
 
-        // NeedsAdminConfirmation is not raised here because only a workspace drives it, and the
+        // NeedsAdminConfirmation is raised as well, because only a workspace drives it and the
         // workspace has just been cleared.
-        foreach (var name in new[] { nameof(CanSelectSupplier), nameof(CanPreview), nameof(CanSend), nameof(CanCancelQueued) })
+        foreach (var name in new[] { nameof(CanSelectSupplier), nameof(CanPreview), nameof(CanSend), nameof(CanCancelQueued), nameof(NeedsAdminConfirmation) })
             OnPropertyChanged(name);
     }
 

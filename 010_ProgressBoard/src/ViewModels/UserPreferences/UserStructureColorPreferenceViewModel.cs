@@ -73,7 +73,7 @@ public sealed class UserStructureColorPreferenceViewModel : INotifyPropertyChang
     public void ShowFailure(string code){StatusMessage=code switch{"PermissionDenied"=>"このProjectを閲覧する権限がありません。","StaleVersion" or "StalePreference"=>"設定が更新されています。再読込してください。","TargetRequired"=>"対象IDが空です。対象を選択してください。","TargetScopeMismatch"=>"適用範囲と対象種別が一致しません。","CustomTenantTargetDenied"=>"個別名称は全Project共通には設定できません。このProjectだけを選んでください。","DuplicateActivePreference"=>"有効な設定が重複しています。安全のため変更を停止しました。",_=>"変更できません。入力は保持され、他ユーザーの設定は変わりません。"};NotifyCommands();}
     void ValidateTarget()
     {
-        TargetValidationMessage=_customTarget&&SelectedScope==StructureColorPreferenceScope.TenantAllMyProjects?"個別名称は全Project共通に設定できません。CurrentProjectを選択してください。":SelectedTarget is null||SelectedTarget.TargetId==Guid.Empty?"対象を1件選択してください。":!AllowedTargetKinds.Contains(SelectedTarget.Kind)?"適用範囲と対象種別が一致しません。":"対象を検証済みです。";
+        TargetValidationMessage=_customTarget&&SelectedScope==StructureColorPreferenceScope.TenantAllMyProjects?"個別名称は全Project共通に設定できません。CurrentProjectを選択してください。":SelectedTarget is null||SelectedTarget.TargetId==Guid.Empty?"対象を1件選択してください。":!AllowedTargetKinds.Contains(SelectedTarget.Kind)||SelectedTarget.Kind!=SelectedTargetKind?"適用範囲と対象種別が一致しません。":"対象を検証済みです。";
         NotifyCommands();
     }
     /// <summary>

@@ -48,7 +48,14 @@ public static class AiWorkspaceDocumentText
                 foreach (var row in doc.Descendants(Main + "row"))
                 {
                     // 値が入った最後のセルより右に出る空列は詰める
-                    var cells = row.Elements(Main + "c").Select(c => CellText(c, shared)).ToList();
+                    var cells = new List<string>();
+                    foreach (var c in row.Elements(Main + "c"))
+                    {
+                        // 省かれた空セルの分だけ列位置を合わせる
+                        var col = ColumnIndex((string?)c.Attribute("r")) ?? cells.Count;
+                        while (cells.Count < col) cells.Add("");
+                        cells.Add(CellText(c, shared));
+                    }
                     while (cells.Count > 0 && cells[^1].Length == 0) cells.RemoveAt(cells.Count - 1);
                     if (cells.Count == 0) continue;
                     sb.AppendLine(string.Join("\t", cells));
@@ -122,6 +129,20 @@ public static class AiWorkspaceDocumentText
             // A sheet without a name attribute is headed by its part path instead.
             yield return ((string?)sheet.Attribute("name") ?? part, part);
         }
+    }
+
+    /// <summary>セル参照（例: "C5"）の列を0始まりの番号にする。参照が無ければ null。</summary>
+    private static int? ColumnIndex(string? reference)
+    {
+        if (string.IsNullOrEmpty(reference)) return null;
+        var n = 0;
+        foreach (var ch in reference)
+        {
+            if (ch is >= 'A' and <= 'Z') n = n * 26 + (ch - 'A' + 1);
+            else if (ch is >= 'a' and <= 'z') n = n * 26 + (ch - 'a' + 1);
+            else break;
+        }
+        return n == 0 ? null : n - 1;
     }
 
     /// <summary>セルの値を文字にする。数はブックに書かれたままの表記で返し、真偽は TRUE/FALSE に直す。</summary>

@@ -21,7 +21,7 @@ public sealed class AiWorkspaceImageReviewWindow : Window
     private Point start;
     private Rectangle? box;
     private Int32Rect selection;
-    private readonly Image image = new() { Stretch = Stretch.None };
+    private readonly Image image = new() { Stretch = Stretch.Fill };
     private readonly Canvas canvas = new() { Background = Brushes.Black };
     private readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 4, 8, 4) };
 
@@ -71,7 +71,7 @@ public sealed class AiWorkspaceImageReviewWindow : Window
             // OnLoad reads the whole file during EndInit, so errors surface inside this try and
             // the file is not held open afterward; freezing makes the bitmap immutable.
             var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.UriSource = new Uri(path, UriKind.Absolute); bitmap.EndInit(); bitmap.Freeze(); source = bitmap;
-            // Sizing the image and canvas to the pixel size, with Stretch.None, makes canvas
+            // Sizing the image and canvas to the pixel size, with Stretch.Fill, makes canvas
             // coordinates equal source pixels, which the crop math relies on.
             image.Source = source; image.Width = source.PixelWidth; image.Height = source.PixelHeight; canvas.Width = source.PixelWidth; canvas.Height = source.PixelHeight;
             status.Text = $"{index + 1}/{paths.Count}　画像内をドラッグすると、その範囲だけを新しい画像として保存できます。";
@@ -92,7 +92,7 @@ public sealed class AiWorkspaceImageReviewWindow : Window
         if (box is null || source is null) return; canvas.ReleaseMouseCapture(); var p=e.GetPosition(canvas);
         // The rectangle is normalised so a drag in any direction works, then clipped to the image;
         // for example on a 800-pixel-wide image, a drag from x 790 to 850 gives x 790 and w 10.
-        var x=Math.Max(0,Math.Min(start.X,p.X)); var y=Math.Max(0,Math.Min(start.Y,p.Y)); var w=Math.Min(source.PixelWidth-x,Math.Abs(p.X-start.X)); var h=Math.Min(source.PixelHeight-y,Math.Abs(p.Y-start.Y));
+        var x=Math.Max(0,Math.Min(start.X,p.X)); var y=Math.Max(0,Math.Min(start.Y,p.Y)); var w=Math.Min(source.PixelWidth,Math.Max(start.X,p.X))-x; var h=Math.Min(source.PixelHeight,Math.Max(start.Y,p.Y))-y;
         // Anything under 12 pixels on either side counts as an accidental click and clears the
         // selection rather than keeping a sliver.
         if (w < 12 || h < 12) { canvas.Children.Remove(box); box=null; selection=Int32Rect.Empty; save.IsEnabled=false; status.Text="保存する範囲をもう一度ドラッグしてください。"; return; }

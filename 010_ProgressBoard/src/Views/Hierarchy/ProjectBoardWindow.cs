@@ -76,7 +76,7 @@ public sealed class ProjectBoardWindow : Window
         // The At ordering compares strings ordinally, so it matches time order only if At is
         // written in a sortable fixed-width form.
         var posts = ProjectHierarchyCompatibility.BoardOf(ui.Project, ui.Steps)
-            .OrderBy(p => ui.IsUnread(p) ? 1 : 0)
+            .OrderBy(p => ui.IsUnread(p) ? 0 : 1)
             .ThenByDescending(p => p.At, StringComparer.Ordinal)
             .ToList();
         foreach (var post in posts)

@@ -430,7 +430,13 @@ public sealed class OutsourceMailWindow : Window
             if (blocked.Length > 0 || latest == null)
             {
                 SetStatus(blocked.Length > 0 ? blocked : "その予定が見つかりません。読み直してください（送っていません）。", true);
+                var keptSubject = subject.Text;
+                var keptBody = body.Text;
+                var keptEdited = bodyEdited;
                 Fill();
+                subject.Text = keptSubject;
+                body.Text = keptBody;
+                bodyEdited = keptEdited;
                 return;
             }
 

@@ -65,8 +65,8 @@ public sealed class TaskDailyReportViewModel
         string progress="進行中",phenomenon="",cause="",treatment="",completion="継続中",body=snapshot.Body;
         try{using var doc=System.Text.Json.JsonDocument.Parse(snapshot.Body);var root=doc.RootElement;
             // Valid JSON without a string "body" property leaves Body empty rather than showing
-            // the raw JSON.
-            body=Text(root,"body");progress=Text(root,"progress",progress);phenomenon=Text(root,"phenomenon");cause=Text(root,"cause");treatment=Text(root,"treatment");completion=Text(root,"completion",completion);
+            // the raw JSON. A root that is not an object, such as a plain number, is plain text too.
+            if(root.ValueKind==System.Text.Json.JsonValueKind.Object){body=Text(root,"body");progress=Text(root,"progress",progress);phenomenon=Text(root,"phenomenon");cause=Text(root,"cause");treatment=Text(root,"treatment");completion=Text(root,"completion",completion);}
         }catch(System.Text.Json.JsonException){}
         // Until a header is applied, the display falls back to the task id in "D" form.
         return new(){TenantId=snapshot.TenantId,ProjectId=snapshot.ProjectId,TaskId=snapshot.TaskId,DailyReportId=snapshot.DailyReportId,ExpenseId=snapshot.ExpenseClaimId,UserId=snapshot.UserId,TaskDisplay=snapshot.TaskId.ToString("D"),ExpectedVersion=snapshot.ReportVersion,Subject=snapshot.Subject,Category=snapshot.Category,Audience=snapshot.Audience,Progress=progress,Status=snapshot.Status,WorkMinutes=snapshot.WorkMinutes,Body=body,Phenomenon=phenomenon,Cause=cause,Treatment=treatment,Completion=completion,NextWorkDate=snapshot.NextWorkDate};

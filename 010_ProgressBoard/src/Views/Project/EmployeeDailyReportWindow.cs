@@ -344,6 +344,7 @@ public sealed class EmployeeDailyReportWindow : Window
                 // than re-read from the store. It can differ from the stored settled time until
                 // the next load.
                 check.ToolTip = value ? $"精算済み（{DateTime.Now:yyyy-MM-dd HH:mm}　{adminName}）" : "精算したら付けてください";
+                await LoadAsync();
             }
             catch (Exception)
             {

@@ -791,8 +791,8 @@ public partial class DocumentWindow : Window
         if (!Permission.EnsurePrintAllowed(this)) return;
         var dialog = new System.Windows.Controls.PrintDialog();
         if (dialog.ShowDialog() != true) return;
-        // The page width follows the printer's printable width. ColumnWidth set to infinity keeps
-        // the flow in one column.
+        // The page width follows the printer's printable width. ColumnWidth set to that width
+        // keeps the flow in one column.
         var document = BuildPrintDocument(dialog.PrintableAreaWidth);
         dialog.PrintDocument(((IDocumentPaginatorSource)document).DocumentPaginator, project.Name + "　" + StepName);
     }
@@ -802,7 +802,7 @@ public partial class DocumentWindow : Window
         var document = new FlowDocument
         {
             FontFamily = new System.Windows.Media.FontFamily("Yu Gothic UI"), FontSize = 12,
-            PagePadding = new Thickness(50), ColumnWidth = double.PositiveInfinity,
+            PagePadding = new Thickness(50), ColumnWidth = width,
             PageWidth = width
         };
         document.Blocks.Add(new Paragraph(new Run(project.Name + "　－　" + StepName))

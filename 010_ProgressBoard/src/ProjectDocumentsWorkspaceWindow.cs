@@ -114,9 +114,9 @@ public partial class ProjectDocumentsWorkspaceWindow : Window
         }
         var document = new System.Windows.Documents.FlowDocument
         {
-            PagePadding = new System.Windows.Thickness(36),
-            ColumnWidth = double.PositiveInfinity
+            PagePadding = new System.Windows.Thickness(36)
         };
+        document.SetBinding(System.Windows.Documents.FlowDocument.ColumnWidthProperty, new System.Windows.Data.Binding(nameof(System.Windows.Documents.FlowDocument.PageWidth)) { RelativeSource = System.Windows.Data.RelativeSource.Self });
         document.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run("プロジェクト資料の印刷"))
         {
             FontSize = 18,

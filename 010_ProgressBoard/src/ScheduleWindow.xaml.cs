@@ -631,7 +631,7 @@ public partial class ScheduleWindow : Window
     {
         var document = new FlowDocument { FontFamily = new FontFamily("Yu Gothic UI"),
             FontSize = 11, PagePadding = new Thickness(40),
-            ColumnWidth = double.PositiveInfinity, PageWidth = width };
+            ColumnWidth = width, PageWidth = width };
         document.Blocks.Add(new Paragraph(new Run(TitleText.Text)) { FontSize = 18, FontWeight = FontWeights.Bold });
         var table = new Table { CellSpacing = 0 };
         foreach (double w in new[] { 180, 150, 70, 100, 90 })

@@ -1383,7 +1383,7 @@ namespace ProgressBoard
                 FontFamily = new System.Windows.Media.FontFamily("Yu Gothic UI"),
                 FontSize = 12,
                 PagePadding = new Thickness(50),
-                ColumnWidth = double.PositiveInfinity,
+                ColumnWidth = dialog.PrintableAreaWidth,
                 PageWidth = dialog.PrintableAreaWidth
             };
             document.Blocks.Add(new System.Windows.Documents.Paragraph(

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using ProgressBoard.Views.Common;
 
@@ -108,9 +109,10 @@ public sealed class SchedulePrintPreviewWindow : Window
 
     private static FlowDocument BuildDocument(PrintPreviewViewModel viewModel)
     {
-        // An infinite ColumnWidth keeps the text in a single column across the page instead of
-        // splitting it into narrow columns.
-        var document = new FlowDocument { PagePadding = new Thickness(36), ColumnWidth = double.PositiveInfinity };
+        // A ColumnWidth that follows the page width keeps the text in a single column across the page
+        // instead of splitting it into narrow columns.
+        var document = new FlowDocument { PagePadding = new Thickness(36) };
+        document.SetBinding(FlowDocument.ColumnWidthProperty, new Binding(nameof(FlowDocument.PageWidth)) { RelativeSource = RelativeSource.Self });
         document.Blocks.Add(new Paragraph(new Run("範囲：" + viewModel.Range + "　用紙：" + viewModel.Paper)) { FontWeight = FontWeights.Bold });
         document.Blocks.Add(new Paragraph(new Run(viewModel.PreviewText)));
         return document;

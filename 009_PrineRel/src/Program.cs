@@ -154,7 +154,7 @@ public class Program
         {
             try
             {
-                // testMode の既定は試験の置き場（#118）。
+                // testMode の既定は試験の置き場。
                 localDataRoot = builder.Configuration["DataRoot"]
                     ?? (testMode ? Path.Combine(AppContext.BaseDirectory, "data") : A09CompanyStorage.ResolveSharedDataRoot());
             }

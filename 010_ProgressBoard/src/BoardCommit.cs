@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace ProgressBoard;
 
-/// <summary>掲示板の変更を台帳へ書き出す直列化（Issue #223 / 掲示板B②）。
+/// <summary>掲示板の変更を台帳へ書き出す直列化。
 ///
 /// 複数パソコンから同時に台帳を更新すると、片方の書き込みがもう片方を黙って消してしまう。
 /// そこで変更は「最新を読む → その工程だけを直す → 世代照合保存」の1回に束ねる。
@@ -22,7 +22,7 @@ public static class BoardCommit
     public const string ReloadFailedText =
         "掲示板の最新を読み直せませんでした。前に読んだ内容を出しています。少し待ってから、もう一度開いてください。";
 
-    /// <summary>掲示板の表示を台帳の最新へ揃える（B②後続 / Issue #307）。
+    /// <summary>掲示板の表示を台帳の最新へ揃える。
     /// 台帳から最新を1つ取り、held を差し替える（<see cref="ProjectHierarchyCompatibility.ReplaceBoardFrom"/>）。
     ///
     /// 失敗は投げない。台帳を読み直せなかったとき、または台帳に見つからないときは false で、held には何もしない。

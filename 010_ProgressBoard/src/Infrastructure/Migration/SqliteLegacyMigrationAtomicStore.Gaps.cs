@@ -6,7 +6,7 @@ using ProgressBoard.Domain.Migration;
 namespace ProgressBoard.Infrastructure.Migration;
 
 /// <summary>
-/// Members the other partials call and none of them holds (issue 11): the Exec helper, the
+/// Members the other partials call and none of them holds: the Exec helper, the
 /// hierarchy status read, the per-type canonical rows, and the tables the store reads that no
 /// script creates, in their plainest form from the columns read and written.
 /// </summary>

@@ -18,7 +18,7 @@ using ProgressBoard.Views.Common;
 namespace ProgressBoard.Views.Outsourcing;
 
 /// <summary>
-/// 外注の予定から、取引先の担当者へ見積依頼のメールを 1 人ずつ送る窓（Issue #125）。
+/// 外注の予定から、取引先の担当者へ見積依頼のメールを 1 人ずつ送る窓。
 ///
 /// 宛先は取引先台帳に書いた外注担当のメールだけを使う。送る直前に共通ログインの利用者・
 /// 送り元・予定を読み直し、送信前に OperationId を台帳に残してから送り、結果を記録する。

@@ -10,7 +10,7 @@ namespace A12.PcDiagnostic
         /// </summary>
         string Send(string requestJson, out int status);
         System.Collections.Generic.List<QuestionEntry> Own();
-        JalvoVomentRequest Build(string screenId, string screenName, string category, string body, string operationId, string evidenceJson);
+        JalvoVo.ReleaseImproveRequest Build(string screenId, string screenName, string category, string body, string operationId, string evidenceJson);
     }
 
     public static class BrilevioHandoffMarker

@@ -101,7 +101,7 @@ public static class VersionedInstall
 
             // The trailing separator keeps a sibling such as "…入れかけX" from passing the prefix test
             // below.
-            var haftRoot = Path.GetFullPath(half).TrimEnd(Path.DirectorySeparatorChar)
+            var halfRoot = Path.GetFullPath(half).TrimEnd(Path.DirectorySeparatorChar)
                 + Path.DirectorySeparatorChar;
             foreach (var e in entries)
             {
@@ -109,7 +109,7 @@ public static class VersionedInstall
                     Path.DirectorySeparatorChar)));
                 // Rejects entry names that resolve outside the staging folder, for example names
                 // containing "..".
-                if (!dest.StartsWith(haftRoot, StringComparison.OrdinalIgnoreCase))
+                if (!dest.StartsWith(halfRoot, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("入れる先の外を指す名前: " + e.FullName);
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 extract(e, dest);

@@ -334,7 +334,7 @@ public static class ImapInboxReader
                 var recent = uids.Skip(Math.Max(0, uids.Count - max)).ToList();
                 // SIZE IS CHECKED BEFORE ANY BODY IS DOWNLOADED: a 50 MB
                 // message must not be pulled down just to be refused
-                // afterwards (red-team R-12).
+                // afterwards.
                 const int MaxMessageBytes = 1_000_000; // 1 MB
                 var messages = new List<byte[]>();
                 // A message whose size the server does not give is not

@@ -154,14 +154,14 @@ public static class PmGuiActionProofHost
         bool routeNames=data.Projects.All(project=>ProjectTestStageNavigation.Resolve(true,project.Name)!=default);
         var cross=data.Projects.First(p=>p.Name.Contains("Sタスク・横断確認",StringComparison.Ordinal));
         var hierarchy=ProjectHierarchyCompatibility.Read(cross,ProgressStepSettings.Default());
-        var smalls=hierarchy.Majors.OrderBy(x=>x.DisplayOrder).ToArray();
+        var majors=hierarchy.Majors.OrderBy(x=>x.DisplayOrder).ToArray();
         var states=new[]{"未来期日","当日期日","期限切れ","完了済み","本人未対応","他担当"};
         // Each of the six states must name exactly one major item. A missing state or a duplicate
         // fails.
-        bool sixStates=states.All(state=>smalls.Count(x=>x.Name.Contains(state,StringComparison.Ordinal))==1);
+        bool sixStates=states.All(state=>majors.Count(x=>x.Name.Contains(state,StringComparison.Ordinal))==1);
         // Every major needs exactly one middle with exactly one small task. Otherwise it counts as
         // unstable.
-        bool stable=smalls.All(major=>{
+        bool stable=majors.All(major=>{
             var middle=major.Middles.SingleOrDefault();var small=middle?.SmallTasks.SingleOrDefault();
             if(middle is null||small is null)return false;
             // Task ids are stored as the small task's Guid in "D" format.

@@ -108,8 +108,7 @@ public sealed class LegacyMigrationExecutionPreflight
             return new LegacyMigrationExecutionPreflightConflict("MIGRATION_PREFLIGHT_BINDING_CONFLICT", "全項目の移行対応表が一致しません。");
         }
 
-        var scopeResult = BindAndVerifyScope(request, report, identities, entries, mappings);
-        return scopeResult;
+        return BindAndVerifyScope(request, report, identities, entries, mappings);
     }
 
     private static bool IsReportCurrent(

@@ -151,7 +151,7 @@ public sealed class LegacyMigrationDryRunAuthorizedService
     {
         var receipt = result switch
         {
-            LegacyMigrationDryRunReady ready => (LegacyMigrationDryRunReceipt?)ready.Receipt,
+            LegacyMigrationDryRunReady ready => ready.Receipt,
             LegacyMigrationDryRunBlocked blocked => blocked.Receipt,
             _ => null,
         };

@@ -89,11 +89,11 @@ public sealed class HierarchyNavigationMutationAdapter
             .SingleOrDefault(x=>x.MajorId==majorId)?.Middles.SingleOrDefault(x=>x.MiddleId==middleId);
         if(parent is null) return new(false,null,"Mタスクを再読込してください。");
         // The limit is evaluated against the parent's current small-task count. The message's
-        // maximum is a fixed literal and does not come from the policy.
+        // maximum is the policy's cap.
         if(!new HierarchyLimitPolicy().Evaluate(
             new HierarchyCountSnapshot(HierarchyResourceKind.Small,parent.SmallTasks.Count,new(1)),
             HierarchyMutationKind.Create,new(1)).IsAllowed)
-            return new(false,null,$"Sタスクは1つのMタスクにつき最大{30}件です。");
+            return new(false,null,$"Sタスクは1つのMタスクにつき最大{HierarchyLimitPolicy.SmallLimitPerMiddle}件です。");
         var next=Clone(original);
         if(!ProjectHierarchyCompatibility.TryAddSmallTask(next,steps,majorId,middleId,name,out var message))
             return new(false,null,message);
@@ -154,14 +154,14 @@ public sealed class HierarchyNavigationMutationAdapter
     /// </summary>
     private static string H(char c)=>new(c,64); private static OperationId Intent(params String[] parts)=>new(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(String.Join("|",parts)))));
     /// <summary>
-    /// Limit results show fixed maximums. Conflict and invalid results both ask for a reload, and
+    /// Limit results show the policy's caps. Conflict and invalid results both ask for a reload, and
     /// any unrecognised result falls back to "cannot save now".
     /// </summary>
     private static HierarchyNavigationMutationResult Failure(object result) => result switch
     {
         CreateMajorDenied or CreateMiddleDenied => new(false,null,Permission.DeniedFor("タスクを作る・直す")),
-        CreateMajorLimitExceeded => new(false,null,$"Lタスクは1つのProjectに最大{16}件です。"),
-        CreateMiddleLimitExceeded => new(false,null,$"Mタスクは1つのLタスクにつき最大{20}件です。"),
+        CreateMajorLimitExceeded => new(false,null,$"Lタスクは1つのProjectに最大{HierarchyLimitPolicy.MajorLimitPerProject}件です。"),
+        CreateMiddleLimitExceeded => new(false,null,$"Mタスクは1つのLタスクにつき最大{HierarchyLimitPolicy.MiddleLimitPerMajor}件です。"),
         CreateMajorConflict or CreateMiddleConflict or CreateMajorInvalid or CreateMiddleInvalid => new(false,null,"台帳が更新されています。再読込してください。"),
         _ => new(false,null,"現在保存できません。元の台帳は変更していません。")
     };

@@ -33,14 +33,14 @@ public sealed record HierarchyLimitView(
         // blocks both creating and restoring.
         return new HierarchyLimitView(
             activeMajorCount,
-            16,
+            HierarchyLimitPolicy.MajorLimitPerProject,
             selectedMajorId,
             activeMiddleCount,
-            20,
-            activeMajorCount < 16,
-            canRestoreMajor && activeMajorCount < 16,
-            selectedMajorId is not null && activeMiddleCount < 20,
-            selectedMajorId is not null && canRestoreMiddle && activeMiddleCount < 20,
+            HierarchyLimitPolicy.MiddleLimitPerMajor,
+            activeMajorCount < HierarchyLimitPolicy.MajorLimitPerProject,
+            canRestoreMajor && activeMajorCount < HierarchyLimitPolicy.MajorLimitPerProject,
+            selectedMajorId is not null && activeMiddleCount < HierarchyLimitPolicy.MiddleLimitPerMajor,
+            selectedMajorId is not null && canRestoreMiddle && activeMiddleCount < HierarchyLimitPolicy.MiddleLimitPerMajor,
             failureCode,
             version);
     }

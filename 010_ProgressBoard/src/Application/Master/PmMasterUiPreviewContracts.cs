@@ -11,13 +11,13 @@ public static class PmMasterUiContractGuard
   if(!preview.PreviewHash.IsValid||!preview.SourceVersion.IsValid) f.Add(PmMasterUiFailureCode.InvalidRequest);
   // Resulting count must equal current plus added and stay within 16 majors; any mismatch is
   // reported as a limit failure, not an invalid request.
-  if(preview.ResultingMajorCount!=preview.CurrentMajorCount+preview.AddedMajorCount||preview.ResultingMajorCount>16) f.Add(PmMasterUiFailureCode.HierarchyLimitExceeded);
+  if(preview.ResultingMajorCount!=preview.CurrentMajorCount+preview.AddedMajorCount||preview.ResultingMajorCount>ProgressBoard.Domain.Master.HierarchyLimitPolicy.MajorLimitPerProject) f.Add(PmMasterUiFailureCode.HierarchyLimitExceeded);
   // Every major and every middle needs a selected owner, besides any codes the preview itself
   // lists as missing.
   if(preview.MissingResponsibilityCodes.Count>0||preview.Majors.Any(x=>!x.ResponsibleUserSelectionId.HasValue||x.Middles.Any(m=>!m.ResponsibleUserSelectionId.HasValue))) f.Add(PmMasterUiFailureCode.ResponsibilityRequired);
   // Each major's middles follow the same sum rule with a cap of 20; a single failing major flags
   // the whole preview.
-  if(preview.Majors.Any(x=>x.ResultingMiddleCount!=x.CurrentMiddleCount+x.AddedMiddleCount||x.ResultingMiddleCount>20)) f.Add(PmMasterUiFailureCode.HierarchyLimitExceeded);
+  if(preview.Majors.Any(x=>x.ResultingMiddleCount!=x.CurrentMiddleCount+x.AddedMiddleCount||x.ResultingMiddleCount>ProgressBoard.Domain.Master.HierarchyLimitPolicy.MiddleLimitPerMajor)) f.Add(PmMasterUiFailureCode.HierarchyLimitExceeded);
   // Distinct codes sorted by enum value, so identical previews yield identical lists regardless of
   // which check fired first.
   return f.OrderBy(x=>x).ToArray();

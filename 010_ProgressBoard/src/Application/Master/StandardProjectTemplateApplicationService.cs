@@ -83,7 +83,7 @@ public sealed class StandardProjectTemplateApplicationService:IStandardProjectTe
  // The limits are 16 non-archived majors in total and 20 middles per major. Existing non-archived
  // items count toward both. For example, 14 existing majors plus 3 from the template gives 17,
  // which is blocked.
- if(existingTotal>16||majors.Any(x=>x.ResultingMiddleCount>20))failures.Add(PmMasterUiFailureCode.HierarchyLimitExceeded);
+ if(existingTotal>HierarchyLimitPolicy.MajorLimitPerProject||majors.Any(x=>x.ResultingMiddleCount>HierarchyLimitPolicy.MiddleLimitPerMajor))failures.Add(PmMasterUiFailureCode.HierarchyLimitExceeded);
  if(missing.Count>0)failures.Add(PmMasterUiFailureCode.ResponsibilityRequired);
  previewHash=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(rawHash)));
  return new StandardProjectTemplatePreviewView(template.StableMasterId,template.DisplayName,existingMajor,majors.Count,existingTotal,majors,missing,failures,new PreviewHash(previewHash),new Domain.Common.EntityVersion(doc.AuthorityVersion),failures.Count==0);}

@@ -38,9 +38,9 @@ public sealed class LegacyHierarchyMappingPolicyService
                 return Reject("MIGRATION_HIERARCHY_POLICY_INVALID");
             // A policy may have at most 16 majors and at most 20 steps under any one major.
             if (string.IsNullOrWhiteSpace(p.ProjectLegacyKey) || p.Majors is null || p.Steps is null
-                || p.Tasks is null || p.Majors.Count > 16
+                || p.Tasks is null || p.Majors.Count > ProgressBoard.Domain.Master.HierarchyLimitPolicy.MajorLimitPerProject
                 || p.Steps.GroupBy(x => x.ParentMajorKey, StringComparer.Ordinal)
-                    .Any(g => g.Count() > 20))
+                    .Any(g => g.Count() > ProgressBoard.Domain.Master.HierarchyLimitPolicy.MiddleLimitPerMajor))
                 return Reject("MIGRATION_HIERARCHY_LIMIT_OR_EMPTY");
             var project = e.MaterializeDetachedProject();
             if (project.ProjectId != e.ProjectId.Value) return Reject("MIGRATION_HIERARCHY_SOURCE_PROJECT_MISMATCH");

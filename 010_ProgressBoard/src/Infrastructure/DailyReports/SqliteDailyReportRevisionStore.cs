@@ -53,7 +53,7 @@ public sealed class SqliteDailyReportRevisionStore : IDailyReportRevisionStore
         // Reading inside the write transaction keeps the receipt check, the version check and the
         // upsert on one view of the row. A missing row becomes the empty set at version 0, so the
         // first save must claim PreviousCurrentVersion 0.
-        var existing = await ReadAsync(connection, (SqliteTransaction)transaction, tenantId, reportId, cancellationToken).ConfigureAwait(false) ?? Empty(tenantId, reportId);
+        var existing = await ReadAsync(connection, transaction, tenantId, reportId, cancellationToken).ConfigureAwait(false) ?? Empty(tenantId, reportId);
         // Operation ids act as idempotency keys. SingleOrDefault throws if the stored set ever
         // held two receipts with the same id.
         var prior = existing.Receipts.SingleOrDefault(x => x.OperationId == commit.Receipt.OperationId);
@@ -74,7 +74,7 @@ public sealed class SqliteDailyReportRevisionStore : IDailyReportRevisionStore
         }
         var json = JsonSerializer.Serialize(commit.WorkingSet);
         await using var command = connection.CreateCommand();
-        command.Transaction = (SqliteTransaction)transaction;
+        command.Transaction = transaction;
         // The WHERE applies only to the update branch. A brand-new row is inserted whatever
         // $expected holds, while an existing row is replaced only if its version still equals
         // $expected. A blocked update reports 0 changed rows, which is treated as a conflict.
@@ -100,11 +100,11 @@ WHERE daily_report_revision_state.current_version=$expected;
         }
         // The list index is written in the same transaction as the state, so a rolled-back commit
         // leaves neither behind. An incomplete snapshot writes no index row at all.
-        await UpsertIndexAsync(connection, (SqliteTransaction)transaction, commit.Snapshot, cancellationToken).ConfigureAwait(false);
+        await UpsertIndexAsync(connection, transaction, commit.Snapshot, cancellationToken).ConfigureAwait(false);
         // 作成と提出を分けるため、初めて保存される版だけその日の提出日を記録する。
         await using (var submitted = connection.CreateCommand())
         {
-            submitted.Transaction = (SqliteTransaction)transaction;
+            submitted.Transaction = transaction;
             // INSERT OR IGNORE keeps the first date for a report. Later revisions hit the primary
             // key and leave submitted_on unchanged, so the date records the first save, not the
             // last edit.
@@ -268,7 +268,7 @@ ON CONFLICT(tenant_id,daily_report_id) DO UPDATE SET settled=excluded.settled,se
         bool alreadyDeleted;
         await using (var read = connection.CreateCommand())
         {
-            read.Transaction = (SqliteTransaction)transaction;
+            read.Transaction = transaction;
             read.CommandText = """
 SELECT i.user_id,
        EXISTS(SELECT 1 FROM daily_report_submitted s WHERE s.tenant_id=i.tenant_id AND s.daily_report_id=i.daily_report_id),
@@ -298,7 +298,7 @@ FROM daily_report_index i WHERE i.tenant_id=$tenant AND i.daily_report_id=$repor
 
         var at = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         await using var command = connection.CreateCommand();
-        command.Transaction = (SqliteTransaction)transaction;
+        command.Transaction = transaction;
         // Both inserts run as one command inside the transaction, so the deleted mark and its log
         // line are stored together. The primary key on daily_report_deleted also rejects a second
         // mark for the same report.

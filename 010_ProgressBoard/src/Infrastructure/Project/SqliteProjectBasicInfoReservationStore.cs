@@ -41,11 +41,11 @@ public sealed class SqliteProjectBasicInfoReservationStore : IProjectBasicInfoRe
   using var q=c.CreateCommand();q.Transaction=tx;q.CommandText="SELECT actor_user_id,command_code,intent_fingerprint,project_id,basic_info_id,created_at_utc,completion_outcome,completion_fingerprint FROM project_creation_reservation WHERE tenant_id=$t AND operation_id=$o";q.Parameters.AddWithValue("$t",key.TenantId.Value.ToString("D"));q.Parameters.AddWithValue("$o",key.OperationId.Value);using var r=q.ExecuteReader();if(!r.Read())return null;
   // Replayed here only means actor and command match; the caller keeps Conflict and turns
   // Replayed into Conflict too when the intent fingerprints differ.
-  int outcome=r.GetString(0)==key.ActorUserId.Value.ToString("D")&&r.GetString(1)==key.CommandCode?(int)ProjectBasicInfoReservationOutcome.Replayed:(int)ProjectBasicInfoReservationOutcome.Conflict;
+  var outcome=r.GetString(0)==key.ActorUserId.Value.ToString("D")&&r.GetString(1)==key.CommandCode?ProjectBasicInfoReservationOutcome.Replayed:ProjectBasicInfoReservationOutcome.Conflict;
   // Completion is rebuilt only when both completion columns are set and the outcome name parses;
   // both versions are always reported as 1.
   ProjectBasicInfoCreateStoreReceipt? completed=null;if(!r.IsDBNull(6)&&!r.IsDBNull(7)&&Enum.TryParse<ProjectBasicInfoCreateStoreOutcome>(r.GetString(6),out var co))completed=new ProjectBasicInfoCreateStoreReceipt(co,new ResourceId(Guid.Parse(r.GetString(3))),new ResourceId(Guid.Parse(r.GetString(4))),r.GetString(7),new EntityVersion(1),new EntityVersion(1));
-  return new ProjectBasicInfoReservation((ProjectBasicInfoReservationOutcome)outcome,new ResourceId(Guid.Parse(r.GetString(3))),new ResourceId(Guid.Parse(r.GetString(4))),DateTimeOffset.Parse(r.GetString(5)),r.GetString(2),completed);
+  return new ProjectBasicInfoReservation(outcome,new ResourceId(Guid.Parse(r.GetString(3))),new ResourceId(Guid.Parse(r.GetString(4))),DateTimeOffset.Parse(r.GetString(5)),r.GetString(2),completed);
  }
  private static void Bind(SqliteCommand q,ProjectBasicInfoReservationKey k){q.Parameters.AddWithValue("$t",k.TenantId.Value.ToString("D"));q.Parameters.AddWithValue("$o",k.OperationId.Value);q.Parameters.AddWithValue("$u",k.ActorUserId.Value.ToString("D"));q.Parameters.AddWithValue("$c",k.CommandCode);q.Parameters.AddWithValue("$i",k.IntentFingerprint);}
 }

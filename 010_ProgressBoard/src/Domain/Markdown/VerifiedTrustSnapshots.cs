@@ -116,12 +116,12 @@ public sealed class VerifiedTrustSnapshots
 
             // Raw size caps are applied before any parsing: 262144 bytes (256 KiB) for the keyset
             // and 1048576 bytes (1 MiB) for revocations.
-            if (rawKeyset.CanonicalContentJcsUtf8.Length > 262144)
+            if (rawKeyset.CanonicalContentJcsUtf8.Length > RootTrustInputLimitsV1.MaxKeysetCanonicalBytes)
             {
                 return Fail(PackageFailureCode.LimitExceeded, RootTrustEvidenceCode.KeysetSchemaInvalid);
             }
 
-            if (rawRevocations.CanonicalContentJcsUtf8.Length > 1048576)
+            if (rawRevocations.CanonicalContentJcsUtf8.Length > RootTrustInputLimitsV1.MaxRevocationCanonicalBytes)
             {
                 return Fail(PackageFailureCode.LimitExceeded, RootTrustEvidenceCode.RevocationSchemaInvalid);
             }
@@ -274,7 +274,7 @@ public sealed class VerifiedTrustSnapshots
             // Besides the 1 to 256 key count, the keyset must be issued no later than now, not yet
             // expired, and at most 7 days old.
             if (keyset.SigningKeys.Length == 0
-                || keyset.SigningKeys.Length > 256
+                || keyset.SigningKeys.Length > RootTrustInputLimitsV1.MaxSigningKeyCount
                 || keyset.IssuedAtUtc > policy.SnapshotNowUtc
                 || keyset.ExpiresAtUtc < policy.SnapshotNowUtc
                 || policy.SnapshotNowUtc - keyset.IssuedAtUtc > TimeSpan.FromDays(7))
@@ -389,7 +389,7 @@ public sealed class VerifiedTrustSnapshots
                 // Keys must be unique by (keyId, keyVersion) and listed in ordinal keyId order,
                 // then by version, which is the canonical order the re-serialized form depends on.
                 if (keys.Length == 0
-                    || keys.Length > 256
+                    || keys.Length > RootTrustInputLimitsV1.MaxSigningKeyCount
                     || orderedIdentities.Distinct().Count() != orderedIdentities.Length
                     || !orderedIdentities.SequenceEqual(
                         orderedIdentities.OrderBy(static x => x.KeyId, StringComparer.Ordinal)
@@ -487,7 +487,7 @@ public sealed class VerifiedTrustSnapshots
 
                         // The precheck stops at entry 257 without reading the rest, and Skip
                         // passes over each object's contents.
-                        if (++count > 256)
+                        if (++count > RootTrustInputLimitsV1.MaxSigningKeyCount)
                         {
                             return InputPrecheckResult.LimitExceeded;
                         }
@@ -543,7 +543,7 @@ public sealed class VerifiedTrustSnapshots
                         seenKeyIds = true;
                         // Each revocation list may hold at most 4096 entries, and every entry must
                         // be a string.
-                        limit = 4096;
+                        limit = RootTrustInputLimitsV1.MaxRevokedKeyIdCount;
                     }
                     else if (reader.ValueTextEquals("revokedPackageIds"))
                     {
@@ -553,7 +553,7 @@ public sealed class VerifiedTrustSnapshots
                         }
 
                         seenPackageIds = true;
-                        limit = 4096;
+                        limit = RootTrustInputLimitsV1.MaxRevokedPackageIdCount;
                     }
                     else
                     {

@@ -17,7 +17,7 @@ public sealed partial class PmMasterSeedValidator
         var issues = new List<PmMasterSeedValidationIssue>();
         if (seed.SchemaVersion != "pm-master-seed/v2") Add("SchemaVersion");
         if (seed.SeedSetVersion != "PM-MASTER-SEED-2026-08-22.2") Add("SeedSetVersion");
-        if (seed.Records.Count != 54) Add("RecordCount");
+        if (seed.Records.Count != PmMasterSeedManifestV2.CanonicalRecordCount) Add("RecordCount");
         var codes = new HashSet<string>(StringComparer.Ordinal); var ids = new HashSet<Guid>();
         foreach (var r in seed.Records)
         {
@@ -64,11 +64,11 @@ public sealed partial class PmMasterSeedValidator
         if (t is null || !t.TypedPayload.TryGetProperty("majors", out var majors) || majors.ValueKind != JsonValueKind.Array) return new(false, new[] { new PmMasterSeedValidationIssue("TemplateMissing", "ProjectTemplateを検証できません。") });
         // A template holds at most 16 majors, and each major at most 20 middles. For example, 17
         // majors yields HierarchyLimitExceeded.
-        var refs = majors.EnumerateArray().ToArray(); if (refs.Length > 16) Add("HierarchyLimitExceeded");
+        var refs = majors.EnumerateArray().ToArray(); if (refs.Length > HierarchyLimitPolicy.MajorLimitPerProject) Add("HierarchyLimitExceeded");
         var majorSet = new HashSet<string>(StringComparer.Ordinal);
         // Each middle must be an active middle definition whose parent is the major it is listed
         // under, not just any major.
-        foreach (var m in refs) { var code = m.GetProperty("majorReservedSeedCode").GetString() ?? ""; if (!majorSet.Add(code)) Add("DuplicateMajor"); var major = seed.Records.SingleOrDefault(x => x.ReservedSeedCode == code); if (major is null || major.MasterType != PmMasterType.MajorDefinition || !major.IsActive) Add("MajorReference"); var middles = m.GetProperty("middleReservedSeedCodes").EnumerateArray().Select(x => x.GetString() ?? "").ToArray(); if (middles.Length > 20) Add("HierarchyLimitExceeded"); if (middles.Distinct(StringComparer.Ordinal).Count() != middles.Length) Add("DuplicateMiddle"); foreach (var middleCode in middles) { var middle = seed.Records.SingleOrDefault(x => x.ReservedSeedCode == middleCode); if (middle is null || middle.MasterType != PmMasterType.MiddleDefinition || !middle.IsActive || middle.ParentReservedSeedCode != code) Add("MiddleReference"); } }
+        foreach (var m in refs) { var code = m.GetProperty("majorReservedSeedCode").GetString() ?? ""; if (!majorSet.Add(code)) Add("DuplicateMajor"); var major = seed.Records.SingleOrDefault(x => x.ReservedSeedCode == code); if (major is null || major.MasterType != PmMasterType.MajorDefinition || !major.IsActive) Add("MajorReference"); var middles = m.GetProperty("middleReservedSeedCodes").EnumerateArray().Select(x => x.GetString() ?? "").ToArray(); if (middles.Length > HierarchyLimitPolicy.MiddleLimitPerMajor) Add("HierarchyLimitExceeded"); if (middles.Distinct(StringComparer.Ordinal).Count() != middles.Length) Add("DuplicateMiddle"); foreach (var middleCode in middles) { var middle = seed.Records.SingleOrDefault(x => x.ReservedSeedCode == middleCode); if (middle is null || middle.MasterType != PmMasterType.MiddleDefinition || !middle.IsActive || middle.ParentReservedSeedCode != code) Add("MiddleReference"); } }
         return new(issues.Count == 0, issues);
         void Add(string code) => issues.Add(new(code, "template参照を検証できません。"));
     }

@@ -18,7 +18,7 @@ public sealed partial class SqliteLegacyMigrationAtomicStore
     private static IEnumerable<LegacyHierarchyAtomicRow> CanonicalRows(LegacyHierarchyAtomicCommitPayload p, LegacyEntityType type)
         => p.Rows.Where(x => x.EntityType == type);
 
-    private static async Task ReadTables(SqliteConnection c, CancellationToken ct)
+    private static async Task CreateTargetAndEntityTables(SqliteConnection c, CancellationToken ct)
     {
         await using var q = c.CreateCommand();
         q.CommandText =

@@ -276,7 +276,7 @@ internal static class TrustFloorCanonicalizer
     private static bool ValidInput(byte[] bytes, string? declaredHash)
     {
         const byte One = 1;
-        const int Three = 3;
+        const int Utf8BomLength = 3;
         const byte Utf8Bom1 = 0xEF;
         const byte Utf8Bom2 = 0xBB;
         const byte Utf8Bom3 = 0xBF;
@@ -284,7 +284,7 @@ internal static class TrustFloorCanonicalizer
         if (bytes.Length <= One) return false;
         // A leading UTF-8 byte order mark is refused, because the canonical writer never emits one
         // and the bytes must match exactly.
-        if (bytes.Length >= Three &&
+        if (bytes.Length >= Utf8BomLength &&
             bytes[0] == Utf8Bom1 && bytes[1] == Utf8Bom2 && bytes[2] == Utf8Bom3)
         {
             return false;

@@ -49,14 +49,14 @@ public sealed partial class SqliteLegacyMigrationAtomicStore
         // row instead of failing, so only the latest fingerprint, card count and time are kept.
         // is_hierarchy_payload is always written as 1 on this path.
         await using (var ins = new SqliteCommand(
-            "INSERT INTO legacy_migration_atomic_commits (package_id, is_hierarchy_payload, package_sha256, card_count, workspace_payload_sha256, atomic_store_protocol, recorded_at_utc_ticks) VALUES (@id,1,@sha,@c,@wpink,@pr,@t) ON CONFLICT(package_id) DO UPDATE SET package_sha256=excluded.package_sha256, card_count=excluded.card_count, is_hierarchy_payload=excluded.is_hierarchy_payload, workspace_payload_sha256=excluded.workspace_payload_sha256, atomic_store_protocol=excluded.atomic_store_protocol, recorded_at_utc_ticks=excluded.recorded_at_utc_ticks;", c, tx))
+            "INSERT INTO legacy_migration_atomic_commits (package_id, is_hierarchy_payload, package_sha256, card_count, workspace_payload_sha256, atomic_store_protocol, recorded_at_utc_ticks) VALUES (@id,1,@sha,@c,@wpsha,@pr,@t) ON CONFLICT(package_id) DO UPDATE SET package_sha256=excluded.package_sha256, card_count=excluded.card_count, is_hierarchy_payload=excluded.is_hierarchy_payload, workspace_payload_sha256=excluded.workspace_payload_sha256, atomic_store_protocol=excluded.atomic_store_protocol, recorded_at_utc_ticks=excluded.recorded_at_utc_ticks;", c, tx))
         {
             // The package id is stored as the Guid's default text form. Any lookup by package_id
             // must format it the same way.
             ins.Parameters.AddWithValue("@id", package.PackageId.ToString()).SqliteType = SqliteType.Text;
             ins.Parameters.AddWithValue("@sha", sha);
             ins.Parameters.AddWithValue("@c", package.Workspace.Cards.Count);
-            ins.Parameters.AddWithValue("@wpink", package.ExpectedWorkspacePayloadSha256);
+            ins.Parameters.AddWithValue("@wpsha", package.ExpectedWorkspacePayloadSha256);
             ins.Parameters.AddWithValue("@pr", LegacyMigrationDurableAtomicFileCommitStore.ProtocolForCurrentWrite);
             ins.Parameters.AddWithValue("@t", receipt.RecordedAtUtcTicks);
             await ins.ExecuteNonQueryAsync(cancellationToken);

@@ -7,12 +7,12 @@ namespace ProgressBoard;
 // ロード済みドキュメントの Tenant mapping を唯一の解決起点にする。
 public sealed class BrokerProjectExplorerActorContextProvider : IExplorerActorContextProvider
 {
-    private readonly ResolvedLogin emr;
-    private readonly IProjectTaskIdentityResolver ems;
-    private readonly Func<ProjectData> emt;
+    private readonly ResolvedLogin login;
+    private readonly IProjectTaskIdentityResolver identities;
+    private readonly Func<ProjectData> currentProject;
 
     public BrokerProjectExplorerActorContextProvider(ResolvedLogin login, IProjectTaskIdentityResolver identities, Func<ProjectData> project)
-    { emr = login; ems = identities; emt = project; }
+    { this.login = login; this.identities = identities; currentProject = project; }
 
     /// <summary>
     /// Each failure leaves actorContext as Empty and returns a fixed reason code, so callers can
@@ -26,7 +26,7 @@ public sealed class BrokerProjectExplorerActorContextProvider : IExplorerActorCo
         {
             // A null project is turned into an exception so that a throwing delegate and a missing
             // project share the same unavailable reason.
-            project = emt() ?? throw new InvalidOperationException();
+            project = currentProject() ?? throw new InvalidOperationException();
         }
         catch
         {
@@ -35,14 +35,14 @@ public sealed class BrokerProjectExplorerActorContextProvider : IExplorerActorCo
         // A project with an empty id has not been saved yet, so there is no stable key to store
         // preferences under.
         if (project.ProjectId == Guid.Empty) { reasonCode = "EXPLORER_PROJECT_UNSAVED"; return false; }
-        if (emr.Session.UserId <= 0) { reasonCode = "EXPLORER_SESSION_UNAVAILABLE"; return false; }
+        if (login.Session.UserId <= 0) { reasonCode = "EXPLORER_SESSION_UNAVAILABLE"; return false; }
 
         try
         {
             // Authorization is checked again on every call rather than trusted from login, so a
             // session revoked after sign-in stops saving.
-            if (!emr.IsStillAuthorized("brilevio.progressboard")) { reasonCode = "EXPLORER_SESSION_UNAUTHORIZED"; return false; }
-            ProjectTaskIdentityResolution resolution = ems.ResolveIdentity(emr.Session.UserId, project);
+            if (!login.IsStillAuthorized("brilevio.progressboard")) { reasonCode = "EXPLORER_SESSION_UNAUTHORIZED"; return false; }
+            ProjectTaskIdentityResolution resolution = identities.ResolveIdentity(login.Session.UserId, project);
             // A generation of zero or less counts as unmapped, so a half-resolved tenant never
             // yields a context.
             if (!resolution.IsSuccess || resolution.Tenant.IsNone || resolution.User.IsNone || resolution.MappingGeneration <= 0)

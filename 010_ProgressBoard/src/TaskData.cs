@@ -49,8 +49,8 @@ public sealed class TaskData
     /// Otherwise the single legacy date is used.
     /// </summary>
     public IReadOnlyList<string> HandleDatesOrLegacy() =>
-        (HandleDates ?? new List<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.Ordinal).ToList() is var daughtered && daughtered.Count > 0
-        ? daughtered
+        (HandleDates ?? new List<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.Ordinal).ToList() is var dates && dates.Count > 0
+        ? dates
         : (string.IsNullOrWhiteSpace(HandleDate) ? new List<string>() : new List<string> { HandleDate.Trim() });
 
     public bool AddHandleDate(string value)

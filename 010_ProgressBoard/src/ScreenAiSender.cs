@@ -63,13 +63,13 @@ namespace ProgressBoard
                 : (string.IsNullOrWhiteSpace(r.Reason) ? "AIを利用できません。入力は残しています。" : r.Reason);
 
             // このやり取りを、反省点・スキルの下書きとして記録する
-            var timeceiving = DateTime.Now;
+            var time = DateTime.Now;
             AiChatNotes.LogRef log = null;
             try
             {
                 // Log preparation failures are swallowed. A null log only skips AppendLog and
                 // never blocks the answer.
-                log = AiChatNotes.PrepareLog(screenId, "", user, timeceiving, default(Guid));
+                log = AiChatNotes.PrepareLog(screenId, "", user, time, default(Guid));
             }
             catch (Exception ex) when (ex is System.IO.IOException
                                        || ex is UnauthorizedAccessException
@@ -79,7 +79,7 @@ namespace ProgressBoard
             {
                 // A failed reply saves an empty answer text, so only the question side is drafted.
                 skillrefs = AiChatNotes.SaveFromExchange(screenId, ScreenNotesProjectAiChatSender.UserPart(question),
-                    r.Ok ? r.Text : "", timeceiving, log?.Origin ?? "");
+                    r.Ok ? r.Text : "", time, log?.Origin ?? "");
             }
             catch (Exception ex) when (ex is System.IO.IOException
                                         || ex is UnauthorizedAccessException)
@@ -91,7 +91,7 @@ namespace ProgressBoard
             {
                 if (log != null)
                 {
-                    AiChatNotes.AppendLog(log, screenId, "", Guid.Empty, user, timeceiving,
+                    AiChatNotes.AppendLog(log, screenId, "", Guid.Empty, user, time,
                         question, r.Ok, outputfinal, skillrefs);
                 }
             }

@@ -188,12 +188,12 @@ public static class PileUp
                 {
                     ProgressStepSettings st = steps ?? ProgressStepSettings.Default();
                     string to = c.Item.HierMessage?.By ?? "";
-                    IProjectTaskEntry? etry = ProjectHierarchyCompatibility.EntryOf(c.Item.Project, st, hier);
+                    IProjectTaskEntry? entry = ProjectHierarchyCompatibility.EntryOf(c.Item.Project, st, hier);
                     // Posting is allowed when any one of these holds: chat writing is open now,
                     // the user is one of the task's people, the user created the project, or the
                     // project uses one whole chat that lists the user.
                     bool write = NwsPermission.CanWriteChatNow()
-                        || ProgressBoard.Views.Hierarchy.MemberChatUi.TaskPeople(etry).Contains(person, StringComparer.Ordinal)
+                        || ProgressBoard.Views.Hierarchy.MemberChatUi.TaskPeople(entry).Contains(person, StringComparer.Ordinal)
                         || ProgressBoard.Views.Hierarchy.TaskStateUi.IsProjectCreator(c.Item.Project, person)
                         || (ProjectHierarchyCompatibility.IsWholeChat(c.Item.Project)
                             && ProjectHierarchyCompatibility.WholeChatPeople(c.Item.Project, st).Contains(

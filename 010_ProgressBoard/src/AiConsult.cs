@@ -78,7 +78,7 @@ public static class AiConsult
             // slightly. Example: 190,000 already read and a 30,000-character file keeps 10,000.
             if (読んだ文字数 + 中身.Length > 合計の上限)
             {
-                var 余り = 合計の上限 - (int)読んだ文字数;
+                var 余り = 合計の上限 - 読んだ文字数;
                 中身 = 中身[..Math.Max(0, 余り)] + "\n（★上限に達したので、ここまでを読みました）";
                 上限に当たった = true;
             }

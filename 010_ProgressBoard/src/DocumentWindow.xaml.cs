@@ -402,7 +402,7 @@ public partial class DocumentWindow : Window
         // selected, so the box never stays empty.
         box.SelectedItem = box.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(x => string.Equals(x.Tag?.ToString(), tag, StringComparison.OrdinalIgnoreCase))
-            ?? (object)box.Items[0];
+            ?? box.Items[0];
     }
 
     private static string TagOf(ComboBox box)

@@ -65,7 +65,7 @@ public partial class MajorWorkspaceWindow : Window, IProjectOwnedWindow
         WorkspaceHost.Content = view;
         TaskNotebookButton.Attach(view, this, notebookAction, "PM-NLM-L-OPEN");
         explorerPane=ProjectExplorerPaneController.Attach(this,view.ExplorerColumn,view.ExplorerSplitter,view.ExplorerToggle,ProjectExplorerActorContexts.For(()=>project??throw new InvalidOperationException("EXPLORER_PROJECT_UNAVAILABLE")));
-        ImproveButtons.AttachTo((Window)this, "プロジェクト管理", "Lタスク", () => MainWindow.CurrentPerson);
+        ImproveButtons.AttachTo(this, "プロジェクト管理", "Lタスク", () => MainWindow.CurrentPerson);
         view.ProjectLinkClicked = () => Close();
         view.NameLinkClicked = view.ToggleEditPanel;
         view.MembersClicked = ShowMembers;

@@ -75,7 +75,7 @@ public sealed class MiddleWorkspaceWindow : Window, IProjectOwnedWindow
         TaskNotebookButton.Attach(view, this, notebookAction, "PM-NLM-M-OPEN");
         explorerPane = ProjectExplorerPaneController.Attach(this, view.ExplorerColumn, view.ExplorerSplitter, view.ExplorerToggle,
             ProjectExplorerActorContexts.For(() => project));
-        ImproveButtons.AttachTo((Window)this, "プロジェクト管理", "Mタスク", () => MainWindow.CurrentPerson);
+        ImproveButtons.AttachTo(this, "プロジェクト管理", "Mタスク", () => MainWindow.CurrentPerson);
         var self = new ProjectTaskRef(majorId, middleId);
         view.ProjectLinkClicked = Close;
         view.NameLinkClicked = view.ToggleEditPanel;

@@ -41,7 +41,7 @@ public sealed class PersonalInboxWindow : Window {
         Title = "本人宛て受信箱";
         Width = 1080; Height = 720; MinWidth = 760; MinHeight = 480;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = (Brush)BrushOf("#F3F7FB");
+        Background = BrushOf("#F3F7FB");
         // Header and footer are added before the content so the DockPanel docks them top and
         // bottom. The content, added last, fills the remaining space.
         DockPanel root = new();
@@ -57,13 +57,13 @@ public sealed class PersonalInboxWindow : Window {
     }
 
     private UIElement Header() {
-        Border b = new() { Background = (Brush)BrushOf("#102A43"), Padding = new Thickness(16, 5, 16, 5) };
+        Border b = new() { Background = BrushOf("#102A43"), Padding = new Thickness(16, 5, 16, 5) };
         DockPanel.SetDock(b, Dock.Top);
         DockPanel p = new() { LastChildFill = true, ToolTip = "本人宛ての連絡・依頼・返信要求だけを表示します" };
         TextBlock title = new() { Text = "本人宛て受信箱", Foreground = Brushes.White, FontSize = 16.0, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(title, Dock.Left);
         p.Children.Add(title);
-        p.Children.Add(new TextBlock { Text = "本人宛ての連絡・依頼・返信要求だけを表示します", Foreground = (Brush)BrushOf("#D9E8F5"), FontSize = 11, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+        p.Children.Add(new TextBlock { Text = "本人宛ての連絡・依頼・返信要求だけを表示します", Foreground = BrushOf("#D9E8F5"), FontSize = 11, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
         b.Child = p;
         return b;
     }
@@ -107,13 +107,13 @@ public sealed class PersonalInboxWindow : Window {
 
         AutomationProperties.SetAutomationId(rows, "F-SCR-014-0");
         rows.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-        rows.BorderBrush = (Brush)BrushOf("#B8C7D9");
+        rows.BorderBrush = BrushOf("#B8C7D9");
         root.Children.Add(rows);
         return root;
     }
 
     private UIElement Footer() {
-        Border b = new() { Background = Brushes.White, BorderBrush = (Brush)BrushOf("#CBD8E6"), BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(18, 10, 18, 10) };
+        Border b = new() { Background = Brushes.White, BorderBrush = BrushOf("#CBD8E6"), BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(18, 10, 18, 10) };
         DockPanel.SetDock(b, Dock.Bottom);
         StackPanel p = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         Button ai = ButtonOf("AI相談", "AI-SCR-014");
@@ -146,8 +146,8 @@ public sealed class PersonalInboxWindow : Window {
         ListBoxItem? restored = null;
         foreach (MyInboxHierarchy.Item row in all) {
             (string Background, string Foreground) color = MyInbox.Color(row.Kind);
-            ListBoxItem item = new() { Tag = row, Padding = new Thickness(12, 9, 12, 9), Margin = new Thickness(0, 0, 0, 5), Background = (Brush)BrushOf(color.Background) };
-            item.Content = new TextBlock { Text = $"{row.Kind}　{row.Project.Name} ／ {row.Title}\n{row.Text}", Foreground = (Brush)BrushOf(color.Foreground), TextWrapping = TextWrapping.Wrap };
+            ListBoxItem item = new() { Tag = row, Padding = new Thickness(12, 9, 12, 9), Margin = new Thickness(0, 0, 0, 5), Background = BrushOf(color.Background) };
+            item.Content = new TextBlock { Text = $"{row.Kind}　{row.Project.Name} ／ {row.Title}\n{row.Text}", Foreground = BrushOf(color.Foreground), TextWrapping = TextWrapping.Wrap };
             rows.Items.Add(item);
             if (KeyOf(row) == selectedKey) restored = item;
         }

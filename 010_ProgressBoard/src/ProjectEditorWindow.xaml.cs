@@ -644,7 +644,7 @@ namespace ProgressBoard
         // keep a placeholder first item.
         box.SelectedItem = box.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(i => string.Equals(i.Tag?.ToString(), tag, StringComparison.OrdinalIgnoreCase))
-            ?? (object)box.Items[0];
+            ?? box.Items[0];
     }
 
     private static string TagOf(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";

@@ -291,7 +291,7 @@ public static class AiChatNotes
             }
         }
         // Keeps the 3 newest exchanges overall, in old-to-new order.
-        var picked = blocks.OrderBy(x => x.At, StringComparer.Ordinal).TakeLast(3).ToList();
+        var picked = blocks.OrderBy(x => x.At, StringComparer.Ordinal).TakeLast(HistoryCount).ToList();
         while (picked.Count > 1 && picked.Sum(x => x.Text.Length + 1) > HistorySendLimit) picked.RemoveAt(0);
         string history = string.Join("\n", picked.Select(x => x.Text));
         // When even the single remaining exchange is too long, its tail is kept, since the newest

@@ -151,7 +151,7 @@ public partial class MajorWorkspaceWindow : Window, IProjectOwnedWindow
           "Mタスク一覧", "＋ Mタスク新規登録",
           major.Middles.OrderBy(m => m.Deleted).Select(x => HierarchyChildItem.WithState(x.MiddleId, x.Deleted ? "（削除済み）" + x.Name : x.Name, x.Deleted ? "" : ProjectProgressShare.Label(shares[x.MiddleId]), x.State, ProjectHierarchyCompatibility.HasForcedDescendant(project, steps,new ProjectTaskRef(majorId, x.MiddleId))).WithCard(project, "M", x.Name, x.Responsible, x.Participants.Count, x.DueDate, string.IsNullOrWhiteSpace(x.Importance) ? (string.IsNullOrWhiteSpace(major.Importance) ? project.Importance : major.Importance) : x.Importance, x.Priority, x.State, x.CreatedAt) with { PeriodNote = PlannedPeriod.MiddleOutside(major, x) ? "期間外" : (x.SmallTasks.Any(s => PlannedPeriod.SmallOutside(x, s)) ? "期間外作業あり" : ""), Deleted = x.Deleted }).ToList(),
           "Lタスク", HierarchyScreenData.Files(project, majorId),
-          major.Middles.Count >= 20);
+          major.Middles.Count >= ProjectHierarchyCompatibility.MiddleLimit);
         ProjectExplorerBuilder.Render(view.ExplorerPanel, project, steps, ProjectExplorerSelection.Major(majorId), Explorer_Click, "SCR-009");
         stateUi?.Show();
         extrasUi?.Show();

@@ -209,7 +209,7 @@ public sealed class ProjectBasicInfoHubWindow : Window, IProjectOwnedWindow
             "プロジェクトの基本情報", project.Name,
             ProgressBoard.Views.Hierarchy.HierarchyScreenData.ProjectInfo(project), null,
             summary, "プロジェクトの概要",
-            $"Lタスク一覧（{hierarchy.Majors.Count(x => !x.Deleted)} / {16}）",
+            $"Lタスク一覧（{hierarchy.Majors.Count(x => !x.Deleted)} / {ProjectHierarchyCompatibility.MajorLimit}）",
             "＋ Lタスク新規登録",
             hierarchy.Majors.OrderBy(x => x.Deleted).ThenBy(x => x.DisplayOrder).Select(x =>
                 ProgressBoard.Views.Hierarchy.HierarchyChildItem.WithState(
@@ -226,7 +226,7 @@ public sealed class ProjectBasicInfoHubWindow : Window, IProjectOwnedWindow
                             ? "期間外作業あり" : "",
                         Deleted = x.Deleted,
                     }).ToList(),
-            "Project", FileNames(), hierarchy.Majors.Count >= 16);
+            "Project", FileNames(), hierarchy.Majors.Count >= ProjectHierarchyCompatibility.MajorLimit);
         view.RegisterButton.Visibility = registered ? Visibility.Collapsed : Visibility.Visible;
         view.ShowAiMessage(registered
             ? "AI：現在地 プロジェクトの基本情報｜" + project.Name + "。この場所の表示内容と許可済み資料を前提に回答します。"

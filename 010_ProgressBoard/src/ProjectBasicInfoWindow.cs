@@ -229,7 +229,7 @@ public partial class ProjectBasicInfoWindow : Window, IProjectOwnedWindow
             null,
             summary,
             "プロジェクトの概要",
-            $"Lタスク一覧（{hierarchy.Majors.Count(x => !x.Deleted)} / {16}）",
+            $"Lタスク一覧（{hierarchy.Majors.Count(x => !x.Deleted)} / {ProjectHierarchyCompatibility.MajorLimit}）",
             "＋ Lタスク新規登録",
             hierarchy.Majors.OrderBy(x => x.Deleted).ThenBy(x => x.DisplayOrder).Select(x =>
                     HierarchyChildItem.WithState(
@@ -256,7 +256,7 @@ public partial class ProjectBasicInfoWindow : Window, IProjectOwnedWindow
                             PeriodNote = x.Middles.Any(m => PlannedPeriod.MiddleOutside(x, m)) ? "期間外作業あり" : "",
                             Deleted = x.Deleted,
                         }).ToList(),
-            "Project", HierarchyScreenData.Files(project), hierarchy.Majors.Count >= 16);
+            "Project", HierarchyScreenData.Files(project), hierarchy.Majors.Count >= ProjectHierarchyCompatibility.MajorLimit);
         view.StatusProgressBar.Value = overall;
         view.StatusProgressText.Text = $"全体 {overall}%";
         var status = ProjectStatusTimeline.Build(project, steps, DateOnly.FromDateTime(DateTime.Today));

@@ -217,7 +217,7 @@ public partial class MajorWorkspaceWindow : Window, IProjectOwnedWindow
         var current = ProjectProgressShare.SharesOf(major.Middles).Single(x => x.Id == middleId);
         // A null answer means cancel; an empty answer is passed on and means going back to the
         // automatic share.
-        var input = stateUi.AskText("持ち分", $"「{middle.Name}」の持ち分（％）を入れてください。いまは {ProjectProgressShare.Label(current)}。\n空にすると自動（残りを等分）に戻ります。手で決めた持ち分の合計は{90}％までです。");
+        var input = stateUi.AskText("持ち分", $"「{middle.Name}」の持ち分（％）を入れてください。いまは {ProjectProgressShare.Label(current)}。\n空にすると自動（残りを等分）に戻ります。手で決めた持ち分の合計は{ProjectProgressShare.ManualTotalLimit}％までです。");
         if (input == null) return;
         if (!ProjectProgressShare.TryParseInput(input, out var percent, out var error) || !ProjectHierarchyCompatibility.TrySetMiddleShare(project, steps, majorId, middleId, percent, out error, Person()))
         { stateUi.Notify("持ち分", error); return; }

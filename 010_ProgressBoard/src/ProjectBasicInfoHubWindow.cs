@@ -329,7 +329,7 @@ public sealed class ProjectBasicInfoHubWindow : Window, IProjectOwnedWindow
         var now = ProjectProgressShare.SharesOf(hierarchy.Majors).Single(x => x.Id == majorId);
         var text = AskText("持ち分",
             $"「{major.Name}」の持ち分（％）を入れてください。いまは {ProjectProgressShare.Label(now)}。\n" +
-            $"空にすると自動（残りを等分）に戻ります。手で決めた持ち分の合計は{90}％までです。",
+            $"空にすると自動（残りを等分）に戻ります。手で決めた持ち分の合計は{ProjectProgressShare.ManualTotalLimit}％までです。",
             major.SharePercent?.ToString() ?? "");
         // A null result means the dialog was cancelled, and nothing changes.
         if (text is null) return;

@@ -307,7 +307,7 @@ public partial class ProjectBasicInfoWindow : Window, IProjectOwnedWindow
         // major id.
         var current = ProjectProgressShare.SharesOf(hierarchy.Majors).Single(x => x.Id == majorId);
         var dialog = new TextInputWindow(
-            $"「{major.Name}」の持ち分（％）を入れてください。いまは {ProjectProgressShare.Label(current)}。\n空にすると自動（残りを等分）に戻ります。手で決めた持ち分の合計は{90}％までです。",
+            $"「{major.Name}」の持ち分（％）を入れてください。いまは {ProjectProgressShare.Label(current)}。\n空にすると自動（残りを等分）に戻ります。手で決めた持ち分の合計は{ProjectProgressShare.ManualTotalLimit}％までです。",
             major.SharePercent?.ToString() ?? "") { Title = "持ち分", Owner = this };
         if (dialog.ShowDialog() != true) return;
         if (!ProjectProgressShare.TryParseInput(dialog.Value, out var percent, out var message)

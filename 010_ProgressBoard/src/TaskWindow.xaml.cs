@@ -88,8 +88,7 @@ namespace ProgressBoard
                 + (this.stepId.Length > 0 ? "　＞　" + steps.NameOf(this.stepId) : "　＞　残件");
             SubText.Text = $"属性 {ProjectKind.Normalize(project.Kind)}　／　この項目の進捗 {project.ProgressOf(this.stepId)}%"
                 + (project.EndDate.Length > 0 ? "　／　プロジェクトの期日 " + project.EndDate : "");
-            // The limit of 20 tasks per step is written as a literal in each message here.
-            HintText.Text = $"1つの項目に作れるタスクは {20} 件までです。";
+            HintText.Text = $"1つの項目に作れるタスクは {ProjectData.MaxTasksPerStep} 件までです。";
             ShowTaskList();
             ShowWaiting();
             if (!string.IsNullOrWhiteSpace(openTaskId))
@@ -111,12 +110,12 @@ namespace ProgressBoard
                 .ToList();
             int finished = list.Count(t => t.IsDone);
             TaskCountText.Text = list.Count == 0
-                ? $"まだありません（{20} 件まで）"
+                ? $"まだありません（{ProjectData.MaxTasksPerStep} 件まで）"
                 : $"{finished} / {list.Count} 件 完了　（あと {project.RemainingTaskSlots(stepId)} 件つくれます）";
             // The button caption changes only when the limit is reached. Once disabled, the
             // caption stays as it is until the window is recreated.
             AddTaskButton.IsEnabled = project.CanAddTask(stepId);
-            if (!AddTaskButton.IsEnabled) AddTaskButton.Content = $"上限 {20} 件に達しました";
+            if (!AddTaskButton.IsEnabled) AddTaskButton.Content = $"上限 {ProjectData.MaxTasksPerStep} 件に達しました";
             foreach (var t in list) TaskListPanel.Children.Add(TaskRow(t));
             if (list.Count == 0)
             {
@@ -270,7 +269,7 @@ namespace ProgressBoard
             if (!project.CanAddTask(stepId))
             {
                 MessageBox.Show(this,
-                    $"1つの項目に作れるタスクは {20} 件までです。" + Environment.NewLine
+                    $"1つの項目に作れるタスクは {ProjectData.MaxTasksPerStep} 件までです。" + Environment.NewLine
                     + "終わったタスクを完了にするか、要らないタスクを見直してください。",
                     "タスクを作る", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;

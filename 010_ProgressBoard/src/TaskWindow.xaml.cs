@@ -511,10 +511,10 @@ namespace ProgressBoard
             // For example, with used = 1 the last line reads "あと 1 回使えます".
             PushNote.Text = !selected ? "タスクを選ぶと使えます"
                 : overload                ? $"★{recipient} さんは {busy} 件の緊急・プッシュを抱えています！"
-                : used >= 2                ? "2回まで"
+                : used >= UrgentPushStore.PushLimit ? "2回まで"
                 : !(selected && DateTime.TryParse(current!.DueDate, out _)) ? "★期日が決まっているタスクにだけ使えます"
-                : !soon && !late ? $"★期日の {3} 日前から使えます"
-                : $"あと {2 - used} 回使えます";
+                : !soon && !late ? $"★期日の {UrgentPushStore.PushDaysBefore} 日前から使えます"
+                : $"あと {UrgentPushStore.PushLimit - used} 回使えます";
 
             相手の予定を見る(selected, recipient);
             解除を出す(selected, me);

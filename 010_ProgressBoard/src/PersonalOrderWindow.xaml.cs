@@ -42,7 +42,7 @@ public partial class PersonalOrderWindow : Window
             () => MainWindow.CurrentPerson);
 
         TitleText.Text = $"自分の並びを決める　－　{person} さん";
-        SubText.Text = $"左が自分の並びです。上から {10} 個まで。"
+        SubText.Text = $"左が自分の並びです。上から {PersonalOrder.Maximum} 個まで。"
             + "▲▼で上下に動かせます。★ほかの人の並びは変わりません。";
 
         // Keeps only saved names that are still among allProjects, in their saved order. A stored
@@ -57,7 +57,7 @@ public partial class PersonalOrderWindow : Window
     /// </summary>
     private void Show()
     {
-        MyListTitle.Text = $"自分の並び（{mine.Count} / {10} 個）";
+        MyListTitle.Text = $"自分の並び（{mine.Count} / {PersonalOrder.Maximum} 個）";
         MyListPanel.Children.Clear();
         for (var index = 0; index < mine.Count; index++)
         {
@@ -151,9 +151,9 @@ public partial class PersonalOrderWindow : Window
         if (selectedRest.Length == 0) { Tell("右から、入れたいプロジェクトを選んでください。", true); return; }
         // The ten-item limit is checked only here. Items loaded at startup are not trimmed, and
         // reordering never adds items.
-        if (mine.Count >= 10)
+        if (mine.Count >= PersonalOrder.Maximum)
         {
-            Tell($"★{10} 個までです。どれかを外してから入れてください。", true);
+            Tell($"★{PersonalOrder.Maximum} 個までです。どれかを外してから入れてください。", true);
             return;
         }
         mine.Add(selectedRest);

@@ -7,7 +7,7 @@ namespace ProgressBoard;
 ///
 /// <para>いま自分が返事をもらっていないと止まっているやり取りは、案件の中にそのまま
 /// 残る（<see cref="QuickReply.Waiting"/>）。START1は案件の中で返している時に、
-/// 他の案件にも返事待ちがあるかを画面下に静かに知らせる（Z00067）。START2は、その
+/// 他の案件にも返事待ちがあるかを画面下に静かに知らせる。START2は、その
 /// 「返事待ち」を項目ごとの一覧に束ねて、1つの画面で返していくためのものである。</para>
 ///
 /// <para>START1がまとめ一覧（<see cref="FollowUpLogic.Unanswered"/>）で止まっていたのは、
@@ -18,7 +18,7 @@ namespace ProgressBoard;
 public static class PileUp
 {
     /// <summary>
-    /// たまり具合の警告が始まる件数（票E04）。
+    /// たまり具合の警告が始まる件数。
     /// これ以上たまっているとき、見出し・通知でそのことを伝える。
     /// 件数はこの1か所で決め、見た目にも文言にも直接書かない。
     /// </summary>
@@ -74,8 +74,8 @@ public static class PileUp
     }
 
     /// <summary>
-    /// 現行のプログラムで作った未返信項目を、旧(v8)リストと合流した一覧にして返す（Z10108）。
-    /// まとめて対応の票R04で、入口が1つになる（Z10110）。
+    /// 現行のプログラムで作った未返信項目を、旧(v8)リストと合流した一覧にして返す。
+    /// まとめて対応で、入口が1つになる。
     /// </summary>
     public static IReadOnlyList<Item> CollectAll(
         BoardData data, string person, DateTime today, ProgressStepSettings steps, ReadMarks marks)
@@ -119,7 +119,7 @@ public static class PileUp
             }
         }
 
-        // START1の「案件にまだ返事をしていない作業」（Z00066）。返し忘れて止まった作業を
+        // START1の「案件にまだ返事をしていない作業」。返し忘れて止まった作業を
         // START2の一覧にも出す。
         foreach (UnansweredTask u in FollowUpLogic.Unanswered(data ?? new BoardData(), person ?? "", today))
         {
@@ -130,10 +130,10 @@ public static class PileUp
         return items;
     }
 
-    /// <summary>たまり具合の警告を出すか（票E04）。人数ではなく件数で決める。</summary>
+    /// <summary>たまり具合の警告を出すか。人数ではなく件数で決める。</summary>
     public static bool ShouldWarn(int count) => count >= Limit;
 
-    /// <summary>通知・見出しに出す文字列（票E03）。期限切れを先に書く。</summary>
+    /// <summary>通知・見出しに出す文字列。期限切れを先に書く。</summary>
     public static string Notice(IReadOnlyList<Item> items)
     {
         // An empty or null list gives an empty string, so callers can hide the notice.
@@ -156,7 +156,7 @@ public static class PileUp
                (ShouldWarn(items.Count) ? "　まとめて返せます。" : "");
     }
 
-    /// <summary>まとめて対応の1行で選ぶ返し方（票R04）。種類と、それに付ける書き方。</summary>
+    /// <summary>まとめて対応の1行で選ぶ返し方。種類と、それに付ける書き方。</summary>
     public sealed class Choice
     {
         public required Item Item { get; init; }
@@ -168,7 +168,7 @@ public static class PileUp
     public sealed record Result(int Answered, int Skipped, IReadOnlyList<string> Problems);
 
     /// <summary>
-    /// 選んだ行へ返事を書き込む。行ごとに種類を違えてよい（Z00071 #22）。
+    /// 選んだ行へ返事を書き込む。行ごとに種類を違えてよい。
     /// 返した件数と、返せなかった件数を返す。
     /// </summary>
     public static Result Apply(
@@ -230,7 +230,7 @@ public static class PileUp
         return new Result(answered, skipped, problems);
     }
 
-    /// <summary>現行のプログラムのチャットに書く返事の文（票R04）。</summary>
+    /// <summary>現行のプログラムのチャットに書く返事の文。</summary>
     public static string HierarchyReplyText(Choice choice) => choice.Kind switch
     {
         QuickReplyKind.受けます => "☑ 受けます",

@@ -13,7 +13,7 @@ public sealed class LoginService
     private readonly LoginRecordStore _records;
     private readonly Dictionary<int, State> _states = new();
     private readonly Dictionary<string, LoginSession> _sessions = new();
-    private static readonly Func<string, bool> _verifyDummy = CreateDummyVerifier();
+    private static readonly (string HashBase64, string SaltBase64) _dummy = PasswordHasher.HashPassword("missing-account-dummy");
 
     public LoginService(
         IEnumerable<BrilevioUser> users,
@@ -41,7 +41,7 @@ public sealed class LoginService
         {
             // Run a full verify against throwaway credentials so an unknown name is not answered
             // faster than a known one.
-            _verifyDummy(password);
+            PasswordHasher.Verify(password, _dummy.HashBase64, _dummy.SaltBase64);
             return Finish(userName, LoginResult.NotFound, null, "Authentication failed.", now);
         }
 
@@ -127,12 +127,6 @@ public sealed class LoginService
             _states[id] = state;
         }
         return state;
-    }
-
-    private static Func<string, bool> CreateDummyVerifier()
-    {
-        var (dummyHash, dummySalt) = PasswordHasher.HashPassword("missing-account-dummy");
-        return p => PasswordHasher.Verify(p, dummyHash, dummySalt);
     }
 
     private LoginResponse Finish(

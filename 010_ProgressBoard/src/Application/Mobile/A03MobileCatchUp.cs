@@ -94,10 +94,13 @@ public static class A03MobileCatchUp
             foreach (var project in data.Projects ?? new List<ProjectData>())
             {
                 var hierarchy = ProjectHierarchyCompatibility.Read(project, steps);
-                ProjectHierarchyCompatibility.IsWholeChat(hierarchy);
+                var whole = ProjectHierarchyCompatibility.IsWholeChat(hierarchy);
 
-                // チャットの口は、プロジェクトごとに 1 口です。
-                foreach (var key in new ProjectTaskRef?[] { null })
+                // 全体の方式ならプロジェクトごとに 1 口、個別の方式ならプロジェクト全体の口と L・M・S ごとの口です。
+                foreach (var key in whole ? new ProjectTaskRef?[] { null } : hierarchy.Majors.SelectMany(l => l.Middles
+                    .SelectMany(m => m.SmallTasks.Select(s => new ProjectTaskRef(l.MajorId, m.MiddleId, s.SmallTaskId))
+                        .Prepend(new ProjectTaskRef(l.MajorId, m.MiddleId))).Prepend(new ProjectTaskRef(l.MajorId)))
+                    .Cast<ProjectTaskRef?>().Prepend(null))
                 {
                     MobileSendQueue.Thread thread;
                     try { thread = A03MobileSender.ThreadOf(project, steps, key, people); }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ProgressBoard;
 using ProgressBoard.Application.Mobile;
 
@@ -58,6 +59,43 @@ public class MobileImportTests
             Drop(box, "c.json", 4, "op-3", s1, 2, sato);
             Assert.Equal("MOBILE_OFF", MobilePendingImporter.Run(root, Guid.NewGuid(), board, DateTime.UtcNow).Code);
             Assert.Single(Directory.GetFiles(box));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    static Guid OpenGate(string root)
+    {
+        var tenant = Guid.NewGuid();
+        Directory.CreateDirectory(MobileSettingGate.MobileDir(root));
+        File.WriteAllText(Path.Combine(MobileSettingGate.MobileDir(root), MobileSettingGate.SettingFile),
+            JsonSerializer.Serialize(new { tenantId = tenant, contractVersion = 1, saveConfirmed = true, enabled = true }));
+        return tenant;
+    }
+
+    static JsonArray Queued(string root, string name) => (JsonArray)JsonNode.Parse(File.ReadAllText(
+        Path.Combine(MobilePendingImporter.A03MobileDir(root), MobileSendQueue.QueueFolder, name + ".json")))!["threads"]!;
+
+    [Fact]
+    public void CatchUpQueuesTheTaskChatsOfAnIndividualChatProject()
+    {
+        var root = Directory.CreateTempSubdirectory("p010-mobile").FullName;
+        try
+        {
+            var tenant = OpenGate(root);
+            var project = new ProjectData { ProjectId = Guid.NewGuid(), Name = "現場A", Creator = "佐藤" };
+            Assert.True(ProjectHierarchyCompatibility.TryAddMajor(project, Steps, "基礎工事", out var error), error);
+            var state = ProjectHierarchyCompatibility.Read(project, Steps);
+            state.Majors[0].Responsible = "佐藤";
+            ProjectHierarchyCompatibility.WriteState(project, state);
+            var task = new ProjectTaskRef(state.Majors[0].MajorId);
+            Assert.True(ProjectHierarchyCompatibility.TryPostChat(project, Steps, task, "配筋を見ました", "佐藤", [], true, out error), error);
+            var people = new CompanyPeople { People = [new(Guid.NewGuid(), "sato@example.jp", "佐藤", false)] };
+
+            Assert.Equal(1, A03MobileCatchUp.Run(root, tenant, new BoardData { Projects = [project] }, Steps, [], people, DateTime.UtcNow));
+
+            var name = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(MobilePendingImporter.A03MobileDir(root), MobileSendQueue.QueueFolder)).Single());
+            var thread = Queued(root, name).Single(t => (string?)t!["threadId"] == A03MobileApplyTarget.ThreadIdOf(project, task))!;
+            Assert.Equal("配筋を見ました", (string?)thread["messages"]![0]!["body"]);
         }
         finally { Directory.Delete(root, true); }
     }

@@ -296,7 +296,7 @@ public static class MobileSendQueue
     {
         // 発言は送った時刻の新しいほうから MaxMessages 件まで。添え物はいったん外す。
         List<Thread> trimmed = new();
-        // 添え物を付け直す候補（談合、添え物付きの発言、添え物の合計バイト数）。
+        // 添え物を付け直す候補（談合、添え物付きの発言、添え物を Base64 にした合計バイト数）。
         List<(Thread Thread, Message Message, long Size)> all = new();
         foreach (Thread thread in threads)
         {
@@ -313,9 +313,8 @@ public static class MobileSendQueue
                 kept.Add(m with { Attachments = Array.Empty<Attachment>() }); // 発言本体は送る
                 if (fit.Count > 0)
                 {
-                    // The size counts raw bytes. The JSON carries them as Base64, which is about
-                    // 4/3 as long.
-                    all.Add((thread, m with { Attachments = fit }, fit.Sum(a => (long)a.Data.Length)));
+                    // The size counts the Base64 text the JSON carries, about 4/3 of the raw bytes.
+                    all.Add((thread, m with { Attachments = fit }, fit.Sum(a => (a.Data.Length + 2L) / 3 * 4)));
                 }
             }
 

@@ -99,4 +99,26 @@ public class MobileImportTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void AttachmentsAreBatchedByTheirBase64SizeSoNoRequestPassesTheCap()
+    {
+        var root = Directory.CreateTempSubdirectory("p010-mobile").FullName;
+        try
+        {
+            var tenant = OpenGate(root);
+            var now = DateTime.UtcNow;
+            MobileSendQueue.Message Photo() => new(Guid.NewGuid(), Guid.NewGuid(), "写真", now,
+                [new(Guid.NewGuid(), "a.jpg", new byte[MobileSendQueue.MaxAttachmentBytes])]);
+            var thread = new MobileSendQueue.Thread("t", Guid.NewGuid(), 0, "Individual", "現場A", Guid.NewGuid(), [], "", "", "", [Photo(), Photo()]);
+
+            var ids = MobileSendQueue.Enqueue(root, tenant, "op", [], [thread], now);
+
+            Assert.Equal(["op", "op-2"], ids);
+            foreach (var id in ids)
+                Assert.True(Queued(root, id).SelectMany(t => t!["messages"]!.AsArray()).SelectMany(m => m!["attachments"]!.AsArray())
+                    .Sum(a => (long)((string)a!["data"]!).Length) <= MobileSendQueue.MaxRequestAttachmentBytes);
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }

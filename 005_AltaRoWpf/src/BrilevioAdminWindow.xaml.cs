@@ -469,11 +469,11 @@ namespace AltaRo.Wpf
         {
             ReadBoxes();
             var root = folders.WorksRoot(appName);
-            // Creating the folder is outside the try, so a failure here is not caught by the
-            // handler below.
-            System.IO.Directory.CreateDirectory(root);
+            // Creating the folder is inside the try, so a folder that cannot be made is reported
+            // like one that cannot be opened.
             try
             {
+                System.IO.Directory.CreateDirectory(root);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = root,

@@ -99,4 +99,25 @@ public sealed class AiSendTests
             await server.DisposeAsync();
         }
     }
+
+    [Theory]
+    [InlineData("]", "]]")]
+    [InlineData("\"UserId\": 2", "\"UserId\": 0")]
+    public void APolicyFileThatCannotBeReadIsNotOverwrittenByANewUsersPolicy(string from, string to)
+    {
+        var folder = Directory.CreateTempSubdirectory("p010-ai-policy-").FullName;
+        try
+        {
+            var file = Path.Combine(folder, AiUserPolicyCatalog.FileName);
+            var catalog = new AiUserPolicyCatalog(folder);
+            catalog.Save(new AiUserPolicy { UserId = 1 }, 0, "管理者");
+            catalog.Save(new AiUserPolicy { UserId = 2 }, 0, "管理者");
+            var held = File.ReadAllText(file).Replace(from, to);
+            File.WriteAllText(file, held);
+
+            Assert.ThrowsAny<Exception>(() => catalog.Save(new AiUserPolicy { UserId = 3 }, 0, "管理者"));
+            Assert.Equal(held, File.ReadAllText(file));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
 }

@@ -337,8 +337,10 @@ public sealed class TaskImportantFilesWindow : Window
     private void OpenTrash(object sender, RoutedEventArgs e)
     {
         // This check runs again at click time, so an admin status that changed after the window
-        // opened is honored here.
-        if (!Permission.IsAdminNow())
+        // opened is honored here. With an authority, the re-read actor must also be an admin.
+        if (!Permission.IsAdminNow()
+            || authority is not null && !(DocumentFiles.TryCurrent(project, authority.Actor, authority.ReloadProject, authority.ReloadActor,
+                                                                   authority.WritesHeld, out _, out var fresh, out _) && fresh.IsAdmin))
         {
             status.Text = "一時保存から戻せるのは管理者だけです。";
             return;

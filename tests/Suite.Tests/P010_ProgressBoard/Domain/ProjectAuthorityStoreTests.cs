@@ -91,4 +91,36 @@ public sealed class ProjectAuthorityStoreTests : IDisposable
         q.Parameters.AddWithValue("$u", actor.Value.ToString("D"));
         Assert.Equal(2L, q.ExecuteScalar());
     }
+
+    sealed class AnyMember : IActiveProjectMemberReceiptVerifier
+    {
+        public bool Verify(ActiveProjectMemberReceipt receipt, TenantId tenant, ResourceId project, DateTimeOffset now) => true;
+    }
+
+    sealed class Handoffs : IProjectResponsibilityAtomicRepository
+    {
+        public int Calls;
+        public Task<ResponsibilityProposalReceipt> ProposeAsync(ResponsibilityHandoffCommandKey key, ResourceKey scope, ActiveProjectMemberReceipt target, DateTimeOffset expiresAtUtc, string reasonCode, DateTimeOffset now, CancellationToken ct) => throw new InvalidOperationException();
+        public Task<ResponsibilityResolutionReceipt> ResolveAsync(ResponsibilityHandoffCommandKey key, ResourceKey scope, ResourceId handoffId, EntityVersion version, ProgressBoard.Domain.Project.ProjectResponsibilityDecision decision, string reasonCode, ActiveProjectMemberReceipt targetMembership, DateTimeOffset now, CancellationToken ct)
+        { Calls++; throw new InvalidOperationException(); }
+    }
+
+    [Fact]
+    public async Task AHandoffTargetWithoutTheHandoffGrantCannotResolveIt()
+    {
+        var tenant = new TenantId(Guid.NewGuid());
+        var target = new UserId(Guid.NewGuid());
+        var project = new ResourceId(Guid.NewGuid());
+        var now = DateTimeOffset.UtcNow;
+        var session = new ActiveSession(tenant, target, ExternalUserRef.FromCommonUser(7, now), now, SessionState.Active);
+        var member = new ActiveProjectMemberReceipt(tenant, project, new ResourceId(Guid.NewGuid()), target, new EntityVersion(1), new string('A', 64), true, now.AddHours(1));
+        var repository = new Handoffs();
+        var service = new ProjectResponsibilityHandoffService(new AllowCreate(), new AnyMember(), repository);
+
+        var result = await service.ResolveAsync(new ResolveResponsibilityHandoffRequest(session, new ResourceKey(tenant, project, project), new OperationId("op-resolve"),
+            new ResourceId(Guid.NewGuid()), new EntityVersion(1), ProgressBoard.Domain.Project.ProjectResponsibilityDecision.Accept, "TARGET_ACCEPTED", member), CancellationToken.None);
+
+        Assert.IsType<ResponsibilityHandoffDenied>(result);
+        Assert.Equal(0, repository.Calls);
+    }
 }

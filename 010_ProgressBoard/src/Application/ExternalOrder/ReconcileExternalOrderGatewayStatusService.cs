@@ -28,7 +28,7 @@ public sealed class ReconcileExternalOrderGatewayStatusService
         if(q is null||q.Session is null||!q.Session.IsUsable||!q.Scope.IsComplete||q.Session.Tenant!=q.Scope.Tenant||q.OutboxId==Guid.Empty||q.InvocationId==Guid.Empty||!q.OperationId.IsValid)return Block("REQUEST");
         // Any authorizer exception is reported as unavailable rather than denied, so a failing
         // authorizer is never mistaken for a refusal.
-        AuthorizationDecision d; try{d=auth.Authorize(q.Session,q.Scope,"ExternalOrder.Status.Read");if(!d.Allowed)return Block("DENIED");}catch{return Unavailable("AUTH");}
+        AuthorizationDecision d; try{d=auth.Authorize(q.Session,q.Scope,"ExternalOrder.Outbox.Worker");if(!d.Allowed)return Block("DENIED");}catch{return Unavailable("AUTH");}
         ExternalOrderGatewayResultAuthority a;
         try{a=await reader.ReadAsync(q.Session.Tenant,q.Scope.Project,q.OutboxId,q.InvocationId,ct);ct.ThrowIfCancellationRequested();}catch(OperationCanceledException){return Cancel();}catch{return Unavailable("RESULT");}
         if(!AuthorityExact(a,q))return Block("RESULT");

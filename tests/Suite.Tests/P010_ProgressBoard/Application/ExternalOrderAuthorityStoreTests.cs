@@ -3,6 +3,7 @@ using ProgressBoard.Application.ExternalOrder;
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
+using ProgressBoard.Domain.ExternalOrder;
 using ProgressBoard.Infrastructure.ExternalOrder;
 
 namespace Suite.Tests.P010_ProgressBoard.Application;
@@ -70,5 +71,35 @@ public sealed class ExternalOrderAuthorityStoreTests : IDisposable
         Assert.Equal(first.Snapshot, replay.Snapshot);
         Assert.Equal(first.Snapshot, await store.ReadAsync(tenant, project, order, default));
         Assert.Equal(ExternalOrderStoreOutcome.Conflict, (await store.ExecuteAsync(key with { OperationId = new OperationId("op-2") }, command, default)).Outcome);
+    }
+
+    sealed class StatusReadOnly : ICapabilityAuthorizer
+    {
+        public AuthorizationDecision Authorize(ActiveSession session, ResourceKey resource, string capabilityCode)
+            => capabilityCode == "ExternalOrder.Status.Read" ? AuthorizationDecision.Allow : AuthorizationDecision.Deny(DenyReason.NoGrant);
+    }
+
+    sealed class ReconcileSources : IExternalOrderGatewayResultAuthorityReader, IExternalOrderProviderStatusAuthority, IExternalOrderProviderReconcileStore
+    {
+        public int Calls;
+        public Task<ExternalOrderGatewayResultAuthority> ReadAsync(TenantId tenantId, ResourceId projectId, Guid outboxId, Guid invocationId, CancellationToken ct) { Calls++; throw new InvalidOperationException(); }
+        public Task<ExternalOrderProviderStatusReceipt> ReadAsync(ExternalOrderGatewayResultAuthority authority, OperationId queryOperationId, CancellationToken ct) { Calls++; throw new InvalidOperationException(); }
+        public Task<ExternalOrderProviderReconcileStoreReceipt> ApplyAsync(TenantId tenantId, ResourceId projectId, UserId actor, ExternalOrderGatewayResultAuthority authority, ExternalOrderProviderStatusReceipt status, OperationId operationId, string intentFingerprint, DateTimeOffset now, CancellationToken ct) { Calls++; throw new InvalidOperationException(); }
+    }
+
+    [Fact]
+    public async Task AUserWhoMayOnlyReadStatusCannotReconcileAGatewayResult()
+    {
+        var tenant = new TenantId(Guid.NewGuid());
+        var project = new ResourceId(Guid.NewGuid());
+        var now = DateTimeOffset.UtcNow;
+        var session = new ActiveSession(tenant, new UserId(Guid.NewGuid()), ExternalUserRef.FromCommonUser(7, now), now, SessionState.Active);
+        var sources = new ReconcileSources();
+        var service = new ReconcileExternalOrderGatewayStatusService(new StatusReadOnly(), new Clock(), sources, sources, sources);
+
+        var result = await service.ReconcileAsync(new(session, new ResourceKey(tenant, project, project), Guid.NewGuid(), Guid.NewGuid(), new OperationId("op-reconcile")), default);
+
+        Assert.Equal(new ReconcileExternalOrderGatewayStatusBlocked("EXT_STATUS_DENIED"), result);
+        Assert.Equal(0, sources.Calls);
     }
 }

@@ -167,7 +167,7 @@ public sealed class SqliteExternalOrderAuthorityStore : IExternalOrderAuthorityS
         // The time is read once here, so every expiry check in PreviewInputExact compares against
         // the same instant.
         if (command.Kind == ExternalOrderStoreCommandKind.Preview)
-            return PreviewInputExact(key, command, DateTimeOffset.UtcNow) ? await PreviewReadyAsync(key, command, ct) : new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint, 0, 0, 0);
+            return PreviewInputExact(key, command, clock?.UtcNow ?? DateTimeOffset.UtcNow) ? await PreviewReadyAsync(key, command, ct) : new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint, 0, 0, 0);
         // This branch handles only SelectSupplier; any other kind ends as ValidationFailed.
         if (command.Kind != ExternalOrderStoreCommandKind.SelectSupplier || !SelectInputExact(key, command)) return new(ExternalOrderStoreOutcome.ValidationFailed, null, key.IntentFingerprint, 0, 0, 0);
         var committed = false;

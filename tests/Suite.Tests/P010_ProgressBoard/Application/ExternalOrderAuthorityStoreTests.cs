@@ -102,4 +102,54 @@ public sealed class ExternalOrderAuthorityStoreTests : IDisposable
         Assert.Equal(new ReconcileExternalOrderGatewayStatusBlocked("EXT_STATUS_DENIED"), result);
         Assert.Equal(0, sources.Calls);
     }
+
+    sealed class FixedClock(DateTimeOffset at) : IExternalOrderServerClock { public DateTimeOffset UtcNow => at; }
+
+    [Fact]
+    public async Task APreviewIsCheckedAgainstTheServerClockTheStoreWasGiven()
+    {
+        var tenant = new TenantId(Guid.NewGuid());
+        var project = new ResourceId(Guid.NewGuid());
+        var order = new ExternalOrderId(Guid.NewGuid());
+        var actor = new UserId(Guid.NewGuid());
+        var server = DateTimeOffset.UtcNow.AddDays(2);
+        var path = Path.Combine(root, "external-order-clock.db");
+        Func<SqliteConnection> connect = () => new SqliteConnection($"Data Source={path}");
+        using (var c = connect())
+        {
+            c.Open();
+            SqliteExternalOrderAuthorityStore.EnsureSchema(c, "external-order/1");
+            using var insert = c.CreateCommand();
+            insert.CommandText = "INSERT INTO external_order_authority VALUES($t,$p,$o,1,NULL,NULL,NULL,NULL,NULL,'','','','',NULL,'NotCreated','','','','','','',$e,'','','')";
+            insert.Parameters.AddWithValue("$t", tenant.Value.ToString("D"));
+            insert.Parameters.AddWithValue("$p", project.Value.ToString("D"));
+            insert.Parameters.AddWithValue("$o", order.Value.ToString("D"));
+            insert.Parameters.AddWithValue("$e", Guid.Empty.ToString("D"));
+            insert.ExecuteNonQuery();
+        }
+        var store = new SqliteExternalOrderAuthorityStore(connect, "external-order/1", new FixedClock(server));
+        var scope = new ResourceKey(tenant, project, new ResourceId(order.Value));
+        var supplier = new ExternalSupplierAuthorityReceipt(tenant, project, actor, scope,
+            new ExternalSupplierRef("partner", "P1", "B1", "C1", "1"), "一の会社", "a***", "1", true, true, new string('F', 64));
+        var select = new ExternalOrderStoreKey(tenant, project, order, actor, "ExternalOrder.Supplier.Select", new OperationId("op-1"), new EntityVersion(1), new string('A', 64));
+        Assert.Equal(ExternalOrderStoreOutcome.Committed, (await store.ExecuteAsync(select, new(ExternalOrderStoreCommandKind.SelectSupplier, supplier, null, null, null, null), default)).Outcome);
+
+        var op = new OperationId("op-2");
+        ExternalOrderDeliveryDetails.TryCreate("東京都千代田区", "2026/05/01 10:00", out var delivery);
+        var manifest = new ExternalOrderPreviewManifestReceipt(tenant, project, order, actor, scope, op, supplier.Supplier, supplier.Fingerprint, "T1", "1",
+            new string('B', 64), new string('C', 64), new string('D', 64), "") { DeliveryDetails = delivery! };
+        manifest = manifest with { ManifestFingerprint = ExternalOrderPreviewManifestHash.Compute(manifest) };
+        var artifact = new ExternalOrderPreviewArtifactReceipt("nws/external-order-preview-artifact/v1", tenant, project, order, actor, scope, op, Guid.NewGuid(),
+            manifest.ManifestFingerprint, manifest.BodyHash, manifest.RecipientHash, "AES-256-GCM", "k1", "p1", new string('E', 64), server.AddMinutes(-1), server.AddMinutes(10), true, true, true, true, false, "");
+        artifact = artifact with { ReceiptFingerprint = (string)typeof(ExternalOrderAuthorityService).GetMethod("ArtifactHash", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [artifact])! };
+        var protection = new ExternalOrderPreviewProtectionReceipt("brilevio/external-order-preview-protection/v1", tenant, project, "ExternalOrder.PreviewArtifact", "AES-256-GCM", "v1", "k1", "p1",
+            server.AddMinutes(-1), server.AddMinutes(10), true, true, true, true, true, true, true, false, "");
+        protection = protection with { ReceiptFingerprint = ExternalOrderPreviewProtectionAuthority.Fingerprint(protection) };
+        var preview = select with { Command = "ExternalOrder.Notification.Preview", OperationId = op, ExpectedVersion = new EntityVersion(2) };
+
+        var result = await store.ExecuteAsync(preview, new(ExternalOrderStoreCommandKind.Preview, supplier, manifest, artifact, protection, null), default);
+
+        Assert.Equal(ExternalOrderStoreOutcome.Committed, result.Outcome);
+        Assert.Equal(ExternalNotificationState.PreviewReady, result.Snapshot.NotificationState);
+    }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
+using ProgressBoard.Core.Identity;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.Hierarchy;
@@ -62,6 +63,18 @@ public sealed class CreateMiddleService
         // the caller has abandoned.
         if (ct.IsCancellationRequested) return new CreateMiddleCancelled("MIDDLE_CANCELLED");
         var now = clock();
+        var intent = Intent(q);
+        var key = new MiddleIdReservationKey(q.Session.Tenant, q.Session.User, "Middle.Create", q.OperationId, intent);
+        // A create already stored under this operation ID is what advanced the parent's versions, so
+        // it is looked up before they are compared and replayed from its receipt, judged against the
+        // versions the request expected.
+        CreateMiddleStoreReceipt? done;
+        try { done = await repo.FindAsync(key, ct); } catch { return Unavailable(); }
+        if (done is not null && parent is not null && q.SelectedMaster is not null) return done.IntentFingerprint != intent ? Conflict()
+            : Exact(done, q, parent with { MajorVersion = q.ExpectedMajorVersion, ActiveMiddleCount = done.PreviousCount,
+                MiddleCountVersion = q.ExpectedMiddleCountVersion }, done.MiddleId, intent) ? new CreateMiddleReady(done.MiddleId,
+                done.DisplayOrder, done.MiddleVersion, q.SelectedMaster.DefaultPaletteToken, q.SelectedMaster.PaletteVersion)
+            : Unknown(q.OperationId);
         try
         {
             // Both receipts are checked against the same clock reading, so parent and template are
@@ -82,8 +95,6 @@ public sealed class CreateMiddleService
             q.ExpectedMiddleCountVersion);
         if (!eval.IsAllowed) return eval.FailureCode == HierarchyLimitFailureCode.HierarchyLimitExceeded
             ? new CreateMiddleLimitExceeded("MIDDLE_LIMIT") : Conflict();
-        var intent = Intent(q, parent);
-        var key = new MiddleIdReservationKey(q.Session.Tenant, q.Session.User, "Middle.Create", q.OperationId, intent);
         MiddleIdReservation r;
         try { r = await ids.ReserveAsync(key, ct); } catch { return Unavailable(); }
         // A reservation whose fingerprint differs means the same operation ID was reused with
@@ -105,7 +116,7 @@ public sealed class CreateMiddleService
         if (s.Outcome == CreateMiddleStoreOutcome.Conflict) return Conflict();
         if (s.Outcome == CreateMiddleStoreOutcome.LimitExceeded) return new CreateMiddleLimitExceeded("MIDDLE_LIMIT");
         if (s.Outcome == CreateMiddleStoreOutcome.Unavailable) return Unavailable();
-        return Exact(s, q, parent, middle, intent)
+        return Exact(s, q, parent, middle.MiddleId, intent)
             ? new CreateMiddleReady(s.MiddleId, s.DisplayOrder, s.MiddleVersion, middle.DefaultPaletteToken,
                 middle.DefaultPaletteVersion) : Unknown(q.OperationId);
     }
@@ -116,9 +127,9 @@ public sealed class CreateMiddleService
     /// version 1. Any extra touched rows make the result unknown.
     /// </summary>
     private static bool Exact(CreateMiddleStoreReceipt r, CreateMiddleRequest q, MiddleParentAuthorityReceipt p,
-        MiddleAggregate m, string i) => r.Outcome is CreateMiddleStoreOutcome.Committed or CreateMiddleStoreOutcome.Replayed
+        ResourceId middle, string i) => r.Outcome is CreateMiddleStoreOutcome.Committed or CreateMiddleStoreOutcome.Replayed
         && r.TenantId == q.Session.Tenant && r.ProjectId == q.ProjectScope.Project && r.MajorId == q.MajorId
-        && r.MiddleId == m.MiddleId && r.PreviousMajorVersion == p.MajorVersion
+        && r.MiddleId == middle && r.PreviousMajorVersion == p.MajorVersion
         && r.NewMajorVersion.Value == p.MajorVersion.Value + 1 && r.PreviousCount == p.ActiveMiddleCount
         && r.NewCount == p.ActiveMiddleCount + 1 && r.PreviousCountVersion == p.MiddleCountVersion
         && r.NewCountVersion.Value == p.MiddleCountVersion.Value + 1
@@ -128,17 +139,17 @@ public sealed class CreateMiddleService
         && r.TaskRows == 0 && r.ExternalOrderRows == 0 && r.UserColorPreferences == 0;
 
     /// <summary>
-    /// Hashes the whole request plus the parent fingerprint, so the same operation ID with a
-    /// changed name, version or template yields a different fingerprint.
+    /// Hashes the whole request, so the same operation ID with a changed name, version or template
+    /// yields a different fingerprint. The parent's own fingerprint is left out, because the create
+    /// itself changes it before a retry reads it again.
     /// </summary>
-    private static string Intent(CreateMiddleRequest q, MiddleParentAuthorityReceipt p) =>
+    private static string Intent(CreateMiddleRequest q) =>
         Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new
         { Schema = "brilevio/middle-create/v1", Tenant = q.Session.Tenant.ToString(),
           Project = q.ProjectScope.Project.ToString(), Major = q.MajorId.ToString(),
           Actor = q.Session.User.ToString(), Operation = q.OperationId.ToString(),
           Name = q.Name, ExpectedMajorVersion = q.ExpectedMajorVersion.Value,
-          ExpectedMiddleCountVersion = q.ExpectedMiddleCountVersion.Value,
-          Authority = p.Fingerprint, Master = q.SelectedMaster })));
+          ExpectedMiddleCountVersion = q.ExpectedMiddleCountVersion.Value, Master = q.SelectedMaster })));
     private static CreateMiddleDenied Deny() => new("MIDDLE_DENIED");
     private static CreateMiddleInvalid Invalid() => new("MIDDLE_INVALID");
     private static CreateMiddleConflict Conflict() => new("MIDDLE_CONFLICT");

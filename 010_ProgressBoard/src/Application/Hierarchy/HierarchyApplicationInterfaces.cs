@@ -39,6 +39,11 @@ public interface IMajorIdReservationStore
 public interface IMajorAtomicRepository
 {
     Task<CreateMajorStoreReceipt> CreateAsync(MajorIdReservationKey key, MajorAggregate major, MajorProjectAuthorityReceipt authority, CancellationToken ct);
+    /// <summary>
+    /// Returns the receipt stored under the key's tenant, actor, command and operation id, whatever
+    /// its intent, or null when that operation was never stored.
+    /// </summary>
+    Task<CreateMajorStoreReceipt?> FindAsync(MajorIdReservationKey key, CancellationToken ct);
 }
 public interface IMiddleParentAuthoritySource
 {
@@ -56,6 +61,11 @@ public interface IMiddleIdReservationStore
 public interface IMiddleAtomicRepository
 {
     Task<CreateMiddleStoreReceipt> CreateAsync(MiddleIdReservationKey key, MiddleAggregate middle, MiddleParentAuthorityReceipt authority, CancellationToken ct);
+    /// <summary>
+    /// Returns the receipt stored under the key's tenant, actor, command and operation id, whatever
+    /// its intent, or null when that operation was never stored.
+    /// </summary>
+    Task<CreateMiddleStoreReceipt?> FindAsync(MiddleIdReservationKey key, CancellationToken ct);
 }
 public interface IMiddleAssignmentAuthoritySource
 {

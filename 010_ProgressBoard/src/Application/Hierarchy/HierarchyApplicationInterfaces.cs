@@ -89,6 +89,11 @@ public interface IMiddleAssignmentAtomicRepository
     /// </summary>
     Task<MiddleAssignmentStoreReceipt> ExecuteAsync(MiddleAssignmentReservationKey key, MiddleResponsibilityAssignmentRequest request,
         MiddleResponsibilityAssignment proposal, DateTimeOffset now, CancellationToken ct);
+    /// <summary>
+    /// Returns the receipt stored under the key's tenant, actor, command and operation, whatever its
+    /// intent, or null when that operation was never stored.
+    /// </summary>
+    Task<MiddleAssignmentStoreReceipt?> FindAsync(MiddleAssignmentReservationKey key, CancellationToken ct);
 }
 /// <summary>
 /// Separate callbacks record major and middle navigation calls apart from each other.

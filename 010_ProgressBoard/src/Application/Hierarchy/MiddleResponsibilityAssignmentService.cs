@@ -56,11 +56,15 @@ public sealed class MiddleResponsibilityAssignmentService
         // responsible or moved under another major since the proposal is rejected.
         MiddleAssignmentAuthorityReceipt? fresh;try{fresh=await source.ReadAsync(q.Session.Tenant,q.ProjectScope.Project,q.MiddleId,ct);}catch(OperationCanceledException){return new MiddleAssignmentCancelled("ASSIGN_CANCELLED");}catch{return Unavailable();}
         if(ct.IsCancellationRequested)return new MiddleAssignmentCancelled("ASSIGN_CANCELLED");
-        try{if(fresh is null||!verify.Verify(fresh,q.Session.Tenant,q.ProjectScope.Project,q.MiddleId,n)||!fresh.IsActive||fresh.HasAcceptedResponsible||fresh.MajorId!=q.AssignmentReceipt.MajorId)return Invalid();}
-        catch{return Invalid();}
         // Accept and decline use the command name in the reservation scope, so the same operation
         // id cannot be replayed as the other command.
-        var i=Intent(q,fresh);var rk=new MiddleAssignmentReservationKey(q.Session.Tenant,q.Session.User,"Middle.Assign."+q.Command,q.OperationId,i);
+        var i=Intent(q,null);var rk=new MiddleAssignmentReservationKey(q.Session.Tenant,q.Session.User,"Middle.Assign."+q.Command,q.OperationId,i);
+        // A response already stored under this operation id is what gave the middle item its
+        // accepted responsible, so it is looked up first and replayed through the store.
+        MiddleAssignmentStoreReceipt? done;try{done=await repo.FindAsync(rk,ct);}catch{return Unavailable();}
+        if(done is not null)return await Store(rk,q,null,n,i,ct);
+        try{if(fresh is null||!verify.Verify(fresh,q.Session.Tenant,q.ProjectScope.Project,q.MiddleId,n)||!fresh.IsActive||fresh.HasAcceptedResponsible||fresh.MajorId!=q.AssignmentReceipt.MajorId)return Invalid();}
+        catch{return Invalid();}
         return await Store(rk,q,null,n,i,ct);
     }
     private async Task<MiddleAssignmentResult> Store(MiddleAssignmentReservationKey key,MiddleResponsibilityAssignmentRequest q,ProgressBoard.Domain.Hierarchy.MiddleResponsibilityAssignment? p,DateTimeOffset now,string intent,CancellationToken ct)
@@ -84,9 +88,10 @@ public sealed class MiddleResponsibilityAssignmentService
     }
     /// <summary>
     /// Serializing the receipts themselves makes the hash change whenever any verified record
-    /// content changes, not only the ids.
+    /// content changes, not only the ids. An accept or decline passes no middle receipt, because
+    /// its own accept changes that receipt before a retry reads it again.
     /// </summary>
-    private static string Intent(MiddleResponsibilityAssignmentRequest q,MiddleAssignmentAuthorityReceipt m)=>Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{v="nws/middle-assignment/v1",tenant=q.Session!.Tenant.ToString(),project=q.ProjectScope.Project.ToString(),middle=q.MiddleId.ToString(),actor=q.Session.User.ToString(),operation=q.OperationId.ToString(),command=q.Command,reason=q.ReasonCode,expires=q.ProposalExpiresAtUtc,m,member=q.MemberReceipt,assignment=q.AssignmentReceipt,version=q.ExpectedAssignmentVersion})));
+    private static string Intent(MiddleResponsibilityAssignmentRequest q,MiddleAssignmentAuthorityReceipt? m)=>Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{v="nws/middle-assignment/v1",tenant=q.Session!.Tenant.ToString(),project=q.ProjectScope.Project.ToString(),middle=q.MiddleId.ToString(),actor=q.Session.User.ToString(),operation=q.OperationId.ToString(),command=q.Command,reason=q.ReasonCode,expires=q.ProposalExpiresAtUtc,m,member=q.MemberReceipt,assignment=q.AssignmentReceipt,version=q.ExpectedAssignmentVersion})));
     private static MiddleAssignmentDenied Deny()=>new("ASSIGN_DENIED");private static MiddleAssignmentInvalid Invalid()=>new("ASSIGN_INVALID");private static MiddleAssignmentConflict Conflict()=>new("ASSIGN_CONFLICT");
     private static MiddleAssignmentUnavailable Unavailable()=>new("ASSIGN_UNAVAILABLE");private static MiddleAssignmentOutcomeUnknown Unknown(OperationId op)=>new("ASSIGN_UNKNOWN",op);
 }

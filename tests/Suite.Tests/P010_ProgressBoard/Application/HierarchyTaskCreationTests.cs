@@ -57,6 +57,20 @@ public class HierarchyTaskCreationTests
         Assert.Equal((w.MiddleId, 3), (replayedMiddle.MiddleId, replayedMiddle.DisplayOrder));
     }
 
+    // The accept is stored but its reply is lost; the retry finds the middle item already holding
+    // that accepted responsible and must report the accept, not refuse it.
+    [Fact]
+    public async Task ARetriedAcceptWhoseFirstReplyWasLostReplaysTheStoredAccept()
+    {
+        var w = new World();
+        var service = new MiddleResponsibilityAssignmentService(w, w, w, w, w, () => W.Now);
+        var assignment = new MiddleAssignmentReceipt(W.Tenant, W.Project, w.MajorId, w.MiddleId, new(Guid.NewGuid()), W.User, new(Guid.NewGuid()), MiddleResponsibilityAssignmentState.Proposed, new(3), W.Now.AddHours(-1), W.Now.AddDays(1), new("op-propose"), "R1", W.Fp('P'), W.Now.AddHours(1));
+        var q = new MiddleResponsibilityAssignmentRequest(W.Session, W.Scope, new("op-accept"), MiddleAssignmentCommand.Accept, w.MiddleId, "R1", null, new(W.Tenant, W.Project, W.User, new(1), W.Fp('U'), true, W.Now.AddHours(1)), assignment, new(3));
+        Assert.IsType<MiddleAssignmentOutcomeUnknown>(await service.ExecuteAsync(q, CancellationToken.None));
+        var replayed = Assert.IsType<MiddleAssignmentReady>(await service.ExecuteAsync(q, CancellationToken.None));
+        Assert.Equal((assignment.AssignmentId, MiddleResponsibilityAssignmentState.Accepted, 4L), (replayed.AssignmentId, replayed.State, replayed.Version.Value));
+    }
+
     private static class W
     {
         public static readonly DateTimeOffset Now = new(2025, 4, 1, 9, 0, 0, TimeSpan.Zero);

@@ -137,14 +137,14 @@ public sealed partial class SqliteLegacyMigrationAtomicStore:ILegacyMigrationAto
             if(row.EntityType==LegacyEntityType.Project){if(!links.IsDBNull(0)||!links.IsDBNull(1))return false;}
             else
             {
-                // A non-project row without a child in the payload fails, so every major and
-                // middle needs at least one child. For a task row ParentExact is always false, so
-                // any task row fails this step.
+                // A major or middle without a child in the payload fails, so every major and
+                // middle needs at least one child. A task has no child, so its linked key must be
+                // null.
                 var child=rows.FirstOrDefault(ParentExact);
-                if(child==null)return false;
+                if(child==null&&row.EntityType!=LegacyEntityType.Task)return false;
                 // The linked key must be the legacy key of the first matching child in payload
                 // order, compared ordinally. A null column matches only a null key.
-                if(!string.Equals(links.IsDBNull(0)?null:links.GetString(0),child.LegacyEntityKey,StringComparison.Ordinal))return false;
+                if(!string.Equals(links.IsDBNull(0)?null:links.GetString(0),child?.LegacyEntityKey,StringComparison.Ordinal))return false;
                 // Only middle rows carry an assigned key, and it must equal the legacy key of the
                 // parent major. All other rows must leave that column null.
                 if(row.EntityType==LegacyEntityType.Middle){var parent=rows.FirstOrDefault(candidate=>candidate.EntityType==LegacyEntityType.Major&&candidate.TargetResourceId==row.ParentTargetResourceId);if(!string.Equals(links.IsDBNull(1)?null:links.GetString(1),parent?.LegacyEntityKey,StringComparison.Ordinal))return false;}

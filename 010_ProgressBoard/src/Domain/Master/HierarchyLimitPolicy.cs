@@ -75,9 +75,9 @@ public sealed class HierarchyLimitPolicy
             return new HierarchyLimitDecision(true, snapshot.ActiveCount, null, prospective, false, HierarchyLimitFailureCode.None);
         }
 
-        // Update keeps the count unchanged, so it stays allowed even when the level is already
-        // over its cap.
-        if (mutation == HierarchyMutationKind.Update)
+        // Update and Read keep the count unchanged, so they stay allowed even when the level is
+        // already over its cap.
+        if (mutation is HierarchyMutationKind.Update or HierarchyMutationKind.Read)
         {
             return new HierarchyLimitDecision(
                 true,
@@ -99,8 +99,8 @@ public sealed class HierarchyLimitPolicy
                 HierarchyLimitFailureCode.None);
         }
 
-        // Any mutation other than Update or Archive reaches this point and is treated as adding
-        // one.
+        // Any mutation other than Update, Read or Archive reaches this point and is treated as
+        // adding one.
         if (limit is not null && snapshot.ActiveCount >= limit.Value)
         {
             return HierarchyLimitDecision.Denied(snapshot.ActiveCount, limit, legacy, HierarchyLimitFailureCode.HierarchyLimitExceeded);

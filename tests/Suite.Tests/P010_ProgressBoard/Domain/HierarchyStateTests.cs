@@ -1,4 +1,6 @@
 using ProgressBoard;
+using ProgressBoard.Domain.Common;
+using ProgressBoard.Domain.Master;
 
 namespace Suite.Tests.P010_ProgressBoard.Domain;
 
@@ -74,6 +76,16 @@ public sealed class HierarchyStateTests
             start, start.AddHours(1), "田中", 9, "", "Asia/Tokyo", Guid.NewGuid(), project.UpdatedAt);
         Assert.False(ProjectHierarchyCompatibility.TryAddSchedule(project, Steps, command, out _, out var error));
         Assert.Contains("参加メンバー", error);
+    }
+
+    [Fact]
+    public void ReadingALevelAtItsCapIsAllowedAndAddsNothing()
+    {
+        var version = new EntityVersion(3);
+        var snapshot = new HierarchyCountSnapshot(HierarchyResourceKind.Major, 16, version);
+        var decision = new HierarchyLimitPolicy().Evaluate(snapshot, HierarchyMutationKind.Read, version);
+        Assert.True(decision.IsAllowed);
+        Assert.Equal(16, decision.ResultingCount);
     }
 
     [Fact]

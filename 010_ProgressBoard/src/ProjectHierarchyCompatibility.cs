@@ -638,11 +638,13 @@ public static class ProjectHierarchyCompatibility {
         ProjectData project, ProgressStepSettings steps, Guid taskId,
         string title, DateTime start, DateTime end, string member, string note,
         out Guid scheduleId, out string error) {
-        // Legacy overload. It uses project scope, member id 0, a new OperationId and the current
-        // UpdatedAt, so the version check passes.
+        // Legacy overload. It uses project scope, the id of the one project member whose display
+        // name is the given member (0 when none or several match), a new OperationId and the
+        // current UpdatedAt, so the version check passes.
+        var memberIds = project.Members.Where(x => string.Equals(x.DisplayName?.Trim(), member?.Trim(), StringComparison.Ordinal)).Select(x => x.CommonUserId).ToList();
         return TryAddSchedule(project, steps, new ProjectScheduleSaveCommand(
             ProjectScheduleScope.ForProject(project.ProjectId), taskId, title,
-            new DateTimeOffset(start), new DateTimeOffset(end), member, 0, note,
+            new DateTimeOffset(start), new DateTimeOffset(end), member, memberIds.Count == 1 ? memberIds[0] : 0, note,
             TimeZoneInfo.Local.Id, Guid.NewGuid(), project.UpdatedAt), out scheduleId, out error);
     }
 

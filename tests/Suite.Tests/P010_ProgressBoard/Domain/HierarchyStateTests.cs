@@ -79,6 +79,16 @@ public sealed class HierarchyStateTests
     }
 
     [Fact]
+    public void TheOlderScheduleAddSavesForTheProjectMemberNamed()
+    {
+        var (project, _, _) = Project();
+        var start = new DateTime(2026, 12, 14, 9, 0, 0);
+        Assert.True(ProjectHierarchyCompatibility.TryAddSchedule(project, Steps, Guid.Empty, "打合せ", start, start.AddHours(1), "佐藤", "", out var id, out var error), error);
+        var entry = Assert.Single(ProjectHierarchyCompatibility.Read(project, Steps).Schedules);
+        Assert.Equal((id, 7), (entry.ScheduleId, entry.MemberUserId));
+    }
+
+    [Fact]
     public void ReadingALevelAtItsCapIsAllowedAndAddsNothing()
     {
         var version = new EntityVersion(3);

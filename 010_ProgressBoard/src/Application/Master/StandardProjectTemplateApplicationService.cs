@@ -19,10 +19,10 @@ public sealed class StandardProjectTemplateApplicationService:IStandardProjectTe
  // with the same operation id is found again, while another user reusing that id is treated as a
  // new operation.
  var prior=doc.OperationReceipts.SingleOrDefault(x=>x.CommandCode=="ApplyStandardTemplate"&&x.OperationId==request.OperationId.Value&&x.TenantId==request.Context.Session.Tenant.Value&&x.ActorUserId==request.Context.Session.User.Value);
- // A replay with the same fingerprint returns the stored counts and result version and writes
- // nothing. The same operation id with a different fingerprint becomes a conflict carrying the
- // current authority version.
- if(prior!=null)return prior.RequestFingerprint==fp?NoCommit(new Application.Common.ServiceSucceeded<StandardProjectTemplateApplyResult>(new StandardProjectTemplateApplyResult(prior.AddedMajorCount,prior.AddedMiddleCount,new Domain.Common.EntityVersion(prior.ResultVersion),request.OperationId),new Domain.Common.EntityVersion(prior.ResultVersion)),doc):NoCommit(new Application.Common.ServiceConflict<StandardProjectTemplateApplyResult>(new Application.Common.ServiceFailure("OperationConflict","同じ操作IDの内容が異なります。"),new Domain.Common.EntityVersion(doc.AuthorityVersion)),doc);
+ // A replay with the same fingerprint returns the stored counts, project version and result
+ // version and writes nothing. The same operation id with a different fingerprint becomes a
+ // conflict carrying the current authority version.
+ if(prior!=null)return prior.RequestFingerprint==fp?NoCommit(new Application.Common.ServiceSucceeded<StandardProjectTemplateApplyResult>(new StandardProjectTemplateApplyResult(prior.AddedMajorCount,prior.AddedMiddleCount,new Domain.Common.EntityVersion(prior.ResultProjectVersion),request.OperationId),new Domain.Common.EntityVersion(prior.ResultVersion)),doc):NoCommit(new Application.Common.ServiceConflict<StandardProjectTemplateApplyResult>(new Application.Common.ServiceFailure("OperationConflict","同じ操作IDの内容が異なります。"),new Domain.Common.EntityVersion(doc.AuthorityVersion)),doc);
  // The authority version must still equal the one the preview was built against. If the document
  // changed in between, the caller has to preview again before applying.
  if(doc.AuthorityVersion!=request.SourceVersion.Value)return NoCommit(new Application.Common.ServiceConflict<StandardProjectTemplateApplyResult>(new Application.Common.ServiceFailure("StalePreview","Projectが更新されています。再previewしてください。"),new Domain.Common.EntityVersion(doc.AuthorityVersion)),doc);
@@ -52,8 +52,8 @@ public sealed class StandardProjectTemplateApplicationService:IStandardProjectTe
   project.FolderOutbox.Add(new FolderCreationOutboxItem{OutboxId=Guid.NewGuid(),ResourceId=storedMiddle.MiddleId,ResourceType="Middle",DisplayNameSnapshot=middlePreview.DisplayName,OperationId=request.OperationId.Value});}
  }
  // The project and authority versions are each bumped once per apply. The receipt stores the new
- // authority version so a replay can return it.
- project.EntityVersion+=1;doc.AuthorityVersion+=1;doc.OperationReceipts.Add(new StoredOperationReceipt{TenantId=request.Context.Session.Tenant.Value,ActorUserId=request.Context.Session.User.Value,OperationId=request.OperationId.Value,CommandCode="ApplyStandardTemplate",RequestFingerprint=fp,AddedMajorCount=preview.Majors.Count,AddedMiddleCount=middleCount,ResultVersion=doc.AuthorityVersion});
+ // project and authority versions so a replay can return them.
+ project.EntityVersion+=1;doc.AuthorityVersion+=1;doc.OperationReceipts.Add(new StoredOperationReceipt{TenantId=request.Context.Session.Tenant.Value,ActorUserId=request.Context.Session.User.Value,OperationId=request.OperationId.Value,CommandCode="ApplyStandardTemplate",RequestFingerprint=fp,AddedMajorCount=preview.Majors.Count,AddedMiddleCount=middleCount,ResultVersion=doc.AuthorityVersion,ResultProjectVersion=project.EntityVersion});
  // The result carries the project's entity version, while the service result carries the authority
  // version.
  var result=new StandardProjectTemplateApplyResult(preview.Majors.Count,middleCount,new Domain.Common.EntityVersion(project.EntityVersion),request.OperationId);return new AuthorityMutation<Application.Common.ServiceResult<StandardProjectTemplateApplyResult>>(true,doc,new Application.Common.ServiceSucceeded<StandardProjectTemplateApplyResult>(result,new Domain.Common.EntityVersion(doc.AuthorityVersion)));}))

@@ -132,6 +132,7 @@ public sealed class StoredOperationReceipt
     public int AddedSeedCount { get; set; }
     public int UpdatedColorCount { get; set; }
     public long ResultVersion { get; set; }
+    public long ResultProjectVersion { get; set; }
 }
 
 /// <summary>

@@ -123,4 +123,23 @@ public sealed class ProjectAuthorityStoreTests : IDisposable
         Assert.IsType<ResponsibilityHandoffDenied>(result);
         Assert.Equal(0, repository.Calls);
     }
+
+    [Fact]
+    public async Task AProjectRefusedForItsNameIsCreatedOnceCorrectedUnderTheSameOperation()
+    {
+        var path = Path.Combine(root, "authority.db");
+        Func<SqliteConnection> open = () => new SqliteConnection($"Data Source={path}");
+        var tenant = new TenantId(Guid.NewGuid());
+        var scope = new ResourceId(Guid.NewGuid());
+        var session = new ActiveSession(tenant, new UserId(Guid.NewGuid()), ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        var selections = new SqliteProjectCreationAuthorityStore(open);
+        var service = new CreateProjectBasicInfoService(new AllowCreate(), new SqliteProjectCreationReceiptVerifier(open), new SqliteProjectBasicInfoReservationStore(open), new SqliteProjectBasicInfoRepository(open));
+        var blank = new CreateProjectBasicInfoRequest(session, new ResourceKey(tenant, scope, scope), new OperationId("GUI-PROJECT-1"), "  ",
+            new DateOnly(2026, 1, 5), new DateOnly(2026, 3, 31),
+            selections.SynchronizeMaster(tenant, "工事", "kind:工事"), selections.SynchronizeCustomer(tenant, "C-001", "customer:C-001", true));
+
+        // The window keeps the operation id and asks the user to correct the input and try again.
+        Assert.IsType<CreateProjectBasicInfoInvalid>(await service.ExecuteAsync(blank, CancellationToken.None));
+        Assert.IsType<CreateProjectBasicInfoReady>(await service.ExecuteAsync(blank with { ProjectName = "新築工事" }, CancellationToken.None));
+    }
 }

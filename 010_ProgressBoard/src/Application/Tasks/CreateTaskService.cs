@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using ProgressBoard.Core.Identity;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
 using ProgressBoard.Domain.Tasks;
@@ -62,11 +63,11 @@ public sealed class CreateTaskService
         var now = clock();
         try
         {
-            // The parent must verify, be active and writable, match the expected version, and have
-            // exactly one accepted responsible who is the caller. Assignees must verify and be
-            // active, and co-assignees must be distinct and exclude the primary.
+            // The parent must verify, be active and writable, and have exactly one accepted
+            // responsible who is the caller. Assignees must verify and be active, and co-assignees
+            // must be distinct and exclude the primary.
             if (middle is null || !verifier.Verify(middle, q.Session.Tenant, q.ProjectScope.Project, q.MiddleId, now) ||
-                !middle.IsActive || !middle.CanCreate || middle.MiddleVersion != q.ExpectedMiddleVersion ||
+                !middle.IsActive || !middle.CanCreate ||
                 middle.AcceptedResponsibleCount != 1 || middle.AcceptedResponsibleUserId != q.Session.User ||
                 middle.ResponsibilityVersion.Value < 1L || string.IsNullOrWhiteSpace(middle.ResponsibilityFingerprint) ||
                 q.PrimaryAssignee is null || q.CoAssignees is null ||
@@ -78,6 +79,16 @@ public sealed class CreateTaskService
         catch { return Invalid(); }
         var intent = Intent(q, middle);
         var key = new TaskIdReservationKey(q.Session.Tenant, q.Session.User, "Task.Create", q.OperationId, intent);
+        // The parent must still be at the expected version, unless a create already stored under
+        // this operation ID is what moved it on; that create is replayed from its receipt.
+        if (middle.MiddleVersion != q.ExpectedMiddleVersion)
+        {
+            CreateTaskStoreReceipt? done;
+            try { done = await repo.FindAsync(key, middle with { MiddleVersion = q.ExpectedMiddleVersion }, ct); }
+            catch { return Unavailable(); }
+            return done is null ? Invalid() : done.Outcome == CreateTaskStoreOutcome.Conflict ? Conflict()
+                : Exact(done, q, middle with { MiddleVersion = q.ExpectedMiddleVersion }, done.TaskId, intent) ? new CreateTaskReady(done.TaskId, done.TaskVersion) : Unknown(q.OperationId);
+        }
         TaskIdReservation reservation;
         try { reservation = await ids.ReserveAsync(key, ct); }
         catch { return Unavailable(); }
@@ -102,26 +113,28 @@ public sealed class CreateTaskService
         if (receipt.Outcome == CreateTaskStoreOutcome.Unavailable) return Unavailable();
         // Accepts the store's receipt only when every echoed field and row count matches what this
         // call sent; any mismatch is reported as an unknown outcome, not as success.
-        return Exact(receipt, q, middle, task, intent) ? new CreateTaskReady(task.TaskId, receipt.TaskVersion) : Unknown(q.OperationId);
+        return Exact(receipt, q, middle, task.TaskId, intent) ? new CreateTaskReady(task.TaskId, receipt.TaskVersion) : Unknown(q.OperationId);
     }
 
     /// <summary>
     /// A new task starts at version 1 and bumps the parent version by exactly one; only task,
     /// assignment, event and parent rows may be written.
     /// </summary>
-    private static bool Exact(CreateTaskStoreReceipt r, CreateTaskRequest q, MiddleTaskAuthorityReceipt m, TaskAggregate t, string i) =>
+    private static bool Exact(CreateTaskStoreReceipt r, CreateTaskRequest q, MiddleTaskAuthorityReceipt m, ResourceId task, string i) =>
         r.Outcome is CreateTaskStoreOutcome.Committed or CreateTaskStoreOutcome.Replayed &&
         r.TenantId == q.Session.Tenant && r.ProjectId == q.ProjectScope.Project && r.MajorId == m.MajorId &&
-        r.MiddleId == q.MiddleId && r.TaskId == t.TaskId && r.PreviousMiddleVersion == m.MiddleVersion &&
+        r.MiddleId == q.MiddleId && r.TaskId == task && r.PreviousMiddleVersion == m.MiddleVersion &&
         r.NewMiddleVersion.Value == m.MiddleVersion.Value + 1L && r.TaskVersion.Value == 1L &&
         r.OperationId == q.OperationId && r.IntentFingerprint == i &&
-        r.TaskRows == 1 && r.AssignmentRows == 1 + t.CoAssignees.Count && r.TaskEvents == 1 &&
+        r.TaskRows == 1 && r.AssignmentRows == 1 + q.CoAssignees.Count && r.TaskEvents == 1 &&
         r.MiddleUpdateRows == 1 && r.ExternalOrderRows == 0 && r.AclRows == 0 &&
         r.CalendarRows == 0 && r.AiDecisionRows == 0;
 
     /// <summary>
-    /// Hashes the request and the parent's authority into one fingerprint. Co-assignees are sorted
-    /// by user ID first, so listing them in another order still yields the same intent.
+    /// Hashes the request and the parent's responsibility into one fingerprint. The parent's own
+    /// fingerprint is left out, because the create itself changes it before a retry reads it again.
+    /// Co-assignees are sorted by user ID first, so listing them in another order still yields the
+    /// same intent.
     /// </summary>
     private static string Intent(CreateTaskRequest q, MiddleTaskAuthorityReceipt m) =>
         Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new
@@ -139,7 +152,6 @@ public sealed class CreateTaskService
             co = q.CoAssignees.OrderBy(x => x.UserId.ToString()).ToArray(),
             due = q.DueAtUtc,
             expected = q.ExpectedMiddleVersion.Value,
-            authoritySha = m.Fingerprint,
             responsibilityVersion = m.ResponsibilityVersion.Value,
             responsibilitySha = m.ResponsibilityFingerprint
         })));

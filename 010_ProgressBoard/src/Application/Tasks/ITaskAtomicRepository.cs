@@ -8,6 +8,11 @@ namespace ProgressBoard.Application.Tasks;
 public interface ITaskAtomicRepository
 {
     Task<CreateTaskStoreReceipt> CreateAsync(TaskIdReservationKey key, TaskAggregate task, MiddleTaskAuthorityReceipt authority, CancellationToken ct);
+    /// <summary>
+    /// Returns the receipt CreateAsync gives for a create already stored under the key's operation,
+    /// or null when none is stored. It writes nothing.
+    /// </summary>
+    Task<CreateTaskStoreReceipt?> FindAsync(TaskIdReservationKey key, MiddleTaskAuthorityReceipt authority, CancellationToken ct);
 }
 
 public enum CreateTaskStoreOutcome

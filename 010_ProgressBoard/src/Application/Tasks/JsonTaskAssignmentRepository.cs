@@ -71,6 +71,10 @@ public sealed class JsonTaskAssignmentAtomicRepository : ITaskAtomicRepository, 
             return Task.FromResult(Receipt(row, authority, CreateTaskStoreOutcome.Committed, key));
         }
     }
+    public Task<CreateTaskStoreReceipt?> FindAsync(TaskIdReservationKey key, MiddleTaskAuthorityReceipt authority, CancellationToken ct)
+    {
+        lock (store.Gate) { ct.ThrowIfCancellationRequested(); var existing = store.Load().Tasks.SingleOrDefault(x => x.TenantId == key.TenantId && x.CreateOperationId == key.OperationId); return Task.FromResult(existing is null ? null : Receipt(existing, authority, existing.CreateIntentFingerprint == key.IntentFingerprint ? CreateTaskStoreOutcome.Replayed : CreateTaskStoreOutcome.Conflict, key)); }
+    }
     public Task<TaskCreationAssignmentProjection?> ReadAsync(TenantId tenant, ResourceId project, ResourceId task, CancellationToken ct)
     {
         lock (store.Gate) { ct.ThrowIfCancellationRequested(); var row = store.Load().Tasks.SingleOrDefault(x => x.TenantId == tenant && x.ProjectId == project && x.TaskId == task); return Task.FromResult(row is null ? null : new TaskCreationAssignmentProjection(tenant, project, task, row.RequesterUserId, row.InitialAssigneeUserId, new(1), true)); }

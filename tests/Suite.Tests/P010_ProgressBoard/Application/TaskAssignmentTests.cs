@@ -17,10 +17,27 @@ public class TaskAssignmentTests
     // The middle item's authority and the task-id reservation are handed in by the caller.
     sealed class Middle(MiddleTaskAuthorityReceipt receipt) : IMiddleTaskAuthoritySource, ITaskCreationAuthorityVerifier, ITaskIdReservationStore
     {
-        public Task<MiddleTaskAuthorityReceipt> ReadAsync(TenantId tenant, ResourceId project, ResourceId middle, CancellationToken ct) => Task.FromResult(receipt);
+        public MiddleTaskAuthorityReceipt Receipt { get; set; } = receipt;
+        public Task<MiddleTaskAuthorityReceipt> ReadAsync(TenantId tenant, ResourceId project, ResourceId middle, CancellationToken ct) => Task.FromResult(Receipt);
         public bool Verify(MiddleTaskAuthorityReceipt r, TenantId tenant, ResourceId project, ResourceId middle, DateTimeOffset now) => r.TenantId == tenant && r.ProjectId == project && r.MiddleId == middle && r.ExpiresAtUtc > now;
         public bool Verify(ActiveTaskMemberReceipt r, TenantId tenant, ResourceId project, UserId user, DateTimeOffset now) => r.TenantId == tenant && r.ProjectId == project && r.UserId == user && r.ExpiresAtUtc > now;
         public Task<TaskIdReservation> ReserveAsync(TaskIdReservationKey key, CancellationToken ct) => Task.FromResult(new TaskIdReservation(TaskIdReservationOutcome.Committed, new ResourceId(Guid.NewGuid()), DateTimeOffset.UtcNow, key.IntentFingerprint));
+    }
+
+    // Stores through the ledger and moves the middle item on, as the store's commit does, but the
+    // first reply is lost.
+    sealed class LostReply(JsonTaskAssignmentAtomicRepository ledger, Middle middle) : ITaskAtomicRepository
+    {
+        bool lost;
+        public async Task<CreateTaskStoreReceipt> CreateAsync(TaskIdReservationKey key, TaskAggregate task, MiddleTaskAuthorityReceipt authority, CancellationToken ct)
+        {
+            var stored = await ledger.CreateAsync(key, task, authority, ct);
+            if (lost) return stored;
+            lost = true;
+            middle.Receipt = middle.Receipt with { MiddleVersion = stored.NewMiddleVersion, Fingerprint = new string('D', 64) };
+            throw new IOException("reply lost");
+        }
+        public Task<CreateTaskStoreReceipt?> FindAsync(TaskIdReservationKey key, MiddleTaskAuthorityReceipt authority, CancellationToken ct) => ledger.FindAsync(key, authority, ct);
     }
 
     [Fact]
@@ -86,5 +103,28 @@ public class TaskAssignmentTests
         var late = await handoffs.ResolveAsync(new(tenant, projectId, created.TaskId, toThird.HandoffId, third, TaskAssignmentHandoffDecision.Accept, new EntityVersion(2), new OperationId("op-accept-third"), "A", DateTimeOffset.UtcNow), default);
         Assert.Equal(TaskAssignmentHandoffStoreOutcome.Conflict, late.Outcome);
         Assert.Equal(next, (await new TaskAssignmentTypedGraphReaderAdapter(ledger, handoffs).ReadAsync(tenant, projectId, created.TaskId, default))!.AssigneeUserId);
+    }
+
+    [Fact]
+    public async Task ACreateStoredButReportedUnknownIsReplayedWhenRetried()
+    {
+        var project = new ProjectData { ProjectId = Guid.NewGuid(), Name = "倉庫改修" };
+        var tenant = new TenantId(Guid.NewGuid());
+        var projectId = new ResourceId(project.ProjectId);
+        UserId responsible = new(Guid.NewGuid()), worker = new(Guid.NewGuid());
+        var middleId = new ResourceId(Guid.NewGuid());
+        var soon = DateTimeOffset.UtcNow.AddMinutes(5);
+        var middle = new Middle(new MiddleTaskAuthorityReceipt(tenant, projectId, new ResourceId(Guid.NewGuid()), middleId, new EntityVersion(3), new string('A', 64), true, true, responsible, 1, new EntityVersion(1), new string('B', 64), soon));
+        var ledger = new JsonTaskAssignmentAtomicRepository(new ProjectTaskAssignmentPathProvider(new ProjectFolderTaskInteractionRootAuthority()).Resolve(project, Directory.CreateTempSubdirectory("p010-task").FullName));
+        var session = new ActiveSession(tenant, responsible, ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        var request = new CreateTaskRequest(session, new ResourceKey(tenant, projectId, projectId), new OperationId("op-create"), middleId, TaskKind.Internal, "足場の点検", "",
+            new ActiveTaskMemberReceipt(tenant, projectId, worker, new EntityVersion(1), new string('C', 64), true, soon), [], null, new EntityVersion(3));
+        var service = new CreateTaskService(new AllowAll(), middle, middle, middle, new LostReply(ledger, middle));
+
+        Assert.IsType<CreateTaskOutcomeUnknown>(await service.ExecuteAsync(request, default));
+        // The retry reads the middle item at version 4, moved on by the stored create itself.
+        var again = Assert.IsType<CreateTaskReady>(await service.ExecuteAsync(request, default));
+        Assert.NotNull(await ledger.ReadAsync(tenant, projectId, again.TaskId, default));
+        Assert.IsType<CreateTaskConflict>(await service.ExecuteAsync(request with { Title = "別の題名" }, default));
     }
 }

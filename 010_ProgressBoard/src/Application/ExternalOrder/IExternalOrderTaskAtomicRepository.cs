@@ -14,4 +14,9 @@ public interface IExternalOrderTaskAtomicRepository
         ExternalOrderAggregate order,
         MiddleTaskAuthorityReceipt authority,
         CancellationToken ct);
+    /// <summary>
+    /// Returns the receipt CreateAsync gives for a create already stored under the key's operation,
+    /// or null when none is stored. It writes nothing.
+    /// </summary>
+    Task<CreateExternalOrderStoreReceipt?> FindAsync(TaskIdReservationKey key, MiddleTaskAuthorityReceipt authority, CancellationToken ct);
 }

@@ -1,8 +1,10 @@
 using ProgressBoard;
+using ProgressBoard.Application.ExternalOrder;
 using ProgressBoard.Application.Tasks;
 using ProgressBoard.Core.Identity;
 using ProgressBoard.Core.Session;
 using ProgressBoard.Domain.Common;
+using ProgressBoard.Domain.ExternalOrder;
 using ProgressBoard.Domain.Tasks;
 
 namespace Suite.Tests.P010_ProgressBoard.Application;
@@ -38,6 +40,26 @@ public class TaskAssignmentTests
             throw new IOException("reply lost");
         }
         public Task<CreateTaskStoreReceipt?> FindAsync(TaskIdReservationKey key, MiddleTaskAuthorityReceipt authority, CancellationToken ct) => ledger.FindAsync(key, authority, ct);
+    }
+
+    // Keeps each external-order create by operation and moves the middle item on, but the first
+    // reply is lost.
+    sealed class OrderStore(Middle middle) : IExternalOrderTaskAtomicRepository
+    {
+        readonly Dictionary<OperationId, (string Intent, TaskAggregate Task)> stored = new();
+        public Task<CreateExternalOrderStoreReceipt> CreateAsync(TaskIdReservationKey key, TaskAggregate task, ExternalOrderAggregate order, MiddleTaskAuthorityReceipt authority, CancellationToken ct)
+        {
+            if (stored.ContainsKey(key.OperationId)) return Task.FromResult(Find(key, authority)!);
+            stored[key.OperationId] = (key.IntentFingerprint, task);
+            middle.Receipt = middle.Receipt with { MiddleVersion = new(authority.MiddleVersion.Value + 1), Fingerprint = new string('D', 64) };
+            throw new IOException("reply lost");
+        }
+        public Task<CreateExternalOrderStoreReceipt?> FindAsync(TaskIdReservationKey key, MiddleTaskAuthorityReceipt authority, CancellationToken ct) => Task.FromResult(Find(key, authority));
+        CreateExternalOrderStoreReceipt? Find(TaskIdReservationKey k, MiddleTaskAuthorityReceipt a) => stored.TryGetValue(k.OperationId, out var s)
+            ? new(s.Intent == k.IntentFingerprint ? CreateExternalOrderStoreOutcome.Replayed : CreateExternalOrderStoreOutcome.Conflict, s.Task.TenantId, s.Task.ProjectId, s.Task.MajorId, s.Task.MiddleId, s.Task.TaskId, s.Task.TaskId,
+                TaskKind.ExternalOrder, TaskWorkState.NotStarted, TaskClosureState.Ongoing, ExternalOrderLifecycleState.Active, ExternalNotificationState.NotCreated,
+                a.MiddleVersion, new(a.MiddleVersion.Value + 1), new(1), new(1), k.OperationId, k.IntentFingerprint, 1, 1, 1 + s.Task.CoAssignees.Count, 1, 1, 1, 0, 0, 0, 0, 0, 0)
+            : null;
     }
 
     [Fact]
@@ -126,5 +148,24 @@ public class TaskAssignmentTests
         var again = Assert.IsType<CreateTaskReady>(await service.ExecuteAsync(request, default));
         Assert.NotNull(await ledger.ReadAsync(tenant, projectId, again.TaskId, default));
         Assert.IsType<CreateTaskConflict>(await service.ExecuteAsync(request with { Title = "別の題名" }, default));
+    }
+
+    [Fact]
+    public async Task AnExternalOrderStoredButReportedUnknownIsReplayedWhenRetried()
+    {
+        var tenant = new TenantId(Guid.NewGuid());
+        var projectId = new ResourceId(Guid.NewGuid());
+        UserId responsible = new(Guid.NewGuid()), worker = new(Guid.NewGuid());
+        var middleId = new ResourceId(Guid.NewGuid());
+        var soon = DateTimeOffset.UtcNow.AddMinutes(5);
+        var middle = new Middle(new MiddleTaskAuthorityReceipt(tenant, projectId, new ResourceId(Guid.NewGuid()), middleId, new EntityVersion(3), new string('A', 64), true, true, responsible, 1, new EntityVersion(1), new string('B', 64), soon));
+        var session = new ActiveSession(tenant, responsible, ExternalUserRef.FromCommonUser(7, DateTimeOffset.UtcNow), DateTimeOffset.UtcNow, SessionState.Active);
+        var request = new CreateExternalOrderTaskRequest(session, new ResourceKey(tenant, projectId, projectId), new OperationId("op-order"), middleId, "外注の塗装", "",
+            new ActiveTaskMemberReceipt(tenant, projectId, worker, new EntityVersion(1), new string('C', 64), true, soon), [], null, new EntityVersion(3));
+        var service = new CreateExternalOrderTaskService(new AllowAll(), middle, middle, middle, new OrderStore(middle));
+
+        Assert.IsType<CreateExternalOrderTaskOutcomeUnknown>(await service.ExecuteAsync(request, default));
+        Assert.IsType<CreateExternalOrderTaskReady>(await service.ExecuteAsync(request, default));
+        Assert.IsType<CreateExternalOrderTaskConflict>(await service.ExecuteAsync(request with { Title = "別の題名" }, default));
     }
 }

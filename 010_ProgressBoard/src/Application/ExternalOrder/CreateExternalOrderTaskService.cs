@@ -26,8 +26,8 @@ public sealed class CreateExternalOrderTaskService
         MiddleTaskAuthorityReceipt m; try{m=await source.ReadAsync(q.Session.Tenant,q.ProjectScope.Project,q.MiddleId,ct);}catch(OperationCanceledException){return Cancelled();}catch{return Unavailable();}
         if(ct.IsCancellationRequested)return Cancelled(); var now=clock();
         // Any exception thrown while checking is reported as invalid, not unavailable. The middle
-        // item must have exactly one accepted responsible, who is the session user. Co-assignees must not repeat or include the
-        // primary assignee.
+        // item must have exactly one accepted responsible, who is the session user. Co-assignees
+        // must not repeat or include the primary assignee.
         try{if(m is null||!verifier.Verify(m,q.Session.Tenant,q.ProjectScope.Project,q.MiddleId,now)||!m.IsActive||!m.CanCreate||m.AcceptedResponsibleCount!=1||m.AcceptedResponsibleUserId!=q.Session.User||m.ResponsibilityVersion.Value<1||string.IsNullOrWhiteSpace(m.ResponsibilityFingerprint)||q.PrimaryAssignee is null||q.CoAssignees is null||!verifier.Verify(q.PrimaryAssignee,q.Session.Tenant,q.ProjectScope.Project,q.PrimaryAssignee.UserId,now)||!q.PrimaryAssignee.IsActive||q.CoAssignees.Any(x=>x is null||!verifier.Verify(x,q.Session.Tenant,q.ProjectScope.Project,x.UserId,now)||!x.IsActive)||q.CoAssignees.Any(x=>x.UserId==q.PrimaryAssignee.UserId)||q.CoAssignees.Select(x=>x.UserId).Distinct().Count()!=q.CoAssignees.Count)return Invalid();}catch{return Invalid();}
         var intent=Intent(q,m);
         var key=new TaskIdReservationKey(q.Session.Tenant,q.Session.User,"ExternalOrderTask.Create",q.OperationId,intent);

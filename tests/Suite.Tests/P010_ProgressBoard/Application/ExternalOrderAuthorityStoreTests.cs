@@ -25,6 +25,20 @@ public sealed class ExternalOrderAuthorityStoreTests : IDisposable
 
     sealed class Clock : IExternalOrderServerClock { public DateTimeOffset UtcNow => DateTimeOffset.UtcNow; }
 
+    // The order row as task creation leaves it: no supplier, no notification yet.
+    static void InsertNewOrder(Func<SqliteConnection> connect, TenantId tenant, ResourceId project, ExternalOrderId order)
+    {
+        using var c = connect();
+        c.Open();
+        using var insert = c.CreateCommand();
+        insert.CommandText = "INSERT INTO external_order_authority VALUES($t,$p,$o,1,NULL,NULL,NULL,NULL,NULL,'','','','',NULL,'NotCreated','','','','','','',$e,'','','')";
+        insert.Parameters.AddWithValue("$t", tenant.Value.ToString("D"));
+        insert.Parameters.AddWithValue("$p", project.Value.ToString("D"));
+        insert.Parameters.AddWithValue("$o", order.Value.ToString("D"));
+        insert.Parameters.AddWithValue("$e", Guid.Empty.ToString("D"));
+        insert.ExecuteNonQuery();
+    }
+
     [Fact]
     public async Task TheComposedStoreTakesTheFirstSupplierOfANewOrder_AndReplaysTheSameOperation()
     {
@@ -42,18 +56,7 @@ public sealed class ExternalOrderAuthorityStoreTests : IDisposable
             .ComposeAsync(session, new ResourceKey(tenant, project, project), new(true, "external-order/1", connect), receipt, default);
         var store = Assert.IsType<ExternalOrderStoreCompositionReady>(composed).Store;
 
-        // The order row as task creation leaves it: no supplier, no notification yet.
-        using (var c = connect())
-        {
-            c.Open();
-            using var insert = c.CreateCommand();
-            insert.CommandText = "INSERT INTO external_order_authority VALUES($t,$p,$o,1,NULL,NULL,NULL,NULL,NULL,'','','','',NULL,'NotCreated','','','','','','',$e,'','','')";
-            insert.Parameters.AddWithValue("$t", tenant.Value.ToString("D"));
-            insert.Parameters.AddWithValue("$p", project.Value.ToString("D"));
-            insert.Parameters.AddWithValue("$o", order.Value.ToString("D"));
-            insert.Parameters.AddWithValue("$e", Guid.Empty.ToString("D"));
-            insert.ExecuteNonQuery();
-        }
+        InsertNewOrder(connect, tenant, project, order);
 
         var supplier = new ExternalSupplierAuthorityReceipt(tenant, project, actor, new ResourceKey(tenant, project, new ResourceId(order.Value)),
             new ExternalSupplierRef("partner", "P1", "B1", "C1", "1"), "一の会社", "a***", "1", true, true, new string('F', 64));
@@ -119,14 +122,8 @@ public sealed class ExternalOrderAuthorityStoreTests : IDisposable
         {
             c.Open();
             SqliteExternalOrderAuthorityStore.EnsureSchema(c, "external-order/1");
-            using var insert = c.CreateCommand();
-            insert.CommandText = "INSERT INTO external_order_authority VALUES($t,$p,$o,1,NULL,NULL,NULL,NULL,NULL,'','','','',NULL,'NotCreated','','','','','','',$e,'','','')";
-            insert.Parameters.AddWithValue("$t", tenant.Value.ToString("D"));
-            insert.Parameters.AddWithValue("$p", project.Value.ToString("D"));
-            insert.Parameters.AddWithValue("$o", order.Value.ToString("D"));
-            insert.Parameters.AddWithValue("$e", Guid.Empty.ToString("D"));
-            insert.ExecuteNonQuery();
         }
+        InsertNewOrder(connect, tenant, project, order);
         var store = new SqliteExternalOrderAuthorityStore(connect, "external-order/1", new FixedClock(server));
         var scope = new ResourceKey(tenant, project, new ResourceId(order.Value));
         var supplier = new ExternalSupplierAuthorityReceipt(tenant, project, actor, scope,

@@ -26,10 +26,7 @@ public class MobileImportTests
         var root = Directory.CreateTempSubdirectory("p010-mobile").FullName;
         try
         {
-            var tenant = Guid.NewGuid();
-            Directory.CreateDirectory(MobileSettingGate.MobileDir(root));
-            File.WriteAllText(Path.Combine(MobileSettingGate.MobileDir(root), MobileSettingGate.SettingFile),
-                JsonSerializer.Serialize(new { tenantId = tenant, contractVersion = 1, saveConfirmed = true, enabled = true }));
+            var tenant = OpenGate(root);
             var box = Path.Combine(MobilePendingImporter.A03MobileDir(root), MobilePendingImporter.IncomingFolder);
             Directory.CreateDirectory(box);
             var project = new ProjectData { ProjectId = Guid.NewGuid(), Name = "現場A" };
